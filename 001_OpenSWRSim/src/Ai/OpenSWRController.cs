@@ -1,0 +1,450 @@
+using System.Collections.Immutable;
+using System.Text.Json.Nodes;
+using OpenSWR.Data.Dat;
+
+namespace OpenSWR.Sim.Ai;
+
+/// <summary>
+/// The Rebel worthy-adversary controller: attacks a declared target system, using agents to spy, sabotage,
+/// incite, poison and swing BH teams, and bombarding when agents can't cover.
+/// </summary>
+public sealed partial class OpenSWRController : Controller
+{
+  /// <summary>Share of the maintenance capacity the standing agent pool is sized at</summary>
+  public const double AgentPool = 0.03;
+  /// <summary>Most of the maintenance capacity agents may take up</summary>
+  public const double AgentShare = 0.05;
+  /// <summary>A pivot this old is let go</summary>
+  public const int PivotDays = 60;
+
+  /// <summary>The mission kinds agents are trained for</summary>
+  static readonly uint[] AgentKinds = [.. new[] { 82u, 84u, 86u, 87u, 90u, 93u, 104u, 105u, 106u }];
+
+  int _decoyShort;
+
+  internal int DecoyShort { get => _decoyShort; set => _decoyShort = value; }
+
+  /// <summary>Most sabotage missions against a target</summary>
+  public const int MaxSabotage = 2;
+
+  /// <summary>Most inciting missions against a target</summary>
+  public const int MaxIncite = 1;
+
+  /// <summary>Most attack groups at once</summary>
+  public const int MaxGroups = 3;
+
+  public const int CounterDays = 60;
+
+  public const int BombardDays = 5;
+
+  public const int CascadeIncite = 3;
+  public const int CascadeDays = 100;
+
+  /// <summary>Most covert operations running at any one time</summary>
+  public const int MaxCovert = 3;
+
+  /// <summary>The covert mission kinds</summary>
+  static readonly uint[] CovertKinds = [.. new[] { 85u, 83u, 110u, 104u }];
+
+  public const int CovertRetryDays = 30;
+  public const double SpecialForceValueFactor = 1.0;
+  public const double MinJoinGain = 0.01;
+
+  /// <summary>The features that retry an operation</summary>
+  public static readonly ImmutableHashSet<V7> Doctrine =
+    Enum.GetValues<V7>().Where(x => x.ToString().EndsWith("Retry", StringComparison.Ordinal)).ToImmutableHashSet();
+
+  /// <summary>Every feature there is, for a replay and the comparison of two plays</summary>
+  public static readonly ImmutableHashSet<V7> AllFeatures = Enum.GetValues<V7>().ToImmutableHashSet();
+
+  public static readonly ImmutableHashSet<V7> DefaultFeatures;
+
+  /// <summary>The agent kinds whose missions are tracked by experience</summary>
+  static readonly uint[] ExperienceKinds = [82u, 83u, 84u, 85u, 86u, 87u, 90u, 93u, 104u, 105u, 106u, 110u];
+
+  /// <summary>Until this many missions of a kind have been seen, the verdict on it is the prior</summary>
+  public const int ExperienceSeen = 5;
+
+  /// <summary>The rate the first <see cref="ExperienceSeen"/> missions run at</summary>
+  public const double ExperiencePrior = 0.10;
+  public const int MaxTeamSmall = 3;
+
+  static readonly uint[] TeamKinds = [.. new[] { 42u, 44u, 47u, 50u, 90u, 93u, 94u, 95u, 96u, 97u, 98u, 99u, 100u, 101u, 102u, 103u, 104u, 105u, 106u, 107u, 108u, 109u, 111u, 112u }];
+
+  static readonly uint[] GatedKinds = [.. new[] { 82u, 83u, 84u, 85u, 87u }];
+
+  double _bombardGap;
+
+  /// <summary>Smallest estimated chance for a covert operation to be worth sending</summary>
+  public const double MinCovertSuccess = 0.50;
+  /// <summary>Smallest estimated chance for a rescue of a major character</summary>
+  public const double MinMajorRescueSuccess = 0.30;
+
+  public const int PauseFoils = 3;
+  public const int PauseDays = 90;
+  public const int FoilMarkDays = 60;
+  public const int Budget = 10;
+  public const int RefusalDays = 5;
+  public const int ReachDays = 60;
+  public const int SafeShare = 60;
+  public const int TauntCooldownDays = 10;
+  public const int TargetPatienceDays = 10;
+  public const int PassDays = 30;
+
+  (GameState, StarSystem)? _battle;
+  int? _lastTaunt;
+  SortedSet<uint> _owned;
+  uint? _launchedAt;
+
+  public const double DefaultYardRatio = 0.75;
+  public const int MinConstructionYards = 2;
+
+  /// <summary>Enemy agents it assumes stand guard when it knows of none in the sector</summary>
+  public const int AssumedDetectors = 1;
+
+  /// <summary>Agents one attempt sends against a reckoned enemy detector or garrison</summary>
+  public const int DecoysCharacter = 2, DecoysMajor = 3;
+
+  public const double IdleReserve = 0.25;
+  public const int LandingsKept = 10;
+
+  /// <summary>Troops for one first landing at a fresh system</summary>
+  public const int FirstLanding = 4;
+
+  public const int SquadronsPerScreen = 5;
+
+  Dictionary<uint, UnitRoles> _roles;
+
+  public const double MaxScreenShare = 0.25;
+
+  public const int HoldShare = 30;
+  public const int PacifyMax = 4;
+  public const int TrialDays = 90;
+  public const int UsefulDays = 90;
+  public const int FreshDays = 30;
+  public const int CoverDays = 60;
+  public const int ScoutAgainDays = 60;
+  public const int MaxScouts = 2;
+  public const int RecruitBelow = 4;
+  public const int ScoutUnitsWanted = 2;
+  public const int MinChance = 25;
+  public const int RecallChance = 15;
+  public const int RecallDays = 10;
+  public const int HuntAgeDays = 30;
+  public const int MaxHuntSpies = 3;
+  public const int MaxHunts = 2;
+  public const int MaxHqSearch = 3;
+  const int HuntSpyDays = 60;
+  const uint MonMothma = 805306944u;
+
+  bool _hqInit;
+  StarSystem? _mothmaAt;
+  int _hintDay;
+  uint? _hqKnownAt;
+
+  public const double MinHuntSuccess = 0.25;
+  public const int MaxHuntDays = 20;
+
+  StarSystem? _siege;
+  uint? _lastSiege;
+
+  public const int PredictRuns = 5;
+  public const int RimDropMax = 1;
+
+  public const int IdleDays = 10;
+
+  public const int SwarmTroops = 4, SwarmGarrison = 2, SwarmMemoryDays = 60;
+
+  public const int OrbitWaitDays = 10, WatchDays = 15, WatchTop = 5, MaxWatches = 2;
+
+  public const double HoldFactor = 1.2;
+  public const int WingsMin = 2;
+  public const int WingsMax = 8;
+
+  bool TeamsOn => On(V7.Teams) || On(V7.Agents);
+
+  /// <summary>The agent mission kinds a special force can be sent on for <paramref name="side"/></summary>
+  internal static List<uint> KindsFor(GameState game, Owner side, SpecialForceRecord f) =>
+    (side == Owner.Alliance ? f.Alliance : f.Empire) == 0u || f.MissionMask == 0u
+      ? new List<uint>()
+      : AgentKinds.Where(kind => TypeOf(game, kind) is { } type && type.AllowsSpecialForce(f.MissionMask)).ToList();
+
+  static int SkillFor(SpecialForceRecord f, uint kind) => kind switch
+  {
+    82u or 84u => (int)f.Skills.Espionage.Base,
+    86u => (int)f.Skills.Leadership.Base,
+    105u => (int)(f.Skills.Espionage.Base + f.Skills.Combat.Base) / 2,
+    _ => (int)f.Skills.Combat.Base,
+  };
+
+  /// <summary>The special forces it can build, each with the agent kinds it can go on</summary>
+  internal List<AgentType> AgentTypes(GameState game)
+  {
+    var buildable = Research.Buildable(game, Side, 41u).Where(r => Family.IsSpecialForce(r.Common.Ref)).Select(r => r.Common.Ref).ToHashSet();
+    return game.Definitions.SpecialForces
+      .Where(f => buildable.Contains(f.Common.Ref))
+      .OrderBy(f => f.Common.Ref)
+      .Select(f => new AgentType(f, KindsFor(game, Side, f)))
+      .Where(t => t.Kinds.Count > 0)
+      .ToList();
+  }
+
+  /// <summary>How many of each agent type the pool is short, within what the maintenance share still allows - spies first</summary>
+  internal List<(AgentType Type, int Count)> PoolShortfall(GameState game)
+  {
+    var types = AgentTypes(game);
+    if (types.Count == 0) return [];
+    var capacity = game.Sides[Side].MaintenanceCapacity;
+    var agents = SpecialForces(game);
+    var spent = agents.Sum(a => game.MaintenanceCost(a.Type));
+    // The room is the agent share of capacity less what standing agents already cost; the pool
+    // size is the smaller share, so the gap between the two is headroom for decoys and pivots.
+    // Example: capacity 200 gives room 10 less upkeep spent, and a pool of 6.
+    var room = (int)(AgentShare * capacity) - spent;
+    if (room <= 0) return [];
+    var pool = AgentPool * capacity;
+    // The weights are summed before the usefulness filter, so dropping types shrinks what the rest
+    // are sized at rather than handing them the dropped share.
+    var weights = types.Sum(t => t.Weight);
+    if (On(V7.PoolUseful))
+    {
+      var unexplored = UnexploredInReach(game, Sectors(game));
+      types = types.Where(t => Useful(t, game.Day, unexplored)).ToList();
+    }
+    var wanted = new List<(AgentType Type, int Count)>();
+    foreach (var t in types)
+    {
+      // Upkeep is held to at least 1 so a free type neither divides by zero nor fills without
+      // bound.
+      var cost = Math.Max(1, (int)t.Record.MaintenanceCost);
+      // Each type gets a share of the pool in proportion to its weight, divided by its upkeep.
+      // Example: pool 30, weight 1 of 3, cost 2 gives ceil(30 / 3 / 2) = 5 agents.
+      var count = (int)Math.Ceiling(pool * t.Weight / weights / cost);
+      // The decoys short on earlier attempts are spread over the types by the same weights and
+      // rounded up, so every type with weight adds at least one while any are short.
+      count += (int)Math.Ceiling((double)_decoyShort * t.Weight / weights);
+      // Each pivot of a kind this type can go on reserves its whole team on top of the standing
+      // pool.
+      foreach (var p in _pivots.Where(p => t.Kinds.Contains(p.Kind))) count += p.Team;
+      var have = agents.Count(a => a.Type == t.Record.Common.Ref);
+      if (count > have) wanted.Add((t, count - have));
+    }
+    // Spies are filled first, then the largest gaps, with the record ref as a steady tie-break so
+    // the same state always orders the same way.
+    var ordered = wanted.OrderBy(x => x.Type.Espionage ? 0 : 1).ThenByDescending(x => x.Count).ThenBy(x => x.Type.Record.Common.Ref).ToList();
+    var result = new List<(AgentType Type, int Count)>();
+    foreach (var (type, count) in ordered)
+    {
+      var cost = Math.Max(1, (int)type.Record.MaintenanceCost);
+      var take = Math.Min(count, room / cost);
+      // The loop stops at the first type the remaining room cannot pay for even once, so a cheaper
+      // type after it gets nothing this turn.
+      if (take <= 0) break;
+      result.Add((type, take));
+      room -= take * cost;
+    }
+    return result;
+  }
+
+  bool TrainAgents(GameState game, ManufacturingManager m, ref int free, HashSet<GameObject> used, HashSet<uint> ordered)
+  {
+    var shortfall = PoolShortfall(game);
+    if (shortfall.Count == 0) return false;
+    // A type already ordered this turn is passed over for the next one short; when every type has
+    // been ordered, the first in line is ordered again.
+    var next = shortfall.FirstOrDefault(x => !ordered.Contains(x.Type.Record.Common.Ref));
+    var (type, count) = next.Type is null ? shortfall[0] : next;
+    var record = game.Definitions.Resolve(type.Record.Common.Ref);
+    if (record is null) return false;
+    // Nothing is marked ordered when the build places no units, so a later call may try the same
+    // type again.
+    if (Build(game, 530, m, record, count, ref free, used) <= 0) return false;
+    ordered.Add(type.Record.Common.Ref);
+    NoteTrained(game);
+    Why(m, "ordered");
+    return true;
+  }
+
+  /// <summary>How many espionage missions may run at once: one per sector in reach, twice that when idle, plus one per group and planned target</summary>
+  internal int SpyBudget(GameState game, SectorMap map) =>
+    IntelReach(game, map).Select(s => s.Sector).Distinct().Count() * (EspionageIdleOn(game) ? 2 : 1) + _groups.Count + _plannedAt.Count;
+
+  /// <summary>Why no spy goes to <paramref name="target"/> now, or null when one may</summary>
+  string? EspionageBlock(GameState game, StarSystem target, List<Mission> running, int sent, int budget)
+  {
+    // Only espionage missions at systems it does not see as its own count against the budget,
+    // along with the ones sent this turn.
+    var spying = running.Count(m => m.Kind == 82u && (m.TargetLocation ?? m.Objective) is StarSystem s && Knowledge.See(game, s, Side).Owner != Side) + sent;
+    if (spying >= budget) return "budget";
+    var days = EspionageIdleOn(game) ? 30 : 60;
+    // A target seen recently enough is skipped unless it is planned or a current target, and the
+    // window halves while espionage idles.
+    return ViewAge(game, target) <= days && !_plannedAt.Contains(target.Ref) && !Targets().Contains(target) ? "coverdays" : null;
+  }
+
+  internal void MarkFoiledTarget(GameObject target) => _foiledTargets.Add(target.Ref);
+
+  internal IReadOnlyCollection<uint> PlannedAt => _plannedAt;
+
+  internal IReadOnlyList<Pivot> Pivots => _pivots;
+
+  /// <summary>
+  /// Pivots started and let go, for the trace
+  /// </summary>
+  public System.Collections.Generic.List<PivotEvent> PivotEvents { get; set; }
+
+  /// <summary>
+  /// A graded issue and what it came to, for the trace. Null outside the record run
+  /// </summary>
+  public System.Collections.Generic.List<RetryRecord> RetryRecords { get; set; }
+
+  internal IReadOnlyList<AttackGroup> Groups => _groups;
+
+  /// <summary>A major character: family 48 to 55</summary>
+  static bool Major(GameObject o) => o is Character && Family.Of(o.Type) is >= 48u and < 56u;
+
+  /// <summary>
+  /// The band of a success chance: 0 at 60% or better, 1 at 40% or better, 2 below
+  /// </summary>
+  internal static int Band(double success) => success >= 0.6 ? 0 : success >= 0.4 ? 1 : 2;
+
+  /// <summary>Best first - the bands are the thresholds, worth orders within one</summary>
+  internal static List<Covert> Rank(IEnumerable<Covert> candidates) =>
+    candidates.OrderBy(x => Band(x.Success)).ThenByDescending(x => x.Worth).ThenBy(x => x.Kind).ThenBy(x => x.Target.Key).ToList();
+
+  /// <summary>The worth at the top quarter of the candidates</summary>
+  static double TopWorth(IReadOnlyList<Covert> candidates)
+  {
+    var values = candidates.Select(x => x.Worth).Order().ToList();
+    // With no candidates the top worth is the largest double, so nothing qualifies. Example: 8
+    // worths pick index 6, the value at the top quarter.
+    return values.Count == 0 ? double.MaxValue : values[System.Math.Min(values.Count - 1, 3 * values.Count / 4)];
+  }
+
+  /// <summary>Record a pivot for each top issue whose target is not already pivoted on</summary>
+  internal void StartPivots(GameState game, IReadOnlyList<Covert> candidates)
+  {
+    var top = TopWorth(candidates);
+    // Only candidates in the best band at or above the top-quarter worth start pivots, and a
+    // target gets at most one pivot at a time.
+    foreach (var x in candidates.Where(x => x.Band == 0 && x.Worth >= top))
+    {
+      if (_pivots.Any(p => p.Target == x.Target.Ref) || Knowledge.Location(game, x.Target, Side) is not StarSystem system) continue;
+      // The pivot reserves the team plus its decoys, which the pool shortfall then adds to the
+      // wanted count.
+      _pivots.Add(new(x.Kind, x.Target.Ref, system.Ref, game.Day, x.Team.Count + (x.Decoys?.Count ?? 0)));
+      PivotEvents?.Add(new(game.Day, x.Kind, x.Target.Ref, true, "started"));
+    }
+  }
+
+  /// <summary>Let go of pivots gone stale: too old, the target gone from the system, or its mission ended</summary>
+  internal void EndPivots(GameState game)
+  {
+    foreach (var p in _pivots.ToList())
+    {
+      var target = game.Characters.FirstOrDefault(c => c.Ref == p.Target);
+      var d = target is not null ? Knowledge.See(game, target, Side) : default;
+      // The age check comes first, so an old pivot is let go as "days" even if its target also
+      // left.
+      var reason = game.Day - p.Start >= PivotDays ? "days"
+        : target is null || d.Destroyed || d.Captured || Knowledge.Location(game, target, Side) is not StarSystem s || s.Ref != p.System ? "target left"
+        : game.Missions.Any(m => m.Owner == Side && m.Kind == p.Kind && m.Objective == target && m.CompletionStatus != 0) ? "mission ended" : null;
+      if (reason is null) continue;
+      _pivots.Remove(p);
+      PivotEvents?.Add(new(game.Day, p.Kind, p.Target, false, reason));
+    }
+  }
+
+  /// <summary>
+  /// The team and decoys it will send: the decoys a known watcher or an earlier foil at the target calls for, up to the team cap.
+  /// Null, with how many it is short, when the pool cannot fill them
+  /// </summary>
+  internal (List<Agent> Team, List<Agent> Decoys)? AgentDecoys(GameState game, uint kind, GameObject target, CovertKnown known, List<Agent> team, List<Agent> decoys,
+    IEnumerable<Agent> pool, Func<List<Agent>, List<Agent>, bool> valid, out int shortBy, Known? k = null, int value = 0, double? successCap = null)
+  {
+    if (On(V7.Decoys)) return StepDecoys(game, kind, target, known, team, decoys, pool, valid, out shortBy, k, value, successCap);
+    shortBy = 0;
+    var cap = TeamCap(kind, target);
+    // One decoy is wanted only when a character is on the team and watchers are known; an earlier
+    // foil at the target raises it to at least one, or one per known watcher.
+    var wanted = team.Any(a => a is Character) && known.Count > 0 ? 1 : 0;
+    if (_foiledTargets.Contains(target.Ref)) wanted = Math.Max(wanted, Math.Max(1, known.Count));
+    // Decoys never push the party past the team cap, so a full team takes none and may go
+    // negative, which returns at once.
+    wanted = Math.Min(wanted, cap - team.Count);
+    if (decoys.Count >= wanted) return (team, decoys);
+    var picked = new List<Agent>(decoys);
+    var candidates = pool
+      .Where(a => Family.IsSpecialForce(a.Type) && !team.Contains(a) && !picked.Contains(a))
+      .OrderByDescending(a => Missions.Enhanced(game, a, 1))
+      .ThenBy(a => a.Key);
+    foreach (var a in candidates)
+    {
+      if (picked.Count >= wanted) break;
+      // A decoy is kept only if the caller's check accepts the team with it added; a rejected
+      // agent does not stop later ones being tried.
+      if (valid(team, [.. picked, a])) picked.Add(a);
+    }
+    if (picked.Count >= wanted) return (team, picked);
+    // The shortfall is reported so the pool can be grown to cover it.
+    shortBy = wanted - picked.Count;
+    return null;
+  }
+
+  /// <summary>Success of a team against <paramref name="target"/>: every member's attempt combined, less the chance of being
+  /// foiled, and no more than <paramref name="cap"/></summary>
+  internal double TeamSuccess(GameState game, Known k, uint kind, GameObject target, IReadOnlyList<Agent> team, IReadOnlyList<Agent> decoys, CovertKnown known, double? cap)
+  {
+    // This is the chance every member fails, each attempt clamped to 0-100 percent. Example: two
+    // attempts of 50% give 0.25, so a team success of 0.75 before foiling.
+    var success = team.Aggregate(1.0, (x, a) => x * (1 - System.Math.Clamp(Attempt(game, k, kind, a, target), 0, 100) / 100.0));
+    // The foil chance and the cap both cut the combined chance; with no cap it stays at most 1.
+    return System.Math.Min((1 - FoilChance(game, team, known, decoys)) * (1 - success), cap ?? 1.0);
+  }
+
+  /// <summary>Stamp a record's outcome off the mission that answered it: succeeded once its task is done, and when the mission
+  /// ends, success, foiled or failed</summary>
+  private void ObserveRetry(Mission m)
+  {
+    if (RetryRecords is null || m.Objective is not { } o) return;
+    var record = RetryRecords.FirstOrDefault(x => x.Outcome is null && x.Kind == m.Kind && x.Target == o.Ref);
+    if (record is null) return;
+    // Task status 3 marks the record succeeded before the mission ends, so a later end still reads
+    // as success.
+    if (m.TaskStatus == 3) record.Succeeded = true;
+    // The record is only closed when the mission ends; a completion status of 3 or 4 without
+    // success counts as foiled, any other as failed.
+    if (m.CompletionStatus != 0) record.Outcome = record.Succeeded ? "success" : m.CompletionStatus is 3 or 4 ? "foiled" : "failed";
+  }
+
+  // state
+  void SaveAgents(JsonObject j)
+  {
+    // Empty or zero state is left out of the save, and loading reads a missing field as zero or
+    // empty.
+    if (_decoyShort > 0) j["decoyShort"] = _decoyShort;
+    if (_foiledTargets.Count > 0) j["foiledTargets"] = new JsonArray(_foiledTargets.Select(r => (JsonNode)r).ToArray());
+    if (_plannedAt.Count > 0) j["plannedAt"] = new JsonArray(_plannedAt.Select(r => (JsonNode)r).ToArray());
+    // A pivot is saved as a bare array in the order kind, target, system, start, team, which
+    // loading reads back by position.
+    if (_pivots.Count > 0) j["pivots"] = new JsonArray(_pivots.Select(p => (JsonNode)new JsonArray(p.Kind, p.Target, p.System, p.Start, p.Team)).ToArray());
+  }
+
+  void LoadAgents(JsonObject j)
+  {
+    _decoyShort = (int?)j["decoyShort"] ?? 0;
+    // Loading adds to the existing sets and list without clearing them first.
+    if (j["foiledTargets"] is JsonArray f) foreach (var r in f) _foiledTargets.Add((uint)r!);
+    if (j["plannedAt"] is JsonArray t) foreach (var r in t) _plannedAt.Add((uint)r!);
+    if (j["pivots"] is JsonArray pv) foreach (var r in pv) _pivots.Add(new((uint)r![0]!, (uint)r[1]!, (uint)r[2]!, (int)r[3]!, (int)r[4]!));
+  }
+  /// <summary>
+  /// The staging point is that of the first group, or null when there are none.
+  /// </summary>
+  public StarSystem Staging => _groups.FirstOrDefault()?.Staging;
+
+  /// <summary>
+  /// Record a new attack group: target plus where it stages.
+  /// </summary>
+  internal void AddGroup(StarSystem target, StarSystem staging) => _groups.Add(new(target) { Staging = staging });
+}

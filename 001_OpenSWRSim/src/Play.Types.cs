@@ -1,0 +1,28 @@
+using OpenSWR.Data.Dat;
+
+namespace OpenSWR.Sim;
+
+/// <summary>
+/// The families an object reference can carry, named by their family byte. The byte is read
+/// through <see cref="Of"/>.
+/// </summary>
+public static class Family
+{
+    /// <summary>
+    /// Fleet is 8 while System and Sector use high bytes; each is compared against the family byte
+    /// returned by Of, not against the whole reference.
+    /// </summary>
+    public const uint Fleet = 8, System = 0x90, Sector = 0x80;
+
+    /// <summary>The family byte of a reference, as the data layer reads it.</summary>
+    public static uint Of(uint sdRef) => SdRef.FamilyOf(sdRef);
+
+    /// <summary>
+    /// Each range is half-open, so troops are families 0x10 to 0x13 and capital ships start exactly
+    /// at 0x14; the four ranges do not overlap.
+    /// </summary>
+    public static bool IsTroop(uint sdRef) => Of(sdRef) is >= 0x10 and < 0x14;
+    public static bool IsCapitalShip(uint sdRef) => Of(sdRef) is >= 0x14 and < 0x1c;
+    public static bool IsFacility(uint sdRef) => Of(sdRef) is >= 0x20 and < 0x30;
+    public static bool IsSpecialForce(uint sdRef) => Of(sdRef) is >= 0x3c and < 0x40;
+}
