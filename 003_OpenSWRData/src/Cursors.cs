@@ -26,7 +26,7 @@ public static class Cursors
 			// Entries are 14 bytes after a 6-byte header, so entry 2 starts at 34; a count larger
 			// than the data throws ArgumentOutOfRangeException.
 			var e = group.Slice(6 + 14 * i, 14);
-			list.Add((BinaryPrimitives.ReadUInt16LittleEndian(e[12..]), BinaryPrimitives.ReadUInt16LittleEndian(e[6..])));
+			list.Add((BinaryPrimitives.ReadUInt16LittleEndian(e[12..]), (int)BinaryPrimitives.ReadUInt32LittleEndian(e[8..])));
 		}
 		return list;
 	}

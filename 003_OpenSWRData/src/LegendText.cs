@@ -6,4 +6,7 @@ namespace OpenSWR.Data;
 // are X,Y,Bitmap. Type 3 legend text is X,Y,String,Font,R,G,B.
 public sealed record LegendText(
     ushort X, ushort Y, ushort String, ushort Font, ushort R, ushort G, ushort B)
-    : LegendItem(3, X, Y);
+    : LegendItem(3, X, Y)
+{
+    public override LegendText CloneItem() => this with { };
+}

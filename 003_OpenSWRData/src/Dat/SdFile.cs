@@ -11,7 +11,7 @@ public static class SdFile
 
     /// <summary>Reads the 16-byte header, then <c>Count</c> fixed-size records, calling
     /// <paramref name="parse"/> with each common prefix and the rest of the record.</summary>
-    public static (SdHeader, List<T>) Read<T>(ReadOnlySpan<byte> file, int recordSize,
+    public static (SdHeader Header, List<T> Records) Read<T>(ReadOnlySpan<byte> file, int recordSize,
         SdRecordParser<T> parse)
     {
         var header = new SdHeader(U32(file, 0), (int)U32(file, 4), U32(file, 8), U32(file, 12));

@@ -24,7 +24,7 @@ public sealed record TroopRecord(
     public uint Detection => Unk34;
 
     public static List<TroopRecord> Read(ReadOnlySpan<byte> file)
-        => SdFile.Read(file, 68, (c, r) => new TroopRecord(c, SdFile.At(r, 24), SdFile.At(r, 28), SdFile.At(r, 32), SdFile.At(r, 36), SdFile.At(r, 40), SdFile.At(r, 44), SdFile.At(r, 48), SdFile.At(r, 52), SdFile.At(r, 56), SdFile.At(r, 60), SdFile.At(r, 64))).records;
+        => SdFile.Read(file, 68, (c, r) => new TroopRecord(c, SdFile.At(r, 24), SdFile.At(r, 28), SdFile.At(r, 32), SdFile.At(r, 36), SdFile.At(r, 40), SdFile.At(r, 44), SdFile.At(r, 48), SdFile.At(r, 52), SdFile.At(r, 56), SdFile.At(r, 60), SdFile.At(r, 64))).Records;
 }
 
 public sealed record FacilityRecord(
@@ -57,6 +57,6 @@ public sealed record FacilityRecord(
             throw new InvalidDataException($"Unexpected facility record size {record}.");
         }
 
-        return SdFile.Read(file, record, (c, r) => new FacilityRecord(c, SdFile.At(r, 24), SdFile.At(r, 28), SdFile.At(r, 32), SdFile.At(r, 36), SdFile.At(r, 40), SdFile.At(r, 44), SdFile.At(r, 48), r.Length > 52 ? SdFile.At(r, 52) : null)).records;
+        return SdFile.Read(file, record, (c, r) => new FacilityRecord(c, SdFile.At(r, 24), SdFile.At(r, 28), SdFile.At(r, 32), SdFile.At(r, 36), SdFile.At(r, 40), SdFile.At(r, 44), SdFile.At(r, 48), r.Length > 52 - SdFile.CommonSize ? SdFile.At(r, 52) : null)).Records;
     }
 }
