@@ -12,6 +12,8 @@ public static class GameFolderWriter
         var gdata = Directory.CreateDirectory(Path.Combine(dir, "GData")).FullName;
         foreach (var (stem, data) in Sd(names).Concat(Tb()))
             File.WriteAllBytes(Path.Combine(gdata, stem + ".DAT"), data);
+        new PeWriter().Strings(names).Save(Path.Combine(dir, "TEXTSTRA.DLL"));
+        new PeWriter().Save(Path.Combine(dir, "STRATEGY.DLL"));
     }
 
     private const uint A = 1, E = 2, Both = 3;

@@ -73,4 +73,12 @@ public sealed class GameFolderTests : IDisposable
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
         Assert.Contains(e.Errors, m => m.StartsWith("lost"));
     }
+
+    [Fact]
+    public void BaseIdsNameEveryRecord()
+    {
+        var ids = ModLoader.BaseIds(_dir);
+        Assert.Contains("base:90000009\tsystem\tCapitalis", ids);
+        Assert.DoesNotContain(ids, l => l.EndsWith('\t'));
+    }
 }
