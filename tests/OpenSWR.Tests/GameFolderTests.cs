@@ -69,9 +69,12 @@ public sealed class GameFolderTests : IDisposable
     [Fact]
     public void ModFailingValidationNamesTheMod()
     {
-        var mods = Mod("lost", """{"op": "override", "type": "system", "id": "base:9000000A", "sector": "base:80000009"}""");
+        var mods = Mod("lost", """
+            {"op": "remove", "type": "sector", "id": "base:80000003"},
+            {"op": "override", "type": "system", "id": "base:92000023", "x": 401}
+            """);
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
-        Assert.Contains(e.Errors, m => m.StartsWith("lost"));
+        Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("92000023 lies in sector 3"));
     }
 
     [Fact]

@@ -31,10 +31,6 @@ public static class ModValidator
         foreach (var s in d.Systems.Where(s => !sectors.Contains(s.SectorIndex)))
             yield return $"{By(s.Common.Ref.ToString("X8"))}: system {s.Common.Ref:X8} lies in sector {s.SectorIndex}, which does not exist.";
 
-        foreach (var r in d.SdFiles.SelectMany(f => f.Records).Where(r => r.Common.StringModule == GameDefinitions.ModStringModule
-            && string.IsNullOrWhiteSpace(d.Names.GetValueOrDefault(r.Common.Ref))))
-            yield return $"{By(r.Common.Ref.ToString("X8"))}: record {r.Common.Ref:X8} has no name.";
-
         foreach (var (table, entries) in d.Tables)
             foreach (var e in entries.Where(e => Dangling((uint)e.Value)))
                 yield return $"{By(table)}: {table} entry {e.Key}: no record {(uint)e.Value:X8}.";
