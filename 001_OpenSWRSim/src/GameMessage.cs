@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using OpenSWR.Data;
-using OpenSWR.Physical;
 
 namespace OpenSWR.Sim;
 

@@ -5,11 +5,6 @@ using OpenSWR.Data.Dat;
 namespace OpenSWR.Sim;
 
 /// <summary>
-/// The side that an object or a system belongs to: Neither, the Alliance or the Empire.
-/// </summary>
-public enum Owner { Neither = 0, Alliance = 1, Empire = 2 }
-
-/// <summary>
 /// The computer side in single-player play. <c>Original</c> is the original behaviour. The other values
 /// are opt-in AI personalities.
 /// </summary>

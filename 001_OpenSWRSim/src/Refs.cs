@@ -51,7 +51,7 @@ namespace OpenSWR.Sim
         Idle = 4,
     }
     /// <summary>
-    /// Values are explicit. None is 0, so a default-initialised owner reads as None.
+    /// The side that an object or a system belongs to. Values are explicit. None is 0, so a default-initialised owner reads as None.
     /// </summary>
     public enum Owner
     {
@@ -59,6 +59,11 @@ namespace OpenSWR.Sim
         Alliance = 1,
         Empire = 2,
         Neutral = 3,
+        // Other names the code uses for the same sides.
+        Neither = None,
+        Rebel = Alliance, Rebels = Alliance, Player = Alliance, PlayerA = Alliance, Side1 = Alliance, PLAYER1 = Alliance, One = Alliance,
+        Enemy = Empire, Heretics = Empire, Command = Empire, Side2 = Empire, PLAYER2 = Empire, Two = Empire,
+        Free = Neutral, Pirate = Neutral,
     }
     public static class Refs
     {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Console;
-using SWRData;
 
 namespace OpenSWR.Sim.Ai;
 

@@ -248,7 +248,7 @@ public static class FleetOps
     /// there is no task or a full pass has ended.
     /// </summary>
     public static ( Command? command, bool advance ) Produce(
-        GameState game, WorldModel m, FleetOp op, OpenSWR.Data.Owner side)
+        GameState game, WorldModel m, FleetOp op, Owner side)
     {
         if (op.Task is null)
             return ( null, true );
@@ -267,7 +267,7 @@ public static class FleetOps
     }
 
     private static ( Command? command, bool advance ) Step(
-        GameState game, WorldModel m, FleetOp op, OpenSWR.Data.Owner side)
+        GameState game, WorldModel m, FleetOp op, Owner side)
     {
         switch (op.State)
         {
@@ -740,7 +740,7 @@ public static class FleetOps
 
     // Fill shortfalls from free fleets nearest the theater.
     private static Command? ShortfallNear(
-        WorldModel m, FleetOp op, OpenSWR.Data.Owner side )
+        WorldModel m, FleetOp op, Owner side )
     {
         if (op.Theater is not AiSector s)
             return null;
@@ -788,7 +788,7 @@ public static class FleetOps
     }
 
     private static Command? ShortfallAny(
-        WorldModel m, FleetOp op, OpenSWR.Data.Owner side )
+        WorldModel m, FleetOp op, Owner side )
     {
         var stack = new ListStack();
         // The second source takes ships from fleets already held by other operations, ranked by op
@@ -830,7 +830,7 @@ public static class FleetOps
 
     // Send home one ship the operation does not need.
     private static Command? Surplus(
-        WorldModel m, FleetOp op, OpenSWR.Data.Owner side )
+        WorldModel m, FleetOp op, Owner side )
     {
         foreach (AiShip s in op.Ships.OrderBy(s => s.Ship.Ref).ToList())
         {
@@ -874,7 +874,7 @@ public static class FleetOps
     }
 
     private static Command? Move( WorldModel m, FleetOp op,
-        AiFleet from, List<AiShip> ships, OpenSWR.Data.Owner side )
+        AiFleet from, List<AiShip> ships, Owner side )
     {
         AiSystem? r = Destination(m, op, from);
         if (r is null)
@@ -927,7 +927,7 @@ public static class FleetOps
     // in excess.
     // ---------------------------------------------------------------
     private static void MissionRequests(
-        FleetOp op, OpenSWR.Data.Owner side )
+        FleetOp op, Owner side )
     {
         op.RequestKind = 0;
         op.RequestSubtype = 0;
@@ -952,7 +952,7 @@ public static class FleetOps
             (105u, 0,
                 mc == 0 && a,
                 mc > 1 || ( !a && mc > 0 )),
-            (side == OpenSWR.Data.Owner.Alliance
+            (side == Owner.Alliance
                 ? 98u
                 : 99u, 4,
                 nc == 0 && q,
@@ -1139,7 +1139,7 @@ public static class FleetOps
     // State 5: one-command task machine
     // ---------------------------------------------------------------
     static ( Command? command, bool advance ) Machine( GameState game,
-        WorldModel m, FleetOp op, FleetTask task, OpenSWR.Data.Owner side )
+        WorldModel m, FleetOp op, FleetTask task, Owner side )
     {
         switch (task.State)
         {
@@ -1398,7 +1398,7 @@ public static class FleetOps
             dir, m.Rand );
 
     private static Command? TroopUnload( WorldModel m, FleetOp op,
-        OpenSWR.Data.Owner side )
+        Owner side )
     {
         var stack = new ListStack();
         stack.Push( Members( m, op, f => f.Own && f.HasTroops &&
@@ -1420,7 +1420,7 @@ public static class FleetOps
     }
 
     private static Command? TroopsIntoFleets( WorldModel m,
-        FleetOp op, FleetTask task, OpenSWR.Data.Owner side )
+        FleetOp op, FleetTask task, Owner side )
     {
         AiSystem? r = m.Record(op.Base);
         if (r is null || r.TroopSurplus <= 0)
@@ -1456,7 +1456,7 @@ public static class FleetOps
     }
 
     private static Command? FightersIntoFleets( WorldModel m,
-        FleetOp op, OpenSWR.Data.Owner side )
+        FleetOp op, Owner side )
     {
         AiSystem? r = m.Record(op.Base);
         if (r is null || r.UsableFighters <= 0)
@@ -1484,7 +1484,7 @@ public static class FleetOps
     }
 
     private static Command? Characters( WorldModel m, FleetOp op, FleetTask task,
-        OpenSWR.Data.Owner side )
+        Owner side )
     {
         // Characters are handled only for a fleet that carries its own character, is not moving,
         // and sits at an own system.
@@ -1725,7 +1725,7 @@ public static class FleetOps
     // fallback system.
     // ---------------------------------------------------------------
     private static Command? Regroup( WorldModel m, FleetOp op,
-        FleetTask task, OpenSWR.Data.Owner side )
+        FleetTask task, Owner side )
     {
         if ( task.Fleet is not AiFleet f )
             return null;
@@ -1824,7 +1824,7 @@ public static class FleetOps
     // own command, one per update, resuming at the next fleet.
     // ---------------------------------------------------------------
     internal static ( Command? command, bool advance ) Strike(
-        WorldModel m, FleetOp op, FleetTask task, OpenSWR.Data.Owner side )
+        WorldModel m, FleetOp op, FleetTask task, Owner side )
     {
         // FindIndex gives -1 when the saved fleet has gone, and Math.Max turns that into a restart
         // from the first fleet.
@@ -1850,7 +1850,7 @@ public static class FleetOps
         return ( null, true );
     }
 
-    private static Command? Strike( WorldModel m, AiFleet f, OpenSWR.Data.Owner side )
+    private static Command? Strike( WorldModel m, AiFleet f, Owner side )
     {
         // Skips fleets that have been replaced in the model, hold no claim, or are still moving.
         // These keep their claim for a later pass.

@@ -1,4 +1,3 @@
-using OpenSWR.Engine;
 
 namespace OpenSWR.Sim.Ai;
 

@@ -1,5 +1,4 @@
 using OpenSWR.Data;
-using OpenSWR.Engine;
 
 namespace OpenSWR.Sim.Ai;
 

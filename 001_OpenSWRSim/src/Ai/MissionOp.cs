@@ -1,5 +1,4 @@
 using OpenSWR.Data;
-using OpenSWR.Formats;
 
 namespace OpenSWR.Sim.Ai;
 

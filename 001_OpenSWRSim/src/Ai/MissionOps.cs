@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OpenSWR.Data;
-using OpenSWR.Data.Objects;
 
 namespace OpenSWR.Sim.Ai;
 

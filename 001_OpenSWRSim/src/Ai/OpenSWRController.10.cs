@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using OpenSWR.Data;
 using OpenSWR.Data.Dat;
-using OpenSWR.Data.Rec;
-using OpenSWR.Data.Res;
-using OpenSWR.Sim.Rules;
 
 namespace OpenSWR.Sim.Ai;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using OpenSWR.Core;
 using OpenSWR.Data.Dat;
 
 namespace OpenSWR.Sim.Ai;

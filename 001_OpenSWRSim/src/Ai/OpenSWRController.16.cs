@@ -1,6 +1,4 @@
 using System.Collections.Immutable;
-using OpenSWR.Data.Ids;
-using OpenSWR.Data.Db;
 
 namespace OpenSWR.Sim.Ai;
 

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using OpenSWR.Data.Dat;
-using OpenSWR.Sim.Engine;
 
 namespace OpenSWR.Sim.Ai;
 

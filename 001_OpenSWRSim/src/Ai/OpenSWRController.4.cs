@@ -3,9 +3,6 @@ using OpenSWR.Data.Dat;
 
 namespace OpenSWR.Sim.Ai;
 
-using OpenSWR.Sim.Gui;
-using OpenSWR.Sim.Logic;
-using OpenSWR.Sim.Space;
 
 public sealed partial class OpenSWRController : Controller
 {

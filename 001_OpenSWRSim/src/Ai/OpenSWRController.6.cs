@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Text.Json.Nodes;
 using OpenSWR.Data.Dat;
-using OpenSWR.Data.Lang;
-using OpenSWR.Sim.Combat;
 
 namespace OpenSWR.Sim.Ai;
 

@@ -1,5 +1,4 @@
 using OpenSWR.Data.Dat;
-using OpenSWR.Sim.Core;
 using System.Collections.Immutable;
 using System.Text.Json.Nodes;
 

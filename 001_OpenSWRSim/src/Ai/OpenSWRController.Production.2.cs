@@ -1,6 +1,5 @@
 namespace OpenSWR.Sim.Ai;
 
-using static Helpers;
 
 public sealed partial class OpenSWRController
 {

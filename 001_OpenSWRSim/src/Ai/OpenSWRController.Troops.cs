@@ -1,7 +1,6 @@
 namespace OpenSWR.Sim.Ai;
 
 
-using static Helpers;
 
 public sealed partial class OpenSWRController
 {

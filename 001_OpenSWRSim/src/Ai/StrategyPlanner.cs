@@ -1,4 +1,3 @@
-using OpenSWR.Sim.Ai.Evaluation;
 
 namespace OpenSWR.Sim.Ai;
 
