@@ -13,22 +13,4 @@ public sealed partial class OpenSWRController
         double Fighters,
         double SpecialForces,
         double Defence);
-
-    /// <summary>
-    /// One refused order with its validation result and the conditions recorded as reasons.
-    /// </summary>
-    public sealed record RefusedEstimate(
-        int Day,
-        ManufacturingManager Manager,
-        uint Product,
-        int Count,
-        OrderResult Validation,
-        bool EstimateNull,
-        bool MaintenanceOver,
-        int AiFree,
-        int RealFree,
-        bool SameSystem,
-        Owner TargetOwner,
-        bool QueueNonEmpty
-    );
 }
