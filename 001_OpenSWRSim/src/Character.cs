@@ -10,6 +10,8 @@ namespace OpenSWR.Sim;
 public sealed class Character : Agent
 {
     public CharacterRecord Definition { get; }
+    public Character(CharacterRecord definition, Owner owner)
+        : base(definition.Common.Ref, owner, SdRef.IndexOf(definition.Common.Ref)) => Definition = definition;
     /// <summary>
     /// Placed has no storage of its own, so clearing Created (for example through ClearFlags) also
     /// clears Placed.

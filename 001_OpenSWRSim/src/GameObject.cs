@@ -14,6 +14,8 @@ public class GameObject
     public uint Type { get; }            // class id (SdRef.MakeClass)
     public uint Id { get; }              // class pool index
 
+    public GameObject(uint type, Owner owner, uint id) => (Type, Owner, Id) = (type, owner, id);
+
     // group A: identity / status flags
     public virtual Owner Owner { get; set; }
     public bool AutoscrapRequested { get; set; }

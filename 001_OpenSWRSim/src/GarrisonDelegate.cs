@@ -6,7 +6,7 @@ using OpenSWR.Sim.Ai;
 /// uprising.</summary>
 public sealed class GarrisonDelegate : DelegatedPlanner
 {
-    public GarrisonDelegate() : base(DelegateMagic.Garrison) { }
+    public GarrisonDelegate() : base(Advisor.Garrisons) { }
 
     protected override Command? Run(GameState game, AdvisorModel m)
     {
@@ -99,7 +99,7 @@ public sealed class GarrisonDelegate : DelegatedPlanner
                 Machine = 5;
                 Done = true;
                 Priority++;
-                return new Command(OpenSwr.SWCommand.Cmd_Build, side)
+                return new Command(CommandType.Retarget, side)
                 {
                     Targets = [(src, 0)],
                     ArgRef = tgt
@@ -115,7 +115,7 @@ public sealed class GarrisonDelegate : DelegatedPlanner
                     if (src == null || src.Kind != ManufacturingKind.Training) return null;
                     // Count is non-negative here because values of 0 or below failed at ORDER, so
                     // the unsigned cast keeps its value.
-                    return new Command(OpenSwr.SWCommand.Cmd_Set_Troop_Quantity, side)
+                    return new Command(CommandType.BuildTraining, side)
                     {
                         Targets = [(src, 0)],
                         Fields = [Product, (uint)Count]

@@ -5,6 +5,7 @@ public sealed class Mission : GameObject
 {
     int _taskStatus, _completionStatus;
     public MissionRecord Record { get; }
+    public Mission(MissionRecord record, uint id) : base(record.Common.Ref, Owner.None, id) => Record = record;
     public uint Kind => Family.Of(Type);
     public uint UserId { get; init; }
     /// <summary>

@@ -17,6 +17,22 @@ public sealed class Command(int type, Owner side)
     public string Text { get; init; }
 }
 
+/// <summary>
+/// The command types (<see cref="Command.Type"/>) the simulation and the computer players issue.
+/// </summary>
+public static class CommandType
+{
+    public const int Scrap = 512, Move = 513;
+    /// <summary>Production orders, one per manufacturing kind: Fields holds the product and the count.</summary>
+    public const int BuildFacility = 528, BuildShip = 529, BuildTraining = 530;
+    /// <summary>Points a manager at the place it builds for (ArgRef).</summary>
+    public const int Retarget = 532;
+    public const int Bombard = 544;
+    public const int MissionCreate = 576;
+    /// <summary>Ends a mission that stands at phase 8.</summary>
+    public const int EndMission = 592;
+}
+
 public readonly record struct OrderResult(int Category, int Code)
 {
     /// <summary>

@@ -14,6 +14,13 @@ public static class Family
     /// </summary>
     public const uint Fleet = 8, System = 0x90, Sector = 0x80;
 
+    /// <summary>Defence facilities: the batteries start at Gun (34) and end below Shield (36).</summary>
+    public const uint Gun = 34, Shield = 36;
+
+    /// <summary>Mission families (a mission's Kind).</summary>
+    public const uint Diplomacy = 81, Espionage = 82, ResearchFacility = 83, ReconMission = 84, Recruitment = 85,
+        Incite = 86, Subdue = 87, Rescue = 97, Abduction = 98, Sabotage = 105, DeathStarSabotage = 106;
+
     /// <summary>The family byte of a reference, as the data layer reads it.</summary>
     public static uint Of(uint sdRef) => SdRef.FamilyOf(sdRef);
 
@@ -25,4 +32,5 @@ public static class Family
     public static bool IsCapitalShip(uint sdRef) => Of(sdRef) is >= 0x14 and < 0x1c;
     public static bool IsFacility(uint sdRef) => Of(sdRef) is >= 0x20 and < 0x30;
     public static bool IsSpecialForce(uint sdRef) => Of(sdRef) is >= 0x3c and < 0x40;
+    public static bool IsFighter(GameObject o) => Of(o.Type) is >= 0x1c and < 0x20;
 }

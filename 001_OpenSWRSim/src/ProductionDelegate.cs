@@ -6,7 +6,7 @@ using OpenSWR.Sim.Ai;
 /// in a nearby own system with free energy.</summary>
 public sealed class ProductionDelegate : DelegatedPlanner
 {
-    public ProductionDelegate() : base(DelegateMagic.Production) { }
+    public ProductionDelegate() : base(Advisor.Production) { }
 
     /// <summary>
     /// Each call advances one step of a state machine; a null return means no command this call,
@@ -85,7 +85,7 @@ public sealed class ProductionDelegate : DelegatedPlanner
                 Done = true;
                 // Priority rises with each issued build.
                 Priority++;
-                return new Command(OpenSwr.SWCommand.Cmd_Build, side)
+                return new Command(CommandType.Retarget, side)
                 {
                     Targets = [(src, 0)],
                     ArgRef = tgt
@@ -101,7 +101,7 @@ public sealed class ProductionDelegate : DelegatedPlanner
                     // Without a matching manager the quantity order is skipped silently, since the
                     // build was already sent.
                     if (src == null || src.Kind != ManufacturingKind.Construction) return null;
-                    return new Command(OpenSwr.SWCommand.Cmd_Set_Quantity, side)
+                    return new Command(CommandType.BuildFacility, side)
                     {
                         Targets = [(src, 0)],
                         Fields = [Product, 1]

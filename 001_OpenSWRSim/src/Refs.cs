@@ -65,6 +65,13 @@ namespace OpenSWR.Sim
         Enemy = Empire, Heretics = Empire, Command = Empire, Side2 = Empire, PLAYER2 = Empire, Two = Empire,
         Free = Neutral, Pirate = Neutral,
     }
+    /// <summary>
+    /// Per-side arrays hold one slot each for the Alliance, the Empire and the third party.
+    /// </summary>
+    public static class SideList
+    {
+        public const int Stride = 3;
+    }
     public static class Refs
     {
         /// <summary>

@@ -16,7 +16,7 @@ public static class Research
     public static IEnumerable<SdRecord> Candidates(GameState game, Owner side, uint f) =>
         game.Definitions.SdFiles.SelectMany(x => x.Records)
             .Where(r => r.Common.ProducerFamilyMin <= f && f < r.Common.ProducerFamilyMax
-                      && r.Has(SdField.ResearchCost) && r.Get(SdField.IsResearchSubject) != 0
+                      && r.Has(SdField.ResearchCost) && r.Common.Unk04 != 0
                       && r.Get(side == Owner.Alliance ? SdField.AvailableAlliance : SdField.AvailableEmpire) != 0);
 
     public static List<SdRecord> Buildable(GameState game, Owner side, uint f)

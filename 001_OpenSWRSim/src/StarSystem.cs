@@ -10,6 +10,9 @@ public sealed class StarSystem : GameObject
 {
     public SystemRecord Definition { get; }
     public Sector Sector { get; }
+    /// <summary>Type and id come from the definition's reference, so <see cref="GameObject.Ref"/> is that reference.</summary>
+    public StarSystem(SystemRecord definition, Sector sector)
+        : base(definition.Common.Ref, Owner.None, SdRef.IndexOf(definition.Common.Ref)) => (Definition, Sector) = (definition, sector);
     public bool IsCore => Sector.IsCore;
     /// <summary>
     /// Index within <c>StarsystemsDAT.systems</c> (the pool order). Setup

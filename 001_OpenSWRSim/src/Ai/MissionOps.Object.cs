@@ -281,7 +281,7 @@ public static partial class MissionOps
         // Dead members drop out of the check. An empty team never counts as being at staging.
         if (op.Team.Count > 0 && op.TeamComplete && op.DecoysDone && live.All(a => MovableMember(a) && a.Location == op.Staging))
             op.AtStaging = true;
-        return ids.Count == 0 || op.Staging is null ? null : new Command(Code.FleetMove, op.Side)
+        return ids.Count == 0 || op.Staging is null ? null : new Command(CommandType.Move, op.Side)
         {
             Targets = ids.Select(g => (g, 0)).ToList(),
             ArgRef = op.Staging,

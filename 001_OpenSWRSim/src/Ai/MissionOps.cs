@@ -759,7 +759,7 @@ public static partial class MissionOps
             if (a.Location == op.Staging) op.AtStaging = true; else ids.Add(a.Agent);
         foreach (var a in op.Decoys.Where(MovableMember))
             if (a.Location != op.Staging) ids.Add(a.Agent);
-        return ids.Count == 0 || op.Staging is null ? null : new Command(Code.FleetMove, op.Side)
+        return ids.Count == 0 || op.Staging is null ? null : new Command(CommandType.Move, op.Side)
         {
             Targets = ids.Select(g => (g, 0)).ToList(),
             ArgRef = op.Staging,
@@ -798,7 +798,7 @@ public static partial class MissionOps
             // class.
             if (op.Review && (m.Record(op.Target) is not { } r || !Valid(op, r))) op.Recall = true;
             if (op.Recall)
-                c = new Command(Code.AbortMission, op.Side) { Targets = new() { ((GameObject)done, 0) } };
+                c = new Command(CommandType.EndMission, op.Side) { Targets = new() { ((GameObject)done, 0) } };
         }
         // Both flags are cleared whether or not a mission was complete, so one recall or review is
         // consumed per request.

@@ -122,7 +122,7 @@ namespace OpenSWR.Sim.Ai
 								// there. A build only happens on a later pass, once the target
 								// already matches.
 								if (!ReferenceEquals(m.TargetKey, at))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = at }, used) ? "retarget"
 										: Room ? "refused" : "budget");
 								else Why(m, Build(game, Complete.Construct, m, order, 1, ref free, used)
@@ -166,7 +166,7 @@ namespace OpenSWR.Sim.Ai
 										is { } hot
 									&& !ReferenceEquals(m.TargetKey, hot))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side)
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side)
 										{ Targets = [(m, 0)], ArgRef = hot }, used)
 										? "retarget" : Room ? "refused" : "budget");
 									break;
@@ -214,7 +214,7 @@ namespace OpenSWR.Sim.Ai
 								if ((DoctrineFighter(game, k, free, !withTug)
 									?? (withTug ? Pick(game, 40u, 28u, true) : null)) is not { } df) break;
 								if (!ReferenceEquals(m.TargetKey, wing))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = wing }, used);
 								else FighterBuild(m, df, wing, FighterRoom(game, wing), ref free);
 								break;
@@ -242,7 +242,7 @@ namespace OpenSWR.Sim.Ai
 								&& RemoteCarrier(game, m, s, f => FreeHangar(game, f)) is { } remote)
 							{
 								if (!ReferenceEquals(m.TargetKey, remote))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = remote }, used);
 								else FighterBuild(m, dfar, remote, FighterRoom(game, remote), ref free);
 								break;
@@ -277,7 +277,7 @@ namespace OpenSWR.Sim.Ai
 								// system before building.
 								if (On(V7.Fighters) && StaleTarget(m, s))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
@@ -290,12 +290,12 @@ namespace OpenSWR.Sim.Ai
 							if (def is null || yard is null)
 							{
 								if (On(V7.Fighters) && StaleTarget(m, s))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 								break;
 							}
 							if (!ReferenceEquals(m.TargetKey, yard))
-								Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
+								Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
 									? "retarget" : Room ? "refused" : "budget");
 							else Why(m, FighterBuild(m, def, yard, On(V7.Fighters) ? FreeHangar(game, yard)
 								: FighterRoom(game, yard), ref free) > 0 ? "ordered" : _buildFail);

@@ -393,10 +393,10 @@ public abstract class ProductionPlanner : Planner
             State = F210;
             // Urgent marks the step done and raises priority, so the Produce order in F210 follows
             // on the next call.
-            return Urgent(new Command(CommandType.AddBuildJob, side) { Targets = [(Builder, 0)], ArgRef = Build });
+            return Urgent(new Command(CommandType.Retarget, side) { Targets = [(Builder, 0)], ArgRef = Build });
         case F210:
             Exit();
-            return new Command(CommandType.Produce, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
+            return new Command(K.Kind switch { ManufacturingKind.Construction => CommandType.BuildFacility, ManufacturingKind.Ship => CommandType.BuildShip, _ => CommandType.BuildTraining }, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
         }
         Request(m);
         Hub(m);
