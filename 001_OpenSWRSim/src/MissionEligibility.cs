@@ -127,6 +127,13 @@ public static class MissionEligibility
     public static List<(MissionRecord Record, OrderResult? Error)> TypesForTarget(GameState game, Owner side, IReadOnlyList<Agent> team, IReadOnlyList<Agent> decoys, GameObject target)
         => game.Definitions.Missions.Where(r => !r.Unlisted).Select(r => (r, Validate(game, 576, side, r.Common.Ref, team, decoys, target))).ToList();
     /// <summary>
+    /// The listed mission types the team may take, whatever the target: the team checks of a mission
+    /// order, then each type's masks and team rules.
+    /// </summary>
+    public static List<MissionRecord> TypesForTeam(GameState game, Owner side, IReadOnlyList<Agent> team, IReadOnlyList<Agent> decoys)
+        => Team(game, side, 576, team, decoys, true) is not null ? []
+            : game.Definitions.Missions.Where(r => !r.Unlisted && Type(game, r, team, decoys) is null).OrderBy(MissionRank).ToList();
+    /// <summary>
     /// Lower ranks show first; the three explicit refs fit between families 87 and 81, and any
     /// unlisted family gets 65.
     /// </summary>

@@ -372,12 +372,12 @@ public static class Prisoners
             var guardList = s.Contents.OfType<Character>().Where(g => g.Usable && g.Owner == c.Owner && Family.Of(g.Type) < 60 && !g.Captured).ToList();
             // Guard strength is the mean security score of usable, free, same-owner characters
             // with family below 60; zero with no guards.
-            guards = guardList.Count == 0 ? 0 : guardList.Sum(g => Missions.Enhanced(game, g, (int)JobIndex.SecurityControl)) / guardList.Count;
+            guards = guardList.Count == 0 ? 0 : guardList.Sum(g => Missions.Enhanced(game, g, SkillIndex.Combat)) / guardList.Count;
             troops = s.Contents.Count(x => Family.IsTroop(x.Type) && x.Usable && x.Owner == c.Owner);
         }
         // Example: security 5 plus capturedness 3, guard mean 4, 2 troops gives key 2.
-        return Missions.Enhanced(game, c, (int)JobIndex.SecurityControl)
-             + Missions.Enhanced(game, c, (int)JobIndex.Capturedness) - guards - troops;
+        return Missions.Enhanced(game, c, SkillIndex.Combat)
+             + Missions.Enhanced(game, c, SkillIndex.Espionage) - guards - troops;
     }
 
     public static int EscapeChance(GameState game, int key) => Missions.Table(game, "ESCAPETB", key).GetValueOrDefault();

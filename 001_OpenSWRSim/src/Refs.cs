@@ -41,6 +41,22 @@ namespace OpenSWR.Sim
         Training,
     }
     /// <summary>
+    /// A mission's completion code: 0 while it runs; 2 when ended by order (command 592).
+    /// </summary>
+    public enum CompletionStatus
+    {
+        NotCompleted = 0,
+        Abort = 2,
+    }
+    /// <summary>
+    /// Character.CommandKind: 0 is plain military duty with no command post; 1 to 3 are the posts
+    /// set by commands 609 to 611.
+    /// </summary>
+    public static class CharacterCommandKind
+    {
+        public const int Military = 0;
+    }
+    /// <summary>
     /// Numbering starts at 1, so default(FacilityState), which is 0, matches no named state.
     /// </summary>
     public enum FacilityState

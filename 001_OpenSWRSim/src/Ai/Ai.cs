@@ -23,6 +23,8 @@ namespace OpenSWR.Sim.Ai
     {
         Line, Screen, Durability, Carrier, Transport, Bombard, Speed, Interceptor, Bomber,
         Superiority, Garrison, Assault, Gun, Shield, BombardDefence,
+        // Other names for the fighter roles.
+        Fighter = Superiority, Hunter = Bomber,
     }
 
     /// <summary>
@@ -46,5 +48,7 @@ namespace OpenSWR.Sim.Ai
         Firepower, AntiFighterFirepower, Bombardment, TroopAttack, TroopDefense, ProcessingRate,
         Torpedoes, Shields, Maneuverability, DefenceAttack, StrengthPerMaintenance,
         Diplomacy, Espionage, Combat, Leadership,
+        // Other names for unit stats.
+        TotalThreatRating = Firepower, DamagePotential = Torpedoes,
     }
 }

@@ -16,8 +16,8 @@ public sealed class FleetOpPlanner : Planner
 
     public override Command? Step(GameState game, ComputerController controller)
     {
-        // Any status other than Executing ends the planner at once, whatever its state.
-        if (Status != CommandStatus.Executing) { Done = true; return null; }
+        // Any status other than Active ends the planner at once, whatever its state.
+        if (Status != AreaStatus.Active) { Done = true; return null; }
         WorldModel world = controller.Model;
         switch (State)
         {

@@ -1,5 +1,11 @@
 namespace OpenSWR.Sim.Ai;
 
+/// <summary>The planner status under which a planner runs its steps (other planners test 1 itself).</summary>
+public static class AreaStatus
+{
+    public const int Active = 1;
+}
+
 // ReSharper disable once CheckNamespace
 public class Planner(int type)
 {

@@ -1176,12 +1176,12 @@ public sealed partial class WorldModel(Owner side)
                 { gc = energy - coreBase; bat = 0; }
                 else
                 {
-                    gc = T(ModelConstant.CoruscantGenCores);
-                    bat = T(ModelConstant.CoruscantBatteries);
+                    gc = Constant(ModelConstant.CoruscantGenCores);
+                    bat = Constant(ModelConstant.CoruscantBatteries);
                     // Batteries are trimmed so cores, batteries and the base fit the energy.
                     // Example: energy 5, base 1 and 3 cores leave 1 battery.
-                    if (energy < coreBase + T(ModelConstant.CoruscantBatteries) + T(ModelConstant.CoruscantGenCores))
-                        bat = energy - T(ModelConstant.CoruscantGenCores) - coreBase;
+                    if (energy < coreBase + Constant(ModelConstant.CoruscantBatteries) + Constant(ModelConstant.CoruscantGenCores))
+                        bat = energy - Constant(ModelConstant.CoruscantGenCores) - coreBase;
                 }
                 // Empire alone: ask for the Death Star shield at Coruscant
                 // once the Death Star is ours
@@ -1190,17 +1190,17 @@ public sealed partial class WorldModel(Owner side)
             }
             else if (role)
             {
-                if (T(ModelConstant.RoleBatteries) + T(ModelConstant.RoleGenCores) < energy)
-                { gc = T(ModelConstant.RoleGenCores); bat = T(ModelConstant.RoleBatteries); }
-                else if (T(ModelConstant.GenCores) < energy) { gc = T(ModelConstant.GenCores); bat = 0; }
+                if (Constant(ModelConstant.RoleBatteries) + Constant(ModelConstant.RoleGenCores) < energy)
+                { gc = Constant(ModelConstant.RoleGenCores); bat = Constant(ModelConstant.RoleBatteries); }
+                else if (Constant(ModelConstant.GenCores) < energy) { gc = Constant(ModelConstant.GenCores); bat = 0; }
                 else { gc = 0; bat = 0; }
             }
-            else if (r.UnrestTroops <= 0 || T(ModelConstant.Batteries) + T(ModelConstant.GenCores) >= energy)
+            else if (r.UnrestTroops <= 0 || Constant(ModelConstant.Batteries) + Constant(ModelConstant.GenCores) >= energy)
             { gc = 0; bat = 0; }
             else
             {
-                gc = T(ModelConstant.GenCores);
-                bat = T(ModelConstant.Batteries);
+                gc = Constant(ModelConstant.GenCores);
+                bat = Constant(ModelConstant.Batteries);
             }
             r.GenCoreTarget = gc;
             r.BatteryTarget = bat;
@@ -1222,8 +1222,8 @@ public sealed partial class WorldModel(Owner side)
             if (sys.Uprising) r.UnrestTroops *= 2;
 
             bool key = r.KeySystem;
-            r.GarrisonTarget = key ? T(ModelConstant.KeyGarrison)
-                : role ? T(ModelConstant.RoleGarrison) : T(ModelConstant.Garrison);
+            r.GarrisonTarget = key ? Constant(ModelConstant.KeyGarrison)
+                : role ? Constant(ModelConstant.RoleGarrison) : Constant(ModelConstant.Garrison);
             // The garrison target is never below the troops that unrest calls for.
             if (r.GarrisonTarget < r.UnrestTroops) r.GarrisonTarget = r.UnrestTroops;
             // A blockaded assault or defence base skips the garrison check, so it is never short
@@ -1241,8 +1241,8 @@ public sealed partial class WorldModel(Owner side)
                 }
             }
 
-            int fighterMargin = key ? T(ModelConstant.KeyFighterMargin)
-                : role ? T(ModelConstant.RoleFighterMargin) : T(ModelConstant.FighterMargin);
+            int fighterMargin = key ? Constant(ModelConstant.KeyFighterMargin)
+                : role ? Constant(ModelConstant.RoleFighterMargin) : Constant(ModelConstant.FighterMargin);
             // A plain system with no garrison troops treats all of its fighters as spare, leaving
             // no margin.
             if (!key && !role && r.GarrisonTroops < 1)
@@ -1773,10 +1773,10 @@ public sealed partial class WorldModel(Owner side)
     }
 
     // ---------------------------------------------------------------- queries
-    public RankedList SectorList(Func<AiSector, bool> pass, Func<AiSector, int> value, int dir)
+    public RankedList SectorList(Func<AiSector, bool> pass, Func<AiSector, int> value, int dir = 1)
         => new(Sectors.Where(pass).Select(x => ((object)x, value(x))), dir, Rand);
 
-    public RankedList SystemList(AiSector sector, Func<AiSystem, bool> pass, Func<AiSystem, int> value, int dir)
+    public RankedList SystemList(AiSector sector, Func<AiSystem, bool> pass, Func<AiSystem, int> value, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x, value(x))), dir, Rand);
 
     public RankedList SectorDistanceList(GameObject reference, Func<AiSector, bool> pass, int dir)
@@ -1864,13 +1864,13 @@ public sealed partial class WorldModel(Owner side)
             .Select(s => ((object)s, value(s))), dir, Rand);
 
     public RankedList AgentList(Func<AiAgent, bool> pass, Func<AiAgent, int> value,
-        int lo, int hi, int dir, bool minPri = false)
+        int lo, int hi, int dir = 1, bool minPri = false)
         => new(Agents.Values.Where(a => pass(a) && value(a) >= lo && value(a) <= hi && (!minPri || a.Priority > 0 || a.Unassigned))
             .Select(a => ((object)a, value(a))), dir, Rand);
 
     /// Agents ranked by the squared distance of their star system from the
     /// reference; an agent with no known system counts as zero.
-    public RankedList AgentDistanceList(StarSystem reference, Func<AiAgent, bool> pass, int dir)
+    public RankedList AgentDistanceList(StarSystem reference, Func<AiAgent, bool> pass, int dir = 2)
         => new(Agents.Values.Where(pass).Select(a =>
         {
             StarSystem? s = LocationOf(a.Agent);
@@ -1880,13 +1880,13 @@ public sealed partial class WorldModel(Owner side)
                                        s.Definition.Y - reference.Definition.Y));
         }), dir, Rand);
 
-    public RankedList SectorRandomList(Func<AiSector, bool> pass, int dir)
+    public RankedList SectorRandomList(Func<AiSector, bool> pass, int dir = 1)
         => new(Sectors.Where(pass).Select(x => ((object)x, Rand(20))), dir, Rand);
 
-    public RankedList SystemRandomList(AiSector sector, Func<AiSystem, bool> pass, int dir)
+    public RankedList SystemRandomList(AiSector sector, Func<AiSystem, bool> pass, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x, Rand(10))), dir, Rand);
 
-    public RankedList SystemDaysList(AiSector sector, Func<AiSystem, bool> pass, int dir)
+    public RankedList SystemDaysList(AiSector sector, Func<AiSystem, bool> pass, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x,
             x.Own ? 0 : _game!.Day - x.BlockadeDay)), dir, Rand);
 
