@@ -607,7 +607,7 @@ public static class Combat
         }
         Objects.Notify(game, g => OnBlockadeChanged(g, s, value));
         var slot = TimerCatalogue.Slot(game, 902, s.Ref, s);
-        if (value) slot.Start(game, game.Params.General(7694));
+        if (value) slot.Start(game, game.Params.General(7694), 0);
         else slot.SetActive(game, false);
     }
 

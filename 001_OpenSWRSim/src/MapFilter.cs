@@ -51,7 +51,7 @@ public static class MapFilter {
         var seen = Knowledge.See(game, s, side);
         var other = side == Owner.Alliance ? Owner.Command : Owner.Alliance;
         if (mode is 146 or 147)
-            return seen.Explored && list is not null && list.Contains(Dat.SdRef.IndexOf(s.Type)) ? new(Glyph(7, mode == 146 ? Owner.Command : Owner.Alliance, 6, 5, 3, 2), false) : new(0, true);
+            return seen.Explored && list is not null && list.Contains((int)OpenSWR.Data.Dat.SdRef.IndexOf(s.Type)) ? new(Glyph(7, mode == 146 ? Owner.Command : Owner.Alliance, 6, 5, 3, 2), false) : new(0, true);
         // Mode 23 inverts visibility: it marks only unexplored systems and hides explored ones.
         if (mode == 23) return seen.Explored ? new(0, true) : new(Glyph(82, Owner.Neutral, 81, 80, 60, 59, 50), false);
         // Unexplored systems are hidden except in modes 34 and 68. Destroyed systems are hidden

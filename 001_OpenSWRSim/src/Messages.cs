@@ -242,8 +242,8 @@ public sealed class Messages
         {
             Day = game.Day, Type = 42,
             Category = 512, Kind = 8,
-            Title = new(rows + 1),
-            Body = [new(rows + 2)],
+            Title = new(rows + 1, []),
+            Body = [new(rows + 2, [])],
             Picture = alliance ? 1071 : 1072,
             Sound = alliance ? 1121 : 1122,
             AdvisorCode = 42,

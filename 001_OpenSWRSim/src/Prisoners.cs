@@ -239,8 +239,8 @@ public static class Prisoners
         }
         Objects.ClearAutorouting(game, a);
         if (!a.Destroyed)
-            Missions.CreateAutorouting(game, regroup: false, a.Owner, dest, new[] { a },
-                                       propagateCapture: a is Character c2 && c2.Captured);
+            Missions.CreateAutorouting(game, adrift: false, a.Owner, dest, new[] { a },
+                                       impliedTeam: a is Character c2 && c2.Captured);
         return dest;
     }
 

@@ -1055,7 +1055,7 @@ public static class SaveGame
         {
             // A ready game marks the mission manager as observed and live for both sides. These
             // values are set after the per-object restore and override the saved ones.
-            g.MissionManager.Observed = g.MissionManager.LiveSides = SideSet.Both;
+            g.MissionManager.LiveSides = g.MissionManager.Observed = SideSet.Both;
         }
         g.BattleRequired = d.BattleRequired;
         g.VictoryState = d.VictoryState;
