@@ -54,5 +54,5 @@ public sealed class Mission : GameObject
     public int StartDay { get; set; }
     public int Accumulator { get; set; }
     public int LevelsGained { get; set; }
-    public EncounterCodes? Encounters { get; set; }
+    public EncounterCodes Encounters { get; set; }
 }

@@ -12,5 +12,139 @@ public sealed record StoryEvent(int Day, int Kind, GameObject Key, SideSet Live,
 /// </summary>
 public sealed class StoryFlags
 {
+    public bool LukeDagobahRequired { get; set; }
+    public bool LukeDagobah { get; set; }
+    public bool LukePalace { get; set; }
+    public bool HanCapturedAtPalace { get; set; }
+    public bool LeiaPalace { get; set; }
+    public bool ChewbaccaPalace { get; set; }
+    public bool DarthPickup { get; set; }
+    public bool FinalBattleReady { get; set; }
     public bool BountyHuntersActive { get; set; }
+}
+
+/// <summary>
+/// The story rules: Luke's vision and his training on Dagobah (kind 113), his heritage and his
+/// readiness for the final battle, the bounty hunters after Han, the palace rescue (kind 100) and
+/// the other story missions (101, 114, 115). Jedi holds the parallel rules of training (kind 88).
+/// </summary>
+public static class Story
+{
+    private const uint Luke = 0x32000242, Leia = 0x31000241, Han = 0x33000243, Chewbacca = 0x38000343;
+
+    /// <summary>The abode where Han is held.</summary>
+    private const uint Palace = 0x98000481;
+
+    /// <summary>The mission manager, which holds the Dagobah (914) and bounty (915) timers.</summary>
+    private const uint Manager = 0xF8000006;
+
+    private const int DagobahLeftEvent = 528, HeritageEvent = 529, BountyEvent = 530, VisionEvent = 544,
+        DagobahEvent = 545, PickupEvent = 561;
+
+    private static Character? Find(GameState game, uint r) => game.Characters.FirstOrDefault(c => c.Ref == r);
+
+    /// <summary>A story character changed place or state: Luke's readiness and Han's captivity at
+    /// the palace are rechecked.</summary>
+    public static void Notified(GameState game, GameObject o)
+    {
+        if (o is not Character c) return;
+        if (c.Ref == Luke) RecomputeLukeReady(game, c);
+        else if (c.Ref == Han) game.StoryFlags.HanCapturedAtPalace = c.Captured && c.Container?.Ref == Palace;
+    }
+
+    public static void OnMissionChanged(GameState game, Agent a) => Notified(game, a);
+
+    /// <summary>Luke is ready for the final battle once trained on Dagobah, aware of his heritage,
+    /// free, and strong enough to face Vader unhurt (general 3077, as in the duel).</summary>
+    public static void RecomputeLukeReady(GameState game, Character luke)
+        => luke.FinalBattleReady = game.StoryFlags.FinalBattleReady = luke.DagobahCompleted && luke.KnowsHeritage
+            && !luke.Captured && luke.Force >= game.Params.General(3077);
+
+    /// <summary>Set once, in the duel's story group, so the encounter is reported as the heritage.</summary>
+    public static void SetLukeKnowsHeritage(GameState game, Character luke)
+    {
+        if (luke.KnowsHeritage) return;
+        luke.KnowsHeritage = true;
+        game.StoryPost(HeritageEvent, luke, 0, 1);
+        RecomputeLukeReady(game, luke);
+    }
+
+    /// <summary>Timer 914: Luke, aware of the Force and untrained, has the vision that calls him
+    /// to Dagobah. The timer stops once it has come.</summary>
+    public static void DagobahTimer(GameState game)
+    {
+        if (Find(game, Luke) is not { KnownJedi: true, DagobahCompleted: false, Destroyed: false } luke) return;
+        game.StoryFlags.LukeDagobahRequired = true;
+        game.StoryPost(VisionEvent, luke, 0, 1);
+        TimerCatalogue.Slot(game, 914, Manager, null).SetActive(game, false);
+    }
+
+    /// <summary>Timer 915: while the bounty hunters are out, they take Han when he is free and
+    /// not travelling or on a mission; the hunt then ends, and its end is the story event.</summary>
+    public static void BountyTimer(GameState game)
+    {
+        if (!game.StoryFlags.BountyHuntersActive || Find(game, Han) is not { } han || han.Destroyed) return;
+        if (!han.Captured && (han.OnMission || han.Enroute || han.System is null)) return;
+        if (!han.Captured)
+        {
+            han.CapturedByBountyHunters = true;
+            Prisoners.Capture(game, han, null);
+        }
+        game.StoryFlags.BountyHuntersActive = false;
+        game.StoryPost(BountyEvent, han, 1, 0);
+        TimerCatalogue.Slot(game, 915, Manager, null).SetActive(game, false);
+    }
+
+    /// <summary>Luke's arrival on Dagobah (phase 8 of kind 113) starts his training.</summary>
+    public static void DagobahPhaseChanged(GameState game, Mission m, int now)
+    {
+        if (m.Kind != 113u || now != 8 || Find(game, Luke) is not { } luke || !m.Team.Contains(luke)) return;
+        game.StoryFlags.LukeDagobah = true;
+        game.StoryPost(DagobahEvent, luke, 0, 1);
+    }
+
+    /// <summary>The Dagobah mission's phase step: a successful one ends with Luke trained.</summary>
+    public static void DagobahPhase(GameState game, Mission m, int phase)
+    {
+        if (phase != 11 || m.TaskStatus != 3 || Find(game, Luke) is not { DagobahCompleted: false } luke) return;
+        luke.DagobahCompleted = true;
+        game.StoryFlags.LukeDagobahRequired = false;
+        game.StoryPost(DagobahLeftEvent, luke, 0, 1);
+        RecomputeLukeReady(game, luke);
+    }
+
+    /// <summary>A failed palace rescue leaves the rescuers captive at the palace.</summary>
+    public static void PalaceFailed(GameState game, Mission m)
+    {
+        m.TaskStatus = 2;
+        foreach (var c in m.Team.OfType<Character>().Where(c => !c.Captured).ToList())
+        {
+            Prisoners.Capture(game, c, m.Objective);
+            if (c.Ref == Luke) game.StoryFlags.LukePalace = true;
+            else if (c.Ref == Leia) game.StoryFlags.LeiaPalace = true;
+            else if (c.Ref == Chewbacca) game.StoryFlags.ChewbaccaPalace = true;
+        }
+    }
+
+    /// <summary>The palace rescue rolls like a rescue; the other story missions always succeed
+    /// once their team stands at the target.</summary>
+    public static int Probability(GameState game, Mission m, Agent a)
+        => m.Kind == 100u ? Missions.Table(game, "RESCMSTB", Missions.Enhanced(game, a, SkillIndex.Combat)) ?? 0 : 100;
+
+    public static bool Attempt(GameState game, Mission m, Agent a, int p)
+    {
+        if (m.Kind == 100u && !game.Random.Chance(p)) return false;
+        if (m.Kind == 100u && m.Objective is Character { Captured: true } held)
+        {
+            Prisoners.Rescue(game, held);
+            game.StoryFlags.HanCapturedAtPalace = false;
+        }
+        else if (m.Kind == 115u && !game.StoryFlags.DarthPickup)
+        {
+            game.StoryFlags.DarthPickup = true;
+            game.StoryPost(PickupEvent, a, 0, 1);
+        }
+        m.TaskStatus = 3;
+        return true;
+    }
 }
