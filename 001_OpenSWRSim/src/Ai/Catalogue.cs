@@ -87,7 +87,7 @@ public sealed class Catalogue
                 p.Bombardment = And0(DesignField.InternalDefence);
                 p.Detection = And0(DesignField.Manoeuvrability);
                 p.Torpedoes = And0(DesignField.Ordnance) * size;
-                var fightPower = And0(DesignField.NumActPhasers), bombPower = And0(DesignField.NumActTorpedo);
+                int fightPower = And0(DesignField.NumActPhasers), bombPower = And0(DesignField.NumActTorpedo);
                 // With no weapons at all this block is skipped so the division never sees zero,
                 // and Firepower keeps its default.
                 if (bombPower + fightPower != 0)
@@ -203,4 +203,28 @@ public sealed class Catalogue
 
         return p;
     }
+}
+
+/// <summary>
+/// The design fields the catalogue reads, named as the catalogue sees them; each is the record field
+/// of the same use.
+/// </summary>
+internal static class DesignField
+{
+    public const SdField RefinedMaterialCost = SdField.RefinedMaterialCost, MaintenanceCost = SdField.MaintenanceCost,
+        ResearchOrder = SdField.ResearchOrder, OwnerA = SdField.Empire, OwnerB = SdField.Alliance;
+    // Facilities, troops and fighters.
+    public const SdField ActiveStrength = SdField.DefenseAttackStrength, AntiFighterDefence = SdField.DefenseShieldStrength,
+        TroopAttack = SdField.TroopAttackStrength, PassiveStrength = SdField.TroopBombardmentDefense,
+        Bombardment = SdField.Maneuverability, Manoeuvrability = SdField.Detection,
+        SquadronSize = SdField.SquadronSize, InternalDefence = SdField.FighterBombardment, Ordnance = SdField.Torpedoes,
+        NumActPhasers = SdField.ForeLaserCannon, NumActTorpedo = SdField.Torpedoes;
+    // Capital ships: the four arcs' turbolasers, ion cannons and laser cannons.
+    public const SdField Hull = SdField.Hull, FighterCapacity = SdField.FighterCapacity, TroopCapacity = SdField.TroopCapacity,
+        WeaponRechargeRate = SdField.WeaponRechargeRate, ShieldRechargeRate = SdField.ShieldRechargeRate,
+        Indigen = SdField.Bombardment, Hyperdrive = SdField.GravityWell, ActPt = SdField.TotalAttackStrength,
+        FrontTurbo = SdField.ForeTurbolaser, FrontHeavy = SdField.ForeIonCannon, FrontHyper = SdField.ForeLaserCannon,
+        LeftTurbo = SdField.PortTurbolaser, LeftHeavy = SdField.PortIonCannon, LeftHyper = SdField.PortLaserCannon,
+        RearTurbo = SdField.AftTurbolaser, RearHeavy = SdField.AftIonCannon, RearHyper = SdField.AftLaserCannon,
+        RightTurbo = SdField.StarboardTurbolaser, RightHeavy = SdField.StarboardIonCannon, RightHyper = SdField.StarboardLaserCannon;
 }
