@@ -125,7 +125,7 @@ namespace OpenSWR.Sim.Ai
 									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = at }, used) ? "retarget"
 										: Room ? "refused" : "budget");
-								else Why(m, Build(game, Complete.Construct, m, order, 1, ref free, used)
+								else Why(m, Build(game, CommandType.BuildFacility, m, order, 1, ref free, used)
 									> 0 ? "ordered" : _buildFail);
 							}
 							break;
@@ -142,7 +142,7 @@ namespace OpenSWR.Sim.Ai
 							// built, troops are tried next.
 							if (deficit == 0 && covert is not null && plan.SpecialForces >= plan.Troops)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								scoutsShort -= n;
 								if (n > 0) break;
@@ -171,7 +171,7 @@ namespace OpenSWR.Sim.Ai
 										? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var n = Build(game, Complete.Train, m, t, need, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, t, need, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								// Lowering deficit and raising troops makes later managers this
 								// turn order only what is still missing.
@@ -182,7 +182,7 @@ namespace OpenSWR.Sim.Ai
 							// Falls back to recon forces once troops are met or cannot be built.
 							if (deficit == 0 && covert is not null)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 								scoutsShort -= n;
 							}
@@ -196,7 +196,7 @@ namespace OpenSWR.Sim.Ai
 								&& forceShort > 0
 								&& CovertForce(game) is { } team)
 							{
-								var n = Build(game, Complete.Train, m, team, forceShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, team, forceShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 							}
 							break;
@@ -281,7 +281,7 @@ namespace OpenSWR.Sim.Ai
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var built = Build(game, Complete.Ship, m, fighters[0], 1, ref free, used) > 0;
+								var built = Build(game, CommandType.BuildShip, m, fighters[0], 1, ref free, used) > 0;
 								Why(m, built ? "ordered" : _buildFail);
 								if (built) break;
 							}
