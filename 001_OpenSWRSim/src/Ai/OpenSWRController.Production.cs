@@ -122,10 +122,10 @@ namespace OpenSWR.Sim.Ai
 								// there. A build only happens on a later pass, once the target
 								// already matches.
 								if (!ReferenceEquals(m.TargetKey, at))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = at }, used) ? "retarget"
 										: Room ? "refused" : "budget");
-								else Why(m, Build(game, Complete.Construct, m, order, 1, ref free, used)
+								else Why(m, Build(game, CommandType.BuildFacility, m, order, 1, ref free, used)
 									> 0 ? "ordered" : _buildFail);
 							}
 							break;
@@ -142,7 +142,7 @@ namespace OpenSWR.Sim.Ai
 							// built, troops are tried next.
 							if (deficit == 0 && covert is not null && plan.SpecialForces >= plan.Troops)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								scoutsShort -= n;
 								if (n > 0) break;
@@ -166,12 +166,12 @@ namespace OpenSWR.Sim.Ai
 										is { } hot
 									&& !ReferenceEquals(m.TargetKey, hot))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side)
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side)
 										{ Targets = [(m, 0)], ArgRef = hot }, used)
 										? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var n = Build(game, Complete.Train, m, t, need, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, t, need, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								// Lowering deficit and raising troops makes later managers this
 								// turn order only what is still missing.
@@ -182,7 +182,7 @@ namespace OpenSWR.Sim.Ai
 							// Falls back to recon forces once troops are met or cannot be built.
 							if (deficit == 0 && covert is not null)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 								scoutsShort -= n;
 							}
@@ -196,7 +196,7 @@ namespace OpenSWR.Sim.Ai
 								&& forceShort > 0
 								&& CovertForce(game) is { } team)
 							{
-								var n = Build(game, Complete.Train, m, team, forceShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, team, forceShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 							}
 							break;
@@ -214,7 +214,7 @@ namespace OpenSWR.Sim.Ai
 								if ((DoctrineFighter(game, k, free, !withTug)
 									?? (withTug ? Pick(game, 40u, 28u, true) : null)) is not { } df) break;
 								if (!ReferenceEquals(m.TargetKey, wing))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = wing }, used);
 								else FighterBuild(m, df, wing, FighterRoom(game, wing), ref free);
 								break;
@@ -242,7 +242,7 @@ namespace OpenSWR.Sim.Ai
 								&& RemoteCarrier(game, m, s, f => FreeHangar(game, f)) is { } remote)
 							{
 								if (!ReferenceEquals(m.TargetKey, remote))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = remote }, used);
 								else FighterBuild(m, dfar, remote, FighterRoom(game, remote), ref free);
 								break;
@@ -277,11 +277,11 @@ namespace OpenSWR.Sim.Ai
 								// system before building.
 								if (On(V7.Fighters) && StaleTarget(m, s))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var built = Build(game, Complete.Ship, m, fighters[0], 1, ref free, used) > 0;
+								var built = Build(game, CommandType.BuildShip, m, fighters[0], 1, ref free, used) > 0;
 								Why(m, built ? "ordered" : _buildFail);
 								if (built) break;
 							}
@@ -290,12 +290,12 @@ namespace OpenSWR.Sim.Ai
 							if (def is null || yard is null)
 							{
 								if (On(V7.Fighters) && StaleTarget(m, s))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 								break;
 							}
 							if (!ReferenceEquals(m.TargetKey, yard))
-								Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
+								Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
 									? "retarget" : Room ? "refused" : "budget");
 							else Why(m, FighterBuild(m, def, yard, On(V7.Fighters) ? FreeHangar(game, yard)
 								: FighterRoom(game, yard), ref free) > 0 ? "ordered" : _buildFail);
