@@ -182,14 +182,15 @@ public static class BattleEngine
 
     /// <summary>The battle's outcome from its units. S holds per side (Alliance at 0, Empire at 2)
     /// the units that fought and those still fighting at the end; S[4] and S[5] count the units
-    /// withdrawn, and S[6] marks a battle left <paramref name="unfinished"/>.</summary>
+    /// withdrawn, and S[6] marks a battle left <paramref name="unfinished"/>. An unfinished battle
+    /// counts none still fighting, so that a manual one stays undecided.</summary>
     internal static BattleResult Result(List<Unit> units, bool auto, int unfinished)
     {
         var s = new int[7];
         foreach (var u in units.Where(u => u.State != 0))
         {
             s[2 * u.Side]++;
-            if (u.Active) s[2 * u.Side + 1]++;
+            if (u.Active && unfinished == 0) s[2 * u.Side + 1]++;
             if (u.State == 3) s[4 + u.Side]++;
         }
         s[6] = unfinished;
