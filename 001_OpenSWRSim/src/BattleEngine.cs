@@ -72,6 +72,7 @@ public static class BattleEngine
         public double HullMax { get; }
         public double Shield { get; internal set; }
         public double ShieldMax { get; }
+        public Group Group { get; internal set; }
         /// <summary>The ship carrying this squadron, null for one based in the system.</summary>
         public Unit? Carrier { get; }
         /// <summary>The characters aboard.</summary>
@@ -105,15 +106,19 @@ public static class BattleEngine
     public sealed class Group(bool formation)
     {
         public bool Formation { get; } = formation;
+        public List<Unit> Units { get; } = [];
     }
 
     /// <summary>The usable capital ships, death stars and fighter squadrons in the system, its
-    /// existing fleets and the usable ships' hangars, in that order of search.</summary>
+    /// existing fleets and the usable ships' hangars, in that order of search. The ships of one
+    /// side in one fleet or in the system form a group, and so do the squadrons of one side
+    /// aboard one ship or in the system.</summary>
     public static List<Unit> Units(GameState game, StarSystem s)
     {
         var list = new List<Unit>();
         void Collect(GameObject o, Unit? carrier, Character? admiral)
         {
+            var groups = new Dictionary<(bool, Owner), Group>();
             foreach (var c in o.Contents)
             {
                 if (c is Fleet f && f.Existing)
@@ -121,6 +126,11 @@ public static class BattleEngine
                 if (Family.Of(c.Type) is < 20 or >= 32 || !c.Usable)
                     continue;
                 var u = new Unit(game, c, carrier, admiral);
+                var key = (u.Type == 1, c.Owner);
+                if (!groups.TryGetValue(key, out var g))
+                    groups[key] = g = new(u.Type == 1);
+                u.Group = g;
+                g.Units.Add(u);
                 list.Add(u);
                 if (Family.IsCapitalShip(c.Type))
                     Collect(c, u, admiral);
@@ -138,7 +148,7 @@ public static class BattleEngine
         double[] retreat = [Retreat(Owner.Alliance), Retreat(Owner.Empire)];
         var units = Units(game, system);
         Fight(game, units, game.Random, retreat);
-        return Result(units, true, 0);
+        return Result(units, true, Score(units, 0));
 
         double Retreat(Owner side) => RetreatEnabled(game, system, side)
             && game.Controllers.TryGetValue(side, out var c) ? c.BattleFloat(game, system) : 0;
@@ -150,7 +160,7 @@ public static class BattleEngine
     {
         var units = Units(game, board);
         Fight(game, units, new GameRandom(seed), [0, 0]);
-        return Result(units, true, 0);
+        return Result(units, true, Score(units, 0));
     }
 
     /// <summary>A side may retreat when a capital ship of its usable fleets still has a
@@ -180,11 +190,11 @@ public static class BattleEngine
     /// <summary>Weapon recharge after weapon criticals, on the scale of 3.75 times the rate.</summary>
     public static double WeaponRate(Unit u) => 3.75 * u.Wrr * u.Share(1);
 
-    /// <summary>The battle's outcome from its units. S holds per side (Alliance at 0, Empire at 2)
-    /// the units that fought and those still fighting at the end; S[4] and S[5] count the units
-    /// withdrawn, and S[6] marks a battle left <paramref name="unfinished"/>. An unfinished battle
-    /// counts none still fighting, so that a manual one stays undecided.</summary>
-    internal static BattleResult Result(List<Unit> units, bool auto, int unfinished)
+    /// <summary>The battle's counts. Per side (Alliance at 0, Empire at 2) the units that fought
+    /// and those still fighting at the end; S[4] and S[5] count the units withdrawn, and S[6]
+    /// marks a battle left <paramref name="unfinished"/>. An unfinished battle counts none still
+    /// fighting, so that a manual one stays undecided.</summary>
+    internal static int[] Score(IEnumerable<Unit> units, int unfinished)
     {
         var s = new int[7];
         foreach (var u in units.Where(u => u.State != 0))
@@ -194,8 +204,14 @@ public static class BattleEngine
             if (u.State == 3) s[4 + u.Side]++;
         }
         s[6] = unfinished;
+        return s;
+    }
+
+    /// <summary>The battle's outcome: the counts <paramref name="score"/> and each unit's state.</summary>
+    internal static BattleResult Result(IEnumerable<Unit> units, bool auto, int[] score)
+    {
         // A squadron whose carrier is lost is left without one, so it stays in the system.
-        return new(auto, s,
+        return new(auto, score,
             units.Where(u => u.Type == 1).ToDictionary(u => u.Object,
                 u => new FighterResult(Left(u), u.Carrier is { State: not 1 } c ? c.Object : null)),
             units.Where(u => u.Type == 0).ToDictionary(u => u.Object,
