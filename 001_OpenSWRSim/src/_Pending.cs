@@ -33,10 +33,3 @@ public static class BattleEngine
     public static double ShieldRate(Unit u) => throw null!;
     public static double WeaponRate(Unit u) => throw null!;
 }
-
-public sealed class TacticalBattle
-{
-    public TacticalBattle(GameState game, StarSystem system, Owner side) => throw null!;
-    public bool Done => throw null!;
-    public BattleResult Result() => throw null!;
-}
