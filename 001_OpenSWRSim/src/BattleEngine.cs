@@ -254,12 +254,12 @@ public static class BattleEngine
 
     /// <summary>Fire scaled by weapon criticals, the admiral and, for a squadron, the fighters
     /// left.</summary>
-    private static double Volley(Unit u, double fire) =>
+    internal static double Volley(Unit u, double fire) =>
         fire * u.Share(1) * u.Lead * (u.Type == 1 ? u.Hull : 1);
 
     /// <summary>Ion fire drains only the shields; the other fire goes through the shields into the
     /// hull, as in a bombardment. A capital ship hit in the hull then rolls for a critical.</summary>
-    private static void Strike(GameState game, Unit u, double ion, double laser, GameRandom random)
+    internal static void Strike(GameState game, Unit u, double ion, double laser, GameRandom random)
     {
         var before = u.Hull;
         u.Shield = Math.Max(0, u.Shield - ion);

@@ -30,6 +30,8 @@ public sealed class TacticalBattle
     private readonly List<Hangar> _hangars = [];
     private readonly HashSet<TacticalUnit> _wells = [];
     private readonly GameRandom _rand;
+    /// <summary>Every unit the engine staged, the Death Star and units of neither side included.</summary>
+    private readonly List<BattleEngine.Unit> _all;
     private double _clock, _intro, _ending = EndingTurns;
     private bool _aborted;
 
@@ -41,15 +43,13 @@ public sealed class TacticalBattle
         Local = side == Owner.Empire ? 1 : 0;
         Computer[1 - Local] = true;
         Size = 150;
-        var ds = system.Contents.OfType<Fleet>().Where(f => f.Existing).SelectMany(f => f.Contents)
-            .FirstOrDefault(x => DeathStar.IsDeathStar(x.Type) && x.Usable);
-        if (ds != null) Scene = new(ds, SideOf(ds.Owner), Sd(ds, SdField.Hull) - ds.HullDamage, !ds.Completed);
+        _all = BattleEngine.Units(game, system);
+        if (_all.FirstOrDefault(e => e.Type == 2 && e.State != 0) is { } ds) Scene = new(ds);
         int[] count = new int[2];
-        foreach (var e in BattleEngine.Units(game, system).Where(e => !DeathStar.IsDeathStar(e.Object.Type)))
+        foreach (var e in _all.Where(e => e.Type != 2 && e.State != 0))
         {
             var u = new TacticalUnit(e) { Key = e.Side * 1_000_000 + ++count[e.Side], Box = new V3(0.3, 0.3, 0.3),
-                TractorPower = Sd(e.Object, SdField.TractorBeamPower), TractorRange = Sd(e.Object, SdField.TractorBeamRange),
-                DamageControl = Sd(e.Object, SdField.DamageControl) };
+                TractorPower = Sd(e.Object, SdField.TractorBeamPower), TractorRange = Sd(e.Object, SdField.TractorBeamRange) > 0 ? 15 : 0 };
             if (!u.Fighter && Sd(e.Object, SdField.GravityWell) > 0) _wells.Add(u);
             if (!u.Fighter) Sides[e.Side].Ships.Add(e);
             Units.Add(u);
@@ -67,7 +67,7 @@ public sealed class TacticalBattle
             for (int i = 0; i < fighters.Count; i++)
             {
                 var f = fighters[i];
-                var carrier = Units.FirstOrDefault(c => ReferenceEquals(c.U, f.U.Carrier));
+                var carrier = Carrier(f);
                 if (carrier == null) { Place(f, new V3((i - (fighters.Count - 1) / 2.0) * 3, 2, -facing.Z * 0.22 * Size), facing, TacticalState.Attack); continue; }
                 Place(f, carrier.Position, facing, TacticalState.Hangar);
                 f.Hidden = true;
@@ -100,7 +100,6 @@ public sealed class TacticalBattle
     }
 
     private int Sd(GameObject o, SdField f) => SdFields.GetOrZero(_game.Definitions.Resolve(o.Type), f);
-    private static int SideOf(Owner o) => o == Owner.Empire ? 1 : 0;
 
     public TacticalUi Ui { get; }
     public StarSystem System { get; }
@@ -140,15 +139,15 @@ public sealed class TacticalBattle
     }
 
     /// <summary>The Death Star over the battle: its hull, its superlaser's charge (0-100) and whether it has left.</summary>
-    public sealed class DeathStarScene(GameObject o, int side, double hull, bool unfinished)
+    public sealed class DeathStarScene(BattleEngine.Unit u)
     {
-        public GameObject Object { get; } = o;
-        public int Side { get; } = side;
-        public double Hull { get; internal set; } = hull;
-        public double HullMax { get; } = hull;
+        internal BattleEngine.Unit U { get; } = u;
+        public int Side => U.Side;
+        public double Hull => U.Hull;
+        public double HullMax => U.HullMax;
         public float Charge { get; internal set; }
         public bool Withdrawn { get; internal set; }
-        public bool Unfinished { get; } = unfinished;
+        public bool Unfinished => !U.Object.Completed;
     }
 
     public DeathStarScene? Scene { get; }
@@ -168,12 +167,13 @@ public sealed class TacticalBattle
         && Units.Any(u => u.Side == side && u.Active && !u.Fighter && CanJump(u));
     /// <summary>A ship jumps with a working hyperdrive, held by no tractor beam, outside any enemy gravity well; a fighter with its carrier.</summary>
     public bool CanJump(TacticalUnit u) => u.Fighter
-        ? Units.FirstOrDefault(c => ReferenceEquals(c.U, u.U.Carrier)) is { Active: true } c && CanJump(c)
+        ? Carrier(u) is { Active: true } c && CanJump(c)
         : u.U.Hyperdrives - u.U.HyperCh > 0 && u.HeldBy.Count == 0 && !Units.Any(e => e.Side != u.Side && GravityLoop(e));
     public bool GravityLoop(TacticalUnit u) => u.Active && _wells.Contains(u);
-    public static double TractorPowerOf(TacticalUnit u) => u.Active && u.U.HullMax > 0 ? u.TractorPower * Math.Max(0.25, u.U.Hull / u.U.HullMax) : 0;
-    /// <summary>A unit's speed, slowed by the tractor beams holding it.</summary>
-    public double Speed(TacticalUnit u) => !u.Active ? 0 : Math.Max(0, u.U.BaseSpeed - u.HeldBy.Sum(TractorPowerOf));
+    /// <summary>A unit's tractor beam power after its tractor criticals.</summary>
+    public static double TractorPowerOf(TacticalUnit u) => u.Active ? u.TractorPower * u.U.Share(2) : 0;
+    /// <summary>A unit's speed after its drive criticals, slowed by the tractor beams holding it.</summary>
+    public double Speed(TacticalUnit u) => !u.Active ? 0 : Math.Max(0, u.U.BaseSpeed * u.U.Share(3) - u.HeldBy.Sum(TractorPowerOf));
     /// <summary>The selection line of a unit: ships' lines by side, then fighters'.</summary>
     public static int Selection(TacticalUnit u) => (u.Fighter ? 3 : 0) + u.Side;
 
@@ -215,13 +215,13 @@ public sealed class TacticalBattle
 
     /// <summary>What a group fires on: its ordered targets, then the nearest enemies.</summary>
     public IEnumerable<TacticalUnit> TargetList(TacticalGroup g)
-        => g.UiTargets.Concat(g.NearestList).Where(t => t.Active && !t.Hidden).Distinct();
+        => g.UiTargets.Concat(g.NearestList).Where(t => t.Side != g.Side && t.Active && !t.Hidden).Distinct();
 
     #region Groups and orders
 
     private TacticalGroup NewGroup(IEnumerable<TacticalUnit> units, int side, bool fighters, int colour = 0)
     {
-        var g = new TacticalGroup(new BattleEngine.Group { Formation = fighters }, side, colour);
+        var g = new TacticalGroup(new BattleEngine.Group(fighters), side, colour);
         _groups.Add(g);
         foreach (var u in units.ToList()) Join(g, u);
         return g;
@@ -463,17 +463,19 @@ public sealed class TacticalBattle
     private static readonly SdField[][] ArcFields =
     [
         [SdField.ForeTurbolaser, SdField.ForeIonCannon, SdField.ForeLaserCannon],
-        [SdField.AftTurbolaser, SdField.AftIonCannon, SdField.AftLaserCannon],
         [SdField.PortTurbolaser, SdField.PortIonCannon, SdField.PortLaserCannon],
+        [SdField.AftTurbolaser, SdField.AftIonCannon, SdField.AftLaserCannon],
         [SdField.StarboardTurbolaser, SdField.StarboardIonCannon, SdField.StarboardLaserCannon],
     ];
 
     // Once a second a unit recharges its shield, works its tractor beam and fires the arc that
-    // faces its target: turbolasers (shot kind 14), ion cannon (15), laser cannon (13), fighters (16).
+    // faces its target: turbolasers (shot kind 14), ion cannon (15), laser cannon (13), fighters
+    // (16). A second carries a fifth of one of the engine's rounds.
     private void Fire(TacticalUnit u)
     {
+        const double pace = 0.2;
         var e = u.U;
-        e.Shield = Math.Min(e.ShieldMax, e.Shield + BattleEngine.ShieldRate(e));
+        e.Shield = Math.Min(e.ShieldMax * e.Share(0), e.Shield + BattleEngine.ShieldRate(e) * pace);
         if (u.Hidden || u.State == TacticalState.Withdrawing) return;
         var g = u.Group;
         var t = TargetList(g).Concat(Units.Where(x => x.Side != u.Side && x.Active && !x.Hidden)
@@ -485,26 +487,20 @@ public sealed class TacticalBattle
         var to = (t.Position - u.Position).Normalised();
         var f = u.Facing.Normalised();
         double ahead = to.Dot(f), port = to.X * f.Z - to.Z * f.X;
-        int arc = ahead > 0.7 ? 0 : ahead < -0.7 ? 1 : port > 0 ? 2 : 3;
+        int arc = ahead > 0.7 ? 0 : ahead < -0.7 ? 2 : port > 0 ? 1 : 3;
         double total = Enumerable.Range(0, 4).Sum(e.ArcCapacity);
         if (!u.Fighter && e.ArcCapacity(arc) <= 0) return;
-        double damage = BattleEngine.WeaponRate(e) * (u.Fighter || total <= 0 ? 1 : e.ArcCapacity(arc) / total) * g.Range.Value;
+        double k = (u.Fighter || total <= 0 ? 1 : e.ArcCapacity(arc) / total) * g.Range.Value * pace;
+        double ion = BattleEngine.Volley(e, e.Ion) * k, laser = BattleEngine.Volley(e, e.Laser) * k;
         var v = ArcFields[arc].Select(x => Sd(u.Object, x)).ToList();
         int kind = u.Fighter ? 16 : v.IndexOf(v.Max()) is var i && i == 2 ? 13 : 14 + i;
-        Shots.Add(new(Turn, kind, u, t, damage));
+        Shots.Add(new(Turn, kind, u, t, ion + laser));
         Sounds.Add(kind - 13);
-        Hit(t, damage, kind == 15 ? 2 : kind == 14 ? 1 : 3);
-    }
-
-    // Damage falls on the shield first, then the hull: a spark while the shield holds, a hull hit after.
-    private void Hit(TacticalUnit t, double damage, int weapon)
-    {
-        var e = t.U;
-        double absorbed = Math.Min(e.Shield, damage);
-        e.Shield -= absorbed;
-        e.Hull = Math.Max(0, e.Hull - (damage - absorbed));
-        if (e.Hull <= 0) Kill(t);
-        else Effects.Add(new(t, weapon, damage > absorbed ? 1 : 0));
+        // The engine's strike: a spark while the shield holds, a hull hit after.
+        double hull = t.Hull;
+        BattleEngine.Strike(_game, t.U, ion, laser, _rand);
+        if (t.Hull <= 0) Kill(t);
+        else Effects.Add(new(t, kind == 15 ? 2 : kind == 14 ? 1 : 3, t.Hull < hull ? 1 : 0));
     }
 
     // A unit destroyed, with the fighters still aboard it.
@@ -566,47 +562,24 @@ public sealed class TacticalBattle
         r.Started = false;
         r.Done = true;
         r.State = 2;
-        if (!lost) { Scene!.Hull = 0; Sounds.Add(4); }
+        if (!lost) { Scene!.U.Hull = 0; Sounds.Add(4); }
         foreach (var f in flying) f.Hidden = false;
         if (g != null) { g.Object = null; SetMission(g, 0); }
     }
     #endregion
 
     /// <summary>
-    /// The outcome Combat applies. S[0] and S[2] count the Alliance's and the Empire's units left
-    /// in the system, S[1] and S[3] the same for a side whose enemy is gone, S[4] and S[5] mark a
-    /// side that withdrew, and S[6] an aborted battle, which Combat settles with an automatic run.
+    /// The outcome Combat applies, by the engine's counts: the tactical states fold into the
+    /// engine's (destroyed 1, fighting 2, withdrawn 3, fighters aboard a carrier that jumped
+    /// with it), and an aborted battle is left unfinished for Combat to settle.
     /// </summary>
     public BattleResult Result()
     {
-        int Left(int s) => Units.Count(u => u.Side == s && u.State is not (TacticalState.Destroyed or TacticalState.Gone));
-        int a = Left(0), e = Left(1);
-        int[] score = [a, e == 0 ? a : 0, e, a == 0 ? e : 0, Sides[0].State == 0 ? 0 : 1, Sides[1].State == 0 ? 0 : 1, _aborted ? 1 : 0, 0];
-        var fighters = new Dictionary<GameObject, FighterResult>();
-        var ships = new Dictionary<GameObject, ShipResult>();
-        var stars = new Dictionary<GameObject, DeathStarResult>();
-        foreach (var u in Units)
-        {
-            var o = u.Object;
-            bool lost = u.State == TacticalState.Destroyed;
-            if (u.Fighter)
-            {
-                // A fighter keeps its carrier while aboard it, or while both are still here.
-                var c = Carrier(u);
-                bool aboard = u.State is TacticalState.Hangar or TacticalState.Landed;
-                var keep = c is { State: not TacticalState.Destroyed } && (aboard || c.State != TacticalState.Gone && u.State != TacticalState.Gone);
-                fighters[o] = new(lost ? 0 : (int)Math.Ceiling(Sd(o, SdField.SquadronSize) * u.Hull / Math.Max(1, u.HullMax)), keep ? c!.Object : null);
-            }
-            else
-            {
-                var ch = o.CriticalHits;
-                ships[o] = new(lost ? 0 : (int)Math.Ceiling(u.Hull), ch.Speed, ch.ShieldRecharge,
-                    ch.PrimaryHyperdrive + ch.BackupHyperdrive, ch.TractorBeam, ch.WeaponRecharge);
-            }
-        }
-        foreach (var d in System.Contents.OfType<Fleet>().SelectMany(f => f.Contents).Where(x => DeathStar.IsDeathStar(x.Type)))
-            stars[d] = d == Scene?.Object ? new((int)Math.Ceiling(Scene.Hull), Scene.Hull > 0) : new(Sd(d, SdField.Hull) - d.HullDamage, true);
-        return new BattleResult(false, score, fighters, ships, stars);
+        var states = Units.Select(u => u.State == TacticalState.Destroyed ? 1
+            : u.State == TacticalState.Gone || u.State is TacticalState.Hangar or TacticalState.Landed && Carrier(u)?.State == TacticalState.Gone ? 3 : 2).ToList();
+        for (int i = 0; i < Units.Count; i++) Units[i].U.State = states[i];
+        if (Scene is { } ds) ds.U.State = ds.Hull <= 0 ? 1 : ds.Withdrawn ? 3 : 2;
+        return BattleEngine.Result(_all, false, BattleEngine.Score(_all, _aborted ? 1 : 0));
     }
 }
 #endregion
