@@ -129,7 +129,8 @@ public sealed class TacticalBattle
     /// <summary>True once one side is gone; the battle is Done a few seconds later.</summary>
     public bool Ending { get; private set; }
     public bool Done => _aborted || _ending <= 0;
-    public IEnumerable<TacticalUnit> Taking => Units.Where(u => u.Active);
+    /// <summary>The units still taking part: neither destroyed nor gone.</summary>
+    public IEnumerable<TacticalUnit> Taking => Units.Where(u => u.State is not (TacticalState.Destroyed or TacticalState.Gone));
     public TacticalRun? DeathStarRun { get; private set; }
 
     public sealed class Force
