@@ -24,12 +24,12 @@ public sealed class Catalogue
 
     private static Product? Build(SdRecord r, List<SpecialForceRecord> forces)
     {
-        int And0(SdField field) => SdFields.GetOrZero(r, field);
+        int And0(DesignField field) => SdFields.GetOrZero(r, (SdField)field);
 
         var type = Family.Of(r.Common.Ref);
         // Only these family ranges become products. Every other family, and any body shorter than
         // 6, is dropped from the catalogue.
-        bool ship = type is >= 34 and < 44, facility = type is >= 16 and < 32 or >= 60 and < 64;
+        bool facility = type is >= 34 and < 44, ship = type is >= 16 and < 32 or >= 60 and < 64;
         if (!(ship || facility) || r.Body.Length < 6) return null;
 
         var p = new Product(r)
@@ -87,7 +87,7 @@ public sealed class Catalogue
                 p.Bombardment = And0(DesignField.InternalDefence);
                 p.Detection = And0(DesignField.Manoeuvrability);
                 p.Torpedoes = And0(DesignField.Ordnance) * size;
-                var fightPower = And0(DesignField.NumActPhasers), bombPower = And0(DesignField.NumActTorpedo);
+                int fightPower = And0(DesignField.NumActPhasers), bombPower = And0(DesignField.NumActTorpedo);
                 // With no weapons at all this block is skipped so the division never sees zero,
                 // and Firepower keeps its default.
                 if (bombPower + fightPower != 0)
@@ -203,4 +203,27 @@ public sealed class Catalogue
 
         return p;
     }
+}
+
+/// <summary>
+/// The design fields the catalogue reads, by byte offset like <see cref="SdField"/>: one offset
+/// means different stats in different templates (0x40 is a troop's defence and a ship's or
+/// fighter's manoeuvrability).
+/// </summary>
+public enum DesignField
+{
+    OwnerA = SdField.Alliance, OwnerB = SdField.Empire,
+    RefinedMaterialCost = SdField.RefinedMaterialCost, MaintenanceCost = SdField.MaintenanceCost, ResearchOrder = SdField.ResearchOrder,
+    ActiveStrength = SdField.ProcessingRate, Manoeuvrability = SdField.Detection,
+    AntiFighterDefence = SdField.DefenseShieldStrength, PassiveStrength = SdField.TroopBombardmentDefense,
+    TroopAttack = SdField.TroopAttackStrength, Bombardment = SdField.TroopDefenseStrength,
+    FrontTurbo = SdField.ForeTurbolaser, FrontHeavy = SdField.ForeIonCannon, FrontHyper = SdField.ForeLaserCannon,
+    RearTurbo = SdField.AftTurbolaser, RearHeavy = SdField.AftIonCannon, RearHyper = SdField.AftLaserCannon,
+    LeftTurbo = SdField.PortTurbolaser, LeftHeavy = SdField.PortIonCannon, LeftHyper = SdField.PortLaserCannon,
+    RightTurbo = SdField.StarboardTurbolaser, RightHeavy = SdField.StarboardIonCannon, RightHyper = SdField.StarboardLaserCannon,
+    NumActPhasers = SdField.ForeLaserCannon, ActPt = SdField.TotalAttackStrength,
+    Hull = SdField.Hull, Ordnance = SdField.Torpedoes, NumActTorpedo = SdField.Torpedoes, SquadronSize = SdField.SquadronSize,
+    Hyperdrive = SdField.GravityWell, InternalDefence = SdField.FighterBombardment, Indigen = SdField.Bombardment,
+    WeaponRechargeRate = SdField.WeaponRechargeRate, ShieldRechargeRate = SdField.ShieldRechargeRate,
+    FighterCapacity = SdField.FighterCapacity, TroopCapacity = SdField.TroopCapacity,
 }
