@@ -13,6 +13,9 @@ public static class Family
     /// returned by Of, not against the whole reference.
     /// </summary>
     public const uint Fleet = 8, System = 0x90, Sector = 0x80;
+    /// <summary>The mission families the computer opponent runs operations for.</summary>
+    public const uint Diplomacy = 81, Espionage = 82, ResearchFacility = 83, ReconMission = 84, Recruitment = 85,
+        Incite = 86, Subdue = 87, Rescue = 97, Abduction = 98, Sabotage = 105, DeathStarSabotage = 106;
 
     /// <summary>The family byte of a reference, as the data layer reads it.</summary>
     public static uint Of(uint sdRef) => SdRef.FamilyOf(sdRef);

@@ -450,8 +450,8 @@ public sealed class CharacterOpPlanner : Planner
         var stack = new ListStack();
         stack.Push(m.AgentList(available, Leadership, 50, 10000));
         if (gather != null) stack.Push(m.AgentDistanceList(gather, available));
-        if (stack.Pick() is not AiAgent c) return false;
-        Assign(m, op, c);
+        if (stack.Pick() is not AiAgent pick) return false;
+        Assign(m, op, pick);
         return true;
     }
 

@@ -39,8 +39,8 @@ public sealed class ConstructionPlanner : ProductionPlanner
         Percent,
         100,
         r => r.ConstructionMaintenance,
-        needsEnergy: true,
-        energyNeedsProducer: false);
+        TurnByDistance: true,
+        BothSectorLists: false);
 
     public ConstructionPlanner() : base(1)
     {
@@ -52,7 +52,7 @@ public sealed class ConstructionPlanner : ProductionPlanner
     /// </summary>
     public override Command? Step(GameState game, ComputerController controller)
     {
-        if (Status != AreaStatus.Active)
+        if (Status != 1)
         {
             Finish();
             return null;

@@ -212,14 +212,14 @@ public sealed class DefencePlanner : ProductionPlanner
                     return null;
                 }
                 State = 12;
-                return Urgent(new Command(OrderKind.BuildUnit, me)
+                return Urgent(new Command(532, me)
                 {
                     Targets = new List<(GameObject, int)> { (Builder, 0) },
                     ArgRef = _site
                 });
             default:
                 Exit();
-                return new Command(OrderKind.ChangeProduction, me)
+                return new Command(528, me)
                 {
                     Targets = new List<(GameObject, int)> { (Builder, 0) },
                     Fields = new[] { _fProduct, (uint)_fCount }

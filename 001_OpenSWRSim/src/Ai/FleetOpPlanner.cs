@@ -17,7 +17,7 @@ public sealed class FleetOpPlanner : Planner
     public override Command? Step(GameState game, ComputerController controller)
     {
         // Any status other than Executing ends the planner at once, whatever its state.
-        if (Status != CommandStatus.Executing) { Done = true; return null; }
+        if (Status != 1) { Done = true; return null; }
         WorldModel world = controller.Model;
         switch (State)
         {

@@ -299,9 +299,9 @@ public sealed class GarrisonTask
 				{
 					Command command = new Command(513, side)
 					{
-						Targets = new List<(GameObject, int)> { (fleet6.Fleet, 0) }
+						Targets = new List<(GameObject, int)> { (fleet6.Fleet, 0) },
+						ArgRef = Target
 					};
-					command.ArgRef = Target;
 					return (Command: command, Done: true);
 				}
 				return (Command: null, Done: true);

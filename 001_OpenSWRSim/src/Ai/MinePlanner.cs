@@ -34,12 +34,12 @@ public sealed class MinePlanner : ProductionPlanner
         3,
         100,
         r => r.ConstructionMaintenance,
-        needsEnergy: true,
-        energyNeedsProducer: true);
+        TurnByDistance: true,
+        BothSectorLists: true);
 
     public override Command? Step(GameState game, ComputerController controller)
     {
-        if (Status != AreaStatus.Active)
+        if (Status != 1)
         {
             Done = true;
             return null;

@@ -129,7 +129,7 @@ public static partial class MissionOps
             order.Add((() => task.Type == 3
                     ? Pick(m.SystemRandomList(s, r => r.EnemyCharacter && r.EnemyCommander))
                     : Pick(m.SystemList(s, r => r.EnemyCharacter && r.EnemyCommander, r => r.EnemyUnits, 2)),
-                true, task.Type == 4 ? a => a.HasCommandKind : a => a.Enemy));
+                true, task.Type == 4 ? a => a.HasCommandKind : (Func<AiAgent, bool>)(a => a.Enemy)));
             order.Add((() => Pick(m.SystemList(s, r => r.EnemyCharacterAboard && r.EnemyCommander, r => r.EnemyUnits, 2)),
                 false, a => a.HasCommandKind));
         }
@@ -281,7 +281,7 @@ public static partial class MissionOps
         // Dead members drop out of the check. An empty team never counts as being at staging.
         if (op.Team.Count > 0 && op.TeamComplete && op.DecoysDone && live.All(a => MovableMember(a) && a.Location == op.Staging))
             op.AtStaging = true;
-        return ids.Count == 0 || op.Staging is null ? null : new Command(Code.FleetMove, op.Side)
+        return ids.Count == 0 || op.Staging is null ? null : new Command(513, op.Side)
         {
             Targets = ids.Select(g => (g, 0)).ToList(),
             ArgRef = op.Staging,

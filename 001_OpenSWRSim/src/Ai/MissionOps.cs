@@ -759,7 +759,7 @@ public static partial class MissionOps
             if (a.Location == op.Staging) op.AtStaging = true; else ids.Add(a.Agent);
         foreach (var a in op.Decoys.Where(MovableMember))
             if (a.Location != op.Staging) ids.Add(a.Agent);
-        return ids.Count == 0 || op.Staging is null ? null : new Command(Code.FleetMove, op.Side)
+        return ids.Count == 0 || op.Staging is null ? null : new Command(513, op.Side)
         {
             Targets = ids.Select(g => (g, 0)).ToList(),
             ArgRef = op.Staging,
@@ -792,13 +792,13 @@ public static partial class MissionOps
     private static Command Recall(WorldModel m, MissionOp op)
     {
         Command c = null;
-        if (op.Mission is { Phase: Phase.Complete } done)
+        if (op.Mission is { Phase: 8 } done)
         {
             // The review aborts the mission when its target record is gone or no longer fits the
             // class.
             if (op.Review && (m.Record(op.Target) is not { } r || !Valid(op, r))) op.Recall = true;
             if (op.Recall)
-                c = new Command(Code.AbortMission, op.Side) { Targets = new() { ((GameObject)done, 0) } };
+                c = new Command(592, op.Side) { Targets = new() { ((GameObject)done, 0) } };
         }
         // Both flags are cleared whether or not a mission was complete, so one recall or review is
         // consumed per request.

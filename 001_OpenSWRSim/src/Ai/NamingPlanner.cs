@@ -34,7 +34,7 @@ public sealed class NamingPlanner : Planner
 
     public override Command? Step(GameState game, ComputerController controller)
     {
-        if (Status != AreaStatus.Active)
+        if (Status != 1)
         {
             _counter = 0;
             Done = true;

@@ -91,7 +91,7 @@ public abstract class ProductionPlanner : Planner
     }
 
     protected static Command Scrap(Owner side, IEnumerable<GameObject> objects) =>
-        new Command(CommandType.Scrap, side) { Targets = objects.Select(o => (o, 0)).ToList() };
+        new Command(512, side) { Targets = objects.Select(o => (o, 0)).ToList() };
 
     /// <summary>
     /// Raises priority and marks the step done before the command is issued.
@@ -214,7 +214,7 @@ public abstract class ProductionPlanner : Planner
         if (free < 0) return -1;
         if (free == 0) return 0;
         if (m.Record(Build) is not { } rb) return 0;
-        (var pr, var ppr) = m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, Strategy.Balanced);
+        (var pr, var ppr) = m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, 1);
         if (pr == null || ppr <= 0) return 0;
         // The order size is the smallest of four limits: budget per unit, usable yards, free slots
         // and free energy. For example, a budget of 50 with a unit cost of 12, 3 usable yards, 5
@@ -278,7 +278,7 @@ public abstract class ProductionPlanner : Planner
         // A turn request is raised only when there is no site with facilities and the budget
         // covers one construction product.
         if (List.Count <= 1 && (List.Count == 0 || K.Count(m.Systems[List.Min]) == 0)
-            && m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, Strategy.Balanced) is (not null, var p)
+            && m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, 1) is (not null, var p)
             && p <= free) m.TurnRequests[K.TurnSlot] = true;
     }
 
@@ -393,10 +393,10 @@ public abstract class ProductionPlanner : Planner
             State = F210;
             // Urgent marks the step done and raises priority, so the Produce order in F210 follows
             // on the next call.
-            return Urgent(new Command(CommandType.AddBuildJob, side) { Targets = [(Builder, 0)], ArgRef = Build });
+            return Urgent(new Command(532, side) { Targets = [(Builder, 0)], ArgRef = Build });
         case F210:
             Exit();
-            return new Command(CommandType.Produce, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
+            return new Command(528, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
         }
         Request(m);
         Hub(m);

@@ -151,7 +151,7 @@ public sealed class SpecialForcePlanner : ProductionPlanner
                 return null;
             case 11:
                 EndUnit();
-                return _manager is null ? null : new Command(OrderKind.ChangeTraining, controller.Side)
+                return _manager is null ? null : new Command(530, controller.Side)
                 {
                     Targets = new List<(GameObject, int)> { (_manager, 0) },
                     Fields = new[] { _product, (uint)_count }
@@ -169,7 +169,7 @@ public sealed class SpecialForcePlanner : ProductionPlanner
                 // Only a special force is disbanded; any other pick issues no order.
                 return picked is not AiAgent agent || !Family.IsSpecialForce(agent.Agent.Type)
                     ? null
-                    : new Command(OrderKind.DemobUnit, controller.Side) { Targets = new List<(GameObject, int)> { (agent.Agent, 0) } };
+                    : new Command(512, controller.Side) { Targets = new List<(GameObject, int)> { (agent.Agent, 0) } };
         }
     }
 

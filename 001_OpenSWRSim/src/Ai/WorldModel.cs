@@ -140,6 +140,7 @@ public sealed partial class WorldModel(Owner side)
     /// The model constants, set by Init to
     /// 3, 3, 2, 1, 1, 0, 0, 3, 9, 0, 6, 12.
     public ref int Constant(ModelConstant k) => ref _constants[(int)k];
+    private int T(ModelConstant k) => Constant(k);
 
     private readonly int[] _specialForces = new int[4];
     private readonly int[] _markedSpecialForces = new int[4];
@@ -1682,7 +1683,7 @@ public sealed partial class WorldModel(Owner side)
                 // This checks whether the facility research just reached matches the order of one
                 // particular facility record.
                 if (Research.Candidates(_game, Side, 42).Any(r => r.Common.Ref == 620756996
-                    && SdFields.Get(r, SdField.Order) == level))
+                    && SdFields.Get(r, SdField.ResearchOrder) == level))
                     DeathStarShieldAvailable = true;
                 break;
         }
@@ -1722,9 +1723,9 @@ public sealed partial class WorldModel(Owner side)
             Character? c = o as Character;
             Agent? agent = o as Agent;
             Track(_unitFields, o, (o.HullDamage, o.SquadSizeDamage, c?.Force ?? 0,
-                c?.CommandKind ?? 0, bits, agent?.Mission?.Ref ?? 0,
-                agent?.OnMission ?? false,
-                (c?.Injury ?? 0, c?.Captured ?? false, o.Damaged, o.CriticalHits)), was =>
+                c?.CommandKind ?? 0, FleetBits: bits, MissionKey: agent?.Mission?.Ref ?? 0,
+                OnMission: agent?.OnMission ?? false,
+                TroopBits: (c?.Injury ?? 0, c?.Captured ?? false, o.Damaged, o.CriticalHits)), was =>
             {
                 // Only fleet bits, mission key, on-mission state and the injury, capture and
                 // damage bits report a change. A change in hull damage, squadron size, force or
@@ -1773,10 +1774,10 @@ public sealed partial class WorldModel(Owner side)
     }
 
     // ---------------------------------------------------------------- queries
-    public RankedList SectorList(Func<AiSector, bool> pass, Func<AiSector, int> value, int dir)
+    public RankedList SectorList(Func<AiSector, bool> pass, Func<AiSector, int> value, int dir = 1)
         => new(Sectors.Where(pass).Select(x => ((object)x, value(x))), dir, Rand);
 
-    public RankedList SystemList(AiSector sector, Func<AiSystem, bool> pass, Func<AiSystem, int> value, int dir)
+    public RankedList SystemList(AiSector sector, Func<AiSystem, bool> pass, Func<AiSystem, int> value, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x, value(x))), dir, Rand);
 
     public RankedList SectorDistanceList(GameObject reference, Func<AiSector, bool> pass, int dir)
@@ -1864,13 +1865,13 @@ public sealed partial class WorldModel(Owner side)
             .Select(s => ((object)s, value(s))), dir, Rand);
 
     public RankedList AgentList(Func<AiAgent, bool> pass, Func<AiAgent, int> value,
-        int lo, int hi, int dir, bool minPri = false)
+        int lo, int hi, int dir = 1, bool minPri = false)
         => new(Agents.Values.Where(a => pass(a) && value(a) >= lo && value(a) <= hi && (!minPri || a.Priority > 0 || a.Unassigned))
             .Select(a => ((object)a, value(a))), dir, Rand);
 
     /// Agents ranked by the squared distance of their star system from the
     /// reference; an agent with no known system counts as zero.
-    public RankedList AgentDistanceList(StarSystem reference, Func<AiAgent, bool> pass, int dir)
+    public RankedList AgentDistanceList(StarSystem reference, Func<AiAgent, bool> pass, int dir = 2)
         => new(Agents.Values.Where(pass).Select(a =>
         {
             StarSystem? s = LocationOf(a.Agent);
@@ -1880,13 +1881,13 @@ public sealed partial class WorldModel(Owner side)
                                        s.Definition.Y - reference.Definition.Y));
         }), dir, Rand);
 
-    public RankedList SectorRandomList(Func<AiSector, bool> pass, int dir)
+    public RankedList SectorRandomList(Func<AiSector, bool> pass, int dir = 1)
         => new(Sectors.Where(pass).Select(x => ((object)x, Rand(20))), dir, Rand);
 
-    public RankedList SystemRandomList(AiSector sector, Func<AiSystem, bool> pass, int dir)
+    public RankedList SystemRandomList(AiSector sector, Func<AiSystem, bool> pass, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x, Rand(10))), dir, Rand);
 
-    public RankedList SystemDaysList(AiSector sector, Func<AiSystem, bool> pass, int dir)
+    public RankedList SystemDaysList(AiSector sector, Func<AiSystem, bool> pass, int dir = 1)
         => new(sector.Systems.Where(pass).Select(x => ((object)x,
             x.Own ? 0 : _game!.Day - x.BlockadeDay)), dir, Rand);
 
