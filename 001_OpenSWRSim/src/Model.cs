@@ -5,19 +5,20 @@ using OpenSWR.Data.Dat;
 namespace OpenSWR.Sim;
 
 /// <summary>
-/// The computer side in single-player play. <c>Original</c> is the original behaviour. The other values
-/// are opt-in AI personalities.
+/// The computer side in single-player play. <c>Original</c> is the original behaviour, run by
+/// <see cref="Ai.ComputerController"/>; <c>OpenSWR</c> is this port's own opponent,
+/// <see cref="Ai.OpenSWRController"/>.
 /// </summary>
 public enum ComputerOpponent
 {
     /// <summary>The original computer opponent.</summary>
     Original = 0,
     /// <summary>
-    /// The personality values are stored settings, so their numbers should stay fixed.
+    /// The values are stored settings, so their numbers should stay fixed.
     /// </summary>
-    Aggressor = 1,
-    Turtle = 2,
-    MegaGrowth = 3,
+    OpenSWR = 1,
+    // Other names the front end uses for the same two.
+    Moderate = Original, OpenSwr = OpenSWR, Strong = OpenSWR,
 }
 
 /// <summary>

@@ -48,8 +48,20 @@ public static class NewGame
         RegisterFacilities(game);
         ProductionModifiers(game);
         Knowledge.Setup(game);
+        Controllers(game);
         game.Ready = true;
         return game;
+    }
+
+    /// <summary>
+    /// The player's side gets a human controller and the other side the chosen computer opponent.
+    /// </summary>
+    private static void Controllers(GameState game)
+    {
+        Owner player = game.Settings.PlayerSide, computer = Systems.Opp(player);
+        game.Controllers[player] = new Ai.HumanController(player);
+        game.Controllers[computer] = game.Settings.Opponent == ComputerOpponent.OpenSWR
+            ? new Ai.OpenSWRController(computer) : new Ai.ComputerController(computer);
     }
 
     /// <summary>

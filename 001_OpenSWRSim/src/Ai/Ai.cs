@@ -1,14 +1,5 @@
 namespace OpenSWR.Sim.Ai
 {
-    /// <summary>
-    /// Original is the first member and so the default value.
-    /// </summary>
-    public enum ComputerOpponent
-    {
-        Original,
-        OpenSWR,
-    }
-
     public enum SystemRole
     {
         Shipyard, Training, Construction, Mine, Defence,
