@@ -212,14 +212,14 @@ public sealed class DefencePlanner : ProductionPlanner
                     return null;
                 }
                 State = 12;
-                return Urgent(new Command(532, me)
+                return Urgent(new Command(CommandType.Retarget, me)
                 {
                     Targets = new List<(GameObject, int)> { (Builder, 0) },
                     ArgRef = _site
                 });
             default:
                 Exit();
-                return new Command(528, me)
+                return new Command(CommandType.BuildFacility, me)
                 {
                     Targets = new List<(GameObject, int)> { (Builder, 0) },
                     Fields = new[] { _fProduct, (uint)_fCount }

@@ -91,7 +91,7 @@ public abstract class ProductionPlanner : Planner
     }
 
     protected static Command Scrap(Owner side, IEnumerable<GameObject> objects) =>
-        new Command(512, side) { Targets = objects.Select(o => (o, 0)).ToList() };
+        new Command(CommandType.Scrap, side) { Targets = objects.Select(o => (o, 0)).ToList() };
 
     /// <summary>
     /// Raises priority and marks the step done before the command is issued.
@@ -393,10 +393,10 @@ public abstract class ProductionPlanner : Planner
             State = F210;
             // Urgent marks the step done and raises priority, so the Produce order in F210 follows
             // on the next call.
-            return Urgent(new Command(532, side) { Targets = [(Builder, 0)], ArgRef = Build });
+            return Urgent(new Command(CommandType.Retarget, side) { Targets = [(Builder, 0)], ArgRef = Build });
         case F210:
             Exit();
-            return new Command(528, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
+            return new Command(CommandType.BuildFacility, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
         }
         Request(m);
         Hub(m);
