@@ -212,7 +212,7 @@ public sealed class Catalogue
 /// </summary>
 public enum DesignField
 {
-    OwnerA = SdField.Alliance, OwnerB = SdField.Empire,
+    OwnerA = SdField.Empire, OwnerB = SdField.Alliance,
     RefinedMaterialCost = SdField.RefinedMaterialCost, MaintenanceCost = SdField.MaintenanceCost, ResearchOrder = SdField.ResearchOrder,
     ActiveStrength = SdField.ProcessingRate, Manoeuvrability = SdField.Detection,
     AntiFighterDefence = SdField.DefenseShieldStrength, PassiveStrength = SdField.TroopBombardmentDefense,
