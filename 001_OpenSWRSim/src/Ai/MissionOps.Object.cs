@@ -129,7 +129,7 @@ public static partial class MissionOps
             order.Add((() => task.Type == 3
                     ? Pick(m.SystemRandomList(s, r => r.EnemyCharacter && r.EnemyCommander))
                     : Pick(m.SystemList(s, r => r.EnemyCharacter && r.EnemyCommander, r => r.EnemyUnits, 2)),
-                true, task.Type == 4 ? a => a.HasCommandKind : a => a.Enemy));
+                true, task.Type == 4 ? a => a.HasCommandKind : (Func<AiAgent, bool>)(a => a.Enemy)));
             order.Add((() => Pick(m.SystemList(s, r => r.EnemyCharacterAboard && r.EnemyCommander, r => r.EnemyUnits, 2)),
                 false, a => a.HasCommandKind));
         }

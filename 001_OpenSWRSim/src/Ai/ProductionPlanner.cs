@@ -396,7 +396,7 @@ public abstract class ProductionPlanner : Planner
             return Urgent(new Command(CommandType.Retarget, side) { Targets = [(Builder, 0)], ArgRef = Build });
         case F210:
             Exit();
-            return new Command(K.Kind switch { ManufacturingKind.Construction => CommandType.BuildFacility, ManufacturingKind.Ship => CommandType.BuildShip, _ => CommandType.BuildTraining }, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
+            return new Command(CommandType.BuildFacility, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
         }
         Request(m);
         Hub(m);

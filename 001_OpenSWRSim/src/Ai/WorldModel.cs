@@ -140,6 +140,7 @@ public sealed partial class WorldModel(Owner side)
     /// The model constants, set by Init to
     /// 3, 3, 2, 1, 1, 0, 0, 3, 9, 0, 6, 12.
     public ref int Constant(ModelConstant k) => ref _constants[(int)k];
+    private int T(ModelConstant k) => Constant(k);
 
     private readonly int[] _specialForces = new int[4];
     private readonly int[] _markedSpecialForces = new int[4];
@@ -1682,7 +1683,7 @@ public sealed partial class WorldModel(Owner side)
                 // This checks whether the facility research just reached matches the order of one
                 // particular facility record.
                 if (Research.Candidates(_game, Side, 42).Any(r => r.Common.Ref == 620756996
-                    && SdFields.Get(r, SdField.Order) == level))
+                    && SdFields.Get(r, SdField.ResearchOrder) == level))
                     DeathStarShieldAvailable = true;
                 break;
         }
@@ -1722,9 +1723,9 @@ public sealed partial class WorldModel(Owner side)
             Character? c = o as Character;
             Agent? agent = o as Agent;
             Track(_unitFields, o, (o.HullDamage, o.SquadSizeDamage, c?.Force ?? 0,
-                c?.CommandKind ?? 0, bits, agent?.Mission?.Ref ?? 0,
-                agent?.OnMission ?? false,
-                (c?.Injury ?? 0, c?.Captured ?? false, o.Damaged, o.CriticalHits)), was =>
+                c?.CommandKind ?? 0, FleetBits: bits, MissionKey: agent?.Mission?.Ref ?? 0,
+                OnMission: agent?.OnMission ?? false,
+                TroopBits: (c?.Injury ?? 0, c?.Captured ?? false, o.Damaged, o.CriticalHits)), was =>
             {
                 // Only fleet bits, mission key, on-mission state and the injury, capture and
                 // damage bits report a change. A change in hull damage, squadron size, force or
