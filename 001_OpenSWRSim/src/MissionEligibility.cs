@@ -159,12 +159,6 @@ public static class MissionEligibility
             _ => 65
         }
     };
-    /// <summary>
-    /// The listed mission types a team fits by its make-up and masks, whatever the target and the
-    /// agents' present state.
-    /// </summary>
-    public static List<MissionRecord> TypesForTeam(GameState game, Owner side, IReadOnlyList<Agent> team, IReadOnlyList<Agent> decoys)
-        => Team(game, side, 576, team, decoys, false) is not null ? [] : game.Definitions.Missions.Where(r => !r.Unlisted && Type(game, r, team, decoys) is null).ToList();
     public static List<MissionRecord> WindowTypes(GameState game, Owner side, IReadOnlyList<Agent> team, IReadOnlyList<Agent> decoys, GameObject target)
         => TypesForTarget(game, side, team, decoys, target).Where(x => x.Error is null).Select(x => x.Record).OrderBy(MissionRank).ToList();
 }
