@@ -47,8 +47,8 @@ public sealed partial class OpenSWRController : Controller
             // The first low-chance day is remembered per mission. A recall needs ten days of
             // continuously low odds and is only issued while the team is still outbound.
             if (!_lowSince.TryGetValue(m.Ref, out var since)) _lowSince[m.Ref] = since = game.Day;
-            if (game.Day - since >= 10 && m.Phase == MissionPhase.OutboundTransit && Room)
-                Issue(game, new Command(PlayerCommand.MissionCancel, Side) { Targets = [((GameObject)m, 0)] }, used);
+            if (game.Day - since >= 10 && m.Phase == 8 && Room)
+                Issue(game, new Command(592, Side) { Targets = [((GameObject)m, 0)] }, used);
         }
     }
 
@@ -93,7 +93,7 @@ public sealed partial class OpenSWRController : Controller
     {
         // Only moves and mission creations that carry an own objective character, as a target or a
         // decoy, are checked.
-        if (!Guarding || c.Type is not (PlayerCommand.Move or PlayerCommand.MissionCreate)
+        if (!Guarding || c.Type is not (513 or 576)
             || !c.Targets.Select(t => t.Item1).Concat(c.Decoys).Any(OwnObjective)) return false;
         var at = c.ArgRef as StarSystem ?? (c.ArgRef is { } o ? Knowledge.Location(game, o, Side) as StarSystem ?? o.System : null);
         // The command is refused when its destination cannot be resolved to a system, or when that
@@ -229,8 +229,8 @@ public sealed partial class OpenSWRController : Controller
         foreach (var a in agents)
         {
             if (!Room) return false;
-            if (MissionEligibility.Validate(game, PlayerCommand.MissionCreate, Side, type.Common.Ref, [a], [], target) != null) continue;
-            var cmd = new Command(PlayerCommand.MissionCreate, Side) { Targets = [(a, 0)], ArgRef = target, Fields = new uint[] { 0, 0, type.Common.Ref } };
+            if (MissionEligibility.Validate(game, 576, Side, type.Common.Ref, [a], [], target) != null) continue;
+            var cmd = new Command(576, Side) { Targets = [(a, 0)], ArgRef = target, Fields = new uint[] { 0, 0, type.Common.Ref } };
             if (!Issue(game, cmd, used)) continue;
             // A value of -1 for chance and worth marks a spy mission that was not rated.
             RecordEstimate(game, k, 82, target, [a], -1, -1);

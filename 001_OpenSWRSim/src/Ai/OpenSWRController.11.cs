@@ -19,7 +19,7 @@ public sealed partial class OpenSWRController : Controller
         HashSet<GameObject> used, Action<IEnumerable<Covert>> sendCovert)
     {
         // Abductions, at most 2 at once.
-        int liveAbduct = running.Count(m => m.Kind == OpCode.Cattura
+        int liveAbduct = running.Count(m => m.Kind == 98u
             && m.Objective is GameObject o && EnemyObjective(o));
         if (liveAbduct < 2)
         {
@@ -42,7 +42,7 @@ public sealed partial class OpenSWRController : Controller
             e.Key).ToList()) _huntSpies.Remove(s);
         // Spy missions count toward the limit only while their system is still in _huntSpies, so
         // entries older than 60 days stop counting.
-        int liveSpy = running.Count(m => m.Kind == OpCode.Spionaggio
+        int liveSpy = running.Count(m => m.Kind == 82u
             && m.Objective is StarSystem x && _huntSpies.ContainsKey(x.Ref));
         foreach (Character c in game.Characters.Where(EnemyObjective)
             .OrderBy(c => c.Key))
@@ -63,9 +63,9 @@ public sealed partial class OpenSWRController : Controller
             }
         if (Side != Owner.Empire) return;
         // Headquarters hunt: scout or spy on the candidates in search order.
-        int liveHq = running.Count(m => m.Kind is OpCode.Spionaggio or OpCode.Scout
+        int liveHq = running.Count(m => m.Kind is 82u or 84u
             && m.Objective is StarSystem x && _hqCandidates.ContainsKey(x.Ref));
-        MissionRecord? recon = TypeOf(game, OpCode.Scout);
+        MissionRecord? recon = TypeOf(game, 84u);
         foreach (StarSystem s in HqSearchOrder(game))
         {
             if (liveHq >= 3 || !Room) break;
@@ -77,10 +77,10 @@ public sealed partial class OpenSWRController : Controller
             {
                 // An unexplored system can only be scouted.
                 if (recon != null && scoutUnits.FirstOrDefault(a =>
-                    MissionEligibility.Validate(game, OpCode.Missione, Side,
+                    MissionEligibility.Validate(game, 576, Side,
                         recon.Common.Ref, a, Array.Empty<GameObject>(), s) == null)
                     is { } scout && Issue(game,
-                        new Command(OpCode.Missione, Side)
+                        new Command(576, Side)
                         { Targets = [(scout, 0)], ArgRef = s,
                           Fields = [0, 0, recon.Common.Ref] }, used))
                 {
@@ -130,7 +130,7 @@ public sealed partial class OpenSWRController : Controller
     }
 
     internal List<Covert> HuntFirst(IEnumerable<Covert> ranked) =>
-        ranked.OrderBy(x => x.Kind == OpCode.Cattura && EnemyObjective(x.Target) ? 0 : 1).ToList();
+        ranked.OrderBy(x => x.Kind == 98u && EnemyObjective(x.Target) ? 0 : 1).ToList();
 
     internal StarSystem? SiegeTarget(GameState game)
     {
@@ -200,7 +200,7 @@ public sealed partial class OpenSWRController : Controller
         // Only without enemy fleets present and with a known enemy garrison.
         if (takt.Count > 0 && k.Fleets(target, Enemy).Count <= 0
             && EnemyGarrisonSeen(k, target)
-            && IssueBombard(game, target, takt, used, OpCode.BombardamentoOrbit) is var done
+            && IssueBombard(game, target, takt, used, 544) is var done
         ) {
             // Counted only when an order was attempted; SiegeBombards counts those that were
             // issued.

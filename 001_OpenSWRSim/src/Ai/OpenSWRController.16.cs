@@ -52,6 +52,17 @@ public sealed partial class OpenSWRController : Controller
         /// non-existing views are dropped, and sorting by key keeps the order the same from call to
         /// call.
         /// </summary>
+        public GameState Game => _game;
+
+        /// <summary>What the side sees of an object</summary>
+        public Seen See(GameObject o) => Knowledge.See(_game, o, _side);
+
+        /// <summary>The production facilities known in a system that are not <paramref name="side"/>'s</summary>
+        public int Production(StarSystem s, Owner side) => Contents(s).Count(v => v.Owner != side && v.In(40u, 44u));
+
+        /// <summary>The support the side last saw it hold in a system, null when it never saw the system peopled</summary>
+        public int? Hp(StarSystem s) => See(s) is { Populated: true } v ? (_side == Owner.Alliance ? v.Support : 100 - v.Support) : null;
+
         public List<ViewObject> Contents(GameObject container) =>
             container.Contents.Where(o => ScreenViews.Sees(o, _side)).Concat(_frozen[container]).Distinct()
                 .Select(o => ScreenViews.View(_game, o, _side)).Where(v => v.Existing && !v.Destroyed).OrderBy(v => v.Object.Key).ToList();

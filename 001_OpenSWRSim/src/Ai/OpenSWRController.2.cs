@@ -36,13 +36,13 @@ public sealed partial class OpenSWRController : Controller
 		// Only the Empire ranks by production: the highest production sorts first because of the
 		// negation. Every other side ranks all systems as 0, so ties fall to the later keys.
 		Func<StarSystem, int> rank = s => Side == Owner.Empire ? -k.Production(s, Side) : 0;
-		Func<StarSystem, int> reach = s => Orders.Closest(map, StagingSystems, s);
-		var candidates = enemies.Where(s => AttackStrength(k, s) >= Config.AttackForceMin
+		Func<StarSystem, int> reach = s => Closest(map, StagingSystems, s);
+		var candidates = enemies.Where(s => AttackStrength(k, s) >= AttackForceMin
 				&& (Unscouted(game, s) || Fresh(game, s))
 				&& !_lost.ContainsKey(s.Ref)
 				&& !(k.Hp(s) is int h && h < 20) && !Forsaken(game, s))
 			.OrderBy(rank)
-			.ThenByDescending(s => s.Strategic)
+			.ThenByDescending(s => Value(game, s, map.Home))
 			.ThenBy(reach)
 			.ThenBy(s => MapDistance(map, s, Staging))
 			.ThenBy(s => -AttackStrength(k, s))
@@ -261,6 +261,38 @@ public sealed partial class OpenSWRController : Controller
 	}
 
 	// A bombardment needs an enemy garrison actually seen at the system.
+	/// <summary>Whether <paramref name="s"/> shares a sector with one of the places; a missing place stands for the home sector</summary>
+	private static bool SameSector(SectorMap map, StarSystem s, IEnumerable<StarSystem?> places) =>
+		places.Any(p => (p?.Sector ?? map.Home) == s.Sector);
+
+	/// <summary>The distance from the nearest of the places to <paramref name="s"/>, 0 with none</summary>
+	private static int Closest(SectorMap map, IEnumerable<StarSystem> places, StarSystem s) =>
+		places.Select(p => Orders.Distance(p, s)).DefaultIfEmpty(0).Min();
+
+	/// <summary>The distance between two systems; with no second system, the sectors from home</summary>
+	private static int MapDistance(SectorMap map, StarSystem a, StarSystem? b) =>
+		b is null ? SectorDistance(map.Home, a.Sector) : Orders.Distance(a, b);
+
+	/// <summary>A system seen standing and held by the enemy</summary>
+	private bool KnownEnemyAt(Known k, StarSystem s) => k.See(s) is { Destroyed: false } v && v.Owner == Enemy;
+
+	/// <summary>The least own strength in reach a target needs</summary>
+	public const int AttackForceMin = 1;
+
+	/// <summary>The own fleet strength within <see cref="ReachDays"/> of <paramref name="s"/></summary>
+	private int AttackStrength(Known k, StarSystem s) =>
+		Fleets(k.Game).Where(f => f.System is { } at && Orders.TravelDays(k.Game, at, s, 100) <= ReachDays).Sum(f => k.Strength(f, Side));
+
+	/// <summary>A target given up on for the month</summary>
+	private bool Forsaken(GameState game, StarSystem s) => _passed.ContainsKey(s.Ref);
+
+	/// <summary>Settle the own landings still open once the day of the assault is past: won when the target is now ours</summary>
+	private void ResolveLandings(GameState game)
+	{
+		foreach (var l in OwnLandings.Where(l => l.Won is null && l.Day < game.Day))
+			l.Won = FindSystem(game, l.Target)?.Owner == Side;
+	}
+
 	private bool EnemyGarrisonSeen(Known k, StarSystem s) =>
 		k.Contents(s).Any(v => v.Owner == Enemy && (v.In(16u, 20u) || v.In(34u, 40u)));
 

@@ -49,32 +49,29 @@ public sealed partial class OpenSWRController : Controller
     {
         var contents = k.Contents(s);
         var owned = Knowledge.See(game, s, Side).Owner == Enemy;
-        var inboundHonoured = contents.Any(v => v.Object.Type == Defs.InboundHonoured && v.Owner != Side && v.Usable);
-        var commanders = contents.Where(v => v.Usable && v.Object.ClassId is 44 or 45).Select(v => (Character)v.Object)
-            .Where(c => Side == Team.Alliance ? c.Type is 562 or 563 : c.Type is 564 or 565 or 566).ToList();
         var detectors = new List<Detector>();
-        foreach (var lst in contents.Where(v => v.Completed && v.Usable && v.In(17)))
+        foreach (var lst in contents.Where(v => v.Completed && v.Usable && v.Object is Fleet && v.Owner == Enemy))
         {
             var fleet = k.Contents(lst.Object).Where(v => Family.IsCapitalShip(v.Object.Type) && v.Usable).ToList();
-            var aboard = fleet.SelectMany(v => k.Contents(v.Object))
-                .Where(v => Families.Infantry.Members().Contains(v.Object.Type))
+            var aboard = fleet.SelectMany(v => k.Contents(v.Object)).Concat(k.Contents(lst.Object))
+                .Where(v => v.In(48u, 60u))
                 .Select(v => (Character)v.Object).ToList();
             foreach (var ship in fleet)
             {
-                // Each capital ship counts as a detector of its own, carrying the infantry aboard
+                // Each capital ship counts as a detector of its own, carrying the characters aboard
                 // the whole fleet, not just that ship.
-                detectors.Add(new(ship.Object, 2, aboard) { Fleet = true });
+                detectors.Add(new(Detection(game, ship.Object.Type), aboard.Select(c => Enhanced(game, c, 1)).DefaultIfEmpty(0).Max(),
+                    aboard.Select(c => Seen(game, c)).DefaultIfEmpty(0).Max()) { Fleet = true });
                 detectors.AddRange(k.Contents(ship.Object).Where(v => v.In(28, 32) && v.Usable)
-                    .Select(v => (Detector)v.Object));
+                    .Select(v => new Detector(Detection(game, v.Object.Type)) { Fleet = true }));
             }
         }
-        // An honoured inbound enemy object empties the detector pool, while the objective pool
-        // below may still hold the same detectors.
-        var pool = detectors.Count > 0 && !inboundHonoured ? detectors : [];
-        // With the objective in the system, only non-own objects whose original has class 3 count,
-        // and only when the enemy owns the system.
+        var pool = detectors;
+        // With the objective in the system, only the enemy's own units standing in the system
+        // count, and only when the enemy owns the system.
         var objectivePool = objectiveInSystem
-            ? (owned ? contents.Where(v => !v.Mine && v.Original is { ClassId: 3 }).Select(v => (Detector)v.Object).ToList() : [])
+            ? (owned ? contents.Where(v => v.Owner == Enemy && v.Usable && v.Object is not Fleet && Detection(game, v.Object.Type) > 0)
+                .Select(v => new Detector(Detection(game, v.Object.Type))).ToList() : [])
             : detectors;
         return new(pool, objectivePool, 0);
     }

@@ -123,6 +123,45 @@ public sealed partial class OpenSWRController : Controller
 
     private void Passed(uint kind, int day) => _passDay[kind] = day;
 
+    /// <summary>What a kind has shown so far: missions that succeeded, and missions ended</summary>
+    private (int, int) Experience(uint kind) => _experience.GetValueOrDefault(kind);
+
+    /// <summary>Count an ended mission of a tracked kind once, as a success when its task was done</summary>
+    private void ObserveMission(Mission m)
+    {
+        if (!ExperienceKinds.Contains(m.Kind)) return;
+        if (m.TaskStatus == 3) _succeeding.Add(m.Ref);
+        if (m.CompletionStatus == 0 || !_counted.Add(m.Ref)) return;
+        var (won, seen) = Experience(m.Kind);
+        _experience[m.Kind] = (won + (_succeeding.Remove(m.Ref) ? 1 : 0), seen + 1);
+    }
+
+    /// <summary>A foil of a covert kind; <see cref="PauseFoils"/> of them within the gate's window pause the kind for <see cref="PauseDays"/></summary>
+    private void KindFoiled(uint kind, int day)
+    {
+        if (!_kindFoils.TryGetValue(kind, out var days)) _kindFoils[kind] = days = new();
+        days.Add(day);
+        if (days.Count >= PauseFoils) _paused[kind] = day + PauseDays;
+    }
+
+    /// <summary>Whether a covert kind is paused after repeated foils</summary>
+    private bool Paused(uint kind) => _paused.ContainsKey(kind);
+
+    private void SaveExperience(JsonObject j)
+    {
+        // Each kind is written as [kind, succeeded, ended]; open missions carry their refs.
+        if (_experience.Count > 0) j["experience"] = new JsonArray(_experience.Select(e => (JsonNode)new JsonArray(e.Key, e.Value.Item1, e.Value.Item2)).ToArray());
+        if (_succeeding.Count > 0) j["succeeding"] = new JsonArray(_succeeding.Select(r => (JsonNode)r).ToArray());
+        if (_counted.Count > 0) j["counted"] = new JsonArray(_counted.Select(r => (JsonNode)r).ToArray());
+    }
+
+    private void LoadExperience(JsonObject j)
+    {
+        if (j["experience"] is JsonArray x) foreach (var e in x) _experience[(uint)e![0]!] = ((int)e[1]!, (int)e[2]!);
+        if (j["succeeding"] is JsonArray s) foreach (var r in s) _succeeding.Add((uint)r!);
+        if (j["counted"] is JsonArray c) foreach (var r in c) _counted.Add((uint)r!);
+    }
+
     /// <summary>
     /// Kind 82 is always useful and 84 only while something is unexplored; any other kind counts
     /// only if it was passed within the last 90 days.
@@ -201,6 +240,9 @@ public sealed partial class OpenSWRController : Controller
     internal bool Unscouted(GameState game, StarSystem s) => !Knowledge.IsLive(s, Side) && Knowledge.UpdatedDay(game, s, Side) <= 1;
 
     internal bool Fresh(GameState game, StarSystem s) => ViewAge(game, s) <= 30 && !Unscouted(game, s);
+
+    /// <summary>Special forces the covert teams wanted and found none for</summary>
+    internal int SpecialForceDemand { get; private set; }
 
     internal int IntelDemand
     {
@@ -388,7 +430,7 @@ public sealed partial class OpenSWRController : Controller
         // Min has nothing to read and throws.
         Dictionary<Sector, int> near = all.ToDictionary(a => a, a => all
             .Where(b => !Equals(a, b))
-            .Min(b => SectorJumps(a, b)));
+            .Min(b => SectorDistance(a, b)));
         if (hq != null)
         {
             ring[hq] = 0;
@@ -403,7 +445,7 @@ public sealed partial class OpenSWRController : Controller
                     Sector from = q.Dequeue();
                     // A sector already ringed is never revisited, so the first ring assigned is
                     // kept and the loop ends.
-                    foreach (Sector n in all.Where(a => !ring.ContainsKey(a) && SectorJumps(from, a) == near[a]))
+                    foreach (Sector n in all.Where(a => !ring.ContainsKey(a) && SectorDistance(from, a) == near[a]))
                     {
                         ring[n] = ring[from] + 1;
                         q.Enqueue(n);
@@ -419,7 +461,7 @@ public sealed partial class OpenSWRController : Controller
 
                 (Sector From, Sector To) pair = rest
                     .SelectMany(a => ring.Keys.Select(k => (k, a)))
-                    .OrderBy(p => SectorJumps(p.k, p.a)).ThenBy(p => p.k.Ref).ThenBy(p => p.a.Ref)
+                    .OrderBy(p => SectorDistance(p.k, p.a)).ThenBy(p => p.k.Ref).ThenBy(p => p.a.Ref)
                     .First();
                 ring[pair.To] = ring[pair.From] + 1;
                 q.Enqueue(pair.To);
@@ -450,7 +492,7 @@ public sealed partial class OpenSWRController : Controller
 
         // A frontier sector lies outside the power base and is no farther from some power sector
         // than from its own nearest neighbour.
-        HashSet<Sector> frontier = all.Where(a => !power.Contains(a) && power.Any(p => SectorJumps(a, p) <= near[a])).ToHashSet();
+        HashSet<Sector> frontier = all.Where(a => !power.Contains(a) && power.Any(p => SectorDistance(a, p) <= near[a])).ToHashSet();
         SectorMap map = new (hq, ring, power, frontier);
         return map;
     }
@@ -490,14 +532,14 @@ public sealed partial class OpenSWRController : Controller
 
     private static HashSet<uint> ReconTypes(GameState game, Owner side)
     {
-        MissionType? recon = TypeOf(game, 84);
+        MissionRecord? recon = TypeOf(game, 84);
         if (recon is null)
         {
             return new ();
         }
 
         // Only this side's special forces whose mission is the recon type count as scouts.
-        return game.Definitions.SpecialForces.Where(f => f.Common.Owner == side && f.Mission == recon.Key)
+        return game.Definitions.SpecialForces.Where(f => (side == Owner.Alliance ? f.Alliance : f.Empire) != 0u && recon.AllowsSpecialForce(f.MissionMask))
             .Select(f => f.Common.Ref).ToHashSet();
     }
 
@@ -508,6 +550,14 @@ public sealed partial class OpenSWRController : Controller
             .Where(a => a.Owner == Side && a.Existing && types.Contains(a.Type))
             .OrderBy(a => a.Key).ToList();
     }
+
+    /// <summary>This side's special forces, in key order</summary>
+    private List<Agent> SpecialForces(GameState game) =>
+        game.Created.OfType<Agent>().Where(a => a.Owner == Side && a.Existing && Family.IsSpecialForce(a.Type)).OrderBy(a => a.Key).ToList();
+
+    /// <summary>The special forces free for a mission today</summary>
+    private List<Agent> FreeSpecialForces(GameState game, HashSet<GameObject> used) =>
+        SpecialForces(game).Where(a => FreeUnit(a, used)).ToList();
 
     private bool FreeUnit(Agent a, HashSet<GameObject> used)
     {
