@@ -78,7 +78,7 @@ public sealed partial class OpenSWRController : Controller
                 // An unexplored system can only be scouted.
                 if (recon != null && scoutUnits.FirstOrDefault(a =>
                     MissionEligibility.Validate(game, 576, Side,
-                        recon.Common.Ref, a, Array.Empty<GameObject>(), s) == null)
+                        recon.Common.Ref, [a], Array.Empty<GameObject>(), s) == null)
                     is { } scout && Issue(game,
                         new Command(576, Side)
                         { Targets = [(scout, 0)], ArgRef = s,
@@ -116,6 +116,40 @@ public sealed partial class OpenSWRController : Controller
         * Math.Clamp(Missions.Table(game, "ABDCMSTB",
             team.Max(a => Missions.Enhanced(game, a, 5)) - TargetCombat(game, target))
             .GetValueOrDefault(), 0, CascadeDays) / 100d;
+
+    /// <summary>
+    /// Abductions of the enemy's objective characters where this side knows them to be: for each, the free agent
+    /// whose party, decoys added, estimates best, kept only when the estimate reaches <see cref="HuntGate"/> and the
+    /// party gets there within <see cref="MaxHuntDays"/>. An agent goes on one party only.
+    /// </summary>
+    private List<Covert> HuntAbductions(GameState game, Known k, List<Character> free, ISet<GameObject> targeted, HashSet<GameObject> used)
+    {
+        var result = new List<Covert>();
+        MissionRecord? type = TypeOf(game, 98u);
+        if (type is null) return result;
+        bool available(Agent a) => !used.Contains(a) && result.All(x => !x.Team.Contains(a) && !(x.Decoys ?? []).Contains(a));
+        foreach (Character c in game.Characters.Where(EnemyObjective).OrderBy(c => c.Key))
+        {
+            if (targeted.Contains(c) || Knowledge.Location(game, c, Side) is not StarSystem at) continue;
+            bool valid(List<Agent> team, List<Agent> decoys) => MissionEligibility.Validate(game, 576, Side, type.Common.Ref, team, [.. decoys], c) is null;
+            CovertKnown known = KnownAt(game, k, at, true, MedianSystem(game, k));
+            List<Agent> pool = FreeSpecialForces(game, used).Concat(free).Where(available).ToList();
+            // With the agents feature on, decoys are looked up from the pool without the agent;
+            // when none are found, or with the feature off, the agent goes alone.
+            (List<Agent>, List<Agent>) party(Agent a) =>
+                On(V7.Agents) && AgentDecoys(game, 98u, c, known, [a], [], pool.Where(x => x != a), valid, out _, k, 0) is { } d ? d : ([a], []);
+            var best = pool.Where(a => valid([a], [])).OrderByDescending(a => Missions.Enhanced(game, a, 5))
+                .Select(a => (Party: party(a), a.Key))
+                .Select(x => (x.Party, x.Key, Estimate: HuntEstimate(game, k, x.Party.Item1, x.Party.Item2, c, known)))
+                .Where(x => x.Estimate >= HuntGate)
+                .Select(x => (x.Party, x.Key, x.Estimate, Days: HuntDays(game, x.Party.Item1, at)))
+                .Where(x => x.Days <= MaxHuntDays)
+                .OrderByDescending(x => x.Estimate).ThenBy(x => x.Days).ThenBy(x => x.Key).FirstOrDefault();
+            if (best.Party.Item1 is null) continue;
+            result.Add(new Covert(98u, c, best.Party.Item1, best.Estimate, best.Estimate, best.Party.Item2));
+        }
+        return result;
+    }
 
     internal int TargetCombat(GameState game, Character c)
     {

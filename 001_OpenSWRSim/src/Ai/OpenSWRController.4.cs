@@ -166,7 +166,7 @@ public sealed partial class OpenSWRController : Controller
         if (On(V7.Watch)) RefreshIncoming(game, k);
         Need = TroopNeed(game, k);
         _step = "garrison";
-        var defenseNeeds = Garrisons(game, used);
+        var defenseNeeds = Garrisons(game, k, used);
         _step = "defence";
         if (On(V7.Watch)) HoldOrEvacuate(game, k, used);
         var threats = Defence(game, k, used);
@@ -251,6 +251,15 @@ public sealed partial class OpenSWRController : Controller
         var held = new SortedSet<uint>();
         foreach (var s in game.Systems.Where(s => s.Owner == Enemy && !s.Destroyed)) held.Add(s.Ref);
         _enemyHeld = held;
+    }
+
+    /// <summary>
+    /// Systems taken from the enemy, by the day taken; a gain older than <see cref="CascadeDays"/> is let go.
+    /// </summary>
+    private void RecordSupportGains(GameState game, IEnumerable<uint> taken)
+    {
+        foreach (var r in _supportGains.Where(e => game.Day - e.Value >= CascadeDays).Select(e => e.Key).ToList()) _supportGains.Remove(r);
+        foreach (var r in taken) _supportGains[r] = game.Day;
     }
 
     /// <summary>

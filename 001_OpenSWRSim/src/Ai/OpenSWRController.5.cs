@@ -29,17 +29,18 @@ public sealed partial class OpenSWRController
          .OrderBy(x => x.Key)
          .ToList();
 
-    private int Garrisons(GameState game, HashSet<GameObject> used)
+    private int Garrisons(GameState game, Known k, HashSet<GameObject> used)
     {
         var own = Own(game);
         var filled = 0;
         foreach (var s in own.Where(AtRisk))
         {
-            var count = s.Contents.Count(TrainingGroundTroops);
+            var count = s.Contents.Count(x => OwnTroop(x, Side));
             var want = Keep(s);
             // The least threatened systems give up their spares first, so that weakening them
             // costs the least.
-            foreach (var t in own.Where(x => x != s).OrderBy(x => Threat(x))
+            var places = EnemyPlaces(game, k);
+            foreach (var t in own.Where(x => x != s).OrderBy(x => Threat(game, k, x, places))
                                  .ThenBy(x => x.Key))
             {
                 foreach (var m in Spare(t, used))
@@ -55,7 +56,7 @@ public sealed partial class OpenSWRController
 
         // The second pass tops up systems listed for defence that we still own and that hold
         // standing enemies. It fills each one to Keep(s) from spare troops elsewhere.
-        foreach (var s in Need.Defend.Keys.Where(x => x.Owner == Side && x.Enemiesstanding > 0))
+        foreach (var s in Need.Defend.Keys.Where(x => x.Owner == Side && EnemyTroops(k, x) > 0))
         {
             var have = s.Contents.Count(x => OwnTroop(x, Side));
             // The staging check tests the defended system itself, not the fleet's location. So
@@ -65,8 +66,8 @@ public sealed partial class OpenSWRController
             List<(StarSystem System, List<GameObject> Troops)> sources = On(V7.Experience)
                 ? own.Where(x => x != s && !Regain(x))
                      .Select(x => (x, Spare(x, used)))
-                     .Concat(Fleets(game).Where(f => f.FleetType == FleetType.MajorFleet && !f.Enroute && staging.Contains(s))
-                                         .Select(f => (f.Location!, FleetTroops(f, used))))
+                     .Concat(Fleets(game).Where(f => MajorFleet(f) && !f.Enroute && staging.Contains(s))
+                                         .Select(f => (f.System!, FleetTroops(f, used))))
                      .OrderBy(d => d.Item1.Owner == s.Owner ? 0 : 1)
                      .ThenBy(d => d.Item1.Key)
                      .ToList()
@@ -102,7 +103,7 @@ public sealed partial class OpenSWRController
 
         // Major fleets are marked used up front. This keeps them out of the per-system fleet
         // choice below.
-        foreach (var f in Fleets(game).Where(x => x.FleetType == FleetType.MajorFleet).ToList())
+        foreach (var f in Fleets(game).Where(MajorFleet).ToList())
             used.Add(f);
 
         foreach (var s in threatened)
@@ -115,22 +116,22 @@ public sealed partial class OpenSWRController
             // for the shortest journey.
             var fleet = Fleets(game)
                 .Where(f => !used.Contains(f))
-                .OrderBy(f => k.TravelDays(game, f.Location ?? s, s))
+                .OrderBy(f => TravelDays(game, f.System ?? s, s))
                 .ThenBy(f => f.Key)
                 .Take(6)
-                .Select(f => (f, Prospect(game, k, s, f), k.TravelDays(game, f.Location ?? s, s)))
+                .Select(f => (f, Prospect(game, k, s, f), TravelDays(game, f.System ?? s, s)))
                 .Where(x => x.Item2 >= 0.5)
                 .OrderByDescending(x => x.Item2 / x.Item3)
                 .ThenBy(x => x.f.Key).Select(x => x.f).FirstOrDefault();
             if (fleet != null && Issue(game, Move(Side, fleet, s), used)) continue;
 
-            var help = own.Where(x => x != s && !AtRisk(x)).OrderBy(x => k.TravelDays(game, x, s))
+            var help = own.Where(x => x != s && !AtRisk(x)).OrderBy(x => TravelDays(game, x, s))
                           .ThenBy(x => x.Key).FirstOrDefault();
             if (help == null) continue;
             // When no fleet can save the system, every minor fleet with strength that is not
             // itself at risk falls back to the nearest safe own system.
-            foreach (var f in Fleets(game).Where(x => x.FleetType != FleetType.MajorFleet && k.Strength(x, Side) > 0
-                                                      && !AtRisk(x.Location!))
+            foreach (var f in Fleets(game).Where(x => !MajorFleet(x) && k.Strength(x, Side) > 0
+                                                      && !AtRisk(x.System!))
                                          .OrderBy(f => f.Key).ToList())
                 Issue(game, Move(Side, f, help), used);
         }
@@ -138,8 +139,8 @@ public sealed partial class OpenSWRController
         // After the pass, minor fleets whose standing order is Defend are kept out of later
         // planning. When a fleet has no location, the first threatened system stands in. If there
         // are no threatened systems, First throws.
-        foreach (var f in Fleets(game).Where(f => f.FleetType == FleetType.MinorFleet
-            && Background(f, f.Location ?? threatened.First()) is { Kind: Order.Defend }))
+        foreach (var f in Fleets(game).Where(f => !MajorFleet(f)
+            && Defends(f, f.System ?? threatened.First())))
             used.Add(f);
 
         return threatened;
@@ -150,20 +151,20 @@ public sealed partial class OpenSWRController
     {
         // This version calls First with no emptiness check. It throws when nothing is threatened
         // and a minor fleet exists.
-        foreach (var f in Fleets(game).Where(f => f.FleetType == FleetType.MinorFleet
-            && Background(f, threatened.First()) is { Kind: Order.Defend }).ToList())
+        foreach (var f in Fleets(game).Where(f => !MajorFleet(f)
+            && Defends(f, threatened.First())).ToList())
             used.Add(f);
 
         foreach (var s in threatened)
         {
             if (!Room) break;
-            var enemy = EnemyAt(game, s);
-            var mine = MyAt(game, s);
+            var enemy = k.Strength(s, Enemy);
+            var mine = k.Strength(s, Side);
             if (mine >= enemy) continue;
 
             // Fleets whose focus is the current Target are held back from rescue.
             var fleet = Fleets(game).Where(f => !Focus.TryGetValue(f, out var t) || t != Target)
-                                    .OrderBy(f => TravelDays(game, f.Location ?? s, s))
+                                    .OrderBy(f => TravelDays(game, f.System ?? s, s))
                                     .ThenBy(f => f.Key).FirstOrDefault();
             if (fleet != null && Issue(game, Move(Side, fleet, s), used)) continue;
 
@@ -172,18 +173,51 @@ public sealed partial class OpenSWRController
             if (help == null) continue;
             // In this older version, any fleet at a quiet system of ours that is near s or within
             // CascadeDays falls back.
-            foreach (var f in Fleets(game).Where(f => MyAt(game, f.Location!) > 0 && EnemyAt(game, f.Location!) == 0
-                                                      && (Near(s, f.Location!) || TravelDays(game, f, s) <= CascadeDays))
+            foreach (var f in Fleets(game).Where(f => k.Strength(f.System!, Side) > 0 && k.Strength(f.System!, Enemy) == 0
+                                                      && (Near(s, f.System!) || TravelDays(game, f, s) <= CascadeDays))
                                          .OrderBy(f => f.Key).ToList())
                 Issue(game, Move(Side, f, help), used);
         }
 
-        foreach (var f in Fleets(game).Where(f => f.FleetType == FleetType.MinorFleet
-            && Background(f, f.Location ?? threatened.First()) is { Kind: Order.Defend }))
+        foreach (var f in Fleets(game).Where(f => !MajorFleet(f)
+            && Defends(f, f.System ?? threatened.First())))
             used.Add(f);
 
         return threatened;
     }
+
+    /// <summary>A fleet gathered for an attack: at a group's staging system or at its target</summary>
+    private bool MajorFleet(Fleet f) => f.System is { } at && (StagingSystems.Contains(at) || Targets().Contains(at));
+
+    /// <summary>The target each fleet at a group's staging system is gathered for</summary>
+    private Dictionary<Fleet, StarSystem> Focus => _groups.Where(g => g.Staging is not null)
+        .SelectMany(g => g.Staging!.Contents.OfType<Fleet>().Where(f => f.Owner == Side).Select(f => (f, g.Target)))
+        .DistinctBy(x => x.f).ToDictionary(x => x.f, x => x.Target);
+
+    /// <summary>A fleet standing guard: parked at <paramref name="s"/>, an own system at risk</summary>
+    private bool Defends(Fleet f, StarSystem s) => !f.Enroute && f.System == s && s.Owner == Side && AtRisk(s);
+
+    /// <summary>Two systems in one sector</summary>
+    private static bool Near(StarSystem a, StarSystem b) => a.Sector == b.Sector;
+
+    /// <summary>Days between two systems at the plain speed</summary>
+    private static int TravelDays(GameState game, StarSystem from, StarSystem to) => Orders.TravelDays(game, from, to, CascadeDays);
+
+    /// <summary>Days a fleet needs to reach <paramref name="to"/> at its own speed</summary>
+    private static int TravelDays(GameState game, Fleet f, StarSystem to) =>
+        f.System is { } from ? Orders.TravelDays(game, from, to, Orders.Speed(game, f)) : 0;
+
+    /// <summary>A system lost and taken back lately, which keeps what it holds</summary>
+    private bool Regain(StarSystem s) => _lost.ContainsKey(s.Ref);
+
+    /// <summary>A staging post of <paramref name="side"/>'s attack groups</summary>
+    private bool Post(StarSystem s, Owner side) => side == Side && StagingSystems.Contains(s);
+
+    /// <summary>The chance <paramref name="s"/> holds against the enemy fleets known at or bound for it, with the own
+    /// fleets there and <paramref name="help"/></summary>
+    private double Prospect(GameState game, Known k, StarSystem s, Fleet? help) =>
+        PredictSpace(game, k, s, s.Contents.OfType<Fleet>().Where(f => f.Owner == Side && f.Usable).Append(help).OfType<Fleet>(),
+            k.Fleets(s, Enemy).Concat(Incomings.TryGetValue(s, out var i) ? i.Fleets : [])).Win;
 
     /// <summary>
     /// What the war wants built, scaled by the phase it is in.
@@ -226,12 +260,12 @@ public sealed partial class OpenSWRController
         // hold, the fleet in build-up and special forces or scouts in expansion. The facility term
         // becomes HoldFactor in hold when defence sites exist.
         return new(phase,
-            Shortfall(Need.Total, OwnTroops(game)) * (phase == "hold" ? 1.5 : 1),
-            Shortfall(target, mine) * (buildUp ? 1.5 : 1),
-            Shortfall(slots, carried),
-            (On(V7.Agents) ? Shortfall(AgentPool * game.Sides[Side].MaintenanceCapacity, SpecialForces(game).Sum(a => game.MaintenanceCost(a.Type)))
-               : On(V7.Teams) || On(V7.Intel) ? Shortfall(scouts + ForceNeed, SpecialForces(game).Count)
-               : Shortfall(scouts, ScoutUnits(game).Count)) * (expansion ? 1.5 : 1),
+            Pressure(Need.Total, OwnTroops(game)) * (phase == "hold" ? 1.5 : 1),
+            Pressure(target, mine) * (buildUp ? 1.5 : 1),
+            Pressure(slots, carried),
+            (On(V7.Agents) ? Pressure(AgentPool * game.Sides[Side].MaintenanceCapacity, SpecialForces(game).Sum(a => game.MaintenanceCost(a.Type)))
+               : On(V7.Teams) || On(V7.Intel) ? Pressure(scouts + ForceNeed, SpecialForces(game).Count)
+               : Pressure(scouts, ScoutUnits(game).Count)) * (expansion ? 1.5 : 1),
             (DefenceSites(game, k).Count > 0 ? 1 : 0) * (phase == "hold" ? HoldFactor : 1));
     }
 

@@ -283,6 +283,16 @@ public sealed partial class OpenSWRController : Controller
     /// </summary>
     internal void RecordLanding(int troops) { _landings.Add(troops); if (_landings.Count > 10) _landings.RemoveAt(0); }
 
+    private void SaveCascade(JsonObject j)
+    {
+        if (_supportGains.Count > 0) j["supportGains"] = new JsonArray(_supportGains.Select(e => (JsonNode)new JsonArray(e.Key, e.Value)).ToArray());
+    }
+
+    private void LoadCascade(JsonObject j)
+    {
+        if (j["supportGains"] is JsonArray g) foreach (JsonNode? n in g) _supportGains[(uint)n![0]!] = (int)n[1]!;
+    }
+
     private void SaveLandings(JsonObject j)
     {
         // An empty list is not written, and a missing key loads as no landings.

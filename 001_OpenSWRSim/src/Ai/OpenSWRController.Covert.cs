@@ -23,5 +23,9 @@ public sealed partial class OpenSWRController
         double Success = -1, 
         List<Agent> Decoys = null,
         bool Trial = false
-    );
+    )
+    {
+        /// <summary>The band of its success chance</summary>
+        public int Band => OpenSWRController.Band(Success);
+    }
 }

@@ -402,6 +402,56 @@ public sealed partial class OpenSWRController : Controller
     return System.Math.Min((1 - FoilChance(game, team, known, decoys)) * (1 - success), cap ?? 1.0);
   }
 
+  /// <summary>Most agents, team and decoys together, a mission of <paramref name="kind"/> takes: a small team, with room for
+  /// the decoys a character on a team mission calls for</summary>
+  internal int TeamCap(uint kind, GameObject target) =>
+    TeamKinds.Contains(kind) ? MaxTeamSmall + (Major(target) ? DecoysMajor : DecoysCharacter) : MaxTeamSmall;
+
+  /// <summary>An agent's chance in percent on a mission of <paramref name="kind"/> against <paramref name="target"/>, by the
+  /// mission tables, as far as this side knows the target</summary>
+  internal int Attempt(GameState game, Known k, uint kind, Agent a, GameObject target)
+  {
+    int Look(string table, int key) => Missions.Table(game, table, key) ?? 0;
+    int Skill(int skill) => Missions.Enhanced(game, a, skill);
+    // The enemy's share of the support, as last seen.
+    int Share(StarSystem s) => Side == Owner.Alliance ? 100 - k.See(s).Support : k.See(s).Support;
+    return kind switch
+    {
+      81u or 87u when target is StarSystem s => Chance(game, k, kind, a, s),
+      82u => Look("ESPIMSTB", Skill(1)),
+      84u => 100,
+      85u when target is StarSystem s => Look("RCRTMSTB", Skill(6) - Share(s)),
+      86u when target is StarSystem s => Look("INCTMSTB", Skill(6) - Share(s)),
+      97u => Look("RESCMSTB", Skill(5)),
+      98u when target is Character t => Look("ABDCMSTB", Skill(5) - TargetCombat(game, t)),
+      99u when target is Character t => Look("ASSNMSTB", Skill(5) - TargetCombat(game, t)),
+      105u => Look("SBTGMSTB", (Skill(1) + Skill(5)) / 2),
+      106u => Look("DSSBMSTB", (Skill(1) + Skill(5)) / 2),
+      _ => 0,
+    };
+  }
+
+  /// <summary>The chance a party is foiled by the detectors it expects: each detector, unless a decoy draws it, searches
+  /// the party once, and no less than the foil mark at the place</summary>
+  internal double FoilChance(GameState game, IReadOnlyList<Agent> team, CovertKnown known, IReadOnlyList<Agent> decoys)
+  {
+    var skill = team.Count == 0 ? 0 : team.Sum(a => Missions.Enhanced(game, a, 1)) / team.Count;
+    var forces = team.Count(a => Family.IsSpecialForce(a.Type));
+    var decoy = decoys.Count == 0 ? 0 : decoys.Max(d => Missions.Enhanced(game, d, 1));
+    var missed = 1.0;
+    foreach (var d in known.Phase7.Concat(known.Phase9).Where(d => d.Value > 0))
+    {
+      var drawn = decoys.Count == 0 ? 0 : Missions.DecoyChance(game, decoy, d.DefenderEspionage, d.Value, d.Fleet) / 100.0;
+      missed *= 1 - (1 - drawn) * System.Math.Clamp(Missions.FoilChance(game, skill, d.DefenderEspionage, d.Value, forces), 0, 100) / 100.0;
+    }
+    return System.Math.Max(known.MinFoil, 1 - missed);
+  }
+
+  /// <summary>What sending a team is worth: the value at stake times its chance, less the chance of being foiled, and
+  /// no more than <paramref name="cap"/>; nothing while the kind is paused</summary>
+  internal double Worth(GameState game, uint kind, List<Agent> team, int chance, int value, CovertKnown known, List<Agent>? decoys, double? cap) =>
+    Paused(kind) ? 0 : value * System.Math.Min(cap ?? 1.0, (1 - FoilChance(game, team, known, decoys ?? [])) * System.Math.Clamp(chance, 0, 100) / 100.0);
+
   /// <summary>Stamp a record's outcome off the mission that answered it: succeeded once its task is done, and when the mission
   /// ends, success, foiled or failed</summary>
   private void ObserveRetry(Mission m)
