@@ -212,6 +212,19 @@ public sealed partial class OpenSWRController : Controller
     /// median enemy fleet.</summary>
     internal bool SwarmStaleAccept(int strength) => strength >= MedianEnemyFleet;
 
+    /// <summary>Enemy strengths are sampled for the median over twice this many days</summary>
+    public const int StaleDays = SwarmMemoryDays / 2;
+
+    /// <summary>
+    /// The target a swarm fleet takes from <paramref name="from"/>: the candidate in reach that no other group holds and
+    /// the fleet outguns as far as is known, with room for the troops when they must fit; the home sector first, then
+    /// the nearest.
+    /// </summary>
+    private StarSystem? SwarmTarget(GameState game, Known k, HashSet<GameObject> used, List<StarSystem> candidates, Sector? home, StarSystem from, Fleet f) =>
+        candidates.Where(t => !_groups.Any(g => g.Target == t) && k.Strength(t, Enemy) <= k.Strength(f, Side)
+                && (!FittingTroops || FitsRoom(game, k, f, t)) && Orders.TravelDays(game, from, t, CascadeDays) <= ReachDays)
+            .OrderBy(t => t.Sector == home ? 0 : 1).ThenBy(t => Orders.Distance(from, t)).ThenBy(t => t.Key).FirstOrDefault();
+
     private int SwarmTroopsFor(GameState game, Known k, Fleet f, StarSystem target)
     {
         int hold = f.Contents.Where(x => Family.IsCapitalShip(x.Type) && x.Existing).Sum(x =>

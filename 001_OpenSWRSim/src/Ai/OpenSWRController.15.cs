@@ -11,7 +11,7 @@ public sealed partial class OpenSWRController : Controller
         // Only idle General managers with at least one running facility qualify; yards already
         // used this turn or holding a fighter fleet are left out.
         List<(StarSystem, ManufacturingManager)> candidates = Own(game).SelectMany((StarSystem s) => from m in ScreenViews.Managers(s, Side)
-        where m.Kind == ManufacturingManager.ManagerKind.General && m.Orders.Count == 0 && !used.Contains(m) && fighterYards?.ContainsKey(m) != true && Economy.Members(m).Any((Facility f) => !f.Suspended)
+        where m.Kind == ManufacturingKind.Ship && m.Orders.Count == 0 && !used.Contains(m) && fighterYards?.ContainsKey(m) != true && Economy.Members(m).Any((Facility f) => !f.Suspended)
         select (s, m)).ToList();
         foreach (var need in WingNeeds(game, k))
         {
@@ -38,7 +38,7 @@ public sealed partial class OpenSWRController : Controller
         bool flag = wing.Item1 == s;
         // A yard away from the wing's system gets only a doctrine fighter; the local fallback pick
         // is allowed only when the yard sits in that system.
-        SdRecord sdRecord = DoctrineFighter(game, k, free, !flag) ?? (flag ? Pick(game, 40u, 28u, allow: true) : null);
+        SdRecord sdRecord = DoctrineFighter(game, k, free, !flag) ?? (flag ? Pick(game, 40u, 28u, cheapest: true) : null);
         if (sdRecord == null) return false;
         // When a ship is also wanted and the wing's upkeep plus the ship's upkeep exceeds the free
         // budget, the wing is dropped only if fighters already number at least twice the capital
@@ -46,7 +46,7 @@ public sealed partial class OpenSWRController : Controller
         if (ship != null && game.MaintenanceCost(sdRecord.Common.Ref) * wing.Item2 + game.MaintenanceCost(ship.Common.Ref) > free)
         {
             var ships = game.Created.Where(o => o.Owner == this.Side && o.Existing).ToList();
-            if (ships.Count(o => Model.Family.Of(o.Type) is >= 28 and < 32) >= 2 * ships.Count(o => Model.Family.IsCapitalShip(o.Type))) return false;
+            if (ships.Count(o => Family.Of(o.Type) is >= 28 and < 32) >= 2 * ships.Count(o => Family.IsCapitalShip(o.Type))) return false;
         }
         // Retargeting comes first and ends the turn for this yard; fighters are built on a later
         // turn once the target matches.

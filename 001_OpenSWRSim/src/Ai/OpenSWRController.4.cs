@@ -71,7 +71,7 @@ public sealed partial class OpenSWRController : Controller
 
     private int _cacheDay = -1;
 
-    private readonly Dictionary<uint, (int, int, int, List<(int, int)>)> _threatSeen = new();
+    private readonly Dictionary<uint, (int Since, int Strength, int Troops, List<(int Day, int Size)> Fleets)> _threatSeen = new();
 
     public List<uint> RimDropped { get; } = new();
 

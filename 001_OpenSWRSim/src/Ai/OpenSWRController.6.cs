@@ -16,8 +16,8 @@ public sealed partial class OpenSWRController : Controller
         StarSystem? Site() => StaleTarget(m, s) ? null : s;
         if (border == null)
         {
-            var enemies = game.Systems.Where(x => Owned(x) && x.Planets.Any(p => p.Owner is Owner.Enemy or Owner.Neutral)).ToList();
-            border = x => own.Contains(x) && Graph.Adjacent(x).Any(y => !own.Contains(y) || Math.Abs(y.X - home!.X) + Math.Abs(y.Y - home.Y) > 1);
+            // A border system shares its sector with a system not its own, or lies over a sector from home.
+            border = x => own.Contains(x) && game.Systems.Where(y => y != x && y.Sector == x.Sector).Any(y => !own.Contains(y) || SectorDistance(y.Sector, home!) > 1);
         }
 
         // economy-first: shipyards up front
@@ -33,16 +33,16 @@ public sealed partial class OpenSWRController : Controller
         }
 
         // catchment: equip the drain before the source
-        var family = Research.Available(game, Side, 44) <= Research.Available(game, Side, 45)
+        var family = OwnFacilities(game, 44) <= OwnFacilities(game, 45)
             ? 44u : 45u;
         var item = Pick(game, 42, family);
         if (item != null)
         {
-            // Only systems holding an own planet with population of at least 200 qualify. The site
-            // with the least surplus above 200 comes first, then the weakest protection, then
-            // border systems; the key breaks ties.
-            var at = own.Where(x => x.Planets.Any(p => p.Owner == Side && p.Population >= 200))
-                .OrderBy(x => x.Planets.Sum(p => p.Population > 200 ? p.Population - 200 : 0)).ThenByDescending(x => x.Planets.Sum(p => 1601 - p.Protection))
+            // Only populated systems with a free energy slot, and raw materials left for a mine,
+            // qualify. The site with the fewest free slots comes first, then the weakest
+            // protection, then border systems; the key breaks ties.
+            var at = own.Where(x => x.Populated && x.Energy > x.UsedEnergy && (family != 44 || x.RawMaterials > x.UsedRaw))
+                .OrderBy(x => x.Energy - x.UsedEnergy).ThenBy(x => x.Contents.Count(c => Family.Of(c.Type) is >= 34 and < 40))
                 .ThenBy(x => border(x) ? 0 : 1).ThenBy(x => x.Key).FirstOrDefault();
             if (at != null) return (item, at);
         }
@@ -124,33 +124,43 @@ public sealed partial class OpenSWRController : Controller
     /// kind-0 managers aimed at this carrier, so the same space is not filled twice.
     /// </summary>
     private int FreeHangar(GameState game, Fleet carrier) => FighterRoom(game, carrier)
-        - Own(game).SelectMany(x => x.Managers(Side)).Where(x => x.Kind == 0 && x.TargetKey == carrier)
+        - Own(game).SelectMany(x => ScreenViews.Managers(x, Side)).Where(x => x.Kind == ManufacturingKind.Ship && x.TargetKey == carrier)
             .Sum(x => x.Orders.Count(o => Family.Of(o.Type) is >= 28 and < 32));
+
+    /// <summary>Room a carrier must have free to be worth a fighter order</summary>
+    public const int FighterSwarm = WingsMin;
+
+    /// <summary>How far fighters go: one day's travel</summary>
+    private static int FighterRange(GameState game) => game.Params.General(5120);
+
+    /// <summary>This side's facilities of one family, built or building</summary>
+    private int OwnFacilities(GameState game, uint family) => game.Facilities.Count(x => x.Owner == Side && !x.Destroyed && Family.Of(x.Type) == family);
 
     private static int CarrierRoom(GameState game, uint type) =>
         (int)(game.Definitions.CapitalShips.FirstOrDefault(r => r.Common.Ref == type)?.FighterCapacity ?? 0u);
 
     internal void Carriers(GameState game, HashSet<GameObject> used, List<StarSystem> threatened)
     {
-        var owned = Own(game).Where(s => s.Managers(Side).Any(m => m.Kind == 0)).ToList();
+        var owned = Own(game).Where(s => ScreenViews.Managers(s, Side).Any(m => m.Kind == ManufacturingKind.Ship)).ToList();
         if (owned.Count == 0) return;
         var staging = StagingSystems.ToHashSet();
         foreach (var f in Fleets(game).Where(x => x.Owner == Side && !x.Enroute
-            && Family.IsCapitalShip(x.Type) && x.Existing && CarrierRoom(game, x.Type) > 0).OrderBy(x => x.Key).ToList())
+            && x.Existing && x.Contents.Any(c => Family.IsCapitalShip(c.Type) && CarrierRoom(game, c.Type) > 0)).OrderBy(x => x.Key).ToList())
         {
             if (!Room) return;
             var at = (StarSystem)f.Container!;
             // A carrier stays put when it is staging or threatened, or when it sits in an owned
-            // system that either has an idle kind-15 manager with workers and no fighter order, or
-            // has no other owned system within fighter range while it still has room for a swarm.
-            if (staging.Contains(at) || threatened.Contains(at) || (owned.Contains(at) && (at.Managers(Side).Any(m => m.Kind == 15 && m.TargetKey == null && m.Workers > 0 && !m.Orders.Any(Family.IsFighter))
-                || !owned.Any(s => s != at && Dist(s, at) <= FighterRange(Server.Changes(game.Descriptions)) && FreeHangar(game, f) >= FighterSwarm))))
+            // system that either has an idle shipyard manager with running yards and no fighter
+            // order, or has no other owned system within fighter range while it still has room
+            // for a swarm.
+            if (staging.Contains(at) || threatened.Contains(at) || (owned.Contains(at) && (ScreenViews.Managers(at, Side).Any(m => m.Kind == ManufacturingKind.Ship && m.TargetKey == null && Economy.Members(m).Count > 0 && !m.Orders.Any(o => Family.Of(o.Type) is >= 28 and < 32))
+                || !owned.Any(s => s != at && Orders.Distance(s, at) <= FighterRange(game) && FreeHangar(game, f) >= FighterSwarm))))
             {
                 continue;
             }
             // Moves to the nearest owned system with a kind-0 manager; ties go to the lowest key.
             // First cannot throw, because owned is non-empty here.
-            var target = owned.OrderBy(s => Dist(s, at)).ThenBy(s => s.Key).First();
+            var target = owned.OrderBy(s => Orders.Distance(s, at)).ThenBy(s => s.Key).First();
             Issue(game, Move(Side, f, target), used);
         }
     }
@@ -180,9 +190,9 @@ public sealed partial class OpenSWRController : Controller
         // The group order is tried first; individual moves are the fallback only when it fails.
         if (Issue(game, new Command(513, Side) { Targets = gathered.Select(f => (GameObject)f).Select(f => (f, 0)).ToList(), ArgRef = target }, used))
             return true;
-        // Only idle own fleets standing in the system at their own coordinates march.
-        var march = gathered.Where(f => f.Existing && f.Owner == Side && !f.Enroute && f.Order == 0
-            && f.Container == game.Systems.FirstOrDefault(s => s[0] == f.X && s[1] == f.Y)).ToList();
+        // Only idle own fleets parked in a system with no destination march.
+        var march = gathered.Where(f => f.Existing && f.Owner == Side && !f.Enroute && f.Destination == null
+            && f.Container is StarSystem).ToList();
         // Leaves the march out entirely unless every fleet's move fits within the remaining budget
         // of ten issued commands.
         if (!Ready(march) || 10 - Issued < march.Count) return false;
