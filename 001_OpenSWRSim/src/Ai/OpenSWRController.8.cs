@@ -66,10 +66,8 @@ public sealed partial class OpenSWRController : Controller
         _bombardGap = 0;
         bool interdictable = BuildableRoles(game).Values.Any(r => r.Interdictor && !r.Dominated);
         var flagships = Fleets(game).SelectMany(f => f.Contents).Where(x => Family.IsCapitalShip(x.Type) && x.Existing).ToList();
-        // Num below zero stands for a stack of that many units; zero or above counts as a single
-        // unit. Example: Num -3 adds 3, Num 5 adds 1.
-        int fleetUnits = flagships.Sum(x => x.Num >= 0 ? 1 : (int)x.Num);
-        int armed = flagships.Where(x => !RolesOf(game, x.Type).Interdictor).Sum(x => x.Num >= 0 ? 1 : (int)x.Num);
+        int fleetUnits = flagships.Count;
+        int armed = flagships.Count(x => !RolesOf(game, x.Type).Interdictor);
         // A screen shortfall is only recorded when fewer than a quarter of the fleet units are
         // non-interdictor capital ships, or none are.
         bool defenderShip = armed > 0 && armed >= 0.25 * fleetUnits;
@@ -80,7 +78,7 @@ public sealed partial class OpenSWRController : Controller
             var ships = at.SelectMany(f => f.Contents).Where(x => Family.IsCapitalShip(x.Type) && x.Existing).ToList();
             var roles = ships.Select(x => RolesOf(game, x.Type)).OfType<UnitRoles>().ToList();
             double need = 1.5 * k.Strength(g.Target, Enemy);
-            double have = at.Sum(f => f.Strength(game));
+            double have = at.Sum(f => k.Strength(f, Side));
             // A target with no known enemy strength records no line need instead of dividing by
             // zero; the need is 1.5 times the enemy strength.
             Record(UnitRole.Line, need <= 0 ? 0 : (need - have) / need);
@@ -94,16 +92,14 @@ public sealed partial class OpenSWRController : Controller
                 Record(UnitRole.Screen, (hold - roles.Count(r => r.Main == UnitRole.Screen)) / (double)hold);
             int want = AttackTroopsFor(k, g.Target);
             // This divides by want, so AttackTroopsFor must not return zero here.
-            Record(UnitRole.Transport, (want - ships.Sum(x => x.Num >= 0 ? 1 : (int)x.Num)) / (double)want);
+            Record(UnitRole.Transport, (want - ships.Count) / (double)want);
             if (interdictable && !roles.Any(r => r.Interdictor))
                 Record(UnitRole.Durability, 1);
 
-            if (k.Contents(g.Target).Any(v => v.In(Family.Gun, Family.Shield)) || EnemyTroops(k, g.Target) > 4)
+            if (k.Contents(g.Target).Any(v => v.In(Gun, Shield)) || EnemyTroops(k, g.Target) > 4)
             {
                 double shield = BombardNeed(game, k, g.Target);
-                // A negative Num counts as that many units, so its bombardment is summed per unit;
-                // a non-negative Num counts once.
-                double have2 = ships.Sum(x => x.Num >= 0 ? Bombardment(game, x.Type) : (long)Bombardment(game, x.Type));
+                double have2 = ships.Sum(x => Bombardment(game, x.Type));
                 // BombardNeed is at least 1, so this division is never by zero.
                 Record(UnitRole.Bombard, (shield - have2) / shield);
                 // The largest bombardment gap over all groups; DoctrineShip uses it to pick one
@@ -149,7 +145,7 @@ public sealed partial class OpenSWRController : Controller
         int theirs = local.Count(v => v.In(28u, 32u)) +
             local.Sum(v => k.Contents(v.Object).Count(c => c.In(28u, 32u)));
         // Example: 7 capital ships against 3 small craft asks for interceptors, since 7 exceeds 6.
-        var role = mine > 2 * theirs ? UnitRole.Interceptor : theirs > 2 * mine ? UnitRole.Fighter : UnitRole.Hunter;
+        var role = mine > 2 * theirs ? UnitRole.Interceptor : theirs > 2 * mine ? UnitRole.Superiority : UnitRole.Bomber;
         // The second call drops the main-role filter so any fighter with some of the role is
         // accepted.
         return BestFor(game, UnitKind.Fighter, role, free, r => r.Main == role && (!jumping || !r.NeedsCarrier))
@@ -186,9 +182,9 @@ public sealed partial class OpenSWRController : Controller
             // Systems with no energy to spare are skipped before any defence is chosen.
             if (s.Energy <= s.UsedEnergy)
                 continue;
-            if (gun != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Family.Gun))
+            if (gun != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Gun))
                 result.Add((s, gun));
-            else if (shield != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Family.Shield)
+            else if (shield != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Shield)
                 && EnemyBombardInReach(game, k, s, places))
                 result.Add((s, shield));
         }
@@ -218,10 +214,11 @@ public sealed partial class OpenSWRController : Controller
     internal Dictionary<ManufacturingManager, Fleet> FighterYards(GameState game)
     {
         var yards = new Dictionary<ManufacturingManager, Fleet>();
-        var producers = Own(game).SelectMany(s => s.Contents.Where(v => Research.IsProducer(v.Type)
-            && v.Completed && v.Plans.Count(p => p.Condition.CreatingKind == UnitKind.Fighter) > 0
-            && v.ConstructionKey is ManufacturingManager)
-            .Select(v => (s, m: (ManufacturingManager)v.ConstructionKey))).ToList();
+        // Shipyard managers with a running yard, while the side can build fighters at all.
+        if (!Research.Buildable(game, Side, 40u).Any(r => Family.Of(r.Common.Ref) is >= 28 and < 32)) return yards;
+        var producers = Own(game).SelectMany(s => ScreenViews.Managers(s, Side)
+            .Where(m => m.Kind == ManufacturingKind.Ship && Economy.Members(m).Any(v => v.Completed))
+            .Select(m => (s, m))).ToList();
         foreach (var local in Fleets(game).Where(f => f.Owner == Side && f.Completed && f.Container is StarSystem
             && f.Contents.Any(v => Family.IsCapitalShip(v.Type) && v.Existing)).GroupBy(f => (StarSystem)f.Container).OrderBy(g => g.Key.Key))
         {
@@ -236,9 +233,24 @@ public sealed partial class OpenSWRController : Controller
         return yards;
     }
 
-    // Whether an enemy fleet with a ship able to bombard has a route to the system.
+    // Whether an enemy fleet with a ship able to bombard can reach the system in time.
     bool EnemyBombardInReach(GameState game, Known k, StarSystem s, List<StarSystem> places)
-        => places.Where(p => Sys.Route(game, p, s, Jumping(true), Jumping(false)) != null)
+        => places.Where(p => Orders.TravelDays(game, p, s, CascadeDays) <= ReachDays)
             .SelectMany(p => k.Fleets(p, Enemy)).SelectMany(f => k.Contents(f)).Any(
-            v => Family.IsCapitalShip(v.Object.Type) && Cost(game.Definitions, v.Object.Type, s.ChangingResearchLevel, Known.Decide(game.Settings, v.Object)).CanBombard);
+            v => Family.IsCapitalShip(v.Object.Type) && Bombardment(game, v.Object.Type) > 0);
+
+    /// <summary>The defence families: guns 34 and 35, shields from 36</summary>
+    const uint Gun = 34u, Shield = 36u;
+
+    /// <summary>An own troop carried aboard a capital ship</summary>
+    bool LinkedTo(GameObject x) => OwnTroop(x, Side) && x.Container is { } c && Family.IsCapitalShip(c.Type);
+
+    /// <summary>Whether an enemy fleet could reach <paramref name="s"/> within <see cref="ReachDays"/></summary>
+    bool LocalReach(GameState game, Known k, StarSystem s, List<StarSystem> enemies)
+        => enemies.Any(e => Orders.TravelDays(game, e, s, CascadeDays) <= ReachDays);
+
+    /// <summary>The share by which the enemy fleet strength in reach of <paramref name="s"/> outweighs what defends it</summary>
+    double AreaLoss(GameState game, Known k, StarSystem s)
+        => Pressure(game.Systems.Where(e => Orders.TravelDays(game, e, s, CascadeDays) <= ReachDays)
+            .Sum(e => k.Fleets(e, Enemy).Sum(f => k.Strength(f, Enemy))), k.Strength(s, Side));
 }
