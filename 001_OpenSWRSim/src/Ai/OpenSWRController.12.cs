@@ -1,3 +1,4 @@
+using OpenSWR.Data.Dat;
 using OpenSWR.Data;
 using OpenSWR.Sim;
 
@@ -140,7 +141,7 @@ public sealed partial class OpenSWRController : Controller
                 if (troops.Count == 0) break;
                 // Each facility fires once with a chance of its defence stat divided by general
                 // parameter 512. Math.Max guards against dividing by zero.
-                if (!random.Chance(Stat(game, facility, Dat.SdField.FacilityDefense) / Math.Max(1, parameters.General(512u)), "")) continue;
+                if (!random.Chance(Field(game, facility, SdField.DefenseAttackStrength) / Math.Max(1, parameters.General(512u)), "")) continue;
                 // The roll spans the starting troop count, not the current one, so as troops fall
                 // a shot can land past the end and be wasted.
                 int hit = random.Roll(troopCount - 1, "");
@@ -155,8 +156,8 @@ public sealed partial class OpenSWRController : Controller
                     int pick = random.Roll(guardCount - 1, "");
                     if (pick >= guards.Count) continue;
                     int duel = Combat.Duel(game, random.Roll(parameters.General(514u), ""),
-                        Stat(game, troop, Dat.SdField.TroopAttack), 0,
-                        Stat(game, guards[pick], Dat.SdField.TroopDefense), 0);
+                        Field(game, troop, SdField.TroopAttackStrength), 0,
+                        Field(game, guards[pick], SdField.TroopDefenseStrength), 0);
                     // A positive duel removes the guard, a negative one removes the troop, and
                     // zero leaves both standing.
                     if (duel > 0) guards.RemoveAt(pick);
@@ -219,7 +220,7 @@ public sealed partial class OpenSWRController : Controller
         if (a.Enroute || Missions.Location(a) is not StarSystem) return ("i", "travelling or not at a system");
         if (_reserved.ContainsKey(a)) return ("h", "reserved for a pivot");
 
-        var def = game.Definitions.SpecialForces.FirstOrDefault(d => d.RefNumber == a.Type);
+        var def = game.Definitions.SpecialForces.FirstOrDefault(d => d.Common.Ref == a.Type);
         var kinds = def == null ? new List<uint>() : KindsFor(game, Side, def);
         if (kinds.Count == 0) return ("a", "type serves no mission kind");
 
@@ -230,7 +231,7 @@ public sealed partial class OpenSWRController : Controller
             if (!kinds.Contains(kind) || targets.Count == 0) continue;
             // The mask rejecting every target is reported before coverage is checked, because no
             // cover state matters if the character can never go.
-            if (!targets.Any(t => Missions.Mask(game, kind, [a], t.Item1))) return ("b", $"{Name(kind)}: mask rejected at every target");
+            if (!targets.Any(t => Mask(game, kind, [a], t.Item1))) return ("b", $"{Name(kind)}: mask rejected at every target");
             var free = targets.Where(x => x.Item2 is not ("sent" or "running")).ToList();
             // When every target is covered, a case with decoys on and at most 25 % idle is
             // reported separately from plain coverage.
@@ -271,7 +272,7 @@ public sealed partial class OpenSWRController : Controller
             return ("i", "covert: targets considered, none a candidate (mostly: " + mostly + ")");
         }
         var affecting = team.Select(f => (f.Kind, f.Target, f.Team, f.Decoys ?? [])).ToList();
-        var ok = affecting.Where(t => Missions.Mask(game, t.Item1, t.Item3.Concat(t.Item4), t.Item2)).ToList();
+        var ok = affecting.Where(t => Mask(game, t.Item1, t.Item3.Concat(t.Item4), t.Item2)).ToList();
         if (ok.Count == 0 && took.Count == 0) return ("b", "covert: mask rejected as agent and decoy on every candidate");
         // Cap drops are blamed only when every team that passes the mask already has decoys.
         if (took.Count > 0 && ok.All(t => t.Item4.Count > 0))
@@ -290,6 +291,53 @@ public sealed partial class OpenSWRController : Controller
         return ("e", "team cap or decoy target met on every candidate");
     }
 
+    /// <summary>Whether a mission of <paramref name="kind"/> takes these agents against <paramref name="target"/></summary>
+    private bool Mask(GameState game, uint kind, IEnumerable<Agent> agents, GameObject target) =>
+        TypeOf(game, kind) is { } type && MissionEligibility.Validate(game, 576, Side, type.Common.Ref, [.. agents], [], target) is null;
+
+    /// <summary>
+    /// The troops a fleet can land, as known: the troop capacity of its capital ships, plus one for each troop carried
+    /// aboard them. Ships missing from the definitions add 0.
+    /// </summary>
+    private static int TroopLift(GameState game, Known k, GameObject f) =>
+        k.Contents(f).Where(v => Family.IsCapitalShip(v.Object.Type)).Sum(v => (int)(game.Definitions.CapitalShips.FirstOrDefault(r => r.Common.Ref == v.Object.Type)?.TroopCapacity ?? 0u))
+        + k.Contents(f).SelectMany(v => k.Contents(v.Object)).Count(v => v.In(16u, 20u));
+
+    /// <summary>Only an enemy fleet that can carry troops threatens an assault.</summary>
+    private static bool Intercepts(Known k, GameObject f) => TroopLift(k.Game, k, f) > 0;
+
+    /// <summary>
+    /// A copy of <paramref name="real"/> put into <paramref name="into"/> for a predicted battle, under the next id.
+    /// Families 8 to 15 are built as fleets so they can hold other objects. Damage is copied only for an
+    /// <paramref name="exact"/> copy, so a copy of what is only known stands in undamaged. Fighters and capital ships
+    /// get a value entry: whose they are, their known value, and the hull (0 for fighters and for ships missing from
+    /// the definitions).
+    /// </summary>
+    private GameObject Stage(GameState game, Known k, GameObject real, Owner owner, GameObject into, bool exact, ref uint id,
+        Dictionary<GameObject, (bool Own, int Worth, int Hull)> values)
+    {
+        GameObject copy = Family.Of(real.Type) is >= 8u and < 16u ? new Fleet(real.Type, owner, ++id) : new GameObject(real.Type, owner, ++id);
+        copy.SetSetupFlags();
+        if (exact)
+        {
+            copy.HullDamage = real.HullDamage;
+            copy.SquadSizeDamage = real.SquadSizeDamage;
+            copy.CriticalHits = real.CriticalHits;
+        }
+        into.Add(copy);
+        var fighter = Family.Of(real.Type) is >= 28u and < 32u;
+        if (fighter || Family.IsCapitalShip(real.Type))
+            values[copy] = (owner == Side, k.Value(real.Type),
+                fighter ? 0 : (int)(game.Definitions.CapitalShips.FirstOrDefault(r => r.Common.Ref == real.Type)?.Hull ?? 0u));
+        return copy;
+    }
+
+    /// <summary>Own defences that fight in space: usable defence facilities of families 34 to 39</summary>
+    private bool OwnSpaceDefence(GameState game, GameObject o) => o.Owner == Side && o.Usable && Family.Of(o.Type) is >= 34u and < 40u;
+
+    /// <summary>Known enemy defences that fight in space</summary>
+    private bool EnemySpaceDefence(Known k, ViewObject v) => v.Owner == Enemy && v.Usable && v.In(34u, 40u);
+
     private static string Name(uint kind) => kind switch { 82 => "espionage", 84 => "reconnaissance", _ => $"kind {kind:X2}" };
 
     public List<AssaultSeen>? AssaultLossesSeen { get; set; }
@@ -297,21 +345,19 @@ public sealed partial class OpenSWRController : Controller
     internal List<AssaultThreat> Threats(GameState game, Known k)
     {
         var found = new List<AssaultThreat>();
-        var homes = game.Systems.Where(s => s.Capital == Side).ToList();
+        // The enemy's homes are the systems seen standing and held by him.
+        var homes = game.Systems.Where(s => KnownEnemyAt(k, s)).ToList();
         foreach (var s in Own(game))
         {
-            var contacts = k.Contents(s).Where(v =>
-                (v.In(Type.Senate, (Owner)Enemy, 2) || v.In(Type.Senate, (Owner)Enemy, 1) ||
-                 v.In(Type.Senate, (Owner)Enemy, 0)) && Intercepts(v.Object)).ToList();
+            var contacts = k.Contents(s).Where(v => v.Object is Fleet && v.Owner == Enemy && Intercepts(k, v.Object)).ToList();
             if (contacts.Count == 0) continue;
             // A squadron already in the system is a threat now (lead 1); one still en route needs at
-            // least the distance from the nearest home system.
+            // least the travel days from the nearest enemy home.
             int lead = contacts.Any(v => !v.Enroute)
                 ? 1
-                : Math.Max(1, homes.Select(h =>
-                      (s.X - h.X) * (s.X - h.X) + (s.Y - h.Y) * (s.Y - h.Y) - 1).DefaultIfEmpty(1).Min());
+                : Math.Max(1, homes.Select(h => Orders.TravelDays(game, h, s, CascadeDays)).DefaultIfEmpty(1).Min());
             var ships = contacts.Select(v => v.Object).ToList();
-            found.Add(new AssaultThreat(s, ships, ships.Sum(Threat), ships.Sum(o => o.Life), lead));
+            found.Add(new AssaultThreat(s, ships, ships.Sum(o => k.Strength(o, Enemy)), ships.Sum(o => TroopLift(game, k, o)), lead));
         }
         return found;
     }
