@@ -144,8 +144,8 @@ public sealed partial class OpenSWRController : Controller
         if (days.Count >= PauseFoils) _paused[kind] = day + PauseDays;
     }
 
-    /// <summary>Whether a covert kind is paused after repeated foils</summary>
-    private bool Paused(uint kind) => _paused.ContainsKey(kind);
+    /// <summary>Whether a gated kind is paused after repeated foils</summary>
+    private bool Paused(uint kind) => GatedKinds.Contains(kind) && _paused.ContainsKey(kind);
 
     private void SaveExperience(JsonObject j)
     {

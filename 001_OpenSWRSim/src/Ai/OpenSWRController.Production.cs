@@ -9,13 +9,19 @@ namespace OpenSWR.Sim.Ai
 	{
 		/// <summary>Gives each idle manufacturing manager of this side an order: a facility, troops
 		/// or special forces, or a ship, and notes why a manager stays idle.</summary>
+		/// <summary>The special force the teams are trained from: the cheapest buildable type that goes on more than
+		/// reconnaissance</summary>
+		SdRecord? CovertForce(GameState game) => AgentTypes(game).Where(t => t.Kinds.Any(x => x != 84u))
+			.OrderBy(t => t.Record.MaintenanceCost).ThenBy(t => t.Record.Common.Ref)
+			.Select(t => game.Definitions.Resolve(t.Record.Common.Ref)).FirstOrDefault(r => r is not null);
+
 		internal void Production(GameState game, Known k, HashSet<GameObject> used, int deficit, SectorMap map)
 		{
 			var side = game.Sides[Side];
 			IdleReasons?.Clear();
 			var reconTypes = ReconTypes(game, Side);
 			var scoutsShort = ScoutUnitsMissing(game, map);
-			var needCarrier = !game.Facilities.Any(f => f.Owner == Side && f.Kind == SdFamily.Carrier);
+			var needCarrier = !game.Facilities.Any(f => f.Owner == Side && Family.Of(f.Type) == 41u);
 			var reserve = side.MaintenanceCapacity - side.MaintenanceAllocated;
 			// Hysteresis: economy-only mode starts when the reserve falls below 10 % of capacity
 			// and ends when it rises above 25 %. In between, the previous turn's mode is kept.
@@ -45,8 +51,7 @@ namespace OpenSWR.Sim.Ai
 			var economyHome = map.Home;
 			// The list is copied before the loop because issuing commands changes units and
 			// orders. Managers are visited by descending key.
-			foreach (var (s, m) in stars.SelectMany(s => game.Units.OfType<ManufacturingManager>()
-					.Where(m => m.Side == Side && m.Container == s)
+			foreach (var (s, m) in stars.SelectMany(s => ScreenViews.Managers(s, Side)
 					.Select(m => (s, m))).OrderByDescending(x => x.m.Key).ToList())
 			{
 				// Out of command budget: the managers still waiting are told so and the turn ends.
@@ -55,8 +60,7 @@ namespace OpenSWR.Sim.Ai
 					// This walks every manager again, including ones already visited. Any manager
 					// not in used is reported as busy or out of budget.
 					if (IdleReasons != null)
-						foreach (var (_, idle) in stars.SelectMany(x => game.Units.OfType<ManufacturingManager>()
-								.Where(y => y.Side == Side && y.Container == x)
+						foreach (var (_, idle) in stars.SelectMany(x => ScreenViews.Managers(x, Side)
 								.Select(y => (x, y))).Where(x => !used.Contains(x.y)))
 							Why(idle, idle.Orders.Count > 0 ? "busy" : "budget");
 					return;
@@ -77,7 +81,7 @@ namespace OpenSWR.Sim.Ai
 							else if (needCarrier && TrainingFacility(game, free) is { } train)
 							{ order = train; at = stars
 								.Where(x => x.Energy > x.UsedEnergy).OrderBy(map.RingOf)
-								.ThenBy(Score).ThenBy(x => x.Key).FirstOrDefault(); needCarrier = false; }
+								.ThenBy(x => _values.GetValueOrDefault(x.Ref)).ThenBy(x => x.Key).FirstOrDefault(); needCarrier = false; }
 							else if (sites.Count > 0 && !(game.MaintenanceCost(sites[0].Item2.Common.Ref) > free))
 							{ var (site, def) = sites[0]; order = def; at = site; sites.RemoveAt(0); }
 							else if (On(V7.EconomyFirst))
@@ -91,7 +95,7 @@ namespace OpenSWR.Sim.Ai
 							}
 							else if (4 * free >= capacity && ProductionFacility(game, free) is { } prod)
 							{ order = prod; at = stars.Where(s => s.Energy > s.UsedEnergy && s.Owner == Side)
-										.OrderBy(s => s.Level ?? 0).ThenByDescending(Ships.Damage)
+										.OrderBy(s => s.Contents.Count(x => Family.Of(x.Type) is >= 40 and < 44)).ThenByDescending(s => s.RawMaterials - s.UsedRaw)
 										.ThenBy(s => s.Key).FirstOrDefault(); }
 							// The 25 % reserve was met but nothing was chosen. Asking again with
 							// no maintenance limit tells whether upkeep or a lack of candidates
@@ -105,14 +109,14 @@ namespace OpenSWR.Sim.Ai
 							if (order == null && (EconomyOnly || (4 * free < capacity && !On(V7.EconomyFirst))))
 							{
 								// On equal values family 44 is chosen.
-								var family = E(44) <= E(45) ? 44u : 45u;
+								var family = OwnFacilities(game, 44) <= OwnFacilities(game, 45) ? 44u : 45u;
 								order = Pick(game, 42u, family, false);
 								if (order == null) Why(m, "none buildable");
 								at = !On(V7.LateEconomy)
 									? stars.Where(x => x.Energy > x.UsedEnergy)
-										.OrderByDescending(Ships.Damage).ThenBy(x => x.Key).FirstOrDefault()
+										.OrderByDescending(x => x.RawMaterials - x.UsedRaw).ThenBy(x => x.Key).FirstOrDefault()
 									: stars.Where(x => x.Energy > x.UsedEnergy)
-										.OrderBy(map.RingOf).ThenByDescending(Score).ThenBy(x => x.Key)
+										.OrderBy(map.RingOf).ThenByDescending(x => _values.GetValueOrDefault(x.Ref)).ThenBy(x => x.Key)
 										.FirstOrDefault();
 							}
 							if (order != null && at == null) Why(m, "no site");
@@ -122,10 +126,10 @@ namespace OpenSWR.Sim.Ai
 								// there. A build only happens on a later pass, once the target
 								// already matches.
 								if (!ReferenceEquals(m.TargetKey, at))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
 										ArgRef = at }, used) ? "retarget"
 										: Room ? "refused" : "budget");
-								else Why(m, Build(game, Complete.Construct, m, order, 1, ref free, used)
+								else Why(m, Build(game, 528, m, order, 1, ref free, used)
 									> 0 ? "ordered" : _buildFail);
 							}
 							break;
@@ -142,7 +146,7 @@ namespace OpenSWR.Sim.Ai
 							// built, troops are tried next.
 							if (deficit == 0 && covert is not null && plan.SpecialForces >= plan.Troops)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, 530, m, covert, scoutsShort, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								scoutsShort -= n;
 								if (n > 0) break;
@@ -156,22 +160,19 @@ namespace OpenSWR.Sim.Ai
 							if (need > 0 && (On(V7.DoctrineTroops) ? DoctrineTroop(game, deficit, free)
 								: Pick(game, 41u, 16u, true)) is { } t)
 							{
-								// While in deficit, the manager first moves to a system with an
-								// active inspired-defence or agent-fence facility, and trains
-								// there on a later pass.
-								if (deficit > 0 && stars.FirstOrDefault(x => x.Buildings.OfType<Facility>()
-										.Any(f => !f.Suspended
-											&& (f.Def.Common.InspiredDefence != 0
-												|| f.Def.TacticalClass is (int)SdFacilityClass.AgentFence)))
+								// While in deficit, the manager first moves to a system at risk that
+								// is short of what it keeps, and trains there on a later pass.
+								if (deficit > 0 && stars.FirstOrDefault(x => AtRisk(x)
+										&& x.Contents.Count(y => OwnTroop(y, Side)) < Keep(x))
 										is { } hot
 									&& !ReferenceEquals(m.TargetKey, hot))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side)
+									Why(m, Issue(game, new Command(532, Side)
 										{ Targets = [(m, 0)], ArgRef = hot }, used)
 										? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var n = Build(game, Complete.Train, m, t, need, ref free, used);
+								var n = Build(game, 530, m, t, need, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								// Lowering deficit and raising troops makes later managers this
 								// turn order only what is still missing.
@@ -182,7 +183,7 @@ namespace OpenSWR.Sim.Ai
 							// Falls back to recon forces once troops are met or cannot be built.
 							if (deficit == 0 && covert is not null)
 							{
-								var n = Build(game, Complete.Train, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, 530, m, covert, scoutsShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 								scoutsShort -= n;
 							}
@@ -196,7 +197,7 @@ namespace OpenSWR.Sim.Ai
 								&& forceShort > 0
 								&& CovertForce(game) is { } team)
 							{
-								var n = Build(game, Complete.Train, m, team, forceShort, ref free, used);
+								var n = Build(game, 530, m, team, forceShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 							}
 							break;
@@ -214,18 +215,16 @@ namespace OpenSWR.Sim.Ai
 								if ((DoctrineFighter(game, k, free, !withTug)
 									?? (withTug ? Pick(game, 40u, 28u, true) : null)) is not { } df) break;
 								if (!ReferenceEquals(m.TargetKey, wing))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(532, Side) { Targets = [(m, 0)],
 										ArgRef = wing }, used);
-								else FighterBuild(m, df, wing, FighterRoom(game, wing), ref free);
+								else Build(game, 529, m, df, FighterRoom(game, wing), ref free, used);
 								break;
 							}
-							// A yard is an unused own fleet in this system that carries a
-							// construction manager, and only while E(48) is at most 2.
+							// A yard is an unused own fleet in this system with hangar room for
+							// fighters.
 							var yard = s.Contents.OfType<Fleet>()
-								.Where(f => f.Side == Side && !used.Contains(f)
-									&& f.Units.OfType<ManufacturingManager>().Any(m => m.Side == Side
-										&& m.Kind == ManufacturingKind.Construction
-										&& m.Container is Fleet && E(48) <= 2)).OrderBy(f => f.Key).FirstOrDefault();
+								.Where(f => f.Owner == Side && !used.Contains(f)
+									&& FighterRoom(game, f) > 0).OrderBy(f => f.Key).FirstOrDefault();
 							var def = !On(V7.DoctrineProduction)
 								? Pick(game, 40u, 28u, true)
 								: (DoctrineFighter(game, k, free) ?? Pick(game, 40u, 28u, true));
@@ -242,21 +241,22 @@ namespace OpenSWR.Sim.Ai
 								&& RemoteCarrier(game, m, s, f => FreeHangar(game, f)) is { } remote)
 							{
 								if (!ReferenceEquals(m.TargetKey, remote))
-									Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(532, Side) { Targets = [(m, 0)],
 										ArgRef = remote }, used);
-								else FighterBuild(m, dfar, remote, FighterRoom(game, remote), ref free);
+								else Build(game, 529, m, dfar, FighterRoom(game, remote), ref free, used);
 								break;
 							}
 							var hulls = Research.Buildable(game, Side, 40u)
 								.Where(r => Family.IsCapitalShip(r.Common.Ref) && !DeathStar.IsDeathStar(r.Common.Ref)).ToList();
-							var fighters = hulls.Where(r => Values.Keep(r.Common.Ref))
-								.OrderByDescending(Known.Index).ThenBy(r => r.Common.Ref).ToList();
-							var first = hulls.OrderByDescending(Known.Index).ThenBy(r => r.Common.Ref).FirstOrDefault();
+							int Index(SdRecord r) => Field(game, r.Common.Ref, SdField.ResearchOrder);
+							var fighters = hulls.Where(r => k.Value(r.Common.Ref) > 0)
+								.OrderByDescending(Index).ThenBy(r => r.Common.Ref).ToList();
+							var first = hulls.OrderByDescending(Index).ThenBy(r => r.Common.Ref).FirstOrDefault();
 							if (On(V7.Fighters) && fighters.Count > 0 && (plan.CapitalShips <= 0 || first is not null
 								&& fighters[0] != first))
 							{
 								var fighterValue = def == null ? 0 : k.Value(def.Common.Ref);
-								fighters = fighters.OrderBy(Known.Index).ThenByDescending(r => k.Value(r.Common.Ref))
+								fighters = fighters.OrderBy(Index).ThenByDescending(r => k.Value(r.Common.Ref))
 									.ThenBy(r => r.Common.Ref).ToList();
 							}
 							// Production doctrine replaces the whole ship list with its single
@@ -277,11 +277,11 @@ namespace OpenSWR.Sim.Ai
 								// system before building.
 								if (On(V7.Fighters) && StaleTarget(m, s))
 								{
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var built = Build(game, Complete.Ship, m, fighters[0], 1, ref free, used) > 0;
+								var built = Build(game, 529, m, fighters[0], 1, ref free, used) > 0;
 								Why(m, built ? "ordered" : _buildFail);
 								if (built) break;
 							}
@@ -290,15 +290,15 @@ namespace OpenSWR.Sim.Ai
 							if (def is null || yard is null)
 							{
 								if (On(V7.Fighters) && StaleTarget(m, s))
-									Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 								break;
 							}
 							if (!ReferenceEquals(m.TargetKey, yard))
-								Why(m, Issue(game, new Command(Cmd.Conduct, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
+								Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
 									? "retarget" : Room ? "refused" : "budget");
-							else Why(m, FighterBuild(m, def, yard, On(V7.Fighters) ? FreeHangar(game, yard)
-								: FighterRoom(game, yard), ref free) > 0 ? "ordered" : _buildFail);
+							else Why(m, Build(game, 529, m, def, On(V7.Fighters) ? FreeHangar(game, yard)
+								: FighterRoom(game, yard), ref free, used) > 0 ? "ordered" : _buildFail);
 							break;
 							}
 					}

@@ -50,14 +50,15 @@ public sealed partial class OpenSWRController : Controller
   public const double SpecialForceValueFactor = 1.0;
   public const double MinJoinGain = 0.01;
 
-  /// <summary>The features that retry an operation</summary>
+  /// <summary>The doctrine features: how it builds, gathers, trains and defends</summary>
   public static readonly ImmutableHashSet<V7> Doctrine =
-    Enum.GetValues<V7>().Where(x => x.ToString().EndsWith("Retry", StringComparison.Ordinal)).ToImmutableHashSet();
+    Enum.GetValues<V7>().Where(x => x.ToString().StartsWith("Doctrine", StringComparison.Ordinal)).ToImmutableHashSet();
 
   /// <summary>Every feature there is, for a replay and the comparison of two plays</summary>
   public static readonly ImmutableHashSet<V7> AllFeatures = Enum.GetValues<V7>().ToImmutableHashSet();
 
-  public static readonly ImmutableHashSet<V7> DefaultFeatures;
+  /// <summary>What the launcher's opponent plays with: every feature</summary>
+  public static readonly ImmutableHashSet<V7> DefaultFeatures = AllFeatures;
 
   /// <summary>The agent kinds whose missions are tracked by experience</summary>
   static readonly uint[] ExperienceKinds = [82u, 83u, 84u, 85u, 86u, 87u, 90u, 93u, 104u, 105u, 106u, 110u];
@@ -280,6 +281,218 @@ public sealed partial class OpenSWRController : Controller
     // A target seen recently enough is skipped unless it is planned or a current target, and the
     // window halves while espionage idles.
     return ViewAge(game, target) <= days && !_plannedAt.Contains(target.Ref) && !Targets().Contains(target) ? "coverdays" : null;
+  }
+
+  /// <summary>
+  /// Sets characters and special forces to work, in order: stale pivots are let go and the standing ones reserve
+  /// their agents, objective characters go home, hopeless missions are recalled, the hunt runs, scouts go to the
+  /// nearest unexplored systems, spies to the intel targets, and then the covert operations, best first, up to
+  /// <see cref="MaxCovert"/> a day.
+  /// </summary>
+  void Assign(GameState game, Known k, SectorMap map, HashSet<GameObject> used)
+  {
+    var running = game.Missions.Where(m => m.Owner == Side && m.CompletionStatus == 0 && !m.Destroyed).ToList();
+    var free = game.Characters.Where(c => Free(c, used)).OrderBy(c => c.Key).ToList();
+    var targeted = new HashSet<GameObject>(running.Select(m => m.Objective).OfType<GameObject>());
+    var sentKinds = new List<uint>();
+    var covert = 0;
+    var training = false;
+    EndPivots(game);
+    // Each pivot holds back free special forces, up to its team, for its own target.
+    _reserved.Clear();
+    foreach (var p in _pivots)
+      foreach (var a in FreeSpecialForces(game, used).Where(a => !_reserved.ContainsKey(a)).Take(p.Team))
+        _reserved[a] = p.Target;
+    if (Guarding) GuardIdle(game, free, used);
+    Recall(game, k, running, used);
+    var scouts = ScoutUnits(game).Where(a => FreeUnit(a, used)).ToList();
+    if (Hunting) Hunt(game, k, map, free, scouts, running, targeted, used, Send);
+
+    // Scouts: the unexplored systems nearest home first, at most MaxScouts new or running.
+    var recon = TypeOf(game, 84u);
+    var origin = map.Home is { } h ? Own(game).Where(x => x.Sector == h).OrderBy(x => x.Key).FirstOrDefault() : null;
+    var scouting = running.Count(m => m.Kind == 84u);
+    foreach (var s in game.Systems.Where(x => !Knowledge.See(game, x, Side).Explored && !targeted.Contains(x))
+      .OrderBy(map.RingOf).ThenBy(x => origin is null ? 0 : Orders.Distance(origin, x)).ThenBy(x => x.Key).ToList())
+    {
+      string status;
+      if (recon is null) status = "no recon type";
+      else if (!Room) status = "room";
+      else if (scouting >= MaxScouts) status = "maxscouts";
+      else if (scouts.Concat(free.OrderByDescending(c => Missions.Enhanced(game, c, 1)).ThenBy(c => c.Key))
+        .FirstOrDefault(a => MissionEligibility.Validate(game, 576, Side, recon.Common.Ref, [a], [], s) is null) is not { } scout)
+        status = free.Count == 0 ? "no free character" : "no scout fits";
+      else if (!Issue(game, new Command(576, Side) { Targets = [(scout, 0)], ArgRef = s, Fields = [0, 0, recon.Common.Ref] }, used)) status = "refused";
+      else
+      {
+        status = "sent";
+        scouting++;
+        targeted.Add(s);
+        scouts.Remove(scout);
+        if (scout is Character c) free.Remove(c);
+      }
+      Probe?.Recon.Add((s, status));
+      if (status is "room" or "maxscouts" or "no recon type") break;
+    }
+
+    // Spies: the intel targets in order, within the espionage budget.
+    var budget = SpyBudget(game, map);
+    var sent = 0;
+    foreach (var s in IntelTargets(game, map))
+    {
+      var block = targeted.Contains(s) ? "running" : !Room ? "room" : EspionageBlock(game, s, running, sent, budget);
+      if (block is null && !SpyAt(game, k, s, free, used)) block = "no free character";
+      Probe?.Espionage.Add((s, block ?? "sent"));
+      if (block is not null) continue;
+      targeted.Add(s);
+      RecordAge(game, "espionage", s);
+      sent++;
+    }
+    IntelDemand = Math.Max(0, IntelTargets(game, map).Count(s => !targeted.Contains(s)) - FreeSpecialForces(game, used).Count);
+
+    // Covert operations, ranked best first; the top ones start pivots.
+    var candidates = CovertCandidates(game, k, map, free, used, targeted);
+    if (JediTraining(game, free) is { } jedi) candidates.Add(jedi);
+    var ranked = Rank(candidates);
+    if (Hunting) ranked = HuntFirst(ranked);
+    if (On(V7.Agents)) StartPivots(game, ranked);
+    Probe?.Final.AddRange(ranked);
+    Send(ranked);
+
+    void Send(IEnumerable<Covert> list)
+    {
+      var all = list.ToList();
+      foreach (var x in all)
+      {
+        // Once three covert missions are sent or the side has no room left, the pass stops and
+        // the rest are logged as dropped; TryAdd keeps the first reason logged for a pair.
+        if (covert >= MaxCovert || !Room)
+        {
+          if (Probe is { } probe)
+            foreach (var y in all.SkipWhile(y => !y.Equals(x))) probe.Dropped.TryAdd((y.Kind, y.Target.Ref), Room ? "MaxCovert" : "command budget");
+          return;
+        }
+        // With the agents feature on, sabotage is capped per day counting running missions and
+        // those sent this pass, and incitement by the cap for its target.
+        if (On(V7.Agents) && (x.Kind == 105u && running.Count(m => m.Kind == 105u) + sentKinds.Count(y => y == 105u) >= MaxSabotage
+            || x.Kind == 86u && running.Count(m => m.Kind == 86u && m.Objective == x.Target) + sentKinds.Count(y => y == 86u) >= InciteCap(game, x.Target)))
+        {
+          Probe?.Dropped.TryAdd((x.Kind, x.Target.Ref), x.Kind == 105u ? "MaxSabotage" : "MaxIncite");
+          continue;
+        }
+        if (x.Trial && !TrialOpen(x.Kind, game.Day)) continue;
+        // Deferred when a training is already sent this pass, the target is already aimed at, a
+        // team member is busy or a decoy already used.
+        if (x.Kind == 88u && training || targeted.Contains(x.Target)
+          || x.Team.Any(a => a is Character c ? !free.Contains(c) : used.Contains(a))
+          || (x.Decoys ?? []).Any(used.Contains)) continue;
+        var c = new Command(576, Side)
+        {
+          Targets = x.Team.Select(a => ((GameObject)a, 0)).ToList(),
+          ArgRef = x.Target,
+          Fields = [0u, 0u, TypeOf(game, x.Kind)!.Common.Ref],
+          Decoys = (x.Decoys ?? []).Cast<GameObject>().ToList(),
+        };
+        if (!Issue(game, c, used)) continue;
+        // Success is recorded in percent; a negative success marks no estimate.
+        RecordEstimate(game, k, x.Kind, x.Target, x.Team, x.Success < 0 ? -1 : 100 * x.Success, x.Worth);
+        if (x.Kind != 88u) RecordAge(game, "covert", x.Target as StarSystem ?? Knowledge.Location(game, x.Target, Side) as StarSystem);
+        if (On(V7.Agents) && _foiledTargets.Contains(x.Target.Ref)) RetryRecords?.Add(new RetryRecord(game.Day, x.Kind, x.Target.Ref, x.Decoys?.Count ?? 0));
+        CountFewer(x.Kind, x.Target, x.Team, x.Decoys?.Count ?? 0);
+        if (x.Trial) TrialSent(x.Kind, game.Day);
+        if (Probe is { } p) p.Sent[x.Kind] = p.Sent.GetValueOrDefault(x.Kind) + 1;
+        Passed(x.Kind, game.Day);
+        sentKinds.Add(x.Kind);
+        foreach (var y in x.Team.OfType<Character>()) free.Remove(y);
+        foreach (var y in (x.Decoys ?? []).Concat(x.Team)) used.Add(y);
+        targeted.Add(x.Target);
+        covert++;
+        if (x.Kind == 88u) training = true;
+      }
+    }
+  }
+
+  /// <summary>How many incitements may run against a target: more while the cascade follows up a system lately
+  /// taken in its sector</summary>
+  int InciteCap(GameState game, GameObject target) =>
+    On(V7.Cascade) && (target as StarSystem ?? target.System) is { } s
+      && _supportGains.Keys.Any(r => FindSystem(game, r) is { } g && g.Sector == s.Sector) ? CascadeIncite : MaxIncite;
+
+  /// <summary>
+  /// The covert operations worth sending today. For each kind and each target it may go against, the free agent
+  /// with the best chance leads; with teams on, more join while each adds at least <see cref="MinJoinGain"/> of the
+  /// value; with agents on, decoys are added. A candidate is kept at <see cref="MinCovertSuccess"/> or better, or as a
+  /// trial of a kind still short of experience.
+  /// </summary>
+  List<Covert> CovertCandidates(GameState game, Known k, SectorMap map, List<Character> free, HashSet<GameObject> used, ISet<GameObject> targeted)
+  {
+    var result = new List<Covert>();
+    var median = MedianSystem(game, k);
+    var reach = IntelReach(game, map);
+    var enemyAt = reach.Where(s => KnownEnemyAt(k, s)).ToList();
+    var own = Own(game);
+    IEnumerable<GameObject> TargetsOf(uint kind) => kind switch
+    {
+      81u => own.Where(s => s.Populated && s.SupportFor(Side) < 60).Concat(reach.Where(s => k.See(s) is { Owner: Owner.Neutral, Populated: true })),
+      85u => On(V7.Recruit) && RecruitLeft(game) > 0 ? own.Where(s => s.Populated) : [],
+      87u => own.Where(s => s.Uprising),
+      97u => game.Characters.Where(c => c.Owner == Side && c.Captured),
+      98u or 99u => game.Characters.Where(c => c.Owner == Enemy && !EnemyObjective(c) && Knowledge.Location(game, c, Side) is StarSystem),
+      82u or 84u or 88u => [],
+      _ => enemyAt,
+    };
+    var pool = FreeSpecialForces(game, used).Concat(free).ToList();
+    var kinds = pool.SelectMany(a => a is Character ? AgentKinds.Append(81u).Append(97u).Append(98u).Append(99u)
+      : game.Definitions.SpecialForces.FirstOrDefault(f => f.Common.Ref == a.Type) is { } f ? KindsFor(game, Side, f) : []).Distinct().Order().ToList();
+    var shortBy = 0;
+    foreach (var kind in kinds)
+    {
+      if (TypeOf(game, kind) is not { } type) continue;
+      foreach (var target in TargetsOf(kind).Where(t => !targeted.Contains(t)).OrderBy(t => t.Key))
+      {
+        if (_foiled.ContainsKey((kind, target.Ref))) { Probe?.Dropped.TryAdd((kind, target.Ref), "foiled lately"); continue; }
+        var at = target as StarSystem ?? Knowledge.Location(game, target, Side) as StarSystem;
+        if (at is null) continue;
+        bool valid(List<Agent> team, List<Agent> decoys) => MissionEligibility.Validate(game, 576, Side, type.Common.Ref, team, [.. decoys], target) is null;
+        var agents = pool.Where(a => (!_reserved.TryGetValue(a, out var kept) || kept == target.Ref) && valid([a], []))
+          .OrderByDescending(a => Attempt(game, k, kind, a, target)).ThenBy(a => a.Key).ToList();
+        if (Probe is { } probe) foreach (var a in pool.Except(agents)) probe.Considered.Add((a.Type, target, "mask"));
+        if (agents.Count == 0) continue;
+        var known = Assume(game, k, at, KnownAt(game, k, at, target is not StarSystem, median), median);
+        var value = target is StarSystem s ? Value(game, s, map.Home) : Major(target) ? 100 : 40;
+        double? cap = On(V7.CovertExperience) && ExperienceKinds.Contains(kind) && Experience(kind).Item2 >= ExperienceSeen
+          ? PriorCap(kind, ExperiencePrior) : null;
+        var team = new List<Agent> { agents[0] };
+        List<Agent> decoys = [];
+        if (TeamsOn)
+          foreach (var a in agents.Skip(1))
+          {
+            if (team.Count >= System.Math.Min(TeamCap(kind, target), MaxTeamSmall)) break;
+            List<Agent> more = [.. team, a];
+            if (valid(more, []) && (TeamSuccess(game, k, kind, target, more, [], known, cap) - TeamSuccess(game, k, kind, target, team, [], known, cap)) * value >= MinJoinGain * value)
+              team = more;
+          }
+        if (On(V7.Agents))
+        {
+          if (AgentDecoys(game, kind, target, known, team, [], pool.Where(a => !team.Contains(a)), valid, out var missing, k, value, cap) is not { } party)
+          {
+            shortBy += missing;
+            Probe?.Dropped.TryAdd((kind, target.Ref), "retry waits");
+            continue;
+          }
+          decoys = party.Decoys;
+        }
+        var success = TeamSuccess(game, k, kind, target, team, decoys, known, cap);
+        var worth = Worth(game, kind, team, (int)(100 * success), value, CovertKnown.None, decoys, cap);
+        var trial = success < MinCovertSuccess && TrialOpen(kind, game.Day);
+        if (Probe is { } pr) foreach (var a in team) pr.Considered.Add((a.Type, target, success >= MinCovertSuccess || trial ? "candidate" : "success"));
+        if (worth <= 0 || success < MinCovertSuccess && !trial) continue;
+        result.Add(new Covert(kind, target, team, worth, success, decoys, trial));
+      }
+    }
+    _decoyShort = shortBy;
+    SpecialForceDemand = shortBy + _pivots.Sum(p => p.Team) - _reserved.Count;
+    return result;
   }
 
   internal void MarkFoiledTarget(GameObject target) => _foiledTargets.Add(target.Ref);
