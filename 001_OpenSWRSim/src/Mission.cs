@@ -5,6 +5,7 @@ public sealed class Mission : GameObject
 {
     int _taskStatus, _completionStatus;
     public MissionRecord Record { get; }
+    public Mission(MissionRecord record, uint id) : base(record.Common.Ref, Owner.None, id) => Record = record;
     public uint Kind => Family.Of(Type);
     public uint UserId { get; init; }
     /// <summary>
@@ -53,5 +54,5 @@ public sealed class Mission : GameObject
     public int StartDay { get; set; }
     public int Accumulator { get; set; }
     public int LevelsGained { get; set; }
-    public EncounterCodes? Encounters { get; set; }
+    public EncounterCodes Encounters { get; set; }
 }

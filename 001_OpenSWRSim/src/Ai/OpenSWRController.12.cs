@@ -293,7 +293,7 @@ public sealed partial class OpenSWRController : Controller
 
     /// <summary>Whether a mission of <paramref name="kind"/> takes these agents against <paramref name="target"/></summary>
     private bool Mask(GameState game, uint kind, IEnumerable<Agent> agents, GameObject target) =>
-        TypeOf(game, kind) is { } type && MissionEligibility.Validate(game, 576, Side, type.Common.Ref, [.. agents], [], target) is null;
+        TypeOf(game, kind) is { } type && MissionEligibility.Validate(game, CommandType.MissionCreate, Side, type.Common.Ref, [.. agents], [], target) is null;
 
     /// <summary>
     /// The troops a fleet can land, as known: the troop capacity of its capital ships, plus one for each troop carried

@@ -153,7 +153,7 @@ public sealed partial class OpenSWRController : Controller
             // system that either has an idle shipyard manager with running yards and no fighter
             // order, or has no other owned system within fighter range while it still has room
             // for a swarm.
-            if (staging.Contains(at) || threatened.Contains(at) || (owned.Contains(at) && (ScreenViews.Managers(at, Side).Any(m => m.Kind == ManufacturingKind.Ship && m.TargetKey == null && Economy.Members(m).Count > 0 && !m.Orders.Any(o => Family.Of(o.Type) is >= 28 and < 32))
+            if (staging.Contains(at) || threatened.Contains(at) || (owned.Contains(at) && (ScreenViews.Managers(at, Side).Any(m => m.Kind == ManufacturingKind.Ship && m.TargetKey == null && Economy.Members(m).Count > 0 && !m.Orders.Any(Family.IsFighter))
                 || !owned.Any(s => s != at && Orders.Distance(s, at) <= FighterRange(game) && FreeHangar(game, f) >= FighterSwarm))))
             {
                 continue;

@@ -96,7 +96,7 @@ public sealed partial class OpenSWRController : Controller
             if (interdictable && !roles.Any(r => r.Interdictor))
                 Record(UnitRole.Durability, 1);
 
-            if (k.Contents(g.Target).Any(v => v.In(Gun, Shield)) || EnemyTroops(k, g.Target) > 4)
+            if (k.Contents(g.Target).Any(v => v.In(Family.Gun, Family.Shield)) || EnemyTroops(k, g.Target) > 4)
             {
                 double shield = BombardNeed(game, k, g.Target);
                 double have2 = ships.Sum(x => Bombardment(game, x.Type));
@@ -182,9 +182,9 @@ public sealed partial class OpenSWRController : Controller
             // Systems with no energy to spare are skipped before any defence is chosen.
             if (s.Energy <= s.UsedEnergy)
                 continue;
-            if (gun != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Gun))
+            if (gun != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Family.Gun))
                 result.Add((s, gun));
-            else if (shield != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Shield)
+            else if (shield != null && !s.Contents.Any(v => v.Owner == Side && v.Existing && Family.Of(v.Type) == Family.Shield)
                 && EnemyBombardInReach(game, k, s, places))
                 result.Add((s, shield));
         }
@@ -238,9 +238,6 @@ public sealed partial class OpenSWRController : Controller
         => places.Where(p => Orders.TravelDays(game, p, s, CascadeDays) <= ReachDays)
             .SelectMany(p => k.Fleets(p, Enemy)).SelectMany(f => k.Contents(f)).Any(
             v => Family.IsCapitalShip(v.Object.Type) && Bombardment(game, v.Object.Type) > 0);
-
-    /// <summary>The defence families: guns 34 and 35, shields from 36</summary>
-    const uint Gun = 34u, Shield = 36u;
 
     /// <summary>An own troop carried aboard a capital ship</summary>
     bool LinkedTo(GameObject x) => OwnTroop(x, Side) && x.Container is { } c && Family.IsCapitalShip(c.Type);

@@ -126,10 +126,10 @@ namespace OpenSWR.Sim.Ai
 								// there. A build only happens on a later pass, once the target
 								// already matches.
 								if (!ReferenceEquals(m.TargetKey, at))
-									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = at }, used) ? "retarget"
 										: Room ? "refused" : "budget");
-								else Why(m, Build(game, 528, m, order, 1, ref free, used)
+								else Why(m, Build(game, CommandType.BuildFacility, m, order, 1, ref free, used)
 									> 0 ? "ordered" : _buildFail);
 							}
 							break;
@@ -146,7 +146,7 @@ namespace OpenSWR.Sim.Ai
 							// built, troops are tried next.
 							if (deficit == 0 && covert is not null && plan.SpecialForces >= plan.Troops)
 							{
-								var n = Build(game, 530, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								scoutsShort -= n;
 								if (n > 0) break;
@@ -167,12 +167,12 @@ namespace OpenSWR.Sim.Ai
 										is { } hot
 									&& !ReferenceEquals(m.TargetKey, hot))
 								{
-									Why(m, Issue(game, new Command(532, Side)
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side)
 										{ Targets = [(m, 0)], ArgRef = hot }, used)
 										? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var n = Build(game, 530, m, t, need, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, t, need, ref free, used);
 								Why(m, n > 0 ? "ordered" : _buildFail);
 								// Lowering deficit and raising troops makes later managers this
 								// turn order only what is still missing.
@@ -183,7 +183,7 @@ namespace OpenSWR.Sim.Ai
 							// Falls back to recon forces once troops are met or cannot be built.
 							if (deficit == 0 && covert is not null)
 							{
-								var n = Build(game, 530, m, covert, scoutsShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, covert, scoutsShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 								scoutsShort -= n;
 							}
@@ -197,7 +197,7 @@ namespace OpenSWR.Sim.Ai
 								&& forceShort > 0
 								&& CovertForce(game) is { } team)
 							{
-								var n = Build(game, 530, m, team, forceShort, ref free, used);
+								var n = Build(game, CommandType.BuildTraining, m, team, forceShort, ref free, used);
 								if (n > 0) Why(m, "ordered");
 							}
 							break;
@@ -215,9 +215,9 @@ namespace OpenSWR.Sim.Ai
 								if ((DoctrineFighter(game, k, free, !withTug)
 									?? (withTug ? Pick(game, 40u, 28u, true) : null)) is not { } df) break;
 								if (!ReferenceEquals(m.TargetKey, wing))
-									Issue(game, new Command(532, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = wing }, used);
-								else Build(game, 529, m, df, FighterRoom(game, wing), ref free, used);
+								else Build(game, CommandType.BuildShip, m, df, FighterRoom(game, wing), ref free, used);
 								break;
 							}
 							// A yard is an unused own fleet in this system with hangar room for
@@ -241,9 +241,9 @@ namespace OpenSWR.Sim.Ai
 								&& RemoteCarrier(game, m, s, f => FreeHangar(game, f)) is { } remote)
 							{
 								if (!ReferenceEquals(m.TargetKey, remote))
-									Issue(game, new Command(532, Side) { Targets = [(m, 0)],
+									Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = remote }, used);
-								else Build(game, 529, m, dfar, FighterRoom(game, remote), ref free, used);
+								else Build(game, CommandType.BuildShip, m, dfar, FighterRoom(game, remote), ref free, used);
 								break;
 							}
 							var hulls = Research.Buildable(game, Side, 40u)
@@ -277,11 +277,11 @@ namespace OpenSWR.Sim.Ai
 								// system before building.
 								if (On(V7.Fighters) && StaleTarget(m, s))
 								{
-									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 									break;
 								}
-								var built = Build(game, 529, m, fighters[0], 1, ref free, used) > 0;
+								var built = Build(game, CommandType.BuildShip, m, fighters[0], 1, ref free, used) > 0;
 								Why(m, built ? "ordered" : _buildFail);
 								if (built) break;
 							}
@@ -290,14 +290,14 @@ namespace OpenSWR.Sim.Ai
 							if (def is null || yard is null)
 							{
 								if (On(V7.Fighters) && StaleTarget(m, s))
-									Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)],
+									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 								break;
 							}
 							if (!ReferenceEquals(m.TargetKey, yard))
-								Why(m, Issue(game, new Command(532, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
+								Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
 									? "retarget" : Room ? "refused" : "budget");
-							else Why(m, Build(game, 529, m, def, On(V7.Fighters) ? FreeHangar(game, yard)
+							else Why(m, Build(game, CommandType.BuildShip, m, def, On(V7.Fighters) ? FreeHangar(game, yard)
 								: FighterRoom(game, yard), ref free, used) > 0 ? "ordered" : _buildFail);
 							break;
 							}

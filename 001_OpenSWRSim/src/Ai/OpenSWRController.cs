@@ -320,9 +320,9 @@ public sealed partial class OpenSWRController : Controller
       else if (!Room) status = "room";
       else if (scouting >= MaxScouts) status = "maxscouts";
       else if (scouts.Concat(free.OrderByDescending(c => Missions.Enhanced(game, c, 1)).ThenBy(c => c.Key))
-        .FirstOrDefault(a => MissionEligibility.Validate(game, 576, Side, recon.Common.Ref, [a], [], s) is null) is not { } scout)
+        .FirstOrDefault(a => MissionEligibility.Validate(game, CommandType.MissionCreate, Side, recon.Common.Ref, [a], [], s) is null) is not { } scout)
         status = free.Count == 0 ? "no free character" : "no scout fits";
-      else if (!Issue(game, new Command(576, Side) { Targets = [(scout, 0)], ArgRef = s, Fields = [0, 0, recon.Common.Ref] }, used)) status = "refused";
+      else if (!Issue(game, new Command(CommandType.MissionCreate, Side) { Targets = [(scout, 0)], ArgRef = s, Fields = [0, 0, recon.Common.Ref] }, used)) status = "refused";
       else
       {
         status = "sent";
@@ -386,7 +386,7 @@ public sealed partial class OpenSWRController : Controller
         if (x.Kind == 88u && training || targeted.Contains(x.Target)
           || x.Team.Any(a => a is Character c ? !free.Contains(c) : used.Contains(a))
           || (x.Decoys ?? []).Any(used.Contains)) continue;
-        var c = new Command(576, Side)
+        var c = new Command(CommandType.MissionCreate, Side)
         {
           Targets = x.Team.Select(a => ((GameObject)a, 0)).ToList(),
           ArgRef = x.Target,
@@ -453,7 +453,7 @@ public sealed partial class OpenSWRController : Controller
         if (_foiled.ContainsKey((kind, target.Ref))) { Probe?.Dropped.TryAdd((kind, target.Ref), "foiled lately"); continue; }
         var at = target as StarSystem ?? Knowledge.Location(game, target, Side) as StarSystem;
         if (at is null) continue;
-        bool valid(List<Agent> team, List<Agent> decoys) => MissionEligibility.Validate(game, 576, Side, type.Common.Ref, team, [.. decoys], target) is null;
+        bool valid(List<Agent> team, List<Agent> decoys) => MissionEligibility.Validate(game, CommandType.MissionCreate, Side, type.Common.Ref, team, [.. decoys], target) is null;
         var agents = pool.Where(a => (!_reserved.TryGetValue(a, out var kept) || kept == target.Ref) && valid([a], []))
           .OrderByDescending(a => Attempt(game, k, kind, a, target)).ThenBy(a => a.Key).ToList();
         if (Probe is { } probe) foreach (var a in pool.Except(agents)) probe.Considered.Add((a.Type, target, "mask"));
