@@ -38,6 +38,19 @@ public static class DatWriter
         => Tb(side ? "SideParamTableEntry" : "GeneralParamTableEntry", rows.Count, rows.SelectMany((r, i) =>
             new[] { (uint)i + 1, 0u, r.Id }.Concat(Enumerable.Repeat((uint)r.Value, side ? 16 : 8))));
 
+    /// <summary>An SPT action script: the action count, then per action its id, enabled flag, step count and
+    /// cursor, and its 14-byte steps (u16 RcId, u32 Flags, Param1, Param2).</summary>
+    public static byte[] Spt(IReadOnlyList<(uint Id, ushort[] RcIds)> actions)
+    {
+        var b = new List<byte>(BitConverter.GetBytes(actions.Count));
+        foreach (var (id, steps) in actions)
+        {
+            b.AddRange(Bytes([id, 1, (uint)steps.Length, 0]));
+            foreach (var rc in steps) b.AddRange([.. BitConverter.GetBytes(rc), .. new byte[12]]);
+        }
+        return [.. b];
+    }
+
     public static byte[] Bytes(IEnumerable<uint> words)
     {
         var list = words.ToList();

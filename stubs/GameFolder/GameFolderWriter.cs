@@ -1,6 +1,9 @@
 // Stand-in for the game folder: writes an invented game folder (a small galaxy, its tables and the
 // resource DLLs) in the formats OpenSWR.Data reads, for tests and local runs. It holds no data of
 // the original game; every name and number here is made up.
+using System.Text;
+using OpenSWR.Data;
+
 namespace OpenSWR.Stubs.GameFolder;
 
 public static class GameFolderWriter
@@ -12,11 +15,120 @@ public static class GameFolderWriter
         var gdata = Directory.CreateDirectory(Path.Combine(dir, "GData")).FullName;
         foreach (var (stem, data) in Sd(names).Concat(Tb()))
             File.WriteAllBytes(Path.Combine(gdata, stem + ".DAT"), data);
-        new PeWriter().Strings(names).Save(Path.Combine(dir, "TEXTSTRA.DLL"));
-        new PeWriter().Save(Path.Combine(dir, "STRATEGY.DLL"));
+        File.WriteAllBytes(Path.Combine(gdata, "C3POACT.SPT"), Script);
+        File.WriteAllBytes(Path.Combine(gdata, "IMP22ACT.SPT"), Script);
+        foreach (var (name, module) in Modules(names))
+            module.Save(Path.Combine(dir, name));
+        var mdata = Directory.CreateDirectory(Path.Combine(dir, "MDATA")).FullName;
+        // Movies: the intro pair, the side openings, the credits, the event and end movies.
+        foreach (var n in new[] { 0, 1, 3, 4, 5, 101, 102, 103, 104, 105, 106, 107, 108 })
+            File.WriteAllBytes(Path.Combine(mdata, $"MDATA.{n:D3}"), MediaWriter.Smacker(16, 16, 2, Grey));
+        // Music: the menu track 300 and the advisor's and battle windows' tracks 301-315.
+        for (int n = 300; n <= 315; n++)
+            File.WriteAllBytes(Path.Combine(mdata, $"MDATA.{n}"), MediaWriter.Wave());
     }
 
     private const uint A = 1, E = 2, Both = 3;
+
+    private static readonly (byte, byte, byte) Grey = (96, 96, 96);
+
+    /// <summary>Both advisors' scripts: actions 1-80, each one step that shows the idle still (RCDATA 403).</summary>
+    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 403 })).ToList());
+
+    private static IEnumerable<ushort> Ids(params (int From, int To)[] ranges)
+        => ranges.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).Select(i => (ushort)i);
+
+    /// <summary>The bitmap ids 002 draws from COMMON.DLL and STRATEGY.DLL (it reads sizes of one from the
+    /// other too): every id it names, and the runs it counts on from them, lie in these ranges.</summary>
+    private static readonly ushort[] Art = [.. Ids((900, 901), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
+
+    /// <summary>String ids the front end and the screens read by number (TEXTSTRA.DLL).</summary>
+    private static readonly ushort[] StraIds = [.. Ids((4866, 4866), (5381, 5381), (5948, 5956), (6177, 6180), (6201, 6211),
+        (6274, 6279), (6407, 6412), (6440, 6484), (12563, 12564), (14352, 14358), (32773, 32774), (32793, 32817),
+        (34052, 34080), (34819, 34819))];
+
+    /// <summary>The message ids (TEXTSTRA.DLL RCDATA) the screens name.</summary>
+    private static readonly ushort[] MessageIds = [.. Ids((512, 512), (2869, 2869), (28673, 28692), (28704, 28709), (28752, 28757))];
+
+    /// <summary>Every PE module of the folder, with its resources.</summary>
+    public static IEnumerable<(string Name, PeWriter Module)> Modules(IReadOnlyDictionary<int, string> names)
+    {
+        var blank = MediaWriter.Dib(8, 8, Grey);
+        var wave = MediaWriter.Wave(110);
+        PeWriter Bitmaps(IEnumerable<ushort> ids)
+        {
+            var pe = new PeWriter();
+            foreach (var id in ids) pe.Add(ResId.Bitmap, id, blank);
+            return pe;
+        }
+        Dictionary<int, string> Numbered(IEnumerable<ushort> ids) => ids.ToDictionary(i => (int)i, i => $"Text {i}");
+
+        var strategy = Bitmaps(Art);
+        foreach (var id in Ids((32, 41), (256, 624)))
+            strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, id, 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
+        foreach (var id in Ids((10183, 10201), (11600, 11607)))
+            strategy.Add(ResId.RcData, id, new LegendPanel(200, 60, 0, 0,
+                [new LegendImage(1, 8, 8, 10108), new LegendText(40, 8, 5948, 0, 255, 255, 255)], []).ToBytes());
+        foreach (var id in new ushort[] { 10650, 10652, 10653, 10699, 10700, 10748 })
+            strategy.Add(ResId.RcData, id, new ScrollSkin(8, 10600, 10601, 10602, 10603, 10604, 10605, 10606, 10607, 0).ToBytes());
+        foreach (var id in Ids((600, 620))) strategy.Add(ResId.Wave, id, wave);
+        yield return ("STRATEGY.DLL", strategy);
+
+        var common = Bitmaps(Art);
+        foreach (var id in Ids((8000, 8010))) common.Add(ResId.Wave, id, wave);
+        yield return ("COMMON.DLL", common);
+        yield return ("GOKRES.DLL", Bitmaps(Ids((10000, 10010))));
+        yield return ("REBDLOG.DLL", Bitmaps([11061]).Strings(Numbered(Ids((4608, 4624)))));
+
+        // TEXTCOMM: the front end's tooltips and captions, and the accelerators (RT_ACCELERATOR 9, id 11):
+        // Alt+1..9 and Alt+W (virtual key and Alt), Ctrl+Tab (virtual key and Control); the last ends the table.
+        List<(int Flags, ushort Key)> keys = [.. Ids((0x31, 0x39)).Select(k => (17, k)), (17, 'W'), (9, 9)];
+        var accel = keys.SelectMany((k, i) => new[] { (ushort)(k.Flags | (i == keys.Count - 1 ? 0x80 : 0)), k.Key, (ushort)(40001 + i), (ushort)0 });
+        yield return ("TEXTCOMM.DLL", new PeWriter().Strings(Numbered(Ids((4096, 4111), (4192, 4193))))
+            .Add(new ResId(9), 11, [.. accel.SelectMany(BitConverter.GetBytes)]));
+
+        // TEXTSTRA: every record's name, the sides' names, the numbered strings, the messages (text, one
+        // placeholder: '|', slot 1, kind 0, then the 0x01 end) and two advice topics a side (count, then
+        // per topic kind and key at base + 3n).
+        var stra = new Dictionary<int, string>(names) { [19792] = "Alliance", [19793] = "Empire" };
+        foreach (var (id, text) in Numbered(StraIds)) stra.TryAdd(id, text);
+        var textstra = new PeWriter().Strings(stra);
+        foreach (var id in MessageIds)
+            textstra.Add(ResId.RcData, id, [.. Encoding.Latin1.GetBytes($"Report {id}: "), (byte)'|', 1, 0, 0, 0, 0, 1]);
+        foreach (ushort b in new ushort[] { 24576, 26624 })
+        {
+            textstra.Add(ResId.RcData, b, [2, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 3), [1, 0, 10, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 6), [2, 0, 20, 0]);
+        }
+        yield return ("TEXTSTRA.DLL", textstra);
+        yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 16)))));
+        yield return ("TACTICAL.DLL", Bitmaps(Ids((1000, 1030), (1200, 1230), (2001, 2030))));
+        yield return ("ENCYBMAP.DLL", new PeWriter().Strings(new Dictionary<int, string> { [1] = "PIC1.BMP" }));
+        yield return ("ENCYTEXT.DLL", new PeWriter());
+
+        // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
+        // naming bitmap 5001 in both words, and the secondary's end command 11575 (a still).
+        foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL" })
+        {
+            var sprites = Bitmaps([5001]);
+            foreach (ushort id in new ushort[] { 401, 402, 403 }) sprites.Add(ResId.RcData, id, Words(18, 5001, 15, 0));
+            sprites.Add(ResId.RcData, 5001, Words(5001, 5001));
+            sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0));
+            yield return (name, sprites);
+        }
+
+        // REBEXE.EXE: the arrow (group 1001) and cross (group 1002) cursors.
+        var exe = new PeWriter();
+        foreach (var (group, image, hot) in new[] { ((ushort)1001, (ushort)1, 8), ((ushort)1002, (ushort)2, 16) })
+        {
+            var (g, i) = MediaWriter.Cursor(image, hot, hot);
+            exe.Add(OpenSWR.Data.Cursors.GroupType, group, g).Add(OpenSWR.Data.Cursors.ImageType, image, i);
+        }
+        yield return ("REBEXE.EXE", exe);
+    }
+
+    private static byte[] Words(params ushort[] words) => [.. words.SelectMany(BitConverter.GetBytes)];
 
     /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix, every body word
     /// <paramref name="fill"/>, then the side flags (for unit records) and the given fields by byte offset.</summary>

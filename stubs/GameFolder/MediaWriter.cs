@@ -1,0 +1,107 @@
+// Stand-in for the game folder: writes the blank placeholder media of an invented game folder
+// (one-colour bitmaps and cursors, silent sounds, tiny movies). No data of the original game.
+using System.Buffers.Binary;
+using System.Text;
+
+namespace OpenSWR.Stubs.GameFolder;
+
+/// <summary>Bitmaps, cursors, WAVE sounds and Smacker movies in the layouts OpenSWR.Data and 002 read.</summary>
+public static class MediaWriter
+{
+    /// <summary>An 8-bit bottom-up DIB of one colour: a 40-byte header, a one-entry palette (BGR) and
+    /// every pixel index 0.</summary>
+    public static byte[] Dib(int width, int height, (byte R, byte G, byte B) colour)
+    {
+        int stride = (width + 3) & ~3;
+        var b = new byte[44 + stride * height];
+        Header(b, width, height, 8, 1);
+        (b[40], b[41], b[42]) = (colour.B, colour.G, colour.R);
+        return b;
+    }
+
+    /// <summary>A BITMAPINFOHEADER: size 40, width, height, one plane, bits per pixel, colours used.</summary>
+    private static void Header(Span<byte> b, int width, int height, int bpp, int colours)
+    {
+        BinaryPrimitives.WriteInt32LittleEndian(b, 40);
+        BinaryPrimitives.WriteInt32LittleEndian(b[4..], width);
+        BinaryPrimitives.WriteInt32LittleEndian(b[8..], height);
+        BinaryPrimitives.WriteUInt16LittleEndian(b[12..], 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(b[14..], (ushort)bpp);
+        BinaryPrimitives.WriteInt32LittleEndian(b[32..], colours);
+    }
+
+    /// <summary>An RT_GROUP_CURSOR (one entry, naming the image <paramref name="image"/>) and its RT_CURSOR:
+    /// a 32x32 1-bit white square with a clear border, hotspot (hotX, hotY).</summary>
+    public static (byte[] Group, byte[] Image) Cursor(ushort image, int hotX, int hotY)
+    {
+        var img = new byte[4 + 40 + 8 + 128 + 128];
+        var s = img.AsSpan();
+        BinaryPrimitives.WriteUInt16LittleEndian(s, (ushort)hotX);
+        BinaryPrimitives.WriteUInt16LittleEndian(s[2..], (ushort)hotY);
+        Header(s[4..], 32, 64, 1, 2);
+        s.Slice(48, 4).Fill(0xFF);                       // colour 1: white
+        for (int row = 0; row < 32; row++)
+        {
+            bool inside = row is >= 8 and < 24;
+            // XOR mask: colour 1 inside the square; AND mask: clear (opaque) inside, set elsewhere.
+            BinaryPrimitives.WriteUInt32BigEndian(s[(52 + row * 4)..], inside ? 0x00FFFF00u : 0);
+            BinaryPrimitives.WriteUInt32BigEndian(s[(180 + row * 4)..], inside ? 0xFF0000FFu : 0xFFFFFFFFu);
+        }
+        var group = new byte[6 + 14];
+        var g = group.AsSpan();
+        BinaryPrimitives.WriteUInt16LittleEndian(g[2..], 2);
+        BinaryPrimitives.WriteUInt16LittleEndian(g[4..], 1);
+        (g[6], g[8]) = (32, 64);
+        BinaryPrimitives.WriteUInt16LittleEndian(g[10..], 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(g[12..], 1);
+        BinaryPrimitives.WriteInt32LittleEndian(g[14..], img.Length);
+        BinaryPrimitives.WriteUInt16LittleEndian(g[18..], image);
+        return (group, img);
+    }
+
+    /// <summary>A RIFF WAVE of <paramref name="samples"/> samples of 8-bit mono silence at 11025 Hz.</summary>
+    public static byte[] Wave(int samples = 1102)
+    {
+        var b = new byte[44 + samples];
+        var s = b.AsSpan();
+        Encoding.ASCII.GetBytes("RIFF").CopyTo(s);
+        BinaryPrimitives.WriteInt32LittleEndian(s[4..], b.Length - 8);
+        Encoding.ASCII.GetBytes("WAVEfmt ").CopyTo(s[8..]);
+        BinaryPrimitives.WriteInt32LittleEndian(s[16..], 16);
+        BinaryPrimitives.WriteUInt16LittleEndian(s[20..], 1);          // PCM
+        BinaryPrimitives.WriteUInt16LittleEndian(s[22..], 1);          // mono
+        BinaryPrimitives.WriteInt32LittleEndian(s[24..], 11025);
+        BinaryPrimitives.WriteInt32LittleEndian(s[28..], 11025);
+        BinaryPrimitives.WriteUInt16LittleEndian(s[32..], 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(s[34..], 8);
+        Encoding.ASCII.GetBytes("data").CopyTo(s[36..]);
+        BinaryPrimitives.WriteInt32LittleEndian(s[40..], samples);
+        s[44..].Fill(128);
+        return b;
+    }
+
+    /// <summary>A silent Smacker 2 movie: <paramref name="frames"/> frames of width x height (multiples of 4)
+    /// at 100 ms, no audio. All four trees are absent, so every block decodes as pattern 0 in colour 0;
+    /// each frame carries only a palette chunk setting colour 0.</summary>
+    public static byte[] Smacker(int width, int height, int frames, (byte R, byte G, byte B) colour)
+    {
+        const int head = 0x68;
+        // Per frame: the palette chunk, its length byte counting 4-byte units, then one literal entry (6-bit).
+        byte[] chunk = [1, (byte)(colour.R >> 2), (byte)(colour.G >> 2), (byte)(colour.B >> 2)];
+        var b = new byte[head + frames * 5 + 1 + frames * chunk.Length];
+        var s = b.AsSpan();
+        Encoding.ASCII.GetBytes("SMK2").CopyTo(s);
+        BinaryPrimitives.WriteInt32LittleEndian(s[4..], width);
+        BinaryPrimitives.WriteInt32LittleEndian(s[8..], height);
+        BinaryPrimitives.WriteInt32LittleEndian(s[12..], frames);
+        BinaryPrimitives.WriteInt32LittleEndian(s[16..], 100);
+        BinaryPrimitives.WriteInt32LittleEndian(s[52..], 1);           // tree block: one byte, four 0 bits
+        for (int i = 0; i < frames; i++)
+        {
+            BinaryPrimitives.WriteInt32LittleEndian(s[(head + i * 4)..], chunk.Length);
+            b[head + frames * 4 + i] = 1;                              // palette, no audio
+            chunk.CopyTo(s[(head + frames * 5 + 1 + i * chunk.Length)..]);
+        }
+        return b;
+    }
+}

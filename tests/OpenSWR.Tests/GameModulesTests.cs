@@ -1,0 +1,87 @@
+using OpenSWR.Data;
+using OpenSWR.Data.Advisor;
+using OpenSWR.Data.Dat;
+using OpenSWR.Data.Media;
+using OpenSWR.Stubs.GameFolder;
+
+namespace OpenSWR.Tests;
+
+/// <summary>The stand-in game folder, written once for the readers of its modules and media.</summary>
+public sealed class GameFolderFixture : IDisposable
+{
+    public string Dir { get; } = Directory.CreateTempSubdirectory("openswr-").FullName;
+    public GameFolderFixture() => GameFolderWriter.Write(Dir);
+    public void Dispose() => Directory.Delete(Dir, true);
+}
+
+/// <summary>Each reader of the game folder's PE modules, scripts and media reads back what was written.</summary>
+public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
+{
+    private PeResources Module(string name) => PeResources.Load(Path.Combine(folder.Dir, name));
+    private byte[] File(params string[] path) => System.IO.File.ReadAllBytes(Path.Combine([folder.Dir, .. path]));
+
+    [Fact]
+    public void PeModulesGiveStringsAndBitmaps()
+    {
+        Assert.Equal("Alliance", StringTable.All(Module("TEXTSTRA.DLL"))[19792]);
+        var dib = Module("COMMON.DLL").Find(ResId.Bitmap, (ushort)20001)!.Data.ToArray();
+        Assert.Equal((8, 8, 96), (IndexedBitmap.FromDib(dib).Width, IndexedBitmap.FromDib(dib).Height, (int)IndexedBitmap.FromDib(dib).Palette[0]));
+        Assert.Throws<InvalidDataException>(() => IndexedBitmap.FromDib(dib.AsSpan(0, 60)));
+        Assert.Equal("RIFF"u8.ToArray(), Module("STRATEGY.DLL").Find(ResId.Wave, (ushort)608)!.Data[..4].ToArray());
+        Assert.Throws<InvalidDataException>(() => new PeResources(File("GData", "C3POACT.SPT")));
+    }
+
+    [Fact]
+    public void CursorsLoadFromTheExe()
+    {
+        var arrow = Cursors.Load(Module("REBEXE.EXE"), 1001)!;
+        Assert.Equal((32, 32, 8), (arrow.Width, arrow.Height, arrow.HotX));
+        Assert.Equal(255, arrow.Rgba[(16 * 32 + 16) * 4 + 3]);
+        Assert.Throws<InvalidDataException>(() => Cursors.Entries(new byte[6]));
+    }
+
+    [Fact]
+    public void AdvisorScriptsAndSprites()
+    {
+        var actions = SptFile.Read(File("GData", "IMP22ACT.SPT"));
+        Assert.Equal((80, (ushort)403), (actions.Count, actions[0].Steps[0].RcId));
+        Assert.Throws<InvalidDataException>(() => SptFile.Read(File("GData", "IMP22ACT.SPT")[..^1]));
+        var sprites = new SpriteDll(Module("ALSPRITE.DLL"));
+        Assert.Equal((ushort)18, sprites.Command(403).Type);
+        Assert.Equal(8, sprites.Bitmap(sprites.Words(403)[1]).Width);
+    }
+
+    [Fact]
+    public void StrategyUiTables()
+    {
+        var strategy = Module("STRATEGY.DLL");
+        Assert.Equal((ushort)10100, ((MenuItem)UiRcData.Decode(256, Rc(strategy, 256))).Image);
+        Assert.Equal((ushort)5948, ((LegendText)((LegendPanel)UiRcData.Decode(10183, Rc(strategy, 10183))).Items[1]).String);
+        Assert.Equal((ushort)8, ((ScrollSkin)UiRcData.Decode(10650, Rc(strategy, 10650))).Thickness);
+        Assert.Throws<InvalidDataException>(() => UiRcData.Decode(10650, Rc(strategy, 256)));
+    }
+
+    private static byte[] Rc(PeResources m, ushort id) => m.Find(ResId.RcData, id)!.Data.ToArray();
+
+    [Fact]
+    public void MessagesAdviceAndAccelerators()
+    {
+        var textstra = Module("TEXTSTRA.DLL");
+        var parts = MessageText.Decode(Rc(textstra, 28673));
+        Assert.Equal(new MessagePart[] { new MessageLiteral("Report 28673: "), new MessagePlaceholder(1, 0) }, parts);
+        Assert.Throws<InvalidDataException>(() => MessageText.Decode(Rc(textstra, 24576)));
+        Assert.Equal(new AdviceTopic(2, 2, 20), AdviceTopic.Read(textstra, false)[1]);
+        var keys = Accelerator.Decode(Module("TEXTCOMM.DLL").Find(new ResId(9), (ushort)11)!.Data.Span);
+        Assert.Equal(new Accelerator(9, 9, 40011), keys[^1]);
+    }
+
+    [Fact]
+    public void MoviesDecode()
+    {
+        var movie = new SmackerVideo(File("MDATA", "MDATA.000"));
+        Assert.True(movie.NextFrame() && movie.NextFrame());
+        Assert.False(movie.NextFrame());
+        Assert.Equal((16, 16, 97), (movie.Width, movie.Height, (int)movie.Palette[0]));
+        Assert.Throws<InvalidDataException>(() => new SmackerVideo(File("MDATA", "MDATA.300")));
+    }
+}
