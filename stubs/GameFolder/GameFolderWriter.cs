@@ -19,6 +19,9 @@ public static class GameFolderWriter
         File.WriteAllBytes(Path.Combine(gdata, "IMP22ACT.SPT"), Script);
         foreach (var (name, module) in Modules(names))
             module.Save(Path.Combine(dir, name));
+        var edata = Directory.CreateDirectory(Path.Combine(dir, "EData")).FullName;
+        foreach (var id in names.Keys)
+            File.WriteAllBytes(Path.Combine(edata, Picture(id % 4096 + 4096)), Dib.ToBmp(MediaWriter.Dib(8, 8, Grey)));
         var mdata = Directory.CreateDirectory(Path.Combine(dir, "MDATA")).FullName;
         // Movies: the intro pair, the side openings, the credits, the event and end movies.
         foreach (var n in new[] { 0, 1, 3, 4, 5, 101, 102, 103, 104, 105, 106, 107, 108 })
@@ -102,10 +105,22 @@ public static class GameFolderWriter
             textstra.Add(ResId.RcData, (ushort)(b + 6), [2, 0, 20, 0]);
         }
         yield return ("TEXTSTRA.DLL", textstra);
-        yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 16)))));
-        yield return ("TACTICAL.DLL", Bitmaps(Ids((1000, 1030), (1200, 1230), (2001, 2030))));
-        yield return ("ENCYBMAP.DLL", new PeWriter().Strings(new Dictionary<int, string> { [1] = "PIC1.BMP" }));
-        yield return ("ENCYTEXT.DLL", new PeWriter());
+        yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 64), (44417, 44417), (44433, 44433), (44443, 44443)))));
+
+        // TACTICAL: the panels' and HUD's bitmaps (1000-1400, 2001-2160), the palettes 15001 and 5557 (the
+        // fallback), and run-length images: the fighters' (4000-4140), the effects' (5500-5526, 14000-14030).
+        var tactical = Bitmaps(Ids((1000, 1400), (2001, 2160)));
+        foreach (ushort id in new ushort[] { 15001, 5557 }) tactical.Add(ResId.Bitmap, id, MediaWriter.Palette());
+        foreach (var id in Ids((4000, 4140), (5500, 5526), (14000, 14030))) tactical.Add(ResId.Bitmap, id, MediaWriter.Rle(8, 8, 1));
+        yield return ("TACTICAL.DLL", tactical);
+
+        // The encyclopaedia: per record (entry StringId % 4096 + 4096) a text page and the name of its
+        // picture in EData.
+        var ency = names.Keys.ToDictionary(k => k % 4096 + 4096, k => k);
+        yield return ("ENCYBMAP.DLL", new PeWriter().Strings(ency.ToDictionary(e => e.Key, e => Picture(e.Key))));
+        var encytext = new PeWriter();
+        foreach (var (id, sid) in ency) encytext.Add(ResId.RcData, (ushort)id, Encoding.Latin1.GetBytes($"{names[sid]}: an invented entry.\r\n\0"));
+        yield return ("ENCYTEXT.DLL", encytext);
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
         // naming bitmap 5001 in both words, and the secondary's end command 11575 (a still).
@@ -127,6 +142,9 @@ public static class GameFolderWriter
         }
         yield return ("REBEXE.EXE", exe);
     }
+
+    /// <summary>The EData file of an encyclopaedia picture.</summary>
+    private static string Picture(int id) => $"E{id}.BMP";
 
     private static byte[] Words(params ushort[] words) => [.. words.SelectMany(BitConverter.GetBytes)];
 

@@ -19,6 +19,18 @@ public static class MediaWriter
         return b;
     }
 
+    /// <summary>A run-length image (width, height, then count/value byte pairs, count 0 meaning 256) of one
+    /// palette index.</summary>
+    public static byte[] Rle(int width, int height, byte index)
+    {
+        var b = new List<byte>([.. BitConverter.GetBytes(width), .. BitConverter.GetBytes(height)]);
+        for (int left = width * height; left > 0; left -= 256) b.AddRange([(byte)Math.Min(left, 256), index]);
+        return [.. b];
+    }
+
+    /// <summary>A 768-byte RGB palette: a grey ramp.</summary>
+    public static byte[] Palette() => [.. Enumerable.Range(0, 768).Select(i => (byte)(i / 3))];
+
     /// <summary>A BITMAPINFOHEADER: size 40, width, height, one plane, bits per pixel, colours used.</summary>
     private static void Header(Span<byte> b, int width, int height, int bpp, int colours)
     {

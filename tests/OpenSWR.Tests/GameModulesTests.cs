@@ -76,6 +76,18 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
     }
 
     [Fact]
+    public void TacticalImagesAndEncyclopaediaPictures()
+    {
+        var tactical = Module("TACTICAL.DLL");
+        var rle = tactical.Find(ResId.Bitmap, (ushort)4000)!.Data.ToArray();
+        Assert.Equal((8, 8, (byte)1), (RleImage.Decode(rle).Width, RleImage.Decode(rle).Height, RleImage.Decode(rle).Pixels[63]));
+        Assert.Throws<InvalidDataException>(() => RleImage.Decode(rle[..^2]));
+        Assert.True(RleImage.IsPalette(tactical.Find(ResId.Bitmap, (ushort)15001)!.Data.Span));
+        var file = StringTable.All(Module("ENCYBMAP.DLL"))[4097];
+        Assert.Equal(8, IndexedBitmap.FromDib(File("EData", file).AsSpan(14)).Width);
+    }
+
+    [Fact]
     public void MoviesDecode()
     {
         var movie = new SmackerVideo(File("MDATA", "MDATA.000"));
