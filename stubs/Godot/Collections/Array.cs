@@ -1,0 +1,24 @@
+// A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
+// Godot's arrays and dictionary as plain lists.
+namespace Godot.Collections;
+
+public sealed class Array : List<Variant>
+{
+	public Array() { }
+	public Array(IEnumerable<Variant> items) : base(items) { }
+	/// <summary>Grows with nils or shrinks to the new size.</summary>
+	public Error Resize(int newSize)
+	{
+		if (newSize < Count) RemoveRange(newSize, Count - newSize);
+		while (Count < newSize) Add(default);
+		return Error.Ok;
+	}
+}
+
+public sealed class Array<T> : List<T>
+{
+	public Array() { }
+	public Array(IEnumerable<T> items) : base(items) { }
+}
+
+public sealed class Dictionary : Dictionary<Variant, Variant> { }

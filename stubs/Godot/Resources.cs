@@ -1,0 +1,143 @@
+// A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
+// textures, fonts, styles, shaders and scenes. Images keep real pixels; the rest keep their values.
+namespace Godot;
+
+public class Texture : Resource { }
+
+public class Texture2D : Texture
+{
+	public virtual int GetWidth() => 0;
+	public virtual int GetHeight() => 0;
+	public Vector2 GetSize() => new(GetWidth(), GetHeight());
+}
+
+/// <summary>A texture made from an image: it keeps a copy of the image's pixels.</summary>
+public class ImageTexture : Texture2D
+{
+	Image _image = new();
+	public static ImageTexture CreateFromImage(Image image)
+	{
+		var t = new ImageTexture();
+		t.Update(image);
+		return t;
+	}
+	public void SetImage(Image image) => Update(image);
+	public void Update(Image image) => _image = image.Copy();
+	public Image GetImage() => _image.Copy();
+	public override int GetWidth() => _image.GetWidth();
+	public override int GetHeight() => _image.GetHeight();
+}
+
+/// <summary>Metrics of a plain font: each character is 0.6 of the size wide, the ascent 0.8 and
+/// the descent 0.25 of it.</summary>
+public class Font : Resource
+{
+	public float GetAscent(int fontSize = 16) => MathF.Ceiling(fontSize * 0.8f);
+	public float GetDescent(int fontSize = 16) => MathF.Ceiling(fontSize * 0.25f);
+	public float GetHeight(int fontSize = 16) => GetAscent(fontSize) + GetDescent(fontSize);
+	public Vector2 GetCharSize(long @char, int fontSize) => new(@char is '\n' or '\r' ? 0 : MathF.Round(fontSize * 0.6f), GetHeight(fontSize));
+	public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16,
+		TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
+		TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+		new(text.Sum(c => GetCharSize(c, fontSize).X), GetHeight(fontSize));
+}
+
+public class SystemFont : Font
+{
+	public string[] FontNames { get; set; } = [];
+	public int FontWeight { get; set; } = 400;
+	public TextServer.FontAntialiasing Antialiasing { get; set; } = TextServer.FontAntialiasing.Gray;
+	public TextServer.Hinting Hinting { get; set; } = TextServer.Hinting.Light;
+	public TextServer.SubpixelPositioning SubpixelPositioning { get; set; } = TextServer.SubpixelPositioning.Auto;
+}
+
+public class FontVariation : Font
+{
+	public Font BaseFont { get; set; }
+	public float VariationEmbolden { get; set; }
+}
+
+public static class ThemeDB
+{
+	public static Font FallbackFont { get; set; } = new SystemFont();
+}
+
+public class TextServer : RefCounted
+{
+	public enum AutowrapMode { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
+	public enum FontAntialiasing { None = 0, Gray = 1, Lcd = 2 }
+	public enum Hinting { None = 0, Light = 1, Normal = 2 }
+	public enum SubpixelPositioning { Disabled = 0, Auto = 1, OneHalf = 2, OneQuarter = 3 }
+	[Flags] public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2 }
+	public enum Direction { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
+	public enum Orientation { Horizontal = 0, Vertical = 1 }
+}
+
+public class LabelSettings : Resource
+{
+	public Color FontColor { get; set; } = Colors.White;
+	public int FontSize { get; set; } = 16;
+}
+
+public class StyleBox : Resource
+{
+	public float ContentMarginLeft { get; set; } = -1;
+}
+
+public class StyleBoxFlat : StyleBox
+{
+	public Color BgColor { get; set; } = new(0.6f, 0.6f, 0.6f);
+}
+
+public class Shader : Resource
+{
+	public string Code { get; set; } = "";
+}
+
+public class Material : Resource { }
+
+public class ShaderMaterial : Material
+{
+	readonly Dictionary<StringName, Variant> _parameters = new();
+	public Shader Shader { get; set; }
+	public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
+	public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out var v) ? v : default;
+}
+
+/// <summary>A scene read from a .tscn file: each [node] line makes a node of its script's class
+/// (named after the script file) or of its type, under its parent. With no file, the scene is
+/// its root alone. Property lines are not read.</summary>
+public class PackedScene : Resource
+{
+	public enum GenEditState { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
+
+	public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => Instantiate(typeof(T)) as T;
+
+	Node Instantiate(Type rootType)
+	{
+		string file = ProjectSettings.GlobalizePath(ResourcePath);
+		if (!File.Exists(file)) return (Node)Activator.CreateInstance(rootType);
+		var scripts = new Dictionary<string, string>();
+		Node root = null;
+		var attr = new System.Text.RegularExpressions.Regex(@"(\w+)=(?:""([^""]*)""|ExtResource\(""?([^"")]*)""?\))");
+		foreach (string line in File.ReadLines(file))
+		{
+			if (!line.StartsWith('[')) continue;
+			var a = attr.Matches(line).ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success && m.Groups[2].Value != "" ? m.Groups[2].Value : m.Groups[3].Value);
+			if (line.StartsWith("[ext_resource") && a.TryGetValue("id", out string id) && a.TryGetValue("path", out string path))
+				scripts[id] = Path.GetFileNameWithoutExtension(path);
+			if (!line.StartsWith("[node")) continue;
+			string typeName = a.TryGetValue("script", out string s) && scripts.TryGetValue(s, out string cls) ? cls : a.GetValueOrDefault("type", "Node");
+			Type type = root == null ? rootType : FindType(typeName);
+			var node = (Node)Activator.CreateInstance(type);
+			node.Name = a.GetValueOrDefault("name", type.Name);
+			if (root == null) root = node;
+			else (a.GetValueOrDefault("parent", ".") == "." ? root : root.GetNode(a["parent"])).AddChild(node);
+		}
+		return root ?? (Node)Activator.CreateInstance(rootType);
+	}
+
+	static Type FindType(string name) =>
+		AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("Godot." + name)).FirstOrDefault(t => t != null)
+		?? throw new TypeLoadException($"No node class {name}");
+}
