@@ -12,9 +12,7 @@ public static class AudioServer
 	public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
 	public static void SetBusName(int busIdx, string name) => Buses[busIdx] = Buses[busIdx] with { Name = name };
 	public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx] = Buses[busIdx] with { VolumeDb = volumeDb };
-	public static float GetBusVolumeDb(int busIdx) => Buses[busIdx].VolumeDb;
 	public static void SetBusMute(int busIdx, bool enable) => Buses[busIdx] = Buses[busIdx] with { Mute = enable };
-	public static bool IsBusMute(int busIdx) => Buses[busIdx].Mute;
 }
 
 public class AudioStream : Resource
@@ -86,7 +84,6 @@ public class AudioStreamPlayer : Node
 
 	public event Action Finished;
 	public StringName Bus { get; set; } = "Master";
-	public float VolumeDb { get; set; }
 	public bool Playing { get; private set; }
 	public AudioStream Stream
 	{
@@ -102,7 +99,6 @@ public class AudioStreamPlayer : Node
 		if (_stream is AudioStreamGenerator g) _playback = new AudioStreamGeneratorPlayback { Generator = g };
 	}
 	public void Stop() => Playing = false;
-	public double GetPlaybackPosition() => _position;
 	public AudioStreamPlayback GetStreamPlayback() => _playback;
 
 	internal override void NativeProcess(double delta)

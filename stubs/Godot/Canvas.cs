@@ -24,8 +24,6 @@ public class CanvasItem : Node
 	public Material Material { get; set; }
 
 	public void QueueRedraw() => _redraw = true;
-	public void Show() => Visible = true;
-	public void Hide() => Visible = false;
 	public void MoveToFront() => GetParent()?.MoveChild(this, -1);
 
 	/// <summary>Visible, with every canvas item above it up to its viewport visible too.</summary>
@@ -53,7 +51,6 @@ public class CanvasItem : Node
 		for (Node n = GetParent(); n is CanvasItem c; n = n.GetParent()) t = c.LocalTransform * t;
 		return t;
 	}
-	public Transform2D GetGlobalTransform() => GetGlobalTransformWithCanvas();
 	public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
 	public Vector2 GetLocalMousePosition() => GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalMousePosition();
 
@@ -144,7 +141,6 @@ public class Control : CanvasItem
 
 	internal override Transform2D LocalTransform => new(new Vector2(1, 0), new Vector2(0, 1), Position);
 	public Rect2 GetGlobalRect() => new(GetGlobalTransformWithCanvas().Origin, Size);
-	public Rect2 GetRect() => new(Position, Size);
 
 	public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
 	public void GrabFocus() => GetViewport()?.Focus(this);
@@ -281,7 +277,6 @@ public class OptionButton : Button
 	public delegate void ItemSelectedEventHandler(long index);
 	public event ItemSelectedEventHandler ItemSelected;
 
-	public int ItemCount => _items.Count;
 	public int Selected { get => _selected; set => Select(value); }
 	public void AddItem(string label, int id = -1)
 	{
@@ -293,8 +288,6 @@ public class OptionButton : Button
 		_selected = idx >= 0 && idx < _items.Count ? idx : -1;
 		Text = _selected >= 0 ? _items[_selected].Label : "";
 	}
-	public string GetItemText(int idx) => _items[idx].Label;
-	public int GetItemId(int idx) => _items[idx].Id;
 
 	/// <summary>With no list to pop up, a press picks the next item, as a pick from the list would.</summary>
 	internal override void NativeGuiInput(InputEvent e)

@@ -35,8 +35,6 @@ public class Image : Resource
 	public int GetWidth() => _width;
 	public int GetHeight() => _height;
 	public Vector2I GetSize() => new(_width, _height);
-	public Format GetFormat() => _format;
-	public byte[] GetData() => (byte[])_data.Clone();
 	public bool IsEmpty() => _width == 0 || _height == 0;
 	public Error GenerateMipmaps(bool renormalize = false) => Error.Ok;
 

@@ -49,7 +49,7 @@ public class InputEventMouseMotion : InputEventMouse
 	public Vector2 Relative { get; set; }
 }
 
-public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5, WheelLeft = 6, WheelRight = 7 }
+public enum MouseButton { Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5 }
 
 public enum Key : long
 {

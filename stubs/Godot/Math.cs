@@ -17,8 +17,6 @@ public struct Vector2 : IEquatable<Vector2>
 	public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
 	public static Vector2 operator -(Vector2 v) => new(-v.X, -v.Y);
 	public static Vector2 operator *(Vector2 v, float s) => new(v.X * s, v.Y * s);
-	public static Vector2 operator *(float s, Vector2 v) => new(v.X * s, v.Y * s);
-	public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
 	public static Vector2 operator /(Vector2 v, float s) => new(v.X / s, v.Y / s);
 	public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
 	public static bool operator ==(Vector2 a, Vector2 b) => a.X == b.X && a.Y == b.Y;
@@ -33,7 +31,6 @@ public struct Vector2I : IEquatable<Vector2I>
 {
 	public int X, Y;
 	public Vector2I(int x, int y) { X = x; Y = y; }
-	public static Vector2I Zero => new(0, 0);
 	public static Vector2I One => new(1, 1);
 	public static Vector2I Up => new(0, -1);
 	public static Vector2I Down => new(0, 1);
@@ -42,7 +39,6 @@ public struct Vector2I : IEquatable<Vector2I>
 	public readonly Vector2I Min(Vector2I with) => new(Math.Min(X, with.X), Math.Min(Y, with.Y));
 	public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
 	public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-	public static Vector2I operator *(Vector2I v, int s) => new(v.X * s, v.Y * s);
 	public static bool operator ==(Vector2I a, Vector2I b) => a.X == b.X && a.Y == b.Y;
 	public static bool operator !=(Vector2I a, Vector2I b) => !(a == b);
 	public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
@@ -58,7 +54,6 @@ public struct Vector3 : IEquatable<Vector3>
 	public float X, Y, Z;
 	public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
 	public static Vector3 Zero => new(0, 0, 0);
-	public static Vector3 One => new(1, 1, 1);
 	public static Vector3 Up => new(0, 1, 0);
 	public static Vector3 Right => new(1, 0, 0);
 	public static Vector3 Forward => new(0, 0, -1);
@@ -73,7 +68,6 @@ public struct Vector3 : IEquatable<Vector3>
 	public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 	public static Vector3 operator -(Vector3 v) => new(-v.X, -v.Y, -v.Z);
 	public static Vector3 operator *(Vector3 v, float s) => new(v.X * s, v.Y * s, v.Z * s);
-	public static Vector3 operator *(float s, Vector3 v) => v * s;
 	public static Vector3 operator /(Vector3 v, float s) => new(v.X / s, v.Y / s, v.Z / s);
 	public static bool operator ==(Vector3 a, Vector3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
 	public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -88,7 +82,6 @@ public struct Rect2 : IEquatable<Rect2>
 	public Vector2 Position, Size;
 	public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
 	public Rect2(float x, float y, Vector2 size) : this(new Vector2(x, y), size) { }
-	public Rect2(Vector2 position, float width, float height) : this(position, new Vector2(width, height)) { }
 	public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
 	public Vector2 End { readonly get => Position + Size; set => Size = value - Position; }
 	public readonly Vector2 GetCenter() => Position + Size / 2;
@@ -139,14 +132,11 @@ public struct Color : IEquatable<Color>
 {
 	public float R, G, B, A;
 	public Color(float r, float g, float b, float a = 1f) { R = r; G = g; B = b; A = a; }
-	public Color(Color c, float a) : this(c.R, c.G, c.B, a) { }
 	public readonly int R8 => (int)MathF.Round(R * 255f);
 	public readonly int G8 => (int)MathF.Round(G * 255f);
 	public readonly int B8 => (int)MathF.Round(B * 255f);
-	public readonly int A8 => (int)MathF.Round(A * 255f);
 	public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) => new(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
 	public readonly Color Darkened(float amount) => new(R * (1 - amount), G * (1 - amount), B * (1 - amount), A);
-	public readonly Color Lightened(float amount) => new(R + (1 - R) * amount, G + (1 - G) * amount, B + (1 - B) * amount, A);
 	/// <summary>"RGB", "RGBA", "RRGGBB" or "RRGGBBAA", with or without '#'.</summary>
 	public static Color FromHtml(ReadOnlySpan<char> rgba)
 	{
@@ -157,7 +147,6 @@ public struct Color : IEquatable<Color>
 		return Color8(At(0), At(2), At(4), s.Length == 8 ? At(6) : (byte)255);
 	}
 	public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
-	public static Color operator *(Color c, float s) => new(c.R * s, c.G * s, c.B * s, c.A * s);
 	public static bool operator ==(Color a, Color b) => a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;
 	public static bool operator !=(Color a, Color b) => !(a == b);
 	public readonly bool Equals(Color o) => this == o;
@@ -209,7 +198,6 @@ public struct Quaternion
 {
 	public float X, Y, Z, W;
 	public Quaternion(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
-	public static Quaternion Identity => new(0, 0, 0, 1);
 	/// <summary>The shortest rotation that turns arcFrom into arcTo (both normalized).</summary>
 	public Quaternion(Vector3 arcFrom, Vector3 arcTo)
 	{
@@ -261,7 +249,6 @@ public struct Transform3D
 	public Basis Basis;
 	public Vector3 Origin;
 	public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
-	public static Transform3D Identity => new(Basis.Identity, Vector3.Zero);
 	public readonly Transform3D AffineInverse()
 	{
 		Basis i = Basis.Inverse();
@@ -274,10 +261,7 @@ public struct Transform3D
 public static class Mathf
 {
 	public const float Pi = MathF.PI;
-	public const float Tau = MathF.PI * 2;
 	public static float Ceil(float s) => MathF.Ceiling(s);
-	public static float Floor(float s) => MathF.Floor(s);
-	public static float Abs(float s) => Math.Abs(s);
 	public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
 	public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 	public static float Max(float a, float b) => a > b ? a : b;
@@ -285,6 +269,4 @@ public static class Mathf
 	public static float Min(float a, float b) => a < b ? a : b;
 	public static int Min(int a, int b) => a < b ? a : b;
 	public static float RadToDeg(float rad) => rad * (180f / Pi);
-	public static float DegToRad(float deg) => deg * (Pi / 180f);
-	public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
 }

@@ -294,7 +294,6 @@ public class Timer : Node
 	public double WaitTime { get; set; } = 1;
 	public bool OneShot { get; set; }
 	public bool Autostart { get; set; }
-	public bool Paused { get; set; }
 	public double TimeLeft { get; private set; }
 	public event Action Timeout;
 
@@ -311,7 +310,7 @@ public class Timer : Node
 	}
 	internal override void NativeProcess(double delta)
 	{
-		if (TimeLeft <= 0 || Paused) return;
+		if (TimeLeft <= 0) return;
 		TimeLeft -= delta;
 		if (TimeLeft > 0) return;
 		TimeLeft = OneShot ? 0 : WaitTime;

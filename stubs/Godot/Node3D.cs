@@ -6,7 +6,7 @@ namespace Godot;
 public class Node3D : Node
 {
 	Basis _basis = Basis.Identity;
-	Vector3 _rotationDegrees, _scale = Vector3.One;
+	Vector3 _rotationDegrees, _scale = new Vector3(1, 1, 1);
 
 	public Vector3 Position { get; set; }
 	public bool Visible { get; set; } = true;
@@ -153,15 +153,12 @@ public class Mesh : Resource
 
 public class ArrayMesh : Mesh
 {
-	public int GetSurfaceCount() => _surfaces;
-	int _surfaces;
 	public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays, Collections.Array<Collections.Array> blendShapes = null,
 		Collections.Dictionary lods = null, ArrayFormat flags = 0)
 	{
 		if (arrays[(int)ArrayType.Vertex].Obj is Vector3[] v) Points.AddRange(v);
-		_surfaces++;
 	}
-	internal void AddSurface(IEnumerable<Vector3> points) { Points.AddRange(points); _surfaces++; }
+	internal void AddSurface(IEnumerable<Vector3> points) => Points.AddRange(points);
 }
 
 public class ImmediateMesh : Mesh
@@ -180,7 +177,7 @@ public class PrimitiveMesh : Mesh
 
 public class BoxMesh : PrimitiveMesh
 {
-	public Vector3 Size { get; set; } = Vector3.One;
+	public Vector3 Size { get; set; } = new Vector3(1, 1, 1);
 	internal override IEnumerable<Vector3> Extent() => [Size / -2, Size / 2];
 }
 

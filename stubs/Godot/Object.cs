@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace Godot;
 
-public class GodotObject : IDisposable
+public class GodotObject
 {
 	public const long NotificationPredelete = 1;
 	static ulong _nextId = 1;
@@ -27,7 +27,6 @@ public class GodotObject : IDisposable
 		Freed = true;
 	}
 	internal virtual void Predelete() { }
-	public void Dispose() { }
 
 	public Variant GetMeta(StringName name, Variant @default = default) => _meta != null && _meta.TryGetValue(name, out var v) ? v : @default;
 	public void SetMeta(StringName name, Variant value) => (_meta ??= new())[name] = value;
@@ -89,8 +88,6 @@ public static class OS
 	/// <summary>The arguments after "--" on the command line; the host sets them.</summary>
 	public static string[] CmdlineUserArgs { get; set; } = [];
 	public static string[] GetCmdlineUserArgs() => CmdlineUserArgs;
-	public static string GetEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) ?? "";
-	public static bool HasEnvironment(string variable) => System.Environment.GetEnvironmentVariable(variable) != null;
 }
 
 public static class Time

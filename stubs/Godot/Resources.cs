@@ -21,7 +21,6 @@ public class ImageTexture : Texture2D
 		t.Update(image);
 		return t;
 	}
-	public void SetImage(Image image) => Update(image);
 	public void Update(Image image) => _image = image.Copy();
 	public Image GetImage() => _image.Copy();
 	public override int GetWidth() => _image.GetWidth();
@@ -101,7 +100,6 @@ public class ShaderMaterial : Material
 	readonly Dictionary<StringName, Variant> _parameters = new();
 	public Shader Shader { get; set; }
 	public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
-	public Variant GetShaderParameter(StringName param) => _parameters.TryGetValue(param, out var v) ? v : default;
 }
 
 /// <summary>A scene read from a .tscn file: each [node] line makes a node of its script's class
