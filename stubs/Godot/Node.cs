@@ -106,7 +106,13 @@ public class Node : GodotObject
 		return false;
 	}
 
-	public Node GetNode(NodePath path) => GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{Name}\").");
+	/// <summary>The node at the path; as in the engine, a missing one is reported and null returned.</summary>
+	public Node GetNode(NodePath path)
+	{
+		Node n = GetNodeOrNull(path);
+		if (n == null) GD.PushError($"Node not found: \"{path}\" (relative to \"{Name}\").");
+		return n;
+	}
 	public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
 	public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
 	public Node GetNodeOrNull(NodePath path)
@@ -166,7 +172,7 @@ public class Node : GodotObject
 		_EnterTree();
 		EnteredTree();
 		tree.Added(this);
-		foreach (Node c in _children.ToArray()) if (c._parent == this) c.EnterTree(tree);
+		foreach (Node c in _children.ToArray()) if (c._parent == this && c._tree == null) c.EnterTree(tree);
 	}
 	void ReadyUp()
 	{

@@ -71,7 +71,10 @@ public class Viewport : Node
 	{
 		if (e is InputEventMouse m)
 		{
-			Control target = _mouseFocus != null && _mouseFocus.IsInsideTree() ? _mouseFocus : ControlAt(m.Position);
+			// While a button is held its input goes to the control it was pressed on; a release
+			// with no such control goes to no control.
+			Control focus = _mouseFocus != null && _mouseFocus.IsInsideTree() ? _mouseFocus : null;
+			Control target = focus ?? (e is InputEventMouseButton { Pressed: false } ? null : ControlAt(m.Position));
 			if (e is InputEventMouseButton b)
 			{
 				if (b.Pressed && target != null)
