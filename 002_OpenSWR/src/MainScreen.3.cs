@@ -6,10 +6,10 @@ using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Sim.Orders;
 using Godot;
 using Environment = System.Environment;
 using FileAccess = Godot.FileAccess;
+using MessageText = OpenSWR.Sim.MessageText;
 
 /// <summary>The main game screen.</summary>
 public partial class MainScreen : Node2D

@@ -16,7 +16,7 @@ public static class MessageFormat
 		return a.Text ?? "";
 	}
 
-	public static string Text(MessageText? t)
+	public static string Text(OpenSWR.Sim.MessageText? t)
 		=> t == null ? "" : Assets.Message(t.Template,
 			t.Args.Select(Arg).ToArray());
 

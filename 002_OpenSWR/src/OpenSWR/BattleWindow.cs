@@ -1,7 +1,6 @@
 using Godot;
 using OpenSWR.Data;
 using OpenSWR.Data.Dat;
-using OpenSWR.Data.Resources;
 using OpenSWR.Sim;
 
 namespace OpenSWR;
