@@ -30,7 +30,7 @@ public partial class BattleReportWindow : BattleWindow
     public BattleReportWindow(GameState game, BattleReport report, Owner side,
         Func<SdCommon, string> name, List<GameObject> units,
         Action<StarSystem> goSystem, Fleet fleet, Action<Fleet> goFleet)
-        : base(side == Faction.Rebellion)
+        : base(side == Faction.Alliance)
     {
         _game = game;
         _report = report;
@@ -49,7 +49,7 @@ public partial class BattleReportWindow : BattleWindow
         Owner lost = system.BattleWithdrew, viewed = Knowledge.See(game, system, side).Owner;
         // Any result other than Empire or Rebellion, such as a draw, counts as no winner and leads
         // to the third branch below.
-        Owner winner = new [] { Faction.Empire, Faction.Rebellion }.Contains(report.Won) ? report.Won : Faction.None;
+        Owner winner = new [] { Faction.Empire, Faction.Alliance }.Contains(report.Won) ? report.Won : Faction.None;
         Owner owns = system.BattleReady;
         string sideWord = Assets.Side(A), otherWord = Assets.Side(!A);
         string at = Label(game, name, system);
@@ -59,7 +59,7 @@ public partial class BattleReportWindow : BattleWindow
             .Select(o => Label(game, name, o.System)).FirstOrDefault() ?? "" : "";
         // A system the viewer sees as unowned or disputed is treated as the viewer's own fight,
         // which picks the first message in each prefix chain.
-        bool yourFight = viewed == Faction.None || viewed == Faction.Disputed;
+        bool yourFight = viewed == Faction.None || viewed == Faction.Neutral;
         string music;
 
         _title = Assets.Message(28673, at);
@@ -79,7 +79,7 @@ public partial class BattleReportWindow : BattleWindow
             _textB8 = signB8;
             _picture = A
                 ? (lost == Faction.Empire ? 10758 : 10759)
-                : (lost == Faction.Rebellion ? 10757 : 10760);
+                : (lost == Faction.Alliance ? 10757 : 10760);
             music = A ? "MDATA.308" : "MDATA.314";
         }
         else if (winner != Faction.None)
@@ -174,7 +174,7 @@ public partial class BattleReportWindow : BattleWindow
         // empty and its count drops to zero.
         if (Tab is 1 or 2)
         {
-            Owner side = Tab == 1 ? Faction.Rebellion : Faction.Empire;
+            Owner side = Tab == 1 ? Faction.Alliance : Faction.Empire;
             var rows = _units.Where(u => u.Owner == side && InFilter(u)).ToList();
             // There is one list per fate column, in the same order as Fates. With three columns
             // the middle list is the captured characters; with two, null is passed for it.

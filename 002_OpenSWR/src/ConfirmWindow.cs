@@ -85,7 +85,7 @@ public partial class ConfirmWindow : GameWindow
     IReadOnlyList<(OpenSWR.Sim.GameObject Object, int RC)> selection
   )
   {
-    bool alliance = side == Owner.Alliance;
+    bool alliance = side == OpenSWR.Sim.Owner.Alliance;
     if (id is 513 or 514)
       return Blockaded(game, side, selection)
         ? (ushort)(alliance ? 1031 : 1030)

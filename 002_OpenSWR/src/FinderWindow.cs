@@ -26,7 +26,7 @@ public partial class FinderWindow : GameWindow
 		// On the troop and special-force pages the first filter is the player's own side: 1 for
 		// Comlink and 2 otherwise. Every other page starts on filter 1.
 		_filter = id is (int)WindowAddress.SocInfo or (int)WindowAddress.SocSide
-			? screen.Side == Owner.Comlink ? 1 : 2 : 1;
+			? screen.Side == OpenSWR.Sim.Owner.Alliance ? 1 : 2 : 1;
 	}
 
 	protected override bool Framed => false;
@@ -141,7 +141,7 @@ public partial class FinderWindow : GameWindow
 		var owner = Side;                          // the window's side, not the desk's
 		// Filter 1 maps to Comlink and any other value maps to Empire; the Locations and
 		// Characters calls take this owner, while Systems and Fleets take the raw filter number.
-		var filter = _filter == 1 ? Owner.Comlink : Owner.Empire;
+		var filter = _filter == 1 ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire;
 		_rows = Kind switch
 		{
 			(int)WindowAddress.SpecInfo => Finders.Systems(Game, owner, _filter, N),

@@ -207,7 +207,7 @@ public partial class FrontEnd : Node
             Enter(screen);
             return;
         }
-        string movie = settings.PlayerSide == Owner.Republic ? "MDATA.003" : "MDATA.004";
+        string movie = settings.PlayerSide == OpenSWR.Sim.Owner.Alliance ? "MDATA.003" : "MDATA.004";
         Movie(movie, () => Enter(screen));
     }
 
@@ -248,7 +248,7 @@ public partial class FrontEnd : Node
     {
         // These fields are all read from the game at the moment Options opens. With no game, Side
         // falls back to Republic.
-        var options = new OptionsScreen { InGame = _game?.Game != null, FromTactical = _game?.InTactical ?? false, Side = _game?.Game?.Settings.PlayerSide ?? Owner.Republic,
+        var options = new OptionsScreen { InGame = _game?.Game != null, FromTactical = _game?.InTactical ?? false, Side = _game?.Game?.Settings.PlayerSide ?? OpenSWR.Sim.Owner.Alliance,
             Save = path => _game.SaveTo(path) ? _game.Game.Settings.PlayerSide : (Owner?)null,
             Load = LoadGame,
             Restart = () => { var gone = _game; _game = null; Menu(); gone?.QueueFree(); },

@@ -89,7 +89,7 @@ public partial class MainScreen : Node2D
             // The Empire backdrop (Frames index 1) is used when the settings pick the Empire or
             // OPENSWR_DEMO_SIDE is exactly "E"; null settings and any other value give the
             // Alliance (index 0).
-            ShowSide(Settings?.PlayerSide == Owner.Empire
+            ShowSide(Settings?.PlayerSide == OpenSWR.Sim.Owner.Empire
                      || Environment.GetEnvironmentVariable("OPENSWR_DEMO_SIDE") == "E"
                 ? 1 : 0, false);
             StartGame(Settings);

@@ -77,7 +77,7 @@ public partial class MainScreen : Node2D
     private void AttachAdvisor(GameState game, bool newGame)
     {
         Owner side = game.Settings.PlayerSide;
-        bool alium = side == Owner.Alliance;
+        bool alium = side == OpenSWR.Sim.Owner.Alliance;
         _sprites = new AdvisorSprites(new SpriteDll(PeResources.Load(Path.Combine(_gameDir, alium ? "ALSPRITE.DLL" : "EMSPRITE.DLL"))));
         if (DrawLog.On)
         {

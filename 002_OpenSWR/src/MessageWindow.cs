@@ -43,7 +43,7 @@ public partial class MessageWindow : GameWindow
     {
         // Tabs outside 121..130 fall back to the first tab.
         _tab = tab is >= 121 and <= 130 ? tab : 121;
-        Position = screen.Side == Owner.Cybran ? new Vector2(62, 49) : new Vector2(125, 52);
+        Position = screen.Side == OpenSWR.Sim.Owner.Alliance ? new Vector2(62, 49) : new Vector2(125, 52);
     }
 
     protected override bool Framed => false;

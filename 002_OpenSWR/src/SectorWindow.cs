@@ -84,8 +84,8 @@ public partial class SectorWindow : GameWindow
     };
     int owner = colour switch
     {
-      Owner.Attacker => 10771,
-      Owner.Defender => 10779,
+      OpenSWR.Sim.Owner.Alliance => 10771,
+      OpenSWR.Sim.Owner.Empire => 10779,
       _ => 10787,
     };
     // Each owner's block holds two bitmaps per icon kind, plain then selected; e.g. a selected
@@ -226,8 +226,8 @@ public partial class SectorWindow : GameWindow
   /// Owner colours; a destroyed system is drawn in the neutral colour.
   private static Color OwnerColour(Owner o, bool destroyed) => destroyed ? new(0f, 1f, 1f) : o switch
   {
-    Owner.Attacker => new(1f, 0f, 0f),
-    Owner.Defender => new(0f, 1f, 0f),
+    OpenSWR.Sim.Owner.Alliance => new(1f, 0f, 0f),
+    OpenSWR.Sim.Owner.Empire => new(0f, 1f, 0f),
     _ => new(0f, 1f, 1f),
   };
 
@@ -243,8 +243,8 @@ public partial class SectorWindow : GameWindow
 
       // The uprising marker exists only for the two sides; neutral systems get none even when
       // flagged.
-      if (s.Uprising && s.Owner is Owner.Attacker or Owner.Defender)
-        Overlay((ushort)(s.Owner == Owner.Attacker ? 905 : 906), frame);
+      if (s.Uprising && s.Owner is OpenSWR.Sim.Owner.Alliance or OpenSWR.Sim.Owner.Empire)
+        Overlay((ushort)(s.Owner == OpenSWR.Sim.Owner.Alliance ? 905 : 906), frame);
       if (s.Headquarters)
         Overlay(904, frame);
       if (_selected.Contains((s.System, 1)))
@@ -265,7 +265,7 @@ public partial class SectorWindow : GameWindow
           Blocks(new(s.X, s.Y + 39, 3 * s.Energy, 3), s.UsedEnergy, s.Energy, new(1f, 1f, 1f), new(0f, 0f, 1f));
           Blocks(new(s.X, s.Y + 43, 3 * s.Raw, 3), s.UsedRaw, s.Raw, new(1f, 1f, 0f), new(249 / 255f, 92 / 255f, 15 / 255f));
         }
-        if (s.Owner != Owner.Neutral && s.Populated)
+        if (s.Owner != OpenSWR.Sim.Owner.Neutral && s.Populated)
           Bar(new(s.X, s.Y + 47, 37, 3), s.Support, 100, UiFrame.SideColour(A), UiFrame.SideColour(!A));
       }
 
@@ -331,7 +331,7 @@ public partial class SectorWindow : GameWindow
         return $"{Assets.Stra(6178)}{Assets.Stra(6180)}{s.UsedEnergy}{Assets.Stra(6181)}{s.Energy}";
       if (s.Explored && new Rect2(s.X, s.Y + 43, 3 * s.Raw, 3).Grow(1).HasPoint(at))
         return $"{Assets.Stra(6179)}{Assets.Stra(6180)}{s.UsedRaw}{Assets.Stra(6181)}{s.Raw}";
-      if (s.Owner != Owner.Neutral && s.Populated && new Rect2(s.X, s.Y + 47, 37, 3).Grow(1).HasPoint(at))
+      if (s.Owner != OpenSWR.Sim.Owner.Neutral && s.Populated && new Rect2(s.X, s.Y + 47, 37, 3).Grow(1).HasPoint(at))
         return $"{Assets.Stra(6177)}{Assets.Stra(6180)}{s.Support}";
     }
     // An empty string suppresses the tooltip away from the bars.

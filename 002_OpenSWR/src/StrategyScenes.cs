@@ -26,17 +26,17 @@ public class StrikeResultWindow : BattleWindow
 
     public StrikeResultWindow(GameState game, Func<SdCommon, string> name,
         Owner viewer, GameMessage m, Action<StarSystem, bool> goTo)
-        : base(viewer == Owner.Alliance)
+        : base(viewer == OpenSWR.Sim.Owner.Alliance)
     {
         _game = game; _name = name; _m = m; _viewer = viewer;
-        var attacker = m.Attacker == Owner.Alliance;
+        var attacker = m.Attacker == OpenSWR.Sim.Owner.Alliance;
 
         int[] tabs = A ? [0, 53, 108, 162] : [0, 59, 118, 177];
         var grow = A
             ? (attacker ? (10730, 10731) : (10732, 10733))
             : (attacker ? (10740, 10741) : (10742, 10743));
-        var grown = m.Defender == Owner.Alliance ? (A ? 10730 : 10740, A ? 10731 : 10741)
-                  : m.Defender == Owner.Rebel ? (A ? 10732 : 10742, A ? 10733 : 10743)
+        var grown = m.Defender == OpenSWR.Sim.Owner.Alliance ? (A ? 10730 : 10740, A ? 10731 : 10741)
+                  : m.Defender == OpenSWR.Sim.Owner.Empire ? (A ? 10732 : 10742, A ? 10733 : 10743)
                   : (A ? 10736 : 10746, A ? 10737 : 10747);
         var tabArt = new[] { A ? (10728, 10729) : (10738, 10739), grow, grown,
                              A ? (10791, 10792) : (10520, 10521) };

@@ -25,7 +25,7 @@ public partial class BattleStartWindow : BattleWindow
 
     public BattleStartWindow(GameState game, StarSystem s, Owner side, Func<SdCommon, string> name,
                              bool retreat, Action<double> answer, Action takeCommand)
-        : base(side == Owner.Empire)
+        : base(side == OpenSWR.Sim.Owner.Alliance)
     {
         _game = game;
         _system = s;
@@ -43,7 +43,7 @@ public partial class BattleStartWindow : BattleWindow
             ? ready == side
                 ? Assets.Message(28706, mine, attack, theirs)
                 : Assets.Message(28705, theirs, attack, mine)
-            : (own == Owner.None || own == Owner.Supernova)
+            : (own == OpenSWR.Sim.Owner.None || own == OpenSWR.Sim.Owner.Neutral)
                 ? Assets.Message(28709, mine, theirs, attack)
                 : ready == own
                     ? Assets.Message(28708, theirs, mine, attack)

@@ -25,8 +25,8 @@ public partial class PlanetWindow : SystemWindow
         _list = List(new Rect2(7, 81, 222, 210), new Vector2(70, 70), 10700,
             i => _items.ElementAtOrDefault(i)!.Object,
             (l, i, r) => { var v = _items[i];
-                var sel = SkinOwner == Owner.Colony ? 10578 : 10579;
-                var col = SkinOwner switch { Owner.Colony => new Color(1, 0, 0, 1), Owner.Rebel => new Color(0, 1, 0, 1), _ => new Color(0, 1, 1, 1) };
+                var sel = SkinOwner == OpenSWR.Sim.Owner.Alliance ? 10578 : 10579;
+                var col = SkinOwner switch { OpenSWR.Sim.Owner.Alliance => new Color(1, 0, 0, 1), OpenSWR.Sim.Owner.Empire => new Color(0, 1, 0, 1), _ => new Color(0, 1, 1, 1) };
                 DrawObjectCell(l, i, r, v, false, 40f, sel, col, true);
             }, draggable: true);
         // The pager is made active at once so that Selection and SelectObject work before any
@@ -86,8 +86,8 @@ public partial class PlanetWindow : SystemWindow
     // The Up and Down images of a planets tab, chosen by the skin owner and whether the tab
     // holds anything.
     private (int, int) TabImages(int id, bool any) => SkinOwner switch {
-        Owner.Colony => (any ? id - 6 : id - 4, id - 5),
-        Owner.Rebel => (any ? id - 3 : id - 1, id - 2),
+        OpenSWR.Sim.Owner.Alliance => (any ? id - 6 : id - 4, id - 5),
+        OpenSWR.Sim.Owner.Empire => (any ? id - 3 : id - 1, id - 2),
         _ => (id, id)
     };
 

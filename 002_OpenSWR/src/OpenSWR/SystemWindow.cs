@@ -39,8 +39,8 @@ public abstract partial class SystemWindow : GameWindow
         // The strip image depends on both the owner and whether this window has focus, so focus
         // changes need a redraw to swap it.
         var icon = Assets.Strategy((ushort)(SkinOwner switch {
-            Owner.Colony => focus ? 10299 : 10200,
-            Owner.Rebel => focus ? 10201 : 10302,
+            OpenSWR.Sim.Owner.Alliance => focus ? 10299 : 10200,
+            OpenSWR.Sim.Owner.Empire => focus ? 10201 : 10302,
             _ => focus ? 10303 : 10304
         }));
         // The strip sits two pixels inside the window's top-left corner and spans 231 by 16,
