@@ -100,7 +100,7 @@ public partial class AdvisorTest : Node2D
         _action = (_action + _actions.Count - 1) % _actions.Count;
         UpdateInfo();
         break;
-      case Key.Enter or Key.Kpenter:
+      case Key.Enter or Key.KpEnter:
         Play(_actions[_action]);
         break;
       case Key.S:

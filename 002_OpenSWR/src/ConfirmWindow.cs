@@ -70,7 +70,7 @@ public partial class ConfirmWindow : GameWindow
   {
     // Every dialog gets a fresh serial, so a second confirmation opens as its own window instead
     // of reusing an earlier one's address.
-    var window = new WindowAddress(WindowType.Confirm, ++_serial);
+    var window = new WindowAddress(WindowAddress.Confirm, ++_serial);
     screen.Windows.Open(window, () => new ConfirmWindow(screen, window, Picture(screen.Game, screen.Side, id, selection), text, yes));
   }
 
@@ -156,7 +156,7 @@ public partial class ConfirmWindow : GameWindow
   {
     switch (key.Keycode)
     {
-      case Key.Enter or Key.Kpenter:
+      case Key.Enter or Key.KpEnter:
         Yes();
         break;
       case Key.Escape:

@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using Godot;
 using OpenSWR.Data;
+using Environment = System.Environment;
 
 /// <summary>
 /// An append-only log of draw calls, one JSON object per line. Diagnostic: off unless the

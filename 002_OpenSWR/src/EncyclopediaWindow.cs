@@ -38,7 +38,7 @@ public partial class EncyclopediaWindow : GameWindow
 	private TextBox _text;
 
 	public EncyclopediaWindow(MainScreen screen, Entry start)
-		: base(screen, WindowAddress.Finder, new Vector2(470, 330))
+		: base(screen, WindowAddress.Encyclopedia, new Vector2(470, 330))
 	{
 		var ve = screen.MapRect;
 		Position = (ve.Position + (ve.Size - Size) / 2).Floor();

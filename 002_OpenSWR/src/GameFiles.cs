@@ -6,6 +6,7 @@ using Godot;
 using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Data.Mods;
+using Environment = System.Environment;
 
 /// <summary>
 /// Where the game is installed. The game's own folder holds STRATEGY.DLL and the GData files the

@@ -12,6 +12,13 @@ public readonly record struct WindowAddress(int Kind, int Index = 0)
     /// Lets a bare category be passed where an address is expected, always with index 0.
     /// </summary>
     public static implicit operator WindowAddress(int kind) => new(kind); // Address.Star etc → index 0
+
+    /// <summary>Kinds: the four finders (by their art's resource order), the message window, which
+    /// also shows the advice, and the single windows; confirmations are numbered by a serial.</summary>
+    public const int SpecInfo = 20, Finder = 21, SocSide = 22, SocInfo = 23,
+        Planets = SpecInfo, Ships = Finder, SpecialForces = SocSide, Troops = SocInfo,
+        Messages = 13, MessageWindow = Messages, Advice = Messages, Encyclopedia = 25,
+        Mission = global::MissionWindow.WindowId, Production = ProductionWindow.WindowId, Confirm = 99;
 }
 
 /// <summary>A window in the centre panel. Frames its content with a close button unless Framed is

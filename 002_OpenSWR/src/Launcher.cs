@@ -5,6 +5,7 @@ using Godot;
 using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
+using Environment = System.Environment;
 
 /// <summary>
 /// Asks for the game the first time and remembers where it is. The game's files belong to

@@ -266,7 +266,7 @@ public partial class MainScreen : Node2D
     void BuildFrame()
     {
         _frameControls?.QueueFree();
-        _frameControls = new Control { Size = LogicalSize, MouseFilter = MouseFilterEnum.Ignore };
+        _frameControls = new Control { Size = LogicalSize, MouseFilter = Control.MouseFilterEnum.Ignore };
         GetNode("Hud").AddChild(_frameControls);
         // Index 0 puts the frame controls behind everything else on the HUD.
         GetNode("Hud").MoveChild(_frameControls, 0);
@@ -292,7 +292,7 @@ public partial class MainScreen : Node2D
         var indicatorTips = new[] { 5395, 5392, 5393, 5394 };
         for (int i = 0; i < indicatorRects.Length; i++)
             _frameControls.AddChild(new Control { Position = indicatorRects[i].Position, Size = indicatorRects[i].Size,
-                TooltipText = UiFrame.Label(indicatorTips[i]), MouseFilter = MouseFilterEnum.Pass });
+                TooltipText = UiFrame.Label(indicatorTips[i]), MouseFilter = Control.MouseFilterEnum.Pass });
         BuildMessageButtons();
         UpdateTopBar();
     }

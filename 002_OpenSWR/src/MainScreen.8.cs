@@ -6,6 +6,7 @@ using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Data.Mods;
 using OpenSWR.Sim;
+using Environment = System.Environment;
 
 public partial class MainScreen : Node2D
 {

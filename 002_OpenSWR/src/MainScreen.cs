@@ -8,6 +8,7 @@ using OpenSWR.Data.Advisor;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
+using Environment = System.Environment;
 
 public partial class MainScreen : Node2D
 {
@@ -269,10 +270,10 @@ public partial class MainScreen : Node2D
     {
         AdvisorTip? tip = mode switch
         {
-            4 => AdvisorTip.ProductionFolders,
-            16 => AdvisorTip.Battle,
-            8 => AdvisorTip.ColonyFolders,
-            64 => AdvisorTip.StrategicObject,
+            4 => AdvisorTip.Manufacturing,
+            16 => AdvisorTip.Fleet,
+            8 => AdvisorTip.Planet,
+            64 => AdvisorTip.Missions,
             _ => null,
         };
         if (tip is { } kind && _game != null && _advisor != null)

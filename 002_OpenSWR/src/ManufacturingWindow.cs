@@ -180,7 +180,7 @@ public partial class ManufacturingWindow : SystemWindow {
             // Only a second plain left click on the product of the single selected, live
             // reproduction manager with orders reopens the order; the first click only selects it.
             if (button.ButtonIndex == MouseButton.Left && !button.CtrlPressed && _selected is { Count: 1 }
-                && _selected[0] == manager && manager.Kind == ManufacturingKind.Reproduction
+                && _selected[0] == manager && manager.Kind == ManufacturingKind.Ship
                 && Knowledge.IsLive(manager, Side) && manager.Orders.Count > 0
                 && Product(_managers.IndexOf(manager)).HasPoint(button.Position)) {
                 Screen.Dispatch(533, new List<(GameObject, int)> { (manager, 0) }, null, true);
@@ -244,8 +244,8 @@ public partial class ManufacturingWindow : SystemWindow {
             ManufacturingManager manager = _managers[k];
             Vector2 p = Panel(k);
             int visual = manager.Kind switch {
-                ManufacturingKind.Reproduction => 0,
-                ManufacturingKind.Exchange => 1,
+                ManufacturingKind.Ship => 0,
+                ManufacturingKind.Construction => 1,
                 _ => 2,
             };
             (int title, int idle, int queued) = visuals[visual];

@@ -186,7 +186,7 @@ public partial class MissionWindow : GameWindow
     {
         // The team members go in as targets, each paired with 0. The decoys go in as plain
         // objects. The chosen mission type's Ref goes in the third field.
-        var command = new Command(Commands.StartMission, Side)
+        var command = new Command(CommandType.MissionCreate, Side)
         {
             Targets = _team.Select(a => ((GameObject)a, 0)).ToList(),
             Decoys = _decoys.Select(a => (GameObject)a).ToList(),

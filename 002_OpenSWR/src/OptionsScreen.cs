@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using OpenSWR.Data;
 using OpenSWR.Sim;
+using FileAccess = Godot.FileAccess;
 
 /* The options panel: six save slots, the volume sliders, the music switch and the
  * tactical display toggles, with restart, back and exit along the bottom. */

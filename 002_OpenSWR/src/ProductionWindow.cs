@@ -52,8 +52,8 @@ public partial class ProductionWindow : GameWindow
             return null;
 
         // The shipyard reads dat 40, the refinery 42, and every other kind 41.
-        uint dat = factory.Kind == ManufacturingKind.Shipyard ? 40u :
-                   factory.Kind == ManufacturingKind.Refinery ? 42u : 41u;
+        uint dat = factory.Kind == ManufacturingKind.Ship ? 40u :
+                   factory.Kind == ManufacturingKind.Training ? 42u : 41u;
         var products = Research.Buildable(screen.Game, factory.Owner, dat);
         // An empty buildable list gives no window at all, so _products[0] and _box.Selected always
         // index a non-empty list.

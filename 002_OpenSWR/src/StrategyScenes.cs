@@ -3,7 +3,7 @@ using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 
-public class StrikeResultWindow : BattleWindow
+public partial class StrikeResultWindow : BattleWindow
 {
     private readonly GameState _game;
     private readonly Func<SdCommon, string> _name;
@@ -209,7 +209,7 @@ public class StrikeResultWindow : BattleWindow
     }
 }
 
-public class BattleWaitWindow : Control
+public partial class BattleWaitWindow : Control
 {
     private readonly bool _a;      // whose battle it is
     private const string Text = "Battle in Progress...";

@@ -32,7 +32,7 @@ public partial class TopBar : Control
         ushort glyph = (ushort)(speed == 4 ? (SideOne ? 11588 : 11589) : (SideOne ? 11580 : 11584) + speed);
         var rect = new Rect2(dayAt, (Vector2)Assets.BitmapSize(glyph, "STRATEGY.DLL"));
         var tex = Assets.Strategy(glyph);
-        DrawTextureRect(tex, rect, tiled: false);
+        DrawTextureRect(tex, rect, tile: false);
         DrawLog.Bitmap(this, tex, rect);
         // Above 99,999 of capacity a fixed string replaces the maintenance figure.
         var maintenance = Capacity > 99999 ? Assets.Stra(4866) : Maintenance.ToString();

@@ -44,7 +44,7 @@ public partial class MoviePlayer : Control
     private double _ms;
     /// <summary>Audio track decoded, or -1 when the file has none.</summary>
     private int _track = -1;
-    private SmackerAudioTrack _format = null!;
+    private SmackerAudioTrack _format;
     private AudioStreamGeneratorPlayback? _playback;
     private bool _done;
 
@@ -63,7 +63,7 @@ public partial class MoviePlayer : Control
             GD.PushWarning($"movie {this.File}: {e.Message}");
             // Deferred so Finished fires after _Ready returns, when the caller's setup is
             // complete; _done stays false, so End still runs once.
-            this.CallDeferred(MethodName.End);
+            this.CallDeferred(nameof(End));
             return;
         }
         // Scratch and image are sized once; every decoded frame is assumed to have the video's
@@ -89,7 +89,7 @@ public partial class MoviePlayer : Control
         if (!this.Next())
         {
             // The file parsed but has no drawable frame: dismiss instead of standing idle.
-            this.CallDeferred(MethodName.End);
+            this.CallDeferred(nameof(End));
         }
     }
 
