@@ -319,7 +319,7 @@ public static class Assets
 
     /// <summary>Draws a text item, its rectangle and format worked out by TextLayout.TextItem.</summary>
     public static void DrawTextItem(CanvasItem canvas, Rect2 rect, string text, int font, Color colour,
-        TextFormat format, TextItemSize size)
+        TextFormat format, TextItemSize size = default)
     {
         var (x, y, w, h, flags) = TextLayout.TextItem(rect.Position.X, rect.Position.Y,
             rect.Size.X, rect.Size.Y, text, font, format, size);

@@ -51,7 +51,7 @@ public partial class BattleReportWindow : BattleWindow
         // to the third branch below.
         Owner winner = new [] { Faction.Empire, Faction.Alliance }.Contains(report.Won) ? report.Won : Faction.None;
         Owner owns = system.BattleReady;
-        string sideWord = Assets.Side(A), otherWord = Assets.Side(!A);
+        Func<uint, string> sideWord = Assets.Side(A), otherWord = Assets.Side(!A);
         string at = Label(game, name, system);
         // Only side A names a place its surviving units came from. That is the first live unit of
         // the viewer's outside this system; with none, it is empty.
@@ -71,7 +71,7 @@ public partial class BattleReportWindow : BattleWindow
                        : viewed == side ? 28677 : 28678;
             // The place phrase names the other side when the fight was the viewer's, or when the
             // viewer held a system someone else had readied. Otherwise it names the viewer's side.
-            string prefixWord = yourFight || (owns != viewed && viewed == side) ? otherWord : sideWord;
+            var prefixWord = yourFight || (owns != viewed && viewed == side) ? otherWord : sideWord;
             _second = Assets.Message(28674, sideWord);
             _body = Join(Assets.Message(prefix, at, prefixWord), Assets.Message(lost == Faction.None ? 28683 : 28684, otherWord));
             string signAc = Assets.Message(28690, sideWord, at), signB8 = Assets.Message(28691);

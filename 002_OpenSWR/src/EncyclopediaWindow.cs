@@ -78,7 +78,7 @@ public partial class EncyclopediaWindow : GameWindow
 			StarSystem s => s.Definition.Common,
 			Character ch => ch.Definition.Common,
 			Mission m => m.Record.Common,
-			_ => null,
+			_ => (SdCommon?)null,
 		} ?? game.Definitions.Resolve(o is null ? definition : o.Type)?.Common;
 		// A definition that does not resolve gives no entry.
 		return c is { } x ? Of(x, name) : null;
@@ -182,7 +182,7 @@ public partial class EncyclopediaWindow : GameWindow
 		var t = Topics.First(x => x.Item1 == _topic);
 		// Entries whose family is in [Low, High) for the topic, with High excluded; sorting
 		// ignores case, so "alpha" and "Beta" list in that order whatever their capitals.
-		_list = _catalogue.Where(e => e.Family >= t.Low && e.Family < t.High).OrderBy(e => e.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+		_list = _catalogue.Where(e => e.Family >= t.Low && e.Family < t.High).OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
 		_rows.Count = _list.Count;
 		_rows.Selected.Clear();
 		_rows.First = 0;
@@ -294,7 +294,7 @@ public partial class EncyclopediaWindow : GameWindow
 
 	private void DrawRow(CellList list, int i, Rect2 r) => Assets.DrawCellText(list,
 		new Rect2(r.Position.X + 4, r.Position.Y, r.Size.X - 6, r.Size.Y), _list[i].Name, 10,
-		list.Selected.Contains(i) ? Colors.White : Color.Color8(120, 120, 120));
+		list.Selected.Contains(i) ? Colors.White : Color.Color8(120, 120, 120), TextFormat.Row);
 
 	public override void _Draw()
 	{

@@ -36,12 +36,11 @@ public static class FilterPicker
     /// with the same side, and a null Sub becomes an empty list.
     /// </summary>
     private static GameMenu.Entry Entry(Row r, bool sideOne) => new(
-        r.Mode, Assets.Stra(r.Label), sideOne ? r.A : r.E, sub: (r.Sub ?? Array.Empty<Row>()).Select(s => Entry(s, sideOne)).ToList());
+        r.Mode, Assets.Stra(r.Label), sideOne ? r.A : r.E, 0, 0, 0, true, false, (r.Sub ?? Array.Empty<Row>()).Select(s => Entry(s, sideOne)).ToList());
     /// <summary>
-    /// Throws when the bitmap is absent from STRATEGY.DLL, since the nullable size is forced with
-    /// Value.
+    /// Throws when the bitmap is absent from STRATEGY.DLL.
     /// </summary>
-    private static Vector2 Img(ushort id) => Assets.BitmapSize(id, "STRATEGY.DLL")!.Value;
+    private static Vector2 Img(ushort id) => Assets.BitmapSize(id, "STRATEGY.DLL");
     public static readonly Dictionary<int, int> Titles = new()
     {
         [16] = 5653, [17] = 5653, [18] = 5654,
@@ -89,6 +88,6 @@ public static class FilterPicker
     {
         var top = Rows.Select(r => Entry(r, sideOne)).ToList();
         return new(top, new(sideOne ? 370 : 420, 233), sideOne, command, Layout,
-            sideOne ? (10117, 10118) : (10128, 10129));
+            sideOne ? ((ushort)10117, (ushort)10118) : ((ushort)10128, (ushort)10129));
     }
 }

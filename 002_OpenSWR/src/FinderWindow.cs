@@ -199,7 +199,7 @@ public partial class FinderWindow : GameWindow
 		// Location rows jump to their first unit in the matching type range where there is one,
 		// and to the location itself otherwise.
 		if (Locations)
-			o = Finders.FirstUnit(Game, o, Side, Kind == (int)WindowAddress.SocInfo ? 16 : 60, Kind == (int)WindowAddress.SocInfo ? 20 : 64) ?? o;
+			o = Finders.FirstUnit(Game, o, Side, Kind == (int)WindowAddress.SocInfo ? 16u : 60u, Kind == (int)WindowAddress.SocInfo ? 20u : 64u) ?? o;
 		// The window is closed before the map moves.
 		Screen.Windows.Close(this, true);
 		Screen.GoTo(o);

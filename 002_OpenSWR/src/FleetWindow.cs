@@ -346,7 +346,7 @@ public partial class FleetWindow : SystemWindow
         int panel = player ? 10407 : 10457;
         // Each panel texture is loaded at most once and cached by id. A failed load is cached too,
         // as null, so it is not tried again.
-        var bg = Panels.TryGetValue(panel, out var cached) ? cached : Panels[panel] = Assets.Indexed((ushort)panel, "STRATEGY.DLL") is { } b ? Assets.Texture(b) : null;
+        var bg = Panels.TryGetValue(panel, out var cached) ? cached : Panels[panel] = Assets.Indexed((ushort)panel, "STRATEGY.DLL") is { } b ? Assets.Texture(b, Assets.ColourKey) : null;
         if (bg != null)
         {
             DrawTextureRect(bg, new Rect2(97, 29, 132, 266), false);

@@ -17,12 +17,12 @@ public partial class MainScreen : Node2D
     private void ShowSide(int side, bool start = true)
     {
         _side = side;
-        var (texture, area) = Frame((ushort)Frames[side].Configuration);
+        var (texture, area) = Frame(Frames[side].id);
         _frame.Texture = texture;
         _frame.Scale = LogicalSize / texture.GetSize();
         _clip.Position = area.Position;
         _clip.Size = area.Size;
-        _map.Position = Frames[side].Position - _clip.Position;
+        _map.Position = Frames[side].at - _clip.Position;
         SetFilter(128);
         BuildFrame();
         if (start) StartGame();
@@ -61,7 +61,7 @@ public partial class MainScreen : Node2D
         _map.Side = side;
         _map.Selected = null;
         _map.Game = game;
-        SetFilter(17, recolour: false);
+        SetFilter(17, sound: false);
         HideLegend(false);
         _info.Text = Help;
         UpdateStatus();
@@ -155,7 +155,7 @@ public partial class MainScreen : Node2D
         // 128 is the value ShowSide sets, so a loaded filter mode of 128 needs no second SetFilter
         // call.
         if (game.FilterMode != 128)
-            SetFilter(game.FilterMode, recolour: MapFilter.LoadSound(filter, game.FilterMode));
+            SetFilter(game.FilterMode, sound: MapFilter.LoadSound(filter, game.FilterMode));
         HideLegend(false);
         Windows.Reopen(game.Windows, ReopenWindow);
         _message = $"loaded day {game.Day} from {file}";

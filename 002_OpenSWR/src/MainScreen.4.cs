@@ -192,7 +192,7 @@ public partial class MainScreen : Node2D
     {
         bool red = _side == 0;
         _messageButtons.Clear();
-        foreach (var (_, label, category, leftY, leftDown, leftUp, y, rightDown, rightUp) in MessageButtons)
+        foreach (var (_, label, category, leftY, leftDown, leftUp, y, (rightDown, rightUp)) in MessageButtons)
         {
             var down = Assets.Strategy(red ? leftDown : rightDown);
             var button = new FrontButton { Up = Assets.Strategy(red ? leftUp : rightUp), Down = down,
@@ -322,7 +322,7 @@ public partial class MainScreen : Node2D
             case 302: OpenFinder(21); break;
             case 304: OpenFinder(22); break;
             case 303: OpenFinder(23); break;
-            case 305: OpenEncyclopedia(); break;
+            case 305: OpenEncyclopedia(null, 0); break;
             case 306: OpenPicker(); break;
             case 307: RequestOptions(); break;
         }

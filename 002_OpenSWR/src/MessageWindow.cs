@@ -404,7 +404,7 @@ public partial class MessageWindow : GameWindow
         var built = MessageRowPicture.Build(entry, StrategyBitmap(bar));
         var tx = ImageTexture.CreateFromImage(Image.CreateFromData(
             built.Width, built.Height, false, Image.Format.Rgba8,
-            IndexedBitmap.ToRgba(built.Pixels, built.Palette)));
+            IndexedBitmap.ToRgba(built.Pixels, built.Palette, MessageRowPicture.Key(built))));
         if (DrawLog.On) DrawLog.Tag(tx, $"rowpic:{icon}:{bar}");
         return RowPictures[(icon, bar)] = (tx, new Vector2(built.Width, built.Height));
     }

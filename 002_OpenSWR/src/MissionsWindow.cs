@@ -22,16 +22,16 @@ public partial class MissionsWindow : SystemWindow
     public override void _Ready()
     {
         base._Ready();
-        _list = List(new Rect2(5, 24, 94, 275), size: new Vector2(90, 50), kind: 10748,
-            itemAt: i => _missions.ElementAtOrDefault(i),
+        _list = List(new Rect2(5, 24, 94, 275), cell: new Vector2(90, 50), skin: 10748,
+            item: i => _missions.ElementAtOrDefault(i),
             draw: (l, i, r) =>
             {
                 DrawPicture(l, ScreenViews.View(Game, _missions[i], Side), r);
                 if (l.Selected.Contains(i)) { l.DrawRect(r.Grow(-1), Colors.White, false); DrawLog.Frame(l, r.Grow(-1), Colors.White); }
             });
         _list.SelectionChanged = Refresh;
-        _team = List(new Rect2(107, 145, 117, 147), size: new Vector2(115, 43), kind: 0,
-            itemAt: i => _members.ElementAtOrDefault(i),
+        _team = List(new Rect2(107, 145, 117, 147), cell: new Vector2(115, 43), skin: 0,
+            item: i => _members.ElementAtOrDefault(i),
             draw: (l, i, r) => DrawObjectCell(l, i, r, ScreenViews.View(Game, _members[i], Side), false, spacing: 26));
         _agents = Tab(105, 127, 61, 16, 11560, 11561, 34048, () => { _decoys = false; Refresh(); });
         _decoyTab = Tab(166, 127, 61, 16, 11562, 11563, 34049, () => { _decoys = true; Refresh(); });

@@ -156,7 +156,7 @@ public static class ModArt
         {
             var bitmap = l.Id is > 0 and <= ushort.MaxValue
                 ? Assets.Indexed((ushort)l.Id, l.Gokres ? "GOKRES.DLL" : "STRATEGY.DLL") : null;
-            return (Bitmap: bitmap, BitmapLayer: l.Role == PictureRole.Bitmap);
+            return (Bitmap: bitmap, BitmapLayer: l.Role == PictureRole.Base);
         }).Where(p => p.Bitmap != null)
           .Select(p => (Bitmap: p.Bitmap!, BitmapLayer: p.BitmapLayer)).ToList();
         // A result with no readable layers is cached as null, so the lookup is not repeated.

@@ -172,7 +172,7 @@ public partial class StatusWindow : GameWindow
         // No object, a mission or a manager gives at most one bitmap, and an empty list when none
         // was found. Any other object uses its layered picture.
         return (_object is null or Mission or ManufacturingManager) ? picture is { } p ? new() { p } : []
-            : ModArt.Layers(Game, _object, ScreenViews.Picture(Game, ScreenViews.View(Game, _object, Side), Side)!);
+            : ModArt.Layers(Game, _object, ScreenViews.Picture(Game, ScreenViews.View(Game, _object, Side), Side, false, true)!);
     }
 
     /// <summary>The window's text rows - a label and a value per row - as a scroll list; each row is as tall as

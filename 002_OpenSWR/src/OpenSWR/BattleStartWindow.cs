@@ -32,8 +32,8 @@ public partial class BattleStartWindow : BattleWindow
         _side = side;
         _name = name;
         string attack = Label(game, name, s);
-        string mine = Assets.Side(A);
-        string theirs = Assets.Side(!A);
+        var mine = Assets.Side(A);
+        var theirs = Assets.Side(!A);
         Owner own = s.Owner;
         Owner ready = s.BattleReady;
         _title = Assets.Message(28704, attack);

@@ -68,7 +68,7 @@ public abstract partial class BattleWindow : Control
         if (unit is null)
             return;
 
-        var layers = ModArt.Layers(game, unit, ScreenViews.Picture(game, ScreenViews.View(game, unit, viewer), viewer, small));
+        var layers = ModArt.Layers(game, unit, ScreenViews.Picture(game, ScreenViews.View(game, unit, viewer), viewer, small, true));
         foreach (var (texture, at) in layers)
             CellList.Centred(c, texture, at, r);
         // The name sits halfway between the first layer's top and the cell's bottom. In a 100-high
