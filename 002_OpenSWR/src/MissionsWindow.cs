@@ -26,13 +26,13 @@ public partial class MissionsWindow : SystemWindow
             item: i => _missions.ElementAtOrDefault(i),
             draw: (l, i, r) =>
             {
-                DrawPicture(l, ScreenViews.View(Game, _missions[i], Side), r);
+                DrawPicture(l, ScreenViews.View(Game, _missions[i], Side), r, false);
                 if (l.Selected.Contains(i)) { l.DrawRect(r.Grow(-1), Colors.White, false); DrawLog.Frame(l, r.Grow(-1), Colors.White); }
             });
         _list.SelectionChanged = Refresh;
         _team = List(new Rect2(107, 145, 117, 147), cell: new Vector2(115, 43), skin: 0,
             item: i => _members.ElementAtOrDefault(i),
-            draw: (l, i, r) => DrawObjectCell(l, i, r, ScreenViews.View(Game, _members[i], Side), false, spacing: 26));
+            draw: (l, i, r) => DrawObjectCell(l, i, r, ScreenViews.View(Game, _members[i], Side), false, pictureHeight: 26));
         _agents = Tab(105, 127, 61, 16, 11560, 11561, 34048, () => { _decoys = false; Refresh(); });
         _decoyTab = Tab(166, 127, 61, 16, 11562, 11563, 34049, () => { _decoys = true; Refresh(); });
         Active = _list;

@@ -85,7 +85,7 @@ public partial class TacticalPanel : Control
         if (_immediate != null) _immediate.Disabled = !Ui.ImmediateEnabled;
         if (_observe != null)
         {
-            _observe.Disabled = _s.Battle.SideState(_s.Battle.Local) != SideState.Active;
+            _observe.Disabled = _s.Battle.SideState(_s.Battle.Local) != 0;
             _observe.Checked = !Ui.InCommand;
             _observe.TooltipText = Assets.Tip(TacticalScreen.Text(
                 Ui.InCommand ? 56764 : 56813));

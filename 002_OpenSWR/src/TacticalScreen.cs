@@ -212,8 +212,8 @@ public partial class TacticalScreen : Control
             var material = (StandardMaterial3D)node.MaterialOverride;
             material.AlbedoColor = style switch
             {
-                TacticalNavStyle.FighterSquadron => new Color(1, 1, 0),
-                TacticalNavStyle.AttackLimit => new Color(1, 0, 1),
+                TacticalNavStyle.First => new Color(1, 1, 0),
+                TacticalNavStyle.Other => new Color(1, 0, 1),
                 _ => point.Layer switch
                 {
                     0 => new Color(0, 0.54f, 1),
@@ -245,11 +245,11 @@ public partial class TacticalScreen : Control
         foreach (var (unit, node) in _nodes) if (node.Visible)
         {
             var kind = Ui.Box(unit);
-            if (kind is TacticalBox.None or TacticalBox.StatusTacticalView) continue;
+            if (kind is TacticalBox.Hidden or TacticalBox.Selected) continue;
             var colour = kind switch
             {
-                TacticalBox.NavigationEffect => new Color(1, 1, 1),
-                TacticalBox.Target => new Color(1, 1, 0),
+                TacticalBox.Marked => new Color(1, 1, 1),
+                TacticalBox.Primary => new Color(1, 1, 0),
                 _ => unit.Side == Battle.Local ? new Color(0, 1, 0) : new Color(1, 0, 0),
             };
             // The surface is opened only once a box is due; an opened surface with no vertices
@@ -470,6 +470,19 @@ public partial class TacticalScreen : Control
             : new[] { (0, 0), (-1, -1), (1, -1), (1, 1), (-1, 1) })
             if (PickAt(p + new Vector2(dx, dy)) is { } picked) return picked;
         return null;
+    }
+
+    /// What is drawn at a screen point: the nearest visible unit whose box covers it, else a nav
+    /// point within its marker. The picture renders at the viewport's size, twice the view's.
+    object PickAt(Vector2 p)
+    {
+        var at = (p - View.Position) * (_viewport.Size.X / View.Size.X);
+        bool Hit(Vector3 centre, double radius) => !_camera.IsPositionBehind(centre) && _camera.UnprojectPosition(centre).DistanceTo(at)
+            <= _camera.UnprojectPosition(centre + _camera.GlobalBasis.X * (float)radius).DistanceTo(_camera.UnprojectPosition(centre));
+        return _nodes.Where(n => n.Value.Visible && Hit(n.Value.Position, Math.Sqrt(n.Key.Box.Dot(n.Key.Box)) / 2))
+            .OrderBy(n => n.Value.Position.DistanceTo(_camera.GlobalPosition)).Select(n => (object)n.Key)
+            .Concat(_navNodes.Where(n => n.Value.Visible && Hit(n.Value.Position, NavSize)).Select(n => (object)n.Key))
+            .FirstOrDefault();
     }
 
     public override void _UnhandledKeyInput(InputEvent e)
