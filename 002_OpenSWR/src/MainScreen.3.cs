@@ -303,13 +303,13 @@ public partial class MainScreen : Node2D
     {
         var game = _game;
         var other = _map.Side == OpenSWR.Sim.Owner.Rebels ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Rebels;
-        Fleet ours = game.Systems.SelectMany(OwnFleets).FirstOrDefault(fleet => Retreat.WarShip(fleet, other));
+        Fleet ours = game.Systems.SelectMany(OwnFleets).FirstOrDefault(fleet => fleet.Contents.Any(x => Family.IsCapitalShip(x.Type) && x.Usable));
         // The part before any '+' picks the demo mode; suffixes such as +1, +3, +msg and +reopen
         // change what follows.
         bool strike = mode.Split('+')[0] is "bombard" or "assault" or "strikeunits" or "assaultunits";
         var theirs = (strike
             ? game.Systems.FirstOrDefault(system => system.Owner == other)
-            : game.Systems.FirstOrDefault(system => system.Owner == 0 && system.Contents.Any(DeepSpace.Visible(game, other))));
+            : game.Systems.FirstOrDefault(system => system.Owner == 0 && system.Contents.Any(o => o is Fleet && o.Owner == other && Knowledge.IsLive(o, _map.Side))));
         if (ours == null || theirs == null) return;
         Move(ours, theirs);
         // At most 100 days are run; the loop stops early when a window opens, or for strikes when
@@ -358,7 +358,7 @@ public partial class MainScreen : Node2D
         // Both fleets listed directly in the system and fleets nested one level inside its fleets
         // are searched; only non-empty fleets of the owner count.
         Fleet Present(Owner owner) => at.Contents.Concat(at.Contents.OfType<Fleet>())
-            .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Count > 0);
+            .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Contents.Count > 0);
         Present(OpenSWR.Sim.Owner.Empire)?.Add(new GameObject(0x18000038, OpenSWR.Sim.Owner.Empire, game.NextId()));
         Present(OpenSWR.Sim.Owner.Rebels)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type))?
             .Add(new GameObject(0x1C00003B, OpenSWR.Sim.Owner.Rebels, game.NextId()));
@@ -394,10 +394,10 @@ public partial class MainScreen : Node2D
             var world = _game.Systems.First(s => s.Type == 2415919369u);
             MessageText perspective = type switch
             {
-                111 => new MessageText(28873, MessageArg.Of(OpenSWR.Sim.Owner.Empire), "", _map.DisplayName(world.Definition.Common)),
-                114 => new MessageText(29118, _map.DisplayName(world.Definition.Common)),
-                115 => new MessageText(29065),
-                _ => new MessageText(29041),
+                111 => new MessageText(28873, [MessageArg.Of(OpenSWR.Sim.Owner.Empire), "", _map.DisplayName(world.Definition.Common)]),
+                114 => new MessageText(29118, [_map.DisplayName(world.Definition.Common)]),
+                115 => new MessageText(29065, []),
+                _ => new MessageText(29041, []),
             };
             _events.Enqueue(new GameMessage { Kind = 6, Subject = type,
                 Body = [perspective] });
