@@ -57,8 +57,9 @@ public partial class AdvisorDisplay : Node2D
     public override void _Draw()
     {
         if (_texture == null) return;
-        DrawTexture(_texture, Vector2.Zero);
-        DrawLog.Bitmap(this, _texture, new Rect2(Vector2.Zero, _texture.GetSize()));
+        var rect = new Rect2(Vector2.Zero, _texture.GetSize());
+        DrawTextureRect(_texture, rect, false);
+        DrawLog.Bitmap(this, _texture, rect);
     }
 }
 
