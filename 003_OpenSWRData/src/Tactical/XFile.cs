@@ -111,7 +111,7 @@ public static class XFile
             {
                 node.Data.Add(s.IndexOfAny(['.', 'e', 'E']) >= 0
                     ? float.Parse(s, CultureInfo.InvariantCulture)
-                    : int.Parse(s, CultureInfo.InvariantCulture));
+                    : (object)int.Parse(s, CultureInfo.InvariantCulture));
                 at++;
             }
         }
