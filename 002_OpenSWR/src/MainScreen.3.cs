@@ -6,10 +6,10 @@ using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Sim.Orders;
 using Godot;
 using Environment = System.Environment;
 using FileAccess = Godot.FileAccess;
+using MessageText = OpenSWR.Sim.MessageText;
 
 /// <summary>The main game screen.</summary>
 public partial class MainScreen : Node2D
@@ -17,12 +17,12 @@ public partial class MainScreen : Node2D
     private void ShowSide(int side, bool start = true)
     {
         _side = side;
-        var (texture, area) = Frame((ushort)Frames[side].Configuration);
+        var (texture, area) = Frame(Frames[side].id);
         _frame.Texture = texture;
         _frame.Scale = LogicalSize / texture.GetSize();
         _clip.Position = area.Position;
         _clip.Size = area.Size;
-        _map.Position = Frames[side].Position - _clip.Position;
+        _map.Position = Frames[side].at - _clip.Position;
         SetFilter(128);
         BuildFrame();
         if (start) StartGame();
@@ -61,7 +61,7 @@ public partial class MainScreen : Node2D
         _map.Side = side;
         _map.Selected = null;
         _map.Game = game;
-        SetFilter(17, recolour: false);
+        SetFilter(17, sound: false);
         HideLegend(false);
         _info.Text = Help;
         UpdateStatus();
@@ -155,7 +155,7 @@ public partial class MainScreen : Node2D
         // 128 is the value ShowSide sets, so a loaded filter mode of 128 needs no second SetFilter
         // call.
         if (game.FilterMode != 128)
-            SetFilter(game.FilterMode, recolour: MapFilter.LoadSound(filter, game.FilterMode));
+            SetFilter(game.FilterMode, sound: MapFilter.LoadSound(filter, game.FilterMode));
         HideLegend(false);
         Windows.Reopen(game.Windows, ReopenWindow);
         _message = $"loaded day {game.Day} from {file}";
@@ -303,13 +303,13 @@ public partial class MainScreen : Node2D
     {
         var game = _game;
         var other = _map.Side == OpenSWR.Sim.Owner.Rebels ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Rebels;
-        Fleet ours = game.Systems.SelectMany(OwnFleets).FirstOrDefault(fleet => Retreat.WarShip(fleet, other));
+        Fleet ours = game.Systems.SelectMany(OwnFleets).FirstOrDefault(fleet => fleet.Contents.Any(x => Family.IsCapitalShip(x.Type) && x.Usable));
         // The part before any '+' picks the demo mode; suffixes such as +1, +3, +msg and +reopen
         // change what follows.
         bool strike = mode.Split('+')[0] is "bombard" or "assault" or "strikeunits" or "assaultunits";
         var theirs = (strike
             ? game.Systems.FirstOrDefault(system => system.Owner == other)
-            : game.Systems.FirstOrDefault(system => system.Owner == 0 && system.Contents.Any(DeepSpace.Visible(game, other))));
+            : game.Systems.FirstOrDefault(system => system.Owner == 0 && system.Contents.Any(o => o is Fleet && o.Owner == other && Knowledge.IsLive(o, _map.Side))));
         if (ours == null || theirs == null) return;
         Move(ours, theirs);
         // At most 100 days are run; the loop stops early when a window opens, or for strikes when
@@ -358,7 +358,7 @@ public partial class MainScreen : Node2D
         // Both fleets listed directly in the system and fleets nested one level inside its fleets
         // are searched; only non-empty fleets of the owner count.
         Fleet Present(Owner owner) => at.Contents.Concat(at.Contents.OfType<Fleet>())
-            .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Count > 0);
+            .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Contents.Count > 0);
         Present(OpenSWR.Sim.Owner.Empire)?.Add(new GameObject(0x18000038, OpenSWR.Sim.Owner.Empire, game.NextId()));
         Present(OpenSWR.Sim.Owner.Rebels)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type))?
             .Add(new GameObject(0x1C00003B, OpenSWR.Sim.Owner.Rebels, game.NextId()));
@@ -394,10 +394,10 @@ public partial class MainScreen : Node2D
             var world = _game.Systems.First(s => s.Type == 2415919369u);
             MessageText perspective = type switch
             {
-                111 => new MessageText(28873, MessageArg.Of(OpenSWR.Sim.Owner.Empire), "", _map.DisplayName(world.Definition.Common)),
-                114 => new MessageText(29118, _map.DisplayName(world.Definition.Common)),
-                115 => new MessageText(29065),
-                _ => new MessageText(29041),
+                111 => new MessageText(28873, [MessageArg.Of(OpenSWR.Sim.Owner.Empire), "", _map.DisplayName(world.Definition.Common)]),
+                114 => new MessageText(29118, [_map.DisplayName(world.Definition.Common)]),
+                115 => new MessageText(29065, []),
+                _ => new MessageText(29041, []),
             };
             _events.Enqueue(new GameMessage { Kind = 6, Subject = type,
                 Body = [perspective] });
