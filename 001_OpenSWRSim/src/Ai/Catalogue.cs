@@ -24,7 +24,7 @@ public sealed class Catalogue
 
     private static Product? Build(SdRecord r, List<SpecialForceRecord> forces)
     {
-        int And0(DesignField field) => SdFields.GetOrZero(r, (SdField)field);
+        int And0(SdField field) => SdFields.GetOrZero(r, field);
 
         var type = Family.Of(r.Common.Ref);
         // Only these family ranges become products. Every other family, and any body shorter than
@@ -206,24 +206,25 @@ public sealed class Catalogue
 }
 
 /// <summary>
-/// The design fields the catalogue reads, by byte offset like <see cref="SdField"/>: one offset
-/// means different stats in different templates (0x40 is a troop's defence and a ship's or
-/// fighter's manoeuvrability).
+/// The design fields the catalogue reads, named as the catalogue sees them; each is the record field
+/// of the same use.
 /// </summary>
-public enum DesignField
+internal static class DesignField
 {
-    OwnerA = SdField.Empire, OwnerB = SdField.Alliance,
-    RefinedMaterialCost = SdField.RefinedMaterialCost, MaintenanceCost = SdField.MaintenanceCost, ResearchOrder = SdField.ResearchOrder,
-    ActiveStrength = SdField.ProcessingRate, Manoeuvrability = SdField.Detection,
-    AntiFighterDefence = SdField.DefenseShieldStrength, PassiveStrength = SdField.TroopBombardmentDefense,
-    TroopAttack = SdField.TroopAttackStrength, Bombardment = SdField.TroopDefenseStrength,
-    FrontTurbo = SdField.ForeTurbolaser, FrontHeavy = SdField.ForeIonCannon, FrontHyper = SdField.ForeLaserCannon,
-    RearTurbo = SdField.AftTurbolaser, RearHeavy = SdField.AftIonCannon, RearHyper = SdField.AftLaserCannon,
-    LeftTurbo = SdField.PortTurbolaser, LeftHeavy = SdField.PortIonCannon, LeftHyper = SdField.PortLaserCannon,
-    RightTurbo = SdField.StarboardTurbolaser, RightHeavy = SdField.StarboardIonCannon, RightHyper = SdField.StarboardLaserCannon,
-    NumActPhasers = SdField.ForeLaserCannon, ActPt = SdField.TotalAttackStrength,
-    Hull = SdField.Hull, Ordnance = SdField.Torpedoes, NumActTorpedo = SdField.Torpedoes, SquadronSize = SdField.SquadronSize,
-    Hyperdrive = SdField.GravityWell, InternalDefence = SdField.FighterBombardment, Indigen = SdField.Bombardment,
-    WeaponRechargeRate = SdField.WeaponRechargeRate, ShieldRechargeRate = SdField.ShieldRechargeRate,
-    FighterCapacity = SdField.FighterCapacity, TroopCapacity = SdField.TroopCapacity,
+    public const SdField RefinedMaterialCost = SdField.RefinedMaterialCost, MaintenanceCost = SdField.MaintenanceCost,
+        ResearchOrder = SdField.ResearchOrder, OwnerA = SdField.Empire, OwnerB = SdField.Alliance;
+    // Facilities, troops and fighters.
+    public const SdField ActiveStrength = SdField.DefenseAttackStrength, AntiFighterDefence = SdField.DefenseShieldStrength,
+        TroopAttack = SdField.TroopAttackStrength, PassiveStrength = SdField.TroopBombardmentDefense,
+        Bombardment = SdField.Maneuverability, Manoeuvrability = SdField.Detection,
+        SquadronSize = SdField.SquadronSize, InternalDefence = SdField.FighterBombardment, Ordnance = SdField.Torpedoes,
+        NumActPhasers = SdField.ForeLaserCannon, NumActTorpedo = SdField.Torpedoes;
+    // Capital ships: the four arcs' turbolasers, ion cannons and laser cannons.
+    public const SdField Hull = SdField.Hull, FighterCapacity = SdField.FighterCapacity, TroopCapacity = SdField.TroopCapacity,
+        WeaponRechargeRate = SdField.WeaponRechargeRate, ShieldRechargeRate = SdField.ShieldRechargeRate,
+        Indigen = SdField.Bombardment, Hyperdrive = SdField.GravityWell, ActPt = SdField.TotalAttackStrength,
+        FrontTurbo = SdField.ForeTurbolaser, FrontHeavy = SdField.ForeIonCannon, FrontHyper = SdField.ForeLaserCannon,
+        LeftTurbo = SdField.PortTurbolaser, LeftHeavy = SdField.PortIonCannon, LeftHyper = SdField.PortLaserCannon,
+        RearTurbo = SdField.AftTurbolaser, RearHeavy = SdField.AftIonCannon, RearHyper = SdField.AftLaserCannon,
+        RightTurbo = SdField.StarboardTurbolaser, RightHeavy = SdField.StarboardIonCannon, RightHyper = SdField.StarboardLaserCannon;
 }

@@ -140,7 +140,6 @@ public sealed partial class WorldModel(Owner side)
     /// The model constants, set by Init to
     /// 3, 3, 2, 1, 1, 0, 0, 3, 9, 0, 6, 12.
     public ref int Constant(ModelConstant k) => ref _constants[(int)k];
-    private int T(ModelConstant k) => Constant(k);
 
     private readonly int[] _specialForces = new int[4];
     private readonly int[] _markedSpecialForces = new int[4];
@@ -1177,12 +1176,12 @@ public sealed partial class WorldModel(Owner side)
                 { gc = energy - coreBase; bat = 0; }
                 else
                 {
-                    gc = T(ModelConstant.CoruscantGenCores);
-                    bat = T(ModelConstant.CoruscantBatteries);
+                    gc = Constant(ModelConstant.CoruscantGenCores);
+                    bat = Constant(ModelConstant.CoruscantBatteries);
                     // Batteries are trimmed so cores, batteries and the base fit the energy.
                     // Example: energy 5, base 1 and 3 cores leave 1 battery.
-                    if (energy < coreBase + T(ModelConstant.CoruscantBatteries) + T(ModelConstant.CoruscantGenCores))
-                        bat = energy - T(ModelConstant.CoruscantGenCores) - coreBase;
+                    if (energy < coreBase + Constant(ModelConstant.CoruscantBatteries) + Constant(ModelConstant.CoruscantGenCores))
+                        bat = energy - Constant(ModelConstant.CoruscantGenCores) - coreBase;
                 }
                 // Empire alone: ask for the Death Star shield at Coruscant
                 // once the Death Star is ours
@@ -1191,17 +1190,17 @@ public sealed partial class WorldModel(Owner side)
             }
             else if (role)
             {
-                if (T(ModelConstant.RoleBatteries) + T(ModelConstant.RoleGenCores) < energy)
-                { gc = T(ModelConstant.RoleGenCores); bat = T(ModelConstant.RoleBatteries); }
-                else if (T(ModelConstant.GenCores) < energy) { gc = T(ModelConstant.GenCores); bat = 0; }
+                if (Constant(ModelConstant.RoleBatteries) + Constant(ModelConstant.RoleGenCores) < energy)
+                { gc = Constant(ModelConstant.RoleGenCores); bat = Constant(ModelConstant.RoleBatteries); }
+                else if (Constant(ModelConstant.GenCores) < energy) { gc = Constant(ModelConstant.GenCores); bat = 0; }
                 else { gc = 0; bat = 0; }
             }
-            else if (r.UnrestTroops <= 0 || T(ModelConstant.Batteries) + T(ModelConstant.GenCores) >= energy)
+            else if (r.UnrestTroops <= 0 || Constant(ModelConstant.Batteries) + Constant(ModelConstant.GenCores) >= energy)
             { gc = 0; bat = 0; }
             else
             {
-                gc = T(ModelConstant.GenCores);
-                bat = T(ModelConstant.Batteries);
+                gc = Constant(ModelConstant.GenCores);
+                bat = Constant(ModelConstant.Batteries);
             }
             r.GenCoreTarget = gc;
             r.BatteryTarget = bat;
@@ -1223,8 +1222,8 @@ public sealed partial class WorldModel(Owner side)
             if (sys.Uprising) r.UnrestTroops *= 2;
 
             bool key = r.KeySystem;
-            r.GarrisonTarget = key ? T(ModelConstant.KeyGarrison)
-                : role ? T(ModelConstant.RoleGarrison) : T(ModelConstant.Garrison);
+            r.GarrisonTarget = key ? Constant(ModelConstant.KeyGarrison)
+                : role ? Constant(ModelConstant.RoleGarrison) : Constant(ModelConstant.Garrison);
             // The garrison target is never below the troops that unrest calls for.
             if (r.GarrisonTarget < r.UnrestTroops) r.GarrisonTarget = r.UnrestTroops;
             // A blockaded assault or defence base skips the garrison check, so it is never short
@@ -1242,8 +1241,8 @@ public sealed partial class WorldModel(Owner side)
                 }
             }
 
-            int fighterMargin = key ? T(ModelConstant.KeyFighterMargin)
-                : role ? T(ModelConstant.RoleFighterMargin) : T(ModelConstant.FighterMargin);
+            int fighterMargin = key ? Constant(ModelConstant.KeyFighterMargin)
+                : role ? Constant(ModelConstant.RoleFighterMargin) : Constant(ModelConstant.FighterMargin);
             // A plain system with no garrison troops treats all of its fighters as spare, leaving
             // no margin.
             if (!key && !role && r.GarrisonTroops < 1)
