@@ -1151,6 +1151,8 @@ public static class SaveGame
                     k.Load(c, g, R);
             Controller.AfterLoad(g);
         }
+        // Taken up last, so the draws the rebuilds above make do not shift what follows.
+        if (d.UiRngState is { } ui) UiRandom.Shared.Restore(ui);
 
         return g;
     }

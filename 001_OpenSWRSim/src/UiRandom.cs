@@ -7,6 +7,8 @@ public sealed class UiRandom(Func<int>? seed = null)
     private readonly Func<int> _seed = seed ?? CrtSeed;
     private GameRandom? _generator;
     public int State => _generator?.State ?? -1;
+    /// <summary>Takes up a saved <see cref="State"/>; -1 (never seeded) leaves it to seed itself.</summary>
+    internal void Restore(int state) { if (state < 0) _generator = null; else (_generator ??= new(1)).Restore(state, 0L); }
     public List<(string Site, int Range, int Value)>? Trace { get; set; }
 
     public int Rand(int n, string site = "")
