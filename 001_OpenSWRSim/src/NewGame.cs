@@ -39,6 +39,7 @@ public static class NewGame
         CreateSectors(game);
         var lists = AllocateControl(game);
         InitSystems(game, lists);
+        foreach (StarSystem s in game.Systems) { s.SetSetupFlags(); foreach (var m in s.Managers) m?.SetSetupFlags(); }
         foreach (StarSystem s in game.Systems) RandomFacilities(game, s);
         FixedFacilities(game);
         Economy.RecomputeSideTotals(game);
