@@ -18,12 +18,13 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 	private int _count;
 	private uint _product;
 
+	// The maintenance share left to capital ships by the other unit planners (22, 17, 9, 8 and 4).
 	protected override Clone K { get; } = new(
 		SystemRole.Shipyard, ManufacturingKind.Ship, ShipyardsOf,
 		ProductFilter.Shipyard, 6,
 		x => x.ShipyardSlot, x => x.Shipyards,
 		r => r.ShipyardRole || r.Unrest, ShipyardsOf, FreeSlotsOf,
-		33, 20,
+		40, 20,
 		r => r.ShipyardMaintenance, true, false);
 
 	public CapitalShipPlanner() : base(11) { }
@@ -48,7 +49,7 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 		Done = true;
 	}
 
-	private int Budget(WorldModel m) => m.UnitBudget(33, 80, m.ShipMaintenance);
+	private int Budget(WorldModel m) => m.UnitBudget(40, 80, m.ShipMaintenance);
 
 	/// <summary>
 	/// The first short counter of an operation as the ships that cover it, the criterion they are

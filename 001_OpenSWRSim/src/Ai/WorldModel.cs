@@ -140,7 +140,6 @@ public sealed partial class WorldModel(Owner side)
     /// The model constants, set by Init to
     /// 3, 3, 2, 1, 1, 0, 0, 3, 9, 0, 6, 12.
     public ref int Constant(ModelConstant k) => ref _constants[(int)k];
-    private int T(ModelConstant k) => Constant(k);
 
     private readonly int[] _specialForces = new int[4];
     private readonly int[] _markedSpecialForces = new int[4];
