@@ -216,12 +216,12 @@ public sealed partial class OpenSWRController : Controller
     public const int StaleDays = SwarmMemoryDays / 2;
 
     /// <summary>
-    /// The target a swarm fleet takes from <paramref name="from"/>: the candidate in reach that no other group holds and
-    /// the fleet outguns as far as is known, with room for the troops when they must fit; the home sector first, then
-    /// the nearest.
+    /// The target a swarm fleet takes from <paramref name="from"/>, while fewer than <see cref="MaxGroups"/> groups stand:
+    /// another candidate in reach that no other group holds and the fleet outguns as far as is known, with room for the
+    /// troops when they must fit; the home sector first, then the nearest.
     /// </summary>
     private StarSystem? SwarmTarget(GameState game, Known k, HashSet<GameObject> used, List<StarSystem> candidates, Sector? home, StarSystem from, Fleet f) =>
-        candidates.Where(t => !_groups.Any(g => g.Target == t) && k.Strength(t, Enemy) <= k.Strength(f, Side)
+        _groups.Count >= MaxGroups ? null : candidates.Where(t => t != from && !_groups.Any(g => g.Target == t) && k.Strength(t, Enemy) <= k.Strength(f, Side)
                 && (!FittingTroops || FitsRoom(game, k, f, t)) && Orders.TravelDays(game, from, t, CascadeDays) <= ReachDays)
             .OrderBy(t => t.Sector == home ? 0 : 1).ThenBy(t => Orders.Distance(from, t)).ThenBy(t => t.Key).FirstOrDefault();
 
@@ -346,7 +346,7 @@ public sealed partial class OpenSWRController : Controller
             // is called once per siege group.
             var due = at != null && g.Target == at
                 ? _groups.Where(x => x.Target == at)
-                    .Select(x => fleets.First(f => f.Ref == x.Fleet)).ToList()
+                    .Select(x => fleets.First(f => f.Ref == x.Fleet)).Distinct().ToList()
                 : new List<Fleet> { fleets.First(x => x.Ref == g.Fleet) };
             Run(game, k, used, g, due);
         }

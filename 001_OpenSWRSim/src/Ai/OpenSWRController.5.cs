@@ -186,8 +186,8 @@ public sealed partial class OpenSWRController
         return threatened;
     }
 
-    /// <summary>A fleet gathered for an attack: at a group's staging system or at its target</summary>
-    private bool MajorFleet(Fleet f) => f.System is { } at && (StagingSystems.Contains(at) || Targets().Contains(at));
+    /// <summary>A fleet carrying a Death Star, which the other steps leave alone</summary>
+    private static bool MajorFleet(Fleet f) => f.Contents.Any(x => DeathStar.IsDeathStar(x.Type) && x.Existing);
 
     /// <summary>The target each fleet at a group's staging system is gathered for</summary>
     private Dictionary<Fleet, StarSystem> Focus => _groups.Where(g => g.Staging is not null)

@@ -67,7 +67,7 @@ public sealed partial class OpenSWRController : Controller
         bool interdictable = BuildableRoles(game).Values.Any(r => r.Interdictor && !r.Dominated);
         var flagships = Fleets(game).SelectMany(f => f.Contents).Where(x => Family.IsCapitalShip(x.Type) && x.Existing).ToList();
         int fleetUnits = flagships.Count;
-        int armed = flagships.Count(x => !RolesOf(game, x.Type).Interdictor);
+        int armed = flagships.Count(x => RolesOf(game, x.Type) is not { Interdictor: true });
         // A screen shortfall is only recorded when fewer than a quarter of the fleet units are
         // non-interdictor capital ships, or none are.
         bool defenderShip = armed > 0 && armed >= 0.25 * fleetUnits;
