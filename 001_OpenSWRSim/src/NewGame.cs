@@ -12,8 +12,8 @@ namespace OpenSWR.Sim;
 /// </summary>
 public static class NewGame
 {
-    private const uint CoruscantRef = 0x90000009u;
-    private const uint YavinRef = 0x92000021u;
+    private const uint CoruscantRef = 0x90000109u;
+    private const uint YavinRef = 0x92000121u;
     private const uint MineType = 0x2C000001u;
 
     /// <param name="trace">

@@ -182,12 +182,12 @@ public static class GameFolderWriter
         uint[] Sys(uint sdRef, string name, uint sector, uint x, uint y)
             => R(sdRef, 44, name, 0, 0, None, (0x18, sector), (0x1C, 1), (0x24, x | y << 16));
         yield return F("SYSTEMSD", 0x90, 0x98,
-            Sys(0x90000009, "Capitalis", 1, 140, 110), Sys(0x90000109, "Vantor", 1, 170, 130),
-            Sys(0x9000000A, "Oressa", 1, 120, 140), Sys(0x9000000B, "Kelm", 1, 180, 95),
-            Sys(0x9000000C, "Tiros", 1, 105, 100), Sys(0x9000000D, "Ambrel", 1, 155, 150),
-            Sys(0x92000021, "Greenhold", 2, 360, 90), Sys(0x92000121, "Duskmere", 2, 400, 130),
-            Sys(0x92000022, "Farlow", 2, 420, 80), Sys(0x92000023, "Cindra", 3, 400, 300),
-            Sys(0x92000024, "Ashfall", 3, 450, 340));
+            Sys(0x90000109, "Capitalis", 1, 140, 110), Sys(0x90000064, "Vantor", 1, 170, 130),
+            Sys(0x90000065, "Oressa", 1, 120, 140), Sys(0x90000066, "Kelm", 1, 180, 95),
+            Sys(0x90000067, "Tiros", 1, 105, 100), Sys(0x90000068, "Ambrel", 1, 155, 150),
+            Sys(0x92000121, "Greenhold", 2, 360, 90), Sys(0x92000069, "Duskmere", 2, 400, 130),
+            Sys(0x9200006A, "Farlow", 2, 420, 80), Sys(0x9200006B, "Cindra", 3, 400, 300),
+            Sys(0x9200006C, "Ashfall", 3, 450, 340));
         yield return F("ABODESD", 0x98, 0xA0,
             R(0x98000440, 32, "Rebel Cells", 0, 0, None), R(0x98000441, 32, "Free Port", 0, 0, None),
             R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None));
@@ -262,10 +262,13 @@ public static class GameFolderWriter
 
         // Missions: both sides, every special force and characters allowed (0x24 bit 16), 10+-5 days,
         // encounters possible, and every objective and system kind allowed (flags 0x54-0x6C).
-        uint[] Mission(uint sdRef, string name) => R(sdRef, 112, name, 1, Both, None,
-            (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, 0), (0x3C, 0), (0x40, 0),
+        // The unlisted ones (0x34) are the moves the simulation makes by itself.
+        uint[] Mission(uint sdRef, string name, uint unlisted = 0) => R(sdRef, 112, name, 1, Both, None,
+            (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, 0),
             (0x48, 0), (0x4C, 0));
-        yield return F("MISSNSD", 0x50, 0x70,
+        yield return F("MISSNSD", 0x40, 0x70,
+            Mission(0x41000001, "Transfer", 1), Mission(0x42000002, "Regroup", 1), Mission(0x43000003, "Autoroute", 1),
+            Mission(0x44000004, "Adrift", 1),
             Mission(0x51000010, "Diplomacy"), Mission(0x52000013, "Espionage"), Mission(0x53000020, "Recruitment"),
             Mission(0x53000021, "Recruit Officers"), Mission(0x53000022, "Recruit Leaders"),
             Mission(0x54000015, "Reconnaissance"), Mission(0x55000016, "Rally Support"),
