@@ -118,11 +118,36 @@ public class Control : CanvasItem
 	internal virtual void NativeGuiInput(InputEvent e) { }
 
 	public Vector2 Position { get => _position; set { _position = value; QueueRedraw(); } }
-	/// <summary>Never smaller than CustomMinimumSize.</summary>
+	/// <summary>Never smaller than CustomMinimumSize or than its content needs.</summary>
 	public Vector2 Size
 	{
-		get => new(Math.Max(_size.X, CustomMinimumSize.X), Math.Max(_size.Y, CustomMinimumSize.Y));
+		get { Vector2 min = CombinedMinimumSize(); return new(Math.Max(_size.X, min.X), Math.Max(_size.Y, min.Y)); }
 		set { _size = value; QueueRedraw(); }
+	}
+	/// <summary>The size set, before the minimum is applied.</summary>
+	internal Vector2 SetSize => _size;
+	/// <summary>The least size the control's own content needs.</summary>
+	internal virtual Vector2 ContentMinimumSize() => Vector2.Zero;
+	internal Vector2 CombinedMinimumSize()
+	{
+		Vector2 c = ContentMinimumSize();
+		return new(Math.Max(c.X, CustomMinimumSize.X), Math.Max(c.Y, CustomMinimumSize.Y));
+	}
+	internal int ThemeInt(string key, int fallback) => _theme.TryGetValue(key, out object v) ? (int)v : fallback;
+	internal int FontSize => ThemeInt("s:font_size", 16);
+	/// <summary>The size of lines of text in the default font.</summary>
+	internal static Vector2 TextSize(string text, int size)
+	{
+		string[] lines = text.Split('\n');
+		return new(lines.Max(l => ThemeDB.FallbackFont.GetStringSize(l, HorizontalAlignment.Left, -1, size).X), lines.Length * ThemeDB.FallbackFont.GetHeight(size));
+	}
+
+	/// <summary>Anchored at 1 on the right or bottom, the control reaches its parent's edge.</summary>
+	internal override void NativeProcess(double delta)
+	{
+		if (AnchorRight == 0 && AnchorBottom == 0) return;
+		Vector2 parent = GetParent() is Control p ? p.Size : (Vector2)(GetViewport() is Window w ? w.Size : new Vector2I(640, 480));
+		Size = new Vector2(AnchorRight != 0 ? parent.X * AnchorRight - Position.X : _size.X, AnchorBottom != 0 ? parent.Y * AnchorBottom - Position.Y : _size.Y);
 	}
 	public Vector2 GlobalPosition
 	{
@@ -173,18 +198,43 @@ public class Container : Control
 	public Container() { MouseFilter = MouseFilterEnum.Pass; }
 }
 
-/// <summary>Lays its visible children in a row (HBox) or a column (VBox), each at its size, 4 pixels apart.</summary>
+/// <summary>Lays its visible children in a row (HBox) or a column (VBox), each at its minimum
+/// size, "separation" pixels apart (4 unless overridden); across, they fill the box; along a row,
+/// those that expand share the room left.</summary>
 public class BoxContainer : Container
 {
 	internal bool Vertical;
+	List<Control> Items() => GetChildren().OfType<Control>().Where(c => c.Visible).ToList();
+	internal override Vector2 ContentMinimumSize()
+	{
+		var items = Items();
+		float along = items.Sum(c => Vertical ? c.CombinedMinimumSize().Y : c.CombinedMinimumSize().X) + Math.Max(0, items.Count - 1) * ThemeInt("k:separation", 4);
+		float across = items.Count == 0 ? 0 : items.Max(c => Vertical ? c.CombinedMinimumSize().X : c.CombinedMinimumSize().Y);
+		return Vertical ? new Vector2(across, along) : new Vector2(along, across);
+	}
 	internal override void NativeProcess(double delta)
 	{
-		float at = 0;
-		foreach (Node n in GetChildren())
+		base.NativeProcess(delta);
+		var items = Items();
+		int separation = ThemeInt("k:separation", 4);
+		var expanding = items.Where(c => !Vertical && c.SizeFlagsHorizontal.HasFlag(SizeFlags.Expand)).ToList();
+		float room = Size.X - ContentMinimumSize().X, at = 0;
+		foreach (Control c in items)
 		{
-			if (n is not Control { Visible: true } c) continue;
-			c.Position = Vertical ? new Vector2(0, at) : new Vector2(at, 0);
-			at += (Vertical ? c.Size.Y : c.Size.X) + 4;
+			Vector2 min = c.CombinedMinimumSize();
+			if (Vertical)
+			{
+				c.Position = new Vector2(0, at);
+				c.Size = new Vector2(c.SizeFlagsHorizontal.HasFlag(SizeFlags.Fill) ? Size.X : min.X, min.Y);
+				at += min.Y + separation;
+			}
+			else
+			{
+				float width = min.X + (expanding.Contains(c) ? Math.Max(0, room) / expanding.Count : 0);
+				c.Position = new Vector2(at, 0);
+				c.Size = new Vector2(width, Size.Y);
+				at += width + separation;
+			}
 		}
 	}
 }
@@ -217,6 +267,15 @@ public class Label : Control
 	public TextServer.AutowrapMode AutowrapMode { get; set; }
 	public HorizontalAlignment HorizontalAlignment { get; set; }
 	public LabelSettings LabelSettings { get; set; }
+	/// <summary>The text's size; wrapped, its lines at the width set.</summary>
+	internal override Vector2 ContentMinimumSize()
+	{
+		int size = LabelSettings?.FontSize ?? FontSize;
+		if (AutowrapMode == TextServer.AutowrapMode.Off) return TextSize(_text, size);
+		float width = Math.Max(SetSize.X, CustomMinimumSize.X);
+		int lines = width <= 0 ? 1 : _text.Split('\n').Sum(l => Math.Max(1, (int)MathF.Ceiling(TextSize(l, size).X / width)));
+		return new Vector2(0, lines * ThemeDB.FallbackFont.GetHeight(size));
+	}
 }
 
 public class RichTextLabel : Control
@@ -263,6 +322,7 @@ public class Button : BaseButton
 {
 	string _text = "";
 	public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
+	internal override Vector2 ContentMinimumSize() => TextSize(_text, FontSize) + new Vector2(8, 8);
 }
 
 public class CheckBox : Button
@@ -314,6 +374,7 @@ public class LineEdit : Control
 	public bool Editable { get; set; } = true;
 	public int MaxLength { get; set; }
 	public string PlaceholderText { get; set; } = "";
+	internal override Vector2 ContentMinimumSize() => TextSize("    ", FontSize) + new Vector2(8, 8);
 
 	internal override void NativeGuiInput(InputEvent e)
 	{
