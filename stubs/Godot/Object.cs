@@ -62,7 +62,7 @@ public static class GD
 	public static T Load<T>(string path) where T : class => ResourceLoader.Load(path) as T;
 }
 
-public static class ResourceLoader
+static class ResourceLoader
 {
 	public static Resource Load(string path)
 	{
