@@ -80,6 +80,17 @@ public class Camera3D : Node3D
 	public float Near { get; set; } = 0.05f;
 	public float Far { get; set; } = 4000;
 	public void SetFrustum(float size, Vector2 offset, float zNear, float zFar) => (Size, FrustumOffset, Near, Far) = (size, offset, zNear, zFar);
+	/// <summary>True when the point lies behind the camera's near plane.</summary>
+	public bool IsPositionBehind(Vector3 worldPoint) => -(GlobalTransform.AffineInverse() * worldPoint).Z < Near;
+	/// <summary>The point's place in the viewport: a plain projection through the frustum (Size wide
+	/// at the near plane, or high with KeepAspect Height) onto the viewport's size.</summary>
+	public Vector2 UnprojectPosition(Vector3 worldPoint)
+	{
+		Vector3 p = GlobalTransform.AffineInverse() * worldPoint;
+		Vector2 view = GetViewport() switch { SubViewport s => s.Size, Window w => w.Size, _ => new Vector2(640, 480) };
+		float scale = (KeepAspect == KeepAspectEnum.Width ? view.X : view.Y) / Size, d = Near / -p.Z;
+		return new Vector2(view.X / 2 + (p.X * d - FrustumOffset.X) * scale, view.Y / 2 - (p.Y * d - FrustumOffset.Y) * scale);
+	}
 }
 
 public class Light3D : VisualInstance3D
