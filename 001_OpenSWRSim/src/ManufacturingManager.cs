@@ -16,7 +16,7 @@ public sealed class ManufacturingManager : GameObject
     public ManufacturingKind Kind { get; }
     /// <summary>Managers are pseudo-objects of family 0xF4, one type per kind.</summary>
     public ManufacturingManager(StarSystem system, ManufacturingKind kind, uint id)
-        : base(OpenSWR.Data.Dat.SdRef.Make(0xF4, (uint)kind), Owner.None, id) => (System, Kind) = (system, kind);
+        : base(OpenSWR.Data.Dat.SdRef.Make(0xF4, (uint)kind), Owner.None, id) => (System, Kind, TargetKey) = (system, kind, system);
     /// <summary>
     /// Display side: no side once destroyed; otherwise the side of the
     /// star system it is in.

@@ -12,8 +12,8 @@ namespace OpenSWR.Sim;
 /// </summary>
 public static class NewGame
 {
-    private const uint CoruscantRef = 0x90000009u;
-    private const uint YavinRef = 0x92000021u;
+    private const uint CoruscantRef = Refs.Coruscant;
+    private const uint YavinRef = Refs.Yavin;
     private const uint MineType = 0x2C000001u;
 
     /// <param name="trace">
@@ -169,17 +169,17 @@ public static class NewGame
 
         void Place(SystemRecord record, Owner owner, bool disloyal)
         {
-            var system = new StarSystem(record, sectors[record.SectorIndex])
+            var system = Placed(new StarSystem(record, sectors[record.SectorIndex])
             {
                 Owner = owner,
                 Disloyal = disloyal,
                 InitIndex = created.Count,
                 NeverBeenControlled = true,
                 Explored = true,
-            };
+            });
             foreach (ManufacturingKind kind in new[]
                      { ManufacturingKind.Ship, ManufacturingKind.Training, ManufacturingKind.Construction })
-                system.Managers[(int)kind] = new ManufacturingManager(system, kind, game.NextId());
+                system.Managers[(int)kind] = Placed(new ManufacturingManager(system, kind, game.NextId()));
             // The next unique serial, taken once per system.
             game.Clock.NextSerial();
             // A control timer for every system a side holds.
@@ -357,7 +357,7 @@ public static class NewGame
     // ── 0x56feba — CreateObject(type, owner) ───────────
     private static GameObject Create(GameState game, uint type, Owner owner)
     {
-        GameObject created = Instantiate(game, type);
+        GameObject created = Placed(Instantiate(game, type));
         created.Owner = owner;
         game.Register(created);
         if (created is Facility f && f.IsMineOrRefinery)
@@ -406,7 +406,7 @@ public static class NewGame
             // parameter, so the parameter is presumably stored negative. For example a threshold
             // of 60, support of 45 and a step of 10 give 2 units.
             for (int n = GameMath.CeilDiv(threshold - support, step); n > 0; n--)
-                system.Add(game.Register(new GameObject(type, system.Owner, game.NextId())));
+                system.Add(game.Register(Placed(new GameObject(type, system.Owner, game.NextId()))));
         }
 
         StarSystem all = game.System(YavinRef), hq = game.HeadquartersSystem,
@@ -426,7 +426,13 @@ public static class NewGame
     }
 
     private static GameObject NewFleet(GameState game, StarSystem system, Owner owner) =>
-        system.Add(game.Register(new Fleet(0x08000004, owner, game.NextId()) { Real = true }));
+        system.Add(game.Register(Placed(new Fleet(0x08000004, owner, game.NextId()) { Real = true })));
+
+    private static T Placed<T>(T o) where T : GameObject
+    {
+        o.SetSetupFlags();
+        return o;
+    }
 
     private static void BudgetedUnits(GameState game, Owner side, string table, string site)
     {

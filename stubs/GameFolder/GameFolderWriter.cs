@@ -179,15 +179,16 @@ public static class GameFolderWriter
             R(0x80000001, 36, "Hearth Sector", 0, 0, None, (0x18, 1), (0x1C, 1), (0x20, 150 | 120u << 16)),
             R(0x80000002, 36, "Drift Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 380 | 110u << 16)),
             R(0x80000003, 36, "Ember Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 420 | 320u << 16)));
+        // System ids lie in 0x100-0x12B, the range the distance lists hold; 0x90000109 and 0x92000121 are the capital and Yavin.
         uint[] Sys(uint sdRef, string name, uint sector, uint x, uint y)
             => R(sdRef, 44, name, 0, 0, None, (0x18, sector), (0x1C, 1), (0x24, x | y << 16));
         yield return F("SYSTEMSD", 0x90, 0x98,
-            Sys(0x90000009, "Capitalis", 1, 140, 110), Sys(0x90000109, "Vantor", 1, 170, 130),
-            Sys(0x9000000A, "Oressa", 1, 120, 140), Sys(0x9000000B, "Kelm", 1, 180, 95),
-            Sys(0x9000000C, "Tiros", 1, 105, 100), Sys(0x9000000D, "Ambrel", 1, 155, 150),
-            Sys(0x92000021, "Greenhold", 2, 360, 90), Sys(0x92000121, "Duskmere", 2, 400, 130),
-            Sys(0x92000022, "Farlow", 2, 420, 80), Sys(0x92000023, "Cindra", 3, 400, 300),
-            Sys(0x92000024, "Ashfall", 3, 450, 340));
+            Sys(0x90000100, "Vantor", 1, 140, 110), Sys(0x90000109, "Capitalis", 1, 170, 130),
+            Sys(0x9000010A, "Oressa", 1, 120, 140), Sys(0x9000010B, "Kelm", 1, 180, 95),
+            Sys(0x9000010C, "Tiros", 1, 105, 100), Sys(0x9000010D, "Ambrel", 1, 155, 150),
+            Sys(0x92000120, "Greenhold", 2, 360, 90), Sys(0x92000121, "Duskmere", 2, 400, 130),
+            Sys(0x92000122, "Farlow", 2, 420, 80), Sys(0x92000123, "Cindra", 3, 400, 300),
+            Sys(0x92000124, "Ashfall", 3, 450, 340));
         yield return F("ABODESD", 0x98, 0xA0,
             R(0x98000440, 32, "Rebel Cells", 0, 0, None), R(0x98000441, 32, "Free Port", 0, 0, None),
             R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None));
@@ -292,7 +293,7 @@ public static class GameFolderWriter
 
         // Seed families, keys 1-2 (the general params 5130-5143 give that range). A first reference
         // of 0 puts the rest straight into the target; otherwise the first item hosts the rest.
-        yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x2A000003])]));
+        yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001, 0x21000002]), (2, 1, [0, 0x29000002, 0x2A000003])]));
         yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x22000001])]));
         yield return ("CMUNYVTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000002]), (2, 1, [0, 0x3C000002])]));
         yield return ("CMUNHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000001]), (2, 1, [0, 0x3C000001])]));

@@ -21,7 +21,7 @@ public sealed class GameFolderTests : IDisposable
         var d = GameDefinitions.Load(_dir);
         Assert.Equal(11, d.Systems.Count);
         Assert.Equal(17, d.SdFiles.Count);
-        Assert.Equal(0x90000009u, d.Resolve(0x90000009)!.Common.Ref);
+        Assert.Equal(0x90000109u, d.Resolve(0x90000109)!.Common.Ref);
         Assert.Equal(10u, d.Facilities.Single(f => f.Common.Ref == 0x2C000001).ProcessingRate);
         Assert.Equal(2, d.SeedFamilies["FACLHQTB"][1].Key);
         Assert.Null(d.Resolve(0x900000FF));
@@ -71,17 +71,17 @@ public sealed class GameFolderTests : IDisposable
     {
         var mods = Mod("lost", """
             {"op": "remove", "type": "sector", "id": "base:80000003"},
-            {"op": "override", "type": "system", "id": "base:92000023", "x": 401}
+            {"op": "override", "type": "system", "id": "base:92000123", "x": 401}
             """);
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
-        Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("92000023 lies in sector 3"));
+        Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("92000123 lies in sector 3"));
     }
 
     [Fact]
     public void BaseIdsNameEveryRecord()
     {
         var ids = ModLoader.BaseIds(_dir);
-        Assert.Contains("base:90000009\tsystem\tCapitalis", ids);
+        Assert.Contains("base:90000109\tsystem\tCapitalis", ids);
         Assert.DoesNotContain(ids, l => l.EndsWith('\t'));
     }
 }

@@ -13,7 +13,7 @@ public static class ModValidator
         0x20000001, 0x2C000001, 0x2D000002, // the facilities that new games and planners build
         0x30000240, 0x31000241, 0x32000242, 0x33000243, 0x34000280, 0x35000281, // major characters
         0x38000341, 0x38000343, 0x38000344,
-        0x90000009, 0x90000109, 0x92000021, 0x92000121, // the capitals and the headquarters
+        0x90000109, 0x92000121, // the capital and Yavin
         0x98000440, 0x98000441, 0x98000442, 0x98000480, // the abodes and the two jails
     ];
 

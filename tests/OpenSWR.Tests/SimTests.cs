@@ -1,0 +1,196 @@
+using OpenSWR.Data;
+using OpenSWR.Data.Dat;
+using OpenSWR.Sim;
+using OpenSWR.Sim.Ai;
+using OpenSWR.Stubs.GameFolder;
+
+namespace OpenSWR.Tests;
+
+/// <summary>The game's jobs, played headless on the stand-in game folder with a human on each side.</summary>
+public sealed class SimTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
+    private readonly GameDefinitions _defs;
+
+    public SimTests()
+    {
+        GameFolderWriter.Write(_dir);
+        _defs = GameDefinitions.Load(_dir);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private GameState Game(Owner side = Owner.Alliance, int size = 1, int victory = 0)
+    {
+        var g = NewGame.Create(new GameSettings(side, size, 0, victory, 7), _defs);
+        foreach (Owner o in new[] { Owner.Alliance, Owner.Empire }) g.Controllers[o] = new HumanController(o);
+        return g;
+    }
+
+    private static void Days(GameState g, int n) => g.Clock.RunUntilDay(g, g.Day + n);
+
+    /// <summary>Gives the order as the player does and runs the tick that carries it out.</summary>
+    private static OrderResult Order(GameState g, Command c)
+    {
+        OrderResult r = new(-1, -1);
+        Orders.Submit(g, c, x => r = x);
+        g.Clock.Step(g);
+        return r;
+    }
+
+    private static Fleet Fleet(GameState g, Owner side) =>
+        g.FleetsOf(side).First(f => f.Contents.Any(x => Family.IsCapitalShip(x.Type)));
+
+    private static Command Move(Owner side, GameObject what, GameObject? to) =>
+        new(CommandType.Move, side) { Targets = [(what, 0)], ArgRef = to };
+
+    [Theory]
+    [InlineData(Owner.Alliance, 1), InlineData(Owner.Empire, 2), InlineData(Owner.Alliance, 3)]
+    public void NewGameForEachSizeAndSide(Owner side, int size)
+    {
+        var g = Game(side, size);
+        Assert.True(g.Ready && g.Systems.Count > 0 && g.HeadquartersSystem is not null);
+        Assert.IsType<HumanController>(g.Controllers[side]);
+        Assert.Contains(g.Fleets, f => f.Owner == Owner.Empire && f.Usable);
+    }
+
+    [Fact]
+    public void ProductionCompletes()
+    {
+        var g = Game();
+        var m = g.SystemsOf(Owner.Alliance).Select(s => s.Managers[(int)ManufacturingKind.Ship])
+            .First(m => Economy.Members(m).Count > 0);
+        int Built() => g.Created.Count(o => o.Type == 0x1C00003B && o.Completed);
+        int before = Built();
+        var r = Order(g, new Command(CommandType.BuildShip, Owner.Alliance) { Targets = [(m, 0)], Fields = [0x1C00003B, 1] });
+        Assert.True(r.Success, r.ToString());
+        Days(g, 60);
+        Assert.Equal(before + 1, Built());
+    }
+
+    [Fact]
+    public void ResearchAccrues()
+    {
+        var g = Game();
+        Days(g, 40);
+        Assert.True(g.Sides[Owner.Alliance].ResearchPoints.Sum() + g.Sides[Owner.Alliance].ResearchOrder.Sum() > 0);
+    }
+
+    [Fact]
+    public void MissionResolves()
+    {
+        var g = Game();
+        var log = new Messages(g, Owner.Alliance, d => d.Ref.ToString("X"));
+        var agent = g.Characters.First(c => c.Type == 0x31000241);
+        var target = g.SystemsOf(Owner.Neutral).First();
+        var r = Order(g, new Command(CommandType.MissionCreate, Owner.Alliance)
+            { Targets = [(agent, 0)], ArgRef = target, Fields = [0, 0, 0x51000010] });
+        Assert.True(r.Success, r.ToString());
+        var mission = Assert.Single(g.Missions, m => m.Owner == Owner.Alliance);
+        var posted = new List<GameMessage>();
+        for (int i = 0; i < 40; i++, Days(g, 1)) posted.AddRange(log.Update());
+        Assert.True(mission.Destroyed || mission.CompletionStatus != 0);
+        Assert.Contains(posted, m => m.Type == 22);
+    }
+
+    [Fact]
+    public void StoryTimerFires()
+    {
+        var g = Game();
+        g.StoryTrace = [];
+        Days(g, 100);
+        Assert.Contains(g.StoryTrace, e => e.Kind == 530);
+    }
+
+    [Fact]
+    public void FleetArrivesAndBattleIsApplied()
+    {
+        var g = Game();
+        g.BattleTrace = [];
+        var fleet = Fleet(g, Owner.Alliance);
+        var empty = g.SystemsOf(Owner.Neutral).First(s => !s.Contents.OfType<Fleet>().Any(f => f.Usable));
+        Assert.True(Order(g, Move(Owner.Alliance, fleet, empty)).Success);
+        Days(g, 10);
+        Assert.True(fleet.System == empty && !fleet.Enroute);
+        var at = Fleet(g, Owner.Empire).System!;
+        var ships = fleet.Contents.Concat(Fleet(g, Owner.Empire).Contents).ToList();
+        Assert.True(Order(g, Move(Owner.Alliance, fleet, at)).Success);
+        Days(g, 10);
+        var report = Assert.Single(g.BattleTrace);
+        Assert.Same(at, report.System);
+        Assert.True(report.AllianceLost + report.EmpireLost > 0);
+        Assert.Contains(ships, o => o.Destroyed);
+    }
+
+    [Fact]
+    public void VictoryEndsAWonGame()
+    {
+        var g = Game(victory: 1);
+        Victory.Recompute(g);
+        Assert.False(g.GameOver);
+        var hq = g.HeadquartersSystem!.Contents.Single(o => Family.Of(o.Type) is 32 or 33);
+        Objects.Destroy(g, hq, 20);
+        Victory.Recompute(g);
+        Assert.True(g.GameOver);
+        Assert.Equal(Owner.Empire, g.Winner);
+        int day = g.Day;
+        Days(g, 5);
+        Assert.Equal(day, g.Day);
+    }
+
+    [Fact]
+    public void StrongerSideWinsTheBattle()
+    {
+        var g = Game();
+        var at = g.SystemsOf(Owner.Neutral).First(s => !s.Contents.OfType<Fleet>().Any(f => f.Usable));
+        void Ships(Owner side, uint type, int n)
+        {
+            var fleet = Objects.Create(g, new Fleet(0x08000004, side, g.NextId()), side, at, true, true);
+            for (int i = 0; i < n; i++) Objects.Create(g, type, side, fleet, true);
+        }
+        Ships(Owner.Alliance, 0x14000031, 1);
+        Ships(Owner.Empire, 0x1A000036, 3);
+        var r = BattleEngine.Run(g, at);
+        Assert.True(r.S[1] == 0 && r.S[3] > 0, string.Join(",", r.S));
+    }
+
+    [Fact]
+    public void SaveThenLoadGoesOnTheSame()
+    {
+        var g = Game();
+        Days(g, 5);
+        var saved = new MemoryStream();
+        SaveGame.Save(g, saved);
+        var h = SaveGame.Load(new MemoryStream(saved.ToArray()), _defs);
+        Days(g, 20);
+        Days(h, 20);
+        string Json(GameState x) { var s = new MemoryStream(); SaveGame.Save(x, s); return Convert.ToBase64String(s.ToArray()); }
+        Assert.Equal(Json(g), Json(h));
+    }
+
+    [Fact]
+    public void OrdersRefuseEnemyFleetAndNowhere()
+    {
+        var g = Game();
+        var own = Fleet(g, Owner.Alliance);
+        Assert.Equal(20, Orders.Validate(g, Move(Owner.Alliance, Fleet(g, Owner.Empire), own.System)).Code);
+        Assert.Equal(34, Orders.Validate(g, Move(Owner.Alliance, own, null)).Code);
+    }
+
+    [Fact]
+    public void RankedListOrdersByDirection()
+    {
+        (object, int)[] items = [("b", 2), ("c", 3), ("a", 1)];
+        Assert.Equal(["c", "b", "a"], new RankedList(items, 1, _ => 0).Entries.Select(e => e.Item));
+        Assert.Equal(["a", "b", "c"], new RankedList(items, 2, _ => 0).Entries.Select(e => e.Item));
+    }
+
+    [Fact]
+    public void ListStackDrainsInPushOrder()
+    {
+        var stack = new ListStack();
+        stack.Push(new RankedList([("x", 1)], 1, _ => 0));
+        stack.Push(new RankedList([("y", 1)], 1, _ => 0));
+        Assert.Equal(["x", "y", null], new[] { stack.Pick(), stack.Pick(), stack.Pick() });
+    }
+}
