@@ -266,7 +266,8 @@ public static class GameFolderWriter
         uint[] Mission(uint sdRef, string name) => R(sdRef, 112, name, 1, Both, None,
             (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, 0), (0x3C, 0), (0x40, 0),
             (0x48, 0), (0x4C, 0));
-        yield return F("MISSNSD", 0x50, 0x70,
+        // Families 0x41, 0x43 and 0x44 are the movement missions the simulation creates for agents on the move.
+        yield return F("MISSNSD", 0x40, 0x70, Mission(0x41000001, "Transit"), Mission(0x43000003, "Rejoin"), Mission(0x44000004, "Adrift"),
             Mission(0x51000010, "Diplomacy"), Mission(0x52000013, "Espionage"), Mission(0x53000020, "Recruitment"),
             Mission(0x53000021, "Recruit Officers"), Mission(0x53000022, "Recruit Leaders"),
             Mission(0x54000015, "Reconnaissance"), Mission(0x55000016, "Rally Support"),

@@ -1,4 +1,3 @@
-using OpenSWR.Data;
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
@@ -72,8 +71,11 @@ public sealed class SimTests : IDisposable
     public void ResearchAccrues()
     {
         var g = Game();
+        var side = g.Sides[Owner.Alliance];
+        int[] Research() => [.. side.ResearchPoints, .. side.ResearchOrder];
+        var before = Research();
         Days(g, 40);
-        Assert.True(g.Sides[Owner.Alliance].ResearchPoints.Sum() + g.Sides[Owner.Alliance].ResearchOrder.Sum() > 0);
+        Assert.NotEqual(before, Research());
     }
 
     [Fact]
@@ -157,14 +159,14 @@ public sealed class SimTests : IDisposable
     [Fact]
     public void SaveThenLoadGoesOnTheSame()
     {
+        static string Json(GameState x) { var s = new MemoryStream(); SaveGame.Save(x, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
         var g = Game();
         Days(g, 5);
-        var saved = new MemoryStream();
-        SaveGame.Save(g, saved);
-        var h = SaveGame.Load(new MemoryStream(saved.ToArray()), _defs);
-        Days(g, 20);
-        Days(h, 20);
-        string Json(GameState x) { var s = new MemoryStream(); SaveGame.Save(x, s); return Convert.ToBase64String(s.ToArray()); }
+        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
+        Assert.All(h.Controllers.Values, c => Assert.IsType<HumanController>(c));
+        Days(g, 30);
+        Days(h, 30);
+        Assert.Equal(36, h.Day);
         Assert.Equal(Json(g), Json(h));
     }
 
