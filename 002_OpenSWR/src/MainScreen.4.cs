@@ -54,7 +54,7 @@ public partial class MainScreen : Node2D
         // Max is inclusive, hence the +1: a fill covering x 10..19 gives width 10.
         return new Rect2I(min, max - min + Vector2I.One);
     }
-    bool SideOne => _map.Side == Owner.Side1;
+    bool SideOne => _map.Side == OpenSWR.Sim.Owner.Side1;
 
     void SetFilter(int mode, IReadOnlyCollection<int> list = null, bool? sound = null)
     {
@@ -192,7 +192,7 @@ public partial class MainScreen : Node2D
     {
         bool red = _side == 0;
         _messageButtons.Clear();
-        foreach (var (_, label, category, leftY, leftDown, leftUp, y, rightDown, rightUp) in MessageButtons)
+        foreach (var (_, label, category, leftY, leftDown, leftUp, y, (rightDown, rightUp)) in MessageButtons)
         {
             var down = Assets.Strategy(red ? leftDown : rightDown);
             var button = new FrontButton { Up = Assets.Strategy(red ? leftUp : rightUp), Down = down,
@@ -266,7 +266,7 @@ public partial class MainScreen : Node2D
     void BuildFrame()
     {
         _frameControls?.QueueFree();
-        _frameControls = new Control { Size = LogicalSize, MouseFilter = MouseFilterEnum.Ignore };
+        _frameControls = new Control { Size = LogicalSize, MouseFilter = Control.MouseFilterEnum.Ignore };
         GetNode("Hud").AddChild(_frameControls);
         // Index 0 puts the frame controls behind everything else on the HUD.
         GetNode("Hud").MoveChild(_frameControls, 0);
@@ -292,7 +292,7 @@ public partial class MainScreen : Node2D
         var indicatorTips = new[] { 5395, 5392, 5393, 5394 };
         for (int i = 0; i < indicatorRects.Length; i++)
             _frameControls.AddChild(new Control { Position = indicatorRects[i].Position, Size = indicatorRects[i].Size,
-                TooltipText = UiFrame.Label(indicatorTips[i]), MouseFilter = MouseFilterEnum.Pass });
+                TooltipText = UiFrame.Label(indicatorTips[i]), MouseFilter = Control.MouseFilterEnum.Pass });
         BuildMessageButtons();
         UpdateTopBar();
     }
@@ -322,7 +322,7 @@ public partial class MainScreen : Node2D
             case 302: OpenFinder(21); break;
             case 304: OpenFinder(22); break;
             case 303: OpenFinder(23); break;
-            case 305: OpenEncyclopedia(); break;
+            case 305: OpenEncyclopedia(null, 0); break;
             case 306: OpenPicker(); break;
             case 307: RequestOptions(); break;
         }
@@ -461,7 +461,7 @@ public partial class MainScreen : Node2D
     internal void OpenObjectMenu(List<(GameObject Object, int X)> selection, Vector2 at)
     {
         var rows = UiRcData.BuildMenu(ObjectCommands.Rows(_game, _map.Side, selection).Select(r => (r.Id, r.Enabled, r.Checked)), Assets.Menu);
-        if (rows.Count > 0) OpenMenu(new GameMenu(rows, at, _map.Side == Owner.Side1, id => Dispatch(id, selection, null, true)));
+        if (rows.Count > 0) OpenMenu(new GameMenu(rows, at, _map.Side == OpenSWR.Sim.Owner.Side1, id => Dispatch(id, selection, null, true)));
     }
 
     /// <summary>Shows a menu on the HUD, closing any menu already open.</summary>

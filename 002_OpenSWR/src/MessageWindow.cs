@@ -43,7 +43,7 @@ public partial class MessageWindow : GameWindow
     {
         // Tabs outside 121..130 fall back to the first tab.
         _tab = tab is >= 121 and <= 130 ? tab : 121;
-        Position = screen.Side == Owner.Cybran ? new Vector2(62, 49) : new Vector2(125, 52);
+        Position = screen.Side == OpenSWR.Sim.Owner.Alliance ? new Vector2(62, 49) : new Vector2(125, 52);
     }
 
     protected override bool Framed => false;
@@ -404,7 +404,7 @@ public partial class MessageWindow : GameWindow
         var built = MessageRowPicture.Build(entry, StrategyBitmap(bar));
         var tx = ImageTexture.CreateFromImage(Image.CreateFromData(
             built.Width, built.Height, false, Image.Format.Rgba8,
-            IndexedBitmap.ToRgba(built.Pixels, built.Palette)));
+            IndexedBitmap.ToRgba(built.Pixels, built.Palette, MessageRowPicture.Key(built))));
         if (DrawLog.On) DrawLog.Tag(tx, $"rowpic:{icon}:{bar}");
         return RowPictures[(icon, bar)] = (tx, new Vector2(built.Width, built.Height));
     }

@@ -127,8 +127,8 @@ public partial class StatusWindow : GameWindow
         }
         return owner switch
         {
-            Owner.Rebels => A ? 11554 : 11557,
-            Owner.Empire => A ? 11555 : 11558,
+            OpenSWR.Sim.Owner.Rebels => A ? 11554 : 11557,
+            OpenSWR.Sim.Owner.Empire => A ? 11555 : 11558,
             _ => A ? 11556 : 11559,
         };
     }
@@ -164,15 +164,15 @@ public partial class StatusWindow : GameWindow
         (Texture2D, Vector2)? picture = _object switch
         {
             null => ModArt.Install(false, 11590),
-            Mission body => ModArt.Picture(Game.Definitions, body.Record.Common.Ref, ScreenViews.View(Game, body, Side).Owner == Owner.Rebels ? 0 : 0x1000)
-                            ?? ModArt.Install(true, ModArt.PictureNumber(body.Record.Common.StringId) + (ScreenViews.View(Game, body, Side).Owner == Owner.Rebels ? 0 : 0x1000)),
+            Mission body => ModArt.Picture(Game.Definitions, body.Record.Common.Ref, ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Rebels ? 0 : 0x1000)
+                            ?? ModArt.Install(true, ModArt.PictureNumber(body.Record.Common.StringId) + (ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Rebels ? 0 : 0x1000)),
             ManufacturingManager manager => ModArt.Install(true, StatusPage.ManagerPicture(manager)),
             _ => null,
         };
         // No object, a mission or a manager gives at most one bitmap, and an empty list when none
         // was found. Any other object uses its layered picture.
         return (_object is null or Mission or ManufacturingManager) ? picture is { } p ? new() { p } : []
-            : ModArt.Layers(Game, _object, ScreenViews.Picture(Game, ScreenViews.View(Game, _object, Side), Side)!);
+            : ModArt.Layers(Game, _object, ScreenViews.Picture(Game, ScreenViews.View(Game, _object, Side), Side, false, true)!);
     }
 
     /// <summary>The window's text rows - a label and a value per row - as a scroll list; each row is as tall as

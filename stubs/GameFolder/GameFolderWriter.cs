@@ -179,16 +179,15 @@ public static class GameFolderWriter
             R(0x80000001, 36, "Hearth Sector", 0, 0, None, (0x18, 1), (0x1C, 1), (0x20, 150 | 120u << 16)),
             R(0x80000002, 36, "Drift Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 380 | 110u << 16)),
             R(0x80000003, 36, "Ember Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 420 | 320u << 16)));
-        // System ids lie in 0x100-0x12B, the range the distance lists hold; 0x90000109 and 0x92000121 are the capital and Yavin.
         uint[] Sys(uint sdRef, string name, uint sector, uint x, uint y)
             => R(sdRef, 44, name, 0, 0, None, (0x18, sector), (0x1C, 1), (0x24, x | y << 16));
         yield return F("SYSTEMSD", 0x90, 0x98,
-            Sys(0x90000100, "Vantor", 1, 140, 110), Sys(0x90000109, "Capitalis", 1, 170, 130),
-            Sys(0x9000010A, "Oressa", 1, 120, 140), Sys(0x9000010B, "Kelm", 1, 180, 95),
-            Sys(0x9000010C, "Tiros", 1, 105, 100), Sys(0x9000010D, "Ambrel", 1, 155, 150),
-            Sys(0x92000120, "Greenhold", 2, 360, 90), Sys(0x92000121, "Duskmere", 2, 400, 130),
-            Sys(0x92000122, "Farlow", 2, 420, 80), Sys(0x92000123, "Cindra", 3, 400, 300),
-            Sys(0x92000124, "Ashfall", 3, 450, 340));
+            Sys(0x90000109, "Capitalis", 1, 140, 110), Sys(0x90000064, "Vantor", 1, 170, 130),
+            Sys(0x90000065, "Oressa", 1, 120, 140), Sys(0x90000066, "Kelm", 1, 180, 95),
+            Sys(0x90000067, "Tiros", 1, 105, 100), Sys(0x90000068, "Ambrel", 1, 155, 150),
+            Sys(0x92000121, "Greenhold", 2, 360, 90), Sys(0x92000069, "Duskmere", 2, 400, 130),
+            Sys(0x9200006A, "Farlow", 2, 420, 80), Sys(0x9200006B, "Cindra", 3, 400, 300),
+            Sys(0x9200006C, "Ashfall", 3, 450, 340));
         yield return F("ABODESD", 0x98, 0xA0,
             R(0x98000440, 32, "Rebel Cells", 0, 0, None), R(0x98000441, 32, "Free Port", 0, 0, None),
             R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None));
@@ -263,11 +262,13 @@ public static class GameFolderWriter
 
         // Missions: both sides, every special force and characters allowed (0x24 bit 16), 10+-5 days,
         // encounters possible, and every objective and system kind allowed (flags 0x54-0x6C).
-        uint[] Mission(uint sdRef, string name) => R(sdRef, 112, name, 1, Both, None,
-            (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, 0), (0x3C, 0), (0x40, 0),
+        // The unlisted ones (0x34) are the moves the simulation makes by itself.
+        uint[] Mission(uint sdRef, string name, uint unlisted = 0) => R(sdRef, 112, name, 1, Both, None,
+            (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, 0),
             (0x48, 0), (0x4C, 0));
-        // Families 0x41, 0x43 and 0x44 are the movement missions the simulation creates for agents on the move.
-        yield return F("MISSNSD", 0x40, 0x70, Mission(0x41000001, "Transit"), Mission(0x43000003, "Rejoin"), Mission(0x44000004, "Adrift"),
+        yield return F("MISSNSD", 0x40, 0x70,
+            Mission(0x41000001, "Transfer", 1), Mission(0x42000002, "Regroup", 1), Mission(0x43000003, "Autoroute", 1),
+            Mission(0x44000004, "Adrift", 1),
             Mission(0x51000010, "Diplomacy"), Mission(0x52000013, "Espionage"), Mission(0x53000020, "Recruitment"),
             Mission(0x53000021, "Recruit Officers"), Mission(0x53000022, "Recruit Leaders"),
             Mission(0x54000015, "Reconnaissance"), Mission(0x55000016, "Rally Support"),

@@ -71,10 +71,10 @@ public sealed class GameFolderTests : IDisposable
     {
         var mods = Mod("lost", """
             {"op": "remove", "type": "sector", "id": "base:80000003"},
-            {"op": "override", "type": "system", "id": "base:92000123", "x": 401}
+            {"op": "override", "type": "system", "id": "base:9200006B", "x": 401}
             """);
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
-        Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("92000123 lies in sector 3"));
+        Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("9200006B lies in sector 3"));
     }
 
     [Fact]

@@ -40,6 +40,10 @@ public sealed class SimTests : IDisposable
     private static Fleet Fleet(GameState g, Owner side) =>
         g.FleetsOf(side).First(f => f.Contents.Any(x => Family.IsCapitalShip(x.Type)));
 
+    /// <summary>A neutral system with no ships.</summary>
+    private static StarSystem Empty(GameState g) =>
+        g.SystemsOf(Owner.Neutral).First(s => s.Contents.OfType<Fleet>().All(f => f.Contents.Count == 0));
+
     private static Command Move(Owner side, GameObject what, GameObject? to) =>
         new(CommandType.Move, side) { Targets = [(what, 0)], ArgRef = to };
 
@@ -110,7 +114,7 @@ public sealed class SimTests : IDisposable
         var g = Game();
         g.BattleTrace = [];
         var fleet = Fleet(g, Owner.Alliance);
-        var empty = g.SystemsOf(Owner.Neutral).First(s => !s.Contents.OfType<Fleet>().Any(f => f.Usable));
+        var empty = Empty(g);
         Assert.True(Order(g, Move(Owner.Alliance, fleet, empty)).Success);
         Days(g, 10);
         Assert.True(fleet.System == empty && !fleet.Enroute);
@@ -144,7 +148,7 @@ public sealed class SimTests : IDisposable
     public void StrongerSideWinsTheBattle()
     {
         var g = Game();
-        var at = g.SystemsOf(Owner.Neutral).First(s => !s.Contents.OfType<Fleet>().Any(f => f.Usable));
+        var at = Empty(g);
         void Ships(Owner side, uint type, int n)
         {
             var fleet = Objects.Create(g, new Fleet(0x08000004, side, g.NextId()), side, at, true, true);

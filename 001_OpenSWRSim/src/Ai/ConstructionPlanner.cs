@@ -52,7 +52,7 @@ public sealed class ConstructionPlanner : ProductionPlanner
     /// </summary>
     public override Command? Step(GameState game, ComputerController controller)
     {
-        if (Status != 1)
+        if (Status != AreaStatus.Active)
         {
             Finish();
             return null;

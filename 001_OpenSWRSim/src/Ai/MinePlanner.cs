@@ -39,7 +39,7 @@ public sealed class MinePlanner : ProductionPlanner
 
     public override Command? Step(GameState game, ComputerController controller)
     {
-        if (Status != 1)
+        if (Status != AreaStatus.Active)
         {
             Done = true;
             return null;

@@ -25,15 +25,15 @@ public partial class BattleStartWindow : BattleWindow
 
     public BattleStartWindow(GameState game, StarSystem s, Owner side, Func<SdCommon, string> name,
                              bool retreat, Action<double> answer, Action takeCommand)
-        : base(side == Owner.Empire)
+        : base(side == OpenSWR.Sim.Owner.Alliance)
     {
         _game = game;
         _system = s;
         _side = side;
         _name = name;
         string attack = Label(game, name, s);
-        string mine = Assets.Side(A);
-        string theirs = Assets.Side(!A);
+        var mine = Assets.Side(A);
+        var theirs = Assets.Side(!A);
         Owner own = s.Owner;
         Owner ready = s.BattleReady;
         _title = Assets.Message(28704, attack);
@@ -43,7 +43,7 @@ public partial class BattleStartWindow : BattleWindow
             ? ready == side
                 ? Assets.Message(28706, mine, attack, theirs)
                 : Assets.Message(28705, theirs, attack, mine)
-            : (own == Owner.None || own == Owner.Supernova)
+            : (own == OpenSWR.Sim.Owner.None || own == OpenSWR.Sim.Owner.Neutral)
                 ? Assets.Message(28709, mine, theirs, attack)
                 : ready == own
                     ? Assets.Message(28708, theirs, mine, attack)
