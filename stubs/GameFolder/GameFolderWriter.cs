@@ -35,8 +35,8 @@ public static class GameFolderWriter
 
     private static readonly (byte, byte, byte) Grey = (96, 96, 96);
 
-    /// <summary>Both advisors' scripts: actions 1-80, each one step that shows the idle still (RCDATA 403).</summary>
-    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 403 })).ToList());
+    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403).</summary>
+    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 404, 403 })).ToList());
 
     private static IEnumerable<ushort> Ids(params (int From, int To)[] ranges)
         => ranges.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).Select(i => (ushort)i);
@@ -50,8 +50,11 @@ public static class GameFolderWriter
         (6274, 6279), (6407, 6412), (6440, 6484), (12563, 12564), (14352, 14358), (32773, 32774), (32793, 32817),
         (34052, 34080), (34819, 34819))];
 
-    /// <summary>The message ids (TEXTSTRA.DLL RCDATA) the screens name.</summary>
-    private static readonly ushort[] MessageIds = [.. Ids((512, 512), (2869, 2869), (28673, 28692), (28704, 28709), (28752, 28757))];
+    /// <summary>The message ids (TEXTSTRA.DLL RCDATA) the screens and the simulation's messages name.</summary>
+    private static readonly ushort[] MessageIds = [.. Ids((512, 512), (2869, 2869), (28672, 29311))];
+
+    /// <summary>A menu item's label is this plus its id (clear of the record names' string ids).</summary>
+    private const int MenuLabel = 8192;
 
     /// <summary>Every PE module of the folder, with its resources.</summary>
     public static IEnumerable<(string Name, PeWriter Module)> Modules(IReadOnlyDictionary<int, string> names)
@@ -68,7 +71,7 @@ public static class GameFolderWriter
 
         var strategy = Bitmaps(Art);
         foreach (var id in Ids((32, 41), (256, 624)))
-            strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, id, 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
+            strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, (ushort)(MenuLabel + id), 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
         foreach (var id in Ids((10183, 10201), (11600, 11607)))
             strategy.Add(ResId.RcData, id, new LegendPanel(200, 60, 0, 0,
                 [new LegendImage(1, 8, 8, 10108), new LegendText(40, 8, 5948, 0, 255, 255, 255)], []).ToBytes());
@@ -94,7 +97,7 @@ public static class GameFolderWriter
         // placeholder: '|', slot 1, kind 0, then the 0x01 end) and two advice topics a side (count, then
         // per topic kind and key at base + 3n).
         var stra = new Dictionary<int, string>(names) { [19792] = "Alliance", [19793] = "Empire" };
-        foreach (var (id, text) in Numbered(StraIds)) stra.TryAdd(id, text);
+        foreach (var (id, text) in Numbered([.. StraIds, .. Ids((MenuLabel + 32, MenuLabel + 624))])) stra.TryAdd(id, text);
         var textstra = new PeWriter().Strings(stra);
         foreach (var id in MessageIds)
             textstra.Add(ResId.RcData, id, [.. Encoding.Latin1.GetBytes($"Report {id}: "), (byte)'|', 1, 0, 0, 0, 0, 1]);
@@ -123,13 +126,16 @@ public static class GameFolderWriter
         yield return ("ENCYTEXT.DLL", encytext);
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
-        // naming bitmap 5001 in both words, and the secondary's end command 11575 (a still).
+        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), and a clip command
+        // 404 playing clip 405: no sounds, two frames from bitmap 5001, the second a delta (5002).
         foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL" })
         {
             var sprites = Bitmaps([5001]);
             foreach (ushort id in new ushort[] { 401, 402, 403 }) sprites.Add(ResId.RcData, id, Words(18, 5001, 15, 0));
             sprites.Add(ResId.RcData, 5001, Words(5001, 5001));
             sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0));
+            sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 0, 0, 2, 5001));
+            sprites.Add(new ResId(302), 5002, MediaWriter.Delta(8, 8));
             yield return (name, sprites);
         }
 

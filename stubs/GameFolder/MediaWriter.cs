@@ -28,6 +28,22 @@ public static class MediaWriter
         return [.. b];
     }
 
+    /// <summary>An advisor delta frame (resource type 302) that changes nothing: the 17-byte header (width,
+    /// height, the row data's size), a row table, and per row one skip over the whole width.</summary>
+    public static byte[] Delta(int width, int height)
+    {
+        var b = new byte[17 + height * 5];
+        BinaryPrimitives.WriteUInt16LittleEndian(b, (ushort)width);
+        BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(2), (ushort)height);
+        BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(4), height);
+        for (int row = 0; row < height; row++)
+        {
+            BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(17 + row * 4), row);
+            b[17 + height * 4 + row] = (byte)width;
+        }
+        return b;
+    }
+
     /// <summary>A 768-byte RGB palette: a grey ramp.</summary>
     public static byte[] Palette() => [.. Enumerable.Range(0, 768).Select(i => (byte)(i / 3))];
 
