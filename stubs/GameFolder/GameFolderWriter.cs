@@ -77,7 +77,8 @@ public static class GameFolderWriter
                 [new LegendImage(1, 8, 8, 10108), new LegendText(40, 8, 5948, 0, 255, 255, 255)], []).ToBytes());
         foreach (var id in new ushort[] { 10650, 10652, 10653, 10699, 10700, 10748 })
             strategy.Add(ResId.RcData, id, new ScrollSkin(8, 10600, 10601, 10602, 10603, 10604, 10605, 10606, 10607, 0).ToBytes());
-        foreach (var id in Ids((600, 620))) strategy.Add(ResId.Wave, id, wave);
+        // Sounds: the screens' clicks and window sounds (600-640) and the messages' (1140-1160).
+        foreach (var id in Ids((600, 640), (1140, 1160))) strategy.Add(ResId.Wave, id, wave);
         yield return ("STRATEGY.DLL", strategy);
 
         var common = Bitmaps(Art);
