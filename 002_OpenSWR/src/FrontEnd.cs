@@ -213,7 +213,7 @@ public partial class FrontEnd : Node
 
     private MainScreen NewMainScreen()
     {
-        var screen = GD.Load<PackedScene>("res://MainScreen.tscn").Instantiate<MainScreen>();
+        var screen = new MainScreen();
         screen.GameDir = GameDir;
         screen.OptionsRequested = () => Options();
         screen.GameEnded = movie =>

@@ -5,6 +5,20 @@ using Environment = System.Environment;
 
 public partial class MainScreen : Node2D
 {
+    /// <summary>The nodes _Ready looks up: the backdrop, the map in its clip, the HUD with its
+    /// info and status lines.</summary>
+    public MainScreen()
+    {
+        AddChild(new Sprite2D { Name = "Frame", Centered = false });
+        var clip = new Control { Name = "Clip", ClipContents = true, MouseFilter = Control.MouseFilterEnum.Ignore };
+        clip.AddChild(new GalaxyMap { Name = "Map" });
+        var hud = new Control { Name = "Hud", Size = LogicalSize, MouseFilter = Control.MouseFilterEnum.Ignore };
+        hud.AddChild(new Label { Name = "Info", Position = new Vector2(4, 2), Size = new Vector2(632, 16) });
+        hud.AddChild(new Label { Name = "Status", Position = new Vector2(4, 462), Size = new Vector2(632, 16) });
+        AddChild(clip);
+        AddChild(hud);
+    }
+
     /// <summary>Shows an object where it is: its sector window with its system selected and, for
     /// anything but a system (for a system only with views), the system window of the object's
     /// kind beside the system's picture, with the object selected.</summary>
@@ -18,6 +32,22 @@ public partial class MainScreen : Node2D
             : o is ManufacturingManager ? 4 : o is Mission ? 64 : 8;
         var (sx, sy) = ScreenViews.PicturePosition(s);
         OpenSystemWindow(s, mode, sector.GetGlobalRect().Position + new Vector2(sx + 37, sy))?.SelectObject(o);
+    }
+
+    /// <summary>A drag begun in a window (BeginDrag) follows the mouse and drops on the left release:
+    /// the dragged selection moves to the target under the pointer (a window's move target, else the
+    /// map's hovered system), managers as their target (532), with Ctrl through the confirm window.</summary>
+    public override void _Input(InputEvent e)
+    {
+        if (_drag is not { } drag) return;
+        if (e is InputEventMouseMotion motion && drag.Bar != null) drag.Bar.Position = motion.Position - drag.Bar.Size / 2;
+        if (e is not InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } up) return;
+        EndDragImage();
+        var over = Windows.WindowAt(up.Position);
+        var target = over == null ? _map.HoveredSystem : over.MoveAt(up.Position - over.GetGlobalRect().Position);
+        List<(GameObject, int)> selection = GodotObject.IsInstanceValid(drag.Window) ? drag.Window.Selection : [];
+        if (target == null || over == drag.Window || selection.Count == 0) return;
+        Dispatch(selection[0].Item1 is ManufacturingManager ? 532 : 513, selection, target, up.CtrlPressed);
     }
 
     /// <summary>A menu of built rows at a screen point.</summary>
@@ -68,7 +98,7 @@ public partial class MainScreen : Node2D
     /// Returns the manager.</summary>
     ManufacturingManager? DemoProduction(string mode)
     {
-        foreach (var manager in _game.Created.OfType<ManufacturingManager>().Where(m => m.Owner == _map.Side && !m.Destroyed))
+        foreach (var manager in _game.Systems.SelectMany(s => s.Managers).OfType<ManufacturingManager>().Where(m => m.Owner == _map.Side && !m.Destroyed))
         {
             List<(GameObject, int)> selection = [(manager, 0)];
             if (ObjectCommands.Rows(_game, _map.Side, selection).FirstOrDefault(r => r.Id is >= 528 and <= 530 && r.Enabled) is not { Id: > 0 } row) continue;

@@ -35,15 +35,17 @@ public static class GameFolderWriter
 
     private static readonly (byte, byte, byte) Grey = (96, 96, 96);
 
-    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403).</summary>
-    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 404, 403 })).ToList());
+    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403);
+    /// the game-end actions 84-87, a still that posts the end (406).</summary>
+    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 87).Where(i => i is <= 80 or >= 84)
+        .Select(i => ((uint)i, i > 80 ? new ushort[] { 406 } : [404, 403])).ToList());
 
     private static IEnumerable<ushort> Ids(params (int From, int To)[] ranges)
         => ranges.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).Select(i => (ushort)i);
 
     /// <summary>The bitmap ids 002 draws from COMMON.DLL and STRATEGY.DLL (it reads sizes of one from the
     /// other too): every id it names, and the runs it counts on from them, lie in these ranges.</summary>
-    private static readonly ushort[] Art = [.. Ids((900, 901), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
+    private static readonly ushort[] Art = [.. Ids((900, 903), (1018, 1039), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
 
     /// <summary>String ids the front end and the screens read by number (TEXTSTRA.DLL).</summary>
     private static readonly ushort[] StraIds = [.. Ids((4866, 4866), (5381, 5381), (5948, 5956), (6177, 6180), (6201, 6211),
@@ -127,14 +129,14 @@ public static class GameFolderWriter
         yield return ("ENCYTEXT.DLL", encytext);
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
-        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), and a clip command
+        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), the game end 406 (a still posting 3), and a clip command
         // 404 playing clip 405: no sounds, two frames from bitmap 5001, the second a delta (5002).
         foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL" })
         {
             var sprites = Bitmaps([5001]);
             foreach (ushort id in new ushort[] { 401, 402, 403 }) sprites.Add(ResId.RcData, id, Words(18, 5001, 15, 0));
             sprites.Add(ResId.RcData, 5001, Words(5001, 5001));
-            sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0));
+            sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0)).Add(ResId.RcData, 406, Words(17, 5001, 3, 0));
             sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 0, 0, 2, 5001));
             sprites.Add(new ResId(302), 5002, MediaWriter.Delta(8, 8));
             yield return (name, sprites);
@@ -155,7 +157,7 @@ public static class GameFolderWriter
 
     private static byte[] Words(params ushort[] words) => [.. words.SelectMany(BitConverter.GetBytes)];
 
-    /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix, every body word
+    /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix (word 1, set: the type is in play), every body word
     /// <paramref name="fill"/>, then the side flags (for unit records) and the given fields by byte offset.</summary>
     private static uint[] Rec(Dictionary<int, string> names, uint sdRef, int size, string name, uint fill,
         uint sides, (uint Min, uint Max) producer, params (int Offset, uint Value)[] fields)
@@ -164,7 +166,7 @@ public static class GameFolderWriter
         Array.Fill(w, fill, 6, w.Length - 6);
         int id = names.Count + 1;
         names[id] = name;
-        (w[0], w[2], w[3], w[4], w[5]) = (sdRef & 0xFFFFFF, producer.Min, producer.Max, sdRef >> 24, (uint)id);
+        (w[0], w[1], w[2], w[3], w[4], w[5]) = (sdRef & 0xFFFFFF, 1, producer.Min, producer.Max, sdRef >> 24, (uint)id);
         if (sides != 0) (w[6], w[7]) = (sides & A, (sides & E) >> 1);
         foreach (var (offset, value) in fields) w[offset / 4] = value;
         return w;
@@ -205,9 +207,9 @@ public static class GameFolderWriter
             R(0xF9000007, 32, "Bounty Office", 0, 0, None), R(0xF300000F, 32, "Alliance", 0, 0, None),
             R(0xF3000010, 32, "Empire", 0, 0, None));
 
-        // Capital ships: one type per family 0x14-0x1B; every unstated stat is 5.
+        // Capital ships: one type per family 0x14-0x1B, each side's first buildable from the start; every unstated stat is 5.
         uint[] Ship(uint sdRef, string name, uint side, uint order) => R(sdRef, 200, name, 5, side, Yards,
-            (0x20, 20 + 5 * order), (0x24, 2 + order), (0x28, order), (0x38, 30), (0x98, 60 + 20 * order),
+            (0x20, 20 + 5 * order), (0x24, 2 + order), (0x28, order - 1), (0x38, 30), (0x98, 60 + 20 * order),
             (0xA4, 0), (0xBC, 2), (0xC0, 2), (0xC4, 0));
         yield return F("CAPSHPSD", 0x14, 0x1C,
             Ship(0x14000031, "Lantern Corvette", A, 1), Ship(0x15000032, "Warden Frigate", E, 1),
@@ -218,7 +220,7 @@ public static class GameFolderWriter
             R(0x1C00003B, 168, "Kestrel Squadron", 5, A, Yards, (0x20, 8), (0x24, 1), (0x28, 1), (0xA0, 6)),
             R(0x1D00003C, 168, "Hornet Squadron", 5, E, Yards, (0x20, 6), (0x24, 1), (0x28, 1), (0xA0, 6)));
         uint[] Troop(uint n, string name, uint side) => R(0x10000000 | n, 68, name, 5, side, Barracks,
-            (0x20, 4 + n % 5), (0x24, 1), (0x28, 1 + n % 5));
+            (0x20, 4 + n % 5), (0x24, 1), (0x28, n % 5));
         yield return F("TROOPSD", 0x10, 0x14,
             Troop(1, "Alliance Militia", A), Troop(2, "Alliance Army", A), Troop(3, "Alliance Rangers", A),
             Troop(4, "Alliance Guard", A), Troop(5, "Alliance Commandos", A), Troop(6, "Imperial Levy", E),
@@ -227,7 +229,7 @@ public static class GameFolderWriter
 
         // Facilities: ALLFACSD holds 52-byte records; MANFACSD and PROFACSD 56-byte ones with a ProcessingRate.
         uint[] Fac(uint sdRef, string name, int size, uint sides) => R(sdRef, size, name, 5, sides, Builders,
-            (0x20, 10), (0x24, 1), (0x28, 1), (size - 4, size == 56 ? 10u : 5u));
+            (0x20, 10), (0x24, 1), (0x28, 0), (size - 4, size == 56 ? 10u : 5u));
         yield return F("ALLFACSD", 0x20, 0x22, Fac(0x20000001, "Relay Station", 52, Both),
             Fac(0x21000002, "Command Post", 52, A));
         yield return F("DEFFACSD", 0x22, 0x28,

@@ -44,7 +44,7 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
     public void AdvisorScriptsAndSprites()
     {
         var actions = SptFile.Read(File("GData", "IMP22ACT.SPT"));
-        Assert.Equal((80, (ushort)403), (actions.Count, actions[0].Steps[1].RcId));
+        Assert.Equal((84, (ushort)403), (actions.Count, actions[0].Steps[1].RcId));
         Assert.Throws<InvalidDataException>(() => SptFile.Read(File("GData", "IMP22ACT.SPT")[..^1]));
         var sprites = new SpriteDll(Module("ALSPRITE.DLL"));
         Assert.Equal((ushort)18, sprites.Command(403).Type);
