@@ -92,7 +92,7 @@ public partial class MainScreen : Node2D
             531 =>
                 Assets.Message(28755)
                 + string.Concat(here.OfType<ManufacturingManager>()
-                    .Select(m => Assets.Message(28757, new Func<uint, string>(kind => kind switch { 6 => m.Orders.Count.ToString(), 5 => ObjectName(m.System), _ => "" })))),
+                    .Select(m => Assets.Message(28757, new Func<uint, string>(kind => kind switch { 6 => m.Orders.Count.ToString(), 5 => ManufactureOrder(m), _ => "" })))),
             513 or 514
                 => Assets.Message(ConfirmWindow.Blockaded(_game, _map.Side, selection) ? 28758 : 28759)
                    + string.Concat(ScreenViews.Transit(_game, c).Select(t => $"\n{ObjectName(t.Item1)}:  {t.Item2}")),

@@ -46,7 +46,7 @@ public partial class MainScreen : Node2D
         var over = Windows.WindowAt(up.Position);
         var target = over == null ? _map.HoveredSystem : over.MoveAt(up.Position - over.GetGlobalRect().Position);
         List<(GameObject, int)> selection = GodotObject.IsInstanceValid(drag.Window) ? drag.Window.Selection : [];
-        if (target == null || over == drag.Window || selection.Count == 0) return;
+        if (target == null || selection.Count == 0) return;
         Dispatch(selection[0].Item1 is ManufacturingManager ? 532 : 513, selection, target, up.CtrlPressed);
     }
 

@@ -90,8 +90,10 @@ public static class GameFolderWriter
         yield return ("REBDLOG.DLL", Bitmaps([11061]).Strings(Numbered(Ids((4608, 4624)))));
 
         // TEXTCOMM: the front end's tooltips and captions, and the accelerators (RT_ACCELERATOR 9, id 11):
-        // Alt+1..9 and Alt+W (virtual key and Alt), Ctrl+Tab (virtual key and Control); the last ends the table.
-        List<(int Flags, ushort Key)> keys = [.. Ids((0x31, 0x39)).Select(k => (17, k)), (17, 'W'), (9, 9)];
+        // Alt+1..9, Alt+W and the frame's Alt+P/Y/O/H/S/I and Alt+numpad +/- (virtual key and Alt), Alt+= and Alt+-
+        // (character and Alt), Ctrl+X and Ctrl+Tab (virtual key and Control); the last ends the table.
+        List<(int Flags, ushort Key)> keys = [.. Ids((0x31, 0x39)).Select(k => (17, k)), (17, 'W'), .. "PYOHSI".Select(k => (17, (ushort)k)),
+            (17, 107), (17, 109), (16, '='), (16, '-'), (9, 'X'), (9, 9)];
         var accel = keys.SelectMany((k, i) => new[] { (ushort)(k.Flags | (i == keys.Count - 1 ? 0x80 : 0)), k.Key, (ushort)(40001 + i), (ushort)0 });
         yield return ("TEXTCOMM.DLL", new PeWriter().Strings(Numbered(Ids((4096, 4111), (4192, 4193))))
             .Add(new ResId(9), 11, [.. accel.SelectMany(BitConverter.GetBytes)]));

@@ -74,7 +74,7 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         Assert.Throws<InvalidDataException>(() => MessageText.Decode(Rc(textstra, 24576)));
         Assert.Equal(new AdviceTopic(2, 2, 20), AdviceTopic.Read(textstra, false)[1]);
         var keys = Accelerator.Decode(Module("TEXTCOMM.DLL").Find(new ResId(9), (ushort)11)!.Data.Span);
-        Assert.Equal(new Accelerator(9, 9, 40011), keys[^1]);
+        Assert.Equal(new Accelerator(9, 9, 40022), keys[^1]);
     }
 
     [Fact]
