@@ -45,7 +45,7 @@ public static class GameFolderWriter
 
     /// <summary>The bitmap ids 002 draws from COMMON.DLL and STRATEGY.DLL (it reads sizes of one from the
     /// other too): every id it names, and the runs it counts on from them, lie in these ranges.</summary>
-    private static readonly ushort[] Art = [.. Ids((900, 903), (1018, 1039), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
+    private static readonly ushort[] Art = [.. Ids((900, 906), (1018, 1039), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
 
     /// <summary>String ids the front end and the screens read by number (TEXTSTRA.DLL).</summary>
     private static readonly ushort[] StraIds = [.. Ids((4866, 4866), (5381, 5381), (5948, 5956), (6177, 6180), (6201, 6211),
@@ -71,7 +71,10 @@ public static class GameFolderWriter
         }
         Dictionary<int, string> Numbered(IEnumerable<ushort> ids) => ids.ToDictionary(i => (int)i, i => $"Text {i}");
 
-        var strategy = Bitmaps(Art);
+        var strategy = Bitmaps(Art.Where(id => id > 901));
+        // The sides' frames (900, 901) hold the map where their blue holes are.
+        strategy.Add(ResId.Bitmap, 900, MediaWriter.Frame(640, 480, Grey, (55, 40, 485, 350)))
+            .Add(ResId.Bitmap, 901, MediaWriter.Frame(640, 480, Grey, (120, 40, 480, 355)));
         foreach (var id in Ids((32, 41), (256, 624)))
             strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, (ushort)(MenuLabel + id), 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
         foreach (var id in Ids((10183, 10201), (11600, 11607)))
@@ -185,16 +188,17 @@ public static class GameFolderWriter
         (string, byte[]) F(string stem, uint min, uint max, params uint[][] records)
             => (stem, DatWriter.Sd(min, max, records));
 
-        // Sector 1 is the core (Group 1); 2 and 3 are rim sectors. Every sector is in the smallest galaxy.
+        // Sector 1 is the core (Group 1); 2 and 3 are rim sectors. Every sector is in the smallest galaxy; each is
+        // placed at the top left of its systems (a sector spans 1024/13 by 1024/10).
         yield return F("SECTORSD", 0x80, 0x90,
-            R(0x80000001, 36, "Hearth Sector", 0, 0, None, (0x18, 1), (0x1C, 1), (0x20, 150 | 120u << 16)),
-            R(0x80000002, 36, "Drift Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 380 | 110u << 16)),
-            R(0x80000003, 36, "Ember Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 420 | 320u << 16)));
+            R(0x80000001, 36, "Hearth Sector", 0, 0, None, (0x18, 1), (0x1C, 1), (0x20, 102 | 90u << 16)),
+            R(0x80000002, 36, "Drift Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 355 | 75u << 16)),
+            R(0x80000003, 36, "Ember Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 395 | 295u << 16)));
         uint[] Sys(uint sdRef, string name, uint sector, uint x, uint y)
             => R(sdRef, 44, name, 0, 0, None, (0x18, sector), (0x1C, 1), (0x24, x | y << 16));
         yield return F("SYSTEMSD", 0x90, 0x98,
-            Sys(0x90000109, "Capitalis", 1, 140, 110), Sys(0x90000064, "Vantor", 1, 170, 130),
-            Sys(0x90000065, "Oressa", 1, 120, 140), Sys(0x90000066, "Kelm", 1, 180, 95),
+            Sys(0x90000109, "Capitalis", 1, 140, 110), Sys(0x90000064, "Vantor", 1, 150, 130),
+            Sys(0x90000065, "Oressa", 1, 120, 140), Sys(0x90000066, "Kelm", 1, 160, 95),
             Sys(0x90000067, "Tiros", 1, 105, 100), Sys(0x90000068, "Ambrel", 1, 155, 150),
             Sys(0x92000121, "Greenhold", 2, 360, 90), Sys(0x92000069, "Duskmere", 2, 400, 130),
             Sys(0x9200006A, "Farlow", 2, 420, 80), Sys(0x9200006B, "Cindra", 3, 400, 300),

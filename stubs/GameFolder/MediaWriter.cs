@@ -19,6 +19,18 @@ public static class MediaWriter
         return b;
     }
 
+    /// <summary>A side's frame: <paramref name="colour"/> around a key-blue (0, 0, 255) hole where the map shows.</summary>
+    public static byte[] Frame(int width, int height, (byte R, byte G, byte B) colour, (int X, int Y, int W, int H) hole)
+    {
+        int stride = (width + 3) & ~3;
+        var b = new byte[48 + stride * height];
+        Header(b, width, height, 8, 2);
+        (b[40], b[41], b[42], b[44], b[45], b[46]) = (colour.B, colour.G, colour.R, 255, 0, 0);
+        // Rows run bottom-up.
+        for (int y = hole.Y; y < hole.Y + hole.H; y++) b.AsSpan(48 + (height - 1 - y) * stride + hole.X, hole.W).Fill(1);
+        return b;
+    }
+
     /// <summary>A run-length image (width, height, then count/value byte pairs, count 0 meaning 256) of one
     /// palette index.</summary>
     public static byte[] Rle(int width, int height, byte index)

@@ -41,6 +41,13 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
             : new InputEventMouseMotion { Position = at, CtrlPressed = ctrl });
         Frames(1);
     }
+    private void Click(Vector2 at, bool doubleClick = false)
+    {
+        Mouse(at, null);
+        _tree.Root.PushInput(new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = doubleClick });
+        Mouse(at, false);
+    }
+    private void Click(Control c, bool doubleClick = false) => Click(c.GetGlobalRect().GetCenter(), doubleClick);
     private IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();
     private string Status(MainScreen s) => s.GetNode<Label>("Hud/Status").Text;
@@ -83,4 +90,41 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Frames(10, 1);
         Assert.True(day > 5 && screen.Game.Day == day, Status(screen));
     }
+
+    [Fact]
+    public void GalaxyMapSectorsFiltersLegendAndBay()
+    {
+        var screen = Start("DEMO_DAYS=1");
+        var map = Find<GalaxyMap>()!;
+        // A click on a system opens its sector; a double click on its fleets icon, the fleets window.
+        var home = screen.Game!.Systems.First(s => Icons(screen, s).Any(i => i.Mode == 16 && i.Shown && i.Colour == Owner.Alliance));
+        Click(map.ScreenPosition(home));
+        Frames(60);
+        var sector = Find<SectorWindow>()!;
+        var view = ScreenViews.Sector(screen.Game, sector.Sector, Owner.Alliance).First(v => v.System == home);
+        Click(sector.GetGlobalRect().Position + new Vector2(view.X + 33, view.Y + 8), doubleClick: true);
+        // The fleets window goes to the bay by its minimise button and comes back on a double click.
+        var fleets = Find<FleetWindow>()!;
+        Click(fleets.GetGlobalRect().Position + new Vector2(fleets.Size.X - 24, 8));
+        Frames(60);
+        Assert.False(fleets.Visible);
+        Click(Find<WindowSlot>()!, doubleClick: true);
+        Frames(60);
+        Assert.True(fleets.Visible);
+        // Alt+W closes the windows; Alt+3: a filter with a legend; its cross zooms it down to its button,
+        // which shows it again.
+        Press(Godot.Key.W, alt: true);
+        Press(Godot.Key.Key3, alt: true);
+        Assert.Equal(33, map.FilterMode);
+        var legend = Find<LegendWindow>()!;
+        Click(legend.GetChildren().OfType<FrontButton>().Single());
+        Frames(60);
+        Assert.False(legend.Visible);
+        Click(legend.GetParent().GetChild<FrontButton>(legend.GetIndex() - 1));
+        Frames(60);
+        Assert.True(legend.Visible);
+    }
+
+    private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
+        ScreenViews.Sector(screen.Game!, s.Sector, Owner.Alliance).First(v => v.System == s).Icons;
 }
