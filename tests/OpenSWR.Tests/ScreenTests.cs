@@ -33,8 +33,11 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     }
 
     private void Frames(int n, double delta = 1.0 / 60) { for (var i = 0; i < n; i++) _tree.Iterate(delta); }
-    private void Press(Key key, bool shift = false, bool alt = false) =>
+    private void Press(Key key, bool shift = false, bool alt = false)
+    {
         _tree.Root.PushInput(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift, AltPressed = alt });
+        Frames(1);
+    }
     private void Mouse(Vector2 at, bool? pressed, bool ctrl = false)
     {
         _tree.Root.PushInput(pressed is { } p ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = p, CtrlPressed = ctrl }
@@ -123,6 +126,55 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Click(legend.GetParent().GetChild<FrontButton>(legend.GetIndex() - 1));
         Frames(60);
         Assert.True(legend.Visible);
+    }
+
+    [Fact]
+    public void OrdersMenusConfirmAndDragAndDrop()
+    {
+        // A fleet's route through its object menu asks first; Yes sends it.
+        var screen = Start("DEMO_DAYS=1;DEMO_MENU=confirm");
+        Click(Find<ConfirmWindow>()!.GetChildren().OfType<FrontButton>().First());
+        Assert.EndsWith("done", Status(screen));
+        // Dragged in its sector, a planet onto another system is refused; a fleet moves there.
+        var home = screen.Game!.Systems.First(s => Icons(screen, s).Any(i => i.Mode == 16 && i.Shown && i.Colour == Owner.Alliance));
+        Click(Find<GalaxyMap>()!.ScreenPosition(home));
+        Frames(60);
+        var sector = Find<SectorWindow>()!;
+        Vector2 At(StarSystem s, float x, float y) => sector.GetGlobalRect().Position + new Vector2(x, y)
+            + ScreenViews.Sector(screen.Game, sector.Sector, Owner.Alliance).Where(v => v.System == s).Select(v => new Vector2(v.X, v.Y)).Single();
+        void Drag(Vector2 from, Vector2 to) { Mouse(from, true); Mouse(from + new Vector2(4, 0), null); Mouse(to, null); Mouse(to, false); }
+        var other = screen.Game.Systems.First(s => s.Sector == home.Sector && s != home);
+        Click(At(home, 10, 30));
+        Drag(At(home, 10, 30), At(other, 10, 30));
+        Assert.Contains("refused", Status(screen));
+        Click(At(home, 33, 8));
+        Drag(At(home, 33, 8), At(other, 10, 30));
+        Assert.EndsWith("done", Status(screen));
+    }
+
+    [Theory]
+    [InlineData("DEMO_RESEARCH=1", "ResearchPanel")]
+    [InlineData("DEMO_PRODUCTION=list", "ProductionWindow")]
+    [InlineData("DEMO_MESSAGES=79+display", "MessageWindow")]
+    [InlineData("DEMO_ENCY=entry", "EncyclopediaWindow")]
+    [InlineData("DEMO_FINDER=fleet;DEMO_TYPE=1", "FinderWindow")]
+    [InlineData("DEMO_STATUS=fleet", "StatusWindow")]
+    [InlineData("DEMO_WINDOWS=4+8+16+64", "MissionsWindow")]
+    public void PanelsOpenByTheirSwitches(string switches, string panel)
+    {
+        Start("DEMO_DAYS=1;" + switches);
+        Assert.Contains(All(_tree.Root).OfType<Control>(), c => c.GetType().Name == panel && c.IsVisibleInTree());
+    }
+
+    [Fact]
+    public void ProductionAndMissions()
+    {
+        var game = Start("DEMO_DAYS=1;DEMO_PRODUCTION=order;DEMO_MISSIONWINDOW=send").Game!;
+        Assert.Contains(game.Systems.SelectMany(s => s.Managers), m => m?.Owner == Owner.Alliance && m.Orders.Count > 0);
+        Assert.Contains(game.Created.OfType<Mission>(), m => m.Owner == Owner.Alliance);
+        // Alt+S: the status of what the focused window selects, or the overview.
+        Press(Godot.Key.S, alt: true);
+        Assert.NotNull(Find<StatusWindow>());
     }
 
     private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
