@@ -34,12 +34,13 @@ public partial class MainScreen : Node2D
         OpenSystemWindow(s, mode, sector.GetGlobalRect().Position + new Vector2(sx + 37, sy))?.SelectObject(o);
     }
 
-    /// <summary>A drag begun in a window (BeginDrag) follows the mouse and drops on the left release:
-    /// the dragged selection moves to the target under the pointer (a window's move target, else the
-    /// map's hovered system), managers as their target (532), with Ctrl through the confirm window.</summary>
+    /// <summary>Input before the windows: a briefing's skip (BriefingInput); a drag begun in a window
+    /// (BeginDrag) follows the mouse and drops on the left release: the dragged selection moves to the
+    /// target under the pointer (a window's move target, else the map's hovered system), managers as
+    /// their target (532), with Ctrl through the confirm window.</summary>
     public override void _Input(InputEvent e)
     {
-        if (_drag is not { } drag) return;
+        if (BriefingInput(e) || _drag is not { } drag) return;
         if (e is InputEventMouseMotion motion && drag.Bar != null) drag.Bar.Position = motion.Position - drag.Bar.Size / 2;
         if (e is not InputEventMouseButton { ButtonIndex: MouseButton.Left, Pressed: false } up) return;
         EndDragImage();

@@ -177,6 +177,47 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Assert.NotNull(Find<StatusWindow>());
     }
 
+    [Fact]
+    public void SaveAndLoad()
+    {
+        // In the game, the options save slot 1 and go back (OPENSWR_DEMO_OPTIONS); a quick save
+        // (Shift+F5); each quick load (Shift+F9) and five days give the same game (a load picks the
+        // music anew, a draw of the shared random the unsaved game did not make).
+        var screen = Start("FRONT_DEMO=ingame;DEMO_OPTIONS=6F,90", menu: true);
+        Assert.True(File.Exists(Path.Combine(_user, "saves", "slot1.json")));
+        // The window layout: the messages (F6) saved open come back on loading.
+        Press(Godot.Key.F6);
+        Press(Godot.Key.F5, shift: true);
+        Press(Godot.Key.W, alt: true);
+        Assert.Null(Find<MessageWindow>());
+        Press(Godot.Key.F9, shift: true);
+        Assert.NotNull(Find<MessageWindow>());
+        string Run(string name)
+        {
+            Press(Godot.Key.F9, shift: true);
+            for (var i = 0; i < 5; i++) Press(Godot.Key.Space);
+            Assert.True(screen.SaveTo("user://" + name));
+            return Convert.ToHexString(File.ReadAllBytes(Path.Combine(_user, name)));
+        }
+        Assert.Equal(Run("a"), Run("b"));
+        // Windows closed (Alt+W), the options (Escape), slot 1's load, Yes: the game as saved on day 1.
+        Press(Godot.Key.W, alt: true);
+        Press(Godot.Key.Escape);
+        Find<OptionsScreen>()!.Controls[0x79].Click();
+        Press(Godot.Key.Enter);
+        Assert.True(screen.IsInsideTree() && screen.Game!.Day == 1);
+    }
+
+    [Fact]
+    public void GameEndPlaysTheEndMovieThenAFreshMenu()
+    {
+        // The Empire wins (OPENSWR_DEMO_GAMEOVER): the advisor's end posts the end, its movie plays, a new menu.
+        var screen = Start("FRONT_DEMO=start;DEMO_DAYS=1;DEMO_GAMEOVER=1", menu: true);
+        var movie = false;
+        for (var i = 0; i < 300 && Find<MainMenu>() == null; i++, movie |= Find<OpenSWR.MoviePlayer>() != null) Frames(1);
+        Assert.True(movie && !GodotObject.IsInstanceValid(screen) && Find<MainMenu>() != null);
+    }
+
     private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
         ScreenViews.Sector(screen.Game!, s.Sector, Owner.Alliance).First(v => v.System == s).Icons;
 }
