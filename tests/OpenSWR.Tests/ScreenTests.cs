@@ -6,8 +6,8 @@ using Environment = System.Environment;
 namespace OpenSWR.Tests;
 
 /// <summary>The game's jobs on screen, run from the start as the host runs them: a SceneTree with
-/// FrontEnd (the menu's start pressed) or a MainScreen on fixed settings, the OPENSWR_ switches set,
-/// frames run; user:// is a fresh folder per test.</summary>
+/// FrontEnd or a MainScreen on fixed settings, the OPENSWR_ switches set, frames run, input pushed;
+/// user:// is a fresh folder per test.</summary>
 [Collection("Godot")]
 public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
 {
@@ -38,10 +38,10 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         _tree.Root.PushInput(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift, AltPressed = alt });
         Frames(1);
     }
-    private void Mouse(Vector2 at, bool? pressed, bool ctrl = false)
+    private void Mouse(Vector2 at, bool? pressed)
     {
-        _tree.Root.PushInput(pressed is { } p ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = p, CtrlPressed = ctrl }
-            : new InputEventMouseMotion { Position = at, CtrlPressed = ctrl });
+        _tree.Root.PushInput(pressed is { } p ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = p }
+            : new InputEventMouseMotion { Position = at });
         Frames(1);
     }
     private void Click(Vector2 at, bool doubleClick = false)
@@ -51,6 +51,11 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Mouse(at, false);
     }
     private void Click(Control c, bool doubleClick = false) => Click(c.GetGlobalRect().GetCenter(), doubleClick);
+    private T Wait<T>() where T : class
+    {
+        for (var i = 0; i < 600 && Find<T>() == null; i++) Frames(1);
+        return Find<T>()!;
+    }
     private IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();
     private string Status(MainScreen s) => s.GetNode<Label>("Hud/Status").Text;
@@ -67,8 +72,13 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
         (FrontSettings.Opponent, FrontSettings.ComputerChat) = (ComputerOpponent.OpenSWR, true);
         FrontSettings.Save();
-        // Bay 3, the hardest difficulty, the other victory mode; then start as the Empire.
-        var game = Start("FRONT_DEMO=start;DEMO_PRESS=6D,70,71", menu: true).Game!;
+        // After the intro movies, the menu: bay 3, the hardest difficulty, the other victory mode, the
+        // Empire; its movie, then the game.
+        Start(menu: true);
+        var menu = Wait<MainMenu>();
+        foreach (var id in new[] { 0x6D, 0x70, 0x71, 102 }) menu.Controls[id].Click();
+        Assert.NotNull(Wait<OpenSWR.MoviePlayer>());
+        var game = Wait<MainScreen>().Game!;
         Assert.Equal((Owner.Empire, 3, 2, 1), (game.Settings.PlayerSide, game.Settings.GalaxySize, game.Settings.Difficulty, game.Settings.VictoryFlag));
         Assert.IsType<HumanController>(game.Controllers[Owner.Empire]);
         Assert.NotNull(Assert.IsType<OpenSWRController>(game.Controllers[Owner.Alliance]).Taunts);
