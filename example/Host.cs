@@ -41,6 +41,13 @@ public static class Host
 			case "AdvisorTest": var advisor = packed.Instantiate<AdvisorTest>(); advisor.GameDir = gameDir; node = advisor; break;
 			default: throw new ArgumentException("No scene " + scene + " (FrontEnd, GalaxyOverview, AdvisorTest)");
 		}
+		// Without their scene files the two stand-alone screens get the nodes they look up.
+		var hud = new CanvasLayer { Name = "Hud" };
+		hud.AddChild(new Label { Name = "Info" });
+		if (node is GalaxyOverview && node.GetChildCount() == 0)
+			foreach (Node child in new Node[] { new GalaxyMap { Name = "Map" }, new Camera2D { Name = "Camera" }, hud }) node.AddChild(child);
+		if (node is AdvisorTest && node.GetChildCount() == 0)
+			foreach (Node child in new Node[] { new Sprite2D { Name = "Frame", Centered = false }, new AdvisorDisplay { Name = "Main" }, new AdvisorDisplay { Name = "Secondary" }, hud }) node.AddChild(child);
 		tree.Root.AddChild(node);
 		return tree;
 	}
