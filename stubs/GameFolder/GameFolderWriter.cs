@@ -43,7 +43,7 @@ public static class GameFolderWriter
 
     /// <summary>The bitmap ids 002 draws from COMMON.DLL and STRATEGY.DLL (it reads sizes of one from the
     /// other too): every id it names, and the runs it counts on from them, lie in these ranges.</summary>
-    private static readonly ushort[] Art = [.. Ids((900, 901), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
+    private static readonly ushort[] Art = [.. Ids((900, 903), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
 
     /// <summary>String ids the front end and the screens read by number (TEXTSTRA.DLL).</summary>
     private static readonly ushort[] StraIds = [.. Ids((4866, 4866), (5381, 5381), (5948, 5956), (6177, 6180), (6201, 6211),
