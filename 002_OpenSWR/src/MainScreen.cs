@@ -476,6 +476,8 @@ public partial class MainScreen : Node2D
         OpenMessages(130);
     }
 
+    public override void _Input(InputEvent e) => BriefingInput(e);
+
     private bool BriefingInput(InputEvent e)
     {
         if (!_hooks || _advisor == null)

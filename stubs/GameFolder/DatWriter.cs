@@ -40,13 +40,13 @@ public static class DatWriter
 
     /// <summary>An SPT action script: the action count, then per action its id, enabled flag, step count and
     /// cursor, and its 14-byte steps (u16 RcId, u32 Flags, Param1, Param2).</summary>
-    public static byte[] Spt(IReadOnlyList<(uint Id, ushort[] RcIds)> actions)
+    public static byte[] Spt(IReadOnlyList<(uint Id, (ushort RcId, uint Flags)[] Steps)> actions)
     {
         var b = new List<byte>(BitConverter.GetBytes(actions.Count));
         foreach (var (id, steps) in actions)
         {
             b.AddRange(Bytes([id, 1, (uint)steps.Length, 0]));
-            foreach (var rc in steps) b.AddRange([.. BitConverter.GetBytes(rc), .. new byte[12]]);
+            foreach (var (rc, flags) in steps) b.AddRange([.. BitConverter.GetBytes(rc), .. BitConverter.GetBytes(flags), .. new byte[8]]);
         }
         return [.. b];
     }

@@ -35,8 +35,10 @@ public static class GameFolderWriter
 
     private static readonly (byte, byte, byte) Grey = (96, 96, 96);
 
-    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403).</summary>
-    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 404, 403 })).ToList());
+    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403); the
+    /// briefings (41, 74) play the briefing module's clip (flag 2) and then relay a clip to the second advisor (406).</summary>
+    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, i is 41 or 74
+        ? new[] { ((ushort)404, 2u), ((ushort)406, 0u), ((ushort)403, 0u) } : new[] { ((ushort)404, 0u), ((ushort)403, 0u) })).ToList());
 
     private static IEnumerable<ushort> Ids(params (int From, int To)[] ranges)
         => ranges.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).Select(i => (ushort)i);
@@ -95,8 +97,9 @@ public static class GameFolderWriter
             .Add(new ResId(9), 11, [.. accel.SelectMany(BitConverter.GetBytes)]));
 
         // TEXTSTRA: every record's name, the sides' names, the numbered strings, the messages (text, one
-        // placeholder: '|', slot 1, kind 0, then the 0x01 end) and two advice topics a side (count, then
-        // per topic kind and key at base + 3n).
+        // placeholder: '|', slot 1, kind 0, then the 0x01 end) and three advice topics a side (count, then
+        // per topic kind and key at base + 3n, its title and text at + 1 and + 2): kind 7 (posted at the
+        // start), 2 (the manufacturing tip) and 1 (the timer's).
         var stra = new Dictionary<int, string>(names) { [19792] = "Alliance", [19793] = "Empire" };
         foreach (var (id, text) in Numbered([.. StraIds, .. Ids((MenuLabel + 32, MenuLabel + 624))])) stra.TryAdd(id, text);
         var textstra = new PeWriter().Strings(stra);
@@ -104,9 +107,13 @@ public static class GameFolderWriter
             textstra.Add(ResId.RcData, id, [.. Encoding.Latin1.GetBytes($"Report {id}: "), (byte)'|', 1, 0, 0, 0, 0, 1]);
         foreach (ushort b in new ushort[] { 24576, 26624 })
         {
-            textstra.Add(ResId.RcData, b, [2, 0]);
-            textstra.Add(ResId.RcData, (ushort)(b + 3), [1, 0, 10, 0]);
+            textstra.Add(ResId.RcData, b, [3, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 3), [7, 0, 10, 0]);
             textstra.Add(ResId.RcData, (ushort)(b + 6), [2, 0, 20, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 9), [1, 0, 30, 0]);
+            foreach (int n in new[] { 3, 6, 9 })
+                textstra.Add(ResId.RcData, (ushort)(b + n + 1), [.. Encoding.Latin1.GetBytes($"Advice {n / 3}"), 1])
+                    .Add(ResId.RcData, (ushort)(b + n + 2), [.. Encoding.Latin1.GetBytes($"Advice {n / 3}: an invented tip."), 1]);
         }
         yield return ("TEXTSTRA.DLL", textstra);
         yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 64), (44417, 44417), (44433, 44433), (44443, 44443)))));
@@ -127,15 +134,19 @@ public static class GameFolderWriter
         yield return ("ENCYTEXT.DLL", encytext);
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
-        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), and a clip command
-        // 404 playing clip 405: no sounds, two frames from bitmap 5001, the second a delta (5002).
-        foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL" })
+        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), a clip command
+        // 404 playing clip 405: voice wave 700 (a second), two frames from bitmap 5001, the second a delta (5002), and
+        // the relay 406 (its words 407: bitmap 5001, then command 404 on the second advisor). The briefing
+        // modules (ALBRIEF/EMBRIEF, kept as .bak for OPENSWR_DEMO_BRIEFING) are the same, their clip's voice
+        // from the briefing module (13).
+        foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL", "ALBRIEF.DLL.bak", "EMBRIEF.DLL.bak" })
         {
             var sprites = Bitmaps([5001]);
             foreach (ushort id in new ushort[] { 401, 402, 403 }) sprites.Add(ResId.RcData, id, Words(18, 5001, 15, 0));
             sprites.Add(ResId.RcData, 5001, Words(5001, 5001));
             sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0));
-            sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 0, 0, 2, 5001));
+            sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 700, name.Contains("BRIEF") ? (ushort)13 : (ushort)0, 2, 5001));
+            sprites.Add(ResId.RcData, 406, Words(20, 407, 0, 0)).Add(ResId.RcData, 407, Words(0, 5001, 404)).Add(ResId.Wave, 700, MediaWriter.Wave(11025));
             sprites.Add(new ResId(302), 5002, MediaWriter.Delta(8, 8));
             yield return (name, sprites);
         }

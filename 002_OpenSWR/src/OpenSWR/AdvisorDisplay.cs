@@ -105,7 +105,7 @@ public sealed class ClipCommand(Texture2D[] frames, AudioStream? voice) : Adviso
     {
         if (Interrupted) return true;
         if (++_frame < frames.Length) display.Show(frames[_frame]);
-        return _frame >= frames.Length - 1 && !display.Saying;
+        return _frame >= frames.Length && !display.Saying;
     }
 }
 
