@@ -57,10 +57,18 @@ public static class Roles
     /// <summary>The attack arcs a record holds, each as its turbo, ion and laser fields.</summary>
     private static readonly (SdField Turbo, SdField Ion, SdField Laser)[] Arcs =
     [
-        (SdField.ForeTurbolaser, SdField.ForeIonCannon, SdField.ForeLaserCannon),
-        (SdField.AftTurbolaser, SdField.AftIonCannon, SdField.AftLaserCannon),
-        (SdField.PortTurbolaser, SdField.PortIonCannon, SdField.PortLaserCannon),
-        (SdField.StarboardTurbolaser, SdField.StarboardIonCannon, SdField.StarboardLaserCannon),
+        (SdField.WeaponTurboLaserAttackModifierEnergy,
+         SdField.WeaponIonCannonAttackModifierEnergy,
+         SdField.WeaponAssaultGunAttackModifierEnergy),
+        (SdField.DefensiveTurboLaserAttackModifierEnergy,
+         SdField.DefensiveIonCannonAttackModifierEnergy,
+         SdField.DefensiveAssaultGunAttackModifierEnergy),
+        (SdField.WeaponTurboLaserAttackModifierAtmosphere,
+         SdField.WeaponIonCannonAttackModifierAtmosphere,
+         SdField.WeaponAssaultGunAttackModifierAtmosphere),
+        (SdField.DefensiveTurboLaserAttackModifierAtmosphere,
+         SdField.DefensiveIonCannonAttackModifierAtmosphere,
+         SdField.DefensiveAssaultGunAttackModifierAtmosphere),
     ];
 
     /// <summary>
@@ -120,48 +128,48 @@ public static class Roles
                 // Line and Screen read the attack strength through the best arc,
                 // weighted toward ion and turbo for the line and toward laser
                 // for the screen.
-                int apex = F(SdField.TotalAttackStrength);
+                int apex = F(SdField.AttackStrength);
                 raw[UnitRole.Line]   = apex * BestShare(r, 0.167, 1, 1);
                 raw[UnitRole.Screen] = apex * BestShare(r, 1, 0, 0.5);
-                raw[UnitRole.Durability] = F(SdField.Hull)
-                                         + F(SdField.ShieldStrength)
-                                         + 20 * F(SdField.DamageControl);
+                raw[UnitRole.Durability] = F(SdField.StructurePoints)
+                                         + F(SdField.ShieldPoints)
+                                         + 20 * F(SdField.HullBonus);
                 raw[UnitRole.Carrier]   = F(SdField.FighterCapacity);
-                raw[UnitRole.Transport] = F(SdField.TroopCapacity);
-                raw[UnitRole.Bombard]   = F(SdField.Bombardment);
+                raw[UnitRole.Transport] = F(SdField.GroundForceCapacity);
+                raw[UnitRole.Bombard]   = F(SdField.GroundAttackStrength);
                 // A type with no movement points falls back to its hyperspace points.
-                raw[UnitRole.Speed]     = F(SdField.Speed) != 0
-                    ? F(SdField.Speed) : F(SdField.Hyperdrive);
+                raw[UnitRole.Speed]     = F(SdField.MovementPoints) != 0
+                    ? F(SdField.MovementPoints) : F(SdField.HyperspacePoints);
                 break;
             }
             case UnitKind.Fighter:
             {
-                int number = F(SdField.SquadronSize);
+                int number = F(SdField.MinimumGroupSize);
                 // A group size below 1 counts as 1, so the per-group factors never zero out or
                 // turn negative.
                 if (number < 1) number = 1;
                 double per = 3.751 * number;
                 raw[UnitRole.Interceptor] = per
-                    * BestShare(r, 1, 0, 0.5) * Math.Max(1, F(SdField.Maneuverability));
+                    * BestShare(r, 1, 0, 0.5) * Math.Max(1, F(SdField.Defence));
                 raw[UnitRole.Bomber] = per * BestShare(r, 0.167, 1, 1)
-                    + F(SdField.Torpedoes) * (double)number * 0.5333
-                    + F(SdField.FighterBombardment);
+                    + F(SdField.StructurePoints) * (double)number * 0.5333
+                    + F(SdField.BombardmentStrength);
                 var record = game.Definitions.Fighters
                     .FirstOrDefault(f => f.Common.Ref == type);
                 // A fighter missing from the fighter catalogue scores 0 for superiority; the
                 // shield factor is at least 1, so zero shields do not erase the attack strength.
                 raw[UnitRole.Superiority] = (int)(record?.TotalAttackStrength ?? 0)
-                    * Math.Max(1, (double)F(SdField.ShieldStrength) * number);
+                    * Math.Max(1, (double)F(SdField.ShieldPoints) * number);
                 break;
             }
             case UnitKind.Troop:
-                raw[UnitRole.Garrison] = F(SdField.TroopDefenseStrength) + F(SdField.TroopBombardmentDefense);
-                raw[UnitRole.Assault]  = F(SdField.TroopAttackStrength);
+                raw[UnitRole.Garrison] = F(SdField.Defence) + F(SdField.ShieldPoints);
+                raw[UnitRole.Assault]  = F(SdField.Attack);
                 break;
             default:
-                raw[UnitRole.Gun]           = F(SdField.DefenseAttackStrength);
-                raw[UnitRole.Shield]        = F(SdField.DefenseShieldStrength);
-                raw[UnitRole.BombardDefence] = F(SdField.FacilityBombardmentDefense);
+                raw[UnitRole.Gun]           = F(SdField.AttackStrengthSpace);
+                raw[UnitRole.Shield]        = F(SdField.ShieldPoints);
+                raw[UnitRole.BombardDefence] = F(SdField.AttackStrengthGround);
                 break;
         }
         return raw;
@@ -186,9 +194,9 @@ public static class Roles
             foreach (var k in scores.Keys.ToList())
                 if (k is not (UnitRole.Speed or UnitRole.Assault)) scores[k] /= Math.Max(1, cost);
             var bomber = kind == UnitKind.CapitalShip
-                         && SdFields.Get(r, SdField.Bombardment) > 0;
+                         && SdFields.Get(r, SdField.BombardmentRating) > 0;
             var momentum = kind == UnitKind.Fighter
-                           && SdFields.Get(r, SdField.Speed) == 0;
+                           && SdFields.Get(r, SdField.MovementPoints) == 0;
             raw[t] = (kind, cost, scores, bomber, momentum);
         }
 

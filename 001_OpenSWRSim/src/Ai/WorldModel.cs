@@ -1669,7 +1669,7 @@ public sealed partial class WorldModel(Owner side)
                 // This checks whether the facility research just reached matches the order of one
                 // particular facility record.
                 if (Research.Candidates(_game, Side, 42).Any(r => r.Common.Ref == 620756996
-                    && SdFields.Get(r, SdField.ResearchOrder) == level))
+                    && SdFields.Get(r, SdField.Order) == level))
                     DeathStarShieldAvailable = true;
                 break;
         }
