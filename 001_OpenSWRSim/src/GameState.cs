@@ -319,8 +319,6 @@ public sealed class GameState
         // Every registered object lands in Created; facilities and fleets also join their own
         // lists so the typed queries see them.
         Created.Add(o);
-        // Objects registered while the game is set up are placed in the world, not built in it.
-        if (!Ready) o.SetSetupFlags();
         if (o is Facility f) Facilities.Add(f);
         if (o is Fleet fl) Fleets.Add(fl);
         return o;

@@ -39,11 +39,12 @@ public static class NewGame
         CreateSectors(game);
         var lists = AllocateControl(game);
         InitSystems(game, lists);
-        foreach (StarSystem s in game.Systems) { s.SetSetupFlags(); foreach (var m in s.Managers) m?.SetSetupFlags(); }
         foreach (StarSystem s in game.Systems) RandomFacilities(game, s);
         FixedFacilities(game);
+        Placed(game);
         Economy.RecomputeSideTotals(game);
         StartingUnits(game);
+        Placed(game);
         Economy.RecomputeSideTotals(game);
         Characters(game);
         RegisterFacilities(game);
@@ -52,6 +53,16 @@ public static class NewGame
         Controllers(game);
         game.Ready = true;
         return game;
+    }
+
+    /// <summary>
+    /// Marks what setup has made so far as placed in the world rather than built in it: the
+    /// systems, their managers and every object not yet created.
+    /// </summary>
+    private static void Placed(GameState game)
+    {
+        foreach (StarSystem s in game.Systems) { s.SetSetupFlags(); foreach (var m in s.Managers) m?.SetSetupFlags(); }
+        foreach (GameObject o in game.Created.Where(o => !o.Created)) o.SetSetupFlags();
     }
 
     /// <summary>
