@@ -101,7 +101,8 @@ public partial class MoviePlayer : Control
 
     public override void _Process(double delta)
     {
-        if (_done) return;
+        // A movie that failed to load waits for its deferred End.
+        if (_done || _video == null) return;
         _ms += delta * 1000.0;
         // Decode one frame per elapsed frame interval, catching up if the clock ran ahead.
         while (_ms >= _video!.FrameDuration)
