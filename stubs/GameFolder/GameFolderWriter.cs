@@ -313,7 +313,7 @@ public static class GameFolderWriter
 
         // Seed families, keys 1-2 (the general params 5130-5143 give that range). A first reference
         // of 0 puts the rest straight into the target; otherwise the first item hosts the rest.
-        yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x2A000003])]));
+        yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001, 0x21000002]), (2, 1, [0, 0x29000002, 0x2A000003])]));
         yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x22000001])]));
         yield return ("CMUNYVTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000002]), (2, 1, [0, 0x3C000002])]));
         yield return ("CMUNHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000001]), (2, 1, [0, 0x3C000001])]));
