@@ -135,10 +135,10 @@ public static class GameFolderWriter
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
         // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), a clip command
-        // 404 playing clip 405: voice wave 700 (a second), two frames from bitmap 5001, the second a delta (5002), and
-        // the relay 406 (its words 407: bitmap 5001, then command 404 on the second advisor). The briefing
-        // modules (ALBRIEF/EMBRIEF, kept as .bak for OPENSWR_DEMO_BRIEFING) are the same, their clip's voice
-        // from the briefing module (13).
+        // 404 playing clip 405: voice wave 700 (a second), two frames from bitmap 5001, the second a delta
+        // (5002), the relay 406 (its words 407: bitmap 5001, then command 404 on the second advisor), and
+        // the characters' voice lists (200-267, 305: one voice, 700). The briefing modules (ALBRIEF and
+        // EMBRIEF, kept as .bak for OPENSWR_DEMO_BRIEFING) are the same, their clip's voice their own (13).
         foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL", "ALBRIEF.DLL.bak", "EMBRIEF.DLL.bak" })
         {
             var sprites = Bitmaps([5001]);
@@ -148,6 +148,7 @@ public static class GameFolderWriter
             sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 700, name.Contains("BRIEF") ? (ushort)13 : (ushort)0, 2, 5001));
             sprites.Add(ResId.RcData, 406, Words(20, 407, 0, 0)).Add(ResId.RcData, 407, Words(0, 5001, 404)).Add(ResId.Wave, 700, MediaWriter.Wave(11025));
             sprites.Add(new ResId(302), 5002, MediaWriter.Delta(8, 8));
+            foreach (var id in Ids((200, 267), (305, 305))) sprites.Add(ResId.RcData, id, Words(1, 700));
             yield return (name, sprites);
         }
 
