@@ -133,7 +133,13 @@ public sealed class AdvisorSprites(SpriteDll dll)
     {
         var clip = Dll.Clip(rcId);
         var f = Dll.ClipFrames(clip);
-        var frames = f.Frames.Select(p => Assets.Texture(new IndexedBitmap(f.Width, f.Height, p, f.Palette), SpriteDll.TransparentIndex)).ToArray();
+        var frames = f.Frames.Select((p, i) =>
+        {
+            var tex = Assets.Texture(new IndexedBitmap(f.Width, f.Height, p, f.Palette), SpriteDll.TransparentIndex);
+            // Frame 0 is the clip's bitmap; frame i is drawn from its delta sprite (type 302) BaseBitmap + i.
+            if (Module != null) DrawLog.Register(tex, Module, (ushort)(clip.BaseBitmap + i), new Vector2I(f.Width, f.Height), SpriteDll.TransparentIndex, i == 0 ? 2 : 302);
+            return tex;
+        }).ToArray();
         return new ClipCommand(frames, clip.VoiceWave == 0 ? null : voices?.Wave(clip.VoiceWave));
     }
 
