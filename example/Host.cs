@@ -37,19 +37,23 @@ public static class Host
 		switch (scene)
 		{
 			case "FrontEnd": var front = packed.Instantiate<FrontEnd>(); front.GameDir = gameDir; node = front; break;
-			case "GalaxyOverview": var galaxy = packed.Instantiate<GalaxyOverview>(); galaxy.GameDir = gameDir; node = galaxy; break;
-			case "AdvisorTest": var advisor = packed.Instantiate<AdvisorTest>(); advisor.GameDir = gameDir; node = advisor; break;
+			case "GalaxyOverview": var galaxy = packed.Instantiate<GalaxyOverview>(); galaxy.GameDir = gameDir; node = Nodes(galaxy, new GalaxyMap { Name = "Map" }, new Camera2D { Name = "Camera" }); break;
+			case "AdvisorTest": var advisor = packed.Instantiate<AdvisorTest>(); advisor.GameDir = gameDir; node = Nodes(advisor, new Sprite2D { Name = "Frame", Centered = false }, new AdvisorDisplay { Name = "Main" }, new AdvisorDisplay { Name = "Secondary" }); break;
 			default: throw new ArgumentException("No scene " + scene + " (FrontEnd, GalaxyOverview, AdvisorTest)");
 		}
-		// Without their scene files the two stand-alone screens get the nodes they look up.
-		var hud = new CanvasLayer { Name = "Hud" };
-		hud.AddChild(new Label { Name = "Info" });
-		if (node is GalaxyOverview && node.GetChildCount() == 0)
-			foreach (Node child in new Node[] { new GalaxyMap { Name = "Map" }, new Camera2D { Name = "Camera" }, hud }) node.AddChild(child);
-		if (node is AdvisorTest && node.GetChildCount() == 0)
-			foreach (Node child in new Node[] { new Sprite2D { Name = "Frame", Centered = false }, new AdvisorDisplay { Name = "Main" }, new AdvisorDisplay { Name = "Secondary" }, hud }) node.AddChild(child);
 		tree.Root.AddChild(node);
 		return tree;
+	}
+
+	/// <summary>A stand-alone screen with the nodes it looks up, as its scene would hold them (none is
+	/// written): <paramref name="nodes"/>, then Hud with its Info line.</summary>
+	static Node Nodes(Node screen, params Node[] nodes)
+	{
+		if (screen.GetChildCount() > 0) return screen;
+		var hud = new CanvasLayer { Name = "Hud" };
+		hud.AddChild(new Label { Name = "Info" });
+		foreach (Node n in nodes.Append(hud)) screen.AddChild(n);
+		return screen;
 	}
 
 	/// <summary>Runs up to <paramref name="frames"/> frames of 1/60 s, stopping after the frame
