@@ -476,8 +476,6 @@ public partial class MainScreen : Node2D
         OpenMessages(130);
     }
 
-    public override void _Input(InputEvent e) => BriefingInput(e);
-
     private bool BriefingInput(InputEvent e)
     {
         if (!_hooks || _advisor == null)
