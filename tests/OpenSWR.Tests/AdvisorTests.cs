@@ -1,5 +1,7 @@
 using Godot;
 using OpenSWR.Example;
+using OpenSWR.Sim;
+using OpenSWR.Sim.Ai;
 using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
@@ -40,6 +42,52 @@ public sealed class AdvisorTests : IDisposable
 
     private static bool Says(Node display) => display.GetChildren().OfType<AudioStreamPlayer>().Any(p => p.Playing);
 
+    /// <summary>A new game from the front end's demo start with the given OPENSWR_DEMO_ variables; the
+    /// screen and its advisor, whose lines are noted in <paramref name="played"/>.</summary>
+    private (SceneTree, MainScreen, Advisor) Start(List<int> played, params (string Var, string Value)[] demo)
+    {
+        foreach (var (v, value) in demo.Append(("FRONT_DEMO", "start")).Append(("DEMO_SEED", "1")))
+            System.Environment.SetEnvironmentVariable("OPENSWR_" + v, value);
+        var tree = Host.Start("FrontEnd", _game);
+        var screen = tree.Root.FindChildren("*", nameof(MainScreen), true, false).OfType<MainScreen>().Single();
+        var advisor = ((HumanController)screen.Game.Controllers[screen.Game.Settings.PlayerSide]).Advisor;
+        var play = advisor.Play;
+        advisor.Play = id => { played.Add(id); play(id); };
+        return (tree, screen, advisor);
+    }
+
+    /// <summary>The second advisor and the main one, in the order they stand in the HUD.</summary>
+    private static (AdvisorDisplay, AdvisorDisplay) Displays(MainScreen screen) =>
+        screen.GetNode("Hud").GetChildren().OfType<AdvisorDisplay>().ToList() is [var secondary, var main] ? (secondary, main) : default;
+
+    [Fact]
+    public void TheBriefingPlaysWithItsVoiceRelaysToTheSecondAdvisorAndAClickSkipsIt()
+    {
+        var played = new List<int>();
+        var (tree, screen, advisor) = Start(played, ("DEMO_BRIEFING", "1"));
+        var (secondary, main) = Displays(screen);
+        Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 74 : 41) && Says(main)));
+        Assert.True(Until(tree, () => Says(secondary)));
+        tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = new Vector2(320, 200) });
+        tree.Iterate();
+        Assert.False(Says(main) || Says(secondary));
+        Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 73 : 40) && Says(main)));
+    }
+
+    [Fact]
+    public void TheAdvisorMenuOpensWithALineAndAPickIsAnswered()
+    {
+        var played = new List<int>();
+        var (tree, screen, advisor) = Start(played, ("DEMO_DAYS", "1"), ("DEMO_ADVISOR", "menu"));
+        var menu = tree.Root.FindChildren("*", nameof(GameMenu), true, false).OfType<GameMenu>().Single();
+        Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 75 : 76) && Says(Displays(screen).Item2)));
+        // The sixth row: the garrisons handed to the advisor.
+        foreach (var key in new[] { Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Enter })
+            menu.HandleKey(key);
+        Assert.True(advisor.Row(277).Checked);
+        Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 29 : 36)));
+    }
+
     [Fact]
     public void GalaxyOverviewShowsTheGalaxyAndZooms()
     {
@@ -57,7 +105,7 @@ public sealed class AdvisorTests : IDisposable
     {
         var tree = Host.Start("AdvisorTest", _game);
         Key(tree, Godot.Key.Right, 40);
-        Assert.StartsWith("Alliance action 41/80: briefing 404 | 406: type 20 | 403: type 18", tree.Root.GetNode<Label>("AdvisorTest/Hud/Info").Text);
+        Assert.StartsWith("Alliance action 41/84: briefing 404 | 408: type 20 | 403: type 18", tree.Root.GetNode<Label>("AdvisorTest/Hud/Info").Text);
         Key(tree, Godot.Key.Enter);
         Assert.True(Until(tree, () => Says(tree.Root.GetNode("AdvisorTest/Secondary"))));
     }
