@@ -81,8 +81,10 @@ public sealed class AdvisorTests : IDisposable
         var (tree, screen, advisor) = Start(played, ("DEMO_DAYS", "1"), ("DEMO_ADVISOR", "menu"));
         var menu = tree.Root.FindChildren("*", nameof(GameMenu), true, false).OfType<GameMenu>().Single();
         Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 75 : 76) && Says(Displays(screen).Item2)));
+        // Without a briefing the advisor opened with its tips: the first topic (kind 7) is posted.
+        Assert.Contains(screen.Game.Log, m => m.Type == 42 && m.Title.Template == (advisor.Imp ? 26628 : 24580));
         // The sixth row: the garrisons handed to the advisor.
-        foreach (var key in new[] { Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Down, Godot.Key.Enter })
+        foreach (var key in Enumerable.Repeat(Godot.Key.Down, 6).Append(Godot.Key.Enter))
             menu.HandleKey(key);
         Assert.True(advisor.Row(277).Checked);
         Assert.True(Until(tree, () => played.Contains(advisor.Imp ? 29 : 36)));
