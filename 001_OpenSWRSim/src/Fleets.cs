@@ -182,12 +182,9 @@ public static class Fleets
         // The list is cached per source system and never rebuilt here, so a change in distances
         // needs the cache cleared elsewhere.
         if (game.DistanceLists.TryGetValue(a, out var cached)) return cached;
-        var d = new (StarSystem? S, int D)[200];
-        // System ids are taken to run from 100 to 299, one slot each; an id outside that range
-        // throws.
-        foreach (StarSystem s in game.Systems) d[(int)s.Id - 100] = (s, Orders.Distance(a, s));
-        // Empty slots sort after every system, so the list keeps only real systems in ascending
-        // distance; ties keep no defined order.
+        // The systems stand in id order before the sort.
+        var d = game.Systems.OrderBy(s => s.Id).Select(s => (S: (StarSystem?)s, D: Orders.Distance(a, s))).ToArray();
+        // The list holds the systems in ascending distance; ties keep no defined order.
         Qsort(d, (x, y) => x.S == null ? (y.S == null ? 0 : 1) : y.S == null ? -1 : x.D.CompareTo(y.D));
         IReadOnlyList<StarSystem> list = [.. d.Where(e => e.S != null).Select(e => e.S!)];
         game.DistanceLists[a] = list;
