@@ -18,7 +18,8 @@ public sealed class TacticalTests
         game.Controllers[Owner.Empire] = new HumanController(Owner.Empire);
         var human = (HumanController)game.Controllers[Owner.Alliance];
         (human.TakeCommand, human.BattleAnswer) = (true, 0);
-        // As the host does, the placed objects are set up in the world (empty fleets stay unused).
+        // NewGame leaves its placed objects unflagged; they get the setup flags the host is to give them
+        // (GameObject.SetSetupFlags), all but the empty fleets.
         foreach (var x in game.Systems.Concat(game.Created).Where(x => x is not Fleet { Contents.Count: 0 })) x.SetSetupFlags();
         var fleet = game.FleetsOf(Owner.Alliance).First(f => f.Contents.Count > 0);
         foreach (var ship in fleet.Contents.Where(x => noHyperdrives)) { ship.SetCritical(4, 1); ship.SetCritical(5, 1); }
