@@ -6,7 +6,8 @@ using OpenSWR.Stubs.GameFolder;
 namespace OpenSWR.Tests;
 
 /// <summary>A tactical battle in a fresh game: the Alliance fleet moved onto the Empire's at Capitalis,
-/// the Alliance player taking command when the battle is hosted.</summary>
+/// the Alliance player taking command when the battle is hosted. The Empire's ship 0x18000038 is of the
+/// Death Star families, so it stands over the battle as the scene.</summary>
 public sealed class TacticalTests
 {
     private static (GameState, TacticalBattle) Battle(bool noHyperdrives = false)
@@ -22,7 +23,7 @@ public sealed class TacticalTests
         // (GameObject.SetSetupFlags), all but the empty fleets.
         foreach (var x in game.Systems.Concat(game.Created).Where(x => x is not Fleet { Contents.Count: 0 })) x.SetSetupFlags();
         var fleet = game.FleetsOf(Owner.Alliance).First(f => f.Contents.Count > 0);
-        foreach (var ship in fleet.Contents.Where(x => noHyperdrives)) { ship.SetCritical(4, 1); ship.SetCritical(5, 1); }
+        if (noHyperdrives) foreach (var ship in fleet.Contents) { ship.SetCritical(4, 1); ship.SetCritical(5, 1); }
         Orders.Submit(game, new Command(513, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = game.System(0x90000009) });
         for (int i = 0; i < 100 && game.Tactical == null; i++) game.Clock.Step(game);
         return (game, game.Tactical!);
