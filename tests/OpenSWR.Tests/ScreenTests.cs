@@ -1,4 +1,5 @@
 using Godot;
+using OpenSWR.Example;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
 using Environment = System.Environment;
@@ -8,7 +9,7 @@ namespace OpenSWR.Tests;
 /// <summary>The game's jobs on screen, run from the start as the host runs them: a SceneTree with
 /// FrontEnd or a MainScreen on fixed settings, the OPENSWR_ switches set, frames run, input pushed;
 /// user:// is a fresh folder per test.</summary>
-[Collection("Godot")]
+[Collection("Scene tree")]
 public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
 {
     private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
@@ -23,11 +24,9 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
             _set.Add("OPENSWR_" + kv[0]);
             Environment.SetEnvironmentVariable("OPENSWR_" + kv[0], kv[1]);
         }
-        _tree = new SceneTree();
-        Assets.GameDir = folder.Dir;
-        Assets.SoundRoot = _tree.Root;
-        _tree.Root.AddChild(menu ? new FrontEnd { GameDir = folder.Dir }
-            : new MainScreen { GameDir = folder.Dir, Settings = new GameSettings(Owner.Alliance, 1, 0, 0, 7) });
+        _tree = menu ? Host.Start("FrontEnd", folder.Dir) : new SceneTree();
+        (Assets.GameDir, Assets.SoundRoot) = (folder.Dir, _tree.Root);
+        if (!menu) _tree.Root.AddChild(new MainScreen { GameDir = folder.Dir, Settings = new GameSettings(Owner.Alliance, 1, 0, 0, 7) });
         Frames(3);
         return Find<MainScreen>()!;
     }
