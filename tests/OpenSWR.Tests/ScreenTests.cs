@@ -153,11 +153,18 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
             + ScreenViews.Sector(screen.Game, sector.Sector, Owner.Alliance).Where(v => v.System == s).Select(v => new Vector2(v.X, v.Y)).Single();
         void Drag(Vector2 from, Vector2 to) { Mouse(from, true); Mouse(from + new Vector2(4, 0), null); Mouse(to, null); Mouse(to, false); }
         var other = screen.Game.Systems.First(s => s.Sector == home.Sector && s != home);
-        Click(At(home, 10, 30));
-        Drag(At(home, 10, 30), At(other, 10, 30));
+        Click(At(home, 18, 18));
+        Drag(At(home, 18, 18), At(other, 18, 18));
         Assert.Contains("refused", Status(screen));
+        // The fleet's object menu (a right click on its icon), by the keys its first row (by id): the encyclopedia.
         Click(At(home, 33, 8));
-        Drag(At(home, 33, 8), At(other, 10, 30));
+        _tree.Root.PushInput(new InputEventMouseButton { Position = At(home, 33, 8), ButtonIndex = MouseButton.Right, Pressed = true });
+        _tree.Root.PushInput(new InputEventMouseButton { Position = At(home, 33, 8), ButtonIndex = MouseButton.Right, Pressed = false });
+        Press(Godot.Key.Down);
+        Press(Godot.Key.Enter);
+        Assert.NotNull(Find<EncyclopediaWindow>());
+        Press(Godot.Key.Escape);
+        Drag(At(home, 33, 8), At(other, 18, 18));
         Assert.EndsWith("done", Status(screen));
     }
 
