@@ -225,13 +225,17 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     }
 
     [Fact]
-    public void GameEndPlaysTheEndMovieThenAFreshMenu()
+    public void GameEndVictoryOrDefeatThenAFreshMenu()
     {
         // The Empire wins (OPENSWR_DEMO_GAMEOVER): the advisor's end posts the end, its movie plays, a new menu.
         var screen = Start("FRONT_DEMO=start;DEMO_DAYS=1;DEMO_GAMEOVER=1", menu: true);
-        var movie = false;
-        for (var i = 0; i < 300 && Find<MainMenu>() == null; i++, movie |= Find<OpenSWR.MoviePlayer>() != null) Frames(1);
-        Assert.True(movie && !GodotObject.IsInstanceValid(screen) && Find<MainMenu>() != null);
+        string? movie = null;
+        for (var i = 0; i < 300 && Find<MainMenu>() == null; i++) { Frames(1); movie ??= Find<OpenSWR.MoviePlayer>()?.File; }
+        Assert.True(movie == "MDATA.107" && !GodotObject.IsInstanceValid(screen) && Find<MainMenu>() != null);
+        // For the Alliance the same end is a defeat, with its own movie.
+        Start("DEMO_DAYS=1;DEMO_GAMEOVER=1").GameEnded = m => movie = m;
+        Frames(300);
+        Assert.Equal("MDATA.106", movie);
     }
 
     private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
