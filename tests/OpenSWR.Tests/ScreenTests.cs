@@ -187,10 +187,19 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     {
         var game = Start("DEMO_DAYS=1;DEMO_PRODUCTION=order;DEMO_MISSIONWINDOW=send").Game!;
         Assert.Contains(game.Systems.SelectMany(s => s.Managers), m => m?.Owner == Owner.Alliance && m.Orders.Count > 0);
-        Assert.Contains(game.Created.OfType<Mission>(), m => m.Owner == Owner.Alliance);
+        var mission = game.Created.OfType<Mission>().First(m => m.Owner == Owner.Alliance);
         // Alt+S: the status of what the focused window selects, or the overview.
         Press(Godot.Key.S, alt: true);
         Assert.NotNull(Find<StatusWindow>());
+        // The days on (battles fought out, reports closed) until the mission ends: its result in the messages.
+        for (var i = 0; i < 40 && mission.CompletionStatus == 0; i++)
+        {
+            Find<OpenSWR.BattleStartWindow>()?.Press(false);
+            Frames(2);
+            Press(Godot.Key.Escape);
+            Press(Godot.Key.Space);
+        }
+        Assert.Contains(game.Log, m => m.Category == MessageCategory.Mission && m.Day == game.Day);
     }
 
     [Fact]
