@@ -5,7 +5,9 @@ using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
+// In the scene-tree collection: the save test compares the shared UI random state, which the screens draw on.
 /// <summary>The game's jobs, played headless on the stand-in game folder with a human on each side.</summary>
+[Collection("Scene tree")]
 public sealed class SimTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
