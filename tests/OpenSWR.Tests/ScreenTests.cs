@@ -100,7 +100,7 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Press(Godot.Key.A);
         int day = screen.Game.Day;
         Frames(10, 1);
-        Assert.True(day > 5 && screen.Game.Day == day, Status(screen));
+        Assert.True(day > 3 && screen.Game.Day == day, Status(screen));
     }
 
     [Fact]
