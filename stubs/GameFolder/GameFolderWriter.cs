@@ -149,7 +149,7 @@ public static class GameFolderWriter
     private static byte[] Words(params ushort[] words) => [.. words.SelectMany(BitConverter.GetBytes)];
 
     /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix, every body word
-    /// <paramref name="fill"/>, then the side flags (for unit records) and the given fields by byte offset.</summary>
+    /// <paramref name="fill"/>, then the in-play mark and side flags (for unit records) and the given fields by byte offset.</summary>
     private static uint[] Rec(Dictionary<int, string> names, uint sdRef, int size, string name, uint fill,
         uint sides, (uint Min, uint Max) producer, params (int Offset, uint Value)[] fields)
     {
@@ -158,7 +158,7 @@ public static class GameFolderWriter
         int id = names.Count + 1;
         names[id] = name;
         (w[0], w[2], w[3], w[4], w[5]) = (sdRef & 0xFFFFFF, producer.Min, producer.Max, sdRef >> 24, (uint)id);
-        if (sides != 0) (w[6], w[7]) = (sides & A, (sides & E) >> 1);
+        if (sides != 0) (w[1], w[6], w[7]) = (1, sides & A, (sides & E) >> 1);
         foreach (var (offset, value) in fields) w[offset / 4] = value;
         return w;
     }
@@ -296,7 +296,7 @@ public static class GameFolderWriter
         // Seed families, keys 1-2 (the general params 5130-5143 give that range). A first reference
         // of 0 puts the rest straight into the target; otherwise the first item hosts the rest.
         yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001, 0x21000002]), (2, 1, [0, 0x29000002, 0x2A000003])]));
-        yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x22000001])]));
+        yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x2A000003])]));
         yield return ("CMUNYVTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000002]), (2, 1, [0, 0x3C000002])]));
         yield return ("CMUNHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000001]), (2, 1, [0, 0x3C000001])]));
         yield return ("CMUNCRTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000008]), (2, 1, [0, 0x3C000006])]));
