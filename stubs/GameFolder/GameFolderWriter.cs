@@ -227,7 +227,7 @@ public static class GameFolderWriter
             R(0x22000001, 60, "Ion Battery", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x23000002, 60, "Shield Dome", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x24000003, 60, "Generator Core", 5, Both, Builders, (0x20, 12), (0x24, 1), (0x28, 3)),
-            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 4)));
+            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 3)));
         yield return F("MANFACSD", 0x28, 0x2C, Fac(0x28000001, "Orbital Yard", 56, Both),
             Fac(0x29000002, "Drill Camp", 56, Both), Fac(0x2A000003, "Construction Yard", 56, Both));
         yield return F("PROFACSD", 0x2C, 0x30, Fac(0x2C000001, "Ore Mine", 56, Both),
@@ -312,7 +312,7 @@ public static class GameFolderWriter
     /// <summary>Every parameter id the simulation reads (by range); those not in the tables below are 10.</summary>
     private static readonly uint[] ParamIds = new (uint From, uint To)[]
     {
-        (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
+        (1, 2), (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
         (3584, 3590), (4096, 4100), (4608, 4612), (5120, 5200), (6144, 6200), (7168, 7172), (7680, 7780),
     }.SelectMany(r => Enumerable.Range((int)r.From, (int)(r.To - r.From)).Select(i => (uint)i)).ToArray();
 
