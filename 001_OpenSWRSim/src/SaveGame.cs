@@ -569,8 +569,8 @@ public static class SaveGame
 
         // Views are keyed by object and side. Views of omitted objects are dropped here, but a
         // view's parent or role mission may still reference an omitted object, which the retry
-        // then keeps.
-        foreach (var ((view, side), v) in game.Views.Where(e => !omit.Contains(e.Key.Item1)))
+        // then keeps. They are written by key, as the timers are.
+        foreach (var ((view, side), v) in game.Views.Where(e => !omit.Contains(e.Key.Item1)).OrderBy(e => (e.Key.Object.Ref, e.Key.Side)))
             root.Views.Add(new ViewDto
             {
                 Object = Ref(view), Side = side,
@@ -584,11 +584,12 @@ public static class SaveGame
             });
 
         // An inactive timer that no event names is dropped when its target is in staging or its
-        // subject was deleted; timers of omitted objects go too.
+        // subject was deleted; timers of omitted objects go too. They are written by key, since the
+        // table's own order depends on which slots earlier removals freed.
         var named = clock.TimedEvents.OfType<TimerEvent>().Select(e => e.Slot).ToHashSet();
         var staged = game.Staging.Contents.Select(o => o.Ref).ToHashSet();
         var omitted = omit.Select(o => o.Ref).ToHashSet();
-        foreach (var t in game.Timers.Values.Where(t =>
+        foreach (var t in game.Timers.Values.OrderBy(t => (t.Type, t.Target)).Where(t =>
             (t.Active || named.Contains(t) || !staged.Contains(t.Target) && t.Subject is not GameObject { Deleted: true })
             && !omitted.Contains(t.Target)))
             root.Timers.Add(new TimerDto
