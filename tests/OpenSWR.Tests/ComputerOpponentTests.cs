@@ -69,18 +69,18 @@ public sealed class ComputerOpponentTests : IDisposable
             Assert.True(Built(done, side) > 0 && done.GetValueOrDefault((side, CommandType.Move)) > 0, side.ToString()));
     }
 
-    [Fact]
-    public void SaveThenLoadGoesOnTheSame()
+    /// <summary>Loading draws on the computer's generator (its lists are ranked afresh), so both games take up one fresh generator a side after the load.</summary>
+    [Theory]
+    [InlineData(8, false, 60), InlineData(3, true, 80), InlineData(9, true, 130)]
+    public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
     {
-        var g = Game(Owner.Alliance, 8);
-        g.Clock.RunUntilDay(g, 60);
-        var saved = Json(g);
-        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(saved)), _defs, side => Rand(99 + (int)side));
-        ((ComputerController)g.Controllers[Owner.Empire]).Model.Rand = Rand(99 + (int)Owner.Empire);
-        Assert.IsType<ComputerController>(h.Controllers[Owner.Empire]);
-        Assert.IsType<HumanController>(h.Controllers[Owner.Alliance]);
-        g.Clock.RunUntilDay(g, 120);
-        h.Clock.RunUntilDay(h, 120);
+        var g = Game(Owner.Alliance, seed, both);
+        g.Clock.RunUntilDay(g, day);
+        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
+        foreach (var k in g.Controllers.Values.Concat(h.Controllers.Values).OfType<ComputerController>()) k.Model.Rand = Rand(99 + (int)k.Side);
+        Assert.Equal(both ? 2 : 1, h.Controllers.Values.OfType<ComputerController>().Count());
+        g.Clock.RunUntilDay(g, day + 100);
+        h.Clock.RunUntilDay(h, day + 100);
         Assert.Equal(Json(g), Json(h));
     }
 }
