@@ -83,4 +83,106 @@ public sealed class ComputerOpponentTests : IDisposable
         h.Clock.RunUntilDay(h, day + 100);
         Assert.Equal(Json(g), Json(h));
     }
+
+    // The planners' rules, one test a rule, on a started Original (Empire) whose model the test sets.
+
+    /// <summary>The Empire's started controller, its ship research done.</summary>
+    private (GameState, ComputerController) Started()
+    {
+        var g = Game(Owner.Alliance, 8);
+        g.Clock.RunUntilDay(g, 2);
+        g.Sides[Owner.Empire].ResearchOrder[0] = 4;
+        return (g, (ComputerController)g.Controllers[Owner.Empire]);
+    }
+
+    /// <summary>Steps a fresh planner of the controller's until it ends, and the orders it gave.</summary>
+    private static List<Command> Steps(GameState g, ComputerController ai, Planner p)
+    {
+        var orders = new List<Command>();
+        for (int i = 0; i < 20 && (i == 0 || !p.Done || orders.Count == 1 && orders[0].Type == CommandType.Retarget); i++)
+        {
+            p.Done = false;
+            if (p.Step(g, ai) is { } c) orders.Add(c);
+        }
+        return orders;
+    }
+
+    [Theory]
+    [InlineData(1, 1), InlineData(100000, 2)]
+    public void CapitalShipPlannerOrdersShipsForAnOpShortOfFirepower(int shortBy, int count)
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        var site = g.SystemsOf(Owner.Empire).First();
+        var r = m.Systems[site];
+        (r.Shipyards, r.IdleShipyard, m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (2, true, 1000, 0, 0);
+        r.SetRole(SystemRole.Shipyard, true);
+        var at = g.SystemsOf(Owner.Empire).Last();
+        m.FleetOps.Clear();
+        m.FleetOps[1] = new FleetOp(1) { Base = at, ShortFirepower = true, Firepower = -shortBy };
+        var p = new CapitalShipPlanner { Status = 1 };
+        p.List.Add(site);
+        var orders = Steps(g, ai, p);
+        var best = Research.Buildable(g, Owner.Empire, 0x28).Select(x => m.Catalogue![x.Common.Ref]!)
+            .Where(x => x.Is(ProductFilter.ArmedShip)).MaxBy(x => x.Value(Criterion.Firepower))!;
+        Assert.Equal([CommandType.Retarget, CommandType.BuildShip], orders.Select(c => c.Type));
+        Assert.Same(at, orders[0].ArgRef);
+        Assert.Equal([best.Type, (uint)count], orders[1].Fields);
+    }
+
+    [Fact]
+    public void CapitalShipPlannerOverBudgetScrapsTheWeakestShip()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        (m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (0, 0, 10);
+        var orders = Steps(g, ai, new CapitalShipPlanner { Status = 1 });
+        var scrap = Assert.Single(orders);
+        Assert.Equal(CommandType.Scrap, scrap.Type);
+        var ship = Assert.Single(scrap.Targets).Target;
+        Assert.True(Family.IsCapitalShip(ship.Type) && ship.Owner == Owner.Empire);
+        var fleet = m.Ships.Values.Where(x => x.Ship.Container == ship.Container && x.Own && x.Free && !x.Enroute && !x.DeathStar).ToList();
+        Assert.Equal(fleet.Min(x => x.Firepower), fleet.Single(x => x.Ship == ship).Firepower);
+    }
+
+    [Fact]
+    public void ControllerIssuesAtMostItsBudgetBetweenDailyResets()
+    {
+        var g = Game(Owner.Alliance, 10, both: true);
+        var ai = (ComputerController)g.Controllers[Owner.Empire];
+        ai.IssueTrace = [];
+        int Counted() => ai.IssueTrace.Count(t => t.Result.Success && t.Command.Type != 515);
+        var periods = new List<int>();
+        int start = 0, issued = 0;
+        while (g.Day < 120)
+        {
+            g.Clock.Step(g);
+            // A reset shows as the issued count falling: the orders since the last one make a period.
+            if (ai.Issued < issued) { periods.Add(Counted() - start); start = Counted(); }
+            issued = ai.Issued;
+        }
+        Assert.True(periods.Count > 30 && periods.Max() == ai.Budget, string.Join(",", periods));
+    }
+
+    [Theory]
+    [InlineData(0, 1, false), InlineData(1, 1, true), InlineData(2, 2, true), InlineData(3, 1, false)]
+    public void PlannerStatusesOneAndTwoSurviveATurnAndOthersRunAgain(int status, int after, bool done)
+    {
+        var (_, ai) = Started();
+        var p = new Planner(3) { Status = status, Done = true };
+        p.Think(ai);
+        Assert.Equal((after, done), (p.Status, p.Done));
+        ai.Model.UnnamedShips = 0;
+        var naming = new Planner(14) { Status = 0, Done = true };
+        naming.Think(ai);
+        Assert.Equal((0, true), (naming.Status, naming.Done));
+    }
+
+    [Fact]
+    public void DelegateOutsideStateOneEndsWithoutAnOrder()
+    {
+        var d = new ProductionDelegate { Machine = 3, Done = false };
+        Assert.Null(d.Step(null!, null!, 2));
+        Assert.Equal((0, true), (d.Machine, d.Done));
+    }
 }
