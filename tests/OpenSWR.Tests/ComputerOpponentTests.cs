@@ -95,14 +95,17 @@ public sealed class ComputerOpponentTests : IDisposable
         return (g, (ComputerController)g.Controllers[Owner.Empire]);
     }
 
-    /// <summary>Steps a fresh planner of the controller's until it ends, and the orders it gave.</summary>
+    /// <summary>Steps a planner for the controller until it ends, and the orders it gave.</summary>
     private static List<Command> Steps(GameState g, ComputerController ai, Planner p)
     {
         var orders = new List<Command>();
-        for (int i = 0; i < 20 && (i == 0 || !p.Done || orders.Count == 1 && orders[0].Type == CommandType.Retarget); i++)
+        for (int i = 0; i < 20; i++)
         {
             p.Done = false;
-            if (p.Step(g, ai) is { } c) orders.Add(c);
+            var c = p.Step(g, ai);
+            if (c is not null) orders.Add(c);
+            // A retarget is urgent: it ends the step, and the build order comes on the next.
+            if (p.Done && c?.Type != CommandType.Retarget) break;
         }
         return orders;
     }
