@@ -69,7 +69,7 @@ public sealed class ComputerOpponentTests : IDisposable
             Assert.True(Built(done, side) > 0 && done.GetValueOrDefault((side, CommandType.Move)) > 0, side.ToString()));
     }
 
-    /// <summary>Loading draws on the computer's generator (its lists are ranked afresh), so both games take up one fresh generator a side after the load.</summary>
+    /// <summary>Loading ranks the computer's best products afresh, drawing on its generator, so both games take up one fresh generator a side after the load.</summary>
     [Theory]
     [InlineData(8, false, 60), InlineData(3, true, 80), InlineData(9, true, 130)]
     public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
