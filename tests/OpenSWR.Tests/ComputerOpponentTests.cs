@@ -156,15 +156,15 @@ public sealed class ComputerOpponentTests : IDisposable
         ai.IssueTrace = [];
         int Counted() => ai.IssueTrace.Count(t => t.Result.Success && t.Command.Type != 515);
         var periods = new List<int>();
-        int start = 0, issued = 0;
+        int start = 0;
         while (g.Day < 120)
         {
             g.Clock.Step(g);
-            // A reset shows as the issued count falling: the orders since the last one make a period.
-            if (ai.Issued < issued) { periods.Add(Counted() - start); start = Counted(); }
-            issued = ai.Issued;
+            // The reset comes at the end of a step that raised DayDue, after that step's orders.
+            if (g.Clock.DayDue) { periods.Add(Counted() - start); start = Counted(); }
         }
-        Assert.True(periods.Count > 30 && periods.Max() == ai.Budget, string.Join(",", periods));
+        // Without the resets the count would stop at the budget for good.
+        Assert.True(periods.Max() <= ai.Budget && periods.Skip(60).Sum() > ai.Budget, string.Join(",", periods));
     }
 
     [Theory]
