@@ -72,6 +72,44 @@ public partial class TacticalScreen : Control
         }
     }
 
+    /// The picture's world: the backdrop, the units, the nav points as tetrahedra and the boxes,
+    /// seen by the camera in the sub-viewport. The overlay shows the picture over the view; the
+    /// HUD and the panel go on top.
+    public override void _Ready()
+    {
+        AddChild(_viewport);
+        _viewport.AddChild(_world = new Node3D());
+        _world.AddChild(_camera);
+        Background(_world);
+        foreach (var node in _nodes.Values) _world.AddChild(node);
+        var marker = Tetrahedron();
+        foreach (var point in Battle.NavPoints)
+            _world.AddChild(_navNodes[point] = new MeshInstance3D { Mesh = marker,
+                MaterialOverride = Flat(new Color(1, 1, 1)), Position = G(point.Position) });
+        _world.AddChild(new MeshInstance3D { Mesh = _boxes,
+            MaterialOverride = new StandardMaterial3D { VertexColorUseAsAlbedo = true,
+                ShadingMode = StandardMaterial3D.ShadingModeEnum.Unshaded } });
+        _overlay.Draw += () => _overlay.DrawTextureRect(_viewport.GetTexture(), new Rect2(Vector2.Zero, View.Size), false);
+        AddChild(_overlay);
+        AddChild(_hud = new TacticalHud(this));
+        AddChild(_panel = new TacticalPanel(this));
+        UpdateCamera();
+        Place();
+    }
+
+    /// A press in the view picks what is under it: the left button selects, the right orders
+    /// the selection; Ctrl adds.
+    public override void _GuiInput(InputEvent e)
+    {
+        if (e is not InputEventMouseButton { Pressed: true } b || !View.HasPoint(b.Position)
+            || b.ButtonIndex is not (MouseButton.Left or MouseButton.Right)) return;
+        bool right = b.ButtonIndex == MouseButton.Right;
+        var hit = Pick(b.Position, right);
+        if (right) Ui.RightDown(hit, b.CtrlPressed);
+        else Ui.LeftDown(hit, b.CtrlPressed);
+        AcceptEvent();
+    }
+
     // The size of a ship's model: its hull's, where the model has one, or else that of all
     // its meshes together.
     static Godot.Vector3? Box(Node3D node)

@@ -141,6 +141,7 @@ public class BaseMaterial3D : Material
 	public BillboardModeEnum BillboardMode { get; set; }
 	public CullModeEnum CullMode { get; set; }
 	public ShadingModeEnum ShadingMode { get; set; } = ShadingModeEnum.PerPixel;
+	public bool VertexColorUseAsAlbedo { get; set; }
 }
 
 public class StandardMaterial3D : BaseMaterial3D { }

@@ -18,6 +18,8 @@ public class Viewport : Node
 	public bool TransparentBg { get; set; }
 
 	public Vector2 GetMousePosition() => _mouse;
+	/// <summary>The picture this viewport renders: as big as the viewport, empty.</summary>
+	public ViewportTexture GetTexture() => new(this);
 	public void SetInputAsHandled() => _handled = true;
 	public bool IsInputHandled() => _handled;
 
@@ -120,6 +122,13 @@ public class Viewport : Node
 		for (; n != null && n is not Viewport; n = n.GetParent()) if (n is CanvasLayer l) return l.Layer;
 		return 0;
 	}
+}
+
+public class ViewportTexture(Viewport viewport) : Texture2D
+{
+	Vector2I Size => viewport switch { SubViewport s => s.Size, Window w => w.Size, _ => default };
+	public override int GetWidth() => Size.X;
+	public override int GetHeight() => Size.Y;
 }
 
 /// <summary>Renders nothing; keeps its size.</summary>
