@@ -110,9 +110,14 @@ public static class TacticalModels
     {
         if (Meshes.TryGetValue(id, out ArrayMesh cached)) return cached;
         ArrayMesh mesh = null;
-        if (Assets.Module(Module).Find(new(RT.XFile), (ushort)id) is { } resource &&
-            XFile.Parse(XFile.Decompress(resource.Data.Span)).FirstOrDefault(n => n.Type == "Mesh") is { } node)
-            mesh = Build(XMesh.From(node));
+        // A damaged resource is read as none.
+        try
+        {
+            if (Assets.Module(Module).Find(new(RT.XFile), (ushort)id) is { } resource &&
+                XFile.Parse(XFile.Decompress(resource.Data.Span)).FirstOrDefault(n => n.Type == "Mesh") is { } node)
+                mesh = Build(XMesh.From(node));
+        }
+        catch (InvalidDataException) { }
         // Null is cached too, so a missing or unparsable resource is not read again.
         return Meshes[id] = mesh;
     }

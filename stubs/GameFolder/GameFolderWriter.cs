@@ -108,10 +108,13 @@ public static class GameFolderWriter
         yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 64), (44417, 44417), (44433, 44433), (44443, 44443)))));
 
         // TACTICAL: the panels' and HUD's bitmaps (1000-1400, 2001-2160), the palettes 15001 and 5557 (the
-        // fallback), and run-length images: the fighters' (4000-4140), the effects' (5500-5526, 14000-14030).
+        // fallback), the ships' models, and run-length images: the fighters' (4000-4140), the effects' (5500-5526, 14000-14030).
         var tactical = Bitmaps(Ids((1000, 1400), (2001, 2160)));
         foreach (ushort id in new ushort[] { 15001, 5557 }) tactical.Add(ResId.Bitmap, id, MediaWriter.Palette());
         foreach (var id in Ids((4000, 4140), (5500, 5526), (14000, 14030))) tactical.Add(ResId.Bitmap, id, MediaWriter.Rle(8, 8, 1));
+        // The ships' models (.X, type 300): the three of each set 2010.. and 2510.., all one box.
+        var mesh = MediaWriter.XMesh();
+        foreach (var set in Ids((0, 28))) foreach (var i in Ids((0, 2))) tactical.Add(new ResId(300), (ushort)((set < 15 ? 2010 + 10 * set : 2510 + 10 * (set - 15)) + i), mesh);
         yield return ("TACTICAL.DLL", tactical);
 
         // The encyclopaedia: per record (entry StringId % 4096 + 4096) a text page and the name of its

@@ -31,6 +31,24 @@ public static class MediaWriter
     /// <summary>A 768-byte RGB palette: a grey ramp.</summary>
     public static byte[] Palette() => [.. Enumerable.Range(0, 768).Select(i => (byte)(i / 3))];
 
+    /// <summary>A ship model: an .X text mesh, a box 1 wide, 0.5 high and 3 long in one grey material,
+    /// packed as "tzip": the header, the unpacked size, then one block (unpacked and packed size, "CK",
+    /// deflate data).</summary>
+    public static byte[] XMesh()
+    {
+        var text = Encoding.ASCII.GetBytes("xof 0303txt 0032\nMesh ship {\n 8;\n"
+            + string.Join(",\n", Enumerable.Range(0, 8).Select(i => FormattableString.Invariant($" {(i & 1) - 0.5:0.0};{((i >> 1) & 1) * 0.5 - 0.25:0.00};{(i >> 2) * 3 - 1.5:0.0};")))
+            + ";\n 6;\n 4;0,2,3,1;, 4;4,5,7,6;, 4;0,1,5,4;, 4;2,6,7,3;, 4;0,4,6,2;, 4;1,3,7,5;;\n"
+            + " MeshMaterialList {\n  1;\n  6;\n  0,0,0,0,0,0;;\n  Material {\n   0.5;0.5;0.5;1.0;;\n   10.0;\n   0.0;0.0;0.0;;\n   0.0;0.0;0.0;;\n  }\n }\n}\n");
+        var packed = new MemoryStream();
+        using (var deflate = new System.IO.Compression.DeflateStream(packed, System.IO.Compression.CompressionLevel.Optimal, true))
+            deflate.Write(text, 16, text.Length - 16);
+        var b = new List<byte>([.. "xof 0303tzip0032"u8, .. BitConverter.GetBytes(text.Length),
+            .. BitConverter.GetBytes((ushort)(text.Length - 16)), .. BitConverter.GetBytes((ushort)(packed.Length + 2)), .. "CK"u8]);
+        b.AddRange(packed.ToArray());
+        return [.. b];
+    }
+
     /// <summary>A BITMAPINFOHEADER: size 40, width, height, one plane, bits per pixel, colours used.</summary>
     private static void Header(Span<byte> b, int width, int height, int bpp, int colours)
     {

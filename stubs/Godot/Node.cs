@@ -136,13 +136,23 @@ public class Node : GodotObject
 		return n;
 	}
 
-	/// <summary>Copies the node and its children, with the public settable properties each has.</summary>
+	/// <summary>Copies the node and its children, with the public settable properties each has;
+	/// the copies of nodes this node owns are owned by the copy.</summary>
 	public Node Duplicate(int flags = 15)
 	{
 		var copy = (Node)Activator.CreateInstance(GetType());
 		foreach (var p in GetType().GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && p.Name != nameof(Owner)))
 			p.SetValue(copy, p.GetValue(this));
 		foreach (Node c in _children) copy.AddChild(c.Duplicate(flags));
+		void Reown(Node from, Node to)
+		{
+			for (int i = 0; i < from._children.Count; i++)
+			{
+				if (from._children[i].Owner == this) to._children[i].Owner = copy;
+				Reown(from._children[i], to._children[i]);
+			}
+		}
+		Reown(this, copy);
 		return copy;
 	}
 

@@ -1,6 +1,6 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
 // 3D nodes keep their transforms (with real arithmetic), meshes keep their vertices for their
-// bounds; nothing is rendered.
+// bounds, glTF files are read for their meshes' bounds; nothing is rendered.
 namespace Godot;
 
 public class Node3D : Node
@@ -242,12 +242,47 @@ public class SurfaceTool : RefCounted
 	}
 }
 
-public class GltfState : Resource { }
+public class GltfState : Resource
+{
+	internal System.Text.Json.JsonElement Json;
+}
 
-/// <summary>Reads no glTF: every file fails to load, so callers fall back to their own meshes.</summary>
+/// <summary>Reads a glTF file (.gltf, or a .glb's JSON chunk) as data: each mesh becomes a
+/// MeshInstance3D whose mesh spans its primitives' POSITION bounds (the accessors' min and max).</summary>
 public class GltfDocument : Resource
 {
-	public Error AppendFromFile(string path, GltfState state, uint flags = 0, string basePath = "") =>
-		File.Exists(ProjectSettings.GlobalizePath(path)) ? Error.FileUnrecognized : Error.FileNotFound;
-	public Node GenerateScene(GltfState state, float bakeFps = 30f, bool trimming = false, bool removeImmutableTracks = true) => null;
+	public Error AppendFromFile(string path, GltfState state, uint flags = 0, string basePath = "")
+	{
+		string file = ProjectSettings.GlobalizePath(path);
+		if (!File.Exists(file)) return Error.FileNotFound;
+		byte[] b = File.ReadAllBytes(file);
+		try
+		{
+			// A .glb: the 12-byte header, then the JSON chunk's length, "JSON" and the text.
+			bool glb = b.Length > 20 && b[0] == 'g' && b[1] == 'l' && b[2] == 'T' && b[3] == 'F';
+			using var json = System.Text.Json.JsonDocument.Parse(glb ? b.AsMemory(20, BitConverter.ToInt32(b, 12)) : b);
+			state.Json = json.RootElement.Clone();
+			return Error.Ok;
+		}
+		catch (System.Text.Json.JsonException) { return Error.FileCorrupt; }
+	}
+
+	public Node GenerateScene(GltfState state, float bakeFps = 30f, bool trimming = false, bool removeImmutableTracks = true)
+	{
+		var root = new Node3D();
+		if (!state.Json.TryGetProperty("meshes", out var meshes)) return root;
+		var accessors = state.Json.GetProperty("accessors");
+		foreach (var mesh in meshes.EnumerateArray())
+		{
+			var m = new ArrayMesh();
+			foreach (var p in mesh.GetProperty("primitives").EnumerateArray())
+			{
+				var a = accessors[p.GetProperty("attributes").GetProperty("POSITION").GetInt32()];
+				Vector3 V(string k) => new(a.GetProperty(k)[0].GetSingle(), a.GetProperty(k)[1].GetSingle(), a.GetProperty(k)[2].GetSingle());
+				m.AddSurface([V("min"), V("max")]);
+			}
+			root.AddChild(new MeshInstance3D { Mesh = m, Owner = root });
+		}
+		return root;
+	}
 }

@@ -1,12 +1,15 @@
 using Godot;
 using OpenSWR.Data.Dat;
+using OpenSWR.Data.Tactical;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
 using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
-/// <summary>The battle screens on the stand-in folder: the Alliance fleet moved onto the Empire's first, the Alliance a human player. Each test has its own user:// folder.</summary>
+/// <summary>The battle screens on the stand-in folder: the Alliance fleet moved onto the Empire's first, the Alliance a human player. Each test has its own user:// folder (the tests that set it run one at a
+/// time).</summary>
+[Collection("user://")]
 public sealed class BattleScreenTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
@@ -85,5 +88,24 @@ public sealed class BattleScreenTests : IDisposable
         for (int i = 0; i < 100 && game.HostedBattle != null; i++) game.Clock.Step(game);
         Assert.Null(game.Tactical);
         Assert.NotEmpty(game.BattleTrace);
+    }
+
+    [Fact]
+    public void ShipModelsReadFromTheModuleAndADamagedMeshIsRefused()
+    {
+        Assert.Equal(3, TacticalModels.Ship(GameDefinitions.Load(_dir), 0x15000032).GetChildCount());
+        // A mod's glTF model for the frigate: its mesh spans the bounds the file gives.
+        var mod = Directory.CreateDirectory(Path.Combine(_dir, "mods", "hull")).FullName;
+        File.WriteAllText(Path.Combine(mod, "mod.json"), """{"id": "hull", "version": "1.0"}""");
+        File.WriteAllText(Path.Combine(mod, "records.json"), """{"records": [{"op": "override", "type": "capitalShip", "id": "base:15000032", "model": "frigate.gltf"}]}""");
+        File.WriteAllText(Path.Combine(mod, "frigate.gltf"), """{"meshes": [{"primitives": [{"attributes": {"POSITION": 0}}]}], "accessors": [{"min": [-1, -2, -3], "max": [1, 2, 3]}]}""");
+        var model = TacticalModels.Ship(Data.Mods.ModLoader.Load(_dir, Path.GetDirectoryName(mod)!, ["hull"]), 0x15000032);
+        Assert.Equal(new Vector3(2, 4, 6), ((MeshInstance3D)model.FindChildren("*", "MeshInstance3D")[0]).Mesh.GetAabb().Size);
+        var packed = MediaWriter.XMesh();
+        var text = XFile.Decompress(packed);
+        var mesh = XMesh.From(XFile.Parse(text).Single(n => n.Type == "Mesh"));
+        Assert.Equal((24, 6, 1), (mesh.Positions.Length, mesh.Faces.Length, mesh.Materials.Count));
+        Assert.Throws<InvalidDataException>(() => XFile.Decompress(packed[..^10]));
+        Assert.Throws<InvalidDataException>(() => XMesh.From(XFile.Parse(text[..200]).Single()));
     }
 }

@@ -8,6 +8,7 @@ namespace OpenSWR.Tests;
 
 /// <summary>The front end's jobs, run as the host runs them: a scene tree with a FrontEnd, frames,
 /// and input pushed through the root window. Each test has its own user:// folder.</summary>
+[Collection("user://")]
 public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDisposable
 {
     public sealed class Folder : IDisposable

@@ -28,7 +28,7 @@ public static class XFile
     /// The MSZIP-compressed forms ("tzip", "bzip") unpacked to "txt " / "bin "; any other data is
     /// returned as it is. After the 16-byte header and the unpacked size come blocks of: unpacked
     /// size, packed size (both 16 bit), "CK" and deflate data that may refer back into the block
-    /// before it.
+    /// before it. A block that runs past the end or unpacks short is InvalidDataException.
     /// </summary>
     public static byte[] Decompress(ReadOnlySpan<byte> data)
     {
@@ -44,6 +44,8 @@ public static class XFile
         {
             int size = BinaryPrimitives.ReadUInt16LittleEndian(data[at..]);
             int packed = BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 2)..]);
+            if (packed < 2 || at + 4 + packed > data.Length)
+                throw new InvalidDataException("An X file block runs past the end.");
             // The block before goes in front as a stored deflate block, so back references into it
             // resolve; its bytes are skipped in the output.
             var input = new MemoryStream();
@@ -52,7 +54,8 @@ public static class XFile
             input.Write(data.Slice(at + 6, packed - 2));
             input.Position = 0;
             var block = new byte[previous.Length + size];
-            new DeflateStream(input, CompressionMode.Decompress).ReadExactly(block);
+            if (new DeflateStream(input, CompressionMode.Decompress).ReadAtLeast(block, block.Length, false) < block.Length)
+                throw new InvalidDataException("An X file block unpacks short.");
             previous = block[^size..];
             output.Write(previous);
             at += 4 + packed;
@@ -60,7 +63,8 @@ public static class XFile
         return output.ToArray();
     }
 
-    /// <summary>The top-level data objects; empty for any form but text.</summary>
+    /// <summary>The top-level data objects; empty for any form but text. A number that does not
+    /// read is InvalidDataException.</summary>
     public static List<XNode> Parse(byte[] data)
     {
         if (data.Length < 16 || Encoding.ASCII.GetString(data, 0, 4) != "xof " || Encoding.ASCII.GetString(data, 8, 4) != "txt ")
@@ -110,8 +114,8 @@ public static class XFile
             else
             {
                 node.Data.Add(s.IndexOfAny(['.', 'e', 'E']) >= 0
-                    ? float.Parse(s, CultureInfo.InvariantCulture)
-                    : (object)int.Parse(s, CultureInfo.InvariantCulture));
+                    ? float.TryParse(s, CultureInfo.InvariantCulture, out float f) ? f : throw new InvalidDataException("Not a number: " + s)
+                    : int.TryParse(s, CultureInfo.InvariantCulture, out int i) ? (object)i : throw new InvalidDataException("Not a number: " + s));
                 at++;
             }
         }
@@ -154,7 +158,8 @@ public sealed record XMaterial(float[] FaceColor, string? Texture);
 
 /// <summary>
 /// A Mesh object's arrays: positions and normals as x, y, z runs, texture coordinates as u, v
-/// runs, faces as vertex index lists, and per face its material and normal indices.
+/// runs, faces as vertex index lists, and per face its material and normal indices. A mesh whose
+/// arrays run short of their counts is InvalidDataException.
 /// </summary>
 public sealed record XMesh(
     float[] Positions, int[][] Faces, float[] Normals, int[][] NormalFaces,
@@ -182,7 +187,7 @@ public sealed record XMesh(
         }
         if (mesh.Child("MeshMaterialList") is { } list)
         {
-            faceMaterials = Enumerable.Range(2, list.Int(1)).Select(list.Int).ToArray();
+            faceMaterials = Enumerable.Range(2, Count(list, 1, 1)).Select(list.Int).ToArray();
             foreach (var m in list.Children.Where(c => c.Type == "Material"))
                 materials.Add(new XMaterial(Enumerable.Range(0, 4).Select(m.Float).ToArray(),
                     m.Child("TextureFilename") is { } file ? (string)file.Data[0] : null));
@@ -193,7 +198,7 @@ public sealed record XMesh(
     /// <summary>A count then that many groups of <paramref name="width"/> numbers.</summary>
     private static float[] Floats(XNode node, ref int at, int width)
     {
-        int count = node.Int(at++) * width;
+        int count = Count(node, at++, width);
         var values = new float[count];
         for (int i = 0; i < count; i++) values[i] = node.Float(at++);
         return values;
@@ -202,12 +207,22 @@ public sealed record XMesh(
     /// <summary>A count then that many faces, each a corner count and the corners' indices.</summary>
     private static int[][] Indices(XNode node, ref int at)
     {
-        var faces = new int[node.Int(at++)][];
+        var faces = new int[Count(node, at++, 1)][];
         for (int f = 0; f < faces.Length; f++)
         {
-            faces[f] = new int[node.Int(at++)];
+            faces[f] = new int[Count(node, at++, 1)];
             for (int c = 0; c < faces[f].Length; c++) faces[f][c] = node.Int(at++);
         }
         return faces;
+    }
+
+    /// <summary>The count at <paramref name="at"/> times <paramref name="width"/>, where the data holds
+    /// that many more values.</summary>
+    private static int Count(XNode node, int at, int width)
+    {
+        int count = at < node.Data.Count && node.Data[at] is int n ? n * width : -1;
+        if (count < 0 || at + 1 + count > node.Data.Count)
+            throw new InvalidDataException($"{node.Type} {node.Name}: its data ends before its count.");
+        return count;
     }
 }
