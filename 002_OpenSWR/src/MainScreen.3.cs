@@ -309,7 +309,7 @@ public partial class MainScreen : Node2D
         bool strike = mode.Split('+')[0] is "bombard" or "assault" or "strikeunits" or "assaultunits";
         var theirs = (strike
             ? game.Systems.FirstOrDefault(system => system.Owner == other)
-            : game.Systems.FirstOrDefault(system => system.Owner == 0 && system.Contents.Any(o => o is Fleet && o.Owner == other && Knowledge.IsLive(o, _map.Side))));
+            : game.Systems.FirstOrDefault(system => system.Owner != _map.Side && system.Contents.Any(o => o is Fleet { Usable: true } && o.Owner == other)));
         if (ours == null || theirs == null) return;
         Move(ours, theirs);
         // At most 100 days are run; the loop stops early when a window opens, or for strikes when
@@ -359,9 +359,9 @@ public partial class MainScreen : Node2D
         // are searched; only non-empty fleets of the owner count.
         Fleet Present(Owner owner) => at.Contents.Concat(at.Contents.OfType<Fleet>())
             .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Contents.Count > 0);
-        Present(OpenSWR.Sim.Owner.Empire)?.Add(new GameObject(0x18000038, OpenSWR.Sim.Owner.Empire, game.NextId()));
-        Present(OpenSWR.Sim.Owner.Rebels)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type))?
-            .Add(new GameObject(0x1C00003B, OpenSWR.Sim.Owner.Rebels, game.NextId()));
+        if (Present(OpenSWR.Sim.Owner.Empire) is { } empire) Objects.Create(game, 0x18000038, OpenSWR.Sim.Owner.Empire, empire, true);
+        if (Present(OpenSWR.Sim.Owner.Rebels)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type)) is { } carrier)
+            Objects.Create(game, 0x1C00003B, OpenSWR.Sim.Owner.Rebels, carrier, true);
     }
 
     void DemoPanels()
