@@ -1,105 +1,124 @@
 using Godot;
 using OpenSWR.Data.Dat;
+using OpenSWR.Data.Mods;
 using OpenSWR.Data.Tactical;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
 using OpenSWR.Stubs.GameFolder;
+using Environment = System.Environment;
 
 namespace OpenSWR.Tests;
 
-/// <summary>The battle screens on the stand-in folder: the Alliance fleet moved onto the Empire's first, the Alliance a human player. Each test has its own user:// folder (the tests that set it run one at a
-/// time).</summary>
-[Collection("user://")]
-public sealed class BattleScreenTests : IDisposable
+/// <summary>The battle screens run as MainScreen runs them: the Alliance (galaxy 1) with the battle demo's
+/// fleet moved onto the Empire's, the switches read at the start, frames run; user:// is a fresh folder.</summary>
+[Collection("Scene tree")]
+public sealed class BattleScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
     private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
+    private SceneTree _tree = null!;
 
-    public BattleScreenTests()
+    private MainScreen Start(params string[] switches)
     {
-        GameFolderWriter.Write(_dir);
-        System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
-        Assets.GameDir = _dir;
+        Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
+        foreach (var s in switches) Environment.SetEnvironmentVariable("OPENSWR_" + s.Split('=')[0], s.Split('=')[1]);
+        _tree = new SceneTree();
+        Assets.GameDir = folder.Dir;
+        var screen = new MainScreen { GameDir = folder.Dir, Settings = new GameSettings(Owner.Alliance, 1, 0, 0, 7) };
+        _tree.Root.AddChild(screen);
+        foreach (var s in switches) Environment.SetEnvironmentVariable("OPENSWR_" + s.Split('=')[0], null);
+        _tree.Iterate();
+        return screen;
     }
 
     public void Dispose()
     {
-        System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", null);
-        Directory.Delete(_dir, true);
+        Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", null);
         Directory.Delete(_user, true);
     }
 
-    /// <summary>The game stepped until the battle at Capitalis is hosted; with command taken, until its
-    /// tactical battle is made.</summary>
-    private GameState Battle(bool command)
-    {
-        var game = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, 0, 1), GameDefinitions.Load(_dir));
-        game.BattleTrace = [];
-        game.Controllers[Owner.Empire] = new HumanController(Owner.Empire) { BattleAnswer = 0 };
-        var human = (HumanController)game.Controllers[Owner.Alliance];
-        if (command) (human.TakeCommand, human.BattleAnswer) = (true, 0);
-        var fleet = game.FleetsOf(Owner.Alliance).First(f => f.Contents.Count > 0);
-        Orders.Submit(game, new Command(513, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = game.FleetsOf(Owner.Empire).First(f => f.Contents.Count > 0).System });
-        for (int i = 0; i < 100 && game.HostedBattle == null; i++) game.Clock.Step(game);
-        for (int i = 0; i < 100 && command && game.Tactical == null; i++) game.Clock.Step(game);
-        return game;
-    }
+    private IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
+    private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();
 
-    /// <summary>A left press and release in the middle of the control, then a frame.</summary>
-    private static void Click(SceneTree tree, Control c)
+    private void Mouse(Vector2 at, MouseButton button = MouseButton.Left)
     {
         foreach (bool pressed in new[] { true, false })
-            tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = c.GetGlobalRect().GetCenter() });
-        tree.Iterate();
+            _tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, Position = at });
+        _tree.Iterate();
+    }
+
+    private void Click(Control c) => Mouse(c.GetGlobalRect().GetCenter());
+
+    private void Press(Key key)
+    {
+        _tree.Root.PushInput(new InputEventKey { Keycode = key, Pressed = true });
+        _tree.Iterate();
     }
 
     [Fact]
-    public void TacticalScreenShowsTheBattleTakesOrdersAndHandsBackItsResult()
+    public void BattleIsAnsweredReportedAndStruck()
     {
-        var game = Battle(true);
+        var game = Start("DEMO_BATTLE=start").Game!;
+        var s = game.HostedBattle!;
+        // The Empire will retreat; the window's buttons: four tabs, retreat, fight, take command.
+        game.Controllers[Owner.Empire] = new HumanController(Owner.Empire) { BattleAnswer = 10000 };
+        var buttons = Find<BattleStartWindow>()!.GetChildren().OfType<FrontButton>().ToList();
+        Assert.Equal(!BattleEngine.RetreatEnabled(game, s, Owner.Alliance), buttons[4].Disabled);
+        Click(buttons[5]);
+        Assert.Null(Find<BattleWaitWindow>());
+        Assert.Equal((s, Owner.Empire), (game.BattleTrace!.Single().System, s.BattleWithdrew));
+        Assert.NotNull(Find<BattleReportWindow>());
+        foreach (var key in new[] { Key.Right, Key.Right, Key.Right, Key.Escape }) Press(key);
+        Assert.Null(Find<BattleReportWindow>());
+        // A bombardment by the fleet that held the system: its result opens the next day.
+        var fleet = s.Contents.OfType<Fleet>().First(f => f.Owner == Owner.Alliance && f.Usable);
+        Orders.Submit(game, new Command(544, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = s });
+        Press(Key.Space);
+        Assert.NotNull(Find<StrikeResultWindow>());
+        foreach (var key in new[] { Key.Right, Key.Right, Key.Right, Key.Escape }) Press(key);
+        Assert.Null(Find<StrikeResultWindow>());
+    }
+
+    [Fact]
+    public void TacticalBattleShowsItsUnitsTakesOrdersAndHandsBackItsResult()
+    {
+        var game = Start("DEMO_TACTICAL=pause,pause", "DEMO_DEATHSTAR=1").Game!;
         var t = game.Tactical!;
-        bool finished = false;
-        var screen = new TacticalScreen(t, game.Definitions) { Finished = () => finished = true };
-        var tree = new SceneTree();
-        tree.Root.AddChild(screen);
-        t.SkipIntro();
-        tree.Iterate();
-        var camera = (Camera3D)screen.FindChildren("*", "Camera3D", true, false)[0];
+        var screen = Find<TacticalScreen>()!;
+        var camera = Find<Camera3D>()!;
+        // Each unit has its node in the world; the planet and the Death Star stand behind them.
         Assert.Equal(t.Units.Count, camera.GetParent().GetChildren().Count(n => n.GetType() == typeof(Node3D)));
+        Assert.Equal(2, camera.GetParent().GetChildren().OfType<Sprite3D>().Count());
         // A press on a unit where the camera shows it: the picture is drawn at half size in the view at 17, 30.
-        void Press(TacticalUnit u, MouseButton button)
-        {
-            var at = camera.UnprojectPosition(TacticalModels.ToGodot(u.Position.X, u.Position.Y, u.Position.Z)) / 2 + new Vector2(17, 30);
-            foreach (bool pressed in new[] { true, false })
-                tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, Position = at });
-            tree.Iterate();
-        }
+        Vector2 At(TacticalUnit u) => camera.UnprojectPosition(TacticalModels.ToGodot(u.Position.X, u.Position.Y, u.Position.Z)) / 2 + new Vector2(17, 30);
         var own = t.Units.First(u => u.Side == t.Local && !u.Fighter);
         var enemy = t.Units.First(u => u.Side != t.Local && !u.Fighter);
-        Press(own, MouseButton.Left);
+        Mouse(At(own));
         Assert.Equal(own, t.Ui.Current.Subject);
-        Press(enemy, MouseButton.Right);
+        Mouse(At(enemy), MouseButton.Right);
         Assert.Contains(59, t.Ui.Voices);
-        Click(tree, screen.GetNode<TacticalPanel>("TacticalPanel").FindChildren("*", "HudButton", true, false).OfType<Control>().Last());
+        // The panel's missions page, then the HUD's pause.
+        Click(screen.GetNode("TacticalPanel").GetChildren().OfType<HudButton>().Last());
         Assert.Equal(25, t.Ui.Page);
-        for (int i = 0; i < 2000 && !finished; i++) tree.Iterate(0.5);
-        Assert.True(finished);
-        Assert.Contains(t.Shots, s => s.From.Side == t.Local && s.To == enemy);
-        for (int i = 0; i < 100 && game.HostedBattle != null; i++) game.Clock.Step(game);
+        Click(screen.GetNode("TacticalHud").GetChildren().OfType<HudButton>().ElementAt(18));
+        Assert.True(t.Paused);
+        t.Paused = false;
+        for (int i = 0; i < 4000 && Find<TacticalScreen>() != null; i++) _tree.Iterate(0.5);
         Assert.Null(game.Tactical);
-        Assert.NotEmpty(game.BattleTrace);
+        Assert.Contains(t.Shots, s => s.From.Side == t.Local && s.To == enemy);
+        Assert.NotNull(Find<BattleReportWindow>());
     }
 
     [Fact]
     public void ShipModelsReadFromTheModuleAndADamagedMeshIsRefused()
     {
-        Assert.Equal(3, TacticalModels.Ship(GameDefinitions.Load(_dir), 0x15000032).GetChildCount());
+        Assets.GameDir = folder.Dir;
+        Assert.Equal(3, TacticalModels.Ship(GameDefinitions.Load(folder.Dir), 0x15000032).GetChildCount());
         // A mod's glTF model for the frigate: its mesh spans the bounds the file gives.
-        var mod = Directory.CreateDirectory(Path.Combine(_dir, "mods", "hull")).FullName;
+        var mod = Directory.CreateDirectory(Path.Combine(_user, "hull")).FullName;
         File.WriteAllText(Path.Combine(mod, "mod.json"), """{"id": "hull", "version": "1.0"}""");
         File.WriteAllText(Path.Combine(mod, "records.json"), """{"records": [{"op": "override", "type": "capitalShip", "id": "base:15000032", "model": "frigate.gltf"}]}""");
         File.WriteAllText(Path.Combine(mod, "frigate.gltf"), """{"meshes": [{"primitives": [{"attributes": {"POSITION": 0}}]}], "accessors": [{"min": [-1, -2, -3], "max": [1, 2, 3]}]}""");
-        var model = TacticalModels.Ship(Data.Mods.ModLoader.Load(_dir, Path.GetDirectoryName(mod)!, ["hull"]), 0x15000032);
+        var model = TacticalModels.Ship(ModLoader.Load(folder.Dir, _user, ["hull"]), 0x15000032);
         Assert.Equal(new Vector3(2, 4, 6), ((MeshInstance3D)model.FindChildren("*", "MeshInstance3D")[0]).Mesh.GetAabb().Size);
         var packed = MediaWriter.XMesh();
         var text = XFile.Decompress(packed);

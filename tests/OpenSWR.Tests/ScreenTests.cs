@@ -8,7 +8,7 @@ namespace OpenSWR.Tests;
 /// <summary>The game's jobs on screen, run from the start as the host runs them: a SceneTree with
 /// FrontEnd (the menu's start pressed) or a MainScreen on fixed settings, the OPENSWR_ switches set,
 /// frames run; user:// is a fresh folder per test.</summary>
-[Collection("Godot")]
+[Collection("Scene tree")]
 public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
 {
     private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
