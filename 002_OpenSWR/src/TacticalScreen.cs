@@ -89,7 +89,12 @@ public partial class TacticalScreen : Control
         _world.AddChild(new MeshInstance3D { Mesh = _boxes,
             MaterialOverride = new StandardMaterial3D { VertexColorUseAsAlbedo = true,
                 ShadingMode = StandardMaterial3D.ShadingModeEnum.Unshaded } });
-        _overlay.Draw += () => _overlay.DrawTextureRect(_viewport.GetTexture(), new Rect2(Vector2.Zero, View.Size), false);
+        _overlay.Draw += () =>
+        {
+            var picture = _viewport.GetTexture();
+            _overlay.DrawTextureRect(picture, new Rect2(Vector2.Zero, View.Size), false);
+            DrawLog.Bitmap(_overlay, picture, new Rect2(Vector2.Zero, View.Size));
+        };
         AddChild(_overlay);
         AddChild(_hud = new TacticalHud(this));
         AddChild(_panel = new TacticalPanel(this));
