@@ -54,21 +54,22 @@ public sealed class BattleScreenTests(GameFolderFixture folder) : IClassFixture<
         _tree.Iterate();
     }
 
-    [Fact]
-    public void BattleIsAnsweredReportedAndStruck()
+    [Theory, InlineData(false), InlineData(true)]
+    public void BattleIsAnsweredReportedAndStruck(bool retreat)
     {
         var game = Start("DEMO_BATTLE=start").Game!;
         var s = game.HostedBattle!;
-        // The Empire will retreat; the window's buttons: four tabs, retreat, fight, take command.
+        // The Empire will retreat too; the window's buttons: four tabs, retreat, fight, take command.
         game.Controllers[Owner.Empire] = new HumanController(Owner.Empire) { BattleAnswer = 10000 };
         var buttons = Find<BattleStartWindow>()!.GetChildren().OfType<FrontButton>().ToList();
         Assert.Equal(!BattleEngine.RetreatEnabled(game, s, Owner.Alliance), buttons[4].Disabled);
-        Click(buttons[5]);
+        Click(buttons[retreat ? 4 : 5]);
         Assert.Null(Find<BattleWaitWindow>());
-        Assert.Equal((s, Owner.Empire), (game.BattleTrace!.Single().System, s.BattleWithdrew));
+        Assert.Equal((s, retreat ? Owner.Alliance : Owner.Empire), (game.BattleTrace!.Single().System, s.BattleWithdrew));
         Assert.NotNull(Find<BattleReportWindow>());
         foreach (var key in new[] { Key.Right, Key.Right, Key.Right, Key.Escape }) Press(key);
         Assert.Null(Find<BattleReportWindow>());
+        if (retreat) return;
         // A bombardment by the fleet that held the system: its result opens the next day.
         var fleet = s.Contents.OfType<Fleet>().First(f => f.Owner == Owner.Alliance && f.Usable);
         Orders.Submit(game, new Command(544, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = s });
