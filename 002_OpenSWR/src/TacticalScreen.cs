@@ -98,8 +98,6 @@ public partial class TacticalScreen : Control
         AddChild(_overlay);
         AddChild(_hud = new TacticalHud(this));
         AddChild(_panel = new TacticalPanel(this));
-        UpdateCamera();
-        Place();
     }
 
     /// A press in the view picks what is under it: the left button selects, the right orders
