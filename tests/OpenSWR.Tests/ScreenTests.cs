@@ -6,8 +6,8 @@ using Environment = System.Environment;
 namespace OpenSWR.Tests;
 
 /// <summary>The game's jobs on screen, run from the start as the host runs them: a SceneTree with
-/// FrontEnd (the menu's start pressed) or a MainScreen on fixed settings, the OPENSWR_ switches set,
-/// frames run; user:// is a fresh folder per test.</summary>
+/// FrontEnd or a MainScreen on fixed settings, the OPENSWR_ switches set, frames run, input pushed;
+/// user:// is a fresh folder per test.</summary>
 [Collection("Scene tree")]
 public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
 {
@@ -33,13 +33,28 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     }
 
     private void Frames(int n, double delta = 1.0 / 60) { for (var i = 0; i < n; i++) _tree.Iterate(delta); }
-    private void Press(Key key, bool shift = false, bool alt = false) =>
-        _tree.Root.PushInput(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift, AltPressed = alt });
-    private void Mouse(Vector2 at, bool? pressed, bool ctrl = false)
+    private void Press(Key key, bool shift = false, bool alt = false)
     {
-        _tree.Root.PushInput(pressed is { } p ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = p, CtrlPressed = ctrl }
-            : new InputEventMouseMotion { Position = at, CtrlPressed = ctrl });
+        _tree.Root.PushInput(new InputEventKey { Keycode = key, Pressed = true, ShiftPressed = shift, AltPressed = alt });
         Frames(1);
+    }
+    private void Mouse(Vector2 at, bool? pressed)
+    {
+        _tree.Root.PushInput(pressed is { } p ? new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = p }
+            : new InputEventMouseMotion { Position = at });
+        Frames(1);
+    }
+    private void Click(Vector2 at, bool doubleClick = false)
+    {
+        Mouse(at, null);
+        _tree.Root.PushInput(new InputEventMouseButton { Position = at, ButtonIndex = MouseButton.Left, Pressed = true, DoubleClick = doubleClick });
+        Mouse(at, false);
+    }
+    private void Click(Control c, bool doubleClick = false) => Click(c.GetGlobalRect().GetCenter(), doubleClick);
+    private T Wait<T>() where T : class
+    {
+        for (var i = 0; i < 600 && Find<T>() == null; i++) Frames(1);
+        return Find<T>()!;
     }
     private IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();
@@ -57,8 +72,13 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
         (FrontSettings.Opponent, FrontSettings.ComputerChat) = (ComputerOpponent.OpenSWR, true);
         FrontSettings.Save();
-        // Bay 3, the hardest difficulty, the other victory mode; then start as the Empire.
-        var game = Start("FRONT_DEMO=start;DEMO_PRESS=6D,70,71", menu: true).Game!;
+        // After the intro movies, the menu: bay 3, the hardest difficulty, the other victory mode, the
+        // Empire; its movie, then the game.
+        Start(menu: true);
+        var menu = Wait<MainMenu>();
+        foreach (var id in new[] { 0x6D, 0x70, 0x71, 102 }) menu.Controls[id].Click();
+        Assert.NotNull(Wait<OpenSWR.MoviePlayer>());
+        var game = Wait<MainScreen>().Game!;
         Assert.Equal((Owner.Empire, 3, 2, 1), (game.Settings.PlayerSide, game.Settings.GalaxySize, game.Settings.Difficulty, game.Settings.VictoryFlag));
         Assert.IsType<HumanController>(game.Controllers[Owner.Empire]);
         Assert.NotNull(Assert.IsType<OpenSWRController>(game.Controllers[Owner.Alliance]).Taunts);
@@ -83,4 +103,131 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Frames(10, 1);
         Assert.True(day > 5 && screen.Game.Day == day, Status(screen));
     }
+
+    [Fact]
+    public void GalaxyMapSectorsFiltersLegendAndBay()
+    {
+        var screen = Start("DEMO_DAYS=1");
+        var map = Find<GalaxyMap>()!;
+        // A click on a system opens its sector; a double click on its fleets icon, the fleets window.
+        var home = screen.Game!.Systems.First(s => Icons(screen, s).Any(i => i.Mode == 16 && i.Shown && i.Colour == Owner.Alliance));
+        Click(map.ScreenPosition(home));
+        Frames(60);
+        var sector = Find<SectorWindow>()!;
+        var view = ScreenViews.Sector(screen.Game, sector.Sector, Owner.Alliance).First(v => v.System == home);
+        Click(sector.GetGlobalRect().Position + new Vector2(view.X + 33, view.Y + 8), doubleClick: true);
+        // The fleets window goes to the bay by its minimise button and comes back on a double click.
+        var fleets = Find<FleetWindow>()!;
+        Click(fleets.GetGlobalRect().Position + new Vector2(fleets.Size.X - 24, 8));
+        Frames(60);
+        Assert.False(fleets.Visible);
+        Click(Find<WindowSlot>()!, doubleClick: true);
+        Frames(60);
+        Assert.True(fleets.Visible);
+        // Alt+W closes the windows; Alt+3: a filter with a legend; its cross zooms it down to its button,
+        // which shows it again.
+        Press(Godot.Key.W, alt: true);
+        Press(Godot.Key.Key3, alt: true);
+        Assert.Equal(33, map.FilterMode);
+        var legend = Find<LegendWindow>()!;
+        Click(legend.GetChildren().OfType<FrontButton>().Single());
+        Frames(60);
+        Assert.False(legend.Visible);
+        Click(legend.GetParent().GetChild<FrontButton>(legend.GetIndex() - 1));
+        Frames(60);
+        Assert.True(legend.Visible);
+    }
+
+    [Fact]
+    public void OrdersMenusConfirmAndDragAndDrop()
+    {
+        // A fleet's route through its object menu asks first; Yes sends it.
+        var screen = Start("DEMO_DAYS=1;DEMO_MENU=confirm");
+        Click(Find<ConfirmWindow>()!.GetChildren().OfType<FrontButton>().First());
+        Assert.EndsWith("done", Status(screen));
+        // Dragged in its sector, a planet onto another system is refused; a fleet moves there.
+        var home = screen.Game!.Systems.First(s => Icons(screen, s).Any(i => i.Mode == 16 && i.Shown && i.Colour == Owner.Alliance));
+        Click(Find<GalaxyMap>()!.ScreenPosition(home));
+        Frames(60);
+        var sector = Find<SectorWindow>()!;
+        Vector2 At(StarSystem s, float x, float y) => sector.GetGlobalRect().Position + new Vector2(x, y)
+            + ScreenViews.Sector(screen.Game, sector.Sector, Owner.Alliance).Where(v => v.System == s).Select(v => new Vector2(v.X, v.Y)).Single();
+        void Drag(Vector2 from, Vector2 to) { Mouse(from, true); Mouse(from + new Vector2(4, 0), null); Mouse(to, null); Mouse(to, false); }
+        var other = screen.Game.Systems.First(s => s.Sector == home.Sector && s != home);
+        Click(At(home, 10, 30));
+        Drag(At(home, 10, 30), At(other, 10, 30));
+        Assert.Contains("refused", Status(screen));
+        Click(At(home, 33, 8));
+        Drag(At(home, 33, 8), At(other, 10, 30));
+        Assert.EndsWith("done", Status(screen));
+    }
+
+    [Theory]
+    [InlineData("DEMO_RESEARCH=1", "ResearchPanel")]
+    [InlineData("DEMO_PRODUCTION=list", "ProductionWindow")]
+    [InlineData("DEMO_MESSAGES=79+display", "MessageWindow")]
+    [InlineData("DEMO_ENCY=entry", "EncyclopediaWindow")]
+    [InlineData("DEMO_FINDER=fleet;DEMO_TYPE=1", "FinderWindow")]
+    [InlineData("DEMO_STATUS=fleet", "StatusWindow")]
+    [InlineData("DEMO_WINDOWS=4+8+16+64", "MissionsWindow")]
+    public void PanelsOpenByTheirSwitches(string switches, string panel)
+    {
+        Start("DEMO_DAYS=1;" + switches);
+        Assert.Contains(All(_tree.Root).OfType<Control>(), c => c.GetType().Name == panel && c.IsVisibleInTree());
+    }
+
+    [Fact]
+    public void ProductionAndMissions()
+    {
+        var game = Start("DEMO_DAYS=1;DEMO_PRODUCTION=order;DEMO_MISSIONWINDOW=send").Game!;
+        Assert.Contains(game.Systems.SelectMany(s => s.Managers), m => m?.Owner == Owner.Alliance && m.Orders.Count > 0);
+        Assert.Contains(game.Created.OfType<Mission>(), m => m.Owner == Owner.Alliance);
+        // Alt+S: the status of what the focused window selects, or the overview.
+        Press(Godot.Key.S, alt: true);
+        Assert.NotNull(Find<StatusWindow>());
+    }
+
+    [Fact]
+    public void SaveAndLoad()
+    {
+        // In the game, the options save slot 1 and go back (OPENSWR_DEMO_OPTIONS); a quick save
+        // (Shift+F5); each quick load (Shift+F9) and five days give the same game (a load picks the
+        // music anew, a draw of the shared random the unsaved game did not make).
+        var screen = Start("FRONT_DEMO=ingame;DEMO_OPTIONS=6F,90", menu: true);
+        Assert.True(File.Exists(Path.Combine(_user, "saves", "slot1.json")));
+        // The window layout: the messages (F6) saved open come back on loading.
+        Press(Godot.Key.F6);
+        Press(Godot.Key.F5, shift: true);
+        Press(Godot.Key.W, alt: true);
+        Assert.Null(Find<MessageWindow>());
+        Press(Godot.Key.F9, shift: true);
+        Assert.NotNull(Find<MessageWindow>());
+        string Run(string name)
+        {
+            Press(Godot.Key.F9, shift: true);
+            for (var i = 0; i < 5; i++) Press(Godot.Key.Space);
+            Assert.True(screen.SaveTo("user://" + name));
+            return Convert.ToHexString(File.ReadAllBytes(Path.Combine(_user, name)));
+        }
+        Assert.Equal(Run("a"), Run("b"));
+        // Windows closed (Alt+W), the options (Escape), slot 1's load, Yes: the game as saved on day 1.
+        Press(Godot.Key.W, alt: true);
+        Press(Godot.Key.Escape);
+        Find<OptionsScreen>()!.Controls[0x79].Click();
+        Press(Godot.Key.Enter);
+        Assert.True(screen.IsInsideTree() && screen.Game!.Day == 1);
+    }
+
+    [Fact]
+    public void GameEndPlaysTheEndMovieThenAFreshMenu()
+    {
+        // The Empire wins (OPENSWR_DEMO_GAMEOVER): the advisor's end posts the end, its movie plays, a new menu.
+        var screen = Start("FRONT_DEMO=start;DEMO_DAYS=1;DEMO_GAMEOVER=1", menu: true);
+        var movie = false;
+        for (var i = 0; i < 300 && Find<MainMenu>() == null; i++, movie |= Find<OpenSWR.MoviePlayer>() != null) Frames(1);
+        Assert.True(movie && !GodotObject.IsInstanceValid(screen) && Find<MainMenu>() != null);
+    }
+
+    private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
+        ScreenViews.Sector(screen.Game!, s.Sector, Owner.Alliance).First(v => v.System == s).Icons;
 }
