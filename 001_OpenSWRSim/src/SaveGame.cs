@@ -1144,7 +1144,7 @@ public static class SaveGame
         Messages.Migrate(g);
 
         // Started computer controllers get their state back once everything else is restored.
-        if (d.Controllers?.Any(k => k.Computer is not null) == true)
+        if (d.Controllers?.Any(k => k.Computer is not null || k.OpenSWR is not null) == true)
         {
             foreach (var dk in d.Controllers)
                 if (dk.Computer is { } c && g.Controllers[dk.Side] is ComputerController k)

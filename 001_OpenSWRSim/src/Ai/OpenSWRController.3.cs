@@ -32,7 +32,7 @@ public sealed partial class OpenSWRController : Controller
     private static int Detection(GameState game, uint type)
     {
         var d = game.Definitions.Resolve(type);
-        return d is null ? 0 : SdFields.Get(d, SdField.Detection);
+        return d is null ? 0 : SdFields.GetOrZero(d, SdField.Detection);
     }
 
     // A system not seen live whose last sighting is sixty days old or more, or that was never seen.

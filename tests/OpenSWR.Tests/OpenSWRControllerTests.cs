@@ -1,0 +1,145 @@
+using OpenSWR.Data.Dat;
+using OpenSWR.Sim;
+using OpenSWR.Sim.Ai;
+using OpenSWR.Stubs.GameFolder;
+
+namespace OpenSWR.Tests;
+
+/// <summary>The OpenSWR computer opponent, played headless against an idle human on the stand-in game folder.</summary>
+public sealed class OpenSWRControllerTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
+    private readonly GameDefinitions _defs;
+    private static readonly OpenSWRTaunts Lines = OpenSWRTaunts.Parse(File.ReadAllText("openswr-taunts.json"));
+
+    public OpenSWRControllerTests()
+    {
+        GameFolderWriter.Write(_dir);
+        _defs = GameDefinitions.Load(_dir);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>A human against OpenSWR; its chat lines attached as the main screen does, only while computer chat is on.</summary>
+    private OpenSWRController Game(int seed, Owner human, bool chat, out GameState g)
+    {
+        g = NewGame.Create(new GameSettings(human, 1, 0, 0, seed, Opponent: ComputerOpponent.OpenSWR), _defs);
+        var ai = (OpenSWRController)g.Controllers[human == Owner.Alliance ? Owner.Empire : Owner.Alliance];
+        ai.Taunts = chat ? Lines : null;
+        return ai;
+    }
+
+    private static List<GameMessage> Chat(GameState g) => [.. g.Log.Where(m => m.Category == 32 && m.Kind == 3)];
+
+    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
+
+    /// <summary>The saved game, with the views and timers (saved in their tables' own order) sorted.</summary>
+    private static string State(GameState g)
+    {
+        var j = System.Text.Json.Nodes.JsonNode.Parse(Json(g))!.AsObject();
+        foreach (var k in new[] { "views", "timers" })
+            j[k] = new System.Text.Json.Nodes.JsonArray([.. j[k]!.AsArray().Select(x => x!.ToJsonString()).Order().Select(x => System.Text.Json.Nodes.JsonNode.Parse(x))]);
+        return j.ToJsonString();
+    }
+
+    [Theory]
+    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance), InlineData(8, Owner.Empire)]
+    public void PlaysBuildsMovesSpiesFightsAndTaunts(int seed, Owner human)
+    {
+        var ai = Game(seed, human, true, out var g);
+        var ran = new List<int>();
+        g.Clock.Executed = (c, r) => { if (c.Side == ai.Side && r.Success) ran.Add(c.Type); };
+        g.BattleTrace = [];
+        g.Clock.RunUntilDay(g, 300);
+        Assert.Equal(300, g.Day);
+        Assert.Contains(ran, t => t is CommandType.BuildFacility or CommandType.BuildShip or CommandType.BuildTraining);
+        Assert.Contains(CommandType.Move, ran);
+        Assert.Contains(CommandType.MissionCreate, ran);
+        Assert.NotEmpty(g.BattleTrace);
+        Assert.NotEmpty(Chat(g));
+    }
+
+    [Fact]
+    public void ChatOffSendsNone()
+    {
+        Game(3, Owner.Empire, false, out var g);
+        g.Clock.RunUntilDay(g, 60);
+        Assert.Empty(Chat(g));
+    }
+
+    [Fact]
+    public void SaveThenLoadGoesOnTheSame()
+    {
+        Game(5, Owner.Alliance, true, out var g);
+        g.Clock.RunUntilDay(g, 100);
+        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
+        var ai = Assert.IsType<OpenSWRController>(h.Controllers[Owner.Empire]);
+        Assert.True(ai.Started && h.Controllers[Owner.Alliance].Started);
+        ai.Taunts = Lines;
+        g.Clock.RunUntilDay(g, 200);
+        h.Clock.RunUntilDay(h, 200);
+        Assert.Equal(State(g), State(h));
+    }
+
+    // Its rules, one test each.
+
+    [Fact]
+    public void FeatureListSelectsTheDoctrine()
+    {
+        var doctrine = OpenSWRController.ParseFeatures("doctrine, Watch")!;
+        Assert.Equal(OpenSWRController.Doctrine.Add(OpenSWRController.V7.Watch), doctrine);
+        Assert.Equal(5, OpenSWRController.Doctrine.Count);
+        Assert.Equal(OpenSWRController.AllFeatures, OpenSWRController.ParseFeatures("ALL,"));
+        Assert.Empty(OpenSWRController.ParseFeatures("none")!);
+        Assert.Null(OpenSWRController.ParseFeatures("6"));
+        Assert.Null(OpenSWRController.ParseFeatures("Watch, bogus"));
+    }
+
+    [Fact]
+    public void TauntFileKeepsEachOccasionsLines()
+    {
+        var t = OpenSWRTaunts.Parse("{ \"battleLost\": [\"a\", \"\", 3, \"b\",], \"systemTaken\": \"c\", \"other\": [\"d\"] // by hand\n}");
+        Assert.Equal(["a", "b"], t.Lines(OpenSWRTaunts.Occasion.BattleLost));
+        Assert.Empty(t.Lines(OpenSWRTaunts.Occasion.SystemTaken));
+        Assert.Empty(t.Lines(OpenSWRTaunts.Occasion.BattleWon));
+        Assert.Throws<InvalidDataException>(() => OpenSWRTaunts.Parse("[]"));
+        Assert.Throws<InvalidDataException>(() => OpenSWRTaunts.Parse("{"));
+    }
+
+    [Fact]
+    public void TauntsAreTenDaysApartAndCycleTheirOccasionsLines()
+    {
+        Game(3, Owner.Empire, true, out var g);
+        g.Clock.RunUntilDay(g, 120);
+        var chat = Chat(g);
+        Assert.True(chat.Count > 2);
+        Assert.All(chat.Zip(chat.Skip(1)), p => Assert.True(p.Second.Day - p.First.Day >= OpenSWRController.TauntCooldownDays));
+        // Each occasion's lines are taken in turn from the seed on; headless, the system is never named.
+        var said = chat.Select(m => Enumerable.Range(0, OpenSWRTaunts.Keys.Length).SelectMany(o =>
+            Lines.Lines((OpenSWRTaunts.Occasion)o).Select((x, i) => (o, i, x.Replace("{system}", "that system"))))
+            .Single(x => x.Item3 == m.Text)).ToList();
+        foreach (var o in said.GroupBy(x => x.o))
+            Assert.Equal(o.Select((_, n) => (3 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
+    }
+
+    [Fact]
+    public void OrdersStayInTheDailyBudgetAndRefusalsWaitFiveDays()
+    {
+        var ai = Game(7, Owner.Alliance, false, out var g);
+        var trace = new List<(int Day, Command C, OrderResult R)>();
+        ai.IssueTrace = [];
+        for (int d = 1; d <= 120; d++)
+        {
+            g.Clock.RunUntilDay(g, d);
+            trace.AddRange(ai.IssueTrace.Select(x => (g.Day, x.Item1, x.Item2)));
+            ai.IssueTrace.Clear();
+        }
+        Assert.All(trace.Where(x => x.R.Success).GroupBy(x => x.Day), d => Assert.True(d.Count() <= OpenSWRController.Budget));
+        var refused = trace.Where(x => !x.R.Success).ToList();
+        Assert.NotEmpty(refused);
+        Assert.All(refused, x => Assert.DoesNotContain(refused, y => y.Day > x.Day && y.Day - x.Day < OpenSWRController.RefusalDays && Key(y.C) == Key(x.C)));
+    }
+
+    private static string Key(Command c) =>
+        $"{c.Type} {string.Join(',', c.Targets.Select(t => t.Item1.Ref))} {c.ArgRef?.Ref} {string.Join(',', c.Fields)}";
+}
