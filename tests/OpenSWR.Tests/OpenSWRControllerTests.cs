@@ -33,11 +33,11 @@ public sealed class OpenSWRControllerTests : IDisposable
 
     private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 
-    /// <summary>The saved game, with the views and timers (saved in their tables' own order) sorted.</summary>
+    /// <summary>The saved game, with the views, timers and objects (saved in their tables' own order) sorted.</summary>
     private static string State(GameState g)
     {
         var j = System.Text.Json.Nodes.JsonNode.Parse(Json(g))!.AsObject();
-        foreach (var k in new[] { "views", "timers" })
+        foreach (var k in new[] { "views", "timers", "objects" })
             j[k] = new System.Text.Json.Nodes.JsonArray([.. j[k]!.AsArray().Select(x => x!.ToJsonString()).Order().Select(x => System.Text.Json.Nodes.JsonNode.Parse(x))]);
         return j.ToJsonString();
     }
