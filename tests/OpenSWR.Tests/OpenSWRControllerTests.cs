@@ -140,6 +140,21 @@ public sealed class OpenSWRControllerTests : IDisposable
         Assert.All(refused, x => Assert.DoesNotContain(refused, y => y.Day > x.Day && y.Day - x.Day < OpenSWRController.RefusalDays && Key(y.C) == Key(x.C)));
     }
 
+    [Theory]
+    [InlineData(1, Owner.Empire), InlineData(3, Owner.Alliance)]
+    public void OneMoveOrMissionPerUnitADay(int seed, Owner human)
+    {
+        var ai = Game(seed, human, false, out var g);
+        var given = new List<(int Tick, GameObject Unit)>();
+        g.Clock.Executed = (c, r) =>
+        {
+            if (c.Side == ai.Side && c.Type is CommandType.Move or CommandType.MissionCreate)
+                given.AddRange(c.Targets.Select(t => (g.Clock.Tick, t.Item1)).Concat(c.Decoys.Select(d => (g.Clock.Tick, d))));
+        };
+        g.Clock.RunUntilDay(g, 200);
+        Assert.Empty(given.GroupBy(x => x).Where(x => x.Count() > 1).Select(x => $"tick {x.Key.Tick}: {x.Key.Unit.Ref:X}"));
+    }
+
     private static string Key(Command c) =>
         $"{c.Type} {string.Join(',', c.Targets.Select(t => t.Item1.Ref))} {c.ArgRef?.Ref} {string.Join(',', c.Fields)}";
 }

@@ -76,7 +76,7 @@ public sealed partial class OpenSWRController : Controller
             if (!Knowledge.See(game, s, Side).Explored)
             {
                 // An unexplored system can only be scouted.
-                if (recon != null && scoutUnits.FirstOrDefault(a =>
+                if (recon != null && scoutUnits.FirstOrDefault(a => !used.Contains(a) &&
                     MissionEligibility.Validate(game, CommandType.MissionCreate, Side,
                         recon.Common.Ref, [a], Array.Empty<GameObject>(), s) == null)
                     is { } scout && Issue(game,

@@ -144,7 +144,7 @@ public sealed partial class OpenSWRController : Controller
         var owned = Own(game).Where(s => ScreenViews.Managers(s, Side).Any(m => m.Kind == ManufacturingKind.Ship)).ToList();
         if (owned.Count == 0) return;
         var staging = StagingSystems.ToHashSet();
-        foreach (var f in Fleets(game).Where(x => x.Owner == Side && !x.Enroute
+        foreach (var f in Fleets(game).Where(x => x.Owner == Side && !used.Contains(x) && !x.Enroute
             && x.Existing && x.Contents.Any(c => Family.IsCapitalShip(c.Type) && CarrierRoom(game, c.Type) > 0)).OrderBy(x => x.Key).ToList())
         {
             if (!Room) return;

@@ -319,7 +319,7 @@ public sealed partial class OpenSWRController : Controller
       if (recon is null) status = "no recon type";
       else if (!Room) status = "room";
       else if (scouting >= MaxScouts) status = "maxscouts";
-      else if (scouts.Concat(free.OrderByDescending(c => Missions.Enhanced(game, c, 1)).ThenBy(c => c.Key))
+      else if (scouts.Where(a => !used.Contains(a)).Concat(free.OrderByDescending(c => Missions.Enhanced(game, c, 1)).ThenBy(c => c.Key))
         .FirstOrDefault(a => MissionEligibility.Validate(game, CommandType.MissionCreate, Side, recon.Common.Ref, [a], [], s) is null) is not { } scout)
         status = free.Count == 0 ? "no free character" : "no scout fits";
       else if (!Issue(game, new Command(CommandType.MissionCreate, Side) { Targets = [(scout, 0)], ArgRef = s, Fields = [0, 0, recon.Common.Ref] }, used)) status = "refused";
