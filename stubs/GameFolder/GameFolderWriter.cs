@@ -35,23 +35,30 @@ public static class GameFolderWriter
 
     private static readonly (byte, byte, byte) Grey = (96, 96, 96);
 
-    /// <summary>Both advisors' scripts: actions 1-80, each one step that shows the idle still (RCDATA 403).</summary>
-    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 80).Select(i => ((uint)i, new ushort[] { 403 })).ToList());
+    /// <summary>Both advisors' scripts: actions 1-80, each a two-frame clip (RCDATA 404) and the idle still (403);
+    /// the briefings (41, 74) play the briefing module's clip (flag 2) and then relay a clip to the second advisor
+    /// (408); the game-end actions 84-87, a still that posts the end (406).</summary>
+    private static byte[] Script => DatWriter.Spt(Enumerable.Range(1, 87).Where(i => i is <= 80 or >= 84)
+        .Select(i => ((uint)i, i > 80 ? new[] { ((ushort)406, 0u) } : i is 41 or 74
+            ? new[] { ((ushort)404, 2u), ((ushort)408, 0u), ((ushort)403, 0u) } : new[] { ((ushort)404, 0u), ((ushort)403, 0u) })).ToList());
 
     private static IEnumerable<ushort> Ids(params (int From, int To)[] ranges)
         => ranges.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).Select(i => (ushort)i);
 
     /// <summary>The bitmap ids 002 draws from COMMON.DLL and STRATEGY.DLL (it reads sizes of one from the
     /// other too): every id it names, and the runs it counts on from them, lie in these ranges.</summary>
-    private static readonly ushort[] Art = [.. Ids((900, 901), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
+    private static readonly ushort[] Art = [.. Ids((900, 903), (1018, 1039), (9000, 9010), (10000, 10999), (11000, 11700), (20001, 20002))];
 
     /// <summary>String ids the front end and the screens read by number (TEXTSTRA.DLL).</summary>
     private static readonly ushort[] StraIds = [.. Ids((4866, 4866), (5381, 5381), (5948, 5956), (6177, 6180), (6201, 6211),
         (6274, 6279), (6407, 6412), (6440, 6484), (12563, 12564), (14352, 14358), (32773, 32774), (32793, 32817),
         (34052, 34080), (34819, 34819))];
 
-    /// <summary>The message ids (TEXTSTRA.DLL RCDATA) the screens name.</summary>
-    private static readonly ushort[] MessageIds = [.. Ids((512, 512), (2869, 2869), (28673, 28692), (28704, 28709), (28752, 28757))];
+    /// <summary>The message ids (TEXTSTRA.DLL RCDATA) the screens and the simulation's messages name.</summary>
+    private static readonly ushort[] MessageIds = [.. Ids((512, 512), (2869, 2869), (28672, 29311))];
+
+    /// <summary>A menu item's label is this plus its id (clear of the record names' string ids).</summary>
+    private const int MenuLabel = 8192;
 
     /// <summary>Every PE module of the folder, with its resources.</summary>
     public static IEnumerable<(string Name, PeWriter Module)> Modules(IReadOnlyDictionary<int, string> names)
@@ -68,13 +75,14 @@ public static class GameFolderWriter
 
         var strategy = Bitmaps(Art);
         foreach (var id in Ids((32, 41), (256, 624)))
-            strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, id, 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
+            strategy.Add(ResId.RcData, id, new MenuItem(id, 0, id, 0, 0, (ushort)(MenuLabel + id), 0, 10100, 10101, 10102, 10103, 0, 0, []).ToBytes());
         foreach (var id in Ids((10183, 10201), (11600, 11607)))
             strategy.Add(ResId.RcData, id, new LegendPanel(200, 60, 0, 0,
                 [new LegendImage(1, 8, 8, 10108), new LegendText(40, 8, 5948, 0, 255, 255, 255)], []).ToBytes());
         foreach (var id in new ushort[] { 10650, 10652, 10653, 10699, 10700, 10748 })
             strategy.Add(ResId.RcData, id, new ScrollSkin(8, 10600, 10601, 10602, 10603, 10604, 10605, 10606, 10607, 0).ToBytes());
-        foreach (var id in Ids((600, 620))) strategy.Add(ResId.Wave, id, wave);
+        // Sounds: the screens' clicks and window sounds (600-640) and the messages' (1140-1160).
+        foreach (var id in Ids((600, 640), (1140, 1160))) strategy.Add(ResId.Wave, id, wave);
         yield return ("STRATEGY.DLL", strategy);
 
         var common = Bitmaps(Art);
@@ -91,18 +99,23 @@ public static class GameFolderWriter
             .Add(new ResId(9), 11, [.. accel.SelectMany(BitConverter.GetBytes)]));
 
         // TEXTSTRA: every record's name, the sides' names, the numbered strings, the messages (text, one
-        // placeholder: '|', slot 1, kind 0, then the 0x01 end) and two advice topics a side (count, then
-        // per topic kind and key at base + 3n).
+        // placeholder: '|', slot 1, kind 0, then the 0x01 end) and three advice topics a side (count, then
+        // per topic kind and key at base + 3n, its title and text at + 1 and + 2): kind 7 (posted at the
+        // start), 2 (the manufacturing tip) and 1 (the timer's).
         var stra = new Dictionary<int, string>(names) { [19792] = "Alliance", [19793] = "Empire" };
-        foreach (var (id, text) in Numbered(StraIds)) stra.TryAdd(id, text);
+        foreach (var (id, text) in Numbered([.. StraIds, .. Ids((MenuLabel + 32, MenuLabel + 624))])) stra.TryAdd(id, text);
         var textstra = new PeWriter().Strings(stra);
         foreach (var id in MessageIds)
             textstra.Add(ResId.RcData, id, [.. Encoding.Latin1.GetBytes($"Report {id}: "), (byte)'|', 1, 0, 0, 0, 0, 1]);
         foreach (ushort b in new ushort[] { 24576, 26624 })
         {
-            textstra.Add(ResId.RcData, b, [2, 0]);
-            textstra.Add(ResId.RcData, (ushort)(b + 3), [1, 0, 10, 0]);
+            textstra.Add(ResId.RcData, b, [3, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 3), [7, 0, 10, 0]);
             textstra.Add(ResId.RcData, (ushort)(b + 6), [2, 0, 20, 0]);
+            textstra.Add(ResId.RcData, (ushort)(b + 9), [1, 0, 30, 0]);
+            foreach (int n in new[] { 3, 6, 9 })
+                textstra.Add(ResId.RcData, (ushort)(b + n + 1), [.. Encoding.Latin1.GetBytes($"Advice {n / 3}"), 1])
+                    .Add(ResId.RcData, (ushort)(b + n + 2), [.. Encoding.Latin1.GetBytes($"Advice {n / 3}: an invented tip."), 1]);
         }
         yield return ("TEXTSTRA.DLL", textstra);
         yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 64), (44417, 44417), (44433, 44433), (44443, 44443)))));
@@ -123,13 +136,22 @@ public static class GameFolderWriter
         yield return ("ENCYTEXT.DLL", encytext);
 
         // Advisor sprites: the idle stills 401-403 (a hold whose second word is bitmap 5001), RCDATA 5001
-        // naming bitmap 5001 in both words, and the secondary's end command 11575 (a still).
-        foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL" })
+        // naming bitmap 5001 in both words, the secondary's end command 11575 (a still), the game end 406 (a
+        // still posting 3), a clip command 404 playing clip 405: voice wave 700 (a second), two frames from
+        // bitmap 5001, the second a delta (5002), the relay 408 (its words 409: bitmap 5001, then command 404
+        // on the second advisor), and the characters' voice lists (200-267, 305: one voice, 700). The
+        // briefing modules (ALBRIEF and EMBRIEF, kept as .bak for OPENSWR_DEMO_BRIEFING) are the same, their
+        // clip's voice their own (13).
+        foreach (var name in new[] { "ALSPRITE.DLL", "EMSPRITE.DLL", "ALBRIEF.DLL.bak", "EMBRIEF.DLL.bak" })
         {
             var sprites = Bitmaps([5001]);
             foreach (ushort id in new ushort[] { 401, 402, 403 }) sprites.Add(ResId.RcData, id, Words(18, 5001, 15, 0));
             sprites.Add(ResId.RcData, 5001, Words(5001, 5001));
-            sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0));
+            sprites.Add(ResId.RcData, 11575, Words(17, 5001, 0, 0)).Add(ResId.RcData, 406, Words(17, 5001, 3, 0));
+            sprites.Add(ResId.RcData, 404, Words(4, 405, 0, 0)).Add(ResId.RcData, 405, Words(0, 700, name.Contains("BRIEF") ? (ushort)13 : (ushort)0, 2, 5001));
+            sprites.Add(ResId.RcData, 408, Words(20, 409, 0, 0)).Add(ResId.RcData, 409, Words(0, 5001, 404)).Add(ResId.Wave, 700, MediaWriter.Wave(11025));
+            sprites.Add(new ResId(302), 5002, MediaWriter.Delta(8, 8));
+            foreach (var id in Ids((200, 267), (305, 305))) sprites.Add(ResId.RcData, id, Words(1, 700));
             yield return (name, sprites);
         }
 
@@ -148,8 +170,8 @@ public static class GameFolderWriter
 
     private static byte[] Words(params ushort[] words) => [.. words.SelectMany(BitConverter.GetBytes)];
 
-    /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix, every body word
-    /// <paramref name="fill"/>, then the in-play mark and side flags (for unit records) and the given fields by byte offset.</summary>
+    /// <summary>A whole record of <paramref name="size"/> bytes: the common prefix (word 1, set: the type is in play), every body word
+    /// <paramref name="fill"/>, then the side flags (for unit records) and the given fields by byte offset.</summary>
     private static uint[] Rec(Dictionary<int, string> names, uint sdRef, int size, string name, uint fill,
         uint sides, (uint Min, uint Max) producer, params (int Offset, uint Value)[] fields)
     {
@@ -157,8 +179,8 @@ public static class GameFolderWriter
         Array.Fill(w, fill, 6, w.Length - 6);
         int id = names.Count + 1;
         names[id] = name;
-        (w[0], w[2], w[3], w[4], w[5]) = (sdRef & 0xFFFFFF, producer.Min, producer.Max, sdRef >> 24, (uint)id);
-        if (sides != 0) (w[1], w[6], w[7]) = (1, sides & A, (sides & E) >> 1);
+        (w[0], w[1], w[2], w[3], w[4], w[5]) = (sdRef & 0xFFFFFF, 1, producer.Min, producer.Max, sdRef >> 24, (uint)id);
+        if (sides != 0) (w[6], w[7]) = (sides & A, (sides & E) >> 1);
         foreach (var (offset, value) in fields) w[offset / 4] = value;
         return w;
     }
@@ -198,9 +220,9 @@ public static class GameFolderWriter
             R(0xF9000007, 32, "Bounty Office", 0, 0, None), R(0xF300000F, 32, "Alliance", 0, 0, None),
             R(0xF3000010, 32, "Empire", 0, 0, None));
 
-        // Capital ships: one type per family 0x14-0x1B; every unstated stat is 5.
+        // Capital ships: one type per family 0x14-0x1B, each side's first buildable from the start; every unstated stat is 5.
         uint[] Ship(uint sdRef, string name, uint side, uint order) => R(sdRef, 200, name, 5, side, Yards,
-            (0x20, 20 + 5 * order), (0x24, 2 + order), (0x28, order), (0x38, 30), (0x98, 60 + 20 * order),
+            (0x20, 20 + 5 * order), (0x24, 2 + order), (0x28, order - 1), (0x38, 30), (0x98, 60 + 20 * order),
             (0xA4, 0), (0xBC, 2), (0xC0, 2), (0xC4, 0));
         yield return F("CAPSHPSD", 0x14, 0x1C,
             Ship(0x14000031, "Lantern Corvette", A, 1), Ship(0x15000032, "Warden Frigate", E, 1),
@@ -211,7 +233,7 @@ public static class GameFolderWriter
             R(0x1C00003B, 168, "Kestrel Squadron", 5, A, Yards, (0x20, 8), (0x24, 1), (0x28, 1), (0xA0, 6)),
             R(0x1D00003C, 168, "Hornet Squadron", 5, E, Yards, (0x20, 6), (0x24, 1), (0x28, 1), (0xA0, 6)));
         uint[] Troop(uint n, string name, uint side) => R(0x10000000 | n, 68, name, 5, side, Barracks,
-            (0x20, 4 + n % 5), (0x24, 1), (0x28, 1 + n % 5));
+            (0x20, 4 + n % 5), (0x24, 1), (0x28, n % 5));
         yield return F("TROOPSD", 0x10, 0x14,
             Troop(1, "Alliance Militia", A), Troop(2, "Alliance Army", A), Troop(3, "Alliance Rangers", A),
             Troop(4, "Alliance Guard", A), Troop(5, "Alliance Commandos", A), Troop(6, "Imperial Levy", E),
@@ -220,14 +242,14 @@ public static class GameFolderWriter
 
         // Facilities: ALLFACSD holds 52-byte records; MANFACSD and PROFACSD 56-byte ones with a ProcessingRate.
         uint[] Fac(uint sdRef, string name, int size, uint sides) => R(sdRef, size, name, 5, sides, Builders,
-            (0x20, 10), (0x24, 1), (0x28, 1), (size - 4, size == 56 ? 10u : 5u));
+            (0x20, 10), (0x24, 1), (0x28, 0), (size - 4, size == 56 ? 10u : 5u));
         yield return F("ALLFACSD", 0x20, 0x22, Fac(0x20000001, "Relay Station", 52, Both),
             Fac(0x21000002, "Command Post", 52, A));
         yield return F("DEFFACSD", 0x22, 0x28,
             R(0x22000001, 60, "Ion Battery", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x23000002, 60, "Shield Dome", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x24000003, 60, "Generator Core", 5, Both, Builders, (0x20, 12), (0x24, 1), (0x28, 3)),
-            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 4)));
+            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 3)));
         yield return F("MANFACSD", 0x28, 0x2C, Fac(0x28000001, "Orbital Yard", 56, Both),
             Fac(0x29000002, "Drill Camp", 56, Both), Fac(0x2A000003, "Construction Yard", 56, Both));
         yield return F("PROFACSD", 0x2C, 0x30, Fac(0x2C000001, "Ore Mine", 56, Both),
@@ -312,7 +334,7 @@ public static class GameFolderWriter
     /// <summary>Every parameter id the simulation reads (by range); those not in the tables below are 10.</summary>
     private static readonly uint[] ParamIds = new (uint From, uint To)[]
     {
-        (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
+        (1, 2), (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
         (3584, 3590), (4096, 4100), (4608, 4612), (5120, 5200), (6144, 6200), (7168, 7172), (7680, 7780),
     }.SelectMany(r => Enumerable.Range((int)r.From, (int)(r.To - r.From)).Select(i => (uint)i)).ToArray();
 

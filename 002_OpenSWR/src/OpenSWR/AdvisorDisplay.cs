@@ -105,7 +105,7 @@ public sealed class ClipCommand(Texture2D[] frames, AudioStream? voice) : Adviso
     {
         if (Interrupted) return true;
         if (++_frame < frames.Length) display.Show(frames[_frame]);
-        return _frame >= frames.Length - 1 && !display.Saying;
+        return _frame >= frames.Length && !display.Saying;
     }
 }
 
@@ -133,7 +133,13 @@ public sealed class AdvisorSprites(SpriteDll dll)
     {
         var clip = Dll.Clip(rcId);
         var f = Dll.ClipFrames(clip);
-        var frames = f.Frames.Select(p => Assets.Texture(new IndexedBitmap(f.Width, f.Height, p, f.Palette), SpriteDll.TransparentIndex)).ToArray();
+        var frames = f.Frames.Select((p, i) =>
+        {
+            var tex = Assets.Texture(new IndexedBitmap(f.Width, f.Height, p, f.Palette), SpriteDll.TransparentIndex);
+            // Frame 0 is the clip's bitmap; frame i is drawn from its delta sprite (type 302) BaseBitmap + i.
+            if (Module != null) DrawLog.Register(tex, Module, (ushort)(clip.BaseBitmap + i), new Vector2I(f.Width, f.Height), SpriteDll.TransparentIndex, i == 0 ? 2 : 302);
+            return tex;
+        }).ToArray();
         return new ClipCommand(frames, clip.VoiceWave == 0 ? null : voices?.Wave(clip.VoiceWave));
     }
 

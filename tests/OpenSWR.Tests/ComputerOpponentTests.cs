@@ -1,0 +1,191 @@
+using OpenSWR.Data.Dat;
+using OpenSWR.Sim;
+using OpenSWR.Sim.Ai;
+using OpenSWR.Stubs.GameFolder;
+
+namespace OpenSWR.Tests;
+
+/// <summary>The Original computer opponent, played headless on the stand-in game folder; each computer side draws from its own seeded generator.</summary>
+public sealed class ComputerOpponentTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
+    private readonly GameDefinitions _defs;
+
+    public ComputerOpponentTests()
+    {
+        GameFolderWriter.Write(_dir);
+        _defs = GameDefinitions.Load(_dir);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static Func<int, int> Rand(int seed) { var r = new UiRandom(() => seed); return n => r.Rand(n); }
+
+    /// <summary>A new game with the player on <paramref name="player"/>, the Original on the other side (and on both with <paramref name="both"/>).</summary>
+    private GameState Game(Owner player, int seed, bool both = false)
+    {
+        var g = NewGame.Create(new GameSettings(player, 1, 0, 0, seed), _defs);
+        foreach (var side in new[] { Owner.Alliance, Owner.Empire })
+            if (both || side != player) g.Controllers[side] = new ComputerController(side) { Rand = Rand(seed + (int)side) };
+        return g;
+    }
+
+    /// <summary>Counts each side's orders that were carried out, by command type.</summary>
+    private static Dictionary<(Owner, int), int> Carried(GameState g)
+    {
+        var done = new Dictionary<(Owner, int), int>();
+        g.Clock.Executed = (c, r) => { if (r.Success) done[(c.Side, c.Type)] = done.GetValueOrDefault((c.Side, c.Type)) + 1; };
+        return done;
+    }
+
+    private static int Built(Dictionary<(Owner, int), int> done, Owner side) =>
+        new[] { CommandType.BuildFacility, CommandType.BuildShip, CommandType.BuildTraining }.Sum(t => done.GetValueOrDefault((side, t)));
+
+    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
+
+    [Theory]
+    [InlineData(Owner.Alliance, 8), InlineData(Owner.Empire, 10)]
+    public void OriginalBuildsMovesSendsMissionsAndFights(Owner player, int seed)
+    {
+        var g = Game(player, seed);
+        var ai = player == Owner.Alliance ? Owner.Empire : Owner.Alliance;
+        var done = Carried(g);
+        int moved = 0;
+        g.Clock.Executed += (c, r) => moved += r.Success && c.Side == ai && c.Type == CommandType.Move && c.Targets.Any(t => t.Target is Fleet) ? 1 : 0;
+        g.BattleTrace = [];
+        g.Clock.RunUntilDay(g, 300);
+        Assert.True(Built(done, ai) > 0 && moved > 0 && done.GetValueOrDefault((ai, CommandType.MissionCreate)) > 0,
+            string.Join(" ", done.Select(kv => $"{kv.Key}x{kv.Value}")));
+        Assert.NotEmpty(g.BattleTrace);
+    }
+
+    [Fact]
+    public void OriginalOnBothSides()
+    {
+        var g = Game(Owner.Alliance, 11, both: true);
+        var done = Carried(g);
+        g.Clock.RunUntilDay(g, 200);
+        Assert.All(new[] { Owner.Alliance, Owner.Empire }, side =>
+            Assert.True(Built(done, side) > 0 && done.GetValueOrDefault((side, CommandType.Move)) > 0, side.ToString()));
+    }
+
+    /// <summary>Loading ranks the computer's best products afresh, drawing on its generator, so both games take up one fresh generator a side after the load.</summary>
+    [Theory]
+    [InlineData(8, false, 60), InlineData(3, true, 80), InlineData(9, true, 130)]
+    public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
+    {
+        var g = Game(Owner.Alliance, seed, both);
+        g.Clock.RunUntilDay(g, day);
+        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
+        foreach (var k in g.Controllers.Values.Concat(h.Controllers.Values).OfType<ComputerController>()) k.Model.Rand = Rand(99 + (int)k.Side);
+        Assert.Equal(both ? 2 : 1, h.Controllers.Values.OfType<ComputerController>().Count());
+        g.Clock.RunUntilDay(g, day + 100);
+        h.Clock.RunUntilDay(h, day + 100);
+        Assert.Equal(Json(g), Json(h));
+    }
+
+    // The planners' rules, one test a rule, on a started Original (Empire) whose model the test sets.
+
+    /// <summary>The Empire's started controller, its ship research done.</summary>
+    private (GameState, ComputerController) Started()
+    {
+        var g = Game(Owner.Alliance, 8);
+        g.Clock.RunUntilDay(g, 2);
+        g.Sides[Owner.Empire].ResearchOrder[0] = 4;
+        return (g, (ComputerController)g.Controllers[Owner.Empire]);
+    }
+
+    /// <summary>Steps a planner for the controller until it ends, and the orders it gave.</summary>
+    private static List<Command> Steps(GameState g, ComputerController ai, Planner p)
+    {
+        var orders = new List<Command>();
+        for (int i = 0; i < 20; i++)
+        {
+            p.Done = false;
+            var c = p.Step(g, ai);
+            if (c is not null) orders.Add(c);
+            // A retarget is urgent: it ends the step, and the build order comes on the next.
+            if (p.Done && c?.Type != CommandType.Retarget) break;
+        }
+        return orders;
+    }
+
+    [Theory]
+    [InlineData(1, 1), InlineData(100000, 2)]
+    public void CapitalShipPlannerOrdersShipsForAnOpShortOfFirepower(int shortBy, int count)
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        var site = g.SystemsOf(Owner.Empire).First();
+        var r = m.Systems[site];
+        (r.Shipyards, r.IdleShipyard, m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (2, true, 1000, 0, 0);
+        r.SetRole(SystemRole.Shipyard, true);
+        var at = g.SystemsOf(Owner.Empire).Last();
+        m.FleetOps.Clear();
+        m.FleetOps[1] = new FleetOp(1) { Base = at, ShortFirepower = true, Firepower = -shortBy };
+        var p = new CapitalShipPlanner { Status = 1 };
+        p.List.Add(site);
+        var orders = Steps(g, ai, p);
+        var best = Research.Buildable(g, Owner.Empire, 0x28).Select(x => m.Catalogue![x.Common.Ref]!)
+            .Where(x => x.Is(ProductFilter.ArmedShip)).MaxBy(x => x.Value(Criterion.Firepower))!;
+        Assert.Equal([CommandType.Retarget, CommandType.BuildShip], orders.Select(c => c.Type));
+        Assert.Same(at, orders[0].ArgRef);
+        Assert.Equal([best.Type, (uint)count], orders[1].Fields);
+    }
+
+    [Fact]
+    public void CapitalShipPlannerOverBudgetScrapsTheWeakestShip()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        (m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (0, 0, 10);
+        var orders = Steps(g, ai, new CapitalShipPlanner { Status = 1 });
+        var scrap = Assert.Single(orders);
+        Assert.Equal(CommandType.Scrap, scrap.Type);
+        var ship = Assert.Single(scrap.Targets).Target;
+        Assert.True(Family.IsCapitalShip(ship.Type) && ship.Owner == Owner.Empire);
+        var fleet = m.Ships.Values.Where(x => x.Ship.Container == ship.Container && x.Own && x.Free && !x.Enroute && !x.DeathStar).ToList();
+        Assert.Equal(fleet.Min(x => x.Firepower), fleet.Single(x => x.Ship == ship).Firepower);
+    }
+
+    [Fact]
+    public void ControllerIssuesAtMostItsBudgetBetweenDailyResets()
+    {
+        var g = Game(Owner.Alliance, 10, both: true);
+        var ai = (ComputerController)g.Controllers[Owner.Empire];
+        ai.IssueTrace = [];
+        int Counted() => ai.IssueTrace.Count(t => t.Result.Success && t.Command.Type != 515);
+        var periods = new List<int>();
+        int start = 0;
+        while (g.Day < 120)
+        {
+            g.Clock.Step(g);
+            // The reset comes at the end of a step that raised DayDue, after that step's orders.
+            if (g.Clock.DayDue) { periods.Add(Counted() - start); start = Counted(); }
+        }
+        // Without the resets the count would stop at the budget for good.
+        Assert.True(periods.Max() <= ai.Budget && periods.Skip(60).Sum() > ai.Budget, string.Join(",", periods));
+    }
+
+    [Theory]
+    [InlineData(0, 1, false), InlineData(1, 1, true), InlineData(2, 2, true), InlineData(3, 1, false)]
+    public void PlannerStatusesOneAndTwoSurviveATurnAndOthersRunAgain(int status, int after, bool done)
+    {
+        var (_, ai) = Started();
+        var p = new Planner(3) { Status = status, Done = true };
+        p.Think(ai);
+        Assert.Equal((after, done), (p.Status, p.Done));
+        ai.Model.UnnamedShips = 0;
+        var naming = new Planner(14) { Status = 0, Done = true };
+        naming.Think(ai);
+        Assert.Equal((0, true), (naming.Status, naming.Done));
+    }
+
+    [Fact]
+    public void DelegateOutsideStateOneEndsWithoutAnOrder()
+    {
+        var d = new ProductionDelegate { Machine = 3, Done = false };
+        Assert.Null(d.Step(null!, null!, 2));
+        Assert.Equal((0, true), (d.Machine, d.Done));
+    }
+}
