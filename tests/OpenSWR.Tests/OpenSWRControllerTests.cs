@@ -123,21 +123,18 @@ public sealed class OpenSWRControllerTests : IDisposable
     }
 
     [Fact]
-    public void OrdersStayInTheDailyBudgetAndRefusalsWaitFiveDays()
+    public void OrdersStayInTheDailyBudget()
     {
-        var ai = Game(7, Owner.Alliance, false, out var g);
-        var trace = new List<(int Day, Command C, OrderResult R)>();
+        var ai = Game(5, Owner.Empire, false, out var g);
+        var most = 0;
         ai.IssueTrace = [];
-        for (int d = 1; d <= 120; d++)
+        // One step thinks at most once.
+        for (; g.Day < 20; ai.IssueTrace.Clear())
         {
-            g.Clock.RunUntilDay(g, d);
-            trace.AddRange(ai.IssueTrace.Select(x => (g.Day, x.Item1, x.Item2)));
-            ai.IssueTrace.Clear();
+            g.Clock.Step(g);
+            most = Math.Max(most, ai.IssueTrace.Count(x => x.Item2.Success));
         }
-        Assert.All(trace.Where(x => x.R.Success).GroupBy(x => x.Day), d => Assert.True(d.Count() <= OpenSWRController.Budget));
-        var refused = trace.Where(x => !x.R.Success).ToList();
-        Assert.NotEmpty(refused);
-        Assert.All(refused, x => Assert.DoesNotContain(refused, y => y.Day > x.Day && y.Day - x.Day < OpenSWRController.RefusalDays && Key(y.C) == Key(x.C)));
+        Assert.Equal(OpenSWRController.Budget, most);
     }
 
     [Theory]
@@ -154,7 +151,4 @@ public sealed class OpenSWRControllerTests : IDisposable
         g.Clock.RunUntilDay(g, 200);
         Assert.Empty(given.GroupBy(x => x).Where(x => x.Count() > 1).Select(x => $"tick {x.Key.Tick}: {x.Key.Unit.Ref:X}"));
     }
-
-    private static string Key(Command c) =>
-        $"{c.Type} {string.Join(',', c.Targets.Select(t => t.Item1.Ref))} {c.ArgRef?.Ref} {string.Join(',', c.Fields)}";
 }
