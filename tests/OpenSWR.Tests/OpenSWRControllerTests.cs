@@ -33,15 +33,6 @@ public sealed class OpenSWRControllerTests : IDisposable
 
     private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 
-    /// <summary>The saved game, with the views, timers and objects (saved in their tables' own order) sorted.</summary>
-    private static string State(GameState g)
-    {
-        var j = System.Text.Json.Nodes.JsonNode.Parse(Json(g))!.AsObject();
-        foreach (var k in new[] { "views", "timers", "objects" })
-            j[k] = new System.Text.Json.Nodes.JsonArray([.. j[k]!.AsArray().Select(x => x!.ToJsonString()).Order().Select(x => System.Text.Json.Nodes.JsonNode.Parse(x))]);
-        return j.ToJsonString();
-    }
-
     [Theory]
     [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance), InlineData(8, Owner.Empire)]
     public void PlaysBuildsMovesSpiesFightsAndTaunts(int seed, Owner human)
@@ -78,7 +69,7 @@ public sealed class OpenSWRControllerTests : IDisposable
         ai.Taunts = Lines;
         g.Clock.RunUntilDay(g, 200);
         h.Clock.RunUntilDay(h, 200);
-        Assert.Equal(State(g), State(h));
+        Assert.Equal(Json(g), Json(h));
     }
 
     // Its rules, one test each.
