@@ -98,16 +98,17 @@ public sealed class OpenSWRControllerTests : IDisposable
     }
 
     [Fact]
-    public void TauntsAreTenDaysApartAndCycleTheirOccasionsLines()
+    public void TauntsAreTenDaysApartCycleTheirLinesAndNameOnlySeenSystems()
     {
-        Game(3, Owner.Empire, true, out var g);
+        var ai = Game(3, Owner.Empire, true, out var g);
+        ai.Names = _ => "Far Point";
         g.Clock.RunUntilDay(g, 120);
         var chat = Chat(g);
-        Assert.True(chat.Count > 2);
+        Assert.True(chat.Count > 2 && chat.Any(m => m.Subject != 0));
         Assert.All(chat.Zip(chat.Skip(1)), p => Assert.True(p.Second.Day - p.First.Day >= OpenSWRController.TauntCooldownDays));
-        // Each occasion's lines are taken in turn from the seed on; headless, the system is never named.
+        // Each occasion's lines are taken in turn from the seed on; the system is named only where the rival sees it.
         var said = chat.Select(m => Enumerable.Range(0, OpenSWRTaunts.Keys.Length).SelectMany(o =>
-            Lines.Lines((OpenSWRTaunts.Occasion)o).Select((x, i) => (o, i, x.Replace("{system}", "that system"))))
+            Lines.Lines((OpenSWRTaunts.Occasion)o).Select((x, i) => (o, i, x.Replace("{system}", m.Subject != 0 ? "Far Point" : "that system"))))
             .Single(x => x.Item3 == m.Text)).ToList();
         foreach (var o in said.GroupBy(x => x.o))
             Assert.Equal(o.Select((_, n) => (3 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
