@@ -2,6 +2,9 @@ using OpenSWR.Data.Dat;
 using OpenSWR.Data.Mods;
 using OpenSWR.Stubs.GameFolder;
 
+// The screens and the computer opponents share process-wide state (the scene tree, user://, a shared random).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace OpenSWR.Tests;
 
 /// <summary>Reading the game data from a folder, through the stand-in game folder written to a temp dir.</summary>
