@@ -126,10 +126,13 @@ public static class GameFolderWriter
         yield return ("TEXTTACT.DLL", new PeWriter().Strings(Numbered(Ids((1, 64), (44417, 44417), (44433, 44433), (44443, 44443)))));
 
         // TACTICAL: the panels' and HUD's bitmaps (1000-1400, 2001-2160), the palettes 15001 and 5557 (the
-        // fallback), and run-length images: the fighters' (4000-4140), the effects' (5500-5526, 14000-14030).
+        // fallback), the ships' models, and run-length images: the fighters' (4000-4140), the effects' (5500-5526, 14000-14030).
         var tactical = Bitmaps(Ids((1000, 1400), (2001, 2160)));
         foreach (ushort id in new ushort[] { 15001, 5557 }) tactical.Add(ResId.Bitmap, id, MediaWriter.Palette());
         foreach (var id in Ids((4000, 4140), (5500, 5526), (14000, 14030))) tactical.Add(ResId.Bitmap, id, MediaWriter.Rle(8, 8, 1));
+        // The ships' models (.X, type 300): the three of each set 2010.. and 2510.., all one box.
+        var mesh = MediaWriter.XMesh();
+        foreach (var set in Ids((0, 28))) foreach (var i in Ids((0, 2))) tactical.Add(new ResId(300), (ushort)((set < 15 ? 2010 + 10 * set : 2510 + 10 * (set - 15)) + i), mesh);
         yield return ("TACTICAL.DLL", tactical);
 
         // The encyclopaedia: per record (entry StringId % 4096 + 4096) a text page and the name of its
@@ -255,7 +258,7 @@ public static class GameFolderWriter
             R(0x22000001, 60, "Ion Battery", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x23000002, 60, "Shield Dome", 5, Both, Builders, (0x20, 10), (0x24, 1), (0x28, 2)),
             R(0x24000003, 60, "Generator Core", 5, Both, Builders, (0x20, 12), (0x24, 1), (0x28, 3)),
-            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 4)));
+            R(0x25000004, 60, "Moon Shield", 5, E, Builders, (0x20, 20), (0x24, 2), (0x28, 3)));
         yield return F("MANFACSD", 0x28, 0x2C, Fac(0x28000001, "Orbital Yard", 56, Both),
             Fac(0x29000002, "Drill Camp", 56, Both), Fac(0x2A000003, "Construction Yard", 56, Both));
         yield return F("PROFACSD", 0x2C, 0x30, Fac(0x2C000001, "Ore Mine", 56, Both),
@@ -324,7 +327,7 @@ public static class GameFolderWriter
         // Seed families, keys 1-2 (the general params 5130-5143 give that range). A first reference
         // of 0 puts the rest straight into the target; otherwise the first item hosts the rest.
         yield return ("FACLHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001, 0x21000002]), (2, 1, [0, 0x29000002, 0x2A000003])]));
-        yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x22000001])]));
+        yield return ("FACLCRTB", DatWriter.SeedFamilies([(1, 1, [0, 0x28000001, 0x2C000001]), (2, 1, [0, 0x29000002, 0x2A000003])]));
         yield return ("CMUNYVTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000002]), (2, 1, [0, 0x3C000002])]));
         yield return ("CMUNHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000001]), (2, 1, [0, 0x3C000001])]));
         yield return ("CMUNCRTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000008]), (2, 1, [0, 0x3C000006])]));
@@ -340,7 +343,7 @@ public static class GameFolderWriter
     /// <summary>Every parameter id the simulation reads (by range); those not in the tables below are 10.</summary>
     private static readonly uint[] ParamIds = new (uint From, uint To)[]
     {
-        (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
+        (1, 2), (512, 520), (1048, 1050), (1536, 1543), (1991, 1996), (2048, 2054), (2560, 2590), (3076, 3090),
         (3584, 3590), (4096, 4100), (4608, 4612), (5120, 5200), (6144, 6200), (7168, 7172), (7680, 7780),
     }.SelectMany(r => Enumerable.Range((int)r.From, (int)(r.To - r.From)).Select(i => (uint)i)).ToArray();
 
