@@ -140,7 +140,7 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     [Fact]
     public void OrdersMenusConfirmAndDragAndDrop()
     {
-        // A fleet's route through its object menu asks first; Yes sends it.
+        // A fleet's order that asks first (OPENSWR_DEMO_MENU=confirm, as its object menu gives it): Yes sends it.
         var screen = Start("DEMO_DAYS=1;DEMO_MENU=confirm");
         Click(Find<ConfirmWindow>()!.GetChildren().OfType<FrontButton>().First());
         Assert.EndsWith("done", Status(screen));
@@ -206,8 +206,9 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     public void SaveAndLoad()
     {
         // In the game, the options save slot 1 and go back (OPENSWR_DEMO_OPTIONS); a quick save
-        // (Shift+F5); each quick load (Shift+F9) and five days give the same game (a load picks the
-        // music anew, a draw of the shared random the unsaved game did not make).
+        // (Shift+F5); each quick load (Shift+F9) and five days give the same game. (The game that ran
+        // on unsaved may differ: a load, like a track's end, picks music by the random the computer
+        // opponent shares.)
         var screen = Start("FRONT_DEMO=ingame;DEMO_OPTIONS=6F,90", menu: true);
         Assert.True(File.Exists(Path.Combine(_user, "saves", "slot1.json")));
         // The window layout: the messages (F6) saved open come back on loading.
