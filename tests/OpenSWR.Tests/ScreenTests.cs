@@ -248,6 +248,25 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Assert.Equal("MDATA.106", movie);
     }
 
+    [Fact]
+    public void TheHostPrintsTheTreeAndTheDrawLog()
+    {
+        // The host from the start, a new game (OPENSWR_FRONT_DEMO), a day and the fleets window
+        // (OPENSWR_DEMO_*); the printed tree and OPENSWR_DRAWLOG's JSON line per draw call.
+        string log = Path.Combine(_user, "draw.jsonl");
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", [typeof(Host).Assembly.Location, folder.Dir]) { RedirectStandardOutput = true };
+        foreach (var (k, v) in new[] { ("OPENSWR_USER_DIR", _user), ("OPENSWR_FRONT_DEMO", "start"), ("OPENSWR_DEMO_DAYS", "1"),
+            ("OPENSWR_DEMO_WINDOWS", "16"), ("OPENSWR_DRAWLOG", log), ("OPENSWR_FRAMES", "30") }) start.Environment[k] = v;
+        using var host = System.Diagnostics.Process.Start(start)!;
+        string tree = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        Assert.Contains("  MainScreen MainScreen\n", tree);
+        Assert.Contains("FleetWindow FleetWindow", tree);
+        var draws = File.ReadAllLines(log).Select(l => System.Text.Json.JsonDocument.Parse(l).RootElement).ToList();
+        Assert.Contains(draws, d => d.GetProperty("node").GetString() == "FleetWindow");
+        Assert.Contains(draws, d => d.TryGetProperty("res", out var r) && r.GetString() == "strategy.dll:2:901");
+    }
+
     private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
         ScreenViews.Sector(screen.Game!, s.Sector, Owner.Alliance).First(v => v.System == s).Icons;
 }
