@@ -49,9 +49,9 @@ public static class MapFilter {
     private static bool Sees(GameObject o, Owner side) => o.Owner == side || Knowledge.IsLive(o, side);
     private static FilterCell Cell(GameState game, Owner side, StarSystem s, int mode, List<Seen> contents, IReadOnlyCollection<int>? list) {
         var seen = Knowledge.See(game, s, side);
-        var other = side == Owner.Alliance ? Owner.Command : Owner.Alliance;
+        var other = side == Owner.Alliance ? Owner.Empire : Owner.Alliance;
         if (mode is 146 or 147)
-            return seen.Explored && list is not null && list.Contains((int)OpenSWR.Data.Dat.SdRef.IndexOf(s.Type)) ? new(Glyph(7, mode == 146 ? Owner.Command : Owner.Alliance, 6, 5, 3, 2), false) : new(0, true);
+            return seen.Explored && list is not null && list.Contains((int)OpenSWR.Data.Dat.SdRef.IndexOf(s.Type)) ? new(Glyph(7, mode == 146 ? Owner.Empire : Owner.Alliance, 6, 5, 3, 2), false) : new(0, true);
         // Mode 23 inverts visibility: it marks only unexplored systems and hides explored ones.
         if (mode == 23) return seen.Explored ? new(0, true) : new(Glyph(82, Owner.Neutral, 81, 80, 60, 59, 50), false);
         // Unexplored systems are hidden except in modes 34 and 68. Destroyed systems are hidden

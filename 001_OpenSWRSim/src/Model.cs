@@ -39,7 +39,7 @@ public sealed record GameSettings(
 
 /// <summary>
 /// A flag for each of the two sides, <see cref="Alliance"/> and <see cref="Empire"/>.
-/// Indexing by <see cref="Owner.Neither"/> gives false.
+/// Indexing by <see cref="Owner.None"/> gives false.
 /// </summary>
 public readonly record struct SideSet(bool Alliance, bool Empire)
 {
@@ -53,7 +53,7 @@ public readonly record struct SideSet(bool Alliance, bool Empire)
     /// </summary>
     public bool this[Owner side] => side == Owner.Alliance ? Alliance : side == Owner.Empire && Empire;
     /// <summary>
-    /// Owner.Neither leaves the set unchanged, which is why Only(Neither) is None.
+    /// Owner.None leaves the set unchanged, which is why Only(Neither) is None.
     /// </summary>
     public SideSet With(Owner side, bool value) => side switch
     {
@@ -62,7 +62,7 @@ public readonly record struct SideSet(bool Alliance, bool Empire)
         _ => this,
     };
 
-    /// <summary>The given side only. For <see cref="Owner.Neither"/> this is no side.</summary>
+    /// <summary>The given side only. For <see cref="Owner.None"/> this is no side.</summary>
     public static SideSet Only(Owner side) => None.With(side, true);
 }
 

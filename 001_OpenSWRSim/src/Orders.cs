@@ -184,7 +184,7 @@ public static class Orders
     {
         // Only player or enemy owned objects, and only those of the commanding side, can be
         // ordered.
-        if (o.Owner is not (Owner.Player or Owner.Enemy) || o.Owner != c.Side)
+        if (o.Owner is not (Owner.Alliance or Owner.Empire) || o.Owner != c.Side)
             return new OrderResult(1, 20);
         // These command types may act on objects still under construction.
         if (!o.Completed && c.Type is not (515 or 516 or 533 or 577))
@@ -691,7 +691,7 @@ public static class Orders
         if (c.Fields[2] == 0) return ([], new OrderResult(64, 146));
         if (game.Definitions.Missions.All(m => m.Common.Ref != c.Fields[2])) return ([], Fail);
         var owner = targets.Count > 0 ? targets[0].Owner : c.Side;
-        if (owner is not (Owner.Player or Owner.Enemy))
+        if (owner is not (Owner.Alliance or Owner.Empire))
             return ([], new OrderResult(1, 20));
         if (c.ArgRef is not { Deleted: false })
             return ([], new OrderResult(64, 32));

@@ -22,7 +22,7 @@ public static class Prisoners
         var credited = Systems.Allowed(game, c, Owner.Alliance);
         var other    = Systems.Allowed(game, c, Owner.Empire);
         return credited && !other ? Owner.Alliance
-             : other && !credited ? Owner.Empire : Owner.Free;
+             : other && !credited ? Owner.Empire : Owner.Neutral;
     }
 
     /// <summary>§2.11.5. Captor is not cleared if the state is unchanged.</summary>

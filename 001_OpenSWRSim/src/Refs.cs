@@ -75,11 +75,6 @@ namespace OpenSWR.Sim
         Alliance = 1,
         Empire = 2,
         Neutral = 3,
-        // Other names the code uses for the same sides.
-        Neither = None,
-        Rebel = Alliance, Rebels = Alliance, Player = Alliance, PlayerA = Alliance, Side1 = Alliance, PLAYER1 = Alliance, One = Alliance,
-        Enemy = Empire, Heretics = Empire, Command = Empire, Side2 = Empire, PLAYER2 = Empire, Two = Empire,
-        Free = Neutral, Pirate = Neutral,
     }
     /// <summary>
     /// Per-side arrays hold one slot each for the Alliance, the Empire and the third party.

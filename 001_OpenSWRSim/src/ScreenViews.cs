@@ -67,7 +67,7 @@ public static class ScreenViews
     public static List<ViewObject> Existing(GameState game, GameObject container, Owner side) =>
         [.. Contents(game, container, side).Where(x => x.Existing)];
 
-    private static Owner Enemy(Owner side) => side == Owner.Alliance ? Owner.Heretics : Owner.Alliance;
+    private static Owner Enemy(Owner side) => side == Owner.Alliance ? Owner.Empire : Owner.Alliance;
 
     /// <summary>
     /// Where a system's stars and icon sit on the sector picture (starsystems.md:422-426): the
@@ -657,7 +657,7 @@ public static class ScreenViews
             return rows;
         }
 
-        Owner owner = tab == 1 ? Owner.Alliance : Owner.Heretics;
+        Owner owner = tab == 1 ? Owner.Alliance : Owner.Empire;
         // Tabs 1 and 2 choose the side and its heading string, 6435 or 6436.
         rows.Add(new(null, 6434 + tab, 11, true, -1, 0));
         foreach (Fleet fleet in system.Contents.OfType<Fleet>().Where(f => f.Owner == owner && f.Usable))

@@ -11,5 +11,5 @@ public readonly record struct SectorIcon(int Mode, int Count, Owner Colour)
   /// <summary>
   /// If the icon is visible. It's only visible if its count is positive and it has a side's colour.
   /// </summary>
-  public bool Shown => Count > 0 && Colour is Owner.Rebel or Owner.Pirate or Owner.Empire;
+  public bool Shown => Count > 0 && Colour is Owner.Alliance or Owner.Neutral or Owner.Empire;
 }

@@ -83,7 +83,7 @@ public partial class FleetWindow : SystemWindow
     /// <summary>FleetList::SetUpdateVariables: with fleet rows but none of our own, the opposite skin.</summary>
     protected override Owner SkinOwner =>
         _rows.Any(r => !r.Ship)
-            ? (_rows.Any(r => !r.Ship && r.Object.Owner == Side) ? Side : (Side != OpenSWR.Sim.Owner.Player ? OpenSWR.Sim.Owner.Player : OpenSWR.Sim.Owner.Enemy))
+            ? (_rows.Any(r => !r.Ship && r.Object.Owner == Side) ? Side : (Side != OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire))
             : base.SkinOwner;
 
     private List<GameObject> SelectedFleets =>
@@ -156,7 +156,7 @@ public partial class FleetWindow : SystemWindow
             : Presence.None).ToArray();
         _list.Count = _contents.Count;
         var panelSide = PanelSide;
-        bool player = panelSide == OpenSWR.Sim.Owner.Player;
+        bool player = panelSide == OpenSWR.Sim.Owner.Alliance;
         for (int i = 0; i < 4; i++)
         {
             var tab = _tabs[i];
@@ -270,7 +270,7 @@ public partial class FleetWindow : SystemWindow
             Assets.TextWidth(10, name) > r.Size.X - 5 ? TextFormat.Row : TextFormat.CentredRow, 1f);
         DrawPresence(l, p, _masks.ElementAtOrDefault(i), v.Owner, 33);
         if (l.Selected.Contains(i))
-            DrawBitmap(l, v.Owner == OpenSWR.Sim.Owner.Player ? 10401 : 10451, p);
+            DrawBitmap(l, v.Owner == OpenSWR.Sim.Owner.Alliance ? 10401 : 10451, p);
     }
 
     /// <summary>FleetMemberList::StartMemberRendering: unit picture, name, presence, frame.</summary>
@@ -284,14 +284,14 @@ public partial class FleetWindow : SystemWindow
             name, 9, Colors.White, Assets.TextWidth(9, name) > r.Size.X - 5 ? TextFormat.Row : TextFormat.CentredRow, 1f);
         DrawPresence(l, p, _contentMasks.ElementAtOrDefault(i), v.Owner, 23);
         if (l.Selected.Contains(i))
-            DrawBitmap(l, PanelSide == OpenSWR.Sim.Owner.Player ? 10420 : 10470, p + new Vector2(1, 1));
+            DrawBitmap(l, PanelSide == OpenSWR.Sim.Owner.Alliance ? 10420 : 10470, p + new Vector2(1, 1));
     }
 
     /// <summary>FleetWindow::DrawFleetListFronts keyed by the cover skin.</summary>
     private Owner PanelSide =>
         _fleets.Selected.Any(i => i < _rows.Count && _rows[i].Object.Owner == Side)
             ? Side
-            : (Side != OpenSWR.Sim.Owner.Player ? OpenSWR.Sim.Owner.Player : OpenSWR.Sim.Owner.Enemy);
+            : (Side != OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire);
 
     /// <summary>Draws each art layer of the object's picture at <paramref name="at"/>, each at its own size.</summary>
     private void DrawLayers(CanvasItem c, ViewObject v, Vector2 at)
@@ -342,7 +342,7 @@ public partial class FleetWindow : SystemWindow
         // the list.
         if (_fleets == null || _fleets.Selected.Count == 0)
             return;
-        bool player = PanelSide == OpenSWR.Sim.Owner.Player;
+        bool player = PanelSide == OpenSWR.Sim.Owner.Alliance;
         int panel = player ? 10407 : 10457;
         // Each panel texture is loaded at most once and cached by id. A failed load is cached too,
         // as null, so it is not tried again.

@@ -46,7 +46,7 @@ public partial class GalaxyMap : Node2D
     };
 
     /// <summary>The side whose view the map shows.</summary>
-    public Owner Side { get; set; } = OpenSWR.Sim.Owner.Side1;
+    public Owner Side { get; set; } = OpenSWR.Sim.Owner.Alliance;
 
     /// <summary>True while something covers the map, so that nothing counts as hovered.</summary>
     public Func<bool> Covered { get; set; }
@@ -286,8 +286,8 @@ public partial class GalaxyMap : Node2D
 
     private static Color OwnerColor(Owner o) => o switch
     {
-        OpenSWR.Sim.Owner.Side1 => new Color(1f, 0.35f, 0.25f),
-        OpenSWR.Sim.Owner.Side2 => new Color(0.35f, 0.60f, 1f),
+        OpenSWR.Sim.Owner.Alliance => new Color(1f, 0.35f, 0.25f),
+        OpenSWR.Sim.Owner.Empire => new Color(0.35f, 0.60f, 1f),
         _ => new Color(0.75f, 0.75f, 0.75f),
     };
 
@@ -345,7 +345,7 @@ public partial class GalaxyMap : Node2D
         // the draw log.
         DrawSetTransform(at);
         var xf = new Transform2D(0, at);
-        Owner other = Side == OpenSWR.Sim.Owner.Side1 ? OpenSWR.Sim.Owner.Side2 : OpenSWR.Sim.Owner.Side1;
+        Owner other = Side == OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Alliance;
         // The side's square is hollow only when every one of its fleets here is en route.
         if (mine > 0)
             MarkerSquare(new Vector2(-6, -7), mine, Side, fleets.Where(f => f.Owner == Side).All(f => f.Enroute));

@@ -29,7 +29,7 @@ public abstract partial class GameWindow : Control
 	protected readonly MainScreen Screen;
 	protected GameState Game => Screen.Game;
 	protected Owner Side => Screen.Side;
-	protected bool A => Side == OpenSWR.Sim.Owner.PlayerA;
+	protected bool A => Side == OpenSWR.Sim.Owner.Alliance;
 
     /// <summary>Register everything needed to draw this window</summary>
     protected GameWindow(MainScreen screen, WindowAddress id, Vector2 size)

@@ -39,9 +39,9 @@ public partial class MainMenu : Control
 		Add(109, new FrontButton(), 362, 293, 24, 21, 4109, null, () => Bay(3));
 		
 		Animated(101, 11031, 15, 10007, 437, 307, 62, 55, 4098, 8004,
-			() => StartAs(OpenSWR.Sim.Owner.Player));
+			() => StartAs(OpenSWR.Sim.Owner.Alliance));
 		Animated(102, 11001, 15, 10009, 153, 308, 62, 55, 4099, 8004,
-			() => StartAs(OpenSWR.Sim.Owner.Enemy));
+			() => StartAs(OpenSWR.Sim.Owner.Empire));
 
 		_radio =
 		[

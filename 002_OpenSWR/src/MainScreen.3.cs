@@ -35,7 +35,7 @@ public partial class MainScreen : Node2D
         // 0x7ffffffe is used; only a positive value fixes the seed.
         int.TryParse(Environment.GetEnvironmentVariable("OPENSWR_DEMO_SEED"), out var demoSeed);
         settings ??= new GameSettings(
-            _side == 0 ? OpenSWR.Sim.Owner.Rebels : OpenSWR.Sim.Owner.Empire, _galaxySize, 1, 0,
+            _side == 0 ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire, _galaxySize, 1, 0,
             demoSeed > 0 ? demoSeed : GD.RandRange(1, 0x7ffffffe),
             false, FrontSettings.Opponent);
         var (side, seed) = (settings.PlayerSide, settings.Seed);
@@ -136,7 +136,7 @@ public partial class MainScreen : Node2D
         Windows.Clear();
         // start: false keeps ShowSide from starting a fresh game over the one just loaded; any
         // side other than the Rebels shows frame 1.
-        ShowSide(game.Settings.PlayerSide != OpenSWR.Sim.Owner.Rebels ? 1 : 0, start: false);
+        ShowSide(game.Settings.PlayerSide != OpenSWR.Sim.Owner.Alliance ? 1 : 0, start: false);
         AttachControllers(game);
         _game = game;
         _fault = null;
@@ -186,7 +186,7 @@ public partial class MainScreen : Node2D
         if (game.Controllers.Count == 0)
         {
             var player = game.Settings.PlayerSide;
-            var computer = player == OpenSWR.Sim.Owner.Rebels ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Rebels;
+            var computer = player == OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Alliance;
             game.Controllers[player] = new HumanController(player);
             game.Controllers[computer] = game.Settings.Opponent == ComputerOpponent.OpenSWR ?
                 new OpenSWRController(computer) : new ComputerController(computer);
@@ -302,7 +302,7 @@ public partial class MainScreen : Node2D
     void DemoBattle(string mode)
     {
         var game = _game;
-        var other = _map.Side == OpenSWR.Sim.Owner.Rebels ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Rebels;
+        var other = _map.Side == OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Alliance;
         Fleet ours = game.Systems.SelectMany(OwnFleets).FirstOrDefault(fleet => fleet.Contents.Any(x => Family.IsCapitalShip(x.Type) && x.Usable));
         // The part before any '+' picks the demo mode; suffixes such as +1, +3, +msg and +reopen
         // change what follows.
@@ -360,8 +360,8 @@ public partial class MainScreen : Node2D
         Fleet Present(Owner owner) => at.Contents.Concat(at.Contents.OfType<Fleet>())
             .OfType<Fleet>().FirstOrDefault(fleet => fleet.Owner == owner && fleet.Contents.Count > 0);
         if (Present(OpenSWR.Sim.Owner.Empire) is { } empire) Objects.Create(game, 0x18000038, OpenSWR.Sim.Owner.Empire, empire, true);
-        if (Present(OpenSWR.Sim.Owner.Rebels)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type)) is { } carrier)
-            Objects.Create(game, 0x1C00003B, OpenSWR.Sim.Owner.Rebels, carrier, true);
+        if (Present(OpenSWR.Sim.Owner.Alliance)?.Contents.FirstOrDefault(ship => Family.IsCapitalShip(ship.Type)) is { } carrier)
+            Objects.Create(game, 0x1C00003B, OpenSWR.Sim.Owner.Alliance, carrier, true);
     }
 
     void DemoPanels()

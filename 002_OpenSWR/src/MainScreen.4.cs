@@ -54,7 +54,7 @@ public partial class MainScreen : Node2D
         // Max is inclusive, hence the +1: a fill covering x 10..19 gives width 10.
         return new Rect2I(min, max - min + Vector2I.One);
     }
-    bool SideOne => _map.Side == OpenSWR.Sim.Owner.Side1;
+    bool SideOne => _map.Side == OpenSWR.Sim.Owner.Alliance;
 
     void SetFilter(int mode, IReadOnlyCollection<int> list = null, bool? sound = null)
     {
@@ -460,7 +460,7 @@ public partial class MainScreen : Node2D
     internal void OpenObjectMenu(List<(GameObject Object, int X)> selection, Vector2 at)
     {
         var rows = UiRcData.BuildMenu(ObjectCommands.Rows(_game, _map.Side, selection).Select(r => (r.Id, r.Enabled, r.Checked)), Assets.Menu);
-        if (rows.Count > 0) OpenMenu(new GameMenu(rows, at, _map.Side == OpenSWR.Sim.Owner.Side1, id => Dispatch(id, selection, null, true)));
+        if (rows.Count > 0) OpenMenu(new GameMenu(rows, at, _map.Side == OpenSWR.Sim.Owner.Alliance, id => Dispatch(id, selection, null, true)));
     }
 
     /// <summary>Shows a menu on the HUD, closing any menu already open.</summary>

@@ -59,7 +59,7 @@ public partial class ManufacturingWindow : SystemWindow {
                 // second.
                 if (l.Selected.Contains(i)) {
                     CellList.Centred(l, Bitmap(false, SkinOwner switch {
-                        OpenSWR.Sim.Owner.One => 10262, OpenSWR.Sim.Owner.Two => 10263, _ => 10264
+                        OpenSWR.Sim.Owner.Alliance => 10262, OpenSWR.Sim.Owner.Empire => 10263, _ => 10264
                     }), new Vector2(67, 35), r);
                 }
             }, false);
@@ -95,7 +95,7 @@ public partial class ManufacturingWindow : SystemWindow {
         // stale rows.
         _selected.RemoveAll(m => !_managers.Contains(m));
         int normal = Knowledge.See(Game, Sys, Side).Owner switch {
-            OpenSWR.Sim.Owner.One => 10312, OpenSWR.Sim.Owner.Two => 10315, _ => 10318
+            OpenSWR.Sim.Owner.Alliance => 10312, OpenSWR.Sim.Owner.Empire => 10315, _ => 10318
         };
         // Each pressed image is one id below its normal image, e.g. 10312 gives 10311.
         int pressed = normal - 1;
@@ -198,7 +198,7 @@ public partial class ManufacturingWindow : SystemWindow {
             && RowAt(p) is { } start && _selected.Contains(start)) {
             _dragging = true;
             int icon = SkinOwner switch {
-                OpenSWR.Sim.Owner.One => 10305, OpenSWR.Sim.Owner.Two => 10308, _ => 0
+                OpenSWR.Sim.Owner.Alliance => 10305, OpenSWR.Sim.Owner.Empire => 10308, _ => 0
             };
             // The drag icon has variants for one, two and three or more managers: base +
             // min(count, 3) - 1.
@@ -259,7 +259,7 @@ public partial class ManufacturingWindow : SystemWindow {
             DrawLine(p + new Vector2(0, 13.5f), p + new Vector2(162, 13.5f), Colors.White);
             DrawLog.Segment(this, p + new Vector2(0, 13.5f), p + new Vector2(162, 13.5f), Colors.White, null);
             int frameId = SkinOwner switch {
-                OpenSWR.Sim.Owner.One => 10291, OpenSWR.Sim.Owner.Two => 10293, _ => 10295
+                OpenSWR.Sim.Owner.Alliance => 10291, OpenSWR.Sim.Owner.Empire => 10293, _ => 10295
             };
             // The header image for unselected managers is the id right after the selected one.
             frameId += _selected.Contains(manager) ? 0 : 1;

@@ -11,8 +11,8 @@ public static class MessageFormat
 	{
 		// Only the two player sides map to a side name; any other Side value falls through to the
 		// argument's own text.
-		if (a.Side is Owner.PLAYER1 or Owner.PLAYER2)
-			return Assets.Side(a.Side == Owner.PLAYER1);
+		if (a.Side is Owner.Alliance or Owner.Empire)
+			return Assets.Side(a.Side == Owner.Alliance);
 		return a.Text ?? "";
 	}
 

@@ -36,7 +36,7 @@ public partial class OptionsScreen : Control
     public Action? MusicChanged { get; set; }
 
     /// <summary>The side the game belongs to; only its button bitmaps differ.</summary>
-    public Owner Side { get; set; } = OpenSWR.Sim.Owner.Player;
+    public Owner Side { get; set; } = OpenSWR.Sim.Owner.Alliance;
     public Dictionary<int, FrontButton> Controls { get; } = [];
     private readonly ConfigFile _slots = new();
     private Error _slotsLoad;
@@ -124,7 +124,7 @@ public partial class OptionsScreen : Control
         Add(0x91, new() { Up = Assets.Bitmap(10035), Down = Assets.Bitmap(10036) }, 76, 381, 42, 42, 0x1014, RestartGame);
         /* Back is only enabled in a game; its bitmaps depend on where the panel was
            opened from and on the side. */
-        ushort back = FromTactical ? (ushort)10026 : Side == OpenSWR.Sim.Owner.Rebel ? (ushort)10023 : (ushort)10020;
+        ushort back = FromTactical ? (ushort)10026 : Side == OpenSWR.Sim.Owner.Alliance ? (ushort)10023 : (ushort)10020;
         Add(0x90, new() { Up = Assets.Bitmap(back), Down = Assets.Bitmap((ushort)(back + 1)), DisabledImage = Assets.Bitmap((ushort)(back + 2)), Disabled = !InGame }, 162, 382, 42, 42, 0x1015, () =>
                   {
                       // Settings are saved before leaving, even though each slider and switch
@@ -251,7 +251,7 @@ public partial class OptionsScreen : Control
             if (Occupied(slot) && _slots.HasSection($"slot{slot}"))
             {
                 // A missing side value defaults to 1.
-                Texture2D dude = Assets.Bitmap((int)_slots.GetValue($"slot{slot}", "side", 1) == (int)OpenSWR.Sim.Owner.Rebel ? (ushort)10055 : (ushort)10056);
+                Texture2D dude = Assets.Bitmap((int)_slots.GetValue($"slot{slot}", "side", 1) == (int)OpenSWR.Sim.Owner.Alliance ? (ushort)10055 : (ushort)10056);
                 DrawTextureRect(dude, new(85, 81 + 42 * (slot - 1) + 2, 26, 19), false);
                 DrawLog.Bitmap(this, dude, new(85, 81 + 42 * (slot - 1) + 2, 26, 19));
             }

@@ -127,7 +127,7 @@ public partial class StatusWindow : GameWindow
         }
         return owner switch
         {
-            OpenSWR.Sim.Owner.Rebels => A ? 11554 : 11557,
+            OpenSWR.Sim.Owner.Alliance => A ? 11554 : 11557,
             OpenSWR.Sim.Owner.Empire => A ? 11555 : 11558,
             _ => A ? 11556 : 11559,
         };
@@ -164,8 +164,8 @@ public partial class StatusWindow : GameWindow
         (Texture2D, Vector2)? picture = _object switch
         {
             null => ModArt.Install(false, 11590),
-            Mission body => ModArt.Picture(Game.Definitions, body.Record.Common.Ref, ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Rebels ? 0 : 0x1000)
-                            ?? ModArt.Install(true, ModArt.PictureNumber(body.Record.Common.StringId) + (ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Rebels ? 0 : 0x1000)),
+            Mission body => ModArt.Picture(Game.Definitions, body.Record.Common.Ref, ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Alliance ? 0 : 0x1000)
+                            ?? ModArt.Install(true, ModArt.PictureNumber(body.Record.Common.StringId) + (ScreenViews.View(Game, body, Side).Owner == OpenSWR.Sim.Owner.Alliance ? 0 : 0x1000)),
             ManufacturingManager manager => ModArt.Install(true, StatusPage.ManagerPicture(manager)),
             _ => null,
         };

@@ -45,9 +45,9 @@ public sealed class WindowManager
     static readonly int[] TopsA = [61, 83, 105, 127, 149, 171, 193, 214, 236, 258, 279, 301];
     static readonly int[] TopsE = [48, 72, 98, 122, 147, 172, 196, 221, 245, 270, 295, 319];
     /// <summary>
-    /// Any side other than Owner.Player uses the left-hand column of slots.
+    /// Any side other than Owner.Alliance uses the left-hand column of slots.
     /// </summary>
-    Rect2 SlotRect(int i) => screen.Side != Owner.Player
+    Rect2 SlotRect(int i) => screen.Side != Owner.Alliance
         ? new Rect2(21, TopsE[i], 54, 18)
         : new Rect2(544, TopsA[i], 62, 18);
 
@@ -118,7 +118,7 @@ public sealed class WindowManager
     /// Minimises a window into the carpark pane.
     public void Minimise(GameWindow w)
     {
-        Assets.PlayStrategy(screen.Side == Owner.Player ? 611 : 610);
+        Assets.PlayStrategy(screen.Side == Owner.Alliance ? 611 : 610);
         int slot = System.Array.IndexOf(_slots, w.Id);
         // A window already in a slot keeps that slot; otherwise it takes the lowest free one.
         if (slot < 0) slot = System.Array.IndexOf(_slots, default(WindowAddress));   // first free slot
@@ -165,7 +165,7 @@ public sealed class WindowManager
     public void Restore(int slot)
     {
         if (!_open.TryGetValue(_slots[slot], out var w)) return;
-        Assets.PlayStrategy(screen.Side == Owner.Player ? 613 : 612);
+        Assets.PlayStrategy(screen.Side == Owner.Alliance ? 613 : 612);
         var slotRect = SlotRect(slot);
         // The slot is freed before the zoom, so the window stops counting as minimised at once.
         FreeSlot(slot);
@@ -272,7 +272,7 @@ public sealed class WindowManager
     }
 
     /// Where a sector window opens: the left or the right slot, per side.
-    Vector2 SectorSlot(int right) => screen.Side == Owner.Player
+    Vector2 SectorSlot(int right) => screen.Side == Owner.Alliance
         ? (right == 0 ? new Vector2(60, 35) : new Vector2(300, 35))
         : (right == 0 ? new Vector2(120, 40) : new Vector2(365, 40));
 
