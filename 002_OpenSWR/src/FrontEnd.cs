@@ -37,6 +37,8 @@ public partial class FrontEnd : Node
         AddChild(_music);
         // The track loops by replaying itself whenever it ends.
         _music.Finished += () => _music.Play();
+        // OPENSWR_GAME_DIR or the remembered folder stands in for a GameDir not handed over.
+        if (!GameFiles.IsGameDir(GameDir)) GameDir = GameFiles.RememberedGameDir();
         if (GameFiles.IsGameDir(GameDir))
             Begin(GameDir);
         else

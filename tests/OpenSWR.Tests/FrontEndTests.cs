@@ -95,6 +95,8 @@ public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDispos
         Click(tree, start);
         Assert.Null(One<Launcher>(tree));
         Assert.Equal(_game, GameFiles.RememberedGameDir());
+        // The next start goes on the remembered folder without the launcher.
+        Assert.Null(One<Launcher>(Run("", 1)));
     }
 
     [Fact]
