@@ -339,10 +339,10 @@ public static class Objects
 
     public static T Create<T>(GameState game, T o, Owner owner, GameObject parent, bool created, bool completed) where T : GameObject
     {
-        // Flags are cleared after Register, which places objects made during setup, so that every
-        // setter below sees a change and fires its notifications.
-        game.Register(o);
+        // Flags are cleared first so that every setter below sees a change and fires its
+        // notifications.
         o.ClearFlags();
+        game.Register(o);
         SetOwner(game, o, owner);
         SetParent(game, o, parent);
         if (created) SetCreated(game, o);
