@@ -17,8 +17,6 @@ public enum ComputerOpponent
     /// The values are stored settings, so their numbers should stay fixed.
     /// </summary>
     OpenSWR = 1,
-    // Other names the front end uses for the same two.
-    Moderate = Original, OpenSwr = OpenSWR, Strong = OpenSWR,
 }
 
 /// <summary>
@@ -49,11 +47,11 @@ public readonly record struct SideSet(bool Alliance, bool Empire)
     public static readonly SideSet Both = new(true, true);
 
     /// <summary>
-    /// Neither, and any other value, falls through to false without touching either flag.
+    /// None, and any other value, falls through to false without touching either flag.
     /// </summary>
     public bool this[Owner side] => side == Owner.Alliance ? Alliance : side == Owner.Empire && Empire;
     /// <summary>
-    /// Owner.None leaves the set unchanged, which is why Only(Neither) is None.
+    /// Owner.None leaves the set unchanged, which is why Only(None) is None.
     /// </summary>
     public SideSet With(Owner side, bool value) => side switch
     {

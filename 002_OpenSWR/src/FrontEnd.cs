@@ -333,10 +333,10 @@ public static class FrontSettings
             Displays[option] = (bool)cf.GetValue("options", DisplayKey(option), true);
         Resolution = (Vector2I)cf.GetValue("display", "resolution", Resolution);
         Fullscreen = (bool)cf.GetValue("display", "fullscreen", false);
-        // Only a stored 1 means Strong, and any other number falls back to Moderate. Save writes
-        // the enum's int, so the two stay in step only while Strong casts to 1.
+        // Only a stored 1 means OpenSWR, and any other number falls back to Original. Save writes
+        // the enum's int, so the two stay in step only while OpenSWR casts to 1.
         Opponent = (int)cf.GetValue("options", "computer_opponent", 0) == 1
-            ? ComputerOpponent.Strong : ComputerOpponent.Moderate;
+            ? ComputerOpponent.OpenSWR : ComputerOpponent.Original;
         ComputerChat = (bool)cf.GetValue("options", "computer_chat", true);
         Apply();
     }

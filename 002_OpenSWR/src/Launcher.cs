@@ -118,8 +118,8 @@ public partial class Launcher : Control
     private static HBoxContainer OpponentRow()
     {
         return Choice("Computer opponent:", new[] { "Original", "OpenSWR" },
-            FrontSettings.Opponent == ComputerOpponent.OpenSwr ? 1 : 0,
-            i => FrontSettings.Opponent = i == 1 ? ComputerOpponent.OpenSwr : ComputerOpponent.Original);
+            FrontSettings.Opponent == ComputerOpponent.OpenSWR ? 1 : 0,
+            i => FrontSettings.Opponent = i == 1 ? ComputerOpponent.OpenSWR : ComputerOpponent.Original);
     }
 
     private static HBoxContainer ChatRow()
