@@ -31,7 +31,7 @@ public sealed class Params(OpenSWR.Data.Dat.GameDefinitions defs, int column)
             : _general.TryGetValue(id, out var p) ? p.Values[_column] : 0;
     }
 
-    /// <summary>Side value at side[2*column+j]; non-Empire/Rebel owners read 0.</summary>
+    /// <summary>Side value at side[2*column+j]; non-Empire/Alliance owners read 0.</summary>
     public int Side(uint id, Owner side) =>
         side is Owner.Empire or Owner.Alliance && _side.TryGetValue(id, out var p)
             ? p.Values[2 * _column + (int)side - 1] : 0;

@@ -14,10 +14,10 @@ public static class Prisoners
     public const int Captured = 0, Escaped = 1, Released = 2, Rescued = 3, Free = 4;
     public const uint AllianceJail = 0x98000440, EmpireJail = 0x98000480;
 
-    /// <summary>§2.11.6: the side the system rule allows on its own; Free otherwise.</summary>
+    /// <summary>§2.11.6: the side the system rule allows on its own; Neutral otherwise.</summary>
     public static Owner NaturalSide(GameState game, Character c)
     {
-        // Free results when both sides or neither side are allowed, so an ambiguous character has
+        // Neutral results when both sides or neither side are allowed, so an ambiguous character has
         // no natural side.
         var credited = Systems.Allowed(game, c, Owner.Alliance);
         var other    = Systems.Allowed(game, c, Owner.Empire);
@@ -370,12 +370,12 @@ public static class Prisoners
         if (c.CanEscape && c.System is { } s)
         {
             var guardList = s.Contents.OfType<Character>().Where(g => g.Usable && g.Owner == c.Owner && Family.Of(g.Type) < 60 && !g.Captured).ToList();
-            // Guard strength is the mean security score of usable, free, same-owner characters
+            // Guard strength is the mean combat score of usable, free, same-owner characters
             // with family below 60; zero with no guards.
             guards = guardList.Count == 0 ? 0 : guardList.Sum(g => Missions.Enhanced(game, g, SkillIndex.Combat)) / guardList.Count;
             troops = s.Contents.Count(x => Family.IsTroop(x.Type) && x.Usable && x.Owner == c.Owner);
         }
-        // Example: security 5 plus capturedness 3, guard mean 4, 2 troops gives key 2.
+        // Example: combat 5 plus espionage 3, guard mean 4, 2 troops gives key 2.
         return Missions.Enhanced(game, c, SkillIndex.Combat)
              + Missions.Enhanced(game, c, SkillIndex.Espionage) - guards - troops;
     }
