@@ -12,9 +12,9 @@ namespace OpenSWR.Sim;
 /// </summary>
 public static class NewGame
 {
-    private const uint CoruscantRef = 0x90000109u;
-    private const uint YavinRef = 0x92000121u;
-    private const uint MineType = 0x2C000001u;
+    private const uint CoruscantRef = Refs.Coruscant;
+    private const uint YavinRef = Refs.Yavin;
+    private const uint MineType = Refs.Mine;
 
     /// <param name="trace">
     /// When not <see langword="null"/>, every die roll the setup makes is

@@ -30,13 +30,8 @@ public sealed class StoryFlags
 /// </summary>
 public static class Story
 {
-    private const uint Luke = 0x32000242, Leia = 0x31000241, Han = 0x33000243, Chewbacca = 0x38000343;
-
     /// <summary>The abode where Han is held.</summary>
     private const uint Palace = 0x98000481;
-
-    /// <summary>The mission manager, which holds the Dagobah (914) and bounty (915) timers.</summary>
-    private const uint Manager = 0xF8000006;
 
     private const int DagobahLeftEvent = 528, HeritageEvent = 529, BountyEvent = 530, VisionEvent = 544,
         DagobahEvent = 545, PickupEvent = 561;
@@ -48,8 +43,8 @@ public static class Story
     public static void Notified(GameState game, GameObject o)
     {
         if (o is not Character c) return;
-        if (c.Ref == Luke) RecomputeLukeReady(game, c);
-        else if (c.Ref == Han) game.StoryFlags.HanCapturedAtPalace = c.Captured && c.Container?.Ref == Palace;
+        if (c.Ref == Refs.Luke) RecomputeLukeReady(game, c);
+        else if (c.Ref == Refs.Han) game.StoryFlags.HanCapturedAtPalace = c.Captured && c.Container?.Ref == Palace;
     }
 
     public static void OnMissionChanged(GameState game, Agent a) => Notified(game, a);
@@ -73,17 +68,17 @@ public static class Story
     /// to Dagobah. The timer stops once it has come.</summary>
     public static void DagobahTimer(GameState game)
     {
-        if (Find(game, Luke) is not { KnownJedi: true, DagobahCompleted: false, Destroyed: false } luke) return;
+        if (Find(game, Refs.Luke) is not { KnownJedi: true, DagobahCompleted: false, Destroyed: false } luke) return;
         game.StoryFlags.LukeDagobahRequired = true;
         game.StoryPost(VisionEvent, luke, 0, 1);
-        TimerCatalogue.Slot(game, 914, Manager, null).SetActive(game, false);
+        TimerCatalogue.Slot(game, 914, game.MissionManager.Ref, null).SetActive(game, false);
     }
 
     /// <summary>Timer 915: while the bounty hunters are out, they take Han when he is free and
     /// not travelling or on a mission; the hunt then ends, and its end is the story event.</summary>
     public static void BountyTimer(GameState game)
     {
-        if (!game.StoryFlags.BountyHuntersActive || Find(game, Han) is not { } han || han.Destroyed) return;
+        if (!game.StoryFlags.BountyHuntersActive || Find(game, Refs.Han) is not { } han || han.Destroyed) return;
         if (!han.Captured && (han.OnMission || han.Enroute || han.System is null)) return;
         if (!han.Captured)
         {
@@ -92,13 +87,13 @@ public static class Story
         }
         game.StoryFlags.BountyHuntersActive = false;
         game.StoryPost(BountyEvent, han, 1, 0);
-        TimerCatalogue.Slot(game, 915, Manager, null).SetActive(game, false);
+        TimerCatalogue.Slot(game, 915, game.MissionManager.Ref, null).SetActive(game, false);
     }
 
     /// <summary>Luke's arrival on Dagobah (phase 8 of kind 113) starts his training.</summary>
     public static void DagobahPhaseChanged(GameState game, Mission m, int now)
     {
-        if (m.Kind != 113u || now != 8 || Find(game, Luke) is not { } luke || !m.Team.Contains(luke)) return;
+        if (m.Kind != 113u || now != 8 || Find(game, Refs.Luke) is not { } luke || !m.Team.Contains(luke)) return;
         game.StoryFlags.LukeDagobah = true;
         game.StoryPost(DagobahEvent, luke, 0, 1);
     }
@@ -106,7 +101,7 @@ public static class Story
     /// <summary>The Dagobah mission's phase step: a successful one ends with Luke trained.</summary>
     public static void DagobahPhase(GameState game, Mission m, int phase)
     {
-        if (phase != 11 || m.TaskStatus != 3 || Find(game, Luke) is not { DagobahCompleted: false } luke) return;
+        if (phase != 11 || m.TaskStatus != 3 || Find(game, Refs.Luke) is not { DagobahCompleted: false } luke) return;
         luke.DagobahCompleted = true;
         game.StoryFlags.LukeDagobahRequired = false;
         game.StoryPost(DagobahLeftEvent, luke, 0, 1);
@@ -120,9 +115,9 @@ public static class Story
         foreach (var c in m.Team.OfType<Character>().Where(c => !c.Captured).ToList())
         {
             Prisoners.Capture(game, c, m.Objective);
-            if (c.Ref == Luke) game.StoryFlags.LukePalace = true;
-            else if (c.Ref == Leia) game.StoryFlags.LeiaPalace = true;
-            else if (c.Ref == Chewbacca) game.StoryFlags.ChewbaccaPalace = true;
+            if (c.Ref == Refs.Luke) game.StoryFlags.LukePalace = true;
+            else if (c.Ref == Refs.Leia) game.StoryFlags.LeiaPalace = true;
+            else if (c.Ref == Refs.Chewbacca) game.StoryFlags.ChewbaccaPalace = true;
         }
     }
 
