@@ -68,7 +68,7 @@ public static class NewGame
     /// <summary>
     /// The player's side gets a human controller and the other side the chosen computer opponent.
     /// </summary>
-    private static void Controllers(GameState game)
+    public static void Controllers(GameState game)
     {
         Owner player = game.Settings.PlayerSide, computer = Systems.Opp(player);
         game.Controllers[player] = new Ai.HumanController(player);

@@ -184,13 +184,7 @@ public partial class MainScreen : Node2D
         // Controllers are only created when the game has none, so controllers already present in
         // the game are kept and only reconfigured below.
         if (game.Controllers.Count == 0)
-        {
-            var player = game.Settings.PlayerSide;
-            var computer = player == OpenSWR.Sim.Owner.Alliance ? OpenSWR.Sim.Owner.Empire : OpenSWR.Sim.Owner.Alliance;
-            game.Controllers[player] = new HumanController(player);
-            game.Controllers[computer] = game.Settings.Opponent == ComputerOpponent.OpenSWR ?
-                new OpenSWRController(computer) : new ComputerController(computer);
-        }
+            NewGame.Controllers(game);
         foreach (var human in game.Controllers.Values.OfType<HumanController>())
             human.AskBattles = true;
         game.BattleTrace = [];
