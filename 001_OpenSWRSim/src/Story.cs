@@ -15,11 +15,9 @@ public sealed class StoryFlags
     public bool LukeDagobahRequired { get; set; }
     public bool LukeDagobah { get; set; }
     public bool LukePalace { get; set; }
-    public bool HanCapturedAtPalace { get; set; }
     public bool LeiaPalace { get; set; }
     public bool ChewbaccaPalace { get; set; }
     public bool DarthPickup { get; set; }
-    public bool FinalBattleReady { get; set; }
     public bool BountyHuntersActive { get; set; }
 }
 
@@ -30,21 +28,15 @@ public sealed class StoryFlags
 /// </summary>
 public static class Story
 {
-    /// <summary>The abode where Han is held.</summary>
-    private const uint Palace = 0x98000481;
-
     private const int DagobahLeftEvent = 528, HeritageEvent = 529, BountyEvent = 530, VisionEvent = 544,
         DagobahEvent = 545, PickupEvent = 561;
 
     private static Character? Find(GameState game, uint r) => game.Characters.FirstOrDefault(c => c.Ref == r);
 
-    /// <summary>A story character changed place or state: Luke's readiness and Han's captivity at
-    /// the palace are rechecked.</summary>
+    /// <summary>A story character changed place or state: Luke's readiness is rechecked.</summary>
     public static void Notified(GameState game, GameObject o)
     {
-        if (o is not Character c) return;
-        if (c.Ref == Refs.Luke) RecomputeLukeReady(game, c);
-        else if (c.Ref == Refs.Han) game.StoryFlags.HanCapturedAtPalace = c.Captured && c.Container?.Ref == Palace;
+        if (o is Character c && c.Ref == Refs.Luke) RecomputeLukeReady(game, c);
     }
 
     public static void OnMissionChanged(GameState game, Agent a) => Notified(game, a);
@@ -52,7 +44,7 @@ public static class Story
     /// <summary>Luke is ready for the final battle once trained on Dagobah, aware of his heritage,
     /// free, and strong enough to face Vader unhurt (general 3077, as in the duel).</summary>
     public static void RecomputeLukeReady(GameState game, Character luke)
-        => luke.FinalBattleReady = game.StoryFlags.FinalBattleReady = luke.DagobahCompleted && luke.KnowsHeritage
+        => luke.FinalBattleReady = luke.DagobahCompleted && luke.KnowsHeritage
             && !luke.Captured && luke.Force >= game.Params.General(3077);
 
     /// <summary>Set once, in the duel's story group, so the encounter is reported as the heritage.</summary>
@@ -130,10 +122,7 @@ public static class Story
     {
         if (m.Kind == 100u && !game.Random.Chance(p)) return false;
         if (m.Kind == 100u && m.Objective is Character { Captured: true } held)
-        {
             Prisoners.Rescue(game, held);
-            game.StoryFlags.HanCapturedAtPalace = false;
-        }
         else if (m.Kind == 115u && !game.StoryFlags.DarthPickup)
         {
             game.StoryFlags.DarthPickup = true;
