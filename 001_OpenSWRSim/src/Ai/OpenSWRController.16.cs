@@ -47,11 +47,6 @@ public sealed partial class OpenSWRController : Controller
                 .ToLookup(e => e.Value.Parent!, e => e.Key.Item1);
         }
 
-        /// <summary>
-        /// An object both seen in the container and frozen there is kept once; destroyed or
-        /// non-existing views are dropped, and sorting by key keeps the order the same from call to
-        /// call.
-        /// </summary>
         public GameState Game => _game;
 
         /// <summary>What the side sees of an object</summary>
@@ -63,6 +58,11 @@ public sealed partial class OpenSWRController : Controller
         /// <summary>The support the side last saw it hold in a system, null when it never saw the system peopled</summary>
         public int? Hp(StarSystem s) => See(s) is { Populated: true } v ? (_side == Owner.Alliance ? v.Support : 100 - v.Support) : null;
 
+        /// <summary>
+        /// An object both seen in the container and frozen there is kept once; destroyed or
+        /// non-existing views are dropped, and sorting by key keeps the order the same from call to
+        /// call.
+        /// </summary>
         public List<ViewObject> Contents(GameObject container) =>
             container.Contents.Where(o => ScreenViews.Sees(o, _side)).Concat(_frozen[container]).Distinct()
                 .Select(o => ScreenViews.View(_game, o, _side)).Where(v => v.Existing && !v.Destroyed).OrderBy(v => v.Object.Key).ToList();

@@ -260,7 +260,6 @@ public sealed partial class OpenSWRController : Controller
 		}
 	}
 
-	// A bombardment needs an enemy garrison actually seen at the system.
 	/// <summary>Whether <paramref name="s"/> shares a sector with one of the places; a missing place stands for the home sector</summary>
 	private static bool SameSector(SectorMap map, StarSystem s, IEnumerable<StarSystem?> places) =>
 		places.Any(p => (p?.Sector ?? map.Home) == s.Sector);
@@ -293,6 +292,7 @@ public sealed partial class OpenSWRController : Controller
 			l.Won = FindSystem(game, l.Target)?.Owner == Side;
 	}
 
+	// A bombardment needs an enemy garrison actually seen at the system.
 	private bool EnemyGarrisonSeen(Known k, StarSystem s) =>
 		k.Contents(s).Any(v => v.Owner == Enemy && (v.In(16u, 20u) || v.In(34u, 40u)));
 

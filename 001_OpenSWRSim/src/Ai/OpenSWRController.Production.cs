@@ -7,14 +7,14 @@ namespace OpenSWR.Sim.Ai
 {
 	public sealed partial class OpenSWRController
 	{
-		/// <summary>Gives each idle manufacturing manager of this side an order: a facility, troops
-		/// or special forces, or a ship, and notes why a manager stays idle.</summary>
 		/// <summary>The special force the teams are trained from: the cheapest buildable type that goes on more than
 		/// reconnaissance</summary>
 		SdRecord? CovertForce(GameState game) => AgentTypes(game).Where(t => t.Kinds.Any(x => x != 84u))
 			.OrderBy(t => t.Record.MaintenanceCost).ThenBy(t => t.Record.Common.Ref)
 			.Select(t => game.Definitions.Resolve(t.Record.Common.Ref)).FirstOrDefault(r => r is not null);
 
+		/// <summary>Gives each idle manufacturing manager of this side an order: a facility, troops
+		/// or special forces, or a ship, and notes why a manager stays idle.</summary>
 		internal void Production(GameState game, Known k, HashSet<GameObject> used, int deficit, SectorMap map)
 		{
 			var side = game.Sides[Side];
