@@ -14,8 +14,6 @@ namespace OpenSWR.Sim.Ai
     {
         Line, Screen, Durability, Carrier, Transport, Bombard, Speed, Interceptor, Bomber,
         Superiority, Garrison, Assault, Gun, Shield, BombardDefence,
-        // Other names for the fighter roles.
-        Fighter = Superiority, Hunter = Bomber,
     }
 
     /// <summary>
@@ -39,7 +37,5 @@ namespace OpenSWR.Sim.Ai
         Firepower, AntiFighterFirepower, Bombardment, TroopAttack, TroopDefense, ProcessingRate,
         Torpedoes, Shields, Maneuverability, DefenceAttack, StrengthPerMaintenance,
         Diplomacy, Espionage, Combat, Leadership,
-        // Other names for unit stats.
-        TotalThreatRating = Firepower, DamagePotential = Torpedoes,
     }
 }

@@ -114,7 +114,7 @@ public sealed class FleetFighterPlanner : ProductionPlanner
 				if (b == 0) { EndUnit(); return null; }
 				// Threat rating or damage potential, at random.
 				var (product, cost) = m.PickProduct(40, ProductFilter.Fighter,
-					m.Rand(10) > 5 ? Criterion.TotalThreatRating : Criterion.DamagePotential,
+					m.Rand(10) > 5 ? Criterion.Firepower : Criterion.Torpedoes,
 					1);
 				if (product is null) { EndUnit(); return null; }
 				var requirement = _want;
