@@ -66,14 +66,13 @@ public sealed partial class OpenSWRController : Controller
                     .Select(v => new Detector(Detection(game, v.Object.Type)) { Fleet = true }));
             }
         }
-        var pool = detectors;
         // With the objective in the system, only the enemy's own units standing in the system
         // count, and only when the enemy owns the system.
         var objectivePool = objectiveInSystem
             ? (owned ? contents.Where(v => v.Owner == Enemy && v.Usable && v.Object is not Fleet && Detection(game, v.Object.Type) > 0)
                 .Select(v => new Detector(Detection(game, v.Object.Type))).ToList() : [])
             : detectors;
-        return new(pool, objectivePool, 0);
+        return new(detectors, objectivePool, 0);
     }
 
     // The enemy system in the middle of the ranking by detector count.
