@@ -467,7 +467,7 @@ public sealed partial class OpenSWRController : Controller
         if (TeamsOn)
           foreach (var a in agents.Skip(1))
           {
-            if (team.Count >= System.Math.Min(TeamCap(kind, target), MaxTeamSmall)) break;
+            if (team.Count >= MaxTeamSmall) break;
             List<Agent> more = [.. team, a];
             if (valid(more, []) && (TeamSuccess(game, k, kind, target, more, [], known, cap) - TeamSuccess(game, k, kind, target, team, [], known, cap)) * value >= MinJoinGain * value)
               team = more;
