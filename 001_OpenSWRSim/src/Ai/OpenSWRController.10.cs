@@ -45,7 +45,8 @@ public sealed partial class OpenSWRController : Controller
             // however poor the odds.
             if (m.Kind == 81 && m.Objective is StarSystem p && p.Owner == Side && HighValue(p) && p.SupportFor(Side) < 60) continue;
             // The first low-chance day is remembered per mission. A recall needs ten days of
-            // continuously low odds and is only issued while the team is still outbound.
+            // continuously low odds and is only issued in the task phase (8), the only phase an end
+            // order is taken in.
             if (!_lowSince.TryGetValue(m.Ref, out var since)) _lowSince[m.Ref] = since = game.Day;
             if (game.Day - since >= 10 && m.Phase == 8 && Room)
                 Issue(game, new Command(CommandType.EndMission, Side) { Targets = [((GameObject)m, 0)] }, used);

@@ -8,7 +8,7 @@ public sealed partial class OpenSWRController : Controller
     internal Dictionary<ManufacturingManager, (StarSystem, int)> WingYards(GameState game, OpenSWRController.Known k, HashSet<GameObject> used, Dictionary<ManufacturingManager, Fleet>? fighterYards)
     {
         Dictionary<ManufacturingManager, (StarSystem, int)> yards = new Dictionary<ManufacturingManager, (StarSystem, int)>();
-        // Only idle General managers with at least one running facility qualify; yards already
+        // Only idle shipyard managers with at least one running facility qualify; yards already
         // used this turn or holding a fighter fleet are left out.
         List<(StarSystem, ManufacturingManager)> candidates = Own(game).SelectMany((StarSystem s) => from m in ScreenViews.Managers(s, Side)
         where m.Kind == ManufacturingKind.Ship && m.Orders.Count == 0 && !used.Contains(m) && fighterYards?.ContainsKey(m) != true && Economy.Members(m).Any((Facility f) => !f.Suspended)
@@ -30,7 +30,7 @@ public sealed partial class OpenSWRController : Controller
     }
 
     /// <summary>
-    /// One General manager pointed at a missing wing's system, then building its
+    /// One shipyard manager pointed at a missing wing's system, then building its
     /// fighters. Deterministic: no dice are drawn.
     /// </summary>
     private bool WingOrder(GameState game, OpenSWRController.Known k, ManufacturingManager m, StarSystem s, (StarSystem, int) wing, SdRecord? ship, ref int free, HashSet<GameObject> used)
