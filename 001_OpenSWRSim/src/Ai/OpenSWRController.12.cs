@@ -51,7 +51,7 @@ public sealed partial class OpenSWRController : Controller
                     Place(fighter, Side, shipCopy, true);
             }
         }
-        foreach (var o in s.Contents.Where(o => OwnSpaceDefence(game, o)))
+        foreach (var o in s.Contents.Where(o => OwnSpaceDefence(o)))
             Place(o, Side, board, true);
         foreach (var group in enemies)
         {
@@ -65,7 +65,7 @@ public sealed partial class OpenSWRController : Controller
                     Place(fighter.Object, Enemy, shipCopy, false);
             }
         }
-        foreach (var v in k.Contents(s).Where(v => EnemySpaceDefence(k, v)))
+        foreach (var v in k.Contents(s).Where(v => EnemySpaceDefence(v)))
             Place(v.Object, Enemy, board, false);
 
         double wins = 0d, ownLoss = 0d, enemyLoss = 0d;
@@ -333,10 +333,10 @@ public sealed partial class OpenSWRController : Controller
     }
 
     /// <summary>Own defences that fight in space: usable defence facilities of families 34 to 39</summary>
-    private bool OwnSpaceDefence(GameState game, GameObject o) => o.Owner == Side && o.Usable && Family.Of(o.Type) is >= 34u and < 40u;
+    private bool OwnSpaceDefence(GameObject o) => o.Owner == Side && o.Usable && Family.Of(o.Type) is >= 34u and < 40u;
 
     /// <summary>Known enemy defences that fight in space</summary>
-    private bool EnemySpaceDefence(Known k, ViewObject v) => v.Owner == Enemy && v.Usable && v.In(34u, 40u);
+    private bool EnemySpaceDefence(ViewObject v) => v.Owner == Enemy && v.Usable && v.In(34u, 40u);
 
     private static string Name(uint kind) => kind switch { 82 => "espionage", 84 => "reconnaissance", _ => $"kind {kind:X2}" };
 

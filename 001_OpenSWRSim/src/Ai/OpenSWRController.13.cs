@@ -220,7 +220,7 @@ public sealed partial class OpenSWRController : Controller
     /// another candidate in reach that no other group holds and the fleet outguns as far as is known, with room for the
     /// troops when they must fit; the home sector first, then the nearest.
     /// </summary>
-    private StarSystem? SwarmTarget(GameState game, Known k, HashSet<GameObject> used, List<StarSystem> candidates, Sector? home, StarSystem from, Fleet f) =>
+    private StarSystem? SwarmTarget(GameState game, Known k, List<StarSystem> candidates, Sector? home, StarSystem from, Fleet f) =>
         _groups.Count >= MaxGroups ? null : candidates.Where(t => t != from && !_groups.Any(g => g.Target == t) && k.Strength(t, Enemy) <= k.Strength(f, Side)
                 && (!FittingTroops || FitsRoom(game, k, f, t)) && Orders.TravelDays(game, from, t, CascadeDays) <= ReachDays)
             .OrderBy(t => t.Sector == home ? 0 : 1).ThenBy(t => Orders.Distance(from, t)).ThenBy(t => t.Key).FirstOrDefault();
@@ -287,7 +287,7 @@ public sealed partial class OpenSWRController : Controller
             // First is safe here because groups whose fleet vanished were removed above.
             var f = fleets.First(x => x.Ref == g.Fleet);
             var from = f.Container as StarSystem ?? g.Staging;
-            if (from != null && SwarmTarget(game, k, used, candidates, home, from, f) is { } rescue)
+            if (from != null && SwarmTarget(game, k, candidates, home, from, f) is { } rescue)
                 g.Target = rescue;
             else _groups.Remove(g);
         }
@@ -295,7 +295,7 @@ public sealed partial class OpenSWRController : Controller
         // may therefore gain another, and the first fleets get first pick of targets.
         foreach (var f in fleets.Where(f => !f.Enroute).OrderBy(f => f.Key))
         {
-            var target = SwarmTarget(game, k, used, candidates, home, (StarSystem)f.Container, f);
+            var target = SwarmTarget(game, k, candidates, home, (StarSystem)f.Container, f);
             if (target == null)
             {
                 NoLaunchWhy(game, false, candidates.Count == 0 ? "no target in reach"

@@ -36,11 +36,11 @@ public sealed partial class OpenSWRController : Controller
 		// Only the Empire ranks by production: the highest production sorts first because of the
 		// negation. Every other side ranks all systems as 0, so ties fall to the later keys.
 		Func<StarSystem, int> rank = s => Side == Owner.Empire ? -k.Production(s, Side) : 0;
-		Func<StarSystem, int> reach = s => Closest(map, StagingSystems, s);
+		Func<StarSystem, int> reach = s => Closest(StagingSystems, s);
 		var candidates = enemies.Where(s => AttackStrength(k, s) >= AttackForceMin
 				&& (Unscouted(game, s) || Fresh(game, s))
 				&& !_lost.ContainsKey(s.Ref)
-				&& !(k.Hp(s) is int h && h < 20) && !Forsaken(game, s))
+				&& !(k.Hp(s) is int h && h < 20) && !Forsaken(s))
 			.OrderBy(rank)
 			.ThenByDescending(s => Value(game, s, map.Home))
 			.ThenBy(reach)
@@ -265,7 +265,7 @@ public sealed partial class OpenSWRController : Controller
 		places.Any(p => (p?.Sector ?? map.Home) == s.Sector);
 
 	/// <summary>The distance from the nearest of the places to <paramref name="s"/>, 0 with none</summary>
-	private static int Closest(SectorMap map, IEnumerable<StarSystem> places, StarSystem s) =>
+	private static int Closest(IEnumerable<StarSystem> places, StarSystem s) =>
 		places.Select(p => Orders.Distance(p, s)).DefaultIfEmpty(0).Min();
 
 	/// <summary>The distance between two systems; with no second system, the sectors from home</summary>
@@ -283,7 +283,7 @@ public sealed partial class OpenSWRController : Controller
 		Fleets(k.Game).Where(f => f.System is { } at && Orders.TravelDays(k.Game, at, s, 100) <= ReachDays).Sum(f => k.Strength(f, Side));
 
 	/// <summary>A target given up on for the month</summary>
-	private bool Forsaken(GameState game, StarSystem s) => _passed.ContainsKey(s.Ref);
+	private bool Forsaken(StarSystem s) => _passed.ContainsKey(s.Ref);
 
 	/// <summary>Settle the own landings still open once the day of the assault is past: won when the target is now ours</summary>
 	private void ResolveLandings(GameState game)

@@ -174,7 +174,7 @@ public sealed partial class OpenSWRController : Controller
         var gun = BestFor(game, UnitKind.Defence, UnitRole.Gun, int.MaxValue, r => r.Main == UnitRole.Gun);
         var shield = BestFor(game, UnitKind.Defence, UnitRole.Shield, int.MaxValue, r => r.Main == UnitRole.Shield);
         var result = new List<(StarSystem, SdRecord)>();
-        foreach (var (s, loss) in Own(game).Where(s => LocalReach(game, k, s, enemies))
+        foreach (var (s, loss) in Own(game).Where(s => LocalReach(game, s, enemies))
             .Select(s => (s, AreaLoss(game, k, s)))
             .Where(x => x.Item2 > 0)
             .OrderByDescending(x => _values.GetValueOrDefault(x.s.Ref) * (1 + x.Item2)).ThenBy(x => x.s.Key))
@@ -243,7 +243,7 @@ public sealed partial class OpenSWRController : Controller
     bool LinkedTo(GameObject x) => OwnTroop(x, Side) && x.Container is { } c && Family.IsCapitalShip(c.Type);
 
     /// <summary>Whether an enemy fleet could reach <paramref name="s"/> within <see cref="ReachDays"/></summary>
-    bool LocalReach(GameState game, Known k, StarSystem s, List<StarSystem> enemies)
+    bool LocalReach(GameState game, StarSystem s, List<StarSystem> enemies)
         => enemies.Any(e => Orders.TravelDays(game, e, s, CascadeDays) <= ReachDays);
 
     /// <summary>The share by which the enemy fleet strength in reach of <paramref name="s"/> outweighs what defends it</summary>
