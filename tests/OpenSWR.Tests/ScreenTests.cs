@@ -213,6 +213,9 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         Assert.True(File.Exists(Path.Combine(_user, "saves", "slot1.json")));
         // The window layout: the messages (F6) saved open come back on loading.
         Press(Godot.Key.F6);
+        // The presentation random seeds itself from the clock on its first draw; seeded before the save,
+        // every load takes it up at the same state.
+        OpenSWR.Sim.UiRandom.Shared.Rand(2);
         Press(Godot.Key.F5, shift: true);
         Press(Godot.Key.W, alt: true);
         Assert.Null(Find<MessageWindow>());
