@@ -51,9 +51,9 @@ public partial class ProductionWindow : GameWindow
         if (factory == null)
             return null;
 
-        // The shipyard reads dat 40, the refinery 42, and every other kind 41.
+        // The shipyard reads dat 40, the construction yard 42, and every other kind 41.
         uint dat = factory.Kind == ManufacturingKind.Ship ? 40u :
-                   factory.Kind == ManufacturingKind.Training ? 42u : 41u;
+                   factory.Kind == ManufacturingKind.Construction ? 42u : 41u;
         var products = Research.Buildable(screen.Game, factory.Owner, dat);
         // An empty buildable list gives no window at all, so _products[0] and _box.Selected always
         // index a non-empty list.
