@@ -47,7 +47,7 @@ public partial class BattleReportWindow : BattleWindow
 
         StarSystem system = report.System;
         Owner lost = system.BattleWithdrew, viewed = Knowledge.See(game, system, side).Owner;
-        // Any result other than Empire or Rebellion, such as a draw, counts as no winner and leads
+        // Any result other than Empire or Alliance, such as a draw, counts as no winner and leads
         // to the third branch below.
         Owner winner = new [] { Faction.Empire, Faction.Alliance }.Contains(report.Won) ? report.Won : Faction.None;
         Owner owns = system.BattleReady;

@@ -24,7 +24,7 @@ public partial class FinderWindow : GameWindow
 		var area = screen.MapRect;
 		Position = (area.Position + (area.Size - Size) / 2).Floor();
 		// On the troop and special-force pages the first filter is the player's own side: 1 for
-		// Comlink and 2 otherwise. Every other page starts on filter 1.
+		// the Alliance and 2 otherwise. Every other page starts on filter 1.
 		_filter = id is (int)WindowAddress.SocInfo or (int)WindowAddress.SocSide
 			? screen.Side == OpenSWR.Sim.Owner.Alliance ? 1 : 2 : 1;
 	}
@@ -139,7 +139,7 @@ public partial class FinderWindow : GameWindow
 	{
 		string N(GameObject o) => Screen.ObjectName(o);
 		var owner = Side;                          // the window's side, not the desk's
-		// Filter 1 maps to Comlink and any other value maps to Empire; the Locations and
+		// Filter 1 maps to Alliance and any other value maps to Empire; the Locations and
 		// Characters calls take this owner, while Systems and Fleets take the raw filter number.
 		var filter = _filter == 1 ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire;
 		_rows = Kind switch

@@ -249,7 +249,7 @@ public partial class FrontEnd : Node
     private void Options()
     {
         // These fields are all read from the game at the moment Options opens. With no game, Side
-        // falls back to Republic.
+        // falls back to the Alliance.
         var options = new OptionsScreen { InGame = _game?.Game != null, FromTactical = _game?.InTactical ?? false, Side = _game?.Game?.Settings.PlayerSide ?? OpenSWR.Sim.Owner.Alliance,
             Save = path => _game.SaveTo(path) ? _game.Game.Settings.PlayerSide : (Owner?)null,
             Load = LoadGame,

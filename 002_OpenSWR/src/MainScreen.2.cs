@@ -10,7 +10,6 @@ using Environment = System.Environment;
 
 public partial class MainScreen : Node2D
 {
-
   /// <summary>
   /// The demo harness takes the day count and the battle demo from environment variables.
   /// </summary>

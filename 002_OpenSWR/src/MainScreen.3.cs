@@ -135,7 +135,7 @@ public partial class MainScreen : Node2D
         Only(null);
         Windows.Clear();
         // start: false keeps ShowSide from starting a fresh game over the one just loaded; any
-        // side other than the Rebels shows frame 1.
+        // side other than the Alliance shows frame 1.
         ShowSide(game.Settings.PlayerSide != OpenSWR.Sim.Owner.Alliance ? 1 : 0, start: false);
         AttachControllers(game);
         _game = game;

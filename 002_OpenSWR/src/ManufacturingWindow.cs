@@ -178,7 +178,7 @@ public partial class ManufacturingWindow : SystemWindow {
                 _dragging = false;
             }
             // Only a second plain left click on the product of the single selected, live
-            // reproduction manager with orders reopens the order; the first click only selects it.
+            // ship manager with orders reopens the order; the first click only selects it.
             if (button.ButtonIndex == MouseButton.Left && !button.CtrlPressed && _selected is { Count: 1 }
                 && _selected[0] == manager && manager.Kind == ManufacturingKind.Ship
                 && Knowledge.IsLive(manager, Side) && manager.Orders.Count > 0
