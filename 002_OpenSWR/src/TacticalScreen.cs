@@ -520,7 +520,7 @@ public partial class TacticalScreen : Control
         var at = (p - View.Position) * (_viewport.Size.X / View.Size.X);
         bool Hit(Vector3 centre, double radius) => !_camera.IsPositionBehind(centre) && _camera.UnprojectPosition(centre).DistanceTo(at)
             <= _camera.UnprojectPosition(centre + _camera.GlobalBasis.X * (float)radius).DistanceTo(_camera.UnprojectPosition(centre));
-        return _nodes.Where(n => n.Value.Visible && Hit(n.Value.Position, Math.Sqrt(n.Key.Box.Dot(n.Key.Box)) / 2))
+        return _nodes.Where(n => n.Value.Visible && Hit(n.Value.Position, n.Key.Box.Length / 2))
             .OrderBy(n => n.Value.Position.DistanceTo(_camera.GlobalPosition)).Select(n => (object)n.Key)
             .Concat(_navNodes.Where(n => n.Value.Visible && Hit(n.Value.Position, NavSize)).Select(n => (object)n.Key))
             .FirstOrDefault();
