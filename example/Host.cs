@@ -28,7 +28,7 @@ public static class Host
 
 	/// <summary>A scene tree with the named scene (its res:// .tscn when there is one) under the
 	/// root, on <paramref name="gameDir"/>; the user arguments are what OS.GetCmdlineUserArgs hands out.</summary>
-	public static SceneTree Start(string scene = "FrontEnd", string gameDir = "", params string[] userArgs)
+	public static SceneTree Start(string scene, string gameDir, params string[] userArgs)
 	{
 		OS.CmdlineUserArgs = userArgs;
 		var tree = new SceneTree();
