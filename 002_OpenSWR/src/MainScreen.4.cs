@@ -460,7 +460,7 @@ public partial class MainScreen : Node2D
     internal void OpenObjectMenu(List<(GameObject Object, int X)> selection, Vector2 at)
     {
         var rows = UiRcData.BuildMenu(ObjectCommands.Rows(_game, _map.Side, selection).Select(r => (r.Id, r.Enabled, r.Checked)), Assets.Menu);
-        if (rows.Count > 0) OpenMenu(new GameMenu(rows, at, _map.Side == OpenSWR.Sim.Owner.Alliance, id => Dispatch(id, selection, null, true)));
+        if (rows.Count > 0) OpenMenuAt(rows, at, id => Dispatch(id, selection, null, true));
     }
 
     /// <summary>Shows a menu on the HUD, closing any menu already open.</summary>
