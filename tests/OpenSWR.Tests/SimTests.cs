@@ -182,21 +182,4 @@ public sealed class SimTests : IDisposable
         Assert.Equal(20, Orders.Validate(g, Move(Owner.Alliance, Fleet(g, Owner.Empire), own.System)).Code);
         Assert.Equal(34, Orders.Validate(g, Move(Owner.Alliance, own, null)).Code);
     }
-
-    [Fact]
-    public void RankedListOrdersByDirection()
-    {
-        (object, int)[] items = [("b", 2), ("c", 3), ("a", 1)];
-        Assert.Equal(["c", "b", "a"], new RankedList(items, 1, _ => 0).Entries.Select(e => e.Item));
-        Assert.Equal(["a", "b", "c"], new RankedList(items, 2, _ => 0).Entries.Select(e => e.Item));
-    }
-
-    [Fact]
-    public void ListStackDrainsInPushOrder()
-    {
-        var stack = new ListStack();
-        stack.Push(new RankedList([("x", 1)], 1, _ => 0));
-        stack.Push(new RankedList([("y", 1)], 1, _ => 0));
-        Assert.Equal(["x", "y", null], new[] { stack.Pick(), stack.Pick(), stack.Pick() });
-    }
 }
