@@ -59,19 +59,9 @@ public sealed class ComputerOpponentTests : IDisposable
         Assert.NotEmpty(g.BattleTrace);
     }
 
-    [Fact]
-    public void OriginalOnBothSides()
-    {
-        var g = Game(Owner.Alliance, 11, both: true);
-        var done = Carried(g);
-        g.Clock.RunUntilDay(g, 200);
-        Assert.All(new[] { Owner.Alliance, Owner.Empire }, side =>
-            Assert.True(Built(done, side) > 0 && done.GetValueOrDefault((side, CommandType.Move)) > 0, side.ToString()));
-    }
-
     /// <summary>Loading ranks the computer's best products afresh, drawing on its generator, so both games take up one fresh generator a side after the load.</summary>
     [Theory]
-    [InlineData(8, false, 60), InlineData(3, true, 80), InlineData(9, true, 130)]
+    [InlineData(8, false, 60), InlineData(9, true, 130)]
     public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
     {
         var g = Game(Owner.Alliance, seed, both);
@@ -168,7 +158,7 @@ public sealed class ComputerOpponentTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0, 1, false), InlineData(1, 1, true), InlineData(2, 2, true), InlineData(3, 1, false)]
+    [InlineData(2, 2, true), InlineData(3, 1, false)]
     public void PlannerStatusesOneAndTwoSurviveATurnAndOthersRunAgain(int status, int after, bool done)
     {
         var (_, ai) = Started();

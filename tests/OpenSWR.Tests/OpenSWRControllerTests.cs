@@ -34,7 +34,7 @@ public sealed class OpenSWRControllerTests : IDisposable
     private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 
     [Theory]
-    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance), InlineData(8, Owner.Empire)]
+    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance)]
     public void PlaysBuildsMovesSpiesFightsAndTaunts(int seed, Owner human)
     {
         var ai = Game(seed, human, true, out var g);

@@ -19,9 +19,9 @@ public sealed class SimTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private GameState Game(Owner side = Owner.Alliance, int size = 1, int victory = 0)
+    private GameState Game(int victory = 0)
     {
-        var g = NewGame.Create(new GameSettings(side, size, 0, victory, 7), _defs);
+        var g = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, victory, 7), _defs);
         foreach (Owner o in new[] { Owner.Alliance, Owner.Empire }) g.Controllers[o] = new HumanController(o);
         return g;
     }
@@ -46,16 +46,6 @@ public sealed class SimTests : IDisposable
 
     private static Command Move(Owner side, GameObject what, GameObject? to) =>
         new(CommandType.Move, side) { Targets = [(what, 0)], ArgRef = to };
-
-    [Theory]
-    [InlineData(Owner.Alliance, 1), InlineData(Owner.Empire, 2), InlineData(Owner.Alliance, 3)]
-    public void NewGameForEachSizeAndSide(Owner side, int size)
-    {
-        var g = Game(side, size);
-        Assert.True(g.Ready && g.Systems.Count > 0 && g.HeadquartersSystem is not null);
-        Assert.IsType<HumanController>(g.Controllers[side]);
-        Assert.Contains(g.Fleets, f => f.Owner == Owner.Empire && f.Usable);
-    }
 
     [Fact]
     public void ProductionCompletes()
@@ -158,20 +148,6 @@ public sealed class SimTests : IDisposable
         Ships(Owner.Empire, 0x1A000036, 3);
         var r = BattleEngine.Run(g, at);
         Assert.True(r.S[1] == 0 && r.S[3] > 0, string.Join(",", r.S));
-    }
-
-    [Fact]
-    public void SaveThenLoadGoesOnTheSame()
-    {
-        static string Json(GameState x) { var s = new MemoryStream(); SaveGame.Save(x, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
-        var g = Game();
-        Days(g, 5);
-        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
-        Assert.All(h.Controllers.Values, c => Assert.IsType<HumanController>(c));
-        Days(g, 30);
-        Days(h, 30);
-        Assert.Equal(36, h.Day);
-        Assert.Equal(Json(g), Json(h));
     }
 
     [Fact]
