@@ -1,23 +1,14 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
+using static OpenSWR.Tests.GameFolderFixture;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The Original computer opponent, played headless on the stand-in game folder; each computer side draws from its own seeded generator.</summary>
-public sealed class ComputerOpponentTests : IDisposable
+public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
-
-    public ComputerOpponentTests()
-    {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
 
     private static Func<int, int> Rand(int seed) { var r = new UiRandom(() => seed); return n => r.Rand(n); }
 
@@ -40,8 +31,6 @@ public sealed class ComputerOpponentTests : IDisposable
 
     private static int Built(Dictionary<(Owner, int), int> done, Owner side) =>
         new[] { CommandType.BuildFacility, CommandType.BuildShip, CommandType.BuildTraining }.Sum(t => done.GetValueOrDefault((side, t)));
-
-    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 
     [Theory]
     [InlineData(Owner.Alliance, 8), InlineData(Owner.Empire, 10)]

@@ -2,26 +2,18 @@ using Godot;
 using OpenSWR.Data.Mods;
 using OpenSWR.Example;
 using OpenSWR.Sim;
-using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The front end's jobs, run as the host runs them: a scene tree with a FrontEnd, frames,
 /// and input pushed through the root window. Each test has its own user:// folder.</summary>
 [Collection("Scene tree")]
-public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDisposable
+public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposable
 {
-    public sealed class Folder : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("openswr-game-").FullName;
-        public Folder() => GameFolderWriter.Write(Dir);
-        public void Dispose() => Directory.Delete(Dir, true);
-    }
-
     private static readonly string[] Vars = ["OPENSWR_USER_DIR", "OPENSWR_FRONT_DEMO", "OPENSWR_MODS_DIR", "OPENSWR_GAME_DIR"];
     private readonly string _game, _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
 
-    public FrontEndTests(Folder folder)
+    public FrontEndTests(GameFolderFixture folder)
     {
         _game = folder.Dir;
         System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);

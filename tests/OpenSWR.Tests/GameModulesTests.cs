@@ -6,12 +6,15 @@ using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
-/// <summary>The stand-in game folder, written once for the readers of its modules and media.</summary>
+/// <summary>The stand-in game folder, written once for a test class.</summary>
 public sealed class GameFolderFixture : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("openswr-").FullName;
     public GameFolderFixture() => GameFolderWriter.Write(Dir);
     public void Dispose() => Directory.Delete(Dir, true);
+
+    /// <summary>The game as its save writes it.</summary>
+    public static string Json(Sim.GameState g) { var s = new MemoryStream(); Sim.SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 }
 
 /// <summary>Each reader of the game folder's PE modules, scripts and media reads back what was written.</summary>

@@ -1,24 +1,15 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
+using static OpenSWR.Tests.GameFolderFixture;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The OpenSWR computer opponent, played headless against an idle human on the stand-in game folder.</summary>
-public sealed class OpenSWRControllerTests : IDisposable
+public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
     private static readonly OpenSWRTaunts Lines = OpenSWRTaunts.Parse(File.ReadAllText("openswr-taunts.json"));
-
-    public OpenSWRControllerTests()
-    {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>A human against OpenSWR; its chat lines attached as the main screen does, only while computer chat is on.</summary>
     private OpenSWRController Game(int seed, Owner human, bool chat, out GameState g)
@@ -30,8 +21,6 @@ public sealed class OpenSWRControllerTests : IDisposable
     }
 
     private static List<GameMessage> Chat(GameState g) => [.. g.Log.Where(m => m.Category == 32 && m.Kind == 3)];
-
-    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 
     [Theory]
     [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance)]

@@ -1,23 +1,13 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The game's jobs, played headless on the stand-in game folder with a human on each side.</summary>
-public sealed class SimTests : IDisposable
+public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
-
-    public SimTests()
-    {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
 
     private GameState Game(int victory = 0)
     {

@@ -1,21 +1,17 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
 /// <summary>A tactical battle in a fresh game: the Alliance fleet moved onto the Empire's at Capitalis,
 /// the Alliance player taking command when the battle is hosted. The Empire's ship 0x18000038 is of the
 /// Death Star families, so it stands over the battle as the scene.</summary>
-public sealed class TacticalTests
+public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private static (GameState, TacticalBattle) Battle(bool noHyperdrives = false)
+    private (GameState, TacticalBattle) Battle(bool noHyperdrives = false)
     {
-        var dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-        GameFolderWriter.Write(dir);
-        var game = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, 0, 1), GameDefinitions.Load(dir));
-        Directory.Delete(dir, true);
+        var game = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, 0, 1), GameDefinitions.Load(folder.Dir));
         game.Controllers[Owner.Empire] = new HumanController(Owner.Empire);
         var human = (HumanController)game.Controllers[Owner.Alliance];
         (human.TakeCommand, human.BattleAnswer) = (true, 0);
