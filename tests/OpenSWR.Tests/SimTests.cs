@@ -56,10 +56,9 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
     {
         var g = Game();
         var side = g.Sides[Owner.Alliance];
-        int[] Research() => [.. side.ResearchPoints, .. side.ResearchOrder];
-        var before = Research();
+        int[] before = [.. side.ResearchOrder];
         Days(g, 40);
-        Assert.NotEqual(before, Research());
+        Assert.Contains(side.ResearchOrder.Zip(before), p => p.First > p.Second);
     }
 
     [Fact]
