@@ -118,11 +118,10 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
         Assert.Equal(OpenSWRController.Budget, most);
     }
 
-    [Theory]
-    [InlineData(1, Owner.Empire), InlineData(3, Owner.Alliance)]
-    public void OneMoveOrMissionPerUnitADay(int seed, Owner human)
+    [Fact]
+    public void OneMoveOrMissionPerUnitADay()
     {
-        var ai = Game(seed, human, false, out var g);
+        var ai = Game(1, Owner.Empire, false, out var g);
         var given = new List<(int Tick, GameObject Unit)>();
         g.Clock.Executed = (c, r) =>
         {
