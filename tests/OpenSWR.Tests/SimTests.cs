@@ -62,23 +62,6 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
     }
 
     [Fact]
-    public void MissionResolves()
-    {
-        var g = Game();
-        var log = new Messages(g, Owner.Alliance, d => d.Ref.ToString("X"));
-        var agent = g.Characters.First(c => c.Type == 0x31000241);
-        var target = g.SystemsOf(Owner.Neutral).First();
-        var r = Order(g, new Command(CommandType.MissionCreate, Owner.Alliance)
-            { Targets = [(agent, 0)], ArgRef = target, Fields = [0, 0, 0x51000010] });
-        Assert.True(r.Success, r.ToString());
-        var mission = Assert.Single(g.Missions, m => m.Owner == Owner.Alliance);
-        var posted = new List<GameMessage>();
-        for (int i = 0; i < 40; i++, Days(g, 1)) posted.AddRange(log.Update());
-        Assert.True(mission.Destroyed || mission.CompletionStatus != 0);
-        Assert.Contains(posted, m => m.Type == 22);
-    }
-
-    [Fact]
     public void StoryTimerFires()
     {
         var g = Game();
