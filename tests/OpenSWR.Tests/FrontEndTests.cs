@@ -113,7 +113,9 @@ public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposabl
     public void ListIdsWritesTheBaseIdsAndQuits()
     {
         string file = System.IO.Path.Combine(_user, "ids.txt");
-        var tree = Run(_game, 5, "--list-ids", file);
+        // The folder from OPENSWR_GAME_DIR: no launcher.
+        System.Environment.SetEnvironmentVariable("OPENSWR_GAME_DIR", _game);
+        var tree = Run("", 5, "--list-ids", file);
         Assert.True(tree.QuitRequested);
         Assert.Equal(ModLoader.BaseIds(_game), File.ReadAllLines(file));
     }
