@@ -30,6 +30,9 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         var dib = Module("COMMON.DLL").Find(ResId.Bitmap, (ushort)20001)!.Data.ToArray();
         Assert.Equal((8, 8, 96), (IndexedBitmap.FromDib(dib).Width, IndexedBitmap.FromDib(dib).Height, (int)IndexedBitmap.FromDib(dib).Palette[0]));
         Assert.Throws<InvalidDataException>(() => IndexedBitmap.FromDib(dib.AsSpan(0, 60)));
+        // As a .bmp file its 8x8 pixels follow the header and palette the file header points past.
+        var bmp = Dib.ToBmp(dib);
+        Assert.Equal(("BM", bmp.Length, bmp.Length - 64), (System.Text.Encoding.ASCII.GetString(bmp, 0, 2), BitConverter.ToInt32(bmp, 2), BitConverter.ToInt32(bmp, 10)));
         Assert.Equal("RIFF"u8.ToArray(), Module("STRATEGY.DLL").Find(ResId.Wave, (ushort)608)!.Data[..4].ToArray());
         Assert.Throws<InvalidDataException>(() => new PeResources(File("GData", "C3POACT.SPT")));
     }
