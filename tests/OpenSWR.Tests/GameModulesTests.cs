@@ -96,6 +96,21 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
     }
 
     [Fact]
+    public void TextWrapsAtWordsAndPrefixesUnderline()
+    {
+        var was = TextLayout.Fallback;
+        TextLayout.Fallback = (_, _) => 6;
+        try
+        {
+            Assert.Equal([('F', true), ('i', false), ('&', false)], TextLayout.Prefixed("&Fi&&"));
+            // Greedy words, the prefix drawing nothing; a word too wide for the line stands alone.
+            int width = TextLayout.DrawnWidth(TextLayout.SystemFont, "&ab cd");
+            Assert.Equal(["&ab cd", "efghijk"], TextLayout.Lines(TextLayout.SystemFont, "&ab cd efghijk", width));
+        }
+        finally { TextLayout.Fallback = was; }
+    }
+
+    [Fact]
     public void MoviesDecode()
     {
         var movie = new SmackerVideo(File("MDATA", "MDATA.000"));
