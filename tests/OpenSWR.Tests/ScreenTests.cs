@@ -175,11 +175,12 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     [InlineData("DEMO_ENCY=entry", "EncyclopediaWindow")]
     [InlineData("DEMO_FINDER=fleet;DEMO_TYPE=1", "FinderWindow")]
     [InlineData("DEMO_STATUS=fleet", "StatusWindow")]
-    [InlineData("DEMO_WINDOWS=4+8+16+64", "MissionsWindow")]
-    public void PanelsOpenByTheirSwitches(string switches, string panel)
+    [InlineData("DEMO_WINDOWS=4+8+16+64", "ManufacturingWindow+PlanetWindow+FleetWindow+MissionsWindow")]
+    public void PanelsOpenByTheirSwitches(string switches, string panels)
     {
         Start("DEMO_DAYS=1;" + switches);
-        Assert.Contains(All(_tree.Root).OfType<Control>(), c => c.GetType().Name == panel && c.IsVisibleInTree());
+        foreach (var panel in panels.Split('+'))
+            Assert.Contains(All(_tree.Root).OfType<Control>(), c => c.GetType().Name == panel && c.IsVisibleInTree());
     }
 
     [Fact]
