@@ -223,7 +223,7 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
         {
             Press(Godot.Key.F9, shift: true);
             for (var i = 0; i < 5; i++) Press(Godot.Key.Space);
-            Assert.True(screen.SaveTo("user://" + name));
+            Assert.True(screen.SaveTo("user://" + name), MainScreen.LastSaveError);
             return Convert.ToHexString(File.ReadAllBytes(Path.Combine(_user, name)));
         }
         Assert.Equal(Run("a"), Run("b"));
