@@ -183,7 +183,7 @@ public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposabl
     }
 
     [Fact]
-    public void OptionsVolumesMusicAndTacticalTogglesPersist()
+    public void OptionsVolumesMusicAndTacticalTogglesPersistRestartAndExit()
     {
         System.Environment.SetEnvironmentVariable("OPENSWR_FRONT_DEMO", "options");
         var tree = Run(_game, 1);
@@ -196,11 +196,21 @@ public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposabl
         foreach (bool pressed in new[] { true, false })
             tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = slider.GetGlobalRect().Position });
         Assert.False(music.Playing);
-        options = One<OptionsScreen>(Run(_game, 1));
+        // Exit asks first; Yes quits.
+        options.Controls[0x8F].Click();
+        tree.Root.PushInput(new InputEventKey { Pressed = true, Keycode = Key.Enter });
+        tree.Iterate();
+        Assert.True(tree.QuitRequested);
+        tree = Run(_game, 1);
+        options = One<OptionsScreen>(tree);
         Assert.False(options.Controls[0x99].Checked);
         Assert.False(options.Controls[0xA1].Checked);
         Assert.True(options.Controls[0xA2].Checked);
         Assert.Equal(0, options.GetNode<FrontSlider>("Slider8D").Value);
         Assert.Equal(-9600, FrontSettings.MusicVolume);
+        // Restart, with no game to lose, goes back to the menu.
+        options.Controls[0x91].Click();
+        tree.Iterate();
+        Assert.True(One<OptionsScreen>(tree) == null && One<MainMenu>(tree) != null);
     }
 }
