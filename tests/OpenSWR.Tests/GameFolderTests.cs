@@ -55,18 +55,20 @@ public sealed class GameFolderTests : IDisposable
     }
 
     [Fact]
-    public void ModAddsOverridesAndRemovesRecords()
+    public void ModAddsOverridesAndRemovesRecordsAndParams()
     {
         var mods = Mod("tweak", """
             {"op": "add", "type": "troop", "id": "pikes", "name": "Pike Guard", "alliance": 1, "maintenanceCost": 2},
             {"op": "override", "type": "capitalShip", "id": "base:18000038", "hull": 999},
-            {"op": "remove", "type": "troop", "id": "base:10000005"}
+            {"op": "remove", "type": "troop", "id": "base:10000005"},
+            {"op": "override", "type": "generalParam", "id": "0x200", "value": 7}
             """);
         var d = ModLoader.Load(_dir, mods, ["tweak"]);
         var added = d.Troops.Single(t => t.Common.StringModule == GameDefinitions.ModStringModule);
         Assert.Equal("Pike Guard", d.Names[added.Common.Ref]);
         Assert.Equal(999u, d.CapitalShips.Single(s => s.Common.Ref == 0x18000038).Hull);
         Assert.DoesNotContain(d.Troops, t => t.Common.Ref == 0x10000005);
+        Assert.Equal([7], d.GeneralParams.Single(p => p.ParamId == 0x200).Values.Distinct());
     }
 
     [Fact]
