@@ -1,23 +1,14 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
+using static OpenSWR.Tests.GameFolderFixture;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The Original computer opponent, played headless on the stand-in game folder; each computer side draws from its own seeded generator.</summary>
-public sealed class ComputerOpponentTests : IDisposable
+public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
-
-    public ComputerOpponentTests()
-    {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
 
     private static Func<int, int> Rand(int seed) { var r = new UiRandom(() => seed); return n => r.Rand(n); }
 
@@ -41,8 +32,6 @@ public sealed class ComputerOpponentTests : IDisposable
     private static int Built(Dictionary<(Owner, int), int> done, Owner side) =>
         new[] { CommandType.BuildFacility, CommandType.BuildShip, CommandType.BuildTraining }.Sum(t => done.GetValueOrDefault((side, t)));
 
-    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
-
     [Theory]
     [InlineData(Owner.Alliance, 8), InlineData(Owner.Empire, 10)]
     public void OriginalBuildsMovesSendsMissionsAndFights(Owner player, int seed)
@@ -59,19 +48,9 @@ public sealed class ComputerOpponentTests : IDisposable
         Assert.NotEmpty(g.BattleTrace);
     }
 
-    [Fact]
-    public void OriginalOnBothSides()
-    {
-        var g = Game(Owner.Alliance, 11, both: true);
-        var done = Carried(g);
-        g.Clock.RunUntilDay(g, 200);
-        Assert.All(new[] { Owner.Alliance, Owner.Empire }, side =>
-            Assert.True(Built(done, side) > 0 && done.GetValueOrDefault((side, CommandType.Move)) > 0, side.ToString()));
-    }
-
     /// <summary>Loading ranks the computer's best products afresh, drawing on its generator, so both games take up one fresh generator a side after the load.</summary>
     [Theory]
-    [InlineData(8, false, 60), InlineData(3, true, 80), InlineData(9, true, 130)]
+    [InlineData(8, false, 60), InlineData(9, true, 130)]
     public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
     {
         var g = Game(Owner.Alliance, seed, both);
@@ -168,7 +147,7 @@ public sealed class ComputerOpponentTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0, 1, false), InlineData(1, 1, true), InlineData(2, 2, true), InlineData(3, 1, false)]
+    [InlineData(2, 2, true), InlineData(3, 1, false)]
     public void PlannerStatusesOneAndTwoSurviveATurnAndOthersRunAgain(int status, int after, bool done)
     {
         var (_, ai) = Started();

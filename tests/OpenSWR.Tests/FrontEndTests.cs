@@ -2,26 +2,18 @@ using Godot;
 using OpenSWR.Data.Mods;
 using OpenSWR.Example;
 using OpenSWR.Sim;
-using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The front end's jobs, run as the host runs them: a scene tree with a FrontEnd, frames,
 /// and input pushed through the root window. Each test has its own user:// folder.</summary>
 [Collection("Scene tree")]
-public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDisposable
+public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposable
 {
-    public sealed class Folder : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("openswr-game-").FullName;
-        public Folder() => GameFolderWriter.Write(Dir);
-        public void Dispose() => Directory.Delete(Dir, true);
-    }
-
     private static readonly string[] Vars = ["OPENSWR_USER_DIR", "OPENSWR_FRONT_DEMO", "OPENSWR_MODS_DIR", "OPENSWR_GAME_DIR"];
     private readonly string _game, _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
 
-    public FrontEndTests(Folder folder)
+    public FrontEndTests(GameFolderFixture folder)
     {
         _game = folder.Dir;
         System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
@@ -121,7 +113,9 @@ public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDispos
     public void ListIdsWritesTheBaseIdsAndQuits()
     {
         string file = System.IO.Path.Combine(_user, "ids.txt");
-        var tree = Run(_game, 5, "--list-ids", file);
+        // The folder from OPENSWR_GAME_DIR: no launcher.
+        System.Environment.SetEnvironmentVariable("OPENSWR_GAME_DIR", _game);
+        var tree = Run("", 5, "--list-ids", file);
         Assert.True(tree.QuitRequested);
         Assert.Equal(ModLoader.BaseIds(_game), File.ReadAllLines(file));
     }
@@ -189,7 +183,7 @@ public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDispos
     }
 
     [Fact]
-    public void OptionsVolumesMusicAndTacticalTogglesPersist()
+    public void OptionsVolumesMusicAndTacticalTogglesPersistRestartAndExit()
     {
         System.Environment.SetEnvironmentVariable("OPENSWR_FRONT_DEMO", "options");
         var tree = Run(_game, 1);
@@ -202,11 +196,21 @@ public sealed class FrontEndTests : IClassFixture<FrontEndTests.Folder>, IDispos
         foreach (bool pressed in new[] { true, false })
             tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = slider.GetGlobalRect().Position });
         Assert.False(music.Playing);
-        options = One<OptionsScreen>(Run(_game, 1));
+        // Exit asks first; Yes quits.
+        options.Controls[0x8F].Click();
+        tree.Root.PushInput(new InputEventKey { Pressed = true, Keycode = Key.Enter });
+        tree.Iterate();
+        Assert.True(tree.QuitRequested);
+        tree = Run(_game, 1);
+        options = One<OptionsScreen>(tree);
         Assert.False(options.Controls[0x99].Checked);
         Assert.False(options.Controls[0xA1].Checked);
         Assert.True(options.Controls[0xA2].Checked);
         Assert.Equal(0, options.GetNode<FrontSlider>("Slider8D").Value);
         Assert.Equal(-9600, FrontSettings.MusicVolume);
+        // Restart, with no game to lose, goes back to the menu.
+        options.Controls[0x91].Click();
+        tree.Iterate();
+        Assert.True(One<OptionsScreen>(tree) == null && One<MainMenu>(tree) != null);
     }
 }

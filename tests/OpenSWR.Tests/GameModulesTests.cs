@@ -6,12 +6,15 @@ using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
-/// <summary>The stand-in game folder, written once for the readers of its modules and media.</summary>
+/// <summary>The stand-in game folder, written once for a test class.</summary>
 public sealed class GameFolderFixture : IDisposable
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("openswr-").FullName;
     public GameFolderFixture() => GameFolderWriter.Write(Dir);
     public void Dispose() => Directory.Delete(Dir, true);
+
+    /// <summary>The game as its save writes it.</summary>
+    public static string Json(Sim.GameState g) { var s = new MemoryStream(); Sim.SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 }
 
 /// <summary>Each reader of the game folder's PE modules, scripts and media reads back what was written.</summary>
@@ -27,6 +30,9 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         var dib = Module("COMMON.DLL").Find(ResId.Bitmap, (ushort)20001)!.Data.ToArray();
         Assert.Equal((8, 8, 96), (IndexedBitmap.FromDib(dib).Width, IndexedBitmap.FromDib(dib).Height, (int)IndexedBitmap.FromDib(dib).Palette[0]));
         Assert.Throws<InvalidDataException>(() => IndexedBitmap.FromDib(dib.AsSpan(0, 60)));
+        // As a .bmp file its 8x8 pixels follow the header and palette the file header points past.
+        var bmp = Dib.ToBmp(dib);
+        Assert.Equal(("BM", bmp.Length, bmp.Length - 64), (System.Text.Encoding.ASCII.GetString(bmp, 0, 2), BitConverter.ToInt32(bmp, 2), BitConverter.ToInt32(bmp, 10)));
         Assert.Equal("RIFF"u8.ToArray(), Module("STRATEGY.DLL").Find(ResId.Wave, (ushort)608)!.Data[..4].ToArray());
         Assert.Throws<InvalidDataException>(() => new PeResources(File("GData", "C3POACT.SPT")));
     }
@@ -87,6 +93,21 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         Assert.True(RleImage.IsPalette(tactical.Find(ResId.Bitmap, (ushort)15001)!.Data.Span));
         var file = StringTable.All(Module("ENCYBMAP.DLL"))[4097];
         Assert.Equal(8, IndexedBitmap.FromDib(File("EData", file).AsSpan(14)).Width);
+    }
+
+    [Fact]
+    public void TextWrapsAtWordsAndPrefixesUnderline()
+    {
+        var was = TextLayout.Fallback;
+        TextLayout.Fallback = (_, _) => 6;
+        try
+        {
+            Assert.Equal([('F', true), ('i', false), ('&', false)], TextLayout.Prefixed("&Fi&&"));
+            // Greedy words, the prefix drawing nothing; a word too wide for the line stands alone.
+            int width = TextLayout.DrawnWidth(TextLayout.SystemFont, "&ab cd");
+            Assert.Equal(["&ab cd", "efghijk"], TextLayout.Lines(TextLayout.SystemFont, "&ab cd efghijk", width));
+        }
+        finally { TextLayout.Fallback = was; }
     }
 
     [Fact]

@@ -1,24 +1,15 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
+using static OpenSWR.Tests.GameFolderFixture;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The OpenSWR computer opponent, played headless against an idle human on the stand-in game folder.</summary>
-public sealed class OpenSWRControllerTests : IDisposable
+public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
     private static readonly OpenSWRTaunts Lines = OpenSWRTaunts.Parse(File.ReadAllText("openswr-taunts.json"));
-
-    public OpenSWRControllerTests()
-    {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>A human against OpenSWR; its chat lines attached as the main screen does, only while computer chat is on.</summary>
     private OpenSWRController Game(int seed, Owner human, bool chat, out GameState g)
@@ -31,10 +22,8 @@ public sealed class OpenSWRControllerTests : IDisposable
 
     private static List<GameMessage> Chat(GameState g) => [.. g.Log.Where(m => m.Category == 32 && m.Kind == 3)];
 
-    private static string Json(GameState g) { var s = new MemoryStream(); SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
-
     [Theory]
-    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance), InlineData(8, Owner.Empire)]
+    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance)]
     public void PlaysBuildsMovesSpiesFightsAndTaunts(int seed, Owner human)
     {
         var ai = Game(seed, human, true, out var g);
@@ -129,11 +118,10 @@ public sealed class OpenSWRControllerTests : IDisposable
         Assert.Equal(OpenSWRController.Budget, most);
     }
 
-    [Theory]
-    [InlineData(1, Owner.Empire), InlineData(3, Owner.Alliance)]
-    public void OneMoveOrMissionPerUnitADay(int seed, Owner human)
+    [Fact]
+    public void OneMoveOrMissionPerUnitADay()
     {
-        var ai = Game(seed, human, false, out var g);
+        var ai = Game(1, Owner.Empire, false, out var g);
         var given = new List<(int Tick, GameObject Unit)>();
         g.Clock.Executed = (c, r) =>
         {

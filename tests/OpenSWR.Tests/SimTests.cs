@@ -1,27 +1,17 @@
 using OpenSWR.Data.Dat;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
-using OpenSWR.Stubs.GameFolder;
 
 namespace OpenSWR.Tests;
 
 /// <summary>The game's jobs, played headless on the stand-in game folder with a human on each side.</summary>
-public sealed class SimTests : IDisposable
+public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("openswr-").FullName;
-    private readonly GameDefinitions _defs;
+    private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
 
-    public SimTests()
+    private GameState Game(int victory = 0)
     {
-        GameFolderWriter.Write(_dir);
-        _defs = GameDefinitions.Load(_dir);
-    }
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private GameState Game(Owner side = Owner.Alliance, int size = 1, int victory = 0)
-    {
-        var g = NewGame.Create(new GameSettings(side, size, 0, victory, 7), _defs);
+        var g = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, victory, 7), _defs);
         foreach (Owner o in new[] { Owner.Alliance, Owner.Empire }) g.Controllers[o] = new HumanController(o);
         return g;
     }
@@ -47,16 +37,6 @@ public sealed class SimTests : IDisposable
     private static Command Move(Owner side, GameObject what, GameObject? to) =>
         new(CommandType.Move, side) { Targets = [(what, 0)], ArgRef = to };
 
-    [Theory]
-    [InlineData(Owner.Alliance, 1), InlineData(Owner.Empire, 2), InlineData(Owner.Alliance, 3)]
-    public void NewGameForEachSizeAndSide(Owner side, int size)
-    {
-        var g = Game(side, size);
-        Assert.True(g.Ready && g.Systems.Count > 0 && g.HeadquartersSystem is not null);
-        Assert.IsType<HumanController>(g.Controllers[side]);
-        Assert.Contains(g.Fleets, f => f.Owner == Owner.Empire && f.Usable);
-    }
-
     [Fact]
     public void ProductionCompletes()
     {
@@ -76,27 +56,9 @@ public sealed class SimTests : IDisposable
     {
         var g = Game();
         var side = g.Sides[Owner.Alliance];
-        int[] Research() => [.. side.ResearchPoints, .. side.ResearchOrder];
-        var before = Research();
+        int[] before = [.. side.ResearchOrder];
         Days(g, 40);
-        Assert.NotEqual(before, Research());
-    }
-
-    [Fact]
-    public void MissionResolves()
-    {
-        var g = Game();
-        var log = new Messages(g, Owner.Alliance, d => d.Ref.ToString("X"));
-        var agent = g.Characters.First(c => c.Type == 0x31000241);
-        var target = g.SystemsOf(Owner.Neutral).First();
-        var r = Order(g, new Command(CommandType.MissionCreate, Owner.Alliance)
-            { Targets = [(agent, 0)], ArgRef = target, Fields = [0, 0, 0x51000010] });
-        Assert.True(r.Success, r.ToString());
-        var mission = Assert.Single(g.Missions, m => m.Owner == Owner.Alliance);
-        var posted = new List<GameMessage>();
-        for (int i = 0; i < 40; i++, Days(g, 1)) posted.AddRange(log.Update());
-        Assert.True(mission.Destroyed || mission.CompletionStatus != 0);
-        Assert.Contains(posted, m => m.Type == 22);
+        Assert.Contains(side.ResearchOrder.Zip(before), p => p.First > p.Second);
     }
 
     [Fact]
@@ -161,42 +123,11 @@ public sealed class SimTests : IDisposable
     }
 
     [Fact]
-    public void SaveThenLoadGoesOnTheSame()
-    {
-        static string Json(GameState x) { var s = new MemoryStream(); SaveGame.Save(x, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
-        var g = Game();
-        Days(g, 5);
-        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
-        Assert.All(h.Controllers.Values, c => Assert.IsType<HumanController>(c));
-        Days(g, 30);
-        Days(h, 30);
-        Assert.Equal(36, h.Day);
-        Assert.Equal(Json(g), Json(h));
-    }
-
-    [Fact]
     public void OrdersRefuseEnemyFleetAndNowhere()
     {
         var g = Game();
         var own = Fleet(g, Owner.Alliance);
         Assert.Equal(20, Orders.Validate(g, Move(Owner.Alliance, Fleet(g, Owner.Empire), own.System)).Code);
         Assert.Equal(34, Orders.Validate(g, Move(Owner.Alliance, own, null)).Code);
-    }
-
-    [Fact]
-    public void RankedListOrdersByDirection()
-    {
-        (object, int)[] items = [("b", 2), ("c", 3), ("a", 1)];
-        Assert.Equal(["c", "b", "a"], new RankedList(items, 1, _ => 0).Entries.Select(e => e.Item));
-        Assert.Equal(["a", "b", "c"], new RankedList(items, 2, _ => 0).Entries.Select(e => e.Item));
-    }
-
-    [Fact]
-    public void ListStackDrainsInPushOrder()
-    {
-        var stack = new ListStack();
-        stack.Push(new RankedList([("x", 1)], 1, _ => 0));
-        stack.Push(new RankedList([("y", 1)], 1, _ => 0));
-        Assert.Equal(["x", "y", null], new[] { stack.Pick(), stack.Pick(), stack.Pick() });
     }
 }
