@@ -32,7 +32,7 @@ namespace OpenSWR.Sim.Ai
 			else if (4 * reserve > side.MaintenanceCapacity) EconomyOnly = false;
 			var home = map.Home;
 			var homeOrigin = home != null
-				? game.Systems.Where(x => x.Owner == Side).OrderBy(x => x.Key).First() : null;
+				? game.Systems.Where(x => x.Owner == Side).OrderBy(x => x.Key).FirstOrDefault() : null;
 			// Starts equal to reserve, but every Build call lowers it by reference. Later managers
 			// therefore see what earlier orders this turn have already committed.
 			var free = side.MaintenanceCapacity - side.MaintenanceAllocated;
