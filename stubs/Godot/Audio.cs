@@ -29,7 +29,7 @@ public class AudioStreamWav : AudioStream
 	public bool Stereo { get; set; }
 	internal int Bits = 16;
 
-	public static AudioStreamWav LoadFromBuffer(byte[] streamData, Collections.Dictionary options = null)
+	public static AudioStreamWav LoadFromBuffer(byte[] streamData)
 	{
 		var wav = new AudioStreamWav();
 		var s = streamData.AsSpan();
@@ -60,10 +60,9 @@ public class AudioStreamGenerator : AudioStream
 }
 
 public class AudioStreamPlayback : RefCounted { }
-public class AudioStreamPlaybackResampled : AudioStreamPlayback { }
 
 /// <summary>The frames pushed wait in a buffer of the generator's length, and are used up at its mix rate.</summary>
-public class AudioStreamGeneratorPlayback : AudioStreamPlaybackResampled
+public class AudioStreamGeneratorPlayback : AudioStreamPlayback
 {
 	internal AudioStreamGenerator Generator;
 	internal double Queued;

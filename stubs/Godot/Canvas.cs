@@ -7,8 +7,6 @@ public class CanvasItem : Node
 {
 	bool _visible = true, _redraw = true;
 
-	public new class MethodName : Node.MethodName { }
-
 	public event Action Draw;
 	public virtual void _Draw() { }
 
@@ -64,8 +62,7 @@ public class CanvasItem : Node
 	public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
 	public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
 	public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16,
-		Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-		TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
+		Color? modulate = null) { }
 	public void DrawChar(Font font, Vector2 pos, string @char, int fontSize = 16, Color? modulate = null) { }
 	public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
 }
@@ -99,7 +96,7 @@ public class CanvasLayer : Node
 
 public class Control : CanvasItem
 {
-	public new class MethodName : CanvasItem.MethodName
+	public class MethodName
 	{
 		public static readonly StringName GrabFocus = "GrabFocus";
 	}

@@ -8,9 +8,7 @@ public class InputEvent : Resource
 	internal InputEvent Copy() => (InputEvent)MemberwiseClone();
 }
 
-public class InputEventFromWindow : InputEvent { }
-
-public class InputEventWithModifiers : InputEventFromWindow
+public class InputEventWithModifiers : InputEvent
 {
 	public bool AltPressed { get; set; }
 	public bool CtrlPressed { get; set; }

@@ -83,7 +83,7 @@ public struct Rect2 : IEquatable<Rect2>
 	public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
 	public Rect2(float x, float y, Vector2 size) : this(new Vector2(x, y), size) { }
 	public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
-	public Vector2 End { readonly get => Position + Size; set => Size = value - Position; }
+	public readonly Vector2 End => Position + Size;
 	public readonly Vector2 GetCenter() => Position + Size / 2;
 	public readonly Rect2 Grow(float by) => new(Position - new Vector2(by, by), Size + new Vector2(by, by) * 2);
 	public readonly bool HasPoint(Vector2 p) => p.X >= Position.X && p.Y >= Position.Y && p.X < Position.X + Size.X && p.Y < Position.Y + Size.Y;
@@ -106,8 +106,7 @@ public struct Rect2I : IEquatable<Rect2I>
 	public Vector2I Position, Size;
 	public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
 	public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
-	public Vector2I End { readonly get => Position + Size; set => Size = value - Position; }
-	public static implicit operator Rect2(Rect2I r) => new(r.Position, r.Size);
+	public readonly Vector2I End => Position + Size;
 	public static bool operator ==(Rect2I a, Rect2I b) => a.Position == b.Position && a.Size == b.Size;
 	public static bool operator !=(Rect2I a, Rect2I b) => !(a == b);
 	public readonly bool Equals(Rect2I o) => this == o;

@@ -10,7 +10,6 @@ public class Node : GodotObject
 	bool _ready, _queued;
 	StringName _name;
 
-	public new class MethodName : GodotObject.MethodName { }
 	public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
 
 	public event Action TreeExiting;
@@ -226,7 +225,6 @@ public class SceneTree : MainLoop
 
 	public delegate void NodeAddedEventHandler(Node node);
 	public event NodeAddedEventHandler NodeAdded;
-	public event Action ProcessFrame;
 
 	public Window Root { get; }
 	public bool Paused { get; set; }
@@ -258,11 +256,10 @@ public class SceneTree : MainLoop
 		if (Current == null) n.Free(); else Current._deleting.Add(n);
 	}
 
-	/// <summary>Runs one frame: ProcessFrame, the timers, each node's process in tree order, the
+	/// <summary>Runs one frame: the timers, each node's process in tree order, the
 	/// deferred calls, the redraws and the frees. Returns false once Quit was called.</summary>
 	public bool Iterate(double delta = 1.0 / 60)
 	{
-		ProcessFrame?.Invoke();
 		foreach (var t in _timers.ToArray())
 		{
 			if (Paused && !t.ProcessAlways) continue;
@@ -308,12 +305,10 @@ public class SceneTreeTimer : RefCounted
 public class Timer : Node
 {
 	public double WaitTime { get; set; } = 1;
-	public bool OneShot { get; set; }
 	public bool Autostart { get; set; }
 	public double TimeLeft { get; private set; }
 	public event Action Timeout;
 
-	public bool IsStopped() => TimeLeft <= 0;
 	public void Start(double timeSec = -1)
 	{
 		if (timeSec > 0) WaitTime = timeSec;
@@ -322,14 +317,14 @@ public class Timer : Node
 	public void Stop() => TimeLeft = 0;
 	internal override void EnteredTree()
 	{
-		if (Autostart && IsStopped()) Start();
+		if (Autostart && TimeLeft <= 0) Start();
 	}
 	internal override void NativeProcess(double delta)
 	{
 		if (TimeLeft <= 0) return;
 		TimeLeft -= delta;
 		if (TimeLeft > 0) return;
-		TimeLeft = OneShot ? 0 : WaitTime;
+		TimeLeft = WaitTime;
 		Timeout?.Invoke();
 	}
 }

@@ -59,9 +59,7 @@ public class Node3D : Node
 	}
 }
 
-public class VisualInstance3D : Node3D { }
-
-public class GeometryInstance3D : VisualInstance3D
+public class GeometryInstance3D : Node3D
 {
 	public Material MaterialOverride { get; set; }
 }
@@ -93,7 +91,7 @@ public class Camera3D : Node3D
 	}
 }
 
-public class Light3D : VisualInstance3D
+public class Light3D : Node3D
 {
 	public Color LightColor { get; set; } = Colors.White;
 	public float LightEnergy { get; set; } = 1;
@@ -151,7 +149,6 @@ public class Mesh : Resource
 {
 	public enum ArrayType { Vertex = 0, Normal = 1, Tangent = 2, Color = 3, TexUV = 4, TexUV2 = 5, Custom0 = 6, Custom1 = 7, Custom2 = 8, Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13 }
 	public enum PrimitiveType { Points = 0, Lines = 1, LineStrip = 2, Triangles = 3, TriangleStrip = 4 }
-	[Flags] public enum ArrayFormat : long { Vertex = 1 }
 	internal readonly List<Vector3> Points = new();
 	internal virtual IEnumerable<Vector3> Extent() => Points;
 	public Aabb GetAabb()
@@ -165,8 +162,7 @@ public class Mesh : Resource
 
 public class ArrayMesh : Mesh
 {
-	public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays, Collections.Array<Collections.Array> blendShapes = null,
-		Collections.Dictionary lods = null, ArrayFormat flags = 0)
+	public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays)
 	{
 		if (arrays[(int)ArrayType.Vertex].Obj is Vector3[] v) Points.AddRange(v);
 	}

@@ -12,8 +12,6 @@ public class GodotObject
 	Dictionary<StringName, Variant> _meta;
 	internal bool Freed;
 
-	public class MethodName { }
-
 	public ulong GetInstanceId() => _id;
 	public static bool IsInstanceValid(GodotObject instance) => instance != null && !instance.Freed;
 	public virtual void _Notification(int what) { }
@@ -53,7 +51,6 @@ public class Resource : RefCounted
 public static class GD
 {
 	public static void Print(string what) => Console.WriteLine(what);
-	public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
 	public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
 	public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
 	/// <summary>A random whole number from <paramref name="from"/> to <paramref name="to"/>, both included.</summary>

@@ -22,7 +22,6 @@ public class ImageTexture : Texture2D
 		return t;
 	}
 	public void Update(Image image) => _image = image.Copy();
-	public Image GetImage() => _image.Copy();
 	public override int GetWidth() => _image.GetWidth();
 	public override int GetHeight() => _image.GetHeight();
 }
@@ -35,9 +34,7 @@ public class Font : Resource
 	public float GetDescent(int fontSize = 16) => MathF.Ceiling(fontSize * 0.25f);
 	public float GetHeight(int fontSize = 16) => GetAscent(fontSize) + GetDescent(fontSize);
 	public Vector2 GetCharSize(long @char, int fontSize) => new(@char is '\n' or '\r' ? 0 : MathF.Round(fontSize * 0.6f), GetHeight(fontSize));
-	public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16,
-		TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-		TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) =>
+	public Vector2 GetStringSize(string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16) =>
 		new(text.Sum(c => GetCharSize(c, fontSize).X), GetHeight(fontSize));
 }
 
@@ -67,9 +64,6 @@ public class TextServer : RefCounted
 	public enum FontAntialiasing { None = 0, Gray = 1, Lcd = 2 }
 	public enum Hinting { None = 0, Light = 1, Normal = 2 }
 	public enum SubpixelPositioning { Disabled = 0, Auto = 1, OneHalf = 2, OneQuarter = 3 }
-	[Flags] public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2 }
-	public enum Direction { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
-	public enum Orientation { Horizontal = 0, Vertical = 1 }
 }
 
 public class LabelSettings : Resource
@@ -107,9 +101,7 @@ public class ShaderMaterial : Material
 /// its root alone. Property lines are not read.</summary>
 public class PackedScene : Resource
 {
-	public enum GenEditState { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
-
-	public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => Instantiate(typeof(T)) as T;
+	public T Instantiate<T>() where T : class => Instantiate(typeof(T)) as T;
 
 	Node Instantiate(Type rootType)
 	{

@@ -70,13 +70,8 @@ public enum Error
 	Ok = 0, FileNotFound = 7, FileNoPermission = 10, FileCantWrite = 13, FileUnrecognized = 15, FileCorrupt = 16, ParseError = 43,
 }
 
-public enum PropertyHint { None = 0 }
-
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
-public sealed class ExportAttribute : Attribute
-{
-	public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
-}
+public sealed class ExportAttribute : Attribute { }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class GlobalClassAttribute : Attribute { }

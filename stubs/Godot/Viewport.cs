@@ -21,7 +21,7 @@ public class Viewport : Node
 	/// <summary>The picture this viewport renders: as big as the viewport, empty.</summary>
 	public ViewportTexture GetTexture() => new(this);
 	public void SetInputAsHandled() => _handled = true;
-	public bool IsInputHandled() => _handled;
+	internal bool IsInputHandled() => _handled;
 
 	internal void Focus(Control c)
 	{
@@ -163,7 +163,6 @@ public class Window : Viewport
 		set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
 	}
 
-	public void Show() => Visible = true;
 	public void Hide() => Visible = false;
 	public void MoveToCenter()
 	{

@@ -1,5 +1,5 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
-// Godot's arrays and dictionary as plain lists.
+// Godot's arrays as plain lists.
 namespace Godot.Collections;
 
 public sealed class Array : List<Variant>
@@ -20,5 +20,3 @@ public sealed class Array<T> : List<T>
 	public Array() { }
 	public Array(IEnumerable<T> items) : base(items) { }
 }
-
-public sealed class Dictionary : Dictionary<Variant, Variant> { }
