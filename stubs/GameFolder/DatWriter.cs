@@ -1,12 +1,12 @@
-// Stand-in for the game folder: writes the GData .DAT formats (SD records, TB tables) of an
+// Stand-in for the game folder: writes the GData formats (.DAT SD records and TB tables, .SPT scripts) of an
 // invented game folder for tests and local runs. It holds no data of the original game.
 using System.Buffers.Binary;
 using System.Text;
 
 namespace OpenSWR.Stubs.GameFolder;
 
-/// <summary>Writes SD record files and TB tables in the layouts OpenSWR.Data.Dat reads.</summary>
-public static class DatWriter
+/// <summary>Writes SD record files, TB tables and SPT scripts in the layouts OpenSWR.Data reads.</summary>
+internal static class DatWriter
 {
     /// <summary>An SD file: the 16-byte header, then every record (whole records, all one size).</summary>
     public static byte[] Sd(uint familyMin, uint familyMax, IReadOnlyList<uint[]> records)
@@ -17,7 +17,7 @@ public static class DatWriter
     }
 
     /// <summary>A TB file: 1, the entry count, the entry type name's length and the name, then the entries.</summary>
-    public static byte[] Tb(string type, int count, IEnumerable<uint> entries)
+    private static byte[] Tb(string type, int count, IEnumerable<uint> entries)
     {
         var head = Bytes([1, (uint)count, (uint)type.Length]);
         return [.. head, .. Encoding.ASCII.GetBytes(type), .. Bytes(entries)];
@@ -51,7 +51,7 @@ public static class DatWriter
         return [.. b];
     }
 
-    public static byte[] Bytes(IEnumerable<uint> words)
+    private static byte[] Bytes(IEnumerable<uint> words)
     {
         var list = words.ToList();
         var b = new byte[list.Count * 4];

@@ -61,7 +61,7 @@ public static class GameFolderWriter
     private const int MenuLabel = 8192;
 
     /// <summary>Every PE module of the folder, with its resources.</summary>
-    public static IEnumerable<(string Name, PeWriter Module)> Modules(IReadOnlyDictionary<int, string> names)
+    private static IEnumerable<(string Name, PeWriter Module)> Modules(IReadOnlyDictionary<int, string> names)
     {
         var blank = MediaWriter.Dib(8, 8, Grey);
         var wave = MediaWriter.Wave(110);
@@ -197,7 +197,7 @@ public static class GameFolderWriter
         Builders = (0x2A, 0x2B);
 
     /// <summary>The 17 SD files of GameDefinitions.LoadedSd; <paramref name="names"/> collects each record's name by StringId.</summary>
-    public static IEnumerable<(string Stem, byte[] Data)> Sd(Dictionary<int, string> names)
+    private static IEnumerable<(string Stem, byte[] Data)> Sd(Dictionary<int, string> names)
     {
         uint[] R(uint sdRef, int size, string name, uint fill, uint sides, (uint, uint) producer,
             params (int, uint)[] fields) => Rec(names, sdRef, size, name, fill, sides, producer, fields);
@@ -309,7 +309,7 @@ public static class GameFolderWriter
     }
 
     /// <summary>The TB tables and the general and side parameters that the simulation reads.</summary>
-    public static IEnumerable<(string Stem, byte[] Data)> Tb()
+    private static IEnumerable<(string Stem, byte[] Data)> Tb()
     {
         (int, int)[] chances = [(-1000, 5), (-20, 25), (0, 50), (20, 75), (60, 95)];
         foreach (var t in new[] { "ABDCMSTB", "ASSNMSTB", "DIPLMSTB", "DSSBMSTB", "ESCAPETB", "ESPIMSTB", "FDECOYTB",

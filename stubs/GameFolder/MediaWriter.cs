@@ -1,5 +1,6 @@
 // Stand-in for the game folder: writes the blank placeholder media of an invented game folder
-// (one-colour bitmaps and cursors, silent sounds, tiny movies). No data of the original game.
+// (one-colour bitmaps, palettes and cursors, silent sounds, tiny movies, a box ship model). No data
+// of the original game.
 using System.Buffers.Binary;
 using System.Text;
 
@@ -10,7 +11,7 @@ public static class MediaWriter
 {
     /// <summary>An 8-bit bottom-up DIB of one colour: a 40-byte header, a one-entry palette (BGR) and
     /// every pixel index 0.</summary>
-    public static byte[] Dib(int width, int height, (byte R, byte G, byte B) colour)
+    internal static byte[] Dib(int width, int height, (byte R, byte G, byte B) colour)
     {
         int stride = (width + 3) & ~3;
         var b = new byte[44 + stride * height];
@@ -20,7 +21,7 @@ public static class MediaWriter
     }
 
     /// <summary>A side's frame: <paramref name="colour"/> around a key-blue (0, 0, 255) hole where the map shows.</summary>
-    public static byte[] Frame(int width, int height, (byte R, byte G, byte B) colour, (int X, int Y, int W, int H) hole)
+    internal static byte[] Frame(int width, int height, (byte R, byte G, byte B) colour, (int X, int Y, int W, int H) hole)
     {
         int stride = (width + 3) & ~3;
         var b = new byte[48 + stride * height];
@@ -33,7 +34,7 @@ public static class MediaWriter
 
     /// <summary>A run-length image (width, height, then count/value byte pairs, count 0 meaning 256) of one
     /// palette index.</summary>
-    public static byte[] Rle(int width, int height, byte index)
+    internal static byte[] Rle(int width, int height, byte index)
     {
         var b = new List<byte>([.. BitConverter.GetBytes(width), .. BitConverter.GetBytes(height)]);
         for (int left = width * height; left > 0; left -= 256) b.AddRange([(byte)Math.Min(left, 256), index]);
@@ -42,7 +43,7 @@ public static class MediaWriter
 
     /// <summary>An advisor delta frame (resource type 302) that changes nothing: the 17-byte header (width,
     /// height, the row data's size), a row table, and per row one skip over the whole width.</summary>
-    public static byte[] Delta(int width, int height)
+    internal static byte[] Delta(int width, int height)
     {
         var b = new byte[17 + height * 5];
         BinaryPrimitives.WriteUInt16LittleEndian(b, (ushort)width);
@@ -57,7 +58,7 @@ public static class MediaWriter
     }
 
     /// <summary>A 768-byte RGB palette: a grey ramp.</summary>
-    public static byte[] Palette() => [.. Enumerable.Range(0, 768).Select(i => (byte)(i / 3))];
+    internal static byte[] Palette() => [.. Enumerable.Range(0, 768).Select(i => (byte)(i / 3))];
 
     /// <summary>A ship model: an .X text mesh, a box 1 wide, 0.5 high and 3 long in one grey material,
     /// packed as "tzip": the header, the unpacked size, then one block (unpacked and packed size, "CK",
@@ -90,7 +91,7 @@ public static class MediaWriter
 
     /// <summary>An RT_GROUP_CURSOR (one entry, naming the image <paramref name="image"/>) and its RT_CURSOR:
     /// a 32x32 1-bit white square with a clear border, hotspot (hotX, hotY).</summary>
-    public static (byte[] Group, byte[] Image) Cursor(ushort image, int hotX, int hotY)
+    internal static (byte[] Group, byte[] Image) Cursor(ushort image, int hotX, int hotY)
     {
         var img = new byte[4 + 40 + 8 + 128 + 128];
         var s = img.AsSpan();
@@ -118,7 +119,7 @@ public static class MediaWriter
     }
 
     /// <summary>A RIFF WAVE of <paramref name="samples"/> samples of 8-bit mono silence at 11025 Hz.</summary>
-    public static byte[] Wave(int samples = 1102)
+    internal static byte[] Wave(int samples = 1102)
     {
         var b = new byte[44 + samples];
         var s = b.AsSpan();
@@ -141,7 +142,7 @@ public static class MediaWriter
     /// <summary>A silent Smacker 2 movie: <paramref name="frames"/> frames of width x height (multiples of 4)
     /// at 100 ms, no audio. All four trees are absent, so every block decodes as pattern 0 in colour 0;
     /// each frame carries only a palette chunk setting colour 0.</summary>
-    public static byte[] Smacker(int width, int height, int frames, (byte R, byte G, byte B) colour)
+    internal static byte[] Smacker(int width, int height, int frames, (byte R, byte G, byte B) colour)
     {
         const int head = 0x68;
         // Per frame: the palette chunk, its length byte counting 4-byte units, then one literal entry (6-bit).

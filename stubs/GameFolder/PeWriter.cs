@@ -7,7 +7,7 @@ using OpenSWR.Data;
 namespace OpenSWR.Stubs.GameFolder;
 
 /// <summary>A PE32 file with one .rsrc section: a type / name / language resource tree.</summary>
-public sealed class PeWriter
+internal sealed class PeWriter
 {
     private readonly List<(ResId Type, ResId Name, byte[] Data)> _resources = [];
 
@@ -38,7 +38,7 @@ public sealed class PeWriter
 
     public void Save(string path) => File.WriteAllBytes(path, ToBytes(path.EndsWith(".EXE", StringComparison.OrdinalIgnoreCase)));
 
-    public byte[] ToBytes(bool exe = false)
+    private byte[] ToBytes(bool exe)
     {
         var rsrc = Tree();
         int raw = (rsrc.Length + FileAlign - 1) / FileAlign * FileAlign;
