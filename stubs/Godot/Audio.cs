@@ -8,7 +8,7 @@ public static class AudioServer
 {
 	static readonly List<(string Name, float VolumeDb, bool Mute)> Buses = [("Master", 0, false)];
 	public static int BusCount => Buses.Count;
-	public static void AddBus(int atPosition = -1) => Buses.Insert(atPosition < 0 ? Buses.Count : atPosition, ($"New Bus", 0, false));
+	public static void AddBus(int atPosition = -1) => Buses.Insert(atPosition < 0 ? Buses.Count : atPosition, ("New Bus", 0, false));
 	public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
 	public static void SetBusName(int busIdx, string name) => Buses[busIdx] = Buses[busIdx] with { Name = name };
 	public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx] = Buses[busIdx] with { VolumeDb = volumeDb };

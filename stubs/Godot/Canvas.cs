@@ -143,7 +143,7 @@ public class Control : CanvasItem
 	internal override void NativeProcess(double delta)
 	{
 		if (AnchorRight == 0 && AnchorBottom == 0) return;
-		Vector2 parent = GetParent() is Control p ? p.Size : (Vector2)(GetViewport() is Window w ? w.Size : new Vector2I(640, 480));
+		Vector2 parent = GetParent() is Control p ? p.Size : GetViewport()?.PixelSize ?? new Vector2I(640, 480);
 		Size = new Vector2(AnchorRight != 0 ? parent.X * AnchorRight - Position.X : _size.X, AnchorBottom != 0 ? parent.Y * AnchorBottom - Position.Y : _size.Y);
 	}
 	public Vector2 GlobalPosition

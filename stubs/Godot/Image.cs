@@ -120,7 +120,7 @@ public class Image : Resource
 				int o = (y * width + x) * (alpha ? 4 : 3), p = row + x * bits / 8;
 				if (bits <= 8)
 				{
-					int index = bits == 8 ? s[p] : (s[row + x * bits / 8] >> (8 - bits - x * bits % 8)) & ((1 << bits) - 1);
+					int index = (s[p] >> (8 - bits - x * bits % 8)) & ((1 << bits) - 1);
 					p = palette + 4 * Math.Min(index, colours - 1);
 				}
 				data[o] = s[p + 2]; data[o + 1] = s[p + 1]; data[o + 2] = s[p];

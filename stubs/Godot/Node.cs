@@ -72,7 +72,7 @@ public class Node : GodotObject
 	{
 		_children.Remove(childNode);
 		_children.Insert(toIndex < 0 ? _children.Count + 1 + toIndex : Math.Min(toIndex, _children.Count), childNode);
-		if (this is CanvasItem || childNode is CanvasItem) (childNode as CanvasItem)?.QueueRedraw();
+		(childNode as CanvasItem)?.QueueRedraw();
 	}
 
 	public int GetIndex(bool includeInternal = false) => _parent?._children.IndexOf(this) ?? -1;

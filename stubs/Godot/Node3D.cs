@@ -85,7 +85,7 @@ public class Camera3D : Node3D
 	public Vector2 UnprojectPosition(Vector3 worldPoint)
 	{
 		Vector3 p = GlobalTransform.AffineInverse() * worldPoint;
-		Vector2 view = GetViewport() switch { SubViewport s => s.Size, Window w => w.Size, _ => new Vector2(640, 480) };
+		Vector2 view = GetViewport()?.PixelSize ?? new Vector2I(640, 480);
 		float scale = (KeepAspect == KeepAspectEnum.Width ? view.X : view.Y) / Size, d = Near / -p.Z;
 		return new Vector2(view.X / 2 + (p.X * d - FrustumOffset.X) * scale, view.Y / 2 - (p.Y * d - FrustumOffset.Y) * scale);
 	}

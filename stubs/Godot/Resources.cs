@@ -1,5 +1,6 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
-// textures, fonts, styles, shaders and scenes. Images keep real pixels; the rest keep their values.
+// textures, fonts, styles, shaders, materials and scenes. Image textures keep a copy of their pixels,
+// fonts measure text in fixed proportions, scenes are read from .tscn files; the rest keep their values.
 namespace Godot;
 
 public class Texture : Resource { }

@@ -1,7 +1,5 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
-// Variant, StringName, NodePath, Callable, the collections, Error and the attributes.
-using System.Collections;
-
+// Variant, StringName, NodePath, Callable, Error, HorizontalAlignment and the attributes.
 namespace Godot;
 
 /// <summary>Holds any value; null is Godot's nil.</summary>

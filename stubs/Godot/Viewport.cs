@@ -12,6 +12,8 @@ public class Viewport : Node
 	public event Action SizeChanged;
 	internal void RaiseSizeChanged() => SizeChanged?.Invoke();
 	internal Control Focused { get; private set; }
+	/// <summary>The size in pixels: a window's or a sub-viewport's.</summary>
+	internal Vector2I PixelSize => this switch { SubViewport s => s.Size, Window w => w.Size, _ => default };
 
 	public Msaa Msaa3D { get; set; }
 	public bool OwnWorld3D { get; set; }
@@ -126,9 +128,8 @@ public class Viewport : Node
 
 public class ViewportTexture(Viewport viewport) : Texture2D
 {
-	Vector2I Size => viewport switch { SubViewport s => s.Size, Window w => w.Size, _ => default };
-	public override int GetWidth() => Size.X;
-	public override int GetHeight() => Size.Y;
+	public override int GetWidth() => viewport.PixelSize.X;
+	public override int GetHeight() => viewport.PixelSize.Y;
 }
 
 /// <summary>Renders nothing; keeps its size.</summary>
