@@ -55,24 +55,9 @@ public static class GD
 	public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
 	/// <summary>A random whole number from <paramref name="from"/> to <paramref name="to"/>, both included.</summary>
 	public static int RandRange(int from, int to) => Random.Shared.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-	/// <summary>Loads a resource: a scene (.tscn), an image or a sound.</summary>
-	public static T Load<T>(string path) where T : class => ResourceLoader.Load(path) as T;
-}
-
-static class ResourceLoader
-{
-	public static Resource Load(string path)
-	{
-		string file = ProjectSettings.GlobalizePath(path);
-		string ext = Path.GetExtension(file).ToLowerInvariant();
-		if (ext is ".tscn" or ".scn") return new PackedScene { ResourcePath = path };
-		if (!File.Exists(file)) { GD.PushError($"Resource file not found: {path}"); return null; }
-		return ext switch
-		{
-			".wav" => AudioStreamWav.LoadFromBuffer(File.ReadAllBytes(file)),
-			_ => Image.LoadFromFile(path) is { } i && !i.IsEmpty() ? ImageTexture.CreateFromImage(i) : null,
-		};
-	}
+	/// <summary>Loads a scene (.tscn), the one kind of resource OpenSWR loads by path; its file is
+	/// read when it is instantiated.</summary>
+	public static T Load<T>(string path) where T : class => new PackedScene { ResourcePath = path } as T;
 }
 
 public static class Engine
