@@ -6,7 +6,7 @@ namespace Godot;
 public class Node3D : Node
 {
 	Basis _basis = Basis.Identity;
-	Vector3 _rotationDegrees, _scale = new Vector3(1, 1, 1);
+	Vector3 _rotationDegrees;
 
 	public Vector3 Position { get; set; }
 	public bool Visible { get; set; } = true;
@@ -15,18 +15,14 @@ public class Node3D : Node
 		get => _rotationDegrees;
 		set { _rotationDegrees = value; _basis = Euler(value * (Mathf.Pi / 180f)); }
 	}
-	public Vector3 Scale
-	{
-		get => _scale;
-		set => _scale = value;
-	}
+	public Vector3 Scale { get; set; } = new Vector3(1, 1, 1);
 	public Transform3D Transform
 	{
-		get => new(Columns(_basis, _scale), Position);
+		get => new(Columns(_basis, Scale), Position);
 		set
 		{
-			_scale = new Vector3(value.Basis.X.Length(), value.Basis.Y.Length(), value.Basis.Z.Length());
-			_basis = new Basis(value.Basis.X / NonZero(_scale.X), value.Basis.Y / NonZero(_scale.Y), value.Basis.Z / NonZero(_scale.Z));
+			Scale = new Vector3(value.Basis.X.Length(), value.Basis.Y.Length(), value.Basis.Z.Length());
+			_basis = new Basis(value.Basis.X / NonZero(Scale.X), value.Basis.Y / NonZero(Scale.Y), value.Basis.Z / NonZero(Scale.Z));
 			Position = value.Origin;
 		}
 	}

@@ -7,7 +7,6 @@ public readonly struct Variant
 {
 	internal readonly object Obj;
 	Variant(object o) { Obj = o; }
-	internal static Variant From(object o) => new(o);
 	public static implicit operator Variant(bool v) => new(v);
 	public static implicit operator Variant(int v) => new((long)v);
 	public static implicit operator Variant(long v) => new(v);
