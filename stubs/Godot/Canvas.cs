@@ -102,8 +102,8 @@ public class Control : CanvasItem
 	}
 	public enum MouseFilterEnum { Stop = 0, Pass = 1, Ignore = 2 }
 	public enum FocusModeEnum { None = 0, Click = 1, All = 2 }
-	public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3 }
-	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
+	public enum CursorShape { Arrow = 0, Cross = 3 }
+	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3 }
 
 	Vector2 _position, _size;
 	readonly Dictionary<string, object> _theme = new();

@@ -63,8 +63,8 @@ public enum Key : long
 /// <summary>The mouse buttons held, as the pushed inputs left them; cursors and mouse mode are kept only.</summary>
 public static class Input
 {
-	public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3 }
-	public enum MouseModeEnum { Visible = 0, Hidden = 1, Captured = 2, Confined = 3 }
+	public enum CursorShape { Arrow = 0, Cross = 3 }
+	public enum MouseModeEnum { Visible = 0, Hidden = 1, Captured = 2 }
 	static readonly HashSet<MouseButton> Held = new();
 
 	public static MouseModeEnum MouseMode { get; set; }
@@ -83,7 +83,7 @@ public static class Input
 /// <summary>A display that reports no screen: its usable rect is empty; the window size is the root window's.</summary>
 public static class DisplayServer
 {
-	public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3 }
+	public enum CursorShape { Arrow = 0, Cross = 3 }
 	public static void CursorSetShape(CursorShape shape) { }
 	public static Rect2I ScreenGetUsableRect(int screen = -1) => default;
 	public static Vector2I WindowGetSize(int windowId = 0) => SceneTree.Current?.Root.Size ?? default;

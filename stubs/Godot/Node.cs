@@ -10,7 +10,7 @@ public class Node : GodotObject
 	bool _ready, _queued;
 	StringName _name;
 
-	public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
+	public enum InternalMode { Disabled = 0 }
 
 	public event Action TreeExiting;
 

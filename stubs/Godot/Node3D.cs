@@ -97,7 +97,7 @@ public class DirectionalLight3D : Light3D { }
 
 public class SpriteBase3D : GeometryInstance3D
 {
-	public enum AlphaCutMode { Disabled = 0, Discard = 1, OpaquePrepass = 2, Hash = 3 }
+	public enum AlphaCutMode { Disabled = 0, Discard = 1 }
 	public AlphaCutMode AlphaCut { get; set; }
 	public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }
 	public Vector2 Offset { get; set; }
@@ -117,8 +117,8 @@ public class WorldEnvironment : Node
 
 public class Environment : Resource
 {
-	public enum BGMode { ClearColor = 0, Color = 1, Sky = 2, Canvas = 3, Keep = 4, CameraFeed = 5 }
-	public enum AmbientSource { Bg = 0, Disabled = 1, Color = 2, Sky = 3 }
+	public enum BGMode { ClearColor = 0, Color = 1, Keep = 4 }
+	public enum AmbientSource { Bg = 0, Disabled = 1, Color = 2 }
 	public BGMode BackgroundMode { get; set; }
 	public AmbientSource AmbientLightSource { get; set; }
 	public Color AmbientLightColor { get; set; } = Colors.Black;
@@ -127,9 +127,9 @@ public class Environment : Resource
 
 public class BaseMaterial3D : Material
 {
-	public enum BillboardModeEnum { Disabled = 0, Enabled = 1, FixedY = 2, Particles = 3 }
-	public enum CullModeEnum { Back = 0, Front = 1, Disabled = 2 }
-	public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1, PerVertex = 2 }
+	public enum BillboardModeEnum { Disabled = 0, Enabled = 1 }
+	public enum CullModeEnum { Back = 0, Disabled = 2 }
+	public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1 }
 	public Color AlbedoColor { get; set; } = Colors.White;
 	public Texture2D AlbedoTexture { get; set; }
 	public BillboardModeEnum BillboardMode { get; set; }
@@ -144,7 +144,7 @@ public class StandardMaterial3D : BaseMaterial3D { }
 public class Mesh : Resource
 {
 	public enum ArrayType { Vertex = 0, Normal = 1, Tangent = 2, Color = 3, TexUV = 4, TexUV2 = 5, Custom0 = 6, Custom1 = 7, Custom2 = 8, Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13 }
-	public enum PrimitiveType { Points = 0, Lines = 1, LineStrip = 2, Triangles = 3, TriangleStrip = 4 }
+	public enum PrimitiveType { Lines = 1, Triangles = 3 }
 	internal readonly List<Vector3> Points = new();
 	internal virtual IEnumerable<Vector3> Extent() => Points;
 	public Aabb GetAabb()

@@ -61,10 +61,10 @@ public static class ThemeDB
 
 public class TextServer : RefCounted
 {
-	public enum AutowrapMode { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
-	public enum FontAntialiasing { None = 0, Gray = 1, Lcd = 2 }
+	public enum AutowrapMode { Off = 0, Word = 2, WordSmart = 3 }
+	public enum FontAntialiasing { None = 0, Gray = 1 }
 	public enum Hinting { None = 0, Light = 1, Normal = 2 }
-	public enum SubpixelPositioning { Disabled = 0, Auto = 1, OneHalf = 2, OneQuarter = 3 }
+	public enum SubpixelPositioning { Disabled = 0, Auto = 1 }
 }
 
 public class LabelSettings : Resource
