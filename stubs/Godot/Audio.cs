@@ -8,7 +8,7 @@ public static class AudioServer
 {
 	static readonly List<(string Name, float VolumeDb, bool Mute)> Buses = [("Master", 0, false)];
 	public static int BusCount => Buses.Count;
-	public static void AddBus(int atPosition = -1) => Buses.Insert(atPosition < 0 ? Buses.Count : atPosition, ($"New Bus", 0, false));
+	public static void AddBus(int atPosition = -1) => Buses.Insert(atPosition < 0 ? Buses.Count : atPosition, ("New Bus", 0, false));
 	public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
 	public static void SetBusName(int busIdx, string name) => Buses[busIdx] = Buses[busIdx] with { Name = name };
 	public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx] = Buses[busIdx] with { VolumeDb = volumeDb };
@@ -29,7 +29,7 @@ public class AudioStreamWav : AudioStream
 	public bool Stereo { get; set; }
 	internal int Bits = 16;
 
-	public static AudioStreamWav LoadFromBuffer(byte[] streamData, Collections.Dictionary options = null)
+	public static AudioStreamWav LoadFromBuffer(byte[] streamData)
 	{
 		var wav = new AudioStreamWav();
 		var s = streamData.AsSpan();
@@ -60,10 +60,9 @@ public class AudioStreamGenerator : AudioStream
 }
 
 public class AudioStreamPlayback : RefCounted { }
-public class AudioStreamPlaybackResampled : AudioStreamPlayback { }
 
 /// <summary>The frames pushed wait in a buffer of the generator's length, and are used up at its mix rate.</summary>
-public class AudioStreamGeneratorPlayback : AudioStreamPlaybackResampled
+public class AudioStreamGeneratorPlayback : AudioStreamPlayback
 {
 	internal AudioStreamGenerator Generator;
 	internal double Queued;

@@ -7,8 +7,6 @@ public class CanvasItem : Node
 {
 	bool _visible = true, _redraw = true;
 
-	public new class MethodName : Node.MethodName { }
-
 	public event Action Draw;
 	public virtual void _Draw() { }
 
@@ -64,8 +62,7 @@ public class CanvasItem : Node
 	public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
 	public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
 	public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16,
-		Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound,
-		TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
+		Color? modulate = null) { }
 	public void DrawChar(Font font, Vector2 pos, string @char, int fontSize = 16, Color? modulate = null) { }
 	public void DrawSetTransform(Vector2 position, float rotation = 0f, Vector2? scale = null) { }
 }
@@ -99,14 +96,14 @@ public class CanvasLayer : Node
 
 public class Control : CanvasItem
 {
-	public new class MethodName : CanvasItem.MethodName
+	public class MethodName
 	{
 		public static readonly StringName GrabFocus = "GrabFocus";
 	}
 	public enum MouseFilterEnum { Stop = 0, Pass = 1, Ignore = 2 }
 	public enum FocusModeEnum { None = 0, Click = 1, All = 2 }
-	public enum CursorShape { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3 }
-	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
+	public enum CursorShape { Arrow = 0, Cross = 3 }
+	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3 }
 
 	Vector2 _position, _size;
 	readonly Dictionary<string, object> _theme = new();
@@ -146,7 +143,7 @@ public class Control : CanvasItem
 	internal override void NativeProcess(double delta)
 	{
 		if (AnchorRight == 0 && AnchorBottom == 0) return;
-		Vector2 parent = GetParent() is Control p ? p.Size : (Vector2)(GetViewport() is Window w ? w.Size : new Vector2I(640, 480));
+		Vector2 parent = GetParent() is Control p ? p.Size : GetViewport()?.PixelSize ?? new Vector2I(640, 480);
 		Size = new Vector2(AnchorRight != 0 ? parent.X * AnchorRight - Position.X : _size.X, AnchorBottom != 0 ? parent.Y * AnchorBottom - Position.Y : _size.Y);
 	}
 	public Vector2 GlobalPosition

@@ -6,7 +6,7 @@ namespace Godot;
 public class Node3D : Node
 {
 	Basis _basis = Basis.Identity;
-	Vector3 _rotationDegrees, _scale = new Vector3(1, 1, 1);
+	Vector3 _rotationDegrees;
 
 	public Vector3 Position { get; set; }
 	public bool Visible { get; set; } = true;
@@ -15,18 +15,14 @@ public class Node3D : Node
 		get => _rotationDegrees;
 		set { _rotationDegrees = value; _basis = Euler(value * (Mathf.Pi / 180f)); }
 	}
-	public Vector3 Scale
-	{
-		get => _scale;
-		set => _scale = value;
-	}
+	public Vector3 Scale { get; set; } = new Vector3(1, 1, 1);
 	public Transform3D Transform
 	{
-		get => new(Columns(_basis, _scale), Position);
+		get => new(Columns(_basis, Scale), Position);
 		set
 		{
-			_scale = new Vector3(value.Basis.X.Length(), value.Basis.Y.Length(), value.Basis.Z.Length());
-			_basis = new Basis(value.Basis.X / NonZero(_scale.X), value.Basis.Y / NonZero(_scale.Y), value.Basis.Z / NonZero(_scale.Z));
+			Scale = new Vector3(value.Basis.X.Length(), value.Basis.Y.Length(), value.Basis.Z.Length());
+			_basis = new Basis(value.Basis.X / NonZero(Scale.X), value.Basis.Y / NonZero(Scale.Y), value.Basis.Z / NonZero(Scale.Z));
 			Position = value.Origin;
 		}
 	}
@@ -59,9 +55,7 @@ public class Node3D : Node
 	}
 }
 
-public class VisualInstance3D : Node3D { }
-
-public class GeometryInstance3D : VisualInstance3D
+public class GeometryInstance3D : Node3D
 {
 	public Material MaterialOverride { get; set; }
 }
@@ -87,13 +81,13 @@ public class Camera3D : Node3D
 	public Vector2 UnprojectPosition(Vector3 worldPoint)
 	{
 		Vector3 p = GlobalTransform.AffineInverse() * worldPoint;
-		Vector2 view = GetViewport() switch { SubViewport s => s.Size, Window w => w.Size, _ => new Vector2(640, 480) };
+		Vector2 view = GetViewport()?.PixelSize ?? new Vector2I(640, 480);
 		float scale = (KeepAspect == KeepAspectEnum.Width ? view.X : view.Y) / Size, d = Near / -p.Z;
 		return new Vector2(view.X / 2 + (p.X * d - FrustumOffset.X) * scale, view.Y / 2 - (p.Y * d - FrustumOffset.Y) * scale);
 	}
 }
 
-public class Light3D : VisualInstance3D
+public class Light3D : Node3D
 {
 	public Color LightColor { get; set; } = Colors.White;
 	public float LightEnergy { get; set; } = 1;
@@ -103,7 +97,7 @@ public class DirectionalLight3D : Light3D { }
 
 public class SpriteBase3D : GeometryInstance3D
 {
-	public enum AlphaCutMode { Disabled = 0, Discard = 1, OpaquePrepass = 2, Hash = 3 }
+	public enum AlphaCutMode { Disabled = 0, Discard = 1 }
 	public AlphaCutMode AlphaCut { get; set; }
 	public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }
 	public Vector2 Offset { get; set; }
@@ -123,8 +117,8 @@ public class WorldEnvironment : Node
 
 public class Environment : Resource
 {
-	public enum BGMode { ClearColor = 0, Color = 1, Sky = 2, Canvas = 3, Keep = 4, CameraFeed = 5 }
-	public enum AmbientSource { Bg = 0, Disabled = 1, Color = 2, Sky = 3 }
+	public enum BGMode { ClearColor = 0, Color = 1, Keep = 4 }
+	public enum AmbientSource { Bg = 0, Disabled = 1, Color = 2 }
 	public BGMode BackgroundMode { get; set; }
 	public AmbientSource AmbientLightSource { get; set; }
 	public Color AmbientLightColor { get; set; } = Colors.Black;
@@ -133,9 +127,9 @@ public class Environment : Resource
 
 public class BaseMaterial3D : Material
 {
-	public enum BillboardModeEnum { Disabled = 0, Enabled = 1, FixedY = 2, Particles = 3 }
-	public enum CullModeEnum { Back = 0, Front = 1, Disabled = 2 }
-	public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1, PerVertex = 2 }
+	public enum BillboardModeEnum { Disabled = 0, Enabled = 1 }
+	public enum CullModeEnum { Back = 0, Disabled = 2 }
+	public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1 }
 	public Color AlbedoColor { get; set; } = Colors.White;
 	public Texture2D AlbedoTexture { get; set; }
 	public BillboardModeEnum BillboardMode { get; set; }
@@ -150,8 +144,7 @@ public class StandardMaterial3D : BaseMaterial3D { }
 public class Mesh : Resource
 {
 	public enum ArrayType { Vertex = 0, Normal = 1, Tangent = 2, Color = 3, TexUV = 4, TexUV2 = 5, Custom0 = 6, Custom1 = 7, Custom2 = 8, Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13 }
-	public enum PrimitiveType { Points = 0, Lines = 1, LineStrip = 2, Triangles = 3, TriangleStrip = 4 }
-	[Flags] public enum ArrayFormat : long { Vertex = 1 }
+	public enum PrimitiveType { Lines = 1, Triangles = 3 }
 	internal readonly List<Vector3> Points = new();
 	internal virtual IEnumerable<Vector3> Extent() => Points;
 	public Aabb GetAabb()
@@ -165,8 +158,7 @@ public class Mesh : Resource
 
 public class ArrayMesh : Mesh
 {
-	public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays, Collections.Array<Collections.Array> blendShapes = null,
-		Collections.Dictionary lods = null, ArrayFormat flags = 0)
+	public void AddSurfaceFromArrays(PrimitiveType primitive, Collections.Array arrays)
 	{
 		if (arrays[(int)ArrayType.Vertex].Obj is Vector3[] v) Points.AddRange(v);
 	}

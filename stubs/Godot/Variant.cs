@@ -1,7 +1,5 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
-// Variant, StringName, NodePath, Callable, the collections, Error and the attributes.
-using System.Collections;
-
+// Variant, StringName, NodePath, Callable, Error, HorizontalAlignment and the attributes.
 namespace Godot;
 
 /// <summary>Holds any value; null is Godot's nil.</summary>
@@ -9,7 +7,6 @@ public readonly struct Variant
 {
 	internal readonly object Obj;
 	Variant(object o) { Obj = o; }
-	internal static Variant From(object o) => new(o);
 	public static implicit operator Variant(bool v) => new(v);
 	public static implicit operator Variant(int v) => new((long)v);
 	public static implicit operator Variant(long v) => new(v);
@@ -70,13 +67,8 @@ public enum Error
 	Ok = 0, FileNotFound = 7, FileNoPermission = 10, FileCantWrite = 13, FileUnrecognized = 15, FileCorrupt = 16, ParseError = 43,
 }
 
-public enum PropertyHint { None = 0 }
-
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
-public sealed class ExportAttribute : Attribute
-{
-	public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
-}
+public sealed class ExportAttribute : Attribute { }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class GlobalClassAttribute : Attribute { }

@@ -4,7 +4,7 @@ namespace Godot;
 
 public class Viewport : Node
 {
-	public enum Msaa { Disabled = 0, Msaa2X = 1, Msaa4X = 2, Msaa8X = 3 }
+	public enum Msaa { Disabled = 0, Msaa4X = 2 }
 	bool _handled;
 	Vector2 _mouse;
 	Control _mouseFocus;
@@ -12,6 +12,8 @@ public class Viewport : Node
 	public event Action SizeChanged;
 	internal void RaiseSizeChanged() => SizeChanged?.Invoke();
 	internal Control Focused { get; private set; }
+	/// <summary>The size in pixels: a window's or a sub-viewport's.</summary>
+	internal Vector2I PixelSize => this switch { SubViewport s => s.Size, Window w => w.Size, _ => default };
 
 	public Msaa Msaa3D { get; set; }
 	public bool OwnWorld3D { get; set; }
@@ -21,7 +23,7 @@ public class Viewport : Node
 	/// <summary>The picture this viewport renders: as big as the viewport, empty.</summary>
 	public ViewportTexture GetTexture() => new(this);
 	public void SetInputAsHandled() => _handled = true;
-	public bool IsInputHandled() => _handled;
+	internal bool IsInputHandled() => _handled;
 
 	internal void Focus(Control c)
 	{
@@ -126,9 +128,8 @@ public class Viewport : Node
 
 public class ViewportTexture(Viewport viewport) : Texture2D
 {
-	Vector2I Size => viewport switch { SubViewport s => s.Size, Window w => w.Size, _ => default };
-	public override int GetWidth() => Size.X;
-	public override int GetHeight() => Size.Y;
+	public override int GetWidth() => viewport.PixelSize.X;
+	public override int GetHeight() => viewport.PixelSize.Y;
 }
 
 /// <summary>Renders nothing; keeps its size.</summary>
@@ -139,8 +140,8 @@ public class SubViewport : Viewport
 
 public class Window : Viewport
 {
-	public enum ModeEnum { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3, ExclusiveFullscreen = 4 }
-	public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
+	public enum ModeEnum { Windowed = 0, Fullscreen = 3 }
+	public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1 }
 	bool _visible = true;
 	Vector2I _size = new(640, 480);
 
@@ -163,7 +164,6 @@ public class Window : Viewport
 		set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
 	}
 
-	public void Show() => Visible = true;
 	public void Hide() => Visible = false;
 	public void MoveToCenter()
 	{
@@ -205,8 +205,8 @@ public class ConfirmationDialog : AcceptDialog
 /// <summary>Confirming selects <see cref="CurrentDir"/>.</summary>
 public class FileDialog : ConfirmationDialog
 {
-	public enum FileModeEnum { OpenFile = 0, OpenFiles = 1, OpenDir = 2, OpenAny = 3, SaveFile = 4 }
-	public enum AccessEnum { Resources = 0, Userdata = 1, Filesystem = 2 }
+	public enum FileModeEnum { OpenFile = 0, OpenDir = 2 }
+	public enum AccessEnum { Resources = 0, Filesystem = 2 }
 	public delegate void DirSelectedEventHandler(string dir);
 	public event DirSelectedEventHandler DirSelected;
 	public FileModeEnum FileMode { get; set; }
