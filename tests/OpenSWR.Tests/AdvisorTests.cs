@@ -8,23 +8,9 @@ namespace OpenSWR.Tests;
 /// <summary>The advisor in a game and the two stand-alone screens, run as the host runs them, each
 /// test with its own user:// folder.</summary>
 [Collection("Scene tree")]
-public sealed class AdvisorTests : IClassFixture<GameFolderFixture>, IDisposable
+public sealed class AdvisorTests(GameFolderFixture folder) : UserFolderTest, IClassFixture<GameFolderFixture>
 {
-    private static readonly string[] Vars = ["OPENSWR_USER_DIR", "OPENSWR_FRONT_DEMO", "OPENSWR_DEMO_SEED", "OPENSWR_DEMO_DAYS", "OPENSWR_DEMO_ADVISOR", "OPENSWR_DEMO_BRIEFING"];
-    private readonly string _game;
-    private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
-
-    public AdvisorTests(GameFolderFixture folder)
-    {
-        _game = folder.Dir;
-        System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
-    }
-
-    public void Dispose()
-    {
-        foreach (string v in Vars) System.Environment.SetEnvironmentVariable(v, null);
-        Directory.Delete(_user, true);
-    }
+    private readonly string _game = folder.Dir;
 
     private static void Key(SceneTree tree, Key key, int times = 1)
     {

@@ -12,14 +12,12 @@ namespace OpenSWR.Tests;
 /// <summary>The battle screens run as MainScreen runs them: the Alliance (galaxy 1) with the battle demo's
 /// fleet moved onto the Empire's, the switches read at the start, frames run; user:// is a fresh folder.</summary>
 [Collection("Scene tree")]
-public sealed class BattleScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
+public sealed class BattleScreenTests(GameFolderFixture folder) : UserFolderTest, IClassFixture<GameFolderFixture>
 {
-    private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
     private SceneTree _tree = null!;
 
     private MainScreen Start(params string[] switches)
     {
-        Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
         foreach (var s in switches) Environment.SetEnvironmentVariable("OPENSWR_" + s.Split('=')[0], s.Split('=')[1]);
         _tree = new SceneTree();
         Assets.GameDir = folder.Dir;
@@ -30,11 +28,6 @@ public sealed class BattleScreenTests(GameFolderFixture folder) : IClassFixture<
         return screen;
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", null);
-        Directory.Delete(_user, true);
-    }
 
     private IEnumerable<Node> All(Node n) => n.GetChildren().SelectMany(All).Prepend(n);
     private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();

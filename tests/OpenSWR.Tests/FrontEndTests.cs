@@ -8,22 +8,9 @@ namespace OpenSWR.Tests;
 /// <summary>The front end's jobs, run as the host runs them: a scene tree with a FrontEnd, frames,
 /// and input pushed through the root window. Each test has its own user:// folder.</summary>
 [Collection("Scene tree")]
-public sealed class FrontEndTests : IClassFixture<GameFolderFixture>, IDisposable
+public sealed class FrontEndTests(GameFolderFixture folder) : UserFolderTest, IClassFixture<GameFolderFixture>
 {
-    private static readonly string[] Vars = ["OPENSWR_USER_DIR", "OPENSWR_FRONT_DEMO", "OPENSWR_MODS_DIR", "OPENSWR_GAME_DIR"];
-    private readonly string _game, _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
-
-    public FrontEndTests(GameFolderFixture folder)
-    {
-        _game = folder.Dir;
-        System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
-    }
-
-    public void Dispose()
-    {
-        foreach (string v in Vars) System.Environment.SetEnvironmentVariable(v, null);
-        Directory.Delete(_user, true);
-    }
+    private readonly string _game = folder.Dir;
 
     private static SceneTree Run(string gameDir, int frames, params string[] userArgs)
     {

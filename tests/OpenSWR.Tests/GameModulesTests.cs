@@ -17,6 +17,21 @@ public sealed class GameFolderFixture : IDisposable
     public static string Json(Sim.GameState g) { var s = new MemoryStream(); Sim.SaveGame.Save(g, s); return System.Text.Encoding.UTF8.GetString(s.ToArray()); }
 }
 
+/// <summary>A fresh user:// folder for a test that runs the screens; every OPENSWR_ switch is cleared after it.</summary>
+public abstract class UserFolderTest : IDisposable
+{
+    protected readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
+
+    protected UserFolderTest() => System.Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
+
+    public void Dispose()
+    {
+        foreach (var name in System.Environment.GetEnvironmentVariables().Keys.OfType<string>().Where(n => n.StartsWith("OPENSWR_")))
+            System.Environment.SetEnvironmentVariable(name, null);
+        Directory.Delete(_user, true);
+    }
+}
+
 /// <summary>Each reader of the game folder's PE modules, scripts and media reads back what was written.</summary>
 public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {

@@ -10,18 +10,15 @@ namespace OpenSWR.Tests;
 /// FrontEnd or a MainScreen on fixed settings, the OPENSWR_ switches set, frames run, input pushed;
 /// user:// is a fresh folder per test.</summary>
 [Collection("Scene tree")]
-public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>, IDisposable
+public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, IClassFixture<GameFolderFixture>
 {
-    private readonly string _user = Directory.CreateTempSubdirectory("openswr-user-").FullName;
-    private readonly List<string> _set = [];
     private SceneTree _tree = null!;
 
     private MainScreen Start(string switches = "", bool menu = false)
     {
-        foreach (var s in $"USER_DIR={_user};{switches}".Split(';', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var s in switches.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             var kv = s.Split('=', 2);
-            _set.Add("OPENSWR_" + kv[0]);
             Environment.SetEnvironmentVariable("OPENSWR_" + kv[0], kv[1]);
         }
         _tree = menu ? Host.Start("FrontEnd", folder.Dir) : new SceneTree();
@@ -59,16 +56,10 @@ public sealed class ScreenTests(GameFolderFixture folder) : IClassFixture<GameFo
     private T? Find<T>() where T : class => All(_tree.Root).OfType<T>().FirstOrDefault();
     private string Status(MainScreen s) => s.GetNode<Label>("Hud/Status").Text;
 
-    public void Dispose()
-    {
-        foreach (var name in _set) Environment.SetEnvironmentVariable(name, null);
-        Directory.Delete(_user, true);
-    }
 
     [Fact]
     public void NewGameFromTheMenu()
     {
-        Environment.SetEnvironmentVariable("OPENSWR_USER_DIR", _user);
         (FrontSettings.Opponent, FrontSettings.ComputerChat) = (ComputerOpponent.OpenSWR, true);
         FrontSettings.Save();
         // After the intro movies, the menu: bay 3, the hardest difficulty, the other victory mode, the
