@@ -204,8 +204,9 @@ public static class GameFolderWriter
         (string, byte[]) F(string stem, uint min, uint max, params uint[][] records)
             => (stem, DatWriter.Sd(min, max, records));
 
-        // Sector 1 is the core (Group 1); 2 and 3 are rim sectors. Every sector is in the smallest galaxy; each is
-        // placed at the top left of its systems (a sector spans 1024/13 by 1024/10).
+        // Sector 1 is the core (Group 1); 2 and 3 are rim sectors. Every sector is in the smallest galaxy and holds
+        // ten systems, as the computer opponent's sector rules assume; each is placed at the top left of its systems
+        // (a sector spans 1024/13 by 1024/10).
         yield return F("SECTORSD", 0x80, 0x90,
             R(0x80000001, 36, "Hearth Sector", 0, 0, None, (0x18, 1), (0x1C, 1), (0x20, 102 | 90u << 16)),
             R(0x80000002, 36, "Drift Sector", 0, 0, None, (0x18, 2), (0x1C, 1), (0x20, 355 | 75u << 16)),
@@ -218,7 +219,16 @@ public static class GameFolderWriter
             Sys(0x90000067, "Tiros", 1, 105, 100), Sys(0x90000068, "Ambrel", 1, 155, 150),
             Sys(0x92000121, "Greenhold", 2, 360, 90), Sys(0x92000069, "Duskmere", 2, 400, 130),
             Sys(0x9200006A, "Farlow", 2, 420, 80), Sys(0x9200006B, "Cindra", 3, 400, 300),
-            Sys(0x9200006C, "Ashfall", 3, 450, 340));
+            Sys(0x9200006C, "Ashfall", 3, 450, 340), Sys(0x9000006D, "Lumen", 1, 125, 95),
+            Sys(0x9000006E, "Serrat", 1, 110, 125), Sys(0x9000006F, "Quorra", 1, 170, 120),
+            Sys(0x90000070, "Halden", 1, 135, 165), Sys(0x92000071, "Morrow", 2, 375, 110),
+            Sys(0x92000072, "Thessal", 2, 390, 85), Sys(0x92000073, "Vell", 2, 410, 105),
+            Sys(0x92000074, "Brackwater", 2, 365, 140), Sys(0x92000075, "Orin", 2, 425, 125),
+            Sys(0x92000076, "Sable", 2, 385, 160), Sys(0x92000077, "Corvin", 2, 415, 155),
+            Sys(0x92000078, "Emberly", 3, 420, 310), Sys(0x92000079, "Kaddis", 3, 440, 305),
+            Sys(0x9200007A, "Pell", 3, 405, 325), Sys(0x9200007B, "Rusk", 3, 425, 335),
+            Sys(0x9200007C, "Tamber", 3, 465, 320), Sys(0x9200007D, "Ulric", 3, 410, 355),
+            Sys(0x9200007E, "Wend", 3, 435, 365), Sys(0x9200007F, "Yarrow", 3, 455, 370));
         yield return F("ABODESD", 0x98, 0xA0,
             R(0x98000440, 32, "Rebel Cells", 0, 0, None), R(0x98000441, 32, "Free Port", 0, 0, None),
             R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None));

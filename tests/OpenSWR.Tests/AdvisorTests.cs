@@ -79,7 +79,7 @@ public sealed class AdvisorTests(GameFolderFixture folder) : UserFolderTest, ICl
     {
         var tree = Host.Start("GalaxyOverview", _game);
         var camera = tree.Root.GetNode<Camera2D>("GalaxyOverview/Camera");
-        Assert.StartsWith("3 sectors, 11 systems.", tree.Root.GetNode<Label>("GalaxyOverview/Hud/Info").Text);
+        Assert.StartsWith("3 sectors, 30 systems.", tree.Root.GetNode<Label>("GalaxyOverview/Hud/Info").Text);
         tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp, Pressed = true });
         Key(tree, Godot.Key.Tab);
         Assert.Equal(1.15f, camera.Zoom.X, 3);

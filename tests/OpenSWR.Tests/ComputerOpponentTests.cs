@@ -105,11 +105,14 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         var p = new CapitalShipPlanner { Status = 1 };
         p.List.Add(site);
         var orders = Steps(g, ai, p);
+        // Ships of equal firepower tie, and the pick among them is drawn.
         var best = Research.Buildable(g, Owner.Empire, 0x28).Select(x => m.Catalogue![x.Common.Ref]!)
-            .Where(x => x.Is(ProductFilter.ArmedShip)).MaxBy(x => x.Value(Criterion.Firepower))!;
+            .Where(x => x.Is(ProductFilter.ArmedShip)).Max(x => x.Value(Criterion.Firepower));
         Assert.Equal([CommandType.Retarget, CommandType.BuildShip], orders.Select(c => c.Type));
         Assert.Same(at, orders[0].ArgRef);
-        Assert.Equal([best.Type, (uint)count], orders[1].Fields);
+        var ship = m.Catalogue![orders[1].Fields[0]]!;
+        Assert.True(ship.Is(ProductFilter.ArmedShip) && ship.Value(Criterion.Firepower) == best);
+        Assert.Equal((uint)count, orders[1].Fields[1]);
     }
 
     [Fact]

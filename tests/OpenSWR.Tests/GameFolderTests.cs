@@ -22,7 +22,7 @@ public sealed class GameFolderTests : IDisposable
     public void LoadReadsRecordsAndResolvesReferences()
     {
         var d = GameDefinitions.Load(_dir);
-        Assert.Equal(11, d.Systems.Count);
+        Assert.Equal(30, d.Systems.Count);
         Assert.Equal(17, d.SdFiles.Count);
         Assert.Equal(0x90000109u, d.Resolve(0x90000109)!.Common.Ref);
         Assert.Equal(10u, d.Facilities.Single(f => f.Common.Ref == 0x2C000001).ProcessingRate);

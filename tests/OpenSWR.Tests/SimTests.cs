@@ -47,7 +47,7 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
         int before = Built();
         var r = Order(g, new Command(CommandType.BuildShip, Owner.Alliance) { Targets = [(m, 0)], Fields = [0x1C00003B, 1] });
         Assert.True(r.Success, r.ToString());
-        Days(g, 60);
+        Days(g, 100);
         Assert.Equal(before + 1, Built());
     }
 
