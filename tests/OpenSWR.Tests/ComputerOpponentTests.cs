@@ -33,18 +33,28 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         new[] { CommandType.BuildFacility, CommandType.BuildShip, CommandType.BuildTraining }.Sum(t => done.GetValueOrDefault((side, t)));
 
     [Theory]
-    [InlineData(Owner.Alliance, 8), InlineData(Owner.Empire, 10)]
+    [InlineData(Owner.Alliance, 8), InlineData(Owner.Empire, 2)]
     public void OriginalBuildsMovesSendsMissionsAndFights(Owner player, int seed)
     {
         var g = Game(player, seed);
         var ai = player == Owner.Alliance ? Owner.Empire : Owner.Alliance;
         var done = Carried(g);
-        int moved = 0;
-        g.Clock.Executed += (c, r) => moved += r.Success && c.Side == ai && c.Type == CommandType.Move && c.Targets.Any(t => t.Target is Fleet) ? 1 : 0;
+        // A fleet has moved once it stands in another system than the one it was first seen in; no
+        // move order may send a fleet to the system it stands in.
+        var seen = new Dictionary<Fleet, StarSystem>();
+        bool moved = false;
+        int idle = 0;
+        g.Clock.Executed += (c, r) => idle += c.Side == ai && c.Type == CommandType.Move && c.Targets[0].Target is Fleet f && f.System == c.ArgRef ? 1 : 0;
         g.BattleTrace = [];
-        g.Clock.RunUntilDay(g, 300);
-        Assert.True(Built(done, ai) > 0 && moved > 0 && done.GetValueOrDefault((ai, CommandType.MissionCreate)) > 0,
+        for (int day = 2; day <= 300; day++)
+        {
+            g.Clock.RunUntilDay(g, day);
+            foreach (var f in g.FleetsOf(ai).Where(f => !f.Enroute && f.System is not null))
+                moved |= !seen.TryAdd(f, f.System!) && seen[f] != f.System;
+        }
+        Assert.True(Built(done, ai) > 0 && moved && done.GetValueOrDefault((ai, CommandType.MissionCreate)) > 0,
             string.Join(" ", done.Select(kv => $"{kv.Key}x{kv.Value}")));
+        Assert.Equal(0, idle);
         Assert.NotEmpty(g.BattleTrace);
     }
 

@@ -1220,6 +1220,8 @@ public static class FleetOps
                     op.Gather is StarSystem s &&
                     m.Record(s) is AiSystem r && !r.Blockade)
                 {
+                    // A fleet already waiting at the gather point needs no order.
+                    if (ReferenceEquals(z.Location, s)) { task.State = 14; return ( null, false ); }
                     waiting = new Command(TransferCommand,
                         side)
                     {
@@ -1256,10 +1258,10 @@ public static class FleetOps
             return ( Regroup(m, op, task, side), false );
         case 13:
             task.State = 14;
-            // Sends the chosen fleet to the system it has just claimed. A fleet with no target
-            // yields no command, but the machine still moves on to striking.
+            // Sends the chosen fleet to the system it has just claimed. A fleet with no target, or
+            // already there, yields no command, but the machine still moves on to striking.
             return ( task.Fleet is AiFleet f2 &&
-                    f2.Target is StarSystem r2
+                    f2.Target is StarSystem r2 && !ReferenceEquals(r2, f2.Location)
                     ? new Command(TransferCommand, side)
                     {
                         Targets = new() { ( f2.Fleet, 0 ) },
@@ -1753,7 +1755,9 @@ public static class FleetOps
                         { Targets = new() { (f.Fleet, 0) }, ArgRef = go.Fleet };
         }
         z = Fallback(m, op, task, f);
-        return z is null ? null : new Command(TransferCommand, side)
+        // A fleet already standing in its fallback system is left there.
+        return z is null || ReferenceEquals(z.System, f.Location) ? null
+            : new Command(TransferCommand, side)
             { Targets = new() { ( f.Fleet, 0 ) }, ArgRef = z.System };
     }
 
