@@ -99,9 +99,10 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         return orders;
     }
 
+    /// <summary>A short of 0 leaves no operation short: one armed ship is built for the yard's own system.</summary>
     [Theory]
-    [InlineData(1, 1), InlineData(100000, 2)]
-    public void CapitalShipPlannerOrdersShipsForAnOpShortOfFirepower(int shortBy, int count)
+    [InlineData(1, 1), InlineData(100000, 2), InlineData(0, 1)]
+    public void CapitalShipPlannerOrdersShipsForAnOpShortOfFirepowerElseForItsYard(int shortBy, int count)
     {
         var (g, ai) = Started();
         var m = ai.Model;
@@ -111,7 +112,7 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         r.SetRole(SystemRole.Shipyard, true);
         var at = g.SystemsOf(Owner.Empire).Last();
         m.FleetOps.Clear();
-        m.FleetOps[1] = new FleetOp(1) { Base = at, ShortFirepower = true, Firepower = -shortBy };
+        if (shortBy > 0) m.FleetOps[1] = new FleetOp(1) { Base = at, ShortFirepower = true, Firepower = -shortBy };
         var p = new CapitalShipPlanner { Status = 1 };
         p.List.Add(site);
         var orders = Steps(g, ai, p);
@@ -119,7 +120,7 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         var best = Research.Buildable(g, Owner.Empire, 0x28).Select(x => m.Catalogue![x.Common.Ref]!)
             .Where(x => x.Is(ProductFilter.ArmedShip)).Max(x => x.Value(Criterion.Firepower));
         Assert.Equal([CommandType.Retarget, CommandType.BuildShip], orders.Select(c => c.Type));
-        Assert.Same(at, orders[0].ArgRef);
+        Assert.Same(shortBy > 0 ? at : site, orders[0].ArgRef);
         var ship = m.Catalogue![orders[1].Fields[0]]!;
         Assert.True(ship.Is(ProductFilter.ArmedShip) && ship.Value(Criterion.Firepower) == best);
         Assert.Equal((uint)count, orders[1].Fields[1]);

@@ -1,8 +1,9 @@
 namespace OpenSWR.Sim.Ai;
 
 /// <summary>
-/// Plans capital-ship production for fleet operations short of what only more ships supply, and
-/// scraps a free fleet's weakest ship when ships are over budget.
+/// Plans capital-ship production at a yard with work: for fleet operations short of what only more
+/// ships supply, else one armed ship for the yard's own system; scraps a free fleet's weakest ship
+/// when ships are over budget.
 /// </summary>
 public sealed class CapitalShipPlanner : ProductionPlanner
 {
@@ -88,7 +89,8 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 			case 2:
 			{
 				// Operations in turn, resuming after the last one served; the ships go to the
-				// operation's gather point, else its base.
+				// operation's gather point, else its base. With none short, one armed ship goes to
+				// the yard's own system.
 				_destination = null;
 				FleetOp? found = null;
 				foreach (var o in m.FleetOps.Values.Where(o => _nextOp == 0 || o.Key >= _nextOp))
@@ -98,7 +100,8 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 						break;
 					}
 				_nextOp = found is null ? 0 : m.FleetOps.Keys.FirstOrDefault(k => k > found.Key);
-				State = found is null ? 8 : 4;
+				if (found is null) (_destination, _filter, _criterion, _want) = (_manager?.System, ProductFilter.ArmedShip, Criterion.Firepower, 1);
+				State = 4;
 				return null;
 			}
 			case 4:
