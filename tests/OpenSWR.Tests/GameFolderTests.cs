@@ -43,6 +43,14 @@ public sealed class GameFolderTests : IDisposable
         var data = File.ReadAllBytes(GData("CAPSHPSD"));
         File.WriteAllBytes(GData("CAPSHPSD"), data[..^4]);
         Assert.Throws<InvalidDataException>(() => GameDefinitions.Load(_dir));
+        File.WriteAllBytes(GData("CAPSHPSD"), data);
+        // So does a .TB table cut inside its entries or inside its type name.
+        var tb = File.ReadAllBytes(GData("ESCAPETB"));
+        foreach (var cut in new[] { tb[..^4], tb[..16] })
+        {
+            File.WriteAllBytes(GData("ESCAPETB"), cut);
+            Assert.Throws<InvalidDataException>(() => GameDefinitions.Load(_dir));
+        }
     }
 
     private string Mod(string id, string records)

@@ -30,7 +30,9 @@ public static class TbFile
 {
     /// <summary>The entry type name, e.g. <c>GeneralParamTableEntry</c>.</summary>
     public static string EntryType(ReadOnlySpan<byte> file) =>
-        Encoding.ASCII.GetString(file.Slice(12, (int)SdFile.U32(file, 8)));
+        file.Length >= 12 && SdFile.U32(file, 8) <= file.Length - 12
+            ? Encoding.ASCII.GetString(file.Slice(12, (int)SdFile.U32(file, 8)))
+            : throw new InvalidDataException("TB header or entry type name cut short.");
 
     /// <summary>
     /// Each entry is four little-endian words, so every entry takes exactly 16 bytes.
@@ -112,7 +114,9 @@ public static class TbFile
             throw new InvalidDataException($"{count} entries cannot fit in {file.Length} bytes.");
 
         var entries = new List<T>(count);
-        for (int i = 0; i < count; i++) at += parse(file, at, entries);
+        // A table cut short or a count too high makes an entry read past the file's end.
+        try { for (int i = 0; i < count; i++) at += parse(file, at, entries); }
+        catch (ArgumentOutOfRangeException) { throw new InvalidDataException($"{count} entries run past the end of {file.Length} bytes."); }
         // Requiring the last entry to end exactly at the file end catches a wrong count or a
         // parser reading the wrong entry size.
         if (at != file.Length)
