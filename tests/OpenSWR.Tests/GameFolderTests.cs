@@ -69,7 +69,7 @@ public sealed class GameFolderTests : IDisposable
             {"op": "add", "type": "troop", "id": "pikes", "name": "Pike Guard", "alliance": 1, "maintenanceCost": 2},
             {"op": "override", "type": "capitalShip", "id": "base:18000038", "hull": 999},
             {"op": "remove", "type": "troop", "id": "base:10000005"},
-            {"op": "override", "type": "generalParam", "id": "0x200", "value": 7}
+            {"op": "override", "type": "generalParam", "id": "200", "value": 7}
             """);
         var d = ModLoader.Load(_dir, mods, ["tweak"]);
         var added = d.Troops.Single(t => t.Common.StringModule == GameDefinitions.ModStringModule);

@@ -542,7 +542,7 @@ internal sealed class ModSet
             // first, so the original record remains unchanged.
             var list = type == "generalParam" ? _tb.General : _tb.Side;
             var digits = id.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
-            var i = uint.TryParse(digits ? id[2..] : id, digits ? System.Globalization.NumberStyles.HexNumber : System.Globalization.NumberStyles.Integer, null, out var pid)
+            var i = uint.TryParse(digits ? id[2..] : id, System.Globalization.NumberStyles.HexNumber, null, out var pid)
                 ? list.FindIndex(p => p.ParamId == pid) : -1;
             if (i < 0) { _errors.Add($"{where}: id: no {type} '{id}' in {(type == "generalParam" ? "GNPRTB" : "SDPRTB")}."); return; }
 
