@@ -39,11 +39,12 @@ public partial class FrontEnd : Node
         _music.Finished += () => _music.Play();
         // OPENSWR_GAME_DIR or the remembered folder stands in for a GameDir not handed over.
         if (!GameFiles.IsGameDir(GameDir)) GameDir = GameFiles.RememberedGameDir();
-        if (GameFiles.IsGameDir(GameDir))
+        // Only a folder that passes the launcher's check skips it; else the launcher opens on it.
+        if (Launcher.Problem(GameDir) is null)
             Begin(GameDir);
         else
         {
-            var launcher = new Launcher();
+            var launcher = new Launcher { GameDir = GameDir };
             launcher.Started = dir => { launcher.QueueFree(); Begin(dir); };
             AddChild(launcher);
         }

@@ -21,6 +21,8 @@ public partial class Launcher : Control
     Button _start;
     FileDialog _dialog;
     public Action<string> Started { get; set; }
+    /// <summary>The folder to open on; blank opens on OPENSWR_GAME_DIR or the remembered one.</summary>
+    public string GameDir { get; set; } = "";
 
     public override void _Ready()
     {
@@ -75,7 +77,7 @@ public partial class Launcher : Control
         _dialog.DirSelected += dir => { _path.Text = dir; Check(); };
         AddChild(_dialog);
 
-        _path.Text = GameFiles.RememberedGameDir();
+        _path.Text = GameDir != "" ? GameDir : GameFiles.RememberedGameDir();
         // Only with the folder accepted, a set OPENSWR_FRONT_DEMO variable or a --list-ids user
         // argument starts the game without waiting for a click.
         if (Check() && (Environment.GetEnvironmentVariable("OPENSWR_FRONT_DEMO") is { Length: > 0 } ||
@@ -167,13 +169,10 @@ public partial class Launcher : Control
         return Array.Find(needed, f => !File.Exists(Path.Combine(dir, f)));
     }
 
-    /// <summary>
-    /// Runs on every keystroke in the path field, so each edit reloads the game data once the files
-    /// are all present.
-    /// </summary>
-    bool Check()
+    /// <summary>What the launcher shows against <paramref name="dir"/>, or <c>null</c> when it
+    /// passes every check.</summary>
+    public static string Problem(string dir)
     {
-        var dir = _path.Text.Trim();
         // Checked in this order so the player sees the first thing to put right; a blank or
         // whitespace-only path never reaches the file system.
         string problem = dir == "" ? "No folder chosen."
@@ -190,7 +189,16 @@ public partial class Launcher : Control
             catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException)
             { problem = "The game data cannot be read: " + e.Message; }
         }
+        return problem;
+    }
 
+    /// <summary>
+    /// Runs on every keystroke in the path field, so each edit reloads the game data once the files
+    /// are all present.
+    /// </summary>
+    bool Check()
+    {
+        string problem = Problem(_path.Text.Trim());
         _status.Text = problem ?? "Game files found.";
         _status.AddThemeColorOverride("font_color",
             problem is null ? new Color(0.5f, 1f, 0.5f) : new Color(1f, 0.5f, 0.45f));

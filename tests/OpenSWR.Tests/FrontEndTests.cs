@@ -76,6 +76,12 @@ public sealed class FrontEndTests(GameFolderFixture folder) : UserFolderTest, IC
         Assert.Equal(_game, GameFiles.RememberedGameDir());
         // The next start goes on the remembered folder without the launcher.
         Assert.Null(One<Launcher>(Run("", 1)));
+        // Once it loses its GData, the launcher opens on it with its message and Start disabled.
+        Directory.Move(Path("GData"), Path("G.BAK"));
+        try { launcher = One<Launcher>(Run("", 1)); }
+        finally { Directory.Move(Path("G.BAK"), Path("GData")); }
+        Assert.Equal("The GData folder is missing.", launcher.GetNode<Label>("VBoxContainer/Label3").Text);
+        Assert.True(All<Button>(launcher).Single(b => b.Text == "Start").Disabled);
     }
 
     [Fact]
