@@ -17,6 +17,9 @@ public static class Family
     /// <summary>Defence facilities: the batteries start at Gun (34) and end below Shield (36).</summary>
     public const uint Gun = 34, Shield = 36;
 
+    /// <summary>The tactical models: the types below Shuttle have a three-mesh set, the fighters run from Fighter to below Buoy.</summary>
+    public const uint Shuttle = 0x1c, Fighter = 0x1c, Buoy = 0x20;
+
     /// <summary>Mission families (a mission's Kind).</summary>
     public const uint Diplomacy = 81, Espionage = 82, ResearchFacility = 83, ReconMission = 84, Recruitment = 85,
         Incite = 86, Subdue = 87, Rescue = 97, Abduction = 98, Sabotage = 105, DeathStarSabotage = 106;

@@ -37,9 +37,9 @@ public static class TacticalModels
             duplicate.RotationDegrees = new Vector3(0f, Mathf.Pi * Mathf.RadToDeg(1f), 0f); // gltf models face +Z; ours faces -Z
             return root;
         }
-        // Only types below the fighters (0x1c) use the set, and all three meshes must load, since Lod toggles
+        // Only types below Shuttle use the set, and all three meshes must load, since Lod toggles
         // exactly three children.
-        if (Family.Of(type) < 0x1c && ModelId(defs, type) is int id && Mesh(id) is { } && Mesh(id + 1) is { } && Mesh(id + 2) is { })
+        if (Family.Of(type) < Family.Shuttle && ModelId(defs, type) is int id && Mesh(id) is { } && Mesh(id + 1) is { } && Mesh(id + 2) is { })
         {
             for (int i = 0; i < 3; i++)
                 root.AddChild(new MeshInstance3D { Name = $"{i}", Mesh = Mesh(id + i), Visible = i == 1 });
@@ -47,7 +47,7 @@ public static class TacticalModels
         }
         root.AddChild(new MeshInstance3D
         {
-            Mesh = Family.Of(type) is >= 0x1c and < 0x20
+            Mesh = Family.Of(type) is >= Family.Fighter and < Family.Buoy
                 ? new SphereMesh { Radius = 9.5f, Height = 19f }
                 : new BoxMesh { Size = new Vector3(1, 0.5f, 3) },
         });
