@@ -229,15 +229,16 @@ public static class GameFolderWriter
             R(0xF9000007, 32, "Bounty Office", 0, 0, None), R(0xF300000F, 32, "Alliance", 0, 0, None),
             R(0xF3000010, 32, "Empire", 0, 0, None));
 
-        // Capital ships: one type per family 0x14-0x1B, each side's first buildable from the start; every unstated stat is 5.
+        // Capital ships: two types per family 0x14-0x17, each side's first buildable from the start, and the Empire's
+        // Death Star (family 0x18), which no start fleet holds; every unstated stat is 5.
         uint[] Ship(uint sdRef, string name, uint side, uint order) => R(sdRef, 200, name, 5, side, Yards,
             (0x20, 20 + 5 * order), (0x24, 2 + order), (0x28, order - 1), (0x38, 30), (0x98, 60 + 20 * order),
             (0xA4, 0), (0xBC, 2), (0xC0, 2), (0xC4, 0));
         yield return F("CAPSHPSD", 0x14, 0x1C,
             Ship(0x14000031, "Lantern Corvette", A, 1), Ship(0x15000032, "Warden Frigate", E, 1),
             Ship(0x16000033, "Heron Cruiser", A, 2), Ship(0x17000034, "Bastion Cruiser", E, 2),
-            Ship(0x18000038, "Tyrant Destroyer", E, 3), Ship(0x19000035, "Osprey Carrier", A, 3),
-            Ship(0x1A000036, "Anvil Dreadnought", E, 4), Ship(0x1B000037, "Falconer Battleship", A, 4));
+            Ship(0x18000038, "Tyrant Station", E, 3), Ship(0x16000035, "Osprey Carrier", A, 3),
+            Ship(0x17000036, "Anvil Dreadnought", E, 4), Ship(0x14000037, "Falconer Battleship", A, 4));
         yield return F("FIGHTSD", 0x1C, 0x20,
             R(0x1C00003B, 168, "Kestrel Squadron", 5, A, Yards, (0x20, 8), (0x24, 1), (0x28, 1), (0xA0, 6)),
             R(0x1D00003C, 168, "Hornet Squadron", 5, E, Yards, (0x20, 6), (0x24, 1), (0x28, 1), (0xA0, 6)));
@@ -332,7 +333,7 @@ public static class GameFolderWriter
         yield return ("CMUNHQTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000001]), (2, 1, [0, 0x3C000001])]));
         yield return ("CMUNCRTB", DatWriter.SeedFamilies([(1, 2, [0, 0x10000008]), (2, 1, [0, 0x3C000006])]));
         yield return ("CMUNAFTB", DatWriter.SeedFamilies([(1, 1, [0x14000031, 0x1C00003B]), (2, 1, [0x16000033, 0x10000003])]));
-        yield return ("CMUNEFTB", DatWriter.SeedFamilies([(1, 1, [0x18000038, 0x1D00003C]), (2, 1, [0x15000032, 0x10000007])]));
+        yield return ("CMUNEFTB", DatWriter.SeedFamilies([(1, 1, [0x17000034, 0x1D00003C]), (2, 1, [0x15000032, 0x10000007])]));
         yield return ("CMUNALTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000004]), (50, 1, [0x14000031])]));
         yield return ("CMUNEMTB", DatWriter.SeedFamilies([(1, 1, [0, 0x10000009]), (50, 1, [0x15000032])]));
 

@@ -117,7 +117,7 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
             for (int i = 0; i < n; i++) Objects.Create(g, type, side, fleet, true);
         }
         Ships(Owner.Alliance, 0x14000031, 1);
-        Ships(Owner.Empire, 0x1A000036, 3);
+        Ships(Owner.Empire, 0x17000036, 3);
         var r = BattleEngine.Run(g, at);
         Assert.True(r.S[1] == 0 && r.S[3] > 0, string.Join(",", r.S));
     }

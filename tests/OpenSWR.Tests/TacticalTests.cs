@@ -5,13 +5,15 @@ using OpenSWR.Sim.Ai;
 namespace OpenSWR.Tests;
 
 /// <summary>A tactical battle in a fresh game: the Alliance fleet moved onto the Empire's at Capitalis,
-/// the Alliance player taking command when the battle is hosted. The Empire's ship 0x18000038 is of the
-/// Death Star families, so it stands over the battle as the scene.</summary>
+/// the Alliance player taking command when the battle is hosted. Death Stars (0x18000038) added to the Empire's
+/// fleet: the first stands over the battle as the scene, the others stay out of it.</summary>
 public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<GameFolderFixture>
 {
-    private (GameState, TacticalBattle) Battle(bool noHyperdrives = false)
+    private (GameState, TacticalBattle) Battle(bool noHyperdrives = false, int deathStars = 0)
     {
         var game = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, 0, 1), GameDefinitions.Load(folder.Dir));
+        var empire = game.FleetsOf(Owner.Empire).First(f => f.System == game.System(0x90000109));
+        for (int i = 0; i < deathStars; i++) Objects.Create(game, 0x18000038, Owner.Empire, empire, true);
         game.Controllers[Owner.Empire] = new HumanController(Owner.Empire);
         var human = (HumanController)game.Controllers[Owner.Alliance];
         (human.TakeCommand, human.BattleAnswer) = (true, 0);
@@ -37,10 +39,11 @@ public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<Game
         t.SetComputer(1, true);
         Run(t);
         Assert.True(t.Done);
+        var ships = t.Units.Where(u => !u.Fighter).ToDictionary(u => u.Object, u => u.State == 11);
         Host(game);
         Assert.Null(game.Tactical);
-        Assert.True(Ship(game, 0x15000032).Destroyed);
-        Assert.False(Ship(game, 0x16000033).Destroyed);
+        Assert.Contains(true, ships.Values);
+        Assert.All(ships, s => Assert.Equal(s.Value, s.Key.Destroyed));
         Assert.NotEqual([0, 0, 0], game.System(0x90000109).BattleLoss);
     }
 
@@ -93,7 +96,7 @@ public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<Game
     [Fact]
     public void ChargedSuperlaserDestroysItsTarget()
     {
-        var (_, t) = Battle();
+        var (_, t) = Battle(deathStars: 1);
         t.SetComputer(1, false);
         var cruiser = t.Units.Single(u => u.Object.Type == 0x16000033);
         t.FireSuperlaser(cruiser);
