@@ -45,6 +45,8 @@ public sealed class TacticalBattle
         Size = 150;
         _all = BattleEngine.Units(game, system);
         if (_all.FirstOrDefault(e => e.Type == 2 && e.State != 0) is { } ds) Scene = new(ds);
+        // The other Death Stars stay out of the battle and out of its counts.
+        foreach (var e in _all.Where(e => e.Type == 2 && e != Scene?.U)) e.State = 0;
         int[] count = new int[2];
         foreach (var e in _all.Where(e => e.Type != 2 && e.State != 0))
         {

@@ -81,6 +81,18 @@ public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<Game
     }
 
     [Fact]
+    public void DeathStarsLeftOutOfTheBattleDoNotHoldTheFieldForTheirSide()
+    {
+        var (game, t) = Battle(deathStars: 2);
+        t.SetComputer(0, true);
+        t.Withdraw(1);
+        Run(t);
+        Host(game);
+        Assert.Equal(Owner.Alliance, game.System(0x90000109).BattleWon);
+        Assert.Equal(game.System(0x90000109), Ship(game, 0x16000033).System);
+    }
+
+    [Fact]
     public void WithdrawalIsRefusedWithoutHyperdrives()
     {
         var (_, t) = Battle(noHyperdrives: true);
