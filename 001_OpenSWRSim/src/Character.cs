@@ -11,7 +11,8 @@ public sealed class Character : Agent
 {
     public CharacterRecord Definition { get; }
     public Character(CharacterRecord definition, Owner owner)
-        : base(definition.Common.Ref, owner, SdRef.IndexOf(definition.Common.Ref)) => Definition = definition;
+        : base(definition.Common.Ref, owner, SdRef.IndexOf(definition.Common.Ref))
+        { Definition = definition; State = Prisoners.Free; }
     /// <summary>
     /// Placed has no storage of its own, so clearing Created (for example through ClearFlags) also
     /// clears Placed.

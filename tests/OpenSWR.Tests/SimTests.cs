@@ -9,9 +9,9 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
 {
     private readonly GameDefinitions _defs = GameDefinitions.Load(folder.Dir);
 
-    private GameState Game(int victory = 0)
+    private GameState Game()
     {
-        var g = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, victory, 7), _defs);
+        var g = NewGame.Create(new GameSettings(Owner.Alliance, 1, 0, 0, 7), _defs);
         foreach (Owner o in new[] { Owner.Alliance, Owner.Empire }) g.Controllers[o] = new HumanController(o);
         return g;
     }
@@ -93,12 +93,18 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
     [Fact]
     public void VictoryEndsAWonGame()
     {
-        var g = Game(victory: 1);
-        Victory.Recompute(g);
-        Assert.False(g.GameOver);
+        // The default mode: the Alliance HQ gone is not enough while Luke and Mothma are free; taken
+        // by an Empire troop (as a foiled mission's members are), they are its prisoners and the Empire wins.
+        var g = Game();
         var hq = g.HeadquartersSystem!.Contents.Single(o => Family.Of(o.Type) is 32 or 33);
         Objects.Destroy(g, hq, 20);
         Victory.Recompute(g);
+        Assert.False(g.GameOver);
+        var troop = g.Created.First(o => o.Owner == Owner.Empire && Family.IsTroop(o.Type) && o.Container is StarSystem);
+        var leaders = g.Characters.Where(c => c.Ref is Refs.Luke or 0x30000240u).ToList();
+        foreach (var leader in leaders) Prisoners.Capture(g, leader, troop);
+        g.Clock.Flush(g);
+        Assert.All(leaders, c => Assert.True(c.Captured && c.Owner == Owner.Empire && c.System == troop.System));
         Assert.True(g.GameOver);
         Assert.Equal(Owner.Empire, g.Winner);
         int day = g.Day;
