@@ -145,9 +145,10 @@ public partial class ProductionWindow : GameWindow
                 return true;
             }
         };
-        // Setting "1" starts the count at 1 through TextChanged, which estimates before the
-        // explicit call below.
+        // The count starts at 1; SetText raises no TextChanged, so the count is set here and
+        // estimated by the explicit call below.
         _field.SetText("1");
+        _count = 1;
         AddChild(_field);
         // Deferred because the field cannot take focus until it is inside the tree.
         _field.CallDeferred(Control.MethodName.GrabFocus);

@@ -246,12 +246,12 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
     [Fact]
     public void TheHostPrintsTheTreeAndTheDrawLog()
     {
-        // The host from the start, a new game (OPENSWR_FRONT_DEMO), a day and the fleets window
-        // (OPENSWR_DEMO_*); the printed tree and OPENSWR_DRAWLOG's JSON line per draw call.
+        // The host from the start, a new game (OPENSWR_FRONT_DEMO), a day, the fleets and production
+        // windows (OPENSWR_DEMO_*); the printed tree and OPENSWR_DRAWLOG's JSON line per draw call.
         string log = Path.Combine(_user, "draw.jsonl");
         var start = new System.Diagnostics.ProcessStartInfo("dotnet", [typeof(Host).Assembly.Location, folder.Dir]) { RedirectStandardOutput = true };
         foreach (var (k, v) in new[] { ("OPENSWR_USER_DIR", _user), ("OPENSWR_FRONT_DEMO", "start"), ("OPENSWR_DEMO_DAYS", "1"),
-            ("OPENSWR_DEMO_WINDOWS", "16"), ("OPENSWR_DRAWLOG", log), ("OPENSWR_FRAMES", "30") }) start.Environment[k] = v;
+            ("OPENSWR_DEMO_WINDOWS", "16"), ("OPENSWR_DEMO_PRODUCTION", "open"), ("OPENSWR_DRAWLOG", log), ("OPENSWR_FRAMES", "30") }) start.Environment[k] = v;
         using var host = System.Diagnostics.Process.Start(start)!;
         string tree = host.StandardOutput.ReadToEnd();
         host.WaitForExit();
@@ -260,6 +260,10 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
         var draws = File.ReadAllLines(log).Select(l => System.Text.Json.JsonDocument.Parse(l).RootElement).ToList();
         Assert.Contains(draws, d => d.GetProperty("node").GetString() == "FleetWindow");
         Assert.Contains(draws, d => d.TryGetProperty("res", out var r) && r.GetString() == "strategy.dll:2:901");
+        // The production window opens on the costs of a count of 1 (refined, maintenance: white, font 4), not on zeros.
+        var costs = draws.Where(d => d.GetProperty("node").GetString() == "ProductionWindow" && d.TryGetProperty("font", out var f)
+            && f.GetInt32() == 4 && d.GetProperty("c").GetString() == "ffffff").Select(d => d.GetProperty("s").GetString()).ToList();
+        Assert.True(costs.Count > 0 && !costs.Contains("0"), string.Join(",", costs));
     }
 
     private static SectorIcon[] Icons(MainScreen screen, StarSystem s) =>
