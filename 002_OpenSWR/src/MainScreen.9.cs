@@ -29,7 +29,7 @@ public partial class MainScreen : Node2D
         sector.SelectObject(s);
         if (o is StarSystem && !views) return;
         int mode = o is StarSystem or Fleet || o.Container is Fleet || o.Container?.Container is Fleet ? 16
-            : o is ManufacturingManager ? 4 : o is Mission ? 64 : 8;
+            : o is ManufacturingManager ? 4 : 8;
         var (sx, sy) = ScreenViews.PicturePosition(s);
         OpenSystemWindow(s, mode, sector.GetGlobalRect().Position + new Vector2(sx + 37, sy))?.SelectObject(o);
     }
