@@ -26,8 +26,8 @@ public static class Host
 		return tree.ExitCode;
 	}
 
-	/// <summary>A scene tree with the named scene (its res:// .tscn when there is one) under the
-	/// root, on <paramref name="gameDir"/>; the user arguments are what OS.GetCmdlineUserArgs hands out.</summary>
+	/// <summary>A scene tree with the named scene under the root, on <paramref name="gameDir"/>; the
+	/// user arguments are what OS.GetCmdlineUserArgs hands out.</summary>
 	public static SceneTree Start(string scene, string gameDir, params string[] userArgs)
 	{
 		OS.CmdlineUserArgs = userArgs;
@@ -37,23 +37,12 @@ public static class Host
 		switch (scene)
 		{
 			case "FrontEnd": var front = packed.Instantiate<FrontEnd>(); front.GameDir = gameDir; node = front; break;
-			case "GalaxyOverview": var galaxy = packed.Instantiate<GalaxyOverview>(); galaxy.GameDir = gameDir; node = Nodes(galaxy, new GalaxyMap { Name = "Map" }, new Camera2D { Name = "Camera" }); break;
-			case "AdvisorTest": var advisor = packed.Instantiate<AdvisorTest>(); advisor.GameDir = gameDir; node = Nodes(advisor, new Sprite2D { Name = "Frame", Centered = false }, new AdvisorDisplay { Name = "Main" }, new AdvisorDisplay { Name = "Secondary" }); break;
+			case "GalaxyOverview": var galaxy = packed.Instantiate<GalaxyOverview>(); galaxy.GameDir = gameDir; node = galaxy; break;
+			case "AdvisorTest": var advisor = packed.Instantiate<AdvisorTest>(); advisor.GameDir = gameDir; node = advisor; break;
 			default: throw new ArgumentException("No scene " + scene + " (FrontEnd, GalaxyOverview, AdvisorTest)");
 		}
 		tree.Root.AddChild(node);
 		return tree;
-	}
-
-	/// <summary>A stand-alone screen with the nodes it looks up, as its scene would hold them (none is
-	/// written): <paramref name="nodes"/>, then Hud with its Info line.</summary>
-	static Node Nodes(Node screen, params Node[] nodes)
-	{
-		if (screen.GetChildCount() > 0) return screen;
-		var hud = new CanvasLayer { Name = "Hud" };
-		hud.AddChild(new Label { Name = "Info" });
-		foreach (Node n in nodes.Append(hud)) screen.AddChild(n);
-		return screen;
 	}
 
 	/// <summary>Runs up to <paramref name="frames"/> frames of 1/60 s, stopping after the frame

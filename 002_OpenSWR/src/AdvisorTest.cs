@@ -37,6 +37,16 @@ public partial class AdvisorTest : Node2D
   public int AutoPlay { get; set; }
   private string _gameDir = "";
 
+  public AdvisorTest()
+  {
+    AddChild(new Sprite2D { Name = "Frame", Centered = false });
+    AddChild(new AdvisorDisplay { Name = "Main" });
+    AddChild(new AdvisorDisplay { Name = "Secondary" });
+    var hud = new CanvasLayer { Name = "Hud" };
+    hud.AddChild(new Label { Name = "Info" });
+    AddChild(hud);
+  }
+
   public override void _Ready()
   {
     _frame = GetNode<Sprite2D>("Frame");

@@ -11,6 +11,15 @@ public partial class GalaxyOverview : Node2D
     Camera2D _camera;
     Label _info;
 
+    public GalaxyOverview()
+    {
+        AddChild(new GalaxyMap { Name = "Map" });
+        AddChild(new Camera2D { Name = "Camera" });
+        var hud = new CanvasLayer { Name = "Hud" };
+        hud.AddChild(new Label { Name = "Info" });
+        AddChild(hud);
+    }
+
     public override void _Ready()
     {
         _map = GetNode<GalaxyMap>("Map");
