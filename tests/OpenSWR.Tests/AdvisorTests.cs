@@ -89,6 +89,10 @@ public sealed class AdvisorTests(GameFolderFixture folder) : UserFolderTest, ICl
     [Fact]
     public void AdvisorTestPlaysAnActionAndRelaysItsClipToTheSecondAdvisor()
     {
+        // On a folder that is not the game's, it asks for one.
+        var asks = Host.Start("AdvisorTest", _user);
+        Host.Run(asks, 5);
+        Assert.IsType<FileDialog>(asks.Root.GetNode("AdvisorTest/FileDialog"));
         var tree = Host.Start("AdvisorTest", _game);
         Key(tree, Godot.Key.Right, 40);
         Assert.StartsWith("Alliance action 41/84: briefing 404 | 408: type 20 | 403: type 18", tree.Root.GetNode<Label>("AdvisorTest/Hud/Info").Text);

@@ -6,7 +6,7 @@ namespace OpenSWR;
 
 /// <summary>
 /// One advisor picture: plays its queued commands one after another, a tick per sprite frame
-/// period, and asks <see cref="Idle"/> for the next when the queue is empty.
+/// period, and once it has played one asks <see cref="Idle"/> for the next when the queue is empty.
 /// </summary>
 public partial class AdvisorDisplay : Node2D
 {
@@ -49,7 +49,7 @@ public partial class AdvisorDisplay : Node2D
         for (_time += delta; _time >= SpriteDll.FramePeriodMs / 1000.0; _time -= SpriteDll.FramePeriodMs / 1000.0)
         {
             if (_current != null && !_current.Tick(this)) continue;
-            _current = _queue.Count > 0 ? _queue.Dequeue() : Idle?.Invoke();
+            _current = _queue.Count > 0 ? _queue.Dequeue() : _current != null ? Idle?.Invoke() : null;
             _current?.Start(this);
         }
     }
