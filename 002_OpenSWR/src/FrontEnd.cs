@@ -215,7 +215,7 @@ public partial class FrontEnd : Node
 
     private MainScreen NewMainScreen()
     {
-        var screen = new MainScreen();
+        var screen = GD.Load<PackedScene>("res://MainScreen.tscn").Instantiate<MainScreen>();
         screen.GameDir = GameDir;
         screen.OptionsRequested = () => Options();
         screen.GameEnded = movie =>
