@@ -121,9 +121,10 @@ public partial class MainScreen : Node2D
     {
         if (_legend == null) return;
         var legend = _legend; var button = _legendButton;
-        // Closed, the legend zooms down to its button, which stays to show it again.
-        if (zoom && legend.Visible && button != null) { Zoom(legend.GetGlobalRect(), button.GetGlobalRect(), () => legend.Visible = false); return; }
-        legend.QueueFree(); button?.QueueFree();
+        // The closure captures locals because the fields are cleared right away, before the zoom
+        // finishes.
+        if (zoom && legend.Visible && button != null) Zoom(legend.GetGlobalRect(), button.GetGlobalRect(), () => { legend.QueueFree(); button.QueueFree(); });
+        else { legend.QueueFree(); button?.QueueFree(); }
         _legend = null; _legendButton = null;
     }
     void ShowLegend()
@@ -131,7 +132,7 @@ public partial class MainScreen : Node2D
         var legend = _legend;
         if (legend == null || _game == null) return;
         var button = _legendButton;
-        if (button != null) Zoom(button.GetGlobalRect(), legend.GetGlobalRect(), () => legend.Visible = true);
+        if (button != null) Zoom(button.GetGlobalRect(), legend.GetGlobalRect(), () => { button.QueueFree(); legend.Visible = true; });
         else legend.Visible = true;
     }
 

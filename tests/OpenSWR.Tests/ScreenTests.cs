@@ -114,18 +114,16 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
         Click(Find<WindowSlot>()!, doubleClick: true);
         Frames(60);
         Assert.True(fleets.Visible);
-        // Alt+W closes the windows; Alt+3: a filter with a legend; its cross zooms it down to its button,
-        // which shows it again.
+        // Alt+W closes the windows; Alt+3: a filter with a legend; its cross zooms it down to its button
+        // and frees both.
         Press(Godot.Key.W, alt: true);
         Press(Godot.Key.Key3, alt: true);
         Assert.Equal(33, map.FilterMode);
         var legend = Find<LegendWindow>()!;
+        var button = legend.GetParent().GetChild<FrontButton>(legend.GetIndex() - 1);
         Click(legend.GetChildren().OfType<FrontButton>().Single());
         Frames(60);
-        Assert.False(legend.Visible);
-        Click(legend.GetParent().GetChild<FrontButton>(legend.GetIndex() - 1));
-        Frames(60);
-        Assert.True(legend.Visible);
+        Assert.False(GodotObject.IsInstanceValid(legend) || GodotObject.IsInstanceValid(button));
     }
 
     [Fact]
