@@ -28,7 +28,7 @@ public class CanvasItem : Node
 	public bool IsVisibleInTree()
 	{
 		for (Node n = this; n != null && n is not Viewport; n = n.GetParent())
-			if (n is CanvasItem { Visible: false } || n is CanvasLayer { Visible: false }) return false;
+			if (n is CanvasItem { Visible: false }) return false;
 		return IsInsideTree();
 	}
 
@@ -91,7 +91,6 @@ public class Camera2D : Node2D
 public class CanvasLayer : Node
 {
 	public int Layer { get; set; } = 1;
-	public bool Visible { get; set; } = true;
 }
 
 public class Control : CanvasItem
@@ -101,7 +100,7 @@ public class Control : CanvasItem
 		public static readonly StringName GrabFocus = "GrabFocus";
 	}
 	public enum MouseFilterEnum { Stop = 0, Pass = 1, Ignore = 2 }
-	public enum FocusModeEnum { None = 0, Click = 1, All = 2 }
+	public enum FocusModeEnum { None = 0, All = 2 }
 	public enum CursorShape { Arrow = 0, Cross = 3 }
 	[Flags] public enum SizeFlags { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3 }
 
@@ -247,8 +246,8 @@ public class ColorRect : Control
 
 public class TextureRect : Control
 {
-	public enum ExpandModeEnum { KeepSize = 0, IgnoreSize = 1 }
-	public enum StretchModeEnum { Scale = 0, Tile = 1, Keep = 2 }
+	public enum ExpandModeEnum { IgnoreSize = 1 }
+	public enum StretchModeEnum { Scale = 0 }
 	Texture2D _texture;
 	public TextureRect() { MouseFilter = MouseFilterEnum.Pass; }
 	public Texture2D Texture { get => _texture; set { _texture = value; QueueRedraw(); } }
@@ -277,8 +276,7 @@ public class Label : Control
 
 public class RichTextLabel : Control
 {
-	string _text = "";
-	public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
+	readonly string _text = "";
 	/// <summary>The text without its [tags].</summary>
 	public string GetParsedText() => System.Text.RegularExpressions.Regex.Replace(_text, @"\[/?[a-z_]+[^\]]*\]", "");
 	public int GetParagraphCount() => GetParsedText().Split('\n').Length;

@@ -8,7 +8,7 @@ namespace Godot;
 public class Image : Resource
 {
 	public enum Format { L8 = 0, La8 = 1, Rgb8 = 4, Rgba8 = 5 }
-	public enum Interpolation { Nearest = 0, Bilinear = 1, Cubic = 2 }
+	public enum Interpolation { Nearest = 0, Bilinear = 1 }
 
 	int _width, _height;
 	Format _format = Format.Rgba8;

@@ -51,20 +51,20 @@ public enum MouseButton { Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDow
 
 public enum Key : long
 {
-	None = 0, Space = 32, Minus = 45, Equal = 61,
+	Space = 32, Minus = 45, Equal = 61,
 	Key0 = 48, Key1, Key2, Key3, Key4, Key5, Key6, Key7, Key8, Key9,
 	A = 65, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-	Escape = 4194305, Tab, Backtab, Backspace, Enter, KpEnter, Insert, Delete,
-	Home = 4194317, End, Left, Up, Right, Down, Pageup, Pagedown, Shift, Ctrl, Meta, Alt,
+	Escape = 4194305, Tab, Backspace = 4194308, Enter, KpEnter, Insert, Delete,
+	Home = 4194317, End, Left, Up, Right, Down, Pageup, Pagedown, Alt = 4194328,
 	F1 = 4194332, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-	KpMultiply = 4194433, KpDivide, KpSubtract, KpPeriod, KpAdd, Kp0, Kp1, Kp2, Kp3, Kp4, Kp5, Kp6, Kp7, Kp8, Kp9,
+	KpSubtract = 4194435, KpPeriod, KpAdd, Kp1 = 4194439, Kp2, Kp3, Kp4, Kp6 = 4194444, Kp7, Kp8, Kp9,
 }
 
 /// <summary>The mouse buttons held, as the pushed inputs left them; cursors and mouse mode are kept only.</summary>
 public static class Input
 {
 	public enum CursorShape { Arrow = 0, Cross = 3 }
-	public enum MouseModeEnum { Visible = 0, Hidden = 1, Captured = 2 }
+	public enum MouseModeEnum { Visible = 0, Hidden = 1 }
 	static readonly HashSet<MouseButton> Held = new();
 
 	public static MouseModeEnum MouseMode { get; set; }

@@ -106,7 +106,6 @@ public struct Rect2I : IEquatable<Rect2I>
 	public Vector2I Position, Size;
 	public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
 	public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
-	public readonly Vector2I End => Position + Size;
 	public static bool operator ==(Rect2I a, Rect2I b) => a.Position == b.Position && a.Size == b.Size;
 	public static bool operator !=(Rect2I a, Rect2I b) => !(a == b);
 	public readonly bool Equals(Rect2I o) => this == o;

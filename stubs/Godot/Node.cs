@@ -113,7 +113,6 @@ public class Node : GodotObject
 		return n;
 	}
 	public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-	public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
 	public Node GetNodeOrNull(NodePath path)
 	{
 		string p = path;
@@ -227,7 +226,6 @@ public class SceneTree : MainLoop
 	public event NodeAddedEventHandler NodeAdded;
 
 	public Window Root { get; }
-	public bool Paused { get; set; }
 	/// <summary>Set by Quit: the host stops after the frame.</summary>
 	public bool QuitRequested { get; private set; }
 	public int ExitCode { get; private set; }
@@ -241,9 +239,9 @@ public class SceneTree : MainLoop
 
 	public void Quit(int exitCode = 0) { QuitRequested = true; ExitCode = exitCode; }
 
-	public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
+	public SceneTreeTimer CreateTimer(double timeSec)
 	{
-		var t = new SceneTreeTimer { TimeLeft = timeSec, ProcessAlways = processAlways };
+		var t = new SceneTreeTimer { TimeLeft = timeSec };
 		_timers.Add(t);
 		return t;
 	}
@@ -262,19 +260,17 @@ public class SceneTree : MainLoop
 	{
 		foreach (var t in _timers.ToArray())
 		{
-			if (Paused && !t.ProcessAlways) continue;
 			t.TimeLeft -= delta;
 			if (t.TimeLeft > 0) continue;
 			_timers.Remove(t);
 			t.Fire();
 		}
-		if (!Paused)
-			foreach (Node n in Root.Subtree())
-			{
-				if (!n.IsInsideTree() || n.Freed) continue;
-				n.NativeProcess(delta);
-				n._Process(delta);
-			}
+		foreach (Node n in Root.Subtree())
+		{
+			if (!n.IsInsideTree() || n.Freed) continue;
+			n.NativeProcess(delta);
+			n._Process(delta);
+		}
 		FlushDeferred();
 		foreach (Node n in Root.Subtree())
 			if (n is CanvasItem c && c.IsInsideTree()) c.RedrawIfQueued();
@@ -297,7 +293,6 @@ public class SceneTree : MainLoop
 public class SceneTreeTimer : RefCounted
 {
 	public double TimeLeft { get; set; }
-	internal bool ProcessAlways;
 	public event Action Timeout;
 	internal void Fire() => Timeout?.Invoke();
 }

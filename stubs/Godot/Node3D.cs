@@ -97,7 +97,7 @@ public class DirectionalLight3D : Light3D { }
 
 public class SpriteBase3D : GeometryInstance3D
 {
-	public enum AlphaCutMode { Disabled = 0, Discard = 1 }
+	public enum AlphaCutMode { Discard = 1 }
 	public AlphaCutMode AlphaCut { get; set; }
 	public BaseMaterial3D.BillboardModeEnum Billboard { get; set; }
 	public Vector2 Offset { get; set; }
@@ -117,8 +117,8 @@ public class WorldEnvironment : Node
 
 public class Environment : Resource
 {
-	public enum BGMode { ClearColor = 0, Color = 1, Keep = 4 }
-	public enum AmbientSource { Bg = 0, Disabled = 1, Color = 2 }
+	public enum BGMode { ClearColor = 0 }
+	public enum AmbientSource { Color = 2 }
 	public BGMode BackgroundMode { get; set; }
 	public AmbientSource AmbientLightSource { get; set; }
 	public Color AmbientLightColor { get; set; } = Colors.Black;
@@ -127,8 +127,8 @@ public class Environment : Resource
 
 public class BaseMaterial3D : Material
 {
-	public enum BillboardModeEnum { Disabled = 0, Enabled = 1 }
-	public enum CullModeEnum { Back = 0, Disabled = 2 }
+	public enum BillboardModeEnum { Enabled = 1 }
+	public enum CullModeEnum { Disabled = 2 }
 	public enum ShadingModeEnum { Unshaded = 0, PerPixel = 1 }
 	public Color AlbedoColor { get; set; } = Colors.White;
 	public Texture2D AlbedoTexture { get; set; }
@@ -143,7 +143,7 @@ public class StandardMaterial3D : BaseMaterial3D { }
 /// <summary>Keeps the points of its surfaces, for <see cref="GetAabb"/>.</summary>
 public class Mesh : Resource
 {
-	public enum ArrayType { Vertex = 0, Normal = 1, Tangent = 2, Color = 3, TexUV = 4, TexUV2 = 5, Custom0 = 6, Custom1 = 7, Custom2 = 8, Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13 }
+	public enum ArrayType { Vertex = 0, Max = 13 }
 	public enum PrimitiveType { Lines = 1, Triangles = 3 }
 	internal readonly List<Vector3> Points = new();
 	internal virtual IEnumerable<Vector3> Extent() => Points;

@@ -43,10 +43,7 @@ public class GodotObject
 
 public class RefCounted : GodotObject { }
 
-public class Resource : RefCounted
-{
-	public string ResourcePath { get; set; } = "";
-}
+public class Resource : RefCounted { }
 
 public static class GD
 {
@@ -55,9 +52,8 @@ public static class GD
 	public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
 	/// <summary>A random whole number from <paramref name="from"/> to <paramref name="to"/>, both included.</summary>
 	public static int RandRange(int from, int to) => Random.Shared.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-	/// <summary>Loads a scene (.tscn), the one kind of resource OpenSWR loads by path; its file is
-	/// read when it is instantiated.</summary>
-	public static T Load<T>(string path) where T : class => new PackedScene { ResourcePath = path } as T;
+	/// <summary>Loads a scene (.tscn), the one kind of resource OpenSWR loads by path.</summary>
+	public static T Load<T>(string path) where T : class => new PackedScene() as T;
 }
 
 public static class Engine

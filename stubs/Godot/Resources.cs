@@ -1,6 +1,6 @@
 // A stand-in of the Godot API for running OpenSWR headless, written from OpenSWR's callers:
 // textures, fonts, styles, shaders, materials and scenes. Image textures keep a copy of their pixels,
-// fonts measure text in fixed proportions, scenes are read from .tscn files; the rest keep their values.
+// fonts measure text in fixed proportions, a scene is its root node; the rest keep their values.
 namespace Godot;
 
 public class Texture : Resource { }
@@ -62,8 +62,8 @@ public static class ThemeDB
 public class TextServer : RefCounted
 {
 	public enum AutowrapMode { Off = 0, Word = 2, WordSmart = 3 }
-	public enum FontAntialiasing { None = 0, Gray = 1 }
-	public enum Hinting { None = 0, Light = 1, Normal = 2 }
+	public enum FontAntialiasing { Gray = 1 }
+	public enum Hinting { Light = 1, Normal = 2 }
 	public enum SubpixelPositioning { Disabled = 0, Auto = 1 }
 }
 
@@ -97,38 +97,9 @@ public class ShaderMaterial : Material
 	public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
 }
 
-/// <summary>A scene read from a .tscn file: each [node] line makes a node of its script's class
-/// (named after the script file) or of its type, under its parent. With no file, the scene is
-/// its root alone. Property lines are not read.</summary>
+/// <summary>A scene: no scene file is written, so it is its root alone, a node of the class it
+/// is instantiated as, which builds its own children.</summary>
 public class PackedScene : Resource
 {
-	public T Instantiate<T>() where T : class => Instantiate(typeof(T)) as T;
-
-	Node Instantiate(Type rootType)
-	{
-		string file = ProjectSettings.GlobalizePath(ResourcePath);
-		if (!File.Exists(file)) return (Node)Activator.CreateInstance(rootType);
-		var scripts = new Dictionary<string, string>();
-		Node root = null;
-		var attr = new System.Text.RegularExpressions.Regex(@"(\w+)=(?:""([^""]*)""|ExtResource\(""?([^"")]*)""?\))");
-		foreach (string line in File.ReadLines(file))
-		{
-			if (!line.StartsWith('[')) continue;
-			var a = attr.Matches(line).ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success && m.Groups[2].Value != "" ? m.Groups[2].Value : m.Groups[3].Value);
-			if (line.StartsWith("[ext_resource") && a.TryGetValue("id", out string id) && a.TryGetValue("path", out string path))
-				scripts[id] = Path.GetFileNameWithoutExtension(path);
-			if (!line.StartsWith("[node")) continue;
-			string typeName = a.TryGetValue("script", out string s) && scripts.TryGetValue(s, out string cls) ? cls : a.GetValueOrDefault("type", "Node");
-			Type type = root == null ? rootType : FindType(typeName);
-			var node = (Node)Activator.CreateInstance(type);
-			node.Name = a.GetValueOrDefault("name", type.Name);
-			if (root == null) root = node;
-			else (a.GetValueOrDefault("parent", ".") == "." ? root : root.GetNode(a["parent"])).AddChild(node);
-		}
-		return root ?? (Node)Activator.CreateInstance(rootType);
-	}
-
-	static Type FindType(string name) =>
-		AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name) ?? a.GetType("Godot." + name)).FirstOrDefault(t => t != null)
-		?? throw new TypeLoadException($"No node class {name}");
+	public T Instantiate<T>() where T : class => (T)Activator.CreateInstance(typeof(T));
 }

@@ -27,7 +27,6 @@ public readonly struct Variant
 public sealed class StringName : IEquatable<StringName>
 {
 	readonly string _s;
-	public StringName() : this("") { }
 	public StringName(string name) { _s = name ?? ""; }
 	public static implicit operator StringName(string s) => new(s);
 	public static implicit operator string(StringName n) => n?._s;
@@ -73,4 +72,4 @@ public sealed class ExportAttribute : Attribute { }
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class GlobalClassAttribute : Attribute { }
 
-public enum HorizontalAlignment { Left = 0, Center = 1, Right = 2, Fill = 3 }
+public enum HorizontalAlignment { Left = 0, Center = 1 }

@@ -4,7 +4,7 @@ namespace Godot;
 
 public class Viewport : Node
 {
-	public enum Msaa { Disabled = 0, Msaa4X = 2 }
+	public enum Msaa { Msaa4X = 2 }
 	bool _handled;
 	Vector2 _mouse;
 	Control _mouseFocus;
@@ -141,7 +141,7 @@ public class SubViewport : Viewport
 public class Window : Viewport
 {
 	public enum ModeEnum { Windowed = 0, Fullscreen = 3 }
-	public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1 }
+	public enum ContentScaleAspectEnum { Keep = 1 }
 	bool _visible = true;
 	Vector2I _size = new(640, 480);
 
@@ -205,8 +205,8 @@ public class ConfirmationDialog : AcceptDialog
 /// <summary>Confirming selects <see cref="CurrentDir"/>.</summary>
 public class FileDialog : ConfirmationDialog
 {
-	public enum FileModeEnum { OpenFile = 0, OpenDir = 2 }
-	public enum AccessEnum { Resources = 0, Filesystem = 2 }
+	public enum FileModeEnum { OpenDir = 2 }
+	public enum AccessEnum { Filesystem = 2 }
 	public delegate void DirSelectedEventHandler(string dir);
 	public event DirSelectedEventHandler DirSelected;
 	public FileModeEnum FileMode { get; set; }

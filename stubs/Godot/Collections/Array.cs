@@ -4,8 +4,6 @@ namespace Godot.Collections;
 
 public sealed class Array : List<Variant>
 {
-	public Array() { }
-	public Array(IEnumerable<Variant> items) : base(items) { }
 	/// <summary>Grows with nils or shrinks to the new size.</summary>
 	public Error Resize(int newSize)
 	{
