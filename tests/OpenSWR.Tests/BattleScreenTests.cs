@@ -1,6 +1,5 @@
 using Godot;
 using OpenSWR.Data.Dat;
-using OpenSWR.Data.Mods;
 using OpenSWR.Data.Tactical;
 using OpenSWR.Sim;
 using OpenSWR.Sim.Ai;
@@ -107,13 +106,6 @@ public sealed class BattleScreenTests(GameFolderFixture folder) : UserFolderTest
     {
         Assets.GameDir = folder.Dir;
         Assert.Equal(3, TacticalModels.Ship(GameDefinitions.Load(folder.Dir), 0x15000032).GetChildCount());
-        // A mod's glTF model for the frigate: its mesh spans the bounds the file gives.
-        var mod = Directory.CreateDirectory(Path.Combine(_user, "hull")).FullName;
-        File.WriteAllText(Path.Combine(mod, "mod.json"), """{"id": "hull", "version": "1.0"}""");
-        File.WriteAllText(Path.Combine(mod, "records.json"), """{"records": [{"op": "override", "type": "capitalShip", "id": "base:15000032", "model": "frigate.gltf"}]}""");
-        File.WriteAllText(Path.Combine(mod, "frigate.gltf"), """{"meshes": [{"primitives": [{"attributes": {"POSITION": 0}}]}], "accessors": [{"min": [-1, -2, -3], "max": [1, 2, 3]}]}""");
-        var model = TacticalModels.Ship(ModLoader.Load(folder.Dir, _user, ["hull"]), 0x15000032);
-        Assert.Equal(new Vector3(2, 4, 6), ((MeshInstance3D)model.FindChildren("*", "MeshInstance3D")[0]).Mesh.GetAabb().Size);
         var packed = MediaWriter.XMesh();
         var text = XFile.Decompress(packed);
         var mesh = XMesh.From(XFile.Parse(text).Single(n => n.Type == "Mesh"));

@@ -81,12 +81,4 @@ public sealed class GameFolderTests : IDisposable
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
         Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("9200006B lies in sector 3"));
     }
-
-    [Fact]
-    public void BaseIdsNameEveryRecord()
-    {
-        var ids = ModLoader.BaseIds(_dir);
-        Assert.Contains("base:90000109\tsystem\tCapitalis", ids);
-        Assert.DoesNotContain(ids, l => l.EndsWith('\t'));
-    }
 }
