@@ -48,16 +48,23 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         Assert.NotEmpty(g.BattleTrace);
     }
 
-    /// <summary>Loading ranks the computer's best products afresh, drawing on its generator, so both games take up one fresh generator a side after the load.</summary>
+    /// <summary>Loading rebuilds the Original's records from the game, so it may go on otherwise than the saved game did:
+    /// the loaded Original plays on, and with idle sides the loaded game goes on as the saved one.</summary>
     [Theory]
     [InlineData(8, false, 60), InlineData(9, true, 130)]
     public void SaveThenLoadGoesOnTheSame(int seed, bool both, int day)
     {
         var g = Game(Owner.Alliance, seed, both);
         g.Clock.RunUntilDay(g, day);
-        var h = SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
-        foreach (var k in g.Controllers.Values.Concat(h.Controllers.Values).OfType<ComputerController>()) k.Model.Rand = Rand(99 + (int)k.Side);
+        GameState Loaded() => SaveGame.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Json(g))), _defs);
+        var (h, played) = (Loaded(), Loaded());
         Assert.Equal(both ? 2 : 1, h.Controllers.Values.OfType<ComputerController>().Count());
+        var done = Carried(played);
+        played.Clock.RunUntilDay(played, day + 100);
+        // Past its daily token (type 1), the loaded Original's orders are carried out.
+        Assert.Contains(done.Keys, x => x.Item1 == Owner.Empire && x.Item2 != 1);
+        foreach (var x in new[] { g, h })
+            foreach (var side in x.Controllers.Keys.ToList()) x.Controllers[side] = new HumanController(side);
         g.Clock.RunUntilDay(g, day + 100);
         h.Clock.RunUntilDay(h, day + 100);
         Assert.Equal(Json(g), Json(h));

@@ -42,6 +42,9 @@ internal static class AiSave
     // compiler-generated "<Name>k__BackingField" name.
     private static bool NotSaved(Type t, FieldInfo f) => f.Name switch
     {
+        "<Dirty>k__BackingField" or "<NextOpKey>k__BackingField"
+            or "<NextTaskKey>k__BackingField" or "<NextFleetOpKey>k__BackingField"
+            or "<NextCharacterOpKey>k__BackingField" => true,
         "_fProduct" => t == typeof(DefencePlanner) || t == typeof(TroopPlanner)
             || t == typeof(SystemFighterPlanner) || t == typeof(FleetFighterPlanner)
             || t == typeof(CapitalShipPlanner),

@@ -1599,8 +1599,8 @@ public sealed partial class WorldModel(Owner side)
         => BestTroopDefense = Best(TroopLevel, ProductFilter.DefenseTroop, Criterion.TroopDefense);
 
     /// A freshly deserialized world references no game: the catalogue is
-    /// rebuilt; the records, their dirty marks and the next keys come back
-    /// as saved, so the world goes on as it would have.
+    /// rebuilt, every record is marked dirty and the world is refreshed from
+    /// the game at the next update pass.
     internal void AfterLoad(GameState game)
     {
         _game = game;
@@ -1609,6 +1609,19 @@ public sealed partial class WorldModel(Owner side)
         // The saved research levels are passed in so the best products are worked out for those
         // levels rather than for level 0.
         Summary(game, (ShipLevel, TroopLevel, FacilityLevel));
+        // Everything is marked dirty because the loaded records hold only kept fields until the
+        // next update pass rebuilds them.
+        foreach (AiSystem r in Systems.Values) r.Dirty = true;
+        foreach (AiSector r in Sectors) r.Dirty = true;
+        foreach (AiShip r in Ships.Values) r.Dirty = true;
+        foreach (AiAgent r in Agents.Values.ToList()) DirtyAgent(r);
+        Dirty = true;
+        // Each next key is one past the largest key in use after loading, so new operations and
+        // tasks never reuse a key. An empty table starts at 1.
+        NextOpKey = Ops.Count == 0 ? 1 : Ops.Keys.Max() + 1;
+        NextCharacterOpKey = CharacterOps.Count == 0 ? 1 : CharacterOps.Keys.Max() + 1;
+        NextFleetOpKey = FleetOps.Count == 0 ? 1 : FleetOps.Keys.Max() + 1;
+        NextTaskKey = Tasks.Count == 0 ? 1 : Tasks.Max(t => t.Key) + 1;
         // Snapshot the world as it stands, so the first observation does not
         // flag the whole world changed.
         _systemFields.Clear();
