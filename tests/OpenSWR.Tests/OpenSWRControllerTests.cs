@@ -103,6 +103,20 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
             Assert.Equal(o.Select((_, n) => (3 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
     }
 
+    /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 8 the
+    /// one populated neutral world outside the core lies beside the Alliance's power base and outside the Empire's sectors.</summary>
+    [Theory]
+    [InlineData(Owner.Empire, true), InlineData(Owner.Alliance, false)]
+    public void DiplomacyGoesToNeutralWorldsInItsSectorsOrRimSafe(Owner human, bool sent)
+    {
+        var ai = Game(8, human, false, out var g);
+        var far = g.Systems.Single(s => s is { Owner: Owner.Neutral, Populated: true, Sector.IsCore: false });
+        var targets = new List<GameObject>();
+        g.Clock.Executed = (c, r) => { if (r.Success && c.Side == ai.Side && c.Type == CommandType.MissionCreate && c.Fields[2] >> 24 == 81) targets.Add(c.ArgRef!); };
+        g.Clock.RunUntilDay(g, 30);
+        Assert.Equal(sent, targets.Contains(far));
+    }
+
     [Fact]
     public void OrdersStayInTheDailyBudget()
     {

@@ -431,9 +431,13 @@ public sealed partial class OpenSWRController : Controller
     var reach = IntelReach(game, map);
     var enemyAt = reach.Where(s => KnownEnemyAt(k, s)).ToList();
     var own = Own(game);
+    var rim = EnemyPlaces(game, k);
+    // Diplomacy goes to own systems short of support, and to neutral populated ones in a power base or frontier
+    // sector or rim-safe.
     IEnumerable<GameObject> TargetsOf(uint kind) => kind switch
     {
-      81u => own.Where(s => s.Populated && s.SupportFor(Side) < 60).Concat(reach.Where(s => k.See(s) is { Owner: Owner.Neutral, Populated: true })),
+      81u => own.Where(s => s.Populated && s.SupportFor(Side) < 60).Concat(game.Systems.Where(s => k.See(s) is { Owner: Owner.Neutral, Populated: true, Destroyed: false }
+        && (map.PowerBase.Contains(s.Sector) || map.Frontier.Contains(s.Sector) || RimSafe(game, s, rim)))),
       85u => On(V7.Recruit) && RecruitLeft(game) > 0 ? own.Where(s => s.Populated) : [],
       87u => own.Where(s => s.Uprising),
       97u => game.Characters.Where(c => c.Owner == Side && c.Captured),
