@@ -1,6 +1,13 @@
 namespace OpenSWR.Sim;
 using OpenSWR.Data.Dat;
 
+/// <summary>Mission phases by name.</summary>
+public static class Phase
+{
+    /// <summary>The task phase (8), where a mission does its work; only here an end order takes it.</summary>
+    public const int Complete = 8;
+}
+
 public sealed class Mission : GameObject
 {
     int _taskStatus, _completionStatus;

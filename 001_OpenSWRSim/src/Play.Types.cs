@@ -2,6 +2,13 @@ using OpenSWR.Data.Dat;
 
 namespace OpenSWR.Sim;
 
+/// <summary>Unit types by name.</summary>
+public static class BsFamily
+{
+    /// <summary>The Empire's troop type 0x10000006 (Missions.Stormtroopers counts the same type).</summary>
+    public const uint RebelBase = 268435462u;
+}
+
 /// <summary>
 /// The families an object reference can carry, named by their family byte. The byte is read
 /// through <see cref="Of"/>.

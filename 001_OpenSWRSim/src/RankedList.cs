@@ -1,5 +1,12 @@
 namespace OpenSWR.Sim;
 
+/// <summary>Ranking directions by name.</summary>
+public static class Strategy
+{
+    /// <summary>Direction 1: the highest value first.</summary>
+    public const int Balanced = 1;
+}
+
 /// <summary>
 /// Items ranked by a value: direction 1 puts the highest value first, 2 the lowest. Among equal
 /// values the pick is drawn from <c>rand</c>.

@@ -112,7 +112,7 @@ public sealed class FleetFighterPlanner : ProductionPlanner
 				if (b < 0) { State = 5; return null; }
 				// A budget of exactly zero ends without building or scrapping.
 				if (b == 0) { EndUnit(); return null; }
-				// Threat rating or damage potential, at random.
+				// Firepower or torpedoes, at random.
 				var (product, cost) = m.PickProduct(40, ProductFilter.Fighter,
 					m.Rand(10) > 5 ? Criterion.Firepower : Criterion.Torpedoes,
 					1);

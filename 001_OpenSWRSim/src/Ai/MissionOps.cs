@@ -792,7 +792,7 @@ public static partial class MissionOps
     private static Command Recall(WorldModel m, MissionOp op)
     {
         Command c = null;
-        if (op.Mission is { Phase: 8 } done)
+        if (op.Mission is { Phase: Phase.Complete } done)
         {
             // The review aborts the mission when its target record is gone or no longer fits the
             // class.

@@ -23,7 +23,7 @@ public sealed partial class OpenSWRController : Controller
         // For the Alliance, support is counted down from CascadeDays, so the same number means the
         // opposite for each side before it is subtracted from the agent rating.
         var t = Side == Owner.Alliance ? CascadeDays - v.Support : v.Support;
-        var rebels = k.Contents(s).Count(x => x.Object.Type == 268435462u && x.Owner == Owner.Empire && x.Usable);
+        var rebels = k.Contents(s).Count(x => x.Object.Type == BsFamily.RebelBase && x.Owner == Owner.Empire && x.Usable);
         // Kind 81 is read from the diplomacy table, any other kind from the subversion table. A
         // missing table entry counts as a 0 chance.
         return kind == 81

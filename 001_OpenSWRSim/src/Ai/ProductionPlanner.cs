@@ -214,7 +214,7 @@ public abstract class ProductionPlanner : Planner
         if (free < 0) return -1;
         if (free == 0) return 0;
         if (m.Record(Build) is not { } rb) return 0;
-        (var pr, var ppr) = m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, 1);
+        (var pr, var ppr) = m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, Strategy.Balanced);
         if (pr == null || ppr <= 0) return 0;
         // The order size is the smallest of four limits: budget per unit, usable yards, free slots
         // and free energy. For example, a budget of 50 with a unit cost of 12, 3 usable yards, 5
@@ -278,7 +278,7 @@ public abstract class ProductionPlanner : Planner
         // A turn request is raised only when there is no site with facilities and the budget
         // covers one construction product.
         if (List.Count <= 1 && (List.Count == 0 || K.Count(m.Systems[List.Min]) == 0)
-            && m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, 1) is (not null, var p)
+            && m.PickProduct(ConstructionFamily, K.Producer, Criterion.ProcessingRate, Strategy.Balanced) is (not null, var p)
             && p <= free) m.TurnRequests[K.TurnSlot] = true;
     }
 
