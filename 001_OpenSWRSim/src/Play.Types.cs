@@ -2,6 +2,13 @@ using OpenSWR.Data.Dat;
 
 namespace OpenSWR.Sim;
 
+/// <summary>Unit types by name.</summary>
+public static class BsFamily
+{
+    /// <summary>The Empire's troop type 0x10000006 (Missions.Stormtroopers counts the same type).</summary>
+    public const uint RebelBase = 268435462u;
+}
+
 /// <summary>
 /// The families an object reference can carry, named by their family byte. The byte is read
 /// through <see cref="Of"/>.
@@ -16,6 +23,9 @@ public static class Family
 
     /// <summary>Defence facilities: the batteries start at Gun (34) and end below Shield (36).</summary>
     public const uint Gun = 34, Shield = 36;
+
+    /// <summary>The tactical models: the types below Shuttle have a three-mesh set, the fighters run from Fighter to below Buoy.</summary>
+    public const uint Shuttle = 0x1c, Fighter = 0x1c, Buoy = 0x20;
 
     /// <summary>Mission families (a mission's Kind).</summary>
     public const uint Diplomacy = 81, Espionage = 82, ResearchFacility = 83, ReconMission = 84, Recruitment = 85,

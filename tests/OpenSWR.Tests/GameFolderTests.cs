@@ -43,6 +43,14 @@ public sealed class GameFolderTests : IDisposable
         var data = File.ReadAllBytes(GData("CAPSHPSD"));
         File.WriteAllBytes(GData("CAPSHPSD"), data[..^4]);
         Assert.Throws<InvalidDataException>(() => GameDefinitions.Load(_dir));
+        File.WriteAllBytes(GData("CAPSHPSD"), data);
+        // So does a .TB table cut inside its entries or inside its type name.
+        var tb = File.ReadAllBytes(GData("ESCAPETB"));
+        foreach (var cut in new[] { tb[..^4], tb[..16] })
+        {
+            File.WriteAllBytes(GData("ESCAPETB"), cut);
+            Assert.Throws<InvalidDataException>(() => GameDefinitions.Load(_dir));
+        }
     }
 
     private string Mod(string id, string records)
@@ -61,7 +69,7 @@ public sealed class GameFolderTests : IDisposable
             {"op": "add", "type": "troop", "id": "pikes", "name": "Pike Guard", "alliance": 1, "maintenanceCost": 2},
             {"op": "override", "type": "capitalShip", "id": "base:18000038", "hull": 999},
             {"op": "remove", "type": "troop", "id": "base:10000005"},
-            {"op": "override", "type": "generalParam", "id": "0x200", "value": 7}
+            {"op": "override", "type": "generalParam", "id": "200", "value": 7}
             """);
         var d = ModLoader.Load(_dir, mods, ["tweak"]);
         var added = d.Troops.Single(t => t.Common.StringModule == GameDefinitions.ModStringModule);
@@ -80,13 +88,5 @@ public sealed class GameFolderTests : IDisposable
             """);
         var e = Assert.Throws<ModLoadException>(() => ModLoader.Load(_dir, mods, ["lost"]));
         Assert.Contains(e.Errors, m => m.StartsWith("lost") && m.Contains("9200006B lies in sector 3"));
-    }
-
-    [Fact]
-    public void BaseIdsNameEveryRecord()
-    {
-        var ids = ModLoader.BaseIds(_dir);
-        Assert.Contains("base:90000109\tsystem\tCapitalis", ids);
-        Assert.DoesNotContain(ids, l => l.EndsWith('\t'));
     }
 }

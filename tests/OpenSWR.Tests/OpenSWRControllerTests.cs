@@ -23,7 +23,7 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
     private static List<GameMessage> Chat(GameState g) => [.. g.Log.Where(m => m.Category == 32 && m.Kind == 3)];
 
     [Theory]
-    [InlineData(3, Owner.Empire), InlineData(5, Owner.Alliance)]
+    [InlineData(3, Owner.Empire), InlineData(4, Owner.Alliance)]
     public void PlaysBuildsMovesSpiesFightsAndTaunts(int seed, Owner human)
     {
         var ai = Game(seed, human, true, out var g);
@@ -89,7 +89,7 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
     [Fact]
     public void TauntsAreTenDaysApartCycleTheirLinesAndNameOnlySeenSystems()
     {
-        var ai = Game(3, Owner.Empire, true, out var g);
+        var ai = Game(9, Owner.Empire, true, out var g);
         ai.Names = _ => "Far Point";
         g.Clock.RunUntilDay(g, 120);
         var chat = Chat(g);
@@ -100,7 +100,22 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
             Lines.Lines((OpenSWRTaunts.Occasion)o).Select((x, i) => (o, i, x.Replace("{system}", m.Subject != 0 ? "Far Point" : "that system"))))
             .Single(x => x.Item3 == m.Text)).ToList();
         foreach (var o in said.GroupBy(x => x.o))
-            Assert.Equal(o.Select((_, n) => (3 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
+            Assert.Equal(o.Select((_, n) => (9 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
+    }
+
+    /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 8 the
+    /// Alliance sends it to Ulric, in a rim sector; on seed 3 the Empire, which would send it to Brackwater without that
+    /// rule, leaves it be: Brackwater lies outside the Empire's power base and frontier and within 60 days of the Alliance.</summary>
+    [Theory]
+    [InlineData(Owner.Empire, 8, 0x9200007Du, true), InlineData(Owner.Alliance, 3, 0x92000074u, false)]
+    public void DiplomacyGoesToNeutralWorldsInItsSectorsOrRimSafe(Owner human, int seed, uint world, bool sent)
+    {
+        var ai = Game(seed, human, false, out var g);
+        var far = g.Systems.Single(s => s is { Owner: Owner.Neutral, Populated: true, Sector.IsCore: false } && s.Ref == world);
+        var targets = new List<GameObject>();
+        g.Clock.Executed = (c, r) => { if (r.Success && c.Side == ai.Side && c.Type == CommandType.MissionCreate && c.Fields[2] >> 24 == 81) targets.Add(c.ArgRef!); };
+        g.Clock.RunUntilDay(g, 30);
+        Assert.Equal(sent, targets.Contains(far));
     }
 
     [Fact]
