@@ -106,7 +106,8 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         return orders;
     }
 
-    /// <summary>A short of 0 leaves no operation short: one armed ship is built for the yard's own system.</summary>
+    /// <summary>Ships at 95% of their 40% share still leave room; a short of 0 leaves no operation short: one armed ship
+    /// is built for the yard's own system.</summary>
     [Theory]
     [InlineData(1, 1), InlineData(100000, 2), InlineData(0, 1)]
     public void CapitalShipPlannerOrdersShipsForAnOpShortOfFirepowerElseForItsYard(int shortBy, int count)
@@ -115,7 +116,7 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         var m = ai.Model;
         var site = g.SystemsOf(Owner.Empire).First();
         var r = m.Systems[site];
-        (r.Shipyards, r.IdleShipyard, m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (2, true, 1000, 0, 0);
+        (r.Shipyards, r.IdleShipyard, m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (2, true, 1000, 0, 380);
         r.SetRole(SystemRole.Shipyard, true);
         var at = g.SystemsOf(Owner.Empire).Last();
         m.FleetOps.Clear();

@@ -50,7 +50,9 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 		Done = true;
 	}
 
-	private int Budget(WorldModel m) => m.UnitBudget(40, 80, m.ShipMaintenance);
+	// All of the share: the fleet a side starts with takes most of it, so at the 80% the unit planners
+	// beside it keep to, this one scrapped that fleet down and never had a ship's upkeep left.
+	private int Budget(WorldModel m) => m.UnitBudget(40, 100, m.ShipMaintenance);
 
 	/// <summary>
 	/// The first short counter of an operation as the ships that cover it, the criterion they are
