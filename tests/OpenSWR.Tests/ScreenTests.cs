@@ -197,10 +197,11 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
     [Fact]
     public void SaveAndLoad()
     {
-        // In the game, the options switch the music off, save slot 1 and go back (OPENSWR_DEMO_OPTIONS);
-        // a quick save (Shift+F5); each quick load (Shift+F9) and five days give the same game. (Music
-        // is picked, at a load or a track's end, by the random the computer opponent shares.)
-        var screen = Start("FRONT_DEMO=ingame;DEMO_OPTIONS=99,6F,90", menu: true);
+        // In the game, the options save slot 1 and go back (OPENSWR_DEMO_OPTIONS); a quick save
+        // (Shift+F5); each quick load (Shift+F9) and five days give the same game. (The game that ran
+        // on unsaved may differ: a load, like a track's end, picks music by the random the computer
+        // opponent shares.)
+        var screen = Start("FRONT_DEMO=ingame;DEMO_OPTIONS=6F,90", menu: true);
         Assert.True(File.Exists(Path.Combine(_user, "saves", "slot1.json")));
         // The window layout: the messages (F6) saved open come back on loading.
         Press(Godot.Key.F6);
@@ -215,20 +216,21 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
         string Run(string name)
         {
             Press(Godot.Key.F9, shift: true);
-            // A battle the opponent brings meanwhile is fought, as a save waits for its answer.
+            // A battle the opponent brings meanwhile is fought, as a save waits for its answer, and its
+            // report closed, as the report takes every key (the next Shift+F9 too).
             for (var i = 0; i < 5 || screen.Game!.HostedBattle != null && i < 10; i++)
             {
                 Find<OpenSWR.BattleStartWindow>()?.Press(false);
                 Press(Godot.Key.Space);
+                Find<BattleReportWindow>()?.HandleKey(Godot.Key.Escape);
             }
             Assert.True(screen.SaveTo("user://" + name), MainScreen.LastSaveError);
             return Convert.ToHexString(File.ReadAllBytes(Path.Combine(_user, name)));
         }
         Assert.Equal(Run("a"), Run("b"));
-        // Windows closed (Alt+W), the options (Escape, past a battle report), slot 1's load, Yes: the game
-        // as saved on day 1.
+        // Windows closed (Alt+W), the options (Escape), slot 1's load, Yes: the game as saved on day 1.
         Press(Godot.Key.W, alt: true);
-        for (var i = 0; i < 5 && Find<OptionsScreen>() == null; i++) Press(Godot.Key.Escape);
+        Press(Godot.Key.Escape);
         Find<OptionsScreen>()!.Controls[0x79].Click();
         Press(Godot.Key.Enter);
         Assert.True(screen.IsInsideTree() && screen.Game!.Day == 1);
