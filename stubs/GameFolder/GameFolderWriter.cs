@@ -231,7 +231,8 @@ public static class GameFolderWriter
             Sys(0x9200007E, "Wend", 3, 435, 365), Sys(0x9200007F, "Yarrow", 3, 455, 370));
         yield return F("ABODESD", 0x98, 0xA0,
             R(0x98000440, 32, "Rebel Cells", 0, 0, None), R(0x98000441, 32, "Free Port", 0, 0, None),
-            R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None));
+            R(0x98000442, 32, "Smugglers' Den", 0, 0, None), R(0x98000480, 32, "Imperial Cells", 0, 0, None),
+            R(0x98000481, 32, "Sandstone Palace", 0, 0, None));
         yield return F("FLEETSD", 0x08, 0x10, R(0x08000004, 32, "Fleet", 0, 0, None));
         yield return F("MANMGRSD", 0xA0, 0xA8, R(0xA0000001, 32, "Manufacturing", 0, 0, None));
         yield return F("UNIQUESD", 0xF0, 0x100,
@@ -294,21 +295,23 @@ public static class GameFolderWriter
             Char(0x38000382, "Moff Telar", E, 5, 0, 0, 0), Char(0x38000383, "Captain Idris", E, 5, 0, 0, 0),
             Char(0x3800038C, "Agent Sable", E, 5, 0, 0, 0), Char(0x38000390, "Colonel Marr", E, 5, 0, 0, 0));
 
-        // Special forces: 1-4 Alliance, 5-8 Empire, one mission bit each.
+        // Special forces: 1-4 Alliance, 5-9 Empire, one mission bit each; the bounty hunters' bit 4 is the bounty hunt's.
         uint[] Force(uint n, string name) => R(0x3C000000 | n, 116, name, 0, n <= 4 ? A : E, Barracks,
             [(0x20, 6), (0x24, 1), (0x28, 1), (0x2C, 10),
-             .. Enumerable.Range(0, 16).Select(i => (0x30 + 4 * i, i % 2 == 0 ? 30u : 15u)), (0x70, 1u << (int)((n - 1) % 4))]);
+             .. Enumerable.Range(0, 16).Select(i => (0x30 + 4 * i, i % 2 == 0 ? 30u : 15u)), (0x70, n == 9 ? 0x10u : 1u << (int)((n - 1) % 4))]);
         yield return F("SPECFCSD", 0x3C, 0x40, Force(1, "Envoys"), Force(2, "Scouts"), Force(3, "Saboteurs"),
             Force(4, "Infiltrators"), Force(5, "Diplomats"), Force(6, "Spies"), Force(7, "Demolitionists"),
-            Force(8, "Assassins"));
+            Force(8, "Assassins"), Force(9, "Bounty Hunters"));
 
-        // Missions: both sides, every special force and characters allowed (0x24 bit 16), 10+-5 days,
+        // Missions: both sides, the special forces of bits 0-3 and characters allowed (0x24 bit 16), 10+-5 days,
         // encounters possible, and every objective and system kind allowed (flags 0x54-0x6C).
-        // The unlisted ones (0x34) are the moves the simulation makes by itself.
-        uint[] Mission(uint sdRef, string name, uint unlisted = 0) => R(sdRef, 112, name, 1, Both, None,
-            (0x20, 0xF), (0x24, 0x10000), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, 0),
+        // The unlisted ones (0x34) are the moves the simulation makes by itself; the story missions (kinds 100-115)
+        // are one side's, and the bounty hunt takes the bounty hunters alone.
+        uint[] Mission(uint sdRef, string name, uint unlisted = 0, uint sides = Both, uint forces = 0xF,
+            uint characters = 0x10000) => R(sdRef, 112, name, 1, sides, None,
+            (0x20, forces), (0x24, characters), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, 0),
             (0x48, 0), (0x4C, 0));
-        yield return F("MISSNSD", 0x40, 0x70,
+        yield return F("MISSNSD", 0x40, 0x74,
             Mission(0x41000001, "Transfer", 1), Mission(0x42000002, "Regroup", 1), Mission(0x43000003, "Autoroute", 1),
             Mission(0x44000004, "Adrift", 1),
             Mission(0x51000010, "Diplomacy"), Mission(0x52000013, "Espionage"), Mission(0x53000020, "Recruitment"),
@@ -316,7 +319,10 @@ public static class GameFolderWriter
             Mission(0x54000015, "Reconnaissance"), Mission(0x55000016, "Rally Support"),
             Mission(0x56000040, "Incite Uprising"), Mission(0x57000080, "Subdue Uprising"),
             Mission(0x61000011, "Rescue"), Mission(0x62000017, "Abduction"), Mission(0x63000081, "Assassination"),
-            Mission(0x69000012, "Sabotage"), Mission(0x6A000041, "Station Sabotage"));
+            Mission(0x69000012, "Sabotage"), Mission(0x6A000041, "Station Sabotage"), Mission(0x58000018, "Jedi Training"),
+            Mission(0x64000019, "Palace Rescue", sides: A), Mission(0x6500001A, "Bounty Hunt", sides: E, forces: 0x10, characters: 0),
+            Mission(0x7100001B, "Hermit's Training", sides: A), Mission(0x7200001C, "Den Errand", sides: A),
+            Mission(0x7300001D, "Palace Pickup", sides: E));
     }
 
     /// <summary>The TB tables and the general and side parameters that the simulation reads.</summary>
