@@ -58,10 +58,10 @@ public static class Missions
 	internal static void CreateAutorouting(GameState game, bool adrift, Owner owner, GameObject d,
 		IReadOnlyList<Agent> group, bool impliedTeam)
 	{
-		StarSystem? origin = group[0].System;
-		// A group spread across several systems gets no mission at all, because one mission has
-		// only one origin.
-		if (origin is null || group.Any(a => a.System != origin)) return;
+		GameObject? origin = Location(group[0]);
+		// A group spread across several places (systems or abodes) gets no mission at all, because
+		// one mission has only one origin.
+		if (origin is null || group.Any(a => Location(a) != origin)) return;
 		Create(game, adrift ? 1140850692u : 1124073475u, owner, d, group, Array.Empty<Agent>(), 0, true,
 			origin: origin, impliedTeam: impliedTeam && !adrift);
 	}
@@ -305,9 +305,9 @@ public static class Missions
 			// A group made only of captured members is released rather than moved, and leaves with
 			// moving off.
 			bool y = group.Any(a => m.Team.Contains(a) || m.Decoys.Contains(a));
-			// When the group stands in different systems, no return mission is made, so the agents
-			// leave while keeping OnMission and their start point.
-			StarSystem? from = group.All(a => a.System == group[0].System) ? group[0].System : null;
+			// When the group stands in different places (systems or abodes), no return mission is
+			// made, so the agents leave while keeping OnMission and their start point.
+			GameObject? from = group.All(a => Location(a) == Location(group[0])) ? Location(group[0]) : null;
 			foreach (Agent a in group)
 				Leave(game, m, a, moving: y);
 			if (!y)

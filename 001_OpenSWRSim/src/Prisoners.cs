@@ -246,12 +246,13 @@ public static class Prisoners
 
     internal static void Autoroute(GameState game, Agent a)
     {
-        if ((a.Autorouting || a.Adrift) && a.System is { } s) Regroup(game, s);
+        if ((a.Autorouting || a.Adrift) && Missions.Location(a) is { } s) Regroup(game, s);
     }
 
-    internal static void Regroup(GameState game, StarSystem x)
+    internal static void Regroup(GameState game, GameObject x)
     {
-        // The system and every capital ship in its fleets are the containers searched.
+        // The location (a system or an abode) and every capital ship in its fleets are the
+        // containers searched.
         List<GameObject> listener = [x];
         foreach (var f in x.Contents.OfType<Fleet>())
             listener.AddRange(f.Contents.Where(s => Family.IsCapitalShip(s.Type)));
@@ -262,12 +263,12 @@ public static class Prisoners
         foreach (var a in movers) Objects.SetParent(game, a, x);
 
         // Run to fixpoint unless a battle is pending.
-        if (!x.BattlePending)
+        if (x is not StarSystem { BattlePending: true })
             while (Group(game, x)) { }
     }
 
     // returns true iff a pass grouped something
-    private static bool Group(GameState game, StarSystem x)
+    private static bool Group(GameState game, GameObject x)
     {
         List<Agent> grouped = new();
         var r = default((Owner Owner, bool Adrift, GameObject? Destination));
