@@ -15,6 +15,7 @@ public sealed class StoryFlags
     public bool LukeDagobahRequired { get; set; }
     public bool LukeDagobah { get; set; }
     public bool LukePalace { get; set; }
+    public bool HanCapturedAtPalace { get; set; }
     public bool LeiaPalace { get; set; }
     public bool ChewbaccaPalace { get; set; }
     public bool DarthPickup { get; set; }
@@ -30,13 +31,22 @@ public static class Story
 {
     private const int DagobahLeftEvent = 528, HeritageEvent = 529, BountyEvent = 530, VisionEvent = 544,
         DagobahEvent = 545, PickupEvent = 561;
+    private const uint Palace = 0x98000481;
 
     private static Character? Find(GameState game, uint r) => game.Characters.FirstOrDefault(c => c.Ref == r);
 
-    /// <summary>A story character changed place or state: Luke's readiness is rechecked.</summary>
+    /// <summary>A story character changed place or state: Luke's readiness is rechecked, and Han
+    /// held at the palace is known there.</summary>
     public static void Notified(GameState game, GameObject o)
     {
         if (o is Character c && c.Ref == Refs.Luke) RecomputeLukeReady(game, c);
+        // Han left captive at the palace: the Alliance learns where he is held.
+        else if (o is Character { Ref: Refs.Han, Captured: true, OnMission: false, Enroute: false } han
+            && han.Container?.Type == Palace)
+        {
+            game.StoryFlags.HanCapturedAtPalace = true;
+            Knowledge.Refresh(game, han, Owner.Alliance);
+        }
     }
 
     public static void OnMissionChanged(GameState game, Agent a) => Notified(game, a);
@@ -67,7 +77,8 @@ public static class Story
     }
 
     /// <summary>Timer 915: while the bounty hunters are out, they take Han when he is free and
-    /// not travelling or on a mission; the hunt then ends, and its end is the story event.</summary>
+    /// not travelling or on a mission, to the palace, where he is held as in any place of his
+    /// captors' side; the hunt then ends, and its end is the story event, told to both sides.</summary>
     public static void BountyTimer(GameState game)
     {
         if (!game.StoryFlags.BountyHuntersActive || Find(game, Refs.Han) is not { } han || han.Destroyed) return;
@@ -76,9 +87,11 @@ public static class Story
         {
             han.CapturedByBountyHunters = true;
             Prisoners.Capture(game, han, null);
+            // He is carried there as Prisoners.NoDestination sends a captive to a jail.
+            if (han.Captured) Missions.CreateAutorouting(game, false, han.Owner, game.Abode(Palace), [han], true);
         }
         game.StoryFlags.BountyHuntersActive = false;
-        game.StoryPost(BountyEvent, han, 1, 0);
+        game.StoryPost(BountyEvent, han, 1, 0, null, SideSet.Both);
         TimerCatalogue.Slot(game, 915, game.MissionManager.Ref, null).SetActive(game, false);
     }
 
@@ -123,6 +136,13 @@ public static class Story
         if (m.Kind == 100u && !game.Random.Chance(p)) return false;
         if (m.Kind == 100u && m.Objective is Character { Captured: true } held)
             Prisoners.Rescue(game, held);
+        else if (m.Kind == 101u && m.Objective is Character { Captured: false } prey)
+        {
+            // Kind 101 returns to the palace (Missions.Fallback): the hunters' return point is
+            // set there, and the prey, the hunter's captive, goes with them (Prisoners.Hold).
+            foreach (var hunter in m.Team) hunter.ParentAtMission = game.Abode(Palace);
+            Prisoners.Capture(game, prey, a);
+        }
         else if (m.Kind == 115u && !game.StoryFlags.DarthPickup)
         {
             game.StoryFlags.DarthPickup = true;

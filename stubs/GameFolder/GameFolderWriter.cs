@@ -306,10 +306,11 @@ public static class GameFolderWriter
         // Missions: both sides, the special forces of bits 0-3 and characters allowed (0x24 bit 16), 10+-5 days,
         // encounters possible, and every objective and system kind allowed (flags 0x54-0x6C).
         // The unlisted ones (0x34) are the moves the simulation makes by itself; the story missions (kinds 100-115)
-        // are one side's, and the bounty hunt takes the bounty hunters alone.
+        // are one side's, and the bounty hunt takes the bounty hunters alone. A team stays where its mission ends
+        // (clean-up rule 0x40: 0), but the bounty hunters always go back (2).
         uint[] Mission(uint sdRef, string name, uint unlisted = 0, uint sides = Both, uint forces = 0xF,
-            uint characters = 0x10000) => R(sdRef, 112, name, 1, sides, None,
-            (0x20, forces), (0x24, characters), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, 0),
+            uint characters = 0x10000, uint cleanUp = 0) => R(sdRef, 112, name, 1, sides, None,
+            (0x20, forces), (0x24, characters), (0x28, 10), (0x2C, 5), (0x30, 0), (0x34, unlisted), (0x3C, 0), (0x40, cleanUp),
             (0x48, 0), (0x4C, 0));
         yield return F("MISSNSD", 0x40, 0x74,
             Mission(0x41000001, "Transfer", 1), Mission(0x42000002, "Regroup", 1), Mission(0x43000003, "Autoroute", 1),
@@ -320,7 +321,8 @@ public static class GameFolderWriter
             Mission(0x56000040, "Incite Uprising"), Mission(0x57000080, "Subdue Uprising"),
             Mission(0x61000011, "Rescue"), Mission(0x62000017, "Abduction"), Mission(0x63000081, "Assassination"),
             Mission(0x69000012, "Sabotage"), Mission(0x6A000041, "Station Sabotage"), Mission(0x58000018, "Jedi Training"),
-            Mission(0x64000019, "Palace Rescue", sides: A), Mission(0x6500001A, "Bounty Hunt", sides: E, forces: 0x10, characters: 0),
+            Mission(0x64000019, "Palace Rescue", sides: A), Mission(0x6500001A, "Bounty Hunt", sides: E, forces: 0x10,
+                characters: 0, cleanUp: 2),
             Mission(0x7100001B, "Hermit's Training", sides: A), Mission(0x7200001C, "Den Errand", sides: A),
             Mission(0x7300001D, "Palace Pickup", sides: E));
     }
@@ -329,9 +331,11 @@ public static class GameFolderWriter
     private static IEnumerable<(string Stem, byte[] Data)> Tb()
     {
         (int, int)[] chances = [(-1000, 5), (-20, 25), (0, 50), (20, 75), (60, 95)];
-        foreach (var t in new[] { "ABDCMSTB", "ASSNMSTB", "DIPLMSTB", "DSSBMSTB", "ESCAPETB", "ESPIMSTB", "FDECOYTB",
+        foreach (var t in new[] { "ABDCMSTB", "ASSNMSTB", "DIPLMSTB", "DSSBMSTB", "ESPIMSTB", "FDECOYTB",
                      "FOILTB", "INCTMSTB", "RCRTMSTB", "RESCMSTB", "RLEVADTB", "SBTGMSTB", "SUBDMSTB", "TDECOYTB" })
             yield return (t, DatWriter.Table(chances));
+        // A captive's escape try (every 10-20 days, general 2584/2585) seldom works, even unguarded (keys 100 and up).
+        yield return ("ESCAPETB", DatWriter.Table([(-1000, 1), (50, 2), (100, 5)]));
         yield return ("INFORMTB", DatWriter.Table([(0, 1), (50, 2), (90, 3)]));
         yield return ("UPRIS1TB", DatWriter.Table([(-1000, 0), (10, 1), (30, 2)]));
         yield return ("UPRIS2TB", DatWriter.Table([(-1000, 0), (20, 1), (40, 3)]));

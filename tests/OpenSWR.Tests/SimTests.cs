@@ -62,12 +62,40 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
     }
 
     [Fact]
-    public void StoryTimerFires()
+    public void BountyHuntersHoldHanAtThePalace()
     {
+        // The hunt's end (timer 915): Han, taken where he stands, is carried to the palace and held
+        // there; both sides read that he is captured. The Alliance sets the palace rescue against him
+        // there, and once freed he goes home as any freed captive.
         var g = Game();
         g.StoryTrace = [];
+        var feeds = new[] { Owner.Alliance, Owner.Empire }.Select(side => new Messages(g, side, _ => "")).ToList();
+        var han = g.Characters.Single(c => c.Ref == Refs.Han);
         Days(g, 100);
-        Assert.Contains(g.StoryTrace, e => e.Kind == 530);
+        Assert.Single(g.StoryTrace, e => e.Kind == 530);
+        Assert.All(feeds, f => Assert.Contains(f.Update(), m => m.Title.Template == 29036));
+        Assert.True(han.Captured && han.Container == g.Abode(0x98000481) && g.StoryFlags.HanCapturedAtPalace);
+        var rescuers = g.Characters.Where(c => c.Ref is Refs.Leia or Refs.Chewbacca).Select(c => ((GameObject)c, 0)).ToList();
+        Assert.True(Order(g, new Command(CommandType.MissionCreate, Owner.Alliance) { Targets = rescuers, ArgRef = han, Fields = [0, 0, 0x64000019] }).Success);
+        Days(g, 40);
+        Assert.True(han.State == Prisoners.Rescued && han.System?.Owner == Owner.Alliance);
+    }
+
+    [Fact]
+    public void BountyHuntersBringTheirPreyToThePalace()
+    {
+        // Kind 101 through the order: the hunters take Leia, her base left unguarded, and bring her
+        // to the palace as their captive.
+        var g = Game();
+        var leia = g.Characters.Single(c => c.Ref == Refs.Leia);
+        foreach (var guard in leia.System!.Contents.Where(x => Family.IsTroop(x.Type) || x is Fleet).ToList())
+            Objects.Destroy(g, guard, 20);
+        var hunters = Objects.Create(g, 0x3C000009, Owner.Empire, g.SystemsOf(Owner.Empire).First(), true);
+        var hunt = new Command(CommandType.MissionCreate, Owner.Empire) { Targets = [(hunters, 0)], ArgRef = leia, Fields = [0, 0, 0x6500001A] };
+        Assert.True(Order(g, hunt).Success);
+        Days(g, 40);
+        var palace = g.Abode(0x98000481);
+        Assert.True(leia.Captured && leia.Container == palace && !leia.OnMission && hunters.Container == palace);
     }
 
     [Fact]
