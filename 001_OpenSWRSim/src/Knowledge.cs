@@ -563,11 +563,11 @@ public static class Knowledge
         // The mission manager is observed and live to both sides.
         game.MissionManager.Observed = SideSet.Both;
         game.MissionManager.LiveSides = SideSet.Both;
-        foreach (var s in game.Systems)
+        foreach (var s in game.Systems.Concat<GameObject>(game.Abodes.Values))
             foreach (var side in Sides.Where(side => !IsLive(s, side)))
             {
                 if (!game.Views.TryGetValue((s, side), out var v)) game.Views[(s, side)] = v = new View { Owner = Owner.Neutral };
-                // Non-owners start with neutral system copies that still carry completion,
+                // Non-owners start with neutral system and abode copies that still carry completion,
                 // creation and usability.
                 v.Completed = s.Completed; v.Created = s.Created; v.Usable = s.Usable;
             }

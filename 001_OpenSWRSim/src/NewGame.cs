@@ -49,6 +49,8 @@ public static class NewGame
         Characters(game);
         RegisterFacilities(game);
         ProductionModifiers(game);
+        // The abodes are placed as the systems are, so that the sides see them as locations.
+        foreach (var r in definitions.SdFiles.Where(f => f.Name == "ABODESD").SelectMany(f => f.Records)) game.Abode(r.Common.Ref).SetSetupFlags();
         Knowledge.Setup(game);
         Controllers(game);
         game.Ready = true;

@@ -70,6 +70,29 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
         Assert.Contains(g.StoryTrace, e => e.Kind == 530);
     }
 
+    /// <summary>The story missions that take an abode as target, ordered as the player orders: each is refused against
+    /// the agent's own system, which is no abode (64,45), and taken against its abode (kinds 113 and 114 by Luke, 115
+    /// by Vader), where its story attempt succeeds.</summary>
+    [Fact]
+    public void StoryMissionsTakeTheirAbodes()
+    {
+        foreach (var (type, who, abode) in new[] { (0x7100001Bu, Refs.Luke, 0x98000441u), (0x7200001Cu, Refs.Luke, 0x98000442u), (0x7300001Du, Refs.Vader, 0x98000481u) })
+        {
+            var g = Game();
+            var a = g.Characters.Single(c => c.Ref == who);
+            Command Send(GameObject to) => new(CommandType.MissionCreate, a.Owner) { Targets = [(a, 0)], ArgRef = to, Fields = [0, 0, type] };
+            Assert.Equal(new OrderResult(64, 45), MissionEligibility.Validate(g, CommandType.MissionCreate, a.Owner, type, [a], [], a.System));
+            Assert.Equal(new OrderResult(64, 45), Order(g, Send(a.System!)));
+            Assert.Null(MissionEligibility.Validate(g, CommandType.MissionCreate, a.Owner, type, [a], [], g.Abode(abode)));
+            Assert.True(Order(g, Send(g.Abode(abode))).Success);
+            var m = a.Mission!;
+            Assert.Same(g.Abode(abode), m.TargetLocation);
+            Days(g, 20);
+            Assert.Equal(3, m.TaskStatus);
+        }
+        // Kind 100, the palace rescue (0x64000019, Alliance), against Han held at the palace 0x98000481: its case goes here.
+    }
+
     [Fact]
     public void FleetArrivesAndBattleIsApplied()
     {
