@@ -277,19 +277,21 @@ public static class GameFolderWriter
             Fac(0x2D000002, "Refinery", 56, Both));
 
         // Characters: eight skills of base and variance at 0x30-0x6F, Jedi chance 0x70, known Jedi
-        // 0x74, Jedi level 0x78/0x7C, may lead fleets/forces/armies 0x80-0x88, loyal 0x8C, trainer 0x90.
-        uint[] Char(uint sdRef, string name, uint side, uint jedi, uint known, uint loyal, uint trainer)
+        // 0x74, Jedi level 0x78 (variance 10 at 0x7C), may lead fleets/forces/armies 0x80-0x88, loyal 0x8C, trainer 0x90.
+        // For the story: 0x32000242 has the potential that the trainer 0x38000341, placed beside it and stronger than
+        // any Force it finds, discovers and can teach; 0x35000281 knows the Force from the start.
+        uint[] Char(uint sdRef, string name, uint side, uint jedi, uint known, uint loyal, uint trainer, uint level = 20)
         {
             var skills = Enumerable.Range(0, 16).Select(i => (0x30 + 4 * i, i % 2 == 0 ? 40u : 20u));
-            return R(sdRef, 148, name, 0, side, None, [.. skills, (0x70, jedi), (0x74, known), (0x78, 20),
+            return R(sdRef, 148, name, 0, side, None, [.. skills, (0x70, jedi), (0x74, known), (0x78, level),
                 (0x7C, 10), (0x80, 1), (0x84, 1), (0x88, 1), (0x8C, loyal), (0x90, trainer)]);
         }
         yield return F("MJCHARSD", 0x30, 0x38,
             Char(0x30000240, "Mara Vell", A, 90, 0, 1, 0), Char(0x31000241, "Dorin Kast", A, 10, 0, 1, 0),
-            Char(0x32000242, "Lysa Tor", A, 30, 0, 1, 0), Char(0x33000243, "Old Bren", A, 100, 1, 1, 1),
-            Char(0x34000280, "Lord Varkas", E, 100, 1, 1, 0), Char(0x35000281, "Regent Hollin", E, 5, 0, 1, 0));
+            Char(0x32000242, "Lysa Tor", A, 100, 0, 1, 0), Char(0x33000243, "Old Bren", A, 5, 0, 1, 0),
+            Char(0x34000280, "Lord Varkas", E, 100, 1, 1, 0), Char(0x35000281, "Regent Hollin", E, 100, 1, 1, 0));
         yield return F("MNCHARSD", 0x38, 0x3C,
-            Char(0x38000341, "Tam Ordo", A, 5, 0, 0, 0), Char(0x38000343, "Wes Calder", A, 5, 0, 0, 0),
+            Char(0x38000341, "Tam Ordo", A, 100, 1, 0, 1, 60), Char(0x38000343, "Wes Calder", A, 5, 0, 0, 0),
             Char(0x38000344, "Nia Sorn", A, 5, 0, 0, 0), Char(0x38000345, "Pell Ardan", A, 5, 0, 0, 0),
             Char(0x38000380, "Admiral Krenn", E, 5, 0, 0, 0), Char(0x38000381, "General Vosk", E, 5, 0, 0, 0),
             Char(0x38000382, "Moff Telar", E, 5, 0, 0, 0), Char(0x38000383, "Captain Idris", E, 5, 0, 0, 0),

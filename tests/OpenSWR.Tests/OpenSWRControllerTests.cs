@@ -103,11 +103,11 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
             Assert.Equal(o.Select((_, n) => (9 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
     }
 
-    /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 8 the
+    /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 7 the
     /// Alliance sends it to Ulric, in a rim sector; on seed 3 the Empire, which would send it to Brackwater without that
     /// rule, leaves it be: Brackwater lies outside the Empire's power base and frontier and within 60 days of the Alliance.</summary>
     [Theory]
-    [InlineData(Owner.Empire, 8, 0x9200007Du, true), InlineData(Owner.Alliance, 3, 0x92000074u, false)]
+    [InlineData(Owner.Empire, 7, 0x9200007Du, true), InlineData(Owner.Alliance, 3, 0x92000074u, false)]
     public void DiplomacyGoesToNeutralWorldsInItsSectorsOrRimSafe(Owner human, int seed, uint world, bool sent)
     {
         var ai = Game(seed, human, false, out var g);
