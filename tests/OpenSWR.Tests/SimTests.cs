@@ -65,18 +65,21 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
     public void BountyHuntersHoldHanAtThePalace()
     {
         // The hunt's end (timer 915): Han, taken where he stands, is carried to the palace and held
-        // there; both sides read that he is captured. The Alliance sets the palace rescue against him
-        // there, and once freed he goes home as any freed captive.
+        // there; both sides read that he is captured. The palace rescue (kind 100), refused against him
+        // away from the palace (64,21), is set against him there, and once freed he goes home as any
+        // freed captive.
         var g = Game();
         g.StoryTrace = [];
         var feeds = new[] { Owner.Alliance, Owner.Empire }.Select(side => new Messages(g, side, _ => "")).ToList();
         var han = g.Characters.Single(c => c.Ref == Refs.Han);
+        var rescuers = g.Characters.Where(c => c.Ref is Refs.Leia or Refs.Chewbacca).Select(c => ((GameObject)c, 0)).ToList();
+        var rescue = new Command(CommandType.MissionCreate, Owner.Alliance) { Targets = rescuers, ArgRef = han, Fields = [0, 0, 0x64000019] };
+        Assert.Equal(new OrderResult(64, 21), Orders.Validate(g, rescue));
         Days(g, 100);
         Assert.Single(g.StoryTrace, e => e.Kind == 530);
         Assert.All(feeds, f => Assert.Contains(f.Update(), m => m.Title.Template == 29036));
         Assert.True(han.Captured && han.Container == g.Abode(0x98000481) && g.StoryFlags.HanCapturedAtPalace);
-        var rescuers = g.Characters.Where(c => c.Ref is Refs.Leia or Refs.Chewbacca).Select(c => ((GameObject)c, 0)).ToList();
-        Assert.True(Order(g, new Command(CommandType.MissionCreate, Owner.Alliance) { Targets = rescuers, ArgRef = han, Fields = [0, 0, 0x64000019] }).Success);
+        Assert.True(Order(g, rescue).Success);
         Days(g, 40);
         Assert.True(han.State == Prisoners.Rescued && han.System?.Owner == Owner.Alliance);
     }
@@ -118,7 +121,7 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
             Days(g, 20);
             Assert.Equal(3, m.TaskStatus);
         }
-        // Kind 100, the palace rescue (0x64000019, Alliance), against Han held at the palace 0x98000481: its case goes here.
+        // Kind 100, the palace rescue, against Han away from the palace and held there: BountyHuntersHoldHanAtThePalace.
     }
 
     [Fact]
