@@ -358,7 +358,7 @@ internal static class AiSave
                 // Mutable collections: refill the existing buffer rather
                 // than assigning an incompatible type.
                 if (n is JsonArray && f.GetValue(o) is not null && f.GetValue(o) is not ITuple
-                    && f.GetValue(o) is IEnumerable && f.FieldType != typeof(object))
+                    && f.GetValue(o) is IEnumerable && f.GetValue(o) is not Array && f.FieldType != typeof(object))
                     Refill(f.GetValue(o)!, n, f.FieldType);
                 else
                     f.SetValue(o, Read(n, f.FieldType));
