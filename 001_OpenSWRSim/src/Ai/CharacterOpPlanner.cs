@@ -178,6 +178,7 @@ public sealed class CharacterOpPlanner : Planner
         if (a == null)
         {
             op.Assigned = false;
+            if (op.Type == 1 && m.Record(op.Target) is { } gone) gone.CharacterClaim = false;
             return false;
         }
         op.Character = a;
@@ -196,6 +197,7 @@ public sealed class CharacterOpPlanner : Planner
             }
             else return true;
         }
+        if (op.Type == 1 && m.Record(op.Target) is { } held) held.CharacterClaim = false;
         op.Character = null;
         op.Assigned = false;
         return false;
