@@ -354,8 +354,12 @@ public sealed class ConstructionPlanner : ProductionPlanner
                 var site = MineOrRefinerySite(m, Manager!, refinery);
                 if (site == null)
                 {
+                    // The scrap still runs for the yard system, but State goes back to 0 after it,
+                    // so the next facility pass starts over instead of placing the unsited product.
                     Phase = 0;
+                    var command = ScrapAtChosen(m, side);
                     State = 0;
+                    return command;
                 }
                 else
                 {
@@ -363,7 +367,6 @@ public sealed class ConstructionPlanner : ProductionPlanner
                     Count = 1;
                     State = 7;
                 }
-                // Runs even when no site is found, with Chosen then still the yard system.
                 return ScrapAtChosen(m, side);
             }
             case 7:
