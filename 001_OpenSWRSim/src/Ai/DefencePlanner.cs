@@ -197,8 +197,10 @@ public sealed class DefencePlanner : ProductionPlanner
                 _site = yardSite?.System;
                 if (yardSite is null)
                 {
+                    // With no site the facility phase starts from its first step, budget
+                    // included, so no unsited mine or refinery is ordered.
                     Phase = FacilityPhase;
-                    State = 105;
+                    State = FN;
                 }
                 else _fCount = 1;
                 break;
@@ -290,15 +292,15 @@ public sealed class DefencePlanner : ProductionPlanner
             .Take(Math.Max(0, r.Batteries - r.BatteryTarget))
     ];
 
-    /// <summary>The defence-short system to build for: the Death Star system when it wants a shield or cores, else
+    /// <summary>The defence-short system to build for: the Death Star system when it is under balance and wants a shield or cores, else
     /// a short own calm system in a role-short sector, then the Death Star system if under balance, then any short
     /// system without unrest.</summary>
     private AiSystem Shortfall(WorldModel m)
     {
         AiSystem deathStar = m.Systems.Values.FirstOrDefault(r => r.System.Id == DeathStarSystemId);
         bool home = deathStar is not null && ProductionPlanner.Own(deathStar) && !deathStar.Blockade;
-        // The Death Star system comes first only while it is owned and not blockaded.
-        if (home && (deathStar.DeathStarShieldWanted || deathStar.GenCores < m.Constant(ModelConstant.RoleGenCores)))
+        // The Death Star system comes first only while it is owned, not blockaded and under balance.
+        if (home && deathStar.DefenceBalance < 0 && (deathStar.DeathStarShieldWanted || deathStar.GenCores < m.Constant(ModelConstant.RoleGenCores)))
             return deathStar;
         // Without a builder no sector search by distance is possible, so only the Death Star
         // fallback is left.
