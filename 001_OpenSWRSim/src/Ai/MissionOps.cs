@@ -532,7 +532,9 @@ public static partial class MissionOps
             m.SectorList(x => x.HasDiplomacyTarget && x.OpenDiplomacyTarget, x => x.OwnSystems),
             m.SectorRandomList(x => x.HasDiplomacyTarget))) is not null)
             r = Pick(m.SystemRandomList(sector, x => x.DiplomacyTarget && !x.DiplomacyMark, 2));
-        // The mark keeps other ops off this target until CleanUp clears it.
+        // The mark keeps other ops off this target until CleanUp clears it or the op picks another
+        // target, which unmarks the old one.
+        if (r is not null && m.Record(op.Target) is { } old && old != r) old.DiplomacyMark = false;
         if (r is not null) r.DiplomacyMark = true;
         return r;
     }
