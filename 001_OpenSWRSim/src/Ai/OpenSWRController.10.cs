@@ -12,7 +12,7 @@ public sealed partial class OpenSWRController : Controller
     /// Scouts are only requested while some unexplored, undestroyed system lies in the power base,
     /// on the frontier or within ring 1. Up to two scouts are wanted, minus those already held.
     /// </summary>
-    internal int ScoutUnitsMissing(GameState game, SectorMap map) => !game.Systems.Any(s =>
+    internal int ScoutUnitsMissing(GameState game, SectorMap map) => game.Systems.Any(s =>
     {
         var v = Knowledge.See(game, s, Side);
         return !v.Explored && !v.Destroyed && (map.PowerBase.Contains(s.Sector) || map.Frontier.Contains(s.Sector) || map.RingOf(s) <= 1);
