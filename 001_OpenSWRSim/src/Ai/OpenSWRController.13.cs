@@ -291,9 +291,9 @@ public sealed partial class OpenSWRController : Controller
                 g.Target = rescue;
             else _groups.Remove(g);
         }
-        // Every fleet at rest, in key order, is offered a new group. A fleet already in a group
-        // may therefore gain another, and the first fleets get first pick of targets.
-        foreach (var f in fleets.Where(f => !f.Enroute).OrderBy(f => f.Key))
+        // Every fleet at rest and not yet in a group, in key order, is offered a new group. The
+        // first fleets get first pick of targets.
+        foreach (var f in fleets.Where(f => !f.Enroute && _groups.All(g => g.Fleet != f.Ref)).OrderBy(f => f.Key))
         {
             var target = SwarmTarget(game, k, candidates, home, (StarSystem)f.Container, f);
             if (target == null)
@@ -362,11 +362,11 @@ public sealed partial class OpenSWRController : Controller
         var tax = s.Contents.Where(x => OwnTroop(x, Side) && x.Usable && !x.Enroute &&
             !used.Contains(x)).OrderBy(x => x.Key).ToList();
         // Example: 5 own unused troops with Keep 2 and SwarmFloor 3 leave 5 - 3 = 2 spare.
-        int spare = s.Contents.Count(x => OwnTroop(x, Side) && !used.Contains(x)) -
+        int spare = tax.Count -
                     Math.Max(Keep(s), SwarmFloor(game, s));
         // Take at most the surplus, clamped to what is usable here: a negative surplus gives none,
-        // and one above the usable count gives them all. The surplus counts every own unused
-        // troop, including ones en route or unusable, so it can exceed the usable list.
+        // and one above the usable count gives them all. The surplus counts only the usable,
+        // at-rest unused troops, so it never exceeds the usable list.
         return tax.Take(Math.Clamp(spare, 0, tax.Count)).ToList();
     }
 }
