@@ -74,7 +74,7 @@ public sealed class Product(SdRecord? record)
         ProductFilter.TroopCarrierShip => CapitalShip && TroopCarrier,
         ProductFilter.ArmedShip => CapitalShip && Armed,
         ProductFilter.AntiFighterShip => CapitalShip && AntiFighter,
-        ProductFilter.FighterCarrierShip => CapitalShip && HasFighterCapacity && AntiFighter,
+        ProductFilter.FighterCarrierShip => CapitalShip && HasFighterCapacity,
         ProductFilter.BombarderShip => CapitalShip && Bombarder,
         ProductFilter.InterdictorShip => CapitalShip && Interdictor,
         _ => false,
