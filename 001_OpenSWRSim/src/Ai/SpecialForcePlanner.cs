@@ -145,7 +145,8 @@ public sealed class SpecialForcePlanner : ProductionPlanner
                     // cost above the budget gives 0 and no order.
                     if (found.Item2 > 0 && found.Item2 * _want > reservedBalance) _want = reservedBalance / found.Item2;
                 }
-                // A failed pick keeps the earlier product type, and _want is still 1 then.
+                else _want = 0;
+                // A failed pick sets _want to 0, so no order is issued then.
                 if (_want > 0) { _count = _want; State = 11; return null; }
                 EndUnit();
                 return null;
