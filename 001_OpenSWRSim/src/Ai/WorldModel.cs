@@ -682,7 +682,6 @@ public sealed partial class WorldModel(Owner side)
     private void AgentAggregates()
     {
         SpecialForceMaintenance = FacilityDesigners = ShipDesigners = TroopTrainers = 0;
-        MaxEnemyUnits = 0;
         for (int k = 0; k < 4; k++)
             SpecialForces(k) = MarkedSpecialForces(k) = 0;
         OwnCaptured = false;
@@ -2010,7 +2009,7 @@ public sealed partial class WorldModel(Owner side)
         TroopMaintenance = DefenceMaintenance = FighterMaintenance = 0;
         FreeEnergy = FreeRawMaterial = EnemyUsedEnergy = ProducerMaintenance = EnemyProducerMaintenance = 0;
         GarrisonTarget = Troops = TheaterBalance = 0;
-        MaxEnemyFighters = MaxEnemyTroopsToTake = MinEnemyTroopsToTake = 0;
+        MaxEnemyFighters = MaxEnemyTroopsToTake = MinEnemyTroopsToTake = MaxEnemyUnits = 0;
         DiplomacyTargets = EnemySupported = UprisingNoFleet = LowSupportHubs = UnblockadedKeySystems = 0;
         AssaultBase = DefenseBase = OwnCoruscant = OwnLowSupport = Headquarters = false;
         // This is kept in a local so MinEnemyTroopsToTake is written only once, after every sector
@@ -2043,8 +2042,8 @@ public sealed partial class WorldModel(Owner side)
             EnemySupported += x.EnemySupported;
             MaxEnemyTroopsToTake = Math.Max(MaxEnemyTroopsToTake, x.MaxEnemyTroopsToTake);
             MaxEnemyFighters = Math.Max(MaxEnemyFighters, x.MaxEnemyFighters);
-            // MaxEnemyUnits is not reset with the other tallies here, so it only grows across
-            // passes, apart from the reset in AgentAggregates.
+            // MaxEnemyUnits is reset with the other tallies above, so it reflects only the
+            // current sector records.
             MaxEnemyUnits = Math.Max(MaxEnemyUnits, x.MaxEnemyUnits);
 
             if (x.Own)
