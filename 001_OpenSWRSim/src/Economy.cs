@@ -370,6 +370,7 @@ public static class Economy
     {
         bool member = unit.Created && !unit.Completed && !unit.Destroyed && !unit.Enroute
             && ReferenceEquals(unit.BuilderKey, m);
+        var head = m.Orders.Count > 0 ? m.Orders[0] : null;
         if (member != m.Orders.Contains(unit))
         {
             // Keeps Orders sorted by Key. A new unit goes after every order whose Key is less than
@@ -379,8 +380,11 @@ public static class Economy
             // An emptied queue resets its target to its own system and clears all progress.
             if (m.Orders.Count == 0) { m.TargetKey = m.System; SetCompleted(game, m, 0); m.Overflow = 0; }
         }
-        int carried = Math.Min(Required(game, m), m.Overflow);
-        SetCompleted(game, m, carried); m.Overflow -= carried;
+        if (!ReferenceEquals(head, m.Orders.Count > 0 ? m.Orders[0] : null))
+        {
+            int carried = Math.Min(Required(game, m), m.Overflow);
+            SetCompleted(game, m, carried); m.Overflow -= carried;
+        }
         Balance(game, m);
     }
 
