@@ -84,10 +84,11 @@ public sealed class GarrisonDelegate : DelegatedPlanner
                     ProductFilter.DefenseTroop, crit, critGrade);
                 Product = pr?.Type ?? 0;
                 // Count stays 1 unless one unit costs more than the space allows; then it is space
-                // / cont, so cont 5 with space 3 gives 0 and the plan fails.
+                // / cont, so cont 5 with space 3 gives 0 and the plan fails, as it does when no
+                // product is found.
                 if (pr != null && cont != 0 && cont > space)
                     Count = space / cont;
-                if (Count <= 0) return Fail();
+                if (pr == null || Count <= 0) return Fail();
                 Machine = 4;
                 return null; // stay
             }
