@@ -39,16 +39,18 @@ public sealed class TimerSlot(int type, uint target, object? subject, Action<Gam
     public void Start(GameState game, int @base, int variance)
     {
         // A new variance bumps Serial even when the base is unchanged, so any ticket that is
-        // already scheduled stops matching.
+        // already scheduled stops matching; an active slot keeping its base is scheduled anew.
         if (variance != Variance)
         {
             Variance = variance;
             Serial++;
+            if (@base == Base)
+                ScheduleIfActive(game);
         }
 
         SetBase(game, @base);
         // When the slot was already active, SetActive does nothing, so rescheduling relies on
-        // SetBase having seen a change.
+        // SetBase or the variance branch above having seen a change.
         SetActive(game, true);
     }
 
