@@ -118,8 +118,9 @@ public partial class CellList : Control
 	{
 		get => _count;
 		// Selected indexes past the new count are dropped, so the selection never names a cell
-		// that no longer exists.
-		set { _count = value; Selected.RemoveWhere(i => i >= value); QueueRedraw(); }
+		// that no longer exists, and First is clamped again, so a shorter list never scrolls past
+		// its last row.
+		set { _count = value; Selected.RemoveWhere(i => i >= value); First = _first; QueueRedraw(); }
 	}
 
 	public Action<CellList, int, Rect2>? DrawCell { get; set; }
