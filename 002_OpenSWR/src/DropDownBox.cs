@@ -15,7 +15,8 @@ public partial class DropDownBox : Control
 	Popup _popup;
 
 	///<summary> The item count, and the selected index. </summary>
-	public int Count { get; set; }
+	public int Count { get => _count; set { _count = value; Select(Selected); } }
+	int _count;
 	/// <summary>
 	/// Always within 0..Count-1, or 0 when the list is empty; only Select writes it.
 	/// </summary>
