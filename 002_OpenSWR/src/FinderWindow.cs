@@ -284,7 +284,7 @@ public partial class FinderWindow : GameWindow
 		(int)WindowAddress.SpecInfo => (10522, 6245, 6246),
 		(int)WindowAddress.Finder => _mode == 2 ? (A ? 10524 : 10525, 6277, 6278) : (A ? 10526 : 10527, 6272, 6273),
 		(int)WindowAddress.SocInfo => (_filter == 1 ? 10540 : 10541, 6400, 6401),
-		_ => (_category == 3 ? _filter == 1 ? 10536 : 10537 : _filter == 1 ? 10538 : 10539, 6288, 6289),
+		_ => (_category != 2 ? _filter == 1 ? 10536 : 10537 : _filter == 1 ? 10538 : 10539, 6288, 6289),
 	};
 
 	/// <summary>
