@@ -221,7 +221,9 @@ public partial class GameMenu : Control
         {
             case Key.Escape:
                 // Escape closes one submenu at a time. Only at the root does it close the menu.
-                if (_levels.Count > 1) { _levels.RemoveAt(_levels.Count - 1); break; }
+                // The parent keeps its hot row, but its hover timer stops until the hot row
+                // changes, so a resting pointer does not reopen the submenu.
+                if (_levels.Count > 1) { _levels.RemoveAt(_levels.Count - 1); _levels[^1].HoverTime = double.NegativeInfinity; break; }
                 Close();
                 return;
             case Key.Up:
