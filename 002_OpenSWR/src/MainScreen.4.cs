@@ -132,7 +132,9 @@ public partial class MainScreen : Node2D
         var legend = _legend;
         if (legend == null || _game == null) return;
         var button = _legendButton;
-        if (button != null) Zoom(button.GetGlobalRect(), legend.GetGlobalRect(), () => { button.QueueFree(); legend.Visible = true; });
+        // The button is only hidden, not freed: HideLegend and OpenPicker zoom the legend back to
+        // it, and HideLegend or RebuildLegend frees it with the legend.
+        if (button != null) Zoom(button.GetGlobalRect(), legend.GetGlobalRect(), () => { button.Visible = false; legend.Visible = true; });
         else legend.Visible = true;
     }
 
