@@ -237,7 +237,7 @@ public static class TacticalModels
     {
         int[][] images =
         {
-            new[] { 4000, 4000, 4020, 4030, 4104, 4114, 4124, 4134 },
+            new[] { 4000, 4010, 4020, 4030, 4104, 4114, 4124, 4134 },
             new[] { 4004, 4014, 4024, 4034, 4100, 4110, 4120, 4130 },
         };
         // Type indices 29 to 36 map to entries 0 to 7.
