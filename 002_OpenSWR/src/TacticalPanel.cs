@@ -182,9 +182,10 @@ public partial class TacticalPanel : Control
                 });
                 Button(106, 202, 27, 25, 1115, 1116, 56737, Ui.ClosePage);
                 // Runs after the buttons are made: a mission outside the tactic range 7..11 clears
-                // to 0 so no radio shows checked and no diagram is drawn.
+                // to 0 so no radio shows checked and no diagram is drawn; the old mission clears
+                // with it, so confirming without picking a tactic sends no mission.
                 if (_mission is < 7 or > 11)
-                    _mission = 0;
+                    _mission = oldMission = 0;
                 break;
 
             case 27: // commands
