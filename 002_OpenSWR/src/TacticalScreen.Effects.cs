@@ -167,7 +167,7 @@ public partial class TacticalScreen
         // The cylinder's height of 1 is stretched to the lit length and centred halfway along it.
         // For a 20-unit span at 0.25 s it is 5 long, centred 2.5 from the start.
         var orientation = new Basis(new Quaternion(Vector3.Up, column))
-            .Scaled(new Vector3(1, lit, 1));
+            * Basis.FromScale(new Vector3(1, lit, 1));
         node.Transform = new Transform3D(orientation, start + column * (lit / 2));
     }
 
@@ -268,7 +268,7 @@ public partial class TacticalScreen
             // Size is the picture's width in world units, and the height follows the picture's
             // aspect.
             s.PixelSize = size / w;
-            s.Scale = new Vector3(1, w / h, 1);
+            s.Scale = new Vector3(1, 1, 1);
             // The offset moves the decal's centre point onto the position; a 128-pixel picture
             // with centre 64 needs no horizontal offset.
             s.Offset = new Vector2(w / 2 - originX, originY - h / 2);

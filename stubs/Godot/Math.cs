@@ -228,9 +228,8 @@ public struct Basis
 		Y = new Vector3(2 * (xy - wz), 1 - 2 * (xx + zz), 2 * (yz + wx));
 		Z = new Vector3(2 * (xz + wy), 2 * (yz - wx), 1 - 2 * (xx + yy));
 	}
-	/// <summary>Scales the rows: the whole basis is scaled along the global axes.</summary>
-	public readonly Basis Scaled(Vector3 s) =>
-		new(new Vector3(X.X * s.X, X.Y * s.Y, X.Z * s.Z), new Vector3(Y.X * s.X, Y.Y * s.Y, Y.Z * s.Z), new Vector3(Z.X * s.X, Z.Y * s.Y, Z.Z * s.Z));
+	/// <summary>A basis that scales along its own axes.</summary>
+	public static Basis FromScale(Vector3 s) => new(new Vector3(s.X, 0, 0), new Vector3(0, s.Y, 0), new Vector3(0, 0, s.Z));
 	public static Vector3 operator *(Basis b, Vector3 v) => b.X * v.X + b.Y * v.Y + b.Z * v.Z;
 	public static Basis operator *(Basis a, Basis b) => new(a * b.X, a * b.Y, a * b.Z);
 	public readonly Basis Inverse()
