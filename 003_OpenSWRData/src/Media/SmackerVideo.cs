@@ -58,17 +58,19 @@ public sealed class SmackerVideo
 
         int treeSize = (int)U32(52);
         int position = 0x68;
-        // The size check adds 4 bytes per frame for the size table, 1 byte per frame for the type
-        // table, then the tree block; long arithmetic keeps a huge frame count from wrapping.
+        // A ring frame (flag bit 0) adds one more entry to the size and type tables.
+        int tableCount = FrameCount + (int)(Flags & 1);
+        // The size check adds 4 bytes per table entry for the size table, 1 byte per entry for the
+        // type table, then the tree block; long arithmetic keeps a huge frame count from wrapping.
         if (Width is < 1 or > 4096 || Height is < 1 or > 4096 || FrameCount is < 0 or > 1048576 ||
-            treeSize < 0 || position + 4L * FrameCount + FrameCount + treeSize > file.Length)
+            treeSize < 0 || position + 4L * tableCount + tableCount + treeSize > file.Length)
             throw new InvalidDataException("Smacker header out of range.");
         Pixels = new byte[Width * Height];
-        _frameSizes = new uint[FrameCount];
-        for (int i = 0; i < FrameCount; i++, position += 4)
+        _frameSizes = new uint[tableCount];
+        for (int i = 0; i < tableCount; i++, position += 4)
             _frameSizes[i] = U32(position);
-        _frameTypes = file.AsSpan(position, FrameCount).ToArray();
-        position += FrameCount;
+        _frameTypes = file.AsSpan(position, tableCount).ToArray();
+        position += tableCount;
 
         var bits = new BitReader(file, position, treeSize);
         _mmap = new BigTree(bits);
