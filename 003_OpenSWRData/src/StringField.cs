@@ -119,9 +119,9 @@ public sealed class StringField
     /// </summary>
     public void SetText(string text)
     {
-        // The text is cut to limit - 1 characters, one fewer than Type allows. With a limit of 8,
-        // an 8-character string keeps 7.
-        Text = limit > 0 && text.Length >= limit ? text[..(limit - 1)] : text;
+        // The text is cut to limit characters, as many as Type allows. With a limit of 8, an
+        // 8-character string is kept whole.
+        Text = limit > 0 && text.Length > limit ? text[..limit] : text;
         Caret = -1;
         Rescroll();
     }
@@ -190,12 +190,12 @@ public sealed class StringField
 
         Selecting = false;
         if (HasSelection) DeleteSelection();
-        else if (Overwrite && Caret > 0 && Caret < Text.Length) Text = Text.Remove(Caret, 1);
+        else if (Overwrite && Caret >= 0 && Caret < Text.Length) Text = Text.Remove(Caret, 1);
 
         if (Caret < 0) Caret = Text.Length;
         // At the limit the typed character is dropped, but the method still returns true after any
         // deletion above.
-        if (limit == 0 || Caret < limit) Text = Text.Insert(Caret++, c.ToString());
+        if (limit == 0 || Text.Length < limit) Text = Text.Insert(Caret++, c.ToString());
 
         Rescroll();
         return true;
@@ -256,13 +256,13 @@ public sealed class StringField
                 break;
 
             case Keys.Home:
-                if (shift) { if (at > 0) { int keep = at; SelectionBegin = 0; SelectionEnd = keep; } }
+                if (shift) { if (At > 0) { int keep = At; SelectionBegin = 0; SelectionEnd = keep; } }
                 else ClearSelection();
                 Caret = 0;
                 break;
 
             case Keys.End:
-                if (shift) { if (at < Text.Length) { int keep = at, end = Text.Length; SelectionBegin = keep; SelectionEnd = end; } }
+                if (shift) { if (At < Text.Length) { int keep = At, end = Text.Length; SelectionBegin = keep; SelectionEnd = end; } }
                 else ClearSelection();
                 Caret = Text.Length;
                 break;
