@@ -288,7 +288,8 @@ public static class TextLayout
                     // single glyph is wider than the box.
                     while (prefix.Length > 1 && TextWidth(font, prefix) > wrap)
                         prefix = prefix[..^1];
-                    break_at(i);
+                    if (x > 0)
+                        break_at(i);
                     lines[^1].Add((x, prefix));
                     x += TextWidth(font, prefix);
                     i += prefix.Length;
