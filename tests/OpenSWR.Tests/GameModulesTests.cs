@@ -121,6 +121,16 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
             // Greedy words, the prefix drawing nothing; a word too wide for the line stands alone.
             int width = TextLayout.DrawnWidth(TextLayout.SystemFont, "&ab cd");
             Assert.Equal(["&ab cd", "efghijk"], TextLayout.Lines(TextLayout.SystemFont, "&ab cd efghijk", width));
+            // A scroll box cuts a first word wider than the box without an empty line before it.
+            Assert.Equal([0, 5], TextLayout.ScrollField(TextLayout.SystemFont, "abcdefgh", 30, 100, 0).Starts);
+            // A field at its limit refuses a character typed at the start; overwrite replaces the first one.
+            var field = new StringField(TextLayout.SystemFont, 100, 3);
+            foreach (var c in "1239") field.Type(c);
+            field.Key(StringField.Keys.Home, false);
+            field.Type('9');
+            field.Key(StringField.Keys.Insert, false);
+            field.Type('7');
+            Assert.Equal("723", field.Text);
         }
         finally { TextLayout.Fallback = was; }
     }
@@ -133,5 +143,13 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         Assert.False(movie.NextFrame());
         Assert.Equal((16, 16, 97), (movie.Width, movie.Height, (int)movie.Palette[0]));
         Assert.Throws<InvalidDataException>(() => new SmackerVideo(File("MDATA", "MDATA.300")));
+        // With the ring-frame flag the size and type tables hold one more entry, for the ring frame.
+        var plain = File("MDATA", "MDATA.000");
+        byte[] ring = [.. plain[..0x70], .. plain[0x68..0x6C], .. plain[0x70..0x72], 1, .. plain[0x72..], .. plain[^4..]];
+        ring[20] = 1;
+        movie = new SmackerVideo(ring);
+        Assert.True(movie.NextFrame() && movie.NextFrame());
+        Assert.False(movie.NextFrame());
+        Assert.Equal(97, movie.Palette[0]);
     }
 }
