@@ -92,6 +92,10 @@ public sealed class BattleScreenTests(GameFolderFixture folder) : UserFolderTest
         // The panel's missions page, then the HUD's pause.
         Click(screen.GetNode("TacticalPanel").GetChildren().OfType<HudButton>().Last());
         Assert.Equal(25, t.Ui.Page);
+        // Mission 4 picked and confirmed there; the tactics page confirmed unchanged keeps it.
+        HudButton Panel(int x, int y) => screen.GetNode("TacticalPanel").GetChildren().OfType<HudButton>().Last(b => b.Position == new Vector2(x, y));
+        foreach (var (x, y) in new[] { (18, 159), (66, 202), (12, 210), (66, 202) }) Click(Panel(x, y));
+        Assert.Equal(4, own.UiGroup.UiMission);
         Click(screen.GetNode("TacticalHud").GetChildren().OfType<HudButton>().ElementAt(18));
         Assert.True(t.Paused);
         t.Paused = false;

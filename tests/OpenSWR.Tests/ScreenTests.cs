@@ -155,6 +155,19 @@ public sealed class ScreenTests(GameFolderFixture folder) : UserFolderTest, ICla
         Press(Godot.Key.Escape);
         Drag(At(home, 33, 8), At(other, 18, 18));
         Assert.EndsWith("done", Status(screen));
+        // A submenu opened by a half-second hover and closed by Escape stays closed under the resting
+        // pointer: a click where it stood lands outside the menu.
+        GameMenu.Entry Row(int id, List<GameMenu.Entry> children) => new(id, "Row", 0, 0, 0, 0, true, false, children);
+        var chosen = new List<int>();
+        var menu = new GameMenu([Row(1, [Row(2, [])])], Vector2.Zero, true, chosen.Add);
+        _tree.Root.AddChild(menu);
+        Vector2 parent = GameMenu.MenuLayout([Row(1, [Row(2, [])])]).Rect.Size, child = GameMenu.MenuLayout([Row(2, [])]).Rect.Size;
+        Mouse(new Vector2(parent.X / 2, parent.Y / 2), null);
+        Frames(40);
+        menu.HandleKey(Godot.Key.Escape);
+        Frames(40);
+        Click(new Vector2(parent.X - 3 + child.X / 2, child.Y / 2));
+        Assert.True(chosen.Count == 0 && menu.ClickedAway);
     }
 
     [Theory]
