@@ -49,6 +49,13 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
         Assert.True(r.Success, r.ToString());
         Days(g, 100);
         Assert.Equal(before + 1, Built());
+        // A later order lost (as to a battle) leaves the head order's progress.
+        Assert.True(Order(g, new Command(CommandType.BuildShip, Owner.Alliance) { Targets = [(m, 0)], Fields = [0x1C00003B, 2] }).Success);
+        while (m.CompletedPoints == 0) Days(g, 1);
+        int points = m.CompletedPoints;
+        Objects.Destroy(g, m.Orders[1], 12);
+        g.Clock.Flush(g);
+        Assert.Equal(points, m.CompletedPoints);
     }
 
     [Fact]
