@@ -149,6 +149,66 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         Assert.Equal(fleet.Min(x => x.Firepower), fleet.Single(x => x.Ship == ship).Firepower);
     }
 
+    /// <summary>An operation short of fighter room gets a capital ship with fighter room, anti-fighter guns or not.</summary>
+    [Fact]
+    public void CapitalShipPlannerOrdersACarrierForAnOpShortOfFighterRoom()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        var site = g.SystemsOf(Owner.Empire).First();
+        var r = m.Systems[site];
+        (r.Shipyards, r.IdleShipyard, m.MaintenanceCapacity, m.MaintenanceDemand, m.ShipMaintenance) = (2, true, 1000, 0, 380);
+        r.SetRole(SystemRole.Shipyard, true);
+        m.FleetOps.Clear();
+        m.FleetOps[1] = new FleetOp(1) { Base = site, ShortFighterCapacity = true, FighterCapacity = -3 };
+        var p = new CapitalShipPlanner { Status = 1 };
+        p.List.Add(site);
+        var orders = Steps(g, ai, p);
+        Assert.Equal([CommandType.Retarget, CommandType.BuildShip], orders.Select(c => c.Type));
+        var ship = m.Catalogue![orders[1].Fields[0]]!;
+        Assert.True(ship.CapitalShip && ship.HasFighterCapacity);
+    }
+
+    /// <summary>A held Death Star system short of cores but at its defence balance leaves the build to a short system.</summary>
+    [Fact]
+    public void DefencePlannerBuildsForAShortSystemWhileTheDeathStarSystemIsAtBalance()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        g.Sides[Owner.Empire].ResearchOrder[1] = 3;
+        (m.MaintenanceCapacity, m.MaintenanceDemand, m.DefenceMaintenance) = (1000, 0, 0);
+        var deathStar = m.Systems.Values.Single(x => x.System.Id == 265);
+        Assert.True(deathStar.Own && deathStar.DefenceBalance >= 0 && deathStar.GenCores < m.Constant(ModelConstant.RoleGenCores));
+        var site = g.SystemsOf(Owner.Empire).First();
+        var r = m.Systems[site];
+        (r.ConstructionYards, r.IdleConstruction) = (1, true);
+        r.SetRole(SystemRole.Defence, true);
+        var p = new DefencePlanner { Status = 1 };
+        p.List.Add(site);
+        var orders = Steps(g, ai, p);
+        Assert.Equal([CommandType.Retarget, CommandType.BuildFacility], orders.Select(c => c.Type));
+        Assert.True(m.Systems[(StarSystem)orders[0].ArgRef!].DefenceBalance < 0);
+    }
+
+    /// <summary>Special forces not yet researched give no order; once they are, one of the cycle's first type is trained.</summary>
+    [Theory]
+    [InlineData(0), InlineData(1)]
+    public void SpecialForcePlannerTrainsOnlyAPickedSpecialForce(int research)
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        g.Sides[Owner.Empire].ResearchOrder[2] = research;
+        var site = g.SystemsOf(Owner.Empire).First();
+        var r = m.Systems[site];
+        (r.TrainingFacilities, r.IdleTraining, m.MaintenanceCapacity, m.MaintenanceDemand, m.SpecialForceMaintenance) = (1, true, 1000, 0, 0);
+        r.SetRole(SystemRole.Training, true);
+        var p = new SpecialForcePlanner { Status = 1 };
+        p.List.Add(site);
+        var orders = Steps(g, ai, p);
+        if (research == 0) Assert.Empty(orders);
+        else Assert.True(m.Catalogue![Assert.Single(orders).Fields[0]]!.Is(ProductFilter.SpecialForceType1));
+    }
+
     [Fact]
     public void ControllerIssuesAtMostItsBudgetBetweenDailyResets()
     {
