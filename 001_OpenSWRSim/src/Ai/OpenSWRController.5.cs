@@ -13,7 +13,7 @@ public sealed partial class OpenSWRController
          .Where(x => OwnTroop(x, Side) && x.Usable && !x.Enroute && !used.Contains(x))
          .OrderBy(x => x.Key)
          .ToList()
-         .Take(Math.Clamp(s.Contents.Count(x => OwnTroop(x, Side) && !used.Contains(x))
+         .Take(Math.Clamp(s.Contents.Count(x => OwnTroop(x, Side) && x.Usable && !x.Enroute && !used.Contains(x))
                           - Keep(s), 0, int.MaxValue)
          ).ToList();
 
