@@ -89,7 +89,7 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
     [Fact]
     public void TauntsAreTenDaysApartCycleTheirLinesAndNameOnlySeenSystems()
     {
-        var ai = Game(9, Owner.Empire, true, out var g);
+        var ai = Game(14, Owner.Empire, true, out var g);
         ai.Names = _ => "Far Point";
         g.Clock.RunUntilDay(g, 120);
         var chat = Chat(g);
@@ -100,7 +100,7 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
             Lines.Lines((OpenSWRTaunts.Occasion)o).Select((x, i) => (o, i, x.Replace("{system}", m.Subject != 0 ? "Far Point" : "that system"))))
             .Single(x => x.Item3 == m.Text)).ToList();
         foreach (var o in said.GroupBy(x => x.o))
-            Assert.Equal(o.Select((_, n) => (9 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
+            Assert.Equal(o.Select((_, n) => (14 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
     }
 
     /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 7 the
