@@ -209,6 +209,43 @@ public sealed class ComputerOpponentTests(GameFolderFixture folder) : IClassFixt
         else Assert.True(m.Catalogue![Assert.Single(orders).Fields[0]]!.Is(ProductFilter.SpecialForceType1));
     }
 
+    /// <summary>A key-system operation whose general was taken by another operation releases its hub's claim and keeps
+    /// the hub: the claim is held just while a general holds the operation.</summary>
+    [Fact]
+    public void CharacterOpThatLostItsGeneralReleasesItsHub()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        var hub = m.Systems[g.SystemsOf(Owner.Empire).First()];
+        (hub.Hub, hub.CharacterClaim, m.CharacterRequestType, m.CharacterRetireKey) = (true, true, 0, 0);
+        m.FleetOps.Clear();
+        m.CharacterOps.Clear();
+        var op = m.CharacterOps[1] = new CharacterOp(1, 1)
+            { State = 2, Target = hub.System, Character = m.Agents.Values.First(a => a.CharacterOpKey != 1 && !a.OnMission && !a.Enroute) };
+        Steps(g, ai, new CharacterOpPlanner { Status = 1 });
+        Assert.Same(hub.System, op.Target);
+        Assert.Equal(op.Assigned, hub.CharacterClaim);
+    }
+
+    /// <summary>A diplomacy op whose kept target fails its test (an enemy fleet came) and that picks another world unmarks
+    /// the old one, so later searches may take it again.</summary>
+    [Fact]
+    public void DiplomacyOpMovingToAnotherTargetUnmarksTheOld()
+    {
+        var (g, ai) = Started();
+        var m = ai.Model;
+        var (old, next) = (m.Systems[g.SystemsOf(Owner.Empire).First()], m.Systems[g.SystemsOf(Owner.Empire).Last()]);
+        foreach (var r in m.Systems.Values) r.DiplomacyTarget = false;
+        foreach (var x in m.Sectors) (x.HasDiplomacyTarget, x.OpenDiplomacyTarget) = (false, false);
+        (old.DiplomacyTarget, old.EnemyFleet, old.DiplomacyMark) = (true, true, true);
+        (next.DiplomacyTarget, next.Sector!.HasDiplomacyTarget) = (true, true);
+        var op = MissionOps.Create(m, Family.Diplomacy, 0);
+        (op.State, op.TeamComplete, op.Target) = (5, true, old.System);
+        MissionOps.Produce(g, m, op);
+        Assert.Same(next.System, op.Target);
+        Assert.False(old.DiplomacyMark);
+    }
+
     [Fact]
     public void ControllerIssuesAtMostItsBudgetBetweenDailyResets()
     {

@@ -103,6 +103,22 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
             Assert.Equal(o.Select((_, n) => (14 + n) % Lines.Lines((OpenSWRTaunts.Occasion)o.Key).Count), o.Select(x => x.i));
     }
 
+    /// <summary>A swarm offers a new group only to a fleet at rest in none yet: no fleet stands in two groups (saved as
+    /// [target, staging, held since, fleet]). On seed 9 one fleet held two groups from day 15.</summary>
+    [Fact]
+    public void SwarmGroupsTakeEachFleetOnce()
+    {
+        Game(9, Owner.Empire, false, out var g);
+        for (var day = 10; day <= 30; day++)
+        {
+            g.Clock.RunUntilDay(g, day);
+            var fleets = System.Text.Json.Nodes.JsonNode.Parse(Json(g))!["controllers"]!.AsArray()
+                .SelectMany(c => c!["openSWR"]?["groups"]?.AsArray() ?? []).Where(e => e!.AsArray().Count > 3)
+                .Select(e => (uint)e![3]!).ToList();
+            Assert.Equal(fleets.Distinct().Count(), fleets.Count);
+        }
+    }
+
     /// <summary>Diplomacy goes to a neutral world only in a power base or frontier sector, or a rim-safe one. On seed 7 the
     /// Alliance sends it to Ulric, in a rim sector; on seed 3 the Empire, which would send it to Brackwater without that
     /// rule, leaves it be: Brackwater lies outside the Empire's power base and frontier and within 60 days of the Alliance.</summary>
