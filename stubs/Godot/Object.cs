@@ -78,7 +78,7 @@ public static class Time
 public static class ProjectSettings
 {
 	/// <summary>user:// is the folder named by OPENSWR_USER_DIR, else $XDG_DATA_HOME/openswr or
-	/// ~/.local/share/openswr; res:// is the 002_OpenSWR folder, named by OPENSWR_RES_DIR or found
+	/// ~/.local/share/openswr; res:// is the OpenSWR folder, named by OPENSWR_RES_DIR or found
 	/// upwards from the program's folder. Other paths are returned as they are.</summary>
 	public static string GlobalizePath(string path)
 	{
@@ -106,8 +106,8 @@ public static class ProjectSettings
 		string dir = System.Environment.GetEnvironmentVariable("OPENSWR_RES_DIR");
 		if (!string.IsNullOrEmpty(dir)) return dir;
 		for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-			if (Directory.Exists(Path.Combine(d.FullName, "002_OpenSWR")))
-				return Path.Combine(d.FullName, "002_OpenSWR");
+			if (Directory.Exists(Path.Combine(d.FullName, "OpenSWR")))
+				return Path.Combine(d.FullName, "OpenSWR");
 		return AppContext.BaseDirectory;
 	}
 }
