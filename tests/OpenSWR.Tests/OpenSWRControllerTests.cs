@@ -67,7 +67,7 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
     public void FeatureListSelectsTheDoctrine()
     {
         var doctrine = OpenSWRController.ParseFeatures("doctrine, Watch")!;
-        Assert.Equal(OpenSWRController.Doctrine.Add(OpenSWRController.V7.Watch), doctrine);
+        Assert.Equal(OpenSWRController.Doctrine.Add(OpenSWRController.Feature.Watch), doctrine);
         Assert.Equal(5, OpenSWRController.Doctrine.Count);
         Assert.Equal(OpenSWRController.AllFeatures, OpenSWRController.ParseFeatures("ALL,"));
         Assert.Empty(OpenSWRController.ParseFeatures("none")!);

@@ -176,7 +176,7 @@ public sealed partial class OpenSWRController : Controller
 		// Under siege the Empire brings at least the siege troop count.
 		if (siege && Side == Owner.Empire)
 			stock = Math.Max(stock, SiegeTroopsFor(game, k, target));
-		if ((!On(V7.Intel) || Fresh(game, target)) && Launch(game, ready, target, k.Strength(target, Enemy), f => k.Strength(f, Side), used, stock, k, accept))
+		if ((!On(Feature.Intel) || Fresh(game, target)) && Launch(game, ready, target, k.Strength(target, Enemy), f => k.Strength(f, Side), used, stock, k, accept))
 		{
 			RecordAge(game, "attack", target);
 			if (siege) SiegeLaunches.Add((game.Day, ready.Sum(f => k.Strength(f, Side)), k.Strength(target, Enemy)));
@@ -188,7 +188,7 @@ public sealed partial class OpenSWRController : Controller
 		{
 			// The reason is worked out only when a log will use it.
 			var why = NoLaunchLog is null && TroopRoomLog is null ? ""
-				: On(V7.Intel) && !Fresh(game, target) ? "other" : LaunchReason(k, ready, target, stock);
+				: On(Feature.Intel) && !Fresh(game, target) ? "other" : LaunchReason(k, ready, target, stock);
 			if (NoLaunchLog is not null) NoLaunchWhy(game, true, why);
 			if (g.Fleet is not null && fleets.Count > 0)
 				RecordSwarmTroops(game, g, fleets[0], staging, stock,

@@ -33,7 +33,7 @@ public sealed partial class OpenSWRController : Controller
                         // With the agents feature on, kind 105 is capped at two per day counting
                         // running missions plus ones sent this pass; kind 86 is capped by
                         // InciteCap for its target. With the feature off, neither cap applies.
-                        if (this.gku.On(OpenSWRController.V7.Agents)) if (current.x.Kind != 105U || System.Linq.Enumerable.Count<Mission>(this.running, OpenSWRController.sy.ewd ?? (OpenSWRController.sy.ewd = new System.Func<Mission, bool>(OpenSWRController.sy.eld.fmc))) + System.Linq.Enumerable.Count<uint>(this.sentKinds, OpenSWRController.sy.ewe ?? (OpenSWRController.sy.ewe = new System.Func<uint, bool>(OpenSWRController.sy.eld.fmd))) < 2) if (current.x.Kind == 86U) isRapid = System.Linq.Enumerable.Count<Mission>(this.running, OpenSWRController.sy.ewf ?? (OpenSWRController.sy.ewf = new System.Func<Mission, bool>(OpenSWRController.sy.eld.fme))) + System.Linq.Enumerable.Count<uint>(this.sentKinds, OpenSWRController.sy.ewg ?? (OpenSWRController.sy.ewg = new System.Func<uint, bool>(OpenSWRController.sy.eld.fmf))) >= this.gku.InciteCap(game, current.x.Target); else isRapid = false;
+                        if (this.gku.On(OpenSWRController.Feature.Agents)) if (current.x.Kind != 105U || System.Linq.Enumerable.Count<Mission>(this.running, OpenSWRController.sy.ewd ?? (OpenSWRController.sy.ewd = new System.Func<Mission, bool>(OpenSWRController.sy.eld.fmc))) + System.Linq.Enumerable.Count<uint>(this.sentKinds, OpenSWRController.sy.ewe ?? (OpenSWRController.sy.ewe = new System.Func<uint, bool>(OpenSWRController.sy.eld.fmd))) < 2) if (current.x.Kind == 86U) isRapid = System.Linq.Enumerable.Count<Mission>(this.running, OpenSWRController.sy.ewf ?? (OpenSWRController.sy.ewf = new System.Func<Mission, bool>(OpenSWRController.sy.eld.fme))) + System.Linq.Enumerable.Count<uint>(this.sentKinds, OpenSWRController.sy.ewg ?? (OpenSWRController.sy.ewg = new System.Func<uint, bool>(OpenSWRController.sy.eld.fmf))) >= this.gku.InciteCap(game, current.x.Target); else isRapid = false;
                                         else isRapid = true;
                                         else isRapid = false;
                         // A capped candidate is only logged as dropped; the loop goes on, so later
@@ -87,7 +87,7 @@ public sealed partial class OpenSWRController : Controller
                             // A retry record is kept only when the agents feature is on and this
                             // target was foiled earlier, so later passes can tell repeat attempts
                             // apart.
-                            if (this.gku.On(OpenSWRController.V7.Agents) && this.gku._foiledTargets.Contains(current.x.Target.Ref)) this.gku.RetryRecords?.Add(new OpenSWRController.RetryRecord(this.game.Day, current.x.Kind, current.x.Target.Ref, current.x.Decoys?.Count ?? 0));
+                            if (this.gku.On(OpenSWRController.Feature.Agents) && this.gku._foiledTargets.Contains(current.x.Target.Ref)) this.gku.RetryRecords?.Add(new OpenSWRController.RetryRecord(this.game.Day, current.x.Kind, current.x.Target.Ref, current.x.Decoys?.Count ?? 0));
                             this.gku.CountFewer(current.x.Kind, current.x.Target, current.x.Team, current.x.Decoys?.Count ?? 0);
                             if (current.x.Trial) this.gku.TrialSent(current.x.Kind, this.game.Day);
                             var p = this.gku.Probe;
@@ -370,7 +370,7 @@ public sealed partial class OpenSWRController : Controller
             // With the agents feature on, decoys are looked up for kind 98 from the pool without
             // this agent; if none are found, the agent goes alone without decoys. With the feature
             // off, the agent always goes alone.
-            if (this.gpl.gph.gpa.On(OpenSWRController.V7.Agents)) { d = gpl.gph.gpa.AgentDecoys(gpl.gph.game, 98U, gpl.c, this.known, new System.Collections.Generic.List<Agent>(1) { a }, new System.Collections.Generic.List<Agent>(), System.Linq.Enumerable.Where(this.pool, x => x != a), this.gpl.gpi, out count, this.gpl.gph.k, 0); if (d.HasValue) r = d.GetValueOrDefault(); else r = (new System.Collections.Generic.List<Agent>(1) { a }, new System.Collections.Generic.List<Agent>()); } else { var team = new System.Collections.Generic.List<Agent>(1) { a }; r = (team, new System.Collections.Generic.List<Agent>()); }
+            if (this.gpl.gph.gpa.On(OpenSWRController.Feature.Agents)) { d = gpl.gph.gpa.AgentDecoys(gpl.gph.game, 98U, gpl.c, this.known, new System.Collections.Generic.List<Agent>(1) { a }, new System.Collections.Generic.List<Agent>(), System.Linq.Enumerable.Where(this.pool, x => x != a), this.gpl.gpi, out count, this.gpl.gph.k, 0); if (d.HasValue) r = d.GetValueOrDefault(); else r = (new System.Collections.Generic.List<Agent>(1) { a }, new System.Collections.Generic.List<Agent>()); } else { var team = new System.Collections.Generic.List<Agent>(1) { a }; r = (team, new System.Collections.Generic.List<Agent>()); }
             return r;
         }
 

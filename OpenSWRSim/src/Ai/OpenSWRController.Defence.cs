@@ -63,7 +63,7 @@ public sealed partial class OpenSWRController
             // either every major fleet is offered as a troop source or none is.
             var staging = StagingSystems.ToHashSet();
 
-            List<(StarSystem System, List<GameObject> Troops)> sources = On(V7.Experience)
+            List<(StarSystem System, List<GameObject> Troops)> sources = On(Feature.Experience)
                 ? own.Where(x => x != s && !Regain(x))
                      .Select(x => (x, Spare(x, used)))
                      .Concat(Fleets(game).Where(f => MajorFleet(f) && !f.Enroute && staging.Contains(s))
@@ -98,7 +98,7 @@ public sealed partial class OpenSWRController
         var own = Own(game);
         var threatened = own.Where(AtRisk).ToList();
 
-        if (!On(V7.Predict))
+        if (!On(Feature.Predict))
             return DefenceV6(game, k, used, own, threatened);
 
         // Major fleets are marked used up front. This keeps them out of the per-system fleet
@@ -263,8 +263,8 @@ public sealed partial class OpenSWRController
             Pressure(Need.Total, OwnTroops(game)) * (phase == "hold" ? 1.5 : 1),
             Pressure(target, mine) * (buildUp ? 1.5 : 1),
             Pressure(slots, carried),
-            (On(V7.Agents) ? Pressure(AgentPool * game.Sides[Side].MaintenanceCapacity, SpecialForces(game).Sum(a => game.MaintenanceCost(a.Type)))
-               : On(V7.Teams) || On(V7.Intel) ? Pressure(scouts + ForceNeed, SpecialForces(game).Count)
+            (On(Feature.Agents) ? Pressure(AgentPool * game.Sides[Side].MaintenanceCapacity, SpecialForces(game).Sum(a => game.MaintenanceCost(a.Type)))
+               : On(Feature.Teams) || On(Feature.Intel) ? Pressure(scouts + ForceNeed, SpecialForces(game).Count)
                : Pressure(scouts, ScoutUnits(game).Count)) * (expansion ? 1.5 : 1),
             (DefenceSites(game, k).Count > 0 ? 1 : 0) * (phase == "hold" ? HoldFactor : 1));
     }

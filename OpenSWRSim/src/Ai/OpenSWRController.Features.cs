@@ -8,5 +8,5 @@ public sealed partial class OpenSWRController : Controller
     /// Each member names one opponent behaviour that can be switched on or off independently, so
     /// its effect can be measured in isolation.
     /// </summary>
-    public enum V7 { Experience, LateEconomy, Fighters, Watch, Predict, PredictBattle, DoctrineProduction, DoctrineGather, DoctrineTroops, DoctrineDefence, DoctrineFighterYard, EconomyFirst, Recruit, CovertExperience, Teams, Intel, Agents, Decoys, ExploreTrial, ExplorePrior, PoolUseful, EspionageIdle, TroopFit, Swarm, LandGate, Hold, Holdable, Pacify, Guard, Hunt, Siege, HuntStill, Bombard, Wings, Cascade, RimFirst }
+    public enum Feature { Experience, LateEconomy, Fighters, Watch, Predict, PredictBattle, DoctrineProduction, DoctrineGather, DoctrineTroops, DoctrineDefence, DoctrineFighterYard, EconomyFirst, Recruit, CovertExperience, Teams, Intel, Agents, Decoys, ExploreTrial, ExplorePrior, PoolUseful, EspionageIdle, TroopFit, Swarm, LandGate, Hold, Holdable, Pacify, Guard, Hunt, Siege, HuntStill, Bombard, Wings, Cascade, RimFirst }
 }

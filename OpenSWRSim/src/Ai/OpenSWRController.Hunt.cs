@@ -137,7 +137,7 @@ public sealed partial class OpenSWRController : Controller
             // With the agents feature on, decoys are looked up from the pool without the agent;
             // when none are found, or with the feature off, the agent goes alone.
             (List<Agent>, List<Agent>) party(Agent a) =>
-                On(V7.Agents) && AgentDecoys(game, 98u, c, known, [a], [], pool.Where(x => x != a), valid, out _, k, 0) is { } d ? d : ([a], []);
+                On(Feature.Agents) && AgentDecoys(game, 98u, c, known, [a], [], pool.Where(x => x != a), valid, out _, k, 0) is { } d ? d : ([a], []);
             var best = pool.Where(a => valid([a], [])).OrderByDescending(a => Missions.Enhanced(game, a, 5))
                 .Select(a => (Party: party(a), a.Key))
                 .Select(x => (x.Party, x.Key, Estimate: HuntEstimate(game, k, x.Party.Item1, x.Party.Item2, c, known)))

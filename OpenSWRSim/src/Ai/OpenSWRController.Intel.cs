@@ -6,7 +6,7 @@ namespace OpenSWR.Sim.Ai;
 
 public sealed partial class OpenSWRController : Controller
 {
-    private bool Holding => On(OpenSWRController.V7.Hold);
+    private bool Holding => On(OpenSWRController.Feature.Hold);
 
     /// <summary>
     /// Troops needed to lift the side's support to 60 in steps of 10: support 33 gives ceil(2.7) =
@@ -64,9 +64,9 @@ public sealed partial class OpenSWRController : Controller
         }
     }
 
-    private bool Holdable => On(OpenSWRController.V7.Holdable);
+    private bool Holdable => On(OpenSWRController.Feature.Holdable);
 
-    private bool Pacifying => On(OpenSWRController.V7.Pacify);
+    private bool Pacifying => On(OpenSWRController.Feature.Pacify);
 
     /// <summary>Every populated system the side owns whose known share is below 60, lowest share first and then lowest key</summary>
     internal List<StarSystem> PacifyTargets(GameState game) => game.Systems
@@ -105,7 +105,7 @@ public sealed partial class OpenSWRController : Controller
     {
         // A kind may be trialled only while it has fewer than 5 recorded in Experience's second
         // value, and at most once per 90 days.
-        return On(OpenSWRController.V7.ExploreTrial) && ExperienceKinds.Contains(kind)
+        return On(OpenSWRController.Feature.ExploreTrial) && ExperienceKinds.Contains(kind)
             && Experience(kind).Item2 < 5
             && (!_lastTrial.TryGetValue(kind, out int t) || day - t >= 90);
     }
@@ -180,7 +180,7 @@ public sealed partial class OpenSWRController : Controller
     /// <summary>More than a quarter of the side's espionage units are completed and off mission</summary>
     internal bool EspionageIdleOn(GameState game)
     {
-        if (!On(OpenSWRController.V7.EspionageIdle))
+        if (!On(OpenSWRController.Feature.EspionageIdle))
         {
             return false;
         }
@@ -250,8 +250,8 @@ public sealed partial class OpenSWRController : Controller
         private set;
     }
 
-    private int ForceNeed => (On(OpenSWRController.V7.Teams) ? SpecialForceDemand : 0)
-        + (On(OpenSWRController.V7.Intel) ? IntelDemand : 0);
+    private int ForceNeed => (On(OpenSWRController.Feature.Teams) ? SpecialForceDemand : 0)
+        + (On(OpenSWRController.Feature.Intel) ? IntelDemand : 0);
 
     public List<IntelDecision> IntelAges { get; set; }
 
@@ -377,7 +377,7 @@ public sealed partial class OpenSWRController : Controller
             _seen[found.Ref] = game.Day;
         }
 
-        if (On(OpenSWRController.V7.Agents)
+        if (On(OpenSWRController.Feature.Agents)
             && type == 497
             && o is Mission t
             && t.CompletionStatus is 3 or 4

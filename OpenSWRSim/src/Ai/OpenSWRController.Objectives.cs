@@ -81,9 +81,9 @@ public sealed partial class OpenSWRController : Controller
     internal static OpenSWR.Data.Dat.MissionRecord? TypeOf(GameState game, uint kind) =>
         game.Definitions.Missions.Where(r => r.Unk34 == 0 && KindOf(r.Common.Ref) == kind).OrderBy(r => r.Common.Ref).FirstOrDefault();
 
-    private bool Guarding => On(V7.Guard);
-    private bool Hunting => On(V7.Hunt);
-    private bool Sieging => On(V7.Siege);
+    private bool Guarding => On(Feature.Guard);
+    private bool Hunting => On(Feature.Hunt);
+    private bool Sieging => On(Feature.Siege);
 
     private static uint[] ObjectiveRefs(Owner side) => side == Owner.Alliance ? new uint[] { 838861378, MonMothma } : new uint[] { 889193089, 872415872 };
     private bool OwnObjective(GameObject o) => o is Character c && ObjectiveRefs(Side).Contains(c.Ref);

@@ -236,7 +236,7 @@ public sealed partial class OpenSWRController : Controller
             // When every target is covered, a case with decoys on and at most 25 % idle is
             // reported separately from plain coverage.
             if (free.Count == 0)
-                return kind == 82 && IdleShare(game) <= 0.25 && On(V7.Decoys)
+                return kind == 82 && IdleShare(game) <= 0.25 && On(Feature.Decoys)
                     ? ("g", "espionage: every target covered; decoy gate (idle <= 25 %)")
                     : ("e", $"{Name(kind)}: every target covered; decoy target met");
             // The first free target's status names the gate that held the character back.
@@ -282,7 +282,7 @@ public sealed partial class OpenSWRController : Controller
         {
             // Room is what remains of the team cap after members and decoys.
             int room = TeamCap(t.Item1, t.Item2) - t.Item3.Count - t.Item4.Count;
-            int wanted = t.Item3.Any(m => m is Character) && On(V7.Decoys) ? CharacterTarget(t.Item1, t.Item2) : 0;
+            int wanted = t.Item3.Any(m => m is Character) && On(Feature.Decoys) ? CharacterTarget(t.Item1, t.Item2) : 0;
             if (room > 0 && t.Item4.Count < wanted)
                 return ("i", "decoy target not met though free (not chosen: lower-worth order or mask)");
             if (room > 0 && wanted == 0)

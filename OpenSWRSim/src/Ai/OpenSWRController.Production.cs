@@ -27,7 +27,7 @@ namespace OpenSWR.Sim.Ai
 			// and ends when it rises above 25 %. In between, the previous turn's mode is kept.
 			// With capacity 200, a reserve of 19 turns it on, 51 turns it off, and 30 leaves it
 			// unchanged.
-			if (!On(V7.LateEconomy)) EconomyOnly = false;
+			if (!On(Feature.LateEconomy)) EconomyOnly = false;
 			else if (10 * reserve < side.MaintenanceCapacity) EconomyOnly = true;
 			else if (4 * reserve > side.MaintenanceCapacity) EconomyOnly = false;
 			var home = map.Home;
@@ -41,11 +41,11 @@ namespace OpenSWR.Sim.Ai
 			var troops = OwnTroops(game);
 			var plan = CurrentPlan = Plan(game, k, map);
 			var trained = new HashSet<uint>();
-			var sites = On(V7.DoctrineDefence) ? DoctrineDefenceSites(game, k) : DefenceSites(game, k);
+			var sites = On(Feature.DoctrineDefence) ? DoctrineDefenceSites(game, k) : DefenceSites(game, k);
 			if (RimFirsting) sites.AddRange(RimDefenceSites(game));
-			var ordered = On(V7.DoctrineFighterYard) ? FighterYards(game) : null;
+			var ordered = On(Feature.DoctrineFighterYard) ? FighterYards(game) : null;
 			var hangarOrdered = new Dictionary<Fleet, int>();
-			var wingYards = On(V7.Wings) ? WingYards(game, k, used, ordered) : null;
+			var wingYards = On(Feature.Wings) ? WingYards(game, k, used, ordered) : null;
 			var embarkedN = 0;
 			var enemies = game.Systems.Where(x => x.Owner != null && x.Owner != Side).ToList();
 			var economyHome = map.Home;
@@ -84,7 +84,7 @@ namespace OpenSWR.Sim.Ai
 								.ThenBy(x => _values.GetValueOrDefault(x.Ref)).ThenBy(x => x.Key).FirstOrDefault(); needCarrier = false; }
 							else if (sites.Count > 0 && !(game.MaintenanceCost(sites[0].Item2.Common.Ref) > free))
 							{ var (site, def) = sites[0]; order = def; at = site; sites.RemoveAt(0); }
-							else if (On(V7.EconomyFirst))
+							else if (On(Feature.EconomyFirst))
 							{
 								(order, at) = EconomyFirstPick(
 									game, m, s, free, embarkedN, _ => true, economyHome);
@@ -100,19 +100,19 @@ namespace OpenSWR.Sim.Ai
 							// The 25 % reserve was met but nothing was chosen. Asking again with
 							// no maintenance limit tells whether upkeep or a lack of candidates
 							// blocked the order.
-							if (IdleReasons != null && order == null && !EconomyOnly && !On(V7.EconomyFirst)
+							if (IdleReasons != null && order == null && !EconomyOnly && !On(Feature.EconomyFirst)
 								&& 4 * free >= capacity)
 								Why(m, ProductionFacility(game, int.MaxValue) == null
 									? "gated: production facility busy-manager + mine 25 %"
 									: "gated: production facility maintenance + mine 25 %");
 							// Short of money: the cheaper of a factory and a mine.
-							if (order == null && (EconomyOnly || (4 * free < capacity && !On(V7.EconomyFirst))))
+							if (order == null && (EconomyOnly || (4 * free < capacity && !On(Feature.EconomyFirst))))
 							{
 								// On equal values family 44 is chosen.
 								var family = OwnFacilities(game, 44) <= OwnFacilities(game, 45) ? 44u : 45u;
 								order = Pick(game, 42u, family, false);
 								if (order == null) Why(m, "none buildable");
-								at = !On(V7.LateEconomy)
+								at = !On(Feature.LateEconomy)
 									? stars.Where(x => x.Energy > x.UsedEnergy)
 										.OrderByDescending(x => x.RawMaterials - x.UsedRaw).ThenBy(x => x.Key).FirstOrDefault()
 									: stars.Where(x => x.Energy > x.UsedEnergy)
@@ -151,13 +151,13 @@ namespace OpenSWR.Sim.Ai
 								scoutsShort -= n;
 								if (n > 0) break;
 							}
-							if (On(V7.Agents) && deficit == 0 && plan.SpecialForces >= plan.Troops
+							if (On(Feature.Agents) && deficit == 0 && plan.SpecialForces >= plan.Troops
 								&& TrainAgents(game, m, ref free, used, trained)) break;
 							// A deficit replaces the general total; otherwise need is the
 							// shortfall against Need.Total, and never below zero.
 							var need = deficit > 0 ? deficit : Math.Max(0, Need.Total - troops);
 							Why(m, need > 0 ? "none buildable" : "need met");
-							if (need > 0 && (On(V7.DoctrineTroops) ? DoctrineTroop(game, deficit, free)
+							if (need > 0 && (On(Feature.DoctrineTroops) ? DoctrineTroop(game, deficit, free)
 								: Pick(game, 41u, 16u, true)) is { } t)
 							{
 								// While in deficit, the manager first moves to a system at risk that
@@ -187,11 +187,11 @@ namespace OpenSWR.Sim.Ai
 								if (n > 0) Why(m, "ordered");
 								scoutsShort -= n;
 							}
-							if (On(V7.Agents) && deficit == 0 && m.Orders.Count == 0
+							if (On(Feature.Agents) && deficit == 0 && m.Orders.Count == 0
 								&& !used.Contains(m)) TrainAgents(game, m, ref free, used, trained);
 							// Special forces not counted as scouts are measured against ForceNeed.
 							// The team is trained only for the positive remainder.
-							if ((On(V7.Teams) || On(V7.Intel)) && deficit == 0 && m.Orders.Count == 0
+							if ((On(Feature.Teams) || On(Feature.Intel)) && deficit == 0 && m.Orders.Count == 0
 								&& !used.Contains(m) && plan.SpecialForces >= plan.Troops
 								&& ForceNeed - (SpecialForces(game).Count - ScoutUnits(game).Count) is var forceShort
 								&& forceShort > 0
@@ -225,17 +225,17 @@ namespace OpenSWR.Sim.Ai
 							var yard = s.Contents.OfType<Fleet>()
 								.Where(f => f.Owner == Side && !used.Contains(f)
 									&& FighterRoom(game, f) > 0).OrderBy(f => f.Key).FirstOrDefault();
-							var def = !On(V7.DoctrineProduction)
+							var def = !On(Feature.DoctrineProduction)
 								? Pick(game, 40u, 28u, true)
 								: (DoctrineFighter(game, k, free) ?? Pick(game, 40u, 28u, true));
-							bool fightersFirst = On(V7.Fighters)
+							bool fightersFirst = On(Feature.Fighters)
 								? plan.Fighters > 0 && plan.Fighters >= plan.CapitalShips && yard is not null && def != null
 								: plan.Fighters > plan.CapitalShips && yard is not null && def != null;
 							// Under production doctrine, a usable yard and design always put
 							// fighters ahead of capital ships.
-							if (On(V7.DoctrineProduction) && yard is not null && def != null) fightersFirst = true;
+							if (On(Feature.DoctrineProduction) && yard is not null && def != null) fightersFirst = true;
 							// No yard here: fighters for a carrier elsewhere with room in its hangar.
-							if (On(V7.DoctrineProduction) && yard is null
+							if (On(Feature.DoctrineProduction) && yard is null
 								&& plan.Fighters > 0 && plan.Fighters >= plan.CapitalShips
 								&& DoctrineFighter(game, k, free, true) is { } dfar
 								&& RemoteCarrier(game, m, s, f => FreeHangar(game, f)) is { } remote)
@@ -252,7 +252,7 @@ namespace OpenSWR.Sim.Ai
 							var fighters = hulls.Where(r => k.Value(r.Common.Ref) > 0)
 								.OrderByDescending(Index).ThenBy(r => r.Common.Ref).ToList();
 							var first = hulls.OrderByDescending(Index).ThenBy(r => r.Common.Ref).FirstOrDefault();
-							if (On(V7.Fighters) && fighters.Count > 0 && (plan.CapitalShips <= 0 || first is not null
+							if (On(Feature.Fighters) && fighters.Count > 0 && (plan.CapitalShips <= 0 || first is not null
 								&& fighters[0] != first))
 							{
 								var fighterValue = def == null ? 0 : k.Value(def.Common.Ref);
@@ -261,7 +261,7 @@ namespace OpenSWR.Sim.Ai
 							}
 							// Production doctrine replaces the whole ship list with its single
 							// choice, or with an empty list.
-							if (On(V7.DoctrineProduction))
+							if (On(Feature.DoctrineProduction))
 							{
 								var d = DoctrineShip(game, k, free);
 								fighters = d is null ? [] : [d];
@@ -275,7 +275,7 @@ namespace OpenSWR.Sim.Ai
 							{
 								// A manager whose target is stale is first pointed back at its own
 								// system before building.
-								if (On(V7.Fighters) && StaleTarget(m, s))
+								if (On(Feature.Fighters) && StaleTarget(m, s))
 								{
 									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
@@ -289,7 +289,7 @@ namespace OpenSWR.Sim.Ai
 							// here.
 							if (def is null || yard is null)
 							{
-								if (On(V7.Fighters) && StaleTarget(m, s))
+								if (On(Feature.Fighters) && StaleTarget(m, s))
 									Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)],
 										ArgRef = s }, used) ? "retarget" : Room ? "refused" : "budget");
 								break;
@@ -297,7 +297,7 @@ namespace OpenSWR.Sim.Ai
 							if (!ReferenceEquals(m.TargetKey, yard))
 								Why(m, Issue(game, new Command(CommandType.Retarget, Side) { Targets = [(m, 0)], ArgRef = yard }, used)
 									? "retarget" : Room ? "refused" : "budget");
-							else Why(m, Build(game, CommandType.BuildShip, m, def, On(V7.Fighters) ? FreeHangar(game, yard)
+							else Why(m, Build(game, CommandType.BuildShip, m, def, On(Feature.Fighters) ? FreeHangar(game, yard)
 								: FighterRoom(game, yard), ref free, used) > 0 ? "ordered" : _buildFail);
 							break;
 							}

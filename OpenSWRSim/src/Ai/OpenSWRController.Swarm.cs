@@ -60,7 +60,7 @@ public sealed partial class OpenSWRController : Controller
             answers.Count > 0 ? answers[0].Day : -1));
     }
 
-    private bool RimFirsting => On(V7.RimFirst);
+    private bool RimFirsting => On(Feature.RimFirst);
 
     /// <summary>
     /// Is a conquest here survivable?  Not in a core sector, and no enemy
@@ -157,7 +157,7 @@ public sealed partial class OpenSWRController : Controller
         return put;
     }
 
-    private bool Swarming => On(V7.Swarm);
+    private bool Swarming => On(Feature.Swarm);
 
     /// <summary>Why we did not launch (v1.0.20 diagnostics).</summary>
     public List<NoLaunch> NoLaunchLog { get; set; }

@@ -23,7 +23,7 @@ public sealed partial class OpenSWRController : Controller
     private readonly SortedDictionary<uint, int> _passed = new();
     private readonly SortedDictionary<(int, uint, uint, uint), int> _refused = new();
 
-    public ImmutableHashSet<V7> Features { get; set; } = DefaultFeatures;
+    public ImmutableHashSet<Feature> Features { get; set; } = DefaultFeatures;
 
     private readonly int[] _taunts = new int[OpenSWRTaunts.Keys.Length];
     private SortedSet<uint> _enemyHeld = new();
@@ -116,19 +116,19 @@ public sealed partial class OpenSWRController : Controller
     /// numeric tokens are rejected even when they would parse to a defined enum value, so only
     /// names are accepted. Empty tokens from stray commas are ignored.
     /// </summary>
-    public static ImmutableHashSet<V7> ParseFeatures(string list)
+    public static ImmutableHashSet<Feature> ParseFeatures(string list)
     {
         if (list.Equals("none", StringComparison.OrdinalIgnoreCase))
-            return ImmutableHashSet.Create<V7>();
-        var set = ImmutableHashSet<V7>.Empty;
-        foreach (var tokenr in list.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0))
+            return ImmutableHashSet.Create<Feature>();
+        var set = ImmutableHashSet<Feature>.Empty;
+        foreach (var token in list.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0))
         {
-            if (tokenr.Equals("all", StringComparison.OrdinalIgnoreCase))
+            if (token.Equals("all", StringComparison.OrdinalIgnoreCase))
                 set = set.Union(AllFeatures);
-            else if (tokenr.Equals("doctrine", StringComparison.OrdinalIgnoreCase))
+            else if (token.Equals("doctrine", StringComparison.OrdinalIgnoreCase))
                 set = set.Union(Doctrine);
-            else if (Enum.TryParse<V7>(tokenr, true, out var v) && Enum.IsDefined(v)
-                     && !int.TryParse(tokenr, out _))
+            else if (Enum.TryParse<Feature>(token, true, out var v) && Enum.IsDefined(v)
+                     && !int.TryParse(token, out _))
                 set = set.Add(v);
             else
                 return null;
@@ -136,7 +136,7 @@ public sealed partial class OpenSWRController : Controller
         return set;
     }
 
-    private bool On(V7 f) => Features.Contains(f);
+    private bool On(Feature f) => Features.Contains(f);
 
     /// <summary>
     /// Runs once per day: Decided guards against repeated calls on the same day. Expiry pruning
@@ -163,23 +163,23 @@ public sealed partial class OpenSWRController : Controller
         RefreshValues(game);
         foreach (var t in _watched.Where(e => game.Day - e.Value >= 15).Select(e => e.Key).ToList())
             _watched.Remove(t);
-        if (On(V7.Watch)) RefreshIncoming(game, k);
+        if (On(Feature.Watch)) RefreshIncoming(game, k);
         Need = TroopNeed(game, k);
         _step = "garrison";
         var defenseNeeds = Garrisons(game, k, used);
         _step = "defence";
-        if (On(V7.Watch)) HoldOrEvacuate(game, k, used);
+        if (On(Feature.Watch)) HoldOrEvacuate(game, k, used);
         var threats = Defence(game, k, used);
         WatchThreats(game, k);
         _step = "other";
         var sectors = Sectors(game);
         Production(game, k, used, defenseNeeds, sectors);
-        if (On(V7.Bombard)) Bombard(game, k, used);
+        if (On(Feature.Bombard)) Bombard(game, k, used);
         if (RimFirsting) RimDrops(game, k, used);
         _step = "attack loading";
         Attack(game, k, used, threats, sectors);
         _step = "other";
-        if (On(V7.Fighters)) Carriers(game, used, threats);
+        if (On(Feature.Fighters)) Carriers(game, used, threats);
         if (Hunting)
         {
             UpdateHqSearch(game, k);
@@ -202,7 +202,7 @@ public sealed partial class OpenSWRController : Controller
         var k = new Known(game, Side);
         var us = k.Strength(s, Side);
         if (us > 0 || s.Owner == Side) _battle = (game, s);
-        if (!On(V7.Predict) && !On(V7.PredictBattle)) return us >= k.Strength(s, Enemy) ? 0 : 10000;
+        if (!On(Feature.Predict) && !On(Feature.PredictBattle)) return us >= k.Strength(s, Enemy) ? 0 : 10000;
         var p = PredictSpace(game, k, s, s.Contents.OfType<Fleet>().Where(f => f.Owner == Side && f.Usable), k.Fleets(s, Enemy));
         return p.Win >= .5 || p.EnemyLost >= 1.5 * p.OwnLost ? 0 : 10000;
     }
@@ -234,13 +234,13 @@ public sealed partial class OpenSWRController : Controller
                     MarkLost(s, game.Day);
                     RecordAssaultSeen(game, k, s);
                     int troops;
-                    if (On(V7.Experience) && k is not null
+                    if (On(Feature.Experience) && k is not null
                         && (troops = EnemyTroops(k, s)) > 0)
                         RecordLanding(troops);
                     Taunt(game, OpenSWRTaunts.Occasion.SystemLost, s);
                 }
             }
-            if (On(V7.Cascade))
+            if (On(Feature.Cascade))
                 RecordSupportGains(game, owned.Except(_owned).Where(_enemyHeld.Contains));
             foreach (var s in owned.Except(_owned).Where(_enemyHeld.Contains))
                 Taunt(game, OpenSWRTaunts.Occasion.SystemTaken, game.Systems.First(s2 => s2.Ref == s));

@@ -65,7 +65,7 @@ public sealed partial class OpenSWRController : Controller
     {
         // Any existing knowledge of the system, or a system not seen as enemy-held, is returned
         // unchanged.
-        if (!On(V7.Decoys) || known.Count >= 1 || Knowledge.See(game, at, Side).Owner != Enemy) return known;
+        if (!On(Feature.Decoys) || known.Count >= 1 || Knowledge.See(game, at, Side).Owner != Enemy) return known;
         if (median != null && median != at && Pools(game, k, median, true) is { Count: > 0 } pooled)
             return pooled with { MinFoil = known.MinFoil };
         TroopRecord? cheapest = game.Definitions.Troops
@@ -132,7 +132,7 @@ public sealed partial class OpenSWRController : Controller
     /// <summary>Count a team led by a character that goes with fewer decoys than it would want.</summary>
     private void CountFewer(uint kind, GameObject target, IReadOnlyList<Agent> team, int decoys)
     {
-        if (On(V7.Decoys) && team.Any(a => a is Character)
+        if (On(Feature.Decoys) && team.Any(a => a is Character)
             && decoys < Math.Min(CharacterTarget(kind, target), TeamCap(kind, target) - team.Count))
             FewerDecoys++;
     }
@@ -253,7 +253,7 @@ public sealed partial class OpenSWRController : Controller
         foreach ((StarSystem s, double threat, bool arrives) in Own(game)
                      .Where(s => s.Populated && HighValue(s) && !Incomings.ContainsKey(s))
                      .Select(s => (s, Threat(game, k, s, places), enemies.Any(e => Orders.TravelDays(game, s, e, CascadeDays) <= 60)))
-                     .Where(x => x.Item2 > 0 || (x.Item3 && On(V7.Experience)))
+                     .Where(x => x.Item2 > 0 || (x.Item3 && On(Feature.Experience)))
                      .OrderByDescending(x => _values.GetValueOrDefault(x.Item1.Ref) * (1 + x.Item2)) // richer and more exposed first
                      .ThenBy(x => x.Item1.Key))
         {
@@ -262,7 +262,7 @@ public sealed partial class OpenSWRController : Controller
             // below.
             int troops = threat > 0 ? (int)Math.Ceiling(threat * HoldFactor + 1) : 0;
             // A world within reach of the enemy is held against at least what his landings have brought of late.
-            allocated[s] = arrives && On(V7.Experience) ? Math.Max(troops, ExpectedLanding + 1) : troops;
+            allocated[s] = arrives && On(Feature.Experience) ? Math.Max(troops, ExpectedLanding + 1) : troops;
         }
         // This can be negative when garrisons at risk exceed own troops, and then no world is
         // assigned.

@@ -36,9 +36,9 @@ public sealed partial class OpenSWRController
         }
     }
 
-    private bool FittingTroops => On(V7.TroopFit);
+    private bool FittingTroops => On(Feature.TroopFit);
 
-    private bool GatingLandings => On(V7.LandGate);
+    private bool GatingLandings => On(Feature.LandGate);
 
     internal bool FitsRoom(GameState game, Known k, Fleet f, StarSystem target) =>
         AttackTroopsFor(k, target) <= FleetRoom(game, f);
@@ -163,7 +163,7 @@ public sealed partial class OpenSWRController
                     && Orders.TravelDays(game, origin, s, Orders.Speed(game, f)) < days))
                 .ToList();
 
-            if (!On(V7.Predict))
+            if (!On(Feature.Predict))
             {
                 incomings[s] = new Incoming(s, attackers, force, troops, days, defence, HighValue(s) && defence >= HoldFactor * force);
             }

@@ -51,14 +51,14 @@ public sealed partial class OpenSWRController : Controller
   public const double MinJoinGain = 0.01;
 
   /// <summary>The doctrine features: how it builds, gathers, trains and defends</summary>
-  public static readonly ImmutableHashSet<V7> Doctrine =
-    Enum.GetValues<V7>().Where(x => x.ToString().StartsWith("Doctrine", StringComparison.Ordinal)).ToImmutableHashSet();
+  public static readonly ImmutableHashSet<Feature> Doctrine =
+    Enum.GetValues<Feature>().Where(x => x.ToString().StartsWith("Doctrine", StringComparison.Ordinal)).ToImmutableHashSet();
 
   /// <summary>Every feature there is, for a replay and the comparison of two plays</summary>
-  public static readonly ImmutableHashSet<V7> AllFeatures = Enum.GetValues<V7>().ToImmutableHashSet();
+  public static readonly ImmutableHashSet<Feature> AllFeatures = Enum.GetValues<Feature>().ToImmutableHashSet();
 
   /// <summary>What the launcher's opponent plays with: every feature</summary>
-  public static readonly ImmutableHashSet<V7> DefaultFeatures = AllFeatures;
+  public static readonly ImmutableHashSet<Feature> DefaultFeatures = AllFeatures;
 
   /// <summary>The agent kinds whose missions are tracked by experience</summary>
   static readonly uint[] ExperienceKinds = [82u, 83u, 84u, 85u, 86u, 87u, 90u, 93u, 104u, 105u, 106u, 110u];
@@ -162,7 +162,7 @@ public sealed partial class OpenSWRController : Controller
   public const int WingsMin = 2;
   public const int WingsMax = 8;
 
-  bool TeamsOn => On(V7.Teams) || On(V7.Agents);
+  bool TeamsOn => On(Feature.Teams) || On(Feature.Agents);
 
   /// <summary>The agent mission kinds a special force can be sent on for <paramref name="side"/></summary>
   internal static List<uint> KindsFor(GameState game, Owner side, SpecialForceRecord f) =>
@@ -207,7 +207,7 @@ public sealed partial class OpenSWRController : Controller
     // The weights are summed before the usefulness filter, so dropping types shrinks what the rest
     // are sized at rather than handing them the dropped share.
     var weights = types.Sum(t => t.Weight);
-    if (On(V7.PoolUseful))
+    if (On(Feature.PoolUseful))
     {
       var unexplored = UnexploredInReach(game, Sectors(game));
       types = types.Where(t => Useful(t, game.Day, unexplored)).ToList();
@@ -355,7 +355,7 @@ public sealed partial class OpenSWRController : Controller
     if (JediTraining(game, free) is { } jedi) candidates.Add(jedi);
     var ranked = Rank(candidates);
     if (Hunting) ranked = HuntFirst(ranked);
-    if (On(V7.Agents)) StartPivots(game, ranked);
+    if (On(Feature.Agents)) StartPivots(game, ranked);
     Probe?.Final.AddRange(ranked);
     Send(ranked);
 
@@ -374,7 +374,7 @@ public sealed partial class OpenSWRController : Controller
         }
         // With the agents feature on, sabotage is capped per day counting running missions and
         // those sent this pass, and incitement by the cap for its target.
-        if (On(V7.Agents) && (x.Kind == 105u && running.Count(m => m.Kind == 105u) + sentKinds.Count(y => y == 105u) >= MaxSabotage
+        if (On(Feature.Agents) && (x.Kind == 105u && running.Count(m => m.Kind == 105u) + sentKinds.Count(y => y == 105u) >= MaxSabotage
             || x.Kind == 86u && running.Count(m => m.Kind == 86u && m.Objective == x.Target) + sentKinds.Count(y => y == 86u) >= InciteCap(game, x.Target)))
         {
           Probe?.Dropped.TryAdd((x.Kind, x.Target.Ref), x.Kind == 105u ? "MaxSabotage" : "MaxIncite");
@@ -397,7 +397,7 @@ public sealed partial class OpenSWRController : Controller
         // Success is recorded in percent; a negative success marks no estimate.
         RecordEstimate(game, k, x.Kind, x.Target, x.Team, x.Success < 0 ? -1 : 100 * x.Success, x.Worth);
         if (x.Kind != 88u) RecordAge(game, "covert", x.Target as StarSystem ?? Knowledge.Location(game, x.Target, Side) as StarSystem);
-        if (On(V7.Agents) && _foiledTargets.Contains(x.Target.Ref)) RetryRecords?.Add(new RetryRecord(game.Day, x.Kind, x.Target.Ref, x.Decoys?.Count ?? 0));
+        if (On(Feature.Agents) && _foiledTargets.Contains(x.Target.Ref)) RetryRecords?.Add(new RetryRecord(game.Day, x.Kind, x.Target.Ref, x.Decoys?.Count ?? 0));
         CountFewer(x.Kind, x.Target, x.Team, x.Decoys?.Count ?? 0);
         if (x.Trial) TrialSent(x.Kind, game.Day);
         if (Probe is { } p) p.Sent[x.Kind] = p.Sent.GetValueOrDefault(x.Kind) + 1;
@@ -415,7 +415,7 @@ public sealed partial class OpenSWRController : Controller
   /// <summary>How many incitements may run against a target: more while the cascade follows up a system lately
   /// taken in its sector</summary>
   int InciteCap(GameState game, GameObject target) =>
-    On(V7.Cascade) && (target as StarSystem ?? target.System) is { } s
+    On(Feature.Cascade) && (target as StarSystem ?? target.System) is { } s
       && _supportGains.Keys.Any(r => FindSystem(game, r) is { } g && g.Sector == s.Sector) ? CascadeIncite : MaxIncite;
 
   /// <summary>
@@ -438,7 +438,7 @@ public sealed partial class OpenSWRController : Controller
     {
       81u => own.Where(s => s.Populated && s.SupportFor(Side) < 60).Concat(game.Systems.Where(s => k.See(s) is { Owner: Owner.Neutral, Populated: true, Destroyed: false }
         && (map.PowerBase.Contains(s.Sector) || map.Frontier.Contains(s.Sector) || RimSafe(game, s, rim)))),
-      85u => On(V7.Recruit) && RecruitLeft(game) > 0 ? own.Where(s => s.Populated) : [],
+      85u => On(Feature.Recruit) && RecruitLeft(game) > 0 ? own.Where(s => s.Populated) : [],
       87u => own.Where(s => s.Uprising),
       97u => game.Characters.Where(c => c.Owner == Side && c.Captured),
       98u or 99u => game.Characters.Where(c => c.Owner == Enemy && !EnemyObjective(c) && Knowledge.Location(game, c, Side) is StarSystem),
@@ -464,7 +464,7 @@ public sealed partial class OpenSWRController : Controller
         if (agents.Count == 0) continue;
         var known = Assume(game, k, at, KnownAt(game, k, at, target is not StarSystem, median), median);
         var value = target is StarSystem s ? Value(game, s, map.Home) : Major(target) ? 100 : 40;
-        double? cap = On(V7.CovertExperience) && ExperienceKinds.Contains(kind) && Experience(kind).Item2 >= ExperienceSeen
+        double? cap = On(Feature.CovertExperience) && ExperienceKinds.Contains(kind) && Experience(kind).Item2 >= ExperienceSeen
           ? PriorCap(kind, ExperiencePrior) : null;
         var team = new List<Agent> { agents[0] };
         List<Agent> decoys = [];
@@ -476,7 +476,7 @@ public sealed partial class OpenSWRController : Controller
             if (valid(more, []) && (TeamSuccess(game, k, kind, target, more, [], known, cap) - TeamSuccess(game, k, kind, target, team, [], known, cap)) * value >= MinJoinGain * value)
               team = more;
           }
-        if (On(V7.Agents))
+        if (On(Feature.Agents))
         {
           if (AgentDecoys(game, kind, target, known, team, [], pool.Where(a => !team.Contains(a)), valid, out var missing, k, value, cap) is not { } party)
           {
@@ -579,7 +579,7 @@ public sealed partial class OpenSWRController : Controller
   internal (List<Agent> Team, List<Agent> Decoys)? AgentDecoys(GameState game, uint kind, GameObject target, CovertKnown known, List<Agent> team, List<Agent> decoys,
     IEnumerable<Agent> pool, Func<List<Agent>, List<Agent>, bool> valid, out int shortBy, Known? k = null, int value = 0, double? successCap = null)
   {
-    if (On(V7.Decoys)) return StepDecoys(game, kind, target, known, team, decoys, pool, valid, out shortBy, k, value, successCap);
+    if (On(Feature.Decoys)) return StepDecoys(game, kind, target, known, team, decoys, pool, valid, out shortBy, k, value, successCap);
     shortBy = 0;
     var cap = TeamCap(kind, target);
     // One decoy is wanted only when a character is on the team and watchers are known; an earlier
