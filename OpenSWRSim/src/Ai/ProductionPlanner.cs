@@ -10,7 +10,7 @@ public abstract class ProductionPlanner : Planner
     protected int _fCount;
     protected uint _fProduct;
     StarSystem _hub;
-    protected const int FacilityPhase = 1004, FN = 100, FTurn = 101, FScrap = 102, FCount = 103, FScrapOne = 104, F214 = 105, F210 = 106, FRequest = 107;
+    protected const int FacilityPhase = 1004, FN = 100, FTurn = 101, FScrap = 102, FCount = 103, FScrapOne = 104, FRetarget = 105, FBuild = 106, FRequest = 107;
     const uint IndustryFamily = 37, ShipyardFamily = 40, TrainingFamily = 41, ConstructionFamily = 42, RefineryFamily = 44, MineFamily = 45;
     protected abstract Clone K { get; }
 
@@ -379,22 +379,22 @@ public abstract class ProductionPlanner : Planner
             return o is { Count: > 0 } ? Urgent(Scrap(side, o)) : null;
         case FCount:
             switch (OrderCount(m)) {
-            case 1: State = F214; return null;
+            case 1: State = FRetarget; return null;
             case -1: State = FScrapOne; return null;
             default: Exit(); return null; }
         case FScrapOne:
             var c = ScrapOne(m, side);
             Exit();
             return c;
-        case F214:
+        case FRetarget:
             // Builder or Build can be null here if no turn site was found earlier, in which case
             // the job is abandoned.
             if (Builder == null || Build == null) { Exit(); return null; }
-            State = F210;
-            // Urgent marks the step done and raises priority, so the Produce order in F210 follows
+            State = FBuild;
+            // Urgent marks the step done and raises priority, so the Produce order in FBuild follows
             // on the next call.
             return Urgent(new Command(CommandType.Retarget, side) { Targets = [(Builder, 0)], ArgRef = Build });
-        case F210:
+        case FBuild:
             Exit();
             return new Command(CommandType.BuildFacility, side) { Targets = [(Builder, 0)], Fields = [_fProduct, (uint)_fCount] };
         }
