@@ -401,7 +401,7 @@ public partial class GalaxyMap : Node2D
         // The indexer throws if the record's sector index has no sector.
         SectorRecord sr = _sectorByIndex[s.SectorIndex];
         string band = s.Common.Family == 0x90 ? "core" : "rim";
-        return $"{DisplayName(s.Common)}   sector: {DisplayName(sr.Common)} (group {sr.Group}, galaxy size {sr.GalaxySize})   {band}   pos: ({s.X}, {s.Y})   index {s.Common.Index}   string {s.Common.StringModule}:{s.Common.StringId}   unk1C {s.Unk1C}";
+        return $"{DisplayName(s.Common)}   sector: {DisplayName(sr.Common)} (group {sr.Group}, galaxy size {sr.GalaxySize})   {band}   pos: ({s.X}, {s.Y})   index {s.Common.Index}   string {s.Common.StringModule}:{s.Common.StringId}   unk1C {s.Picture}";
     }
 
     /// <summary>A game system's description, as the hover text shows it.</summary>

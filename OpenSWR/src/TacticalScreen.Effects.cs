@@ -314,7 +314,7 @@ public partial class TacticalScreen
 
         // Only values from 1 to 200 give a planet picture. The second picture range is tried only
         // up to 26.
-        int body = (int)Battle.System.Definition.Unk1C;
+        int body = (int)Battle.System.Definition.Picture;
         if (_planet && body is >= 1 and <= 200)
         {
             var texture = TacticalModels.Image(14000 + body, 15000 + body)

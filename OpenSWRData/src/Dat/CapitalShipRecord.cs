@@ -9,9 +9,9 @@ public sealed record CapitalShipRecord(
     uint ResearchOrder,
     uint ResearchDifficulty,
     uint Unk30,
-    uint Unk34,
+    uint Detection,
     uint ShieldStrength,
-    uint Unk3C,
+    uint Speed,
     uint Maneuverability,
     uint Hyperdrive,
     uint HyperdriveIfDamaged,
@@ -25,7 +25,7 @@ public sealed record CapitalShipRecord(
     uint Hull,
     uint TractorBeamPower,
     uint TractorBeamRange,
-    uint GravityWellA4,
+    uint GravityWell,
     uint InterdictionStrength,
     uint Bombardment,
     uint DamageControl,
@@ -35,16 +35,6 @@ public sealed record CapitalShipRecord(
     uint TroopCapacity,
     uint UnkC4)
 {
-    /// <summary>
-    /// Space movement points.
-    /// </summary>
-    public uint Speed => Unk3C;
-    /// <summary>
-    /// Detection is a named view of the raw Unk34 field, just as Speed reads Unk3C. Both names
-    /// refer to the same stored values.
-    /// </summary>
-    public uint Detection => Unk34;
-
     /// <summary>
     /// Each record is 200 bytes. SdFile.Read returns a pair, and only its second item, the parsed
     /// records, is kept.

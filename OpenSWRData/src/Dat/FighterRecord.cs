@@ -12,9 +12,9 @@ public sealed record FighterRecord(
     uint ResearchOrder,
     uint ResearchDifficulty,
     uint Unk30,
-    uint Unk34,
+    uint Detection,
     uint ShieldStrength,
-    uint Unk3C,
+    uint Speed,
     uint Maneuverability,
     uint Hyperdrive,
     uint HyperdriveIfDamaged,
@@ -25,39 +25,11 @@ public sealed record FighterRecord(
     Weapons Range,
     Weapons AttackStrength,
     uint TotalAttackStrength,
-    uint Unk98,
-    uint Unk9C,
-    uint UnkA0,
-    uint UnkA4)
+    uint Torpedoes,
+    uint TorpedoRange,
+    uint SquadronSize,
+    uint Bombardment)
 {
-    /// <summary>
-    /// Speed is an alias of <see cref="Unk3C"/>, which otherwise is unknown.
-    /// </summary>
-    public uint Speed => Unk3C;
-
-    /// <summary>
-    /// Detection range is an alias of <see cref="Unk34"/>, which otherwise is unknown.
-    /// </summary>
-    public uint Detection => Unk34;
-
-    /// <summary>
-    /// Torpedo count is an alias of <see cref="Unk98"/>.
-    /// </summary>
-    public uint Torpedoes => Unk98;
-    /// <summary>
-    /// Torpedo range is an alias of <see cref="Unk9C"/>.
-    /// </summary>
-    public uint TorpedoRange => Unk9C;
-
-    /// <summary>
-    /// For squadron sizes
-    /// </summary>
-    public uint SquadronSize => UnkA0;
-    /// <summary>
-    /// Bombardment is an alias of <see cref="UnkA4"/>.
-    /// </summary>
-    public uint Bombardment => UnkA4;
-
     /// <summary>
     /// Read the fighters data from a file.
     /// </summary>

@@ -56,12 +56,9 @@ public sealed record SectorRecord(SdCommon Common, uint Group, uint GalaxySize, 
 }
 
 /// <summary>One SYSTEM.SD record (44 bytes). +0x1C is the system picture.</summary>
-public sealed record SystemRecord(SdCommon Common, uint SectorIndex, uint Unk1C, uint Unk20,
+public sealed record SystemRecord(SdCommon Common, uint SectorIndex, uint Picture, uint Unk20,
     ushort X, ushort Y, uint Unk28)
 {
-    /// <summary>The system's picture.</summary>
-    public uint Picture => Unk1C;
-
     public static List<SystemRecord> Read(ReadOnlySpan<byte> file) =>
         SdFile.Read(file, 44, (c, r) => new SystemRecord(c,
             SdFile.U32(r, 0), SdFile.U32(r, 4), SdFile.U32(r, 8),

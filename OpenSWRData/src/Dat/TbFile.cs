@@ -8,15 +8,9 @@ public sealed record SeedFamilyTableEntry(
     uint Id,
     uint Unk04,
     int Key,
-    uint Unk0C,
+    uint Copies,
     uint Unk10,
-    SeedItem[] Items)
-{
-    /// <summary>
-    /// Copies reads the same stored word as Unk0C; it is a name for it, not a separate field.
-    /// </summary>
-    public uint Copies => Unk0C;
-}
+    SeedItem[] Items);
 
 /// <summary>
 /// Reader for the variable length .TB tables that sit next to the .DAT.

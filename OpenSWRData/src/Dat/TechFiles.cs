@@ -13,16 +13,11 @@ public sealed record TroopRecord(
     uint ResearchOrder,
     uint ResearchDifficulty,
     uint Unk30,
-    uint Unk34,
+    uint Detection,
     uint BombardmentDefense,
     uint AttackStrength,
     uint DefenseStrength)
 {
-    /// <summary>
-    /// Detection is exposed as an alias of the value at offset 52.
-    /// </summary>
-    public uint Detection => Unk34;
-
     public static List<TroopRecord> Read(ReadOnlySpan<byte> file)
         => SdFile.Read(file, 68, (c, r) => new TroopRecord(c, SdFile.At(r, 24), SdFile.At(r, 28), SdFile.At(r, 32), SdFile.At(r, 36), SdFile.At(r, 40), SdFile.At(r, 44), SdFile.At(r, 48), SdFile.At(r, 52), SdFile.At(r, 56), SdFile.At(r, 60), SdFile.At(r, 64))).Records;
 }

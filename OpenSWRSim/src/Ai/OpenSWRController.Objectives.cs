@@ -79,7 +79,7 @@ public sealed partial class OpenSWRController : Controller
     /// deterministic.
     /// </summary>
     internal static OpenSWR.Data.Dat.MissionRecord? TypeOf(GameState game, uint kind) =>
-        game.Definitions.Missions.Where(r => r.Unk34 == 0 && KindOf(r.Common.Ref) == kind).OrderBy(r => r.Common.Ref).FirstOrDefault();
+        game.Definitions.Missions.Where(r => !r.Unlisted && KindOf(r.Common.Ref) == kind).OrderBy(r => r.Common.Ref).FirstOrDefault();
 
     private bool Guarding => On(Feature.Guard);
     private bool Hunting => On(Feature.Hunt);
