@@ -347,14 +347,14 @@ internal sealed class ModSet
 
     internal static IEnumerable<(string Name, SdField F)> SkillFields() => new[]
     {
-        ("diplomacy.base", SdField.CombatValue), ("diplomacy.variance", SdField.Detection),
-        ("espionage.base", SdField.ShieldStrength), ("espionage.variance", SdField.Speed),
-        ("shipDesign.base", SdField.Maneuverability), ("shipDesign.variance", SdField.Hyperdrive),
-        ("troopTraining.base", SdField.HyperdriveIfDamaged), ("troopTraining.variance", SdField.ForeTurbolaser),
-        ("facilityDesign.base", SdField.ForeIonCannon), ("facilityDesign.variance", SdField.ForeLaserCannon),
-        ("combat.base", SdField.AftTurbolaser), ("combat.variance", SdField.AftIonCannon),
-        ("leadership.base", SdField.AftLaserCannon), ("leadership.variance", SdField.PortTurbolaser),
-        ("loyalty.base", SdField.PortIonCannon), ("loyalty.variance", SdField.PortLaserCannon),
+        ("diplomacy.base", SdField.DiplomacyBase), ("diplomacy.variance", SdField.DiplomacyVariance),
+        ("espionage.base", SdField.EspionageBase), ("espionage.variance", SdField.EspionageVariance),
+        ("shipDesign.base", SdField.ShipDesignBase), ("shipDesign.variance", SdField.ShipDesignVariance),
+        ("troopTraining.base", SdField.TroopTrainingBase), ("troopTraining.variance", SdField.TroopTrainingVariance),
+        ("facilityDesign.base", SdField.FacilityDesignBase), ("facilityDesign.variance", SdField.FacilityDesignVariance),
+        ("combat.base", SdField.CombatBase), ("combat.variance", SdField.CombatVariance),
+        ("leadership.base", SdField.LeadershipBase), ("leadership.variance", SdField.LeadershipVariance),
+        ("loyalty.base", SdField.LoyaltyBase), ("loyalty.variance", SdField.LoyaltyVariance),
     };
 
     private static Dictionary<string, Dictionary<string, Field>> BuildFields()
@@ -363,41 +363,41 @@ internal sealed class ModSet
         // exposed as unk20–unk2C, for characters only.
         var common = new (string, SdField)[]
         {
-            ("alliance", SdField.Alliance), ("empire", SdField.Empire), ("unk20", SdField.RefinedMaterialCost),
-            ("unk24", SdField.MaintenanceCost), ("unk28", SdField.ResearchOrder), ("unk2C", SdField.ResearchDifficulty),
+            ("alliance", SdField.Alliance), ("empire", SdField.Empire), ("unk20", SdField.CharacterUnk20),
+            ("unk24", SdField.CharacterUnk24), ("unk28", SdField.CharacterUnk28), ("unk2C", SdField.CharacterUnk2C),
         };
 
         var jedi = new List<(string, SdField)>(common);
         jedi.AddRange(SkillFields());
-        jedi.Add(("jediProbability", SdField.StarboardTurbolaser));
-        jedi.Add(("isKnownJedi", SdField.StarboardIonCannon));
-        jedi.Add(("jediLevel.base", SdField.StarboardLaserCannon));
-        jedi.Add(("jediLevel.variance", SdField.TurbolaserRange));
-        jedi.Add(("canBeAdmiral", SdField.IonCannonRange));
-        jedi.Add(("canBeCommander", SdField.LaserCannonRange));
-        jedi.Add(("canBeGeneral", SdField.TurbolaserAttackStrength));
-        jedi.Add(("isUnableToBetray", SdField.IonCannonAttackStrength));
-        jedi.Add(("isJediTrainer", SdField.LaserCannonAttackStrength));
+        jedi.Add(("jediProbability", SdField.JediProbability));
+        jedi.Add(("isKnownJedi", SdField.IsKnownJedi));
+        jedi.Add(("jediLevel.base", SdField.JediLevelBase));
+        jedi.Add(("jediLevel.variance", SdField.JediLevelVariance));
+        jedi.Add(("canBeAdmiral", SdField.CanBeAdmiral));
+        jedi.Add(("canBeCommander", SdField.CanBeCommander));
+        jedi.Add(("canBeGeneral", SdField.CanBeGeneral));
+        jedi.Add(("isUnableToBetray", SdField.IsUnableToBetray));
+        jedi.Add(("isJediTrainer", SdField.IsJediTrainer));
         var jediFields = ToFields(jedi.ToArray());
 
         var fac = new List<(string, SdField)>();
         fac.AddRange(CommonFields());
-        fac.Add(("bombardmentDefense", SdField.CombatValue));
-        fac.Add(("processingRate", SdField.Detection));
+        fac.Add(("bombardmentDefense", SdField.FacilityBombardmentDefense));
+        fac.Add(("processingRate", SdField.ProcessingRate));
         var facFields = ToFields(fac.ToArray());
 
         return new Dictionary<string, Dictionary<string, Field>>
         {
             ["SECTORSD"] = new()
             {
-                ["group"] = new(SdField.Alliance, false, false), ["galaxySize"] = new(SdField.Empire, false, false),
-                ["x"] = new(SdField.RefinedMaterialCost, true, false), ["y"] = new(SdField.SectorY, true, false),
+                ["group"] = new(SdField.SectorGroup, false, false), ["galaxySize"] = new(SdField.SectorGalaxySize, false, false),
+                ["x"] = new(SdField.SectorX, true, false), ["y"] = new(SdField.SectorY, true, false),
             },
             ["SYSTEMSD"] = new()
             {
-                ["sector"] = new(SdField.Alliance, false, true), ["systemPicture"] = new(SdField.Empire, false, false),
-                ["unk20"] = new(SdField.RefinedMaterialCost, false, false), ["x"] = new(SdField.MaintenanceCost, true, false),
-                ["y"] = new(SdField.SystemY, true, false), ["unk28"] = new(SdField.ResearchOrder, false, false),
+                ["sector"] = new(SdField.SystemSector, false, true), ["systemPicture"] = new(SdField.SystemPicture, false, false),
+                ["unk20"] = new(SdField.SystemUnk20, false, false), ["x"] = new(SdField.SystemX, true, false),
+                ["y"] = new(SdField.SystemY, true, false), ["unk28"] = new(SdField.SystemUnk28, false, false),
             },
             ["CAPSHPSD"] = ToFields(
             [
@@ -410,30 +410,30 @@ internal sealed class ModSet
             ]),
             ["FIGHTSD"] = ToFields(
             [
-                .. CraftFields(), ("unk98", SdField.Hull), ("unk9C", SdField.TractorBeamPower),
-                ("squadronSize", SdField.TractorBeamRange), ("unkA4", SdField.GravityWell),
+                .. CraftFields(), ("unk98", SdField.Torpedoes), ("unk9C", SdField.TorpedoRange),
+                ("squadronSize", SdField.SquadronSize), ("unkA4", SdField.FighterBombardment),
             ]),
             ["TROOPSD"] = ToFields(
             [
                 .. CommonFields(), ("unk30", SdField.CombatValue), ("unk34", SdField.Detection),
-                ("bombardmentDefense", SdField.ShieldStrength), ("attackStrength", SdField.Speed),
-                ("defenseStrength", SdField.Maneuverability),
+                ("bombardmentDefense", SdField.TroopBombardmentDefense), ("attackStrength", SdField.TroopAttackStrength),
+                ("defenseStrength", SdField.TroopDefenseStrength),
             ]),
-            ["ALLFACSD"] = ToFields([.. CommonFields(), ("bombardmentDefense", SdField.CombatValue)]),
+            ["ALLFACSD"] = ToFields([.. CommonFields(), ("bombardmentDefense", SdField.FacilityBombardmentDefense)]),
             ["MANFACSD"] = facFields,
             ["PROFACSD"] = facFields,
             ["DEFFACSD"] = ToFields(
             [
-                .. CommonFields(), ("bombardmentDefense", SdField.CombatValue), ("attackStrength", SdField.Detection),
-                ("shieldStrength", SdField.ShieldStrength),
+                .. CommonFields(), ("bombardmentDefense", SdField.FacilityBombardmentDefense), ("attackStrength", SdField.DefenseAttackStrength),
+                ("shieldStrength", SdField.DefenseShieldStrength),
             ]),
             ["MJCHARSD"] = jediFields,
             ["MNCHARSD"] = jediFields,
             ["SPECFCSD"] = ToFields(
             [
-                .. CommonFields(), .. SkillFields(), ("missionMask", SdField.StarboardTurbolaser),
+                .. CommonFields(), .. SkillFields(), ("missionMask", SdField.SpecialForceMissionMask),
             ]),
-            ["MISSNSD"] = ToFields(("alliance", SdField.Alliance), ("empire", SdField.Empire), ("specialForceMask", SdField.RefinedMaterialCost)),
+            ["MISSNSD"] = ToFields(("alliance", SdField.Alliance), ("empire", SdField.Empire), ("specialForceMask", SdField.MissionSpecialForceMask)),
         };
     }
 
