@@ -42,14 +42,14 @@ public sealed class GarrisonDelegate : DelegatedPlanner
                 return null; // stay
             case 1: // SOURCE
             {
-                StarSystem? teg = System(Target);
+                StarSystem? targetSystem = System(Target);
                 // The training source is searched near the chosen target system.
                 Producer = AdvisorModel.Pick([
-                    m.SectorsNear(game, teg,
+                    m.SectorsNear(game, targetSystem,
                         x => x.IdleTraining && x.NoReservedTraining,
                         2)]);
                 Producer = AdvisorModel.Pick([
-                    m.SystemsNear(game, Producer, teg,
+                    m.SystemsNear(game, Producer, targetSystem,
                         r => r.IdleTraining && r.Own && !r.ReservedTraining,
                         2)]);
                 StarSystem? src = System(Producer);

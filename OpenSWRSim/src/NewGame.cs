@@ -118,13 +118,13 @@ public static class NewGame
     {
         var sectors = game.Sectors.ToDictionary(s => s.Definition.Common.Index);
         var core = new List<SystemRecord>();
-        var trad = new List<SystemRecord>();
+        var rim = new List<SystemRecord>();
         foreach (SystemRecord record in game.Definitions.Systems.OrderBy(s => s.Common.Index))
             if (sectors.TryGetValue(record.SectorIndex, out Sector? sector))
-                (sector.IsCore ? core : trad).Add(record);
+                (sector.IsCore ? core : rim).Add(record);
 
         Params p = game.Params;
-        int cc = core.Count, tc = trad.Count;
+        int cc = core.Count, tc = rim.Count;
         // Every side's cost scale is the number of systems in play, core and rim together. It is
         // only set when at least one system is in play.
         if (cc + tc > 0)
@@ -139,13 +139,13 @@ public static class NewGame
         int nm = cc - al - all - em - emm;
 
         core.RemoveAll(s => s.Common.Ref == CoruscantRef);
-        trad.RemoveAll(s => s.Common.Ref == YavinRef);
+        rim.RemoveAll(s => s.Common.Ref == YavinRef);
 
-        // The draw is over tc - 2 because Yavin has already been removed, so trad holds tc - 1
+        // The draw is over tc - 2 because Yavin has already been removed, so rim holds tc - 1
         // records; assuming Roll(n) returns 0..n inclusive, every remaining rim record can be
         // picked. The HQ is drawn before any core record so the draw order stays fixed.
-        SystemRecord hq = trad[game.Random.Roll(tc - 2, "0x519d00")];
-        trad.Remove(hq);
+        SystemRecord hq = rim[game.Random.Roll(tc - 2, "0x519d00")];
+        rim.Remove(hq);
 
         var buckets = new[]
         {
@@ -171,7 +171,7 @@ public static class NewGame
         // Draw order decides only which bucket a record lands in; each bucket is then sorted by
         // index, so systems are placed in definition order.
         var fill = buckets.Select(b => b.Core.OrderBy(s => s.Common.Index).ToList()).ToArray();
-        return new Lists(fill[0], fill[1], fill[2], fill[3], fill[4], trad, hq);
+        return new Lists(fill[0], fill[1], fill[2], fill[3], fill[4], rim, hq);
     }
 
     private static void InitSystems(GameState game, Lists lists)

@@ -331,9 +331,9 @@ public sealed class TacticalUi
     {
         var u = t.U;
         // The weapon bar is measured against 3.75 times Wrr, not against Wrr itself.
-        int[] rates = [aui(BattleEngine.ShieldRate(u), u.BaseSrr), aui(BattleEngine.WeaponRate(u), 3.75 * u.Wrr),
-            aui(TacticalBattle.TractorPowerOf(t), t.TractorPower), aui(_b.Speed(t), u.BaseSpeed),
-            aui(u.Hyperdrives - u.HyperCh, u.Hyperdrives)];
+        int[] rates = [PercentOf(BattleEngine.ShieldRate(u), u.BaseSrr), PercentOf(BattleEngine.WeaponRate(u), 3.75 * u.Wrr),
+            PercentOf(TacticalBattle.TractorPowerOf(t), t.TractorPower), PercentOf(_b.Speed(t), u.BaseSpeed),
+            PercentOf(u.Hyperdrives - u.HyperCh, u.Hyperdrives)];
         // The bands split the truncated percentage into five levels: exactly 0 gives 0, 1–24 gives
         // 1, 25–49 gives 2, 50–74 gives 3, and 75 or above (including over 100) gives 4. For
         // example, 49.9 % truncates to 49, which is level 2.
@@ -385,7 +385,7 @@ public sealed class TacticalUi
     /// This gives a percentage of the full value, truncated toward zero. A full value of 0 yields 0
     /// instead of dividing by zero. For example, value 3 and full 8 give 37.
     /// </summary>
-    internal static int aui(double value, double full) => full != 0 ? (int)Math.Truncate(100 * (value / full)) : 0;
+    internal static int PercentOf(double value, double full) => full != 0 ? (int)Math.Truncate(100 * (value / full)) : 0;
 
     public TacticalBox Box(TacticalUnit u)
     {

@@ -24,7 +24,7 @@ public sealed class Catalogue
 
     private static Product? Build(SdRecord r, List<SpecialForceRecord> forces)
     {
-        int And0(SdField field) => SdFields.GetOrZero(r, field);
+        int OrZero(SdField field) => SdFields.GetOrZero(r, field);
 
         var type = Family.Of(r.Common.Ref);
         // Only these family ranges become products. Every other family, and any body shorter than
@@ -34,19 +34,19 @@ public sealed class Catalogue
 
         var p = new Product(r)
         {
-            RefinedMaterialCost = And0(DesignField.RefinedMaterialCost),
-            MaintenanceCost = And0(DesignField.MaintenanceCost),
-            ResearchOrder = And0(DesignField.ResearchOrder)
+            RefinedMaterialCost = OrZero(DesignField.RefinedMaterialCost),
+            MaintenanceCost = OrZero(DesignField.MaintenanceCost),
+            ResearchOrder = OrZero(DesignField.ResearchOrder)
         };
         // Ships fall to side 1 when OwnerA is zero, to side 2 when only OwnerB is zero, and to 0
         // when both are set. Facilities are side 2 only when OwnerA is set.
-        p.Side = ship ? (And0(DesignField.OwnerA) == 0 ? 1 : And0(DesignField.OwnerB) == 0 ? 2 : 0)
-                      : (And0(DesignField.OwnerA) != 0 ? 2 : 1);
+        p.Side = ship ? (OrZero(DesignField.OwnerA) == 0 ? 1 : OrZero(DesignField.OwnerB) == 0 ? 2 : 0)
+                      : (OrZero(DesignField.OwnerA) != 0 ? 2 : 1);
 
         switch (type)
         {
             case >= 40 and < 44:
-                p.Firepower = And0(DesignField.ActiveStrength);
+                p.Firepower = OrZero(DesignField.ActiveStrength);
                 p.Shipyard = type == 40;
                 p.TrainingFacility = type == 41;
                 p.ConstructionYard = type == 42;
@@ -55,8 +55,8 @@ public sealed class Catalogue
                 break;
 
             case >= 34 and < 40:
-                p.Firepower = And0(DesignField.ActiveStrength);
-                p.AntiFighterFirepower = And0(DesignField.AntiFighterDefence);
+                p.Firepower = OrZero(DesignField.ActiveStrength);
+                p.AntiFighterFirepower = OrZero(DesignField.AntiFighterDefence);
                 p.GenCore = type == 36;
                 p.DeathStarShield = type == 37;
                 p.Battery = type is 34 or 35;
@@ -65,10 +65,10 @@ public sealed class Catalogue
                 break;
 
             case >= 16 and < 20:
-                p.Firepower = And0(DesignField.TroopAttack);
-                p.AntiFighterFirepower = And0(DesignField.Bombardment);
-                p.BombardmentDefense = And0(DesignField.PassiveStrength);
-                p.Detection = And0(DesignField.Manoeuvrability);
+                p.Firepower = OrZero(DesignField.TroopAttack);
+                p.AntiFighterFirepower = OrZero(DesignField.Bombardment);
+                p.BombardmentDefense = OrZero(DesignField.PassiveStrength);
+                p.Detection = OrZero(DesignField.Manoeuvrability);
                 // When both ratings are equal, the troop counts as attacking and as defending.
                 p.AttackTroop = p.AntiFighterFirepower <= p.Firepower;
                 p.DefenseTroop = p.Firepower <= p.AntiFighterFirepower;
@@ -79,15 +79,15 @@ public sealed class Catalogue
 
             case >= 28 and < 32:
             {
-                int size = And0(DesignField.SquadronSize);
+                int size = OrZero(DesignField.SquadronSize);
                 p.SquadronSize = size;
                 // Shields are 2.5 per squadron member, truncated. Size 5 gives 12.
                 p.Shields = 25 * size / 10;
-                p.Maneuverability = And0(DesignField.Bombardment);
-                p.Bombardment = And0(DesignField.InternalDefence);
-                p.Detection = And0(DesignField.Manoeuvrability);
-                p.Torpedoes = And0(DesignField.Ordnance) * size;
-                int fightPower = And0(DesignField.NumActPhasers), bombPower = And0(DesignField.NumActTorpedo);
+                p.Maneuverability = OrZero(DesignField.Bombardment);
+                p.Bombardment = OrZero(DesignField.InternalDefence);
+                p.Detection = OrZero(DesignField.Manoeuvrability);
+                p.Torpedoes = OrZero(DesignField.Ordnance) * size;
+                int fightPower = OrZero(DesignField.NumActPhasers), bombPower = OrZero(DesignField.NumActTorpedo);
                 // With no weapons at all this block is skipped so the division never sees zero,
                 // and Firepower keeps its default.
                 if (bombPower + fightPower != 0)
@@ -105,7 +105,7 @@ public sealed class Catalogue
                     var anti = bombPower * p.Maneuverability * size * 10 /* 100% */ / bombPower;
                     // Each point of AntiFighterDefence adds one eighth of the base value. For
                     // example, a base of 80 with a defence of 2 gives 80 + 2 * 80 / 8 = 100.
-                    p.AntiFighterFirepower = anti + And0(DesignField.AntiFighterDefence) * anti / 8 /* 12.5% */;
+                    p.AntiFighterFirepower = anti + OrZero(DesignField.AntiFighterDefence) * anti / 8 /* 12.5% */;
                 }
                 p.Fighter = true;
                 p.Criteria = [
@@ -118,22 +118,22 @@ public sealed class Catalogue
 
             case >= 20 and < 28:
             {
-                p.Hull = And0(DesignField.Hull);
-                p.FighterCapacity = And0(DesignField.FighterCapacity);
-                p.TroopCapacity = And0(DesignField.TroopCapacity);
-                p.WeaponRechargeRate = And0(DesignField.WeaponRechargeRate);
-                p.ShieldRechargeRate = And0(DesignField.ShieldRechargeRate);
-                p.Bombardment = And0(DesignField.Indigen) == 0 ? 0 : 1;
-                p.Shields = 100 * And0(DesignField.ShieldRechargeRate);
-                var sensed = And0(DesignField.Hyperdrive) > 0;
+                p.Hull = OrZero(DesignField.Hull);
+                p.FighterCapacity = OrZero(DesignField.FighterCapacity);
+                p.TroopCapacity = OrZero(DesignField.TroopCapacity);
+                p.WeaponRechargeRate = OrZero(DesignField.WeaponRechargeRate);
+                p.ShieldRechargeRate = OrZero(DesignField.ShieldRechargeRate);
+                p.Bombardment = OrZero(DesignField.Indigen) == 0 ? 0 : 1;
+                p.Shields = 100 * OrZero(DesignField.ShieldRechargeRate);
+                var sensed = OrZero(DesignField.Hyperdrive) > 0;
 
                 if (type < 24)
                 {
                     var arcs = new[] {
-                        (And0(DesignField.FrontTurbo), And0(DesignField.FrontHeavy), And0(DesignField.FrontHyper)),
-                        (And0(DesignField.LeftTurbo), And0(DesignField.LeftHeavy), And0(DesignField.LeftHyper)),
-                        (And0(DesignField.RearTurbo), And0(DesignField.RearHeavy), And0(DesignField.RearHyper)),
-                        (And0(DesignField.RightTurbo), And0(DesignField.RightHeavy), And0(DesignField.RightHyper)) };
+                        (OrZero(DesignField.FrontTurbo), OrZero(DesignField.FrontHeavy), OrZero(DesignField.FrontHyper)),
+                        (OrZero(DesignField.LeftTurbo), OrZero(DesignField.LeftHeavy), OrZero(DesignField.LeftHyper)),
+                        (OrZero(DesignField.RearTurbo), OrZero(DesignField.RearHeavy), OrZero(DesignField.RearHyper)),
+                        (OrZero(DesignField.RightTurbo), OrZero(DesignField.RightHeavy), OrZero(DesignField.RightHyper)) };
                     // MaxBy keeps the first arc when scores tie, so the front arc wins ties.
                     var shot = arcs.MaxBy(Score);
                     var defensive = arcs.MaxBy(DefensivePower);
@@ -145,9 +145,9 @@ public sealed class Catalogue
                     // The best arc's score is divided by that arc's gun count, giving ActPt times
                     // the average weight per gun. A positive score guarantees the divisor is
                     // nonzero.
-                    if (Score(shot) > 0) p.Firepower = And0(DesignField.ActPt) * Score(shot) / (shot.Item1 + shot.Item2 + shot.Item3);
+                    if (Score(shot) > 0) p.Firepower = OrZero(DesignField.ActPt) * Score(shot) / (shot.Item1 + shot.Item2 + shot.Item3);
                     if (DefensivePower(defensive) > 0)
-                        p.AntiFighterFirepower = And0(DesignField.Bombardment) * And0(DesignField.ActPt) * DefensivePower(defensive) / (defensive.Item1 + defensive.Item3);
+                        p.AntiFighterFirepower = OrZero(DesignField.Bombardment) * OrZero(DesignField.ActPt) * DefensivePower(defensive) / (defensive.Item1 + defensive.Item3);
 
                     if (!sensed && arcs.Any(a => 100 * a.Item1 + 100 * a.Item2 > 0)) p.Armed = true;
                     if (!sensed && p.TroopCapacity == 0 && arcs.Any(a => a.Item3 > 0)) p.AntiFighter = true;

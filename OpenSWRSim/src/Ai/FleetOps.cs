@@ -1871,7 +1871,7 @@ public static class FleetOps
         }
         // A death star facing a system with victory characters always uses the death star command,
         // whether the claim is an assault or a bombard.
-        bool bsm = f.DeathStar && r.VictoryCharacters >= 1;
+        bool useDeathStar = f.DeathStar && r.VictoryCharacters >= 1;
         int t = 0;
         if ( f.AttackClaim )
         {
@@ -1879,12 +1879,12 @@ public static class FleetOps
                 return null;
         }
         else if ( f.AssaultClaim )
-            t = bsm ? DeathStarCommand
+            t = useDeathStar ? DeathStarCommand
                 : AssaultCheck( m, f, r )
                     ? AssaultCommand
                     : BombardType( m, f, r );
         else if ( f.BombardClaim )
-            t = bsm
+            t = useDeathStar
                 ? DeathStarCommand
                 : BombardType( m, f, r );
         else if ( MoveCheck( f, r ) )

@@ -228,13 +228,13 @@ public sealed partial class OpenSWRController : Controller
     private bool SiegeBombard(GameState game, Known k, StarSystem target, HashSet<GameObject> used)
     {
         // All usable fleets at the target bombard together.
-        List<Fleet> takt = Fleets(game)
+        List<Fleet> fleets = Fleets(game)
             .Where(f => f.Container == target && f.Usable && !f.Enroute && !used.Contains(f))
             .OrderBy(f => f.Key).ToList();
         // Only without enemy fleets present and with a known enemy garrison.
-        if (takt.Count > 0 && k.Fleets(target, Enemy).Count <= 0
+        if (fleets.Count > 0 && k.Fleets(target, Enemy).Count <= 0
             && EnemyGarrisonSeen(k, target)
-            && IssueBombard(game, target, takt, used, CommandType.Bombard) is var done
+            && IssueBombard(game, target, fleets, used, CommandType.Bombard) is var done
         ) {
             // Counted only when an order was attempted; SiegeBombards counts those that were
             // issued.
