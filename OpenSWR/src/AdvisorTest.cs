@@ -154,9 +154,9 @@ public partial class AdvisorTest : Node2D
   private AdvisorCommand Build(SpriteCommand command, Action finished = null) =>
     command.Type switch
     {
-      0x04 or 0x13 => Clip(command.ResId),
-      0x11 or 0x15 => new StillCommand(Bitmap(_dll.Words(command.ResId)[0]), 2, finished),
-      0x14 => Relay(_dll.Words(command.ResId)),
+      SpriteCommand.Clip or SpriteCommand.VoiceClip => Clip(command.ResId),
+      SpriteCommand.Still or SpriteCommand.SecondaryStill => new StillCommand(Bitmap(_dll.Words(command.ResId)[0]), 2, finished),
+      SpriteCommand.Relay => Relay(_dll.Words(command.ResId)),
       _ => null,
     };
 

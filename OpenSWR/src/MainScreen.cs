@@ -329,7 +329,7 @@ public partial class MainScreen : Node2D
         var dll = sprites.Dll;
         switch (cmd.Type)
         {
-            case 4 or 19:
+            case SpriteCommand.Clip or SpriteCommand.VoiceClip:
                 if (!dll.Has(cmd.ResId))
                 {
                     return null;
@@ -338,13 +338,13 @@ public partial class MainScreen : Node2D
                 // A voice module of 13 takes the voice from the briefing module; any other value
                 // takes it from the main sprites.
                 return sprites.Clip(cmd.ResId, clip.VoiceModule == 13 ? _briefing : _sprites);
-            case 17 or 21:
+            case SpriteCommand.Still or SpriteCommand.SecondaryStill:
                 return new StillCommand(sprites.Bitmap(dll.Words(cmd.ResId)[0]), 2, finished);
-            case 5 or 18:
+            case 5 or SpriteCommand.Hold:
                 var rest = sprites.Bitmap(dll.Words(cmd.ResId)[1]);
                 // A non-positive duration falls back to 15, the same length as the idle stills.
                 return new StillCommand(rest, cmd.W2 <= 0 ? 15 : cmd.W2);
-            case 20:
+            case SpriteCommand.Relay:
                 var metaphor = dll.Words(cmd.ResId);
                 // The relay shows the metaphor frame on the secondary display and then plays two
                 // commands from the main sprites. The last is SecondaryEnd, which carries the

@@ -68,7 +68,7 @@ public sealed class GameModulesTests(GameFolderFixture folder) : IClassFixture<G
         Assert.Equal((84, (ushort)403), (actions.Count, actions[0].Steps[1].RcId));
         Assert.Throws<InvalidDataException>(() => SptFile.Read(File("GData", "IMP22ACT.SPT")[..^1]));
         var sprites = new SpriteDll(Module("ALSPRITE.DLL"));
-        Assert.Equal((ushort)18, sprites.Command(403).Type);
+        Assert.Equal(SpriteCommand.Hold, sprites.Command(403).Type);
         Assert.Equal(8, sprites.Bitmap(sprites.Words(403)[1]).Width);
         Assert.Equal(2, sprites.ClipFrames(sprites.Clip(sprites.Command(404).ResId)).Frames.Count);
         Assert.Throws<InvalidDataException>(() => DeltaSprite.Decode(Module("ALSPRITE.DLL").Find(new ResId(302), (ushort)5002)!.Data.Span[..^1]));
