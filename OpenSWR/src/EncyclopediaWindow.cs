@@ -148,7 +148,7 @@ public partial class EncyclopediaWindow : GameWindow
 		{
 			TextChanged = TypeAhead,
 			Submitted = () => { if (Selected is { } e) ShowEntry(e); },
-			OtherKey = k => { if ((Key)k.Keycode != Key.Escape) return false; Screen.Windows.Close(this); return true; },
+			OtherKey = k => { if (k.Keycode != Key.Escape) return false; Screen.Windows.Close(this); return true; },
 		};
 		_name.Clear();
 		AddChild(_name);

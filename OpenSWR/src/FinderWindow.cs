@@ -25,15 +25,15 @@ public partial class FinderWindow : GameWindow
 		Position = (area.Position + (area.Size - Size) / 2).Floor();
 		// On the troop and special-force pages the first filter is the player's own side: 1 for
 		// the Alliance and 2 otherwise. Every other page starts on filter 1.
-		_filter = id is (int)WindowAddress.SocInfo or (int)WindowAddress.SocSide
+		_filter = id is WindowAddress.SocInfo or WindowAddress.SocSide
 			? screen.Side == OpenSWR.Sim.Owner.Alliance ? 1 : 2 : 1;
 	}
 
 	protected override bool Framed => false;
 	protected override string Title => "";
 
-	private bool Wide => Kind is (int)WindowAddress.Finder or (int)WindowAddress.SocSide;
-	private bool Locations => Kind == (int)WindowAddress.SocInfo || Kind == (int)WindowAddress.SocSide && _category == 2;
+	private bool Wide => Kind is WindowAddress.Finder or WindowAddress.SocSide;
+	private bool Locations => Kind == WindowAddress.SocInfo || Kind == WindowAddress.SocSide && _category == 2;
 
 	private static Godot.Texture2D Bmp(int id) => id == 0 ? null : Assets.TryBitmap((ushort)id, "STRATEGY.DLL");
 
@@ -56,51 +56,51 @@ public partial class FinderWindow : GameWindow
 			.Sound = Assets.Click;
 		var filters = Kind switch
 		{
-			(int)WindowAddress.SpecInfo =>
+			WindowAddress.SpecInfo =>
 				new (int id, int up, int down, int tip)[] { (1, 10500, 10501, 6247), (2, 10502, 10503, 6248), (3, 10505, 10506, 6249), (4, 10508, 10509, 6256), (5, 10511, 10512, 6257) },
-			(int)WindowAddress.Finder =>
+			WindowAddress.Finder =>
 				new (int id, int up, int down, int tip)[] { (1, 10500, 10501, 0), (2, 10502, 10503, 0), (3, 10505, 10506, 0) },
-			(int)WindowAddress.SocInfo => new (int id, int up, int down, int tip)[] { (1, 10502, 10503, 6480), (2, 10505, 10506, 6481) },
+			WindowAddress.SocInfo => new (int id, int up, int down, int tip)[] { (1, 10502, 10503, 6480), (2, 10505, 10506, 6481) },
 			_ => new (int id, int up, int down, int tip)[] { (1, 10502, 10503, 6291), (2, 10505, 10506, 6292) }
 		};
-		var rowY = Kind is (int)WindowAddress.Finder or (int)WindowAddress.SpecInfo ? 78 : 72;
+		var rowY = Kind is WindowAddress.Finder or WindowAddress.SpecInfo ? 78 : 72;
 		for (var i = 0; i < filters.Length; i++)
 		{
 			var f = filters[i];
 			_filters.Add((f.id, Btn(new(36 + 52 * i, rowY, 49, 42), f.up, f.down, f.tip, () => SetFilter(f.id)), f.tip));
-			if (Kind == (int)WindowAddress.SocInfo) _filters[^1].box.Sound = Assets.Click;
+			if (Kind == WindowAddress.SocInfo) _filters[^1].box.Sound = Assets.Click;
 		}
 		var modes = Kind switch
 		{
-			(int)WindowAddress.Finder => new (int id, int upv, int dnv, int upl, int dnl, int tip)[]
+			WindowAddress.Finder => new (int id, int upv, int dnv, int upl, int dnl, int tip)[]
 				{ (2, 10530, 10531, 10534, 10535, 6277), (1, 10528, 10529, 10532, 10533, 6272) },
-			(int)WindowAddress.SocSide => new (int id, int upv, int dnv, int upl, int dnl, int tip)[]
+			WindowAddress.SocSide => new (int id, int upv, int dnv, int upl, int dnl, int tip)[]
 				{ (3, 10542, 10543, 10544, 10545, 6297), (2, 10546, 10547, 10548, 10549, 6296) },
 			_ => Array.Empty<(int id, int upv, int dnv, int upl, int dnl, int tip)>()
 		};
 		for (var i = 0; i < modes.Length; i++)
 		{
 			var m = modes[i];
-			_modes.Add((m.id, Btn(A ? new(423, (float)(147 + 54 * i), 32, 31) : new((float)bx, 143 + 54 * i, Kind == (int)WindowAddress.Finder ? 44 : 42, 41), A ? m.upv : m.upl, A ? m.dnv : m.dnl, m.tip, () => SetMode(m.id))));
-			if (Kind == (int)WindowAddress.Finder) _modes[^1].box.Sound = Assets.Click;
+			_modes.Add((m.id, Btn(A ? new(423, (float)(147 + 54 * i), 32, 31) : new((float)bx, 143 + 54 * i, Kind == WindowAddress.Finder ? 44 : 42, 41), A ? m.upv : m.upl, A ? m.dnv : m.dnl, m.tip, () => SetMode(m.id))));
+			if (Kind == WindowAddress.Finder) _modes[^1].box.Sound = Assets.Click;
 		}
 		var listRect = Kind switch
 		{
-			(int)WindowAddress.SocInfo => new Godot.Rect2(37, 144, 349, 159),
-			(int)WindowAddress.SocSide => new Godot.Rect2(37, 143, 349, 161),
+			WindowAddress.SocInfo => new Godot.Rect2(37, 144, 349, 159),
+			WindowAddress.SocSide => new Godot.Rect2(37, 143, 349, 161),
 			_ => new Godot.Rect2(36, 138, 350, 165)
 		};
 		// The list is a child placed within the picture rather than the root control; single
 		// selection means Selected.Min is the only row.
 		_list = new CellList(10653)
 		{
-			Single = true, Cell = new(330, Kind == (int)WindowAddress.SocInfo ? 25 : 20),
+			Single = true, Cell = new(330, Kind == WindowAddress.SocInfo ? 25 : 20),
 			Position = listRect.Position, Size = listRect.Size,
 			DrawCell = DrawRow, Pressed = () => Screen.Windows.Focus(this), SelectionChanged = Selected,
 			Activated = i => GoTo(_rows[i].Key), ContextMenu = RowMenu
 		};
 		AddChild(_list);
-		_name = new NameField(new(143, 45), new(250, Kind == (int)WindowAddress.Finder ? 16 : 18), 14)
+		_name = new NameField(new(143, 45), new(250, Kind == WindowAddress.Finder ? 16 : 18), 14)
 		{
 			TextChanged = TypeAhead, Submitted = () => { if (_current is { }) GoTo(_current); },
 			OtherKey = NameKey
@@ -126,7 +126,7 @@ public partial class FinderWindow : GameWindow
 
 	private void SetMode(int id)
 	{
-		if (Kind == (int)WindowAddress.Finder) { if (_mode == id) { Fill(true); return; } _mode = id; }
+		if (Kind == WindowAddress.Finder) { if (_mode == id) { Fill(true); return; } _mode = id; }
 		else { if (_category == id) { Fill(true); return; } _category = id; }
 		// Unlike a filter change, a mode or category change drops both the typed text and the
 		// current entry, because the keys of the old catalogue do not occur in the new one.
@@ -144,9 +144,9 @@ public partial class FinderWindow : GameWindow
 		var filter = _filter == 1 ? OpenSWR.Sim.Owner.Alliance : OpenSWR.Sim.Owner.Empire;
 		_rows = Kind switch
 		{
-			(int)WindowAddress.SpecInfo => Finders.Systems(Game, owner, _filter, N),
-			(int)WindowAddress.Finder => Finders.Fleets(Game, owner, _mode == 2, _filter, N),
-			(int)WindowAddress.SocInfo => Finders.Locations(Game, owner, filter, 16, 20, Finders.TroopTypes[_filter - 1], N),
+			WindowAddress.SpecInfo => Finders.Systems(Game, owner, _filter, N),
+			WindowAddress.Finder => Finders.Fleets(Game, owner, _mode == 2, _filter, N),
+			WindowAddress.SocInfo => Finders.Locations(Game, owner, filter, 16, 20, Finders.TroopTypes[_filter - 1], N),
 			_ => _category == 2
 				? Finders.Locations(Game, owner, filter, 60, 64, Finders.SpecialForceTypes[_filter - 1], N)
 				: Finders.Characters(Game, owner, filter, N, Assets.Stra)
@@ -158,7 +158,7 @@ public partial class FinderWindow : GameWindow
 		foreach (var f in _filters) f.box.Checked = f.id == _filter;
 		// On the fleet finder the mode buttons reflect _mode, and elsewhere they reflect
 		// _category.
-		foreach (var m in _modes) m.box.Checked = m.id == (Kind == (int)WindowAddress.Finder ? _mode : _category);
+		foreach (var m in _modes) m.box.Checked = m.id == (Kind == WindowAddress.Finder ? _mode : _category);
 		QueueRedraw();
 	}
 
@@ -183,7 +183,7 @@ public partial class FinderWindow : GameWindow
 		_current = row.Key;
 		// On the side page a row whose object no longer exists still becomes current, so Display
 		// and Enter can jump to it, but its name is not copied into the field.
-		if (Kind == (int)WindowAddress.SocSide && !ScreenViews.View(Game, row.Key, Side).Existing) return;   // an entry that no longer exists is listed but not named
+		if (Kind == WindowAddress.SocSide && !ScreenViews.View(Game, row.Key, Side).Existing) return;   // an entry that no longer exists is listed but not named
 		var name = Screen.ObjectName(row.Key);
 		if (_name.Text != name) _name.SetText(name);
 	}
@@ -191,7 +191,7 @@ public partial class FinderWindow : GameWindow
 	private void Display()
 	{
 		if (_current is { } o) GoTo(o);
-		else if (Kind == (int)WindowAddress.Finder) Screen.Windows.Close(this, true);
+		else if (Kind == WindowAddress.Finder) Screen.Windows.Close(this, true);
 	}
 
 	private void GoTo(GameObject o)
@@ -199,7 +199,7 @@ public partial class FinderWindow : GameWindow
 		// Location rows jump to their first unit in the matching type range where there is one,
 		// and to the location itself otherwise.
 		if (Locations)
-			o = Finders.FirstUnit(Game, o, Side, Kind == (int)WindowAddress.SocInfo ? 16u : 60u, Kind == (int)WindowAddress.SocInfo ? 20u : 64u) ?? o;
+			o = Finders.FirstUnit(Game, o, Side, Kind == WindowAddress.SocInfo ? 16u : 60u, Kind == WindowAddress.SocInfo ? 20u : 64u) ?? o;
 		// The window is closed before the map moves.
 		Screen.Windows.Close(this, true);
 		Screen.GoTo(o);
@@ -281,9 +281,9 @@ public partial class FinderWindow : GameWindow
 	/// three.</summary>
 	private (int id, int title, int list) Page => Kind switch
 	{
-		(int)WindowAddress.SpecInfo => (10522, 6245, 6246),
-		(int)WindowAddress.Finder => _mode == 2 ? (A ? 10524 : 10525, 6277, 6278) : (A ? 10526 : 10527, 6272, 6273),
-		(int)WindowAddress.SocInfo => (_filter == 1 ? 10540 : 10541, 6400, 6401),
+		WindowAddress.SpecInfo => (10522, 6245, 6246),
+		WindowAddress.Finder => _mode == 2 ? (A ? 10524 : 10525, 6277, 6278) : (A ? 10526 : 10527, 6272, 6273),
+		WindowAddress.SocInfo => (_filter == 1 ? 10540 : 10541, 6400, 6401),
 		_ => (_category != 2 ? _filter == 1 ? 10536 : 10537 : _filter == 1 ? 10538 : 10539, 6288, 6289),
 	};
 
@@ -291,7 +291,7 @@ public partial class FinderWindow : GameWindow
 	/// The fleet captions are consecutive strings, one per filter: with filter 2 in ship mode the
 	/// caption is 6279 + 2 - 1 = 6280.
 	/// </summary>
-	private string Caption => Kind == (int)WindowAddress.Finder
+	private string Caption => Kind == WindowAddress.Finder
 		? Assets.Stra((_mode == 2 ? 6279 : 6274) + _filter - 1)
 		: Assets.Stra(_filters.FirstOrDefault(f => f.id == _filter).caption);
 
@@ -321,10 +321,10 @@ public partial class FinderWindow : GameWindow
 		// Rows with counts narrow the name to end at the first count column, 4 px before x = 194
 		// on the troop page or x = 222 elsewhere.
 		Assets.DrawCellText(list, new Godot.Rect2(r.Position.X + 2, r.Position.Y,
-			row.Counts == null ? r.Size.X - 4 : (Kind == (int)WindowAddress.SocInfo ? 194 : 222) - 4, r.Size.Y),
+			row.Counts == null ? r.Size.X - 4 : (Kind == WindowAddress.SocInfo ? 194 : 222) - 4, r.Size.Y),
 			row.Text, 10, selected ? Godot.Colors.White : Godot.Color.FromHtml("787878"), TextFormat.Row, 1f);
 		if (row.Counts == null) return;
-		var x = Kind == (int)WindowAddress.SocInfo ? 194 : 222;
+		var x = Kind == WindowAddress.SocInfo ? 194 : 222;
 		var v1 = _filter == 1;                                // red shades for the first class, green for the other
 		for (var v = 0; v < row.Counts.Length; v++)
 		{

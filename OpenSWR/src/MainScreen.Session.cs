@@ -405,7 +405,7 @@ public partial class MainScreen : Node2D
                 // DemoRef; First throws if none exists.
                 GameObject shown = ency == "entry" && !DemoRef.HasValue
                     ? game.Created.First(o => o.Owner == Side && Family.IsCapitalShip(o.Type)) : null;
-                OpenEncyclopedia(shown, (uint)(ency == "entry" ? DemoRef ?? 0 : 0));
+                OpenEncyclopedia(shown, ency == "entry" ? DemoRef ?? 0 : 0);
             }
         }
         if (Environment.GetEnvironmentVariable("OPENSWR_DEMO_FINDER") is { Length: > 0 } finder)
@@ -415,7 +415,7 @@ public partial class MainScreen : Node2D
                 "fleet" or "ships" => WindowAddress.Ships, "troop" => WindowAddress.Troops,
                 "personnel" or "specforces" => WindowAddress.SpecialForces, _ => WindowAddress.Planets
             };
-            OpenFinder((int)address);
+            OpenFinder(address);
             if (Windows.Find(address) is FinderWindow opened)
             {
                 opened.Demo(finder);

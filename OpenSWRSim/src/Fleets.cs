@@ -411,8 +411,8 @@ public static class Fleets
         SdRecord rec = game.Definitions.Resolve(container.Type);
         uint f = Family.Of(type);
         return f is >= 0x1C and < 0x20
-            ? (int)SdFields.Get(rec, SdField.SystemSpace) - sandbox.Count(container, 0x1C, 0x20)
-            : Family.IsTroop(type) ? (int)SdFields.Get(rec, SdField.GarrisonSpace) - sandbox.Count(container, 0x10, 0x14)
+            ? SdFields.Get(rec, SdField.SystemSpace) - sandbox.Count(container, 0x1C, 0x20)
+            : Family.IsTroop(type) ? SdFields.Get(rec, SdField.GarrisonSpace) - sandbox.Count(container, 0x10, 0x14)
             : int.MaxValue;
     }
 
@@ -527,8 +527,8 @@ public static class Fleets
         if (container is Fleet) return Family.IsCapitalShip(type) ? ok : conflict;
         if (!Family.IsCapitalShip(container.Type)) return conflict;
         SdRecord def = game.Definitions.Resolve(container.Type);
-        if (tf is >= 0x1C and < 0x20) return (int)SdFields.Get(def, SdField.SystemSpace) - sandbox.Count(container, 0x1C, 0x20) >= 1 ? ok : new OrderResult(20, 1);
-        if (fleet) return (int)SdFields.Get(def, SdField.GarrisonSpace) - sandbox.Count(container, 0x10, 0x14) >= 1 ? ok : new OrderResult(20, 2);
+        if (tf is >= 0x1C and < 0x20) return SdFields.Get(def, SdField.SystemSpace) - sandbox.Count(container, 0x1C, 0x20) >= 1 ? ok : new OrderResult(20, 1);
+        if (fleet) return SdFields.Get(def, SdField.GarrisonSpace) - sandbox.Count(container, 0x10, 0x14) >= 1 ? ok : new OrderResult(20, 2);
         return agent ? ok : conflict;
     }
 

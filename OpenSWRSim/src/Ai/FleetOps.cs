@@ -45,7 +45,7 @@ public static class FleetOps
 
     private static void Join(FleetOp op, AiShip s)
     {
-        s.OpKey = ( int )op.Key;
+        s.OpKey = op.Key;
         s.OpEntry = op.Entry;
         s.Free = false;
         // The ships list never holds a ship twice.
@@ -112,7 +112,7 @@ public static class FleetOps
     {
         // Op fields are reset only when the ship belongs to this operation, but its totals are
         // always subtracted.
-        if (s.OpKey == ( int )op.Key)
+        if (s.OpKey == op.Key)
         {
             s.FlagshipMark = false;
             s.FlagshipWanted = false;
@@ -161,7 +161,7 @@ public static class FleetOps
             // A ship is dropped when the model holds a different record for its ref, when it
             // belongs to another op, or when it is no longer own.
             if (m.Ships.GetValueOrDefault(ship.Ship.Ref) != ship ||
-                ship.OpKey != ( int )op.Key ||
+                ship.OpKey != op.Key ||
                 !ship.Own)
             {
                 Leave(op, ship);
@@ -175,7 +175,7 @@ public static class FleetOps
                 if (other.Free)
                 {
                     other.Free = false;
-                    other.OpKey = ( int )op.Key;
+                    other.OpKey = op.Key;
                     other.OpEntry = op.Entry;
                     op.Fleets.Add(other);
                 }
@@ -185,7 +185,7 @@ public static class FleetOps
         foreach (var fleet in op.Fleets.ToList())
             if (m.FleetsById.GetValueOrDefault(fleet.Fleet.Ref) !=
                 fleet ||
-                fleet.OpKey != ( int )op.Key || !fleet.Own ||
+                fleet.OpKey != op.Key || !fleet.Own ||
                 !m.ShipsOf(fleet).Any())
                 Leave(m, op, fleet);
         // Sorting by reference keeps the round-robin order in Machine stable between updates.
@@ -201,10 +201,10 @@ public static class FleetOps
         op.Entry = entry;
         // Only members still keyed to this op take the new entry.
         foreach (var ship in op.Ships.Where(s =>
-            s.OpKey == ( int )op.Key))
+            s.OpKey == op.Key))
             ship.OpEntry = entry;
         foreach (AiFleet f in op.Fleets.Where(f =>
-            f.OpKey == ( int )op.Key))
+            f.OpKey == op.Key))
             f.OpEntry = entry;
         foreach (var mission in op.MissionOps)
             MissionOps.SetPriority(m, mission, entry);
@@ -220,7 +220,7 @@ public static class FleetOps
         // The theater's op key is released only if it still points at this operation.
         sector = op.Theater;
         if (sector is not null &&
-            sector.FleetOpKey == ( int )op.Key)
+            sector.FleetOpKey == op.Key)
         {
             sector.FleetOpKey = 0;
             m.DirtySector(sector);
@@ -994,7 +994,7 @@ public static class FleetOps
                     waste.type, waste.subtype))
                 .OrderBy(m => m.Key).MinBy(MissionOps.Score);
             if (retiree is not null)
-                op.RetireKey = ( int )retiree.Key;
+                op.RetireKey = retiree.Key;
         }
     }
 
@@ -1071,7 +1071,7 @@ public static class FleetOps
         AiShip? f = op.Flagship;
         // A flagship that has left the op or the ships list is treated as absent.
         if (f is not null &&
-            (f.OpKey != (int)op.Key || !op.Ships.Contains(f)))
+            (f.OpKey != op.Key || !op.Ships.Contains(f)))
             f = null;
         // Without an attached character op, there is no flagship.
         if (!op.CharacterOpAttached)
@@ -1395,7 +1395,7 @@ public static class FleetOps
     // ---------------------------------------------------------------
     static RankedList Members( WorldModel m, FleetOp op,
         Func<AiFleet, bool> pass, Func<AiFleet, int> value, int dir ) =>
-        new RankedList( m.FleetRecords().Where( f => f.OpKey == ( int )op.Key )
+        new RankedList( m.FleetRecords().Where( f => f.OpKey == op.Key )
             .Where( pass ).Select( f => ( ( object )f, value( f ) ) ),
             dir, m.Rand );
 
@@ -1563,7 +1563,7 @@ public static class FleetOps
         default: f.MoveClaim = true; break;
         }
         // Claiming also ties the fleet to the operation.
-        f.OpKey = ( int )op.Key;
+        f.OpKey = op.Key;
         f.Target = s.System;
     }
 
@@ -1739,7 +1739,7 @@ public static class FleetOps
             StarSystem? at = f.Location;
             var stack = new ListStack();
             stack.Push(new RankedList(
-                m.FleetRecords().Where(o => o.OpKey == (int)op.Key &&
+                m.FleetRecords().Where(o => o.OpKey == op.Key &&
                     o.Own && !o.Claimed && !o.Enroute)
                     .Select(o => ((object)o,
                         o.Location is StarSystem r && at is not null

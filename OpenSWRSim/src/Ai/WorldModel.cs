@@ -1048,7 +1048,7 @@ public sealed partial class WorldModel(Owner side)
                 }
             }
             else
-                Populated(r, sys, own, enemy, (int)s.Energy, hq, role, roleOrKey, contents, usableShield);
+                Populated(r, sys, own, enemy, s.Energy, hq, role, roleOrKey, contents, usableShield);
 
             if (own)
             {
