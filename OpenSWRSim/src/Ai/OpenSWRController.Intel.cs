@@ -493,8 +493,7 @@ public sealed partial class OpenSWRController : Controller
         // A frontier sector lies outside the power base and is no farther from some power sector
         // than from its own nearest neighbour.
         HashSet<Sector> frontier = all.Where(a => !power.Contains(a) && power.Any(p => SectorDistance(a, p) <= near[a])).ToHashSet();
-        SectorMap map = new (hq, ring, power, frontier);
-        return map;
+        return new SectorMap(hq, ring, power, frontier);
     }
 
     private static uint KindOf(uint missionType) => Family.Of(missionType);
