@@ -918,12 +918,12 @@ public static class Missions
 		=> game.Random.Chance(100 - Enhanced(game, a, 7), "0x55e4d0");
 
 	// CheckPossibleEncounter/CheckFoilProbabilities: "FOILTB".
-	public static int FoilChance(GameState game, int a1, int a2, int a4, int a5) => Table(game,
-		"FOILTB", a1 - a4 - a5 - GameMath.Pct(a2, game.Params.General(3589u))
+	public static int FoilChance(GameState game, int skill, int defence, int detection, int forces) => Table(game,
+		"FOILTB", skill - detection - forces - GameMath.Pct(defence, game.Params.General(3589u))
 		- game.Params.General(3584u)) ?? 100;
-	public static int DecoyChance(GameState game, int a2, int a3, int a4, bool fleet) => Table(
+	public static int DecoyChance(GameState game, int skill, int defence, int detection, bool fleet) => Table(
 		game, fleet ? "FDECOYTB" : "TDECOYTB",
-		a2 - a4 - GameMath.Pct(a3, game.Params.General(3588u))) ?? 0;
+		skill - detection - GameMath.Pct(defence, game.Params.General(3588u))) ?? 0;
 
 	// DoInjuryCheck (EMCHAR.CPP): character injury, with the ship-loss parameters.
 	public static void InjuryCheck(GameState game, Character c, bool shipLoss = false)

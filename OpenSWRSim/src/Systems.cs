@@ -475,7 +475,7 @@ public static class Systems
         var isHeld = now.Military != 0;
         var (refuse, adapt) = (wasHeld, isHeld) switch
         {
-            (false, false) => (p.Side(5153, side), Opp2(p, 5152, o, n)),
+            (false, false) => (p.Side(5153, side), SidesInvolved(p, 5152, o, n)),
             (false, true) => (p.Side(5185, side), p.Side(5184, side)),
             (true, false) => (p.Side(5187, side), p.Side(5186, side)),
             (true, true) => (p.Side(5189, side), p.Side(5188, side)),
@@ -487,11 +487,11 @@ public static class Systems
         if (s.Type == 2415919369u)
         {
             Victory.Recompute(game);
-            Wave(game, s, was, became, p.Side(5155, side), Opp2(p, 5154, o, n));
+            Wave(game, s, was, became, p.Side(5155, side), SidesInvolved(p, 5154, o, n));
         }
     }
 
-    private static int Opp2(Params p, uint id, Owner o, Owner n)
+    private static int SidesInvolved(Params p, uint id, Owner o, Owner n)
         => (o == Owner.Alliance || n == Owner.Alliance ? p.Side(id, Owner.Alliance) : 0)
            + (o == Owner.Empire || n == Owner.Empire ? p.Side(id, Owner.Empire) : 0);
 
@@ -506,19 +506,19 @@ public static class Systems
     }
 
     /// <summary>Changes the support of every matching system in the system's sector, at the wave priority.</summary>
-    internal static void Wave(GameState game, StarSystem s, Owner o2, Owner n2, int limit, int delta, uint lo = 144, uint hi = 152)
-        => Wave(game, s.Sector, o2, n2, limit, delta, lo, hi);
+    internal static void Wave(GameState game, StarSystem s, Owner from, Owner to, int limit, int delta, uint lo = 144, uint hi = 152)
+        => Wave(game, s.Sector, from, to, limit, delta, lo, hi);
 
-    internal static void Wave(GameState game, Sector sector, Owner o2, Owner n2, int limit, int delta, uint lo = 144, uint hi = 152)
+    internal static void Wave(GameState game, Sector sector, Owner from, Owner to, int limit, int delta, uint lo = 144, uint hi = 152)
     {
         if (delta == 0) return;
         // Waves always change support from the Alliance's view, so a gain for the Empire is
         // negated.
-        var d = n2 == Owner.Alliance ? delta : -delta;
+        var d = to == Owner.Alliance ? delta : -delta;
         // Systems are ordered by Key so the queued changes run in a fixed order. Destroyed systems
         // are rechecked when the notification runs.
         foreach (var x in game.Systems.Where(x => ReferenceEquals(x.Sector, sector) && x.Usable && Family.Of(x.Type) >= lo && Family.Of(x.Type) < hi).OrderBy(x => x.Key).ToList())
-            if (x.Populated && !x.NeverBeenControlled && x.SupportFor(o2) < limit)
+            if (x.Populated && !x.NeverBeenControlled && x.SupportFor(from) < limit)
                 Objects.Notify(game, g => { if (!x.Destroyed) ChangeSupport(g, x, Owner.Alliance, d); }, WavePriority);   // from the Alliance's view
     }
 
