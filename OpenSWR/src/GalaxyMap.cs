@@ -415,7 +415,7 @@ public partial class GalaxyMap : Node2D
         bool mine = s.Owner == Side || Knowledge.IsLive(s, Side);
         // Only objects that exist and that the side owns, sees live, or places at this system are
         // counted.
-        var objs = ku(s).Where(o => o.Existing && (o.Owner == Side || Knowledge.IsLive(o, Side) ||
+        var objs = Nested(s).Where(o => o.Existing && (o.Owner == Side || Knowledge.IsLive(o, Side) ||
                                                    Knowledge.Location(game, o, Side) == s)).ToList();
         // The two support figures always add up to 100. For example, A 70 shows E 30.
         string support = seen.Populated ? $"support A {seen.Support} / E {100 - seen.Support}" : "unpopulated / unknown";
@@ -434,7 +434,7 @@ public partial class GalaxyMap : Node2D
                            $"{ScreenViews.FleetContents(game, new[] { f }, 103, Side).Count} fighters " +
                            $"{ScreenViews.FleetContents(game, new[] { f }, 104, Side).Count} troops";
                 }
-                var list = ku(f).ToList();
+                var list = Nested(f).ToList();
                 string eta = f.Enroute ? $" en route, ETA day {f.Eta}" : "";
                 // Fighters are the families from 28 to 31 inclusive.
                 return $"{f.Owner} fleet {f.Id:X}: {list.Count(x => Family.IsCapitalShip(x.Type))} ships {list.Count(x => Family.Of(x.Type) is >= 28 and < 32)} fighters {list.Count(x => Family.IsTroop(x.Type))} troops{eta}";
@@ -473,6 +473,6 @@ public partial class GalaxyMap : Node2D
     private Vector2 WorldPos(SystemRecord s) => Pixel(s.X, s.Y) + new Vector2(8.5f, 8.5f);
 
     /// <summary>Everything nested inside an object, each object before its own contents.</summary>
-    internal static IEnumerable<GameObject> ku(GameObject o) =>
-        o.Contents.SelectMany(c => ku(c).Prepend(c));
+    internal static IEnumerable<GameObject> Nested(GameObject o) =>
+        o.Contents.SelectMany(c => Nested(c).Prepend(c));
 }
