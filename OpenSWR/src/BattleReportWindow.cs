@@ -74,9 +74,8 @@ public partial class BattleReportWindow : BattleWindow
             var prefixWord = yourFight || (owns != viewed && viewed == side) ? otherWord : sideWord;
             _second = Assets.Message(28674, sideWord);
             _body = Join(Assets.Message(prefix, at, prefixWord), Assets.Message(lost == Faction.None ? 28683 : 28684, otherWord));
-            string signAc = Assets.Message(28690, sideWord, at), signB8 = Assets.Message(28691);
-            _textAc = signAc;
-            _textB8 = signB8;
+            _textAc = Assets.Message(28690, sideWord, at);
+            _textB8 = Assets.Message(28691);
             _picture = A
                 ? (lost == Faction.Empire ? 10758 : 10759)
                 : (lost == Faction.Alliance ? 10757 : 10760);
