@@ -99,7 +99,7 @@ public sealed partial class OpenSWRController
         var threatened = own.Where(AtRisk).ToList();
 
         if (!On(Feature.Predict))
-            return DefenceV6(game, k, used, own, threatened);
+            return DefenceWithoutPrediction(game, k, used, own, threatened);
 
         // Major fleets are marked used up front. This keeps them out of the per-system fleet
         // choice below.
@@ -146,7 +146,7 @@ public sealed partial class OpenSWRController
         return threatened;
     }
 
-    private List<StarSystem> DefenceV6(GameState game, Known k, HashSet<GameObject> used,
+    private List<StarSystem> DefenceWithoutPrediction(GameState game, Known k, HashSet<GameObject> used,
                                        List<StarSystem> own, List<StarSystem> threatened)
     {
         // This version calls First with no emptiness check. It throws when nothing is threatened
