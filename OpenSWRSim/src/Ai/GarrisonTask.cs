@@ -194,10 +194,10 @@ public sealed class GarrisonTask
 				return (Command: null, Done: false);
 			case 4:
 			{
-				AiFleet fleet2 = Fleet;
+				AiFleet fleet = Fleet;
 				// A moving fleet is not rebalanced; ships are added or removed only while it is
 				// settled.
-				if ((fleet2 != null && fleet2.Enroute) || Balance == 0)
+				if ((fleet != null && fleet.Enroute) || Balance == 0)
 				{
 					State = 5;
 					return (Command: null, Done: false);
@@ -207,15 +207,14 @@ public sealed class GarrisonTask
 					State = 5;
 					return (Command: Surplus(m, side), Done: false);
 				}
-				List<AiShip> list2 = Reinforce(m);
-				if (list2.Count == 0)
+				List<AiShip> reinforcements = Reinforce(m);
+				if (reinforcements.Count == 0)
 				{
 					State = 5;
 					return (Command: null, Done: false);
 				}
-				List<(GameObject, int)> targets = list2.Select((AiShip s) => (s.Ship, 0)).ToList();
-				AiFleet fleet3 = Fleet;
-				if (fleet3 == null)
+				List<(GameObject, int)> targets = reinforcements.Select((AiShip s) => (s.Ship, 0)).ToList();
+				if (fleet == null)
 				{
 					return (Command: new Command(624, side)
 					{
@@ -226,27 +225,27 @@ public sealed class GarrisonTask
 				return (Command: new Command(513, side)
 				{
 					Targets = targets,
-					ArgRef = fleet3.Fleet
+					ArgRef = fleet.Fleet
 				}, Done: false);
 			}
 			case 5:
 			{
 				State = 6;
-				AiFleet fleet4 = Fleet;
+				AiFleet fleet = Fleet;
 				// Troops are unloaded only at an owned system, so they garrison it rather than
 				// land elsewhere.
-				AiSystem aiSystem = ((fleet4 == null || fleet4.UsableTroops <= 0) ? null : m.Record(fleet4.Location));
+				AiSystem aiSystem = ((fleet == null || fleet.UsableTroops <= 0) ? null : m.Record(fleet.Location));
 				if (aiSystem == null || !aiSystem.Own)
 				{
 					return (Command: null, Done: false);
 				}
-				List<GameObject> list3 = m.TroopsAboard(fleet4, (AiShip s) => s.Own && !s.Free && !s.Enroute);
-				if (list3.Count != 0)
+				List<GameObject> troops = m.TroopsAboard(fleet, (AiShip s) => s.Own && !s.Free && !s.Enroute);
+				if (troops.Count != 0)
 				{
 					return (Command: new Command(513, side)
 					{
-						Targets = list3.Select((GameObject t) => (t, 0)).ToList(),
-						ArgRef = fleet4.Location
+						Targets = troops.Select((GameObject t) => (t, 0)).ToList(),
+						ArgRef = fleet.Location
 					}, Done: false);
 				}
 				return (Command: null, Done: false);
@@ -254,52 +253,52 @@ public sealed class GarrisonTask
 			case 6:
 			{
 				State = 7;
-				AiFleet fleet5 = Fleet;
-				AiSystem aiSystem2 = ((fleet5 == null || !fleet5.OwnCharacter || fleet5.Enroute) ? null : m.Record(fleet5.Location));
-				if (aiSystem2 == null || !aiSystem2.Own)
+				AiFleet fleet = Fleet;
+				AiSystem aiSystem = ((fleet == null || !fleet.OwnCharacter || fleet.Enroute) ? null : m.Record(fleet.Location));
+				if (aiSystem == null || !aiSystem.Own)
 				{
 					return (Command: null, Done: false);
 				}
-				List<GameObject> list4 = new List<GameObject>();
-				bool flag = false;
-				foreach (AiShip item in Ships.Where((AiShip s) => !s.Enroute && (s.OwnCharacter || s.EnemyCaptured)))
+				List<GameObject> agents = new List<GameObject>();
+				bool anyOwn = false;
+				foreach (AiShip ship in Ships.Where((AiShip s) => !s.Enroute && (s.OwnCharacter || s.EnemyCaptured)))
 				{
-					foreach (GameObject item2 in m.Contents(item.Ship).Where(delegate(GameObject x)
+					foreach (GameObject agent in m.Contents(ship.Ship).Where(delegate(GameObject x)
 					{
-						uint num2 = Family.Of(x.Type);
-						return num2 >= 48 && num2 < 64 && m.Agents.ContainsKey(x.Ref);
+						uint family = Family.Of(x.Type);
+						return family >= 48 && family < 64 && m.Agents.ContainsKey(x.Ref);
 					}))
 					{
-						list4.Add(item2);
-						if (m.Agents[item2.Ref].Own)
+						agents.Add(agent);
+						if (m.Agents[agent.Ref].Own)
 						{
-							flag = true;
+							anyOwn = true;
 						}
 					}
 				}
 				// Agents are moved only when at least one of them is owned; any captured agents
 				// aboard go along with them.
-				if (!flag)
+				if (!anyOwn)
 				{
 					return (Command: null, Done: false);
 				}
 				return (Command: new Command(513, side)
 				{
-					Targets = list4.Select((GameObject x) => (x, 0)).ToList(),
-					ArgRef = fleet5.Location
+					Targets = agents.Select((GameObject x) => (x, 0)).ToList(),
+					ArgRef = fleet.Location
 				}, Done: false);
 			}
 			case 7:
 			{
-				AiSystem aiSystem3 = m.Record(Target);
-				AiFleet fleet6 = Fleet;
+				AiSystem aiSystem = m.Record(Target);
+				AiFleet fleet = Fleet;
 				// The fleet is sent to the target last, and only when the target is not blockaded,
 				// which ends the cycle.
-				if (aiSystem3 != null && !aiSystem3.Blockade && fleet6 != null && !fleet6.Enroute && fleet6.Location != Target)
+				if (aiSystem != null && !aiSystem.Blockade && fleet != null && !fleet.Enroute && fleet.Location != Target)
 				{
 					Command command = new Command(513, side)
 					{
-						Targets = new List<(GameObject, int)> { (fleet6.Fleet, 0) },
+						Targets = new List<(GameObject, int)> { (fleet.Fleet, 0) },
 						ArgRef = Target
 					};
 					return (Command: command, Done: true);
@@ -332,16 +331,16 @@ public sealed class GarrisonTask
 		AiSector aiSector;
 		while ((aiSector = listStack.Pick() as AiSector) != null)
 		{
-			ListStack listStack2 = new ListStack();
+			ListStack systems = new ListStack();
 			// Systems already marked by another garrison task are skipped, so two tasks never hold
 			// the same system.
-			listStack2.Push(m.SystemRandomList(aiSector, (AiSystem r) => r.KeySystem && r.Own && !r.Blockade && !r.GarrisonTaskTarget, 1));
-			if (!(listStack2.Pick() is AiSystem aiSystem2))
+			systems.Push(m.SystemRandomList(aiSector, (AiSystem r) => r.KeySystem && r.Own && !r.Blockade && !r.GarrisonTaskTarget, 1));
+			if (!(systems.Pick() is AiSystem candidate))
 			{
 				continue;
 			}
-			Target = aiSystem2.System;
-			aiSystem2.GarrisonTaskTarget = true;
+			Target = candidate.System;
+			candidate.GarrisonTaskTarget = true;
 			return true;
 		}
 		return false;
@@ -352,10 +351,10 @@ public sealed class GarrisonTask
 		foreach (AiShip s in Ships.ToList().OrderBy((AiShip s) => s.Ship.Ref))
 		{
 			AiFleet aiFleet = FleetOf(m, s);
-			bool flag = aiFleet != null && (m.Record(aiFleet.Location)?.Enemy ?? false);
+			bool inEnemySystem = aiFleet != null && (m.Record(aiFleet.Location)?.Enemy ?? false);
 			// A ship is shed only when its firepower fits inside the surplus, so Balance never
 			// goes negative; ships in enemy systems or claimed fleets stay put.
-			if (!s.NotCompleted && !s.Enroute && !flag && !(aiFleet?.Claimed ?? false) && !(s.Firepower > Balance))
+			if (!s.NotCompleted && !s.Enroute && !inEnemySystem && !(aiFleet?.Claimed ?? false) && !(s.Firepower > Balance))
 			{
 				Drop(s);
 				// One ship per call, lowest Ref first; with no target the ship is released without
@@ -375,12 +374,12 @@ public sealed class GarrisonTask
 		List<AiShip> result = new List<AiShip>();
 		// Free fleets nearest the target are tried first, then assigned but unclaimed ones; the
 		// first list that supplies any ship ends the search.
-		RankedList?[] array = new RankedList[2]
+		RankedList?[] lists = new RankedList[2]
 		{
 			(Target != null) ? m.FleetDistanceList(Target, (AiFleet f) => f.Own && f.UndamagedShip && f.Free && !f.Garrison && !f.Enroute, 2) : null,
 			m.FleetMinList(0, (AiFleet f) => f.Own && f.UndamagedShip && !f.Claimed && !f.Garrison && !f.Free && !f.Enroute, 1)
 		};
-		foreach (RankedList rankedList in array)
+		foreach (RankedList rankedList in lists)
 		{
 			if (rankedList != null)
 			{
