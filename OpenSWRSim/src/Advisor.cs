@@ -334,10 +334,10 @@ namespace OpenSWR.Sim
             // training needs the system ours or a usable fleet of ours there.
             if (kind == 3 && target is StarSystem s && Knowledge.See(game, s, Side).Owner != Side
                 && !s.Contents.OfType<Fleet>().Any(f => f.Owner == Side && f.Usable))
-            { Refused(1, 36, new Command(532, Side) { ArgRef = target }, game); return null; }
+            { Refused(1, 36, new Command(CommandType.Retarget, Side) { ArgRef = target }, game); return null; }
             var producer = Producer(game, kind, target);
             if (producer == null) { Refused(160, 3, null, game); return null; }
-            var tgt = new Command(532, Side) { ArgRef = target, Targets = [(producer, 0)] };
+            var tgt = new Command(CommandType.Retarget, Side) { ArgRef = target, Targets = [(producer, 0)] };
             int type = kind == 1 ? 528 : kind == 2 ? 529 : 530;
             var source = new Command(type, Side) { Targets = [(producer, 0)], Fields = new uint[2] };
             return (tgt, source);

@@ -64,7 +64,7 @@ public sealed class BattleScreenTests(GameFolderFixture folder) : UserFolderTest
         if (retreat) return;
         // A bombardment by the fleet that held the system: its result opens the next day.
         var fleet = s.Contents.OfType<Fleet>().First(f => f.Owner == Owner.Alliance && f.Usable);
-        Orders.Submit(game, new Command(544, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = s });
+        Orders.Submit(game, new Command(CommandType.Bombard, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = s });
         Press(Key.Space);
         Assert.NotNull(Find<StrikeResultWindow>());
         foreach (var key in new[] { Key.Right, Key.Right, Key.Right, Key.Escape }) Press(key);

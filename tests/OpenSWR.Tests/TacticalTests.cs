@@ -19,7 +19,7 @@ public sealed class TacticalTests(GameFolderFixture folder) : IClassFixture<Game
         (human.TakeCommand, human.BattleAnswer) = (true, 0);
         var fleet = game.FleetsOf(Owner.Alliance).First(f => f.Contents.Count > 0);
         if (noHyperdrives) foreach (var ship in fleet.Contents) { ship.SetCritical(4, 1); ship.SetCritical(5, 1); }
-        Orders.Submit(game, new Command(513, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = game.System(0x90000109) });
+        Orders.Submit(game, new Command(CommandType.Move, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = game.System(0x90000109) });
         for (int i = 0; i < 100 && game.Tactical == null; i++) game.Clock.Step(game);
         return (game, game.Tactical!);
     }

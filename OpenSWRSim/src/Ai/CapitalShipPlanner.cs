@@ -140,10 +140,10 @@ public sealed class CapitalShipPlanner : ProductionPlanner
 			case 9:
 				if (_manager is null) { EndUnit(); return null; }
 				State = 10;
-				return Urgent(new(532, side) { Targets = [((GameObject)_manager, 0)], ArgRef = _destination });
+				return Urgent(new(CommandType.Retarget, side) { Targets = [((GameObject)_manager, 0)], ArgRef = _destination });
 			default:
 				EndUnit();
-				return new(529, side) { Targets = [((GameObject)_manager!, 0)], Fields = [_product, (uint)_count] };
+				return new(CommandType.BuildShip, side) { Targets = [((GameObject)_manager!, 0)], Fields = [_product, (uint)_count] };
 		}
 	}
 }

@@ -386,7 +386,7 @@ public sealed class CharacterOpPlanner : Planner
         // command kind yet; otherwise a move order to the target.
         return op.Character.Location == op.Target
             ? (op.Character.HasCommandKind || op.Command == 0 ? null : new Command(op.Command, side) { Targets = { (op.Character.Agent, 0) } })
-            : new Command(513, side) { Targets = { (op.Character.Agent, 0) }, ArgRef = op.Target };
+            : new Command(CommandType.Move, side) { Targets = { (op.Character.Agent, 0) }, ArgRef = op.Target };
     }
 
     // -- fleet-bound character operations (the Next_CommandStep overrides)
@@ -474,7 +474,7 @@ public sealed class CharacterOpPlanner : Planner
                 op.Waiting = true;
                 return null;
             }
-            return new Command(513, side)
+            return new Command(CommandType.Move, side)
             {
                 Targets = { (c.Agent, 0) },
                 ArgRef = gather
@@ -496,13 +496,13 @@ public sealed class CharacterOpPlanner : Planner
             if (ship.Fleet is { } hangar && m.ViewParent(loc) == hangar)
             {
                 op.AtShip = true;
-                return enroute ? null : new Command(513, side)
+                return enroute ? null : new Command(CommandType.Move, side)
                 {
                     Targets = { (c.Agent, 0) },
                     ArgRef = ship.Ship
                 };
             }
-            if (op.Gather is { } g) return new Command(513, side) { Targets = { (c.Agent, 0) }, ArgRef = g };
+            if (op.Gather is { } g) return new Command(CommandType.Move, side) { Targets = { (c.Agent, 0) }, ArgRef = g };
         }
         else if (c.Location is StarSystem s)
         {
@@ -515,13 +515,13 @@ public sealed class CharacterOpPlanner : Planner
                     return null;
                 }
                 return op.Gather != null
-                    ? new Command(513, side) { Targets = { (c.Agent, 0) }, ArgRef = op.Gather }
+                    ? new Command(CommandType.Move, side) { Targets = { (c.Agent, 0) }, ArgRef = op.Gather }
                     : null;
             }
             if (!enroute)
             {
                 op.AtShip = true;
-                return new Command(513, side) { Targets = { (c.Agent, 0) }, ArgRef = ship.Ship };
+                return new Command(CommandType.Move, side) { Targets = { (c.Agent, 0) }, ArgRef = ship.Ship };
             }
         }
         return null;

@@ -383,14 +383,14 @@ public sealed class ConstructionPlanner : ProductionPlanner
                 State = 9;
                 // Placement at Chosen comes before the order of state 9, which reuses the same
                 // manager.
-                return new Command(532, side) { Targets = [(Manager, 0)], ArgRef = Chosen };
+                return new Command(CommandType.Retarget, side) { Targets = [(Manager, 0)], ArgRef = Chosen };
             }
             case 9:
             {
                 Finish();
                 return Manager == null
                     ? null
-                    : new Command(528, side)
+                    : new Command(CommandType.BuildFacility, side)
                     {
                         Targets = [(Manager, 0)],
                         Fields = [Product, (uint)Count],

@@ -146,7 +146,7 @@ public sealed class FleetFighterPlanner : ProductionPlanner
 			{
 				if (_manager is null) { EndUnit(); return null; }
 				State = 10;
-				return Urgent(new(532, side)
+				return Urgent(new(CommandType.Retarget, side)
 				{
 					Targets = [((GameObject)_manager, 0)],
 					ArgRef = _fleet?.Fleet ?? (GameObject?)_system,
@@ -154,7 +154,7 @@ public sealed class FleetFighterPlanner : ProductionPlanner
 			}
 			default:
 				EndUnit();
-				return new(529, side)
+				return new(CommandType.BuildShip, side)
 				{
 					Targets = [((GameObject)_manager!, 0)],
 					Fields = [_product, (uint)_count],

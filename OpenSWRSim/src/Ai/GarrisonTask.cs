@@ -222,7 +222,7 @@ public sealed class GarrisonTask
 						ArgRef = Target
 					}, Done: false);
 				}
-				return (Command: new Command(513, side)
+				return (Command: new Command(CommandType.Move, side)
 				{
 					Targets = targets,
 					ArgRef = fleet.Fleet
@@ -242,7 +242,7 @@ public sealed class GarrisonTask
 				List<GameObject> troops = m.TroopsAboard(fleet, (AiShip s) => s.Own && !s.Free && !s.Enroute);
 				if (troops.Count != 0)
 				{
-					return (Command: new Command(513, side)
+					return (Command: new Command(CommandType.Move, side)
 					{
 						Targets = troops.Select((GameObject t) => (t, 0)).ToList(),
 						ArgRef = fleet.Location
@@ -282,7 +282,7 @@ public sealed class GarrisonTask
 				{
 					return (Command: null, Done: false);
 				}
-				return (Command: new Command(513, side)
+				return (Command: new Command(CommandType.Move, side)
 				{
 					Targets = agents.Select((GameObject x) => (x, 0)).ToList(),
 					ArgRef = fleet.Location
@@ -296,7 +296,7 @@ public sealed class GarrisonTask
 				// which ends the cycle.
 				if (aiSystem != null && !aiSystem.Blockade && fleet != null && !fleet.Enroute && fleet.Location != Target)
 				{
-					Command command = new Command(513, side)
+					Command command = new Command(CommandType.Move, side)
 					{
 						Targets = new List<(GameObject, int)> { (fleet.Fleet, 0) },
 						ArgRef = Target

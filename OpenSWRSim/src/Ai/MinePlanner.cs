@@ -143,7 +143,7 @@ public sealed class MinePlanner : ProductionPlanner
                 return null;
             }
             State = 9;
-            return Urgent(new Command(532, side)
+            return Urgent(new Command(CommandType.Retarget, side)
             {
                 Targets = [(_manager, 0)],
                 ArgRef = refinery ? _refinery : _mine,
@@ -154,7 +154,7 @@ public sealed class MinePlanner : ProductionPlanner
         {
             // Finish runs before the order is returned, so this ordering ends the cycle.
             Finish();
-            return new Command(528, side)
+            return new Command(CommandType.BuildFacility, side)
             {
                 Targets = [(_manager!, 0)],
                 Fields = [refinery ? 0x2D000002u : 0x2C000001u, 1u],

@@ -780,7 +780,7 @@ public static partial class MissionOps
 
         // Only the members and decoys ordered here are marked as sent.
         foreach (var a in members.Concat(decoys)) a.MissionSent = true;
-        return new Command(576, op.Side)
+        return new Command(CommandType.MissionCreate, op.Side)
         {
             Targets = members.Select(a => ((GameObject)a.Agent, 0)).ToList(),
             Decoys = decoys.Select(a => (GameObject)a.Agent).ToList(),

@@ -188,7 +188,7 @@ public sealed partial class OpenSWRController : Controller
 
         if (!Ready(gathered) || !Room) return false;
         // The group order is tried first; individual moves are the fallback only when it fails.
-        if (Issue(game, new Command(513, Side) { Targets = gathered.Select(f => (GameObject)f).Select(f => (f, 0)).ToList(), ArgRef = target }, used))
+        if (Issue(game, new Command(CommandType.Move, Side) { Targets = gathered.Select(f => (GameObject)f).Select(f => (f, 0)).ToList(), ArgRef = target }, used))
             return true;
         // Only idle own fleets parked in a system with no destination march.
         var march = gathered.Where(f => f.Existing && f.Owner == Side && !f.Enroute && f.Destination == null

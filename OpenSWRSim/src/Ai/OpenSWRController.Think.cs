@@ -309,7 +309,7 @@ public sealed partial class OpenSWRController : Controller
          c.Targets.Count > 0 ? c.Targets[0].Item1.Ref : 0u,
          c.ArgRef?.Ref ?? 0u,
          c.Targets.Count > 1 ? (uint)(int.MinValue + c.Targets.Count)
-             : c.Type == 576 ? c.Fields[2] : c.Fields.FirstOrDefault());
+             : c.Type == CommandType.MissionCreate ? c.Fields[2] : c.Fields.FirstOrDefault());
 
     internal bool Refused(Command c) => _refused.ContainsKey(KeyOf(c));
 
@@ -342,7 +342,7 @@ public sealed partial class OpenSWRController : Controller
     {
         if (!Room || GuardRefuses(game, c) || !Valid(game, c)) return false;
         IssueTrace?.Add((c, OrderResult.Ok));
-        if (TroopMoveLog != null && c.Type == 513)
+        if (TroopMoveLog != null && c.Type == CommandType.Move)
         {
             foreach (var (o, _) in c.Targets)
                 if (Family.IsTroop(o.Type) && Missions.Location(o) is StarSystem at)
@@ -356,7 +356,7 @@ public sealed partial class OpenSWRController : Controller
     }
 
     private static Command Move(Owner side, GameObject o, GameObject to) =>
-        new Command(513, side) { Targets = [(o, 0)], ArgRef = to };
+        new Command(CommandType.Move, side) { Targets = [(o, 0)], ArgRef = to };
 
     public List<TroopMove> TroopMoveLog { get; set; }
 

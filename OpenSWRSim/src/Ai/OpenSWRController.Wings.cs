@@ -52,7 +52,7 @@ public sealed partial class OpenSWRController : Controller
         // turn once the target matches.
         if (m.TargetKey != wing.Item1)
         {
-            var ok = Issue(game, new Command(532, this.Side) { Targets = [(m, 0)], ArgRef = wing.Item1 }, used);
+            var ok = Issue(game, new Command(CommandType.Retarget, this.Side) { Targets = [(m, 0)], ArgRef = wing.Item1 }, used);
             // A failed retarget reads as "refused" while room remains, otherwise as "budget".
             Why(m, ok ? "retarget" : Room ? "refused" : "budget");
             return ok;

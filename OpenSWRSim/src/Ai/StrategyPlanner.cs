@@ -478,7 +478,7 @@ public sealed class StrategyPlanner : Planner
                 if (hq == null || _site == null) return null;
                 // The next voluntary move cannot come for 300 days.
                 _relocateDay = game.Day + 300;
-                return new Command(513, side)
+                return new Command(CommandType.Move, side)
                 { Targets = [(hq, 0)], ArgRef = _site };
             default:
                 State = 3;
@@ -556,7 +556,7 @@ public sealed class StrategyPlanner : Planner
         foreach (uint family in kinds)
         {
             GameObject? g = all.FirstOrDefault(x => Family.Of(x.Type) == family);
-            if (g != null) return new Command(512, side) { Targets = [(g, 0)] };
+            if (g != null) return new Command(CommandType.Scrap, side) { Targets = [(g, 0)] };
         }
         return null;
     }

@@ -138,14 +138,14 @@ public sealed class SystemFighterPlanner : ProductionPlanner
 				State = 12;
 				// The manager is pointed at the destination first; the order itself follows in
 				// state 12.
-				return Urgent(new(532, side)
+				return Urgent(new(CommandType.Retarget, side)
 				{
 					Targets = [((GameObject)_manager, 0)],
 					ArgRef = _destination,
 				});
 			case 12:
 				EndProduction();
-				return new(529, side)
+				return new(CommandType.BuildShip, side)
 				{
 					Targets = [((GameObject)_manager!, 0)],
 					Fields = [_product, (uint)_count],
@@ -208,7 +208,7 @@ public sealed class SystemFighterPlanner : ProductionPlanner
 				if (count <= 0 || unit is null) { State = 4; return null; }
 				EndMoves();
 				// One target entry per fighter moved, all naming the same unit.
-				return new(513, side)
+				return new(CommandType.Move, side)
 				{
 					Targets = Enumerable.Repeat<(GameObject, int)>((unit, 0), count).ToList(),
 					ArgRef = _destination,
@@ -303,7 +303,7 @@ public sealed class SystemFighterPlanner : ProductionPlanner
 				?? FleetDestination(m, to.System, FreeWithRoom))?.Fleet
 			?? OperationFallback(m, to.System);
 		// With neither a fleet nor an operation to take it, the fighter is scrapped.
-		return to2 is null ? Scrap(side, [unit]) : new(513, side)
+		return to2 is null ? Scrap(side, [unit]) : new(CommandType.Move, side)
 		{
 			Targets = [(unit, 0)],
 			ArgRef = to2,

@@ -165,12 +165,12 @@ public sealed class TroopPlanner : ProductionPlanner
                 State = 13;
                 // The 532 command goes out first, then State 13 falls through to the default
                 // branch, which issues the 530 build order for _product and _count.
-                return Urgent(new Command(532, side) { Targets = [(_manager, 0)], ArgRef = _target });
+                return Urgent(new Command(CommandType.Retarget, side) { Targets = [(_manager, 0)], ArgRef = _target });
         }
         EndProduction();
         // Reached from State 13 after State 12 has checked _manager, and also from any other
         // unhandled State.
-        return new Command(530, side) { Targets = [(_manager!, 0)], Fields = [_product, (uint)_count] };
+        return new Command(CommandType.BuildTraining, side) { Targets = [(_manager!, 0)], Fields = [_product, (uint)_count] };
     }
 
     // Usable troops, weakest defense first.
@@ -289,7 +289,7 @@ public sealed class TroopPlanner : ProductionPlanner
         var filter = step == 2 ? ProductFilter.AttackTroop : step == 3 ? ProductFilter.None : ProductFilter.DefenseTroop;
         var movers = TroopsUsed(m, source.System, filter)
             .Take(Math.Min(need, source.TroopSurplus)).ToList();
-        return movers.Count == 0 ? null : new Command(513, side)
+        return movers.Count == 0 ? null : new Command(CommandType.Move, side)
         {
             Targets = [.. movers.Select(t => (t, 0))], ArgRef = dest.System,
         };
