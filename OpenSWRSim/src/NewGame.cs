@@ -440,7 +440,7 @@ public static class NewGame
     }
 
     private static GameObject NewFleet(GameState game, StarSystem system, Owner owner) =>
-        system.Add(game.Register(new Fleet(0x08000004, owner, game.NextId()) { Real = true }));
+        system.Add(game.Register(new Fleet(Refs.Fleet, owner, game.NextId()) { Real = true }));
 
     private static void BudgetedUnits(GameState game, Owner side, string table, string site)
     {

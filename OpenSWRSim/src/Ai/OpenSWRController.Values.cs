@@ -148,7 +148,7 @@ public sealed partial class OpenSWRController : Controller
     /// <summary>The sector of the empire's capital, or of the alliance's headquarters while it holds it - failing that, of its first world.</summary>
     public static Sector? HomeSector(GameState game, Owner side)
     {
-        if (side == Owner.Empire) return game.Systems.FirstOrDefault(s => s.Type == 0x90000109)?.Sector;
+        if (side == Owner.Empire) return game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant)?.Sector;
         StarSystem? hq = game.HeadquartersSystem;
         if (hq?.Owner == side) return hq.Sector;
         // Taking the lowest Key fixes which world counts as the first one.
@@ -161,7 +161,7 @@ public sealed partial class OpenSWRController : Controller
     {
         int value = 0;
         var own = s.Contents.Where(x => x.Owner == side && x.Existing).ToList();
-        if (side == Owner.Empire ? s.Type == 0x90000109       // the capital itself
+        if (side == Owner.Empire ? s.Type == Refs.Coruscant   // the capital itself
             : own.Any(x => Family.Of(x.Type) is 32 or 33))    // the alliance's headquarters
             value += CascadeDays;
         // What stands in the system adds to its worth, by its family.
