@@ -40,7 +40,7 @@ public sealed partial class OpenSWRController : Controller
 		var candidates = enemies.Where(s => AttackStrength(k, s) >= AttackForceMin
 				&& (Unscouted(game, s) || Fresh(game, s))
 				&& !_lost.ContainsKey(s.Ref)
-				&& !(k.Hp(s) is int h && h < 20) && !Forsaken(s))
+				&& !(k.Support(s) is int h && h < 20) && !Forsaken(s))
 			.OrderBy(rank)
 			.ThenByDescending(s => Value(game, s, map.Home))
 			.ThenBy(reach)

@@ -56,7 +56,7 @@ public sealed partial class OpenSWRController : Controller
         public int Production(StarSystem s, Owner side) => Contents(s).Count(v => v.Owner != side && v.In(40u, 44u));
 
         /// <summary>The support the side last saw it hold in a system, null when it never saw the system peopled</summary>
-        public int? Hp(StarSystem s) => See(s) is { Populated: true } v ? (_side == Owner.Alliance ? v.Support : 100 - v.Support) : null;
+        public int? Support(StarSystem s) => See(s) is { Populated: true } v ? (_side == Owner.Alliance ? v.Support : 100 - v.Support) : null;
 
         /// <summary>
         /// An object both seen in the container and frozen there is kept once; destroyed or
