@@ -11,7 +11,7 @@ public abstract class ProductionPlanner : Planner
     protected uint _fProduct;
     StarSystem _hub;
     protected const int FacilityPhase = 1004, FN = 100, FTurn = 101, FScrap = 102, FCount = 103, FScrapOne = 104, FRetarget = 105, FBuild = 106, FRequest = 107;
-    const uint IndustryFamily = 37, ShipyardFamily = 40, TrainingFamily = 41, ConstructionFamily = 42, RefineryFamily = 44, MineFamily = 45;
+    const uint IndustryFamily = 37, ShipyardFamily = 40, TrainingFamily = 41, ConstructionFamily = 42, MineFamily = 44, RefineryFamily = 45;
     protected abstract Clone K { get; }
 
     /// <summary>
@@ -199,8 +199,8 @@ public abstract class ProductionPlanner : Planner
         // side-wide.
         if (list.Count == 0 && r.FreeEnergy == 0)
         {
-            if (m.Mines < m.Refineries || r.Mines == 0) list.AddRange(Usable(m, s, MineFamily).Take(1));
-            else list.AddRange(Usable(m, s, RefineryFamily).Take(1));
+            if (m.Mines < m.Refineries || r.Mines == 0) list.AddRange(Usable(m, s, RefineryFamily).Take(1));
+            else list.AddRange(Usable(m, s, MineFamily).Take(1));
         }
         return list;
     }
