@@ -385,7 +385,7 @@ public partial class MainScreen : Node2D
         {
             // First throws when no system has this type, so the movie demo needs one present in
             // the galaxy.
-            var world = _game.Systems.First(s => s.Type == 2415919369u);
+            var world = _game.Systems.First(s => s.Type == Refs.Coruscant);
             MessageText perspective = type switch
             {
                 111 => new MessageText(28873, [MessageArg.Of(OpenSWR.Sim.Owner.Empire), "", _map.DisplayName(world.Definition.Common)]),

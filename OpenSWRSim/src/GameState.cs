@@ -87,8 +87,8 @@ public sealed class GameState
     {
         get
         {
-            Character? emperor = Characters.FirstOrDefault(c => c.Type == 0x34000280u);
-            return emperor is { Usable: true, Captured: false, Container: StarSystem { Type: 0x90000109u, Owner: Owner.Empire } };
+            Character? emperor = Characters.FirstOrDefault(c => c.Type == Refs.Palpatine);
+            return emperor is { Usable: true, Captured: false, Container: StarSystem { Type: Refs.Coruscant, Owner: Owner.Empire } };
         }
     }
 

@@ -579,6 +579,6 @@ public static class Knowledge
                 Refresh(game, s, side);
                 foreach (var m in s.Contents.Where(x => In(x, 32, 48)).ToList()) Refresh(game, m, side);
             }
-        Update(game, game.System(2449473825), 10, Owner.Empire);
+        Update(game, game.System(Refs.Yavin), 10, Owner.Empire);
     }
 }

@@ -523,7 +523,7 @@ public sealed class Messages
         null => "?",
         StarSystem s => _name(s.Definition.Common),
         Character c => _name(c.Definition.Common),
-        Fleet f => $"{(_game.Definitions.Resolve(134217732u) is { } r ? _name(r.Common) : "Fleet")} {f.Id:X}",
+        Fleet f => $"{(_game.Definitions.Resolve(Refs.Fleet) is { } r ? _name(r.Common) : "Fleet")} {f.Id:X}",
         Mission m => _name(m.Record.Common),
         _ => _game.Definitions.Resolve(o.Type) is { } d ? _name(d.Common) : $"{o.Type:X8}",
     };
@@ -1059,7 +1059,7 @@ public sealed class Messages
         // The Coruscant event needs the flag to have just turned on and this side to see Coruscant
         // as Alliance-held.
         if (victory.CoruscantAlliance && !_victory.CoruscantAlliance
-            && _game.Systems.FirstOrDefault(x => x.Type == 2415919369u) is { } coruscant
+            && _game.Systems.FirstOrDefault(x => x.Type == Refs.Coruscant) is { } coruscant
             && Knowledge.See(_game, coruscant, _side).Owner == Owner.Alliance)
             Event(day, 30, 1, 116, T(29040), T(29041));
         if (victory.HqGone && !_victory.HqGone)

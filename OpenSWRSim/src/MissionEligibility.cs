@@ -59,7 +59,7 @@ public static class MissionEligibility
             // have lower Force, and the team needs at least two members.
             case 88: { var jd = team.OfType<Character>().ToList(); var teacher = jd.FirstOrDefault(c => c.Definition.IsJediTrainer != 0 && c.Force >= game.Params.General(2581)); if (teacher == null) return E(64, 144); if (jd.Any(c => c.Force == 0)) return E(64, 5); if (jd.Any(c => !ReferenceEquals(c, teacher) && c.Force >= teacher.Force)) return E(64, 13); if (team.Count < 2) return E(64, 148); return null; }
             // Any decoy fails here, because it is part of all.
-            case 100: if (all.Any(a => a.Ref is not (822084161 or 838861378 or 939524931))) return E(64, 10); if (all.Any(a => a is Character { Captured: true })) return E(64, 9); return all.Any(decoys.Contains) ? E(64, 8) : null;
+            case 100: if (all.Any(a => a.Ref is not (Refs.Leia or Refs.Luke or Refs.Chewbacca))) return E(64, 10); if (all.Any(a => a is Character { Captured: true })) return E(64, 9); return all.Any(decoys.Contains) ? E(64, 8) : null;
             // Family 115 needs agents of family 53 and reports code 12; families 113 and 114 need
             // family 50 and report code 7.
             case 113 or 114 or 115: if (all.Any(a => Family.Of(a.Type) != (kind == 115 ? 53u : 50u))) return E(64, kind == 115 ? 12 : 7); if (all.Any(a => a is Character { Captured: true })) return E(64, 9); return all.Any(decoys.Contains) ? E(64, 8) : null;
@@ -100,7 +100,7 @@ public static class MissionEligibility
         if (err == null) err = Missions.ResearchRecruitCheck(game, r.Common.Ref, side, target) switch { 12 => E(64, 44), 14 => E(64, 50), 16 => E(64, 53), _ => null };
         // TeamRules runs only if no target error has been found; the reference checks after it add
         // codes only when err is still null.
-        err ??= TeamRules(game, r, team, decoys); F(kind == 100 && location.Ref != 2550137985, 21); F(kind == 100 && target.Ref != 855638595, 48); F(kind == 113 && target.Ref != 2550137921, 47); F(kind == 114 && target.Ref != 2550137922, 46); F(kind == 115 && target.Ref != 2550137985, 49); F(kind == 105 && DeathStar.IsDeathStar(target.Type), 40); F(kind == 105 && target is Character, 37); F(kind == 106 && !DeathStar.IsDeathStar(target.Type), 41);
+        err ??= TeamRules(game, r, team, decoys); F(kind == 100 && location.Ref != 2550137985, 21); F(kind == 100 && target.Ref != Refs.Han, 48); F(kind == 113 && target.Ref != 2550137921, 47); F(kind == 114 && target.Ref != 2550137922, 46); F(kind == 115 && target.Ref != 2550137985, 49); F(kind == 105 && DeathStar.IsDeathStar(target.Type), 40); F(kind == 105 && target is Character, 37); F(kind == 106 && !DeathStar.IsDeathStar(target.Type), 41);
         return err;
     }
     /// <summary>

@@ -270,7 +270,7 @@ public static class Missions
 	// SpeedRule: Luke in the party without special forces sets the walk speed.
 	private static void SpeedRule(GameState game, Mission m)
 	{
-		bool walk = game.Characters.Any(c => c.Ref == 855638595u && c.Mission == m && !c.Captured)
+		bool walk = game.Characters.Any(c => c.Ref == Refs.Han && c.Mission == m && !c.Captured)
 			&& !m.Members.Any(a => Family.IsSpecialForce(a.Type));
 		int value = game.Params.General(walk ? 3083u : 1u);
 		foreach (Character c in m.Members.OfType<Character>()) c.MissionHyperdriveModifier = value;
@@ -349,7 +349,7 @@ public static class Missions
 		// The order is the current system, then the system at mission start, then the side's home
 		// system.
 		StarSystem sys = a.System ?? a.LocationAtMission
-			?? game.System(a.Owner == Owner.Alliance ? 2449473825u : 2415919369u);
+			?? game.System(a.Owner == Owner.Alliance ? Refs.Yavin : Refs.Coruscant);
 		return Fleets.Search(game, a, sys, a.LocationAtMission is not null ? a.ParentAtMission : null,
 			flag, true);
 	}
@@ -871,8 +871,8 @@ public static class Missions
 		{
 			List<Agent> unmarked = list.Where(a => !marked.Contains(a)).ToList();
 			Agent? pick = named
-				? unmarked.FirstOrDefault(a => a.Ref == 838861378u)
-					?? unmarked.FirstOrDefault(a => a.Ref == 889193089u)
+				? unmarked.FirstOrDefault(a => a.Ref == Refs.Luke)
+					?? unmarked.FirstOrDefault(a => a.Ref == Refs.Vader)
 				: null;
 			pick ??= unmarked.Count == 0 ? null : unmarked[game.Random.Roll(unmarked.Count - 1, "0x53e290")];
 			if (pick is not null) marked.Add(pick);
@@ -1218,7 +1218,7 @@ public static class Missions
 			=> Family.Of(x.Type) is >= 32u and < 34u && x.Usable);
 		(uint count, uint variance, uint hi) = stations
 			? (6180u, 6181u, 152u)
-			: target.Type != 2415919369u || target.Owner != Owner.Empire
+			: target.Type != Refs.Coruscant || target.Owner != Owner.Empire
 			? (6176u, 6177u, 146u)
 			: (6178u, 6179u, 152u);
 		int n = g.General(count) + game.Random.Roll(g.General(variance), "0x55c940");

@@ -415,7 +415,7 @@ public static class NewGame
         {
             int support = system.SupportFor(system.Owner);
             if (support >= threshold) continue;
-            uint type = system.Owner == Owner.Alliance ? 0x10000002u : 0x10000008u;
+            uint type = system.Owner == Owner.Alliance ? Refs.AllianceArmy : Refs.EmpireArmy;
             // One unit is added per step of the shortfall, rounded up. Step is the negated
             // parameter, so the parameter is presumably stored negative. For example a threshold
             // of 60, support of 45 and a step of 10 give 2 units.
@@ -502,8 +502,8 @@ public static class NewGame
         Params p = game.Params;
         uint hook = (uint)(5120 + game.Settings.GalaxySize - 1);
         StarSystem cor = game.System(CoruscantRef), all = game.System(YavinRef);
-        Place(game, Find(game, 0x34000280u), cor);
-        Place(game, Find(game, 0x35000281u), RandomLocation(game, Owner.Empire));
+        Place(game, Find(game, Refs.Palpatine), cor);
+        Place(game, Find(game, Refs.Vader), RandomLocation(game, Owner.Empire));
         foreach (uint id in new uint[] { 896, 897, 898, 899, 908 })
             Place(game, Find(game, SdRef.Make(56u, id)), RandomLocation(game, Owner.Empire));
         // The number of random minor characters depends on galaxy size through the hook parameter.

@@ -408,7 +408,7 @@ public static class ScreenViews
                 layers.Add(new(false, 11505 + (small ? 1 : 0)));
             else if (
                 fam is >= 16u and < 20u
-                && v.Object.Type is not (268435458 or 268435464)
+                && v.Object.Type is not (Refs.AllianceArmy or Refs.EmpireArmy)
             )
                 layers.Add(new(false, 11515 + (small ? 1 : 0)));
             else if (fam is >= 8u and < 16u)

@@ -484,7 +484,7 @@ public static class Systems
         // clock tick applies.
         if (adapt != 0 && !(wasHeld || isHeld) && Gated(game, o)) adapt = 0;
         Wave(game, s, was, became, refuse, adapt);
-        if (s.Type == 2415919369u)
+        if (s.Type == Refs.Coruscant)
         {
             Victory.Recompute(game);
             Wave(game, s, was, became, p.Side(5155, side), SidesInvolved(p, 5154, o, n));

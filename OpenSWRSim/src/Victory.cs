@@ -25,11 +25,11 @@ public static class Victory
     /// <summary>Evaluates victory conditions after every tick. victory_flag: 0 also requires the leaders captured, 1 requires only HQ/Coruscant; other values skip evaluation.</summary>
     public static void Recompute(GameState game)
     {
-        var luke = game.Characters.FirstOrDefault(c => c.Ref == 838861378u);
+        var luke = game.Characters.FirstOrDefault(c => c.Ref == Refs.Luke);
         var mothma = game.Characters.FirstOrDefault(c => c.Ref == Mothma);
-        var vader = game.Characters.FirstOrDefault(c => c.Ref == 889193089u);
-        var palpatine = game.Characters.FirstOrDefault(c => c.Ref == 872415872u);
-        var coruscant = game.Systems.FirstOrDefault(s => s.Type == 2415919369u);
+        var vader = game.Characters.FirstOrDefault(c => c.Ref == Refs.Vader);
+        var palpatine = game.Characters.FirstOrDefault(c => c.Ref == Refs.Palpatine);
+        var coruscant = game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant);
         // If any key character or the capital is absent, nothing is evaluated and the previous
         // VictoryState stays as it was.
         if (luke == null || mothma == null || vader == null || palpatine == null || coruscant == null) return;

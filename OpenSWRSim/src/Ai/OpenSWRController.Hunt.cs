@@ -170,7 +170,7 @@ public sealed partial class OpenSWRController : Controller
     {
         StarSystem? target;
         if (Side != Owner.Empire)
-            target = game.Systems.FirstOrDefault(x => x.Type == 0x90000109u);
+            target = game.Systems.FirstOrDefault(x => x.Type == Refs.Coruscant);
         else
         {
             GameObject? hq = HqObject(game);

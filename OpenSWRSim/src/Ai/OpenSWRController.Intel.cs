@@ -423,7 +423,7 @@ public sealed partial class OpenSWRController : Controller
         // built.
         Sector? hq = Side != Owner.Empire
             ? game.HeadquartersSystem is { Owner: var o } h && o == Side ? h.Sector : Own(game).FirstOrDefault()?.Sector
-            : game.Systems.FirstOrDefault(s => s.Type == 0x90000109u)?.Sector;
+            : game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant)?.Sector;
         Dictionary<Sector, int> ring = new ();
         // Each sector's distance to its closest other sector; an edge to a sector counts only when
         // it is at that minimum, so rings follow nearest-neighbour links. With a single sector the

@@ -85,7 +85,7 @@ public sealed partial class OpenSWRController : Controller
     private bool Hunting => On(Feature.Hunt);
     private bool Sieging => On(Feature.Siege);
 
-    private static uint[] ObjectiveRefs(Owner side) => side == Owner.Alliance ? new uint[] { 838861378, MonMothma } : new uint[] { 889193089, 872415872 };
+    private static uint[] ObjectiveRefs(Owner side) => side == Owner.Alliance ? new uint[] { Refs.Luke, MonMothma } : new uint[] { Refs.Vader, Refs.Palpatine };
     private bool OwnObjective(GameObject o) => o is Character c && ObjectiveRefs(Side).Contains(c.Ref);
     private bool EnemyObjective(GameObject o) => o is Character c && ObjectiveRefs(Enemy).Contains(c.Ref);
     private static GameObject? HqObject(GameState game) => game.Created.Where(o => Family.Of(o.Type) is >= 32 and < 34).MinBy(o => o.Key);
@@ -104,7 +104,7 @@ public sealed partial class OpenSWRController : Controller
     private StarSystem? GuardHome(GameState game, Character c)
     {
         var home = Side != Owner.Alliance
-            ? game.Systems.FirstOrDefault(s => s.Type == 2415919369)
+            ? game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant)
             : HqObject(game) is { Destroyed: false } hq ? hq.System : null;
         // When the preferred home is gone or not owned, the fallback is the owned system with the
         // most own troops. Ties go to the one nearest the character, then to the lowest key.
@@ -135,7 +135,7 @@ public sealed partial class OpenSWRController : Controller
         if (!_hqInit)
         {
             _hqInit = true;
-            foreach (var s in game.Systems.Where(s => Rim(s) && s.Type != 2449473825 && !views[s].Explored)) _hqCandidates[s.Ref] = game.Day;
+            foreach (var s in game.Systems.Where(s => Rim(s) && s.Type != Refs.Yavin && !views[s].Explored)) _hqCandidates[s.Ref] = game.Day;
         }
         var hq = HqObject(game);
         var at = hq != null && !Knowledge.See(game, hq, Side).Destroyed ? Knowledge.Location(game, hq, Side) as StarSystem : null;
@@ -151,7 +151,7 @@ public sealed partial class OpenSWRController : Controller
         // With no known HQ and no candidates left, the search is refilled so it never stalls on an
         // empty set.
         if (at == null && _hqCandidates.Count == 0)
-            foreach (var s in game.Systems.Where(s => !views[s].Destroyed && (views[s].Owner == Enemy || !views[s].Explored) && s.Type != 2449473825))
+            foreach (var s in game.Systems.Where(s => !views[s].Destroyed && (views[s].Owner == Enemy || !views[s].Explored) && s.Type != Refs.Yavin))
                 _hqCandidates[s.Ref] = game.Day;
         var mothma = game.Characters.FirstOrDefault(c => c.Ref == MonMothma);
         _mothmaAt = mothma != null && Knowledge.See(game, mothma, Side) is { Captured: false, Location: StarSystem loc } && views[loc].Owner == Enemy ? loc : null;
@@ -196,8 +196,8 @@ public sealed partial class OpenSWRController : Controller
         if (last != null && game.Day - Knowledge.UpdatedDay(game, c, Side) <= 30) return [];
         var order = new List<StarSystem>();
         if (last != null) order.Add(last);
-        var home = c.Ref is 872415872 or 889193089
-            ? game.Systems.FirstOrDefault(s => s.Type == 2415919369)
+        var home = c.Ref is Refs.Palpatine or Refs.Vader
+            ? game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant)
             : HqObject(game) is { } hq && !Knowledge.See(game, hq, Side).Destroyed ? Knowledge.Location(game, hq, Side) as StarSystem : null;
         if (home != null) order.Add(home);
         var held = game.Systems.Where(s => Knowledge.See(game, s, Side) is var v && !v.Destroyed && v.Owner == Enemy).ToList();

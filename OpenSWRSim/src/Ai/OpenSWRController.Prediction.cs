@@ -176,7 +176,7 @@ public sealed partial class OpenSWRController : Controller
     }
 
     /// <summary>The enemy battle-group army type.</summary>
-    private uint EnemyArmy => Enemy == Owner.Alliance ? 0x10000002u : 0x10000008u;
+    private uint EnemyArmy => Enemy == Owner.Alliance ? Refs.AllianceArmy : Refs.EmpireArmy;
 
     /// <summary>Idle diagnostics for the current decision; cleared once <see cref="ClassifyIdle"/> has run.</summary>
     public IdleProbe? Probe { get; set; }

@@ -723,7 +723,7 @@ public sealed partial class WorldModel(Owner side)
             if (agent.Captured) r.Captured = true;
             if (ch.Ref is 805306944u or 838861378u or 872415872u or 889193089u)
                 r.VictoryCharacter = true;
-            if (ch.Ref == 872415872u) r.Palpatine = true;
+            if (ch.Ref == Refs.Palpatine) r.Palpatine = true;
             if (ch.Ref is 805306944u or 822084161u or 838861378u or 855638595u or 872415872u or 889193089u)
                 r.Major = true;
             else
@@ -819,7 +819,7 @@ public sealed partial class WorldModel(Owner side)
         if (a is Character forceUser)
         {
             r.Force = forceUser.Force;
-            bool master = forceUser.Ref is 838861378u or 889193089u;
+            bool master = forceUser.Ref is Refs.Luke or Refs.Vader;
             // Master status depends on both the key and a force of 100 or more. A non-master with
             // force 1 to 99 is a trainee, and force 0 sets neither flag.
             if (forceUser.Force is >= 1 and <= 99 && !master) r.ForceTrainee = true;
