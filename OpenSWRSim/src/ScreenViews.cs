@@ -80,7 +80,7 @@ public static class ScreenViews
             (int)Math.Truncate((s.Definition.Y - s.Sector.Definition.Y) * 10.0 * 360.0 / 1024.0)
         );
 
-    /// <summary>The galaxy map, one sector at a time (<c>q/replay/intel/ravl-ts-05-screens/starsystems.md</c>).</summary>
+    /// <summary>The galaxy map, one sector at a time.</summary>
     public static List<SectorSystem> Sector(GameState game, Sector sector, Owner side) => [.. game.Systems
         .Where(s => s.Sector == sector)
         .OrderBy(s => s.Key)
