@@ -191,13 +191,12 @@ public sealed class CharacterOpPlanner : Planner
                 a.Unassigned = true;
                 a.MissionOpKey = a.CharacterOpKey = 0;
                 a.Priority = 0;
-                // A type-1 operation also releases its system claim so another operation can
-                // target it.
-                if (op.Type == 1 && m.Record(op.Target) is { } target) target.CharacterClaim = false;
             }
             else return true;
         }
-        if (op.Type == 1 && m.Record(op.Target) is { } held) held.CharacterClaim = false;
+        // A type-1 operation that loses its agent, to capture, injury or another operation, also
+        // releases its system claim so another operation can target it.
+        if (op.Type == 1 && m.Record(op.Target) is { } target) target.CharacterClaim = false;
         op.Character = null;
         op.Assigned = false;
         return false;
