@@ -221,13 +221,11 @@ internal static class AiSave
                 case Sector s: return s.Definition.Common.Index;
                 // Family and subtype as a pair.
                 case OpClass c: return new JsonArray(c.Family, c.Subtype);
-                // Elide zeros from the tail.
+                // Written whole, trailing zeros too: an array read back where no existing one is
+                // refilled (an inlined class, a list or a dictionary) takes the stored length.
                 case int[] ia:
                 {
-                    // For example, [3,0,5,0,0] is written as [3,0,5]. Fill clears the existing
-                    // array before copying, which restores the trailing zeros.
                     int end = ia.Length;
-                    while (end > 0 && ia[end - 1] == 0) end--;
                     var a = new JsonArray();
                     for (int i = 0; i < end; i++) a.Add(ia[i]);
                     return a;
@@ -337,8 +335,8 @@ internal static class AiSave
                 if (!j.TryGetPropertyValue(name, out var n))
                     continue;
 
-                // Fixed-size int[] fields deserialise shorter than their
-                // array: refill in place.
+                // Fixed-size int[] fields are refilled in place; older saves wrote them without
+                // their trailing zeros.
                 if (n is JsonArray from && f.GetValue(o) is int[] into)
                 {
                     // The existing array must be at least as long as the saved one, otherwise the
