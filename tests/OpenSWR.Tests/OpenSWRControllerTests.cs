@@ -134,6 +134,17 @@ public sealed class OpenSWRControllerTests(GameFolderFixture folder) : IClassFix
         Assert.Equal(sent, targets.Contains(far));
     }
 
+    /// <summary>A galaxy of one sector: the sector map rings it alone, and the opponent plays on.</summary>
+    [Fact]
+    public void OneSectorGalaxyIsMapped()
+    {
+        var ai = Game(3, Owner.Empire, false, out var g);
+        var home = g.Systems.First(x => x.Owner == ai.Side).Sector;
+        g.Systems.RemoveAll(x => x.Sector != home);
+        g.Clock.RunUntilDay(g, 30);
+        Assert.Equal(30, g.Day);
+    }
+
     [Fact]
     public void OrdersStayInTheDailyBudget()
     {

@@ -426,11 +426,10 @@ public sealed partial class OpenSWRController : Controller
             : game.Systems.FirstOrDefault(s => s.Type == Refs.Coruscant)?.Sector;
         Dictionary<Sector, int> ring = new ();
         // Each sector's distance to its closest other sector; an edge to a sector counts only when
-        // it is at that minimum, so rings follow nearest-neighbour links. With a single sector the
-        // Min has nothing to read and throws.
+        // it is at that minimum, so rings follow nearest-neighbour links. A lone sector reads 0.
         Dictionary<Sector, int> near = all.ToDictionary(a => a, a => all
             .Where(b => !Equals(a, b))
-            .Min(b => SectorDistance(a, b)));
+            .Select(b => SectorDistance(a, b)).DefaultIfEmpty(0).Min());
         if (hq != null)
         {
             ring[hq] = 0;
