@@ -21,7 +21,7 @@ public sealed partial class OpenSWRController : Controller
         }
 
         // economy-first: shipyards up front
-        var yards = game.Facilities.Count(x => x.Owner == Side && x is not { Existing: false, Destroyed: false }) + ordered;
+        var yards = game.Facilities.Count(x => x.Owner == Side && x is { Existing: true, Destroyed: false }) + ordered;
         if (yards < YardTarget(own.Count))
         {
             var yard = Pick(game, 42, 42);
