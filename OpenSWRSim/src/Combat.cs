@@ -514,7 +514,7 @@ public static class Combat
         }
         else if (civilianHit)
         {
-            Systems.ChangeSupport(game, s, attacker, p.General(7705));
+            Systems.ChangeSupport(game, s, attacker, p.General(7706));
             Systems.Wave(game, s, attacker, attacker, p.Side(5131, attacker), p.Side(5130, attacker), 144, 146);
             Systems.Wave(game, s, attacker, attacker, p.Side(5129, attacker), p.Side(5128, attacker), 146, 148);
         }

@@ -378,6 +378,8 @@ public static class GameFolderWriter
         // Timers (days, base and variance).
         [6146] = 30, [6147] = 10, [6148] = 60, [6149] = 20, [7169] = 20, [7170] = 10, [7703] = 15, [7704] = 5,
         [7717] = 40, [7718] = 10, [7719] = 80, [7720] = 20,
+        // Support a bombardment costs its attacker: a destroyed planet, civilians hit.
+        [7705] = -20, [7706] = -5,
         // Raw materials and energy: bounds 7711-7714, core 7721-7724, rim 7725-7729.
         [7711] = 0, [7712] = 15, [7713] = 1, [7714] = 15, [7721] = 5, [7722] = 5, [7723] = 3, [7724] = 4,
         [7725] = 2, [7726] = 3, [7727] = 3, [7728] = 1, [7729] = 3,

@@ -189,6 +189,21 @@ public sealed class SimTests(GameFolderFixture folder) : IClassFixture<GameFolde
         Assert.True(r.S[1] == 0 && r.S[3] > 0, string.Join(",", r.S));
     }
 
+    /// <summary>A bombardment that hits civilians (order 545 aims at them alone) costs the attacker the civilian
+    /// support change (the stand-in's -5), not a destroyed planet's (-20).</summary>
+    [Fact]
+    public void BombardingCiviliansCostsTheAttackerSupport()
+    {
+        var g = Game();
+        var at = g.SystemsOf(Owner.Empire).First(s => s.Populated && s.Contents.Any(x => Family.Of(x.Type) is >= 40 and < 48));
+        var fleet = Objects.Create(g, new Fleet(0x08000004, Owner.Alliance, g.NextId()), Owner.Alliance, at, true, true);
+        Objects.Create(g, 0x14000031, Owner.Alliance, fleet, true);
+        g.Clock.Flush(g);
+        var support = at.SupportFor(Owner.Alliance);
+        Assert.True(Order(g, new Command(545, Owner.Alliance) { Targets = [(fleet, 0)], ArgRef = at }).Success);
+        Assert.Equal(support + g.Params.General(7706), at.SupportFor(Owner.Alliance));
+    }
+
     [Fact]
     public void OrdersRefuseEnemyFleetAndNowhere()
     {
