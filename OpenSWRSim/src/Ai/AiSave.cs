@@ -221,15 +221,6 @@ internal static class AiSave
                 case Sector s: return s.Definition.Common.Index;
                 // Family and subtype as a pair.
                 case OpClass c: return new JsonArray(c.Family, c.Subtype);
-                // Written whole, trailing zeros too: an array read back where no existing one is
-                // refilled (an inlined class, a list or a dictionary) takes the stored length.
-                case int[] ia:
-                {
-                    int end = ia.Length;
-                    var a = new JsonArray();
-                    for (int i = 0; i < end; i++) a.Add(ia[i]);
-                    return a;
-                }
             }
 
             // Entity references become table ids. The entity's own fields are written later, in
